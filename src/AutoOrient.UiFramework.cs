@@ -1,0 +1,12 @@
+/*
+ * Enums for Iron Boots warning stages, slip ball facing, HUD loss causes and modifier kinds.
+ */
+namespace RumbleFlightTrainer;
+
+internal enum IronBootsWarningKind { Rising, Approaching, Breaking, Broke }
+
+internal enum SlipBallFaceOrientation { Travel, View }
+
+internal enum HudLossKind { Separated, SeparatedIntact, Broken, SignalLost }
+
+internal enum ModifierKind { Hold, Flick }
