@@ -15,7 +15,7 @@ public static class MelonLogger
         string line = (source == null ? "" : $"[{source}] ") + (level == null ? "" : $"[{level}] ") + text;
         lock (Lines)
             Lines.Add(line);
-        (level == null ? Console.Out : Console.Error).WriteLine(line);
+        Console.WriteLine(line);
     }
 
     /// <summary>A logger that prefixes each line with its owner's name.</summary>
