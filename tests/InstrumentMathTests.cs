@@ -84,3 +84,50 @@ public class InstrumentMathTests
         Assert.Equal(180f, FlickControl.DeltaAngle(0f, 180f), 4);
     }
 }
+
+public class TapeAndHeadingTests
+{
+    [Fact]
+    public void AltitudeTapeTicksFollowTheWindow()
+    {
+        var scale = FighterAltitudeTape.MetresPerTickFor(0.416f);
+        var top = FighterAltitudeTape.GetTick(102.4, 12, scale)!.Value;
+        Assert.Equal(108, top.AltitudeMeters);
+        Assert.Equal(5.6f * scale, top.Y, 4);
+        Assert.False(top.Major);
+        Assert.True(FighterAltitudeTape.GetTick(102.4, 9, scale)!.Value.Major);
+        Assert.Null(FighterAltitudeTape.GetTick(102.4, 0, scale));
+        Assert.NotNull(FighterAltitudeTape.GetTick(102.0, 0, scale));
+        Assert.Null(FighterAltitudeTape.GetTick(double.NaN, 3, scale));
+        Assert.Null(FighterAltitudeTape.GetTick(1, -1, scale));
+        Assert.True(FighterAltitudeTape.GetTick(-10.0, 6, scale)!.Value.Major);
+    }
+
+    [Fact]
+    public void AltitudeReadoutsFormatCompactly()
+    {
+        Assert.Equal("0.0", FighterAltitudeTape.FormatIndex(-0.04f));
+        Assert.Equal("999.9", FighterAltitudeTape.FormatIndex(999.9f));
+        Assert.Equal("1.2E+3", FighterAltitudeTape.FormatIndex(1234.5f));
+        Assert.Equal("—", FighterAltitudeTape.FormatIndex(null));
+        Assert.Equal("—", FighterAltitudeTape.FormatIndex(float.PositiveInfinity));
+        Assert.Equal("0", FighterAltitudeTape.FormatTick(-0.0));
+        Assert.Equal("999", FighterAltitudeTape.FormatTick(999));
+        Assert.Equal("1.5E+3", FighterAltitudeTape.FormatTick(1500));
+    }
+
+    [Fact]
+    public void HeadingReadsBearingAndCompassSector()
+    {
+        Assert.Equal(90f, FighterHeading.Bearing(1f, 0f, null)!.Value, 3);
+        Assert.Equal(270f, FighterHeading.Bearing(-1f, 0f, null)!.Value, 3);
+        Assert.Equal(12f, FighterHeading.Bearing(0f, 0f, 12f));
+        Assert.Equal(12f, FighterHeading.Bearing(float.NaN, 1f, 12f));
+        Assert.Equal("0°", FighterHeading.Format(359.6f));
+        Assert.Equal("N", FighterHeading.Direction(350f));
+        Assert.Equal("SW", FighterHeading.Direction(225f));
+        Assert.Equal(45f, FighterHeading.HalfSpan(0.5f, 0.5f, 0f), 3);
+        Assert.Equal(30f, FighterHeading.HalfSpan(0.5f, 0.5f, 60f));
+        Assert.Equal(0.5f, FighterHeading.MarkX(45f, 45f, 0.5f), 4);
+    }
+}
