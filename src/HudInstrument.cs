@@ -45,6 +45,30 @@ internal static class HudInstrumentCatalog
         new Vector3(-0.420f, 0.100f, 0f),
         HudInstrumentInputs.PlayerMotion);
 
+    public static readonly HudInstrumentDefinition Altitude = new(
+        "altitude",
+        "Altitude",
+        new Vector3(0.420f, 0.100f, 0f),
+        HudInstrumentInputs.PlayerMotion);
+
+    public static readonly HudInstrumentDefinition Horizon = new(
+        "horizon",
+        "Horizon",
+        null,
+        HudInstrumentInputs.None);
+
+    public static readonly HudInstrumentDefinition PitchLadder = new(
+        "pitchLadder",
+        "Pitch Ladder",
+        null,
+        HudInstrumentInputs.None);
+
+    public static readonly HudInstrumentDefinition BankAngle = new(
+        "bankAngle",
+        "Bank Angle",
+        null,
+        HudInstrumentInputs.None);
+
     public static readonly HudInstrumentDefinition ClimbRate = new(
         "climbRate",
         "Climb/Sink",
@@ -76,14 +100,18 @@ internal static class HudInstrumentCatalog
         HudInstrumentInputs.PlayerMotion);
 
     /// <summary>
-    /// Listing order here is the instrument order. Heading, FlightPath and Velocity have no fixed
-    /// panel anchor.
+    /// Listing order here is the instrument order. Heading, Horizon, PitchLadder, BankAngle, FlightPath
+    /// and Velocity have no fixed panel anchor.
     /// </summary>
     public static IReadOnlyList<HudInstrumentDefinition> Definitions { get; } = Array.AsReadOnly(new[]
     {
         FlightPath,
         Speed,
+        Altitude,
         Heading,
+        Horizon,
+        PitchLadder,
+        BankAngle,
         ClimbRate,
         XzLocation,
         Velocity,

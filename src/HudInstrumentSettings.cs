@@ -255,7 +255,7 @@ namespace RumbleFlightTrainer
                 float Measurement(string key, HudFloatSetting setting, string description, int sliderDecimals = 1,
                     float? initial = null)
                     => TrainerPreferenceEntries.ReadSlider(category, key, setting, sliderDecimals, description,
-                        logger, initial: initial);
+                        logger, initialValue: initial);
 
                 // A length stored in mm, shown and entered in mm like the other lines.
                 float LineMarkMeasurement(string key, HudFloatSetting metres, string description,
@@ -407,7 +407,7 @@ namespace RumbleFlightTrainer
                     float widthDegrees = TrainerPreferenceEntries.ReadSlider(category, "AngularSpanDegrees",
                         FighterHeading.AngularSpanDegrees, 0,
                         "Total bearing span in degrees. Zero derives it from width and depth.", logger,
-                        initial: legacyDegrees == 60 ? 0 : legacyDegrees);
+                        initialValue: legacyDegrees == 60 ? 0 : legacyDegrees);
 
                     // Tick colour and the two stroke widths use the same LineColor and millimetre
                     // keys as the speed tape.
@@ -432,11 +432,11 @@ namespace RumbleFlightTrainer
                             Legacy("TextColor", FlightInstrumentStyle.Color.ToString())),
                         TrainerPreferenceEntries.ReadSlider(category, "CompassFontSize",
                             FlightInstrumentStyle.TickFont, 1, "Font size of the compass directions.", logger,
-                            initial: Legacy("ValueFontSize", FlightInstrumentStyle.TickFont.Default)),
+                            initialValue: Legacy("ValueFontSize", FlightInstrumentStyle.TickFont.Default)),
                         TrainerPreferenceEntries.ReadSlider(category, "CompassTextOutlineWidth",
                             FlightInstrumentStyle.TextOutline, 2,
                             "Black compass text outline. Zero hides it.", logger,
-                            initial: Legacy("TextOutlineWidth", FlightInstrumentStyle.TextOutline.Default)));
+                            initialValue: Legacy("TextOutlineWidth", FlightInstrumentStyle.TextOutline.Default)));
                     headingStyle = new HeadingTapeStyle(degreeText, tickLabelSize, ticksColour, tickThickness,
                         tickOutline, ShowCompassLabels, compassText, verticalOffset, forwardOffset,
                         scaleLength, widthDegrees);

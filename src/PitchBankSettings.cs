@@ -86,18 +86,18 @@ internal static class PitchBankSettings
         var visibleRungs = (int)MathF.Round(TrainerPreferenceEntries.ReadSlider(category, "VisibleRungs",
             PitchLadderGeometry.VisibleRungs, 0,
             "How many rungs to show: those nearest the face's pitch, counting the horizon as one. Zero shows the full ladder.",
-            logger, legacyValue: legacy.Take("PitchLadderVisibleRungs", PitchLadderGeometry.VisibleRungs.Default)));
+            logger, initialValue: legacy.Take("PitchLadderVisibleRungs", PitchLadderGeometry.VisibleRungs.Default)));
         var distance = TrainerPreferenceEntries.ReadSlider(category, "DistanceMeters", FighterHorizon.DistanceMeters, 1,
             "Distance of the ladder from the headset in metres. Its strokes scale with distance so they look the same.",
-            logger, legacyValue: legacy.Take("PitchLadderDistanceMeters", FighterHorizon.DistanceMeters.Default));
+            logger, initialValue: legacy.Take("PitchLadderDistanceMeters", FighterHorizon.DistanceMeters.Default));
         // Retired: one read drains the old key.
         legacy.Drop("PitchLadderRungSpacingDegrees");
         var ladderWidth = TrainerPreferenceEntries.ReadSlider(category, "RungWidthDegrees", PitchLadderGeometry.WidthDegrees, 0,
             "Width of each rung in degrees. In View mode the marker stays within this width.",
-            logger, legacyValue: legacy.Take("PitchLadderRungWidthDegrees", PitchLadderGeometry.WidthDegrees.Default));
+            logger, initialValue: legacy.Take("PitchLadderRungWidthDegrees", PitchLadderGeometry.WidthDegrees.Default));
         var markerSize = TrainerPreferenceEntries.ReadSlider(category, "MarkerSizeDegrees", PitchLadderGeometry.MarkerSizeDegrees, 1,
             "Half width of the face marker's wings in degrees.",
-            logger, legacyValue: legacy.Take("PitchLadderMarkerSizeDegrees", PitchLadderGeometry.MarkerSizeDegrees.Default));
+            logger, initialValue: legacy.Take("PitchLadderMarkerSizeDegrees", PitchLadderGeometry.MarkerSizeDegrees.Default));
         var showLabels = Switch(category, "ShowLabels", legacy.Take("PitchLadderShowLabels", true),
             "Show the rung angles beside the rungs.");
         var color = Color(category, "LineColor",
@@ -113,10 +113,10 @@ internal static class PitchBankSettings
             legacy.Take("PitchLadderLineOutlineThicknessMm", float.NaN));
         var fontSize = TrainerPreferenceEntries.ReadSlider(category, "LabelFontSize", FlightInstrumentStyle.TickFont, 1,
             "Font size of the rung labels, as it would look at 0.84 m.",
-            logger, legacyValue: legacy.Take("PitchLadderLabelFontSize", FlightInstrumentStyle.TickFont.Default));
+            logger, initialValue: legacy.Take("PitchLadderLabelFontSize", FlightInstrumentStyle.TickFont.Default));
         var textOutline = TrainerPreferenceEntries.ReadSlider(category, "TextOutlineWidth", FlightInstrumentStyle.TextOutline, 2,
             "Black outline of the rung labels. Zero hides it.",
-            logger, legacyValue: legacy.Take("PitchLadderTextOutlineWidth", FlightInstrumentStyle.TextOutline.Default));
+            logger, initialValue: legacy.Take("PitchLadderTextOutlineWidth", FlightInstrumentStyle.TextOutline.Default));
         // A single save after all drains writes every deletion at once, and only when some key was
         // removed.
         legacy.Save();
@@ -143,7 +143,7 @@ internal static class PitchBankSettings
             Offset(category, "OffsetZ", legacy.Take("BankAngleOffsetZ", 0f), "Move the bank scale farther away by this many metres. Use a negative value to move closer."));
         var radius = TrainerPreferenceEntries.ReadSlider(category, "RadiusMeters", BankScaleGeometry.RadiusMeters, 2,
             "Radius of the bank arc in metres.", logger,
-            legacyValue: legacy.Take("BankAngleRadiusMeters", BankScaleGeometry.RadiusMeters.Default));
+            initialValue: legacy.Take("BankAngleRadiusMeters", BankScaleGeometry.RadiusMeters.Default));
         var color = Color(category, "LineColor", legacy.Take("BankAngleLineColor", FlightInstrumentStyle.Color.ToString()),
             "Color of the bank arc, ticks and pointer as #RRGGBB.", logger);
         var thickness = Millimetres(category, "LineThicknessMm", FlightInstrumentStyle.LineThickness,
@@ -202,5 +202,5 @@ internal static class PitchBankSettings
         string description, MelonLogger.Instance logger, float initialMm) =>
         TrainerPreferenceEntries.ReadSlider(category, key,
             new HudFloatSetting(metres.Default * 1000f, metres.Minimum * 1000f, metres.Maximum * 1000f), 2,
-            description, logger, legacyValue: float.IsFinite(initialMm) ? initialMm : null) / 1000f;
+            description, logger, initialValue: float.IsFinite(initialMm) ? initialMm : null) / 1000f;
 }
