@@ -9,4 +9,6 @@ internal enum SlipBallFaceOrientation { Travel, View }
 
 internal enum HudLossKind { Separated, SeparatedIntact, Broken, SignalLost }
 
+#if REPEATED_COPY // built from ModifierPathModel.cs
 internal enum ModifierKind { Hold, Flick }
+#endif

@@ -3,12 +3,15 @@ using UnityEngine;
 
 namespace RumbleFlightTrainer;
 
+#if REPEATED_COPY // built from RumbleObservationTypes.cs
 internal sealed record CombatMeasurement(
     CombatVelocity? FirstStructure,
     CombatVelocity? SecondStructure = null,
     Vec3? CollisionPoint = null,
     CombatVelocity? PlayerPhysicsBody = null);
+#endif
 
+#if REPEATED_COPY // built from BreakAnalysis.cs
 internal sealed record BreakAnalysis(
     TraceStamp? KillRequest,
     BreakCandidate[] Candidates,
@@ -40,7 +43,9 @@ internal sealed record BreakAnalysis(
         }
     }
 }
+#endif
 
+#if REPEATED_COPY // built from BreakCandidateStore.cs
 internal sealed record BreakCandidate(
     TraceStamp Stamp,
     long? Tick,
@@ -54,7 +59,9 @@ internal sealed record BreakCandidate(
     float? LinearImpactMetersPerSecond = null,
     string? Environment = null,
     bool PossibleIronBoots = false);
+#endif
 
+#if REPEATED_COPY // built from BreakCandidateStore.cs
 internal sealed record BreakImpact(
     TraceStamp Stamp,
     long Tick,
@@ -66,3 +73,4 @@ internal sealed record BreakImpact(
     double? CounterpartSampleAgeSeconds,
     ImpactSpeed[] Points,
     ImpactSpeed? GameContactSpeed = null);
+#endif

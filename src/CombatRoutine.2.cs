@@ -11,7 +11,7 @@ using Il2CppRUMBLE.MoveSystem;
 // routine types are ordered by their numeric name suffix and one is picked by
 // index. The chosen type must declare a MoveNext and an __4__this property of
 // its closure class.
-internal sealed class CombatRoutine
+internal sealed partial class CombatRoutine
 {
     private const BindingFlags AnyNested =
         BindingFlags.NonPublic | BindingFlags.Public;
@@ -86,6 +86,7 @@ internal sealed class CombatRoutine
     /// Reads the trailing digits of the name, so "ObjectCompilerGenerated12" gives 12. No trailing
     /// digits, or a number too large for int, gives -1, which sorts first.
     /// </summary>
+#if REPEATED_COPY // built from CombatRoutine.cs
     private static int NameSuffix(Type type)
     {
         var length = type.Name.Length;
@@ -98,6 +99,7 @@ internal sealed class CombatRoutine
             ? index
             : -1;
     }
+#endif
 
     private static CombatRoutine? Wrap(
         Type type,

@@ -21,16 +21,22 @@ using Il2CppRUMBLE.MoveSystem;
 namespace RumbleFlightTrainer;
 
 // A compiler-generated coroutine of the game, found by reflection, with a reader for its owning closure.
-internal sealed class CombatRoutine
+internal sealed partial class CombatRoutine
 {
+#if REPEATED_COPY // built from CombatRoutine.2.cs
     private const BindingFlags AnyNested = BindingFlags.Public | BindingFlags.NonPublic;
+#endif
     private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+#if REPEATED_COPY // built from CombatRoutine.2.cs
     private const string GeneratedPrefix = "ObjectCompilerGenerated";
+#endif
 
     /// <summary>
     /// Compiled in Wrap; passing an object that is not of Type throws a cast error.
     /// </summary>
+#if REPEATED_COPY // built from CombatRoutine.2.cs
     private readonly Func<object, object> owner;
+#endif
     private static Func<Type, nint> classPointer;
     private static Func<nint, nint> className;
     /// <summary>
@@ -43,15 +49,21 @@ internal sealed class CombatRoutine
     /// </summary>
     private Func<object, Il2CppObjectBase> readEvent;
 
+#if REPEATED_COPY // built from CombatRoutine.2.cs
     private CombatRoutine(Type type, Func<object, object> owner)
     {
         Type = type;
         this.owner = owner;
     }
+#endif
 
+#if REPEATED_COPY // built from CombatRoutine.2.cs
     public Type Type { get; }
+#endif
 
+#if REPEATED_COPY // built from CombatRoutine.2.cs
     public object Owner(object routine) => owner(routine);
+#endif
 
     public static CombatRoutine Find(Type modifier, out string description)
     {
@@ -216,6 +228,7 @@ internal sealed class CombatRoutine
 
     public Il2CppObjectBase ReadEvent(object routine) => readEvent?.Invoke(routine);
 
+#if REPEATED_COPY // built from CombatRoutine.2.cs
     public static CombatRoutine Find(string closureClass, string originalName, int generatedIndex, int generatedCount,
         out string description)
     {
@@ -245,6 +258,7 @@ internal sealed class CombatRoutine
         var chosen = generated[generatedIndex];
         return Wrap(chosen, $"{closureClass}.{chosen.Name} (stands in for {originalName})", out description);
     }
+#endif
 
     private static int NameSuffix(Type type)
     {
@@ -256,6 +270,7 @@ internal sealed class CombatRoutine
         return int.TryParse(type.Name.AsSpan(start, end - start), out var suffix) ? suffix : -1;
     }
 
+#if REPEATED_COPY // built from CombatRoutine.2.cs
     private static CombatRoutine Wrap(Type type, string description, out string result)
     {
         var moveNext = type.GetMethod("MoveNext", BindingFlags.DeclaredOnly | AnyInstance, null, Type.EmptyTypes, null);
@@ -273,4 +288,5 @@ internal sealed class CombatRoutine
         result = description;
         return new CombatRoutine(type, readOwner);
     }
+#endif
 }

@@ -10,28 +10,41 @@ using System.Numerics;
 
 namespace RumbleFlightTrainer;
 
-internal static class FighterSpeedTape
+internal static partial class FighterSpeedTape
 {
     public static readonly HudFloatSetting Length = new(0.416f, 0.100f, 0.600f);
     public const float MetresPerTick = 0.018f;
+#if REPEATED_COPY // built from FlightInstrument.cs
     const int HalfWindowMps = 6;
+#endif
     /// <summary>
     /// Thirteen slots: six below the current integer speed, that speed itself, and six above.
     /// </summary>
     public const int TickCount = (HalfWindowMps * 2) + 1;
     public const float HalfHeight = HalfWindowMps * MetresPerTick;
+#if REPEATED_COPY // built from FlightInstrument.cs
     const int MajorIntervalMps = 5;
+#endif
     /// <summary>
     /// 13 / 5 + 1 = 3, the most multiples of five that thirteen consecutive integers can contain.
     /// </summary>
     public const int MajorLabelCount = TickCount / MajorIntervalMps + 1;
     public const int CompactReadoutDigits = 3;
     public const int CompactReadoutLength = CompactReadoutDigits + 1;
+#if REPEATED_COPY // built from FlightInstrument.cs
     const float IndexBoxLeft = 0.015f;
+#endif
+#if REPEATED_COPY // built from FlightInstrument.cs
     const float ReadoutGap = 0.006f;
+#endif
+#if REPEATED_COPY // built from FlightInstrument.cs
     const float ReadoutPaddingX = 0.008f;
+#endif
+#if REPEATED_COPY // built from FlightInstrument.cs
     const float ReadoutPaddingY = 0.006f;
+#endif
 
+#if REPEATED_COPY // built from FlightInstrument.cs
     public static Vector3 ConvertLegacyOffset(float x, float y, Vector3 mainHudOffset)
     {
         // Non-finite legacy values count as zero, so a corrupt axis cannot poison the resulting
@@ -40,6 +53,7 @@ internal static class FighterSpeedTape
         var defaultCenter = new Vector3(-0.32f + LegacyAxis(x), LegacyAxis(y), 0f);
         return mainHudOffset + defaultCenter - HudInstrumentCatalog.Speed.PanelAnchor.Value;
     }
+#endif
     /// <summary>
     /// Spreads the tape length over twelve gaps between thirteen ticks; the default 0.416 gives
     /// about 0.0347 per tick.
@@ -47,7 +61,10 @@ internal static class FighterSpeedTape
     public static float MetresPerTickFor(float lengthMeters) => lengthMeters / (TickCount - 1);
     internal readonly record struct Tick(double SpeedMps, float Y, bool Major);
 
+#if REPEATED_COPY // built from FlightInstrument.cs
     internal readonly record struct Readout(float Left, float Right, float HalfHeight, float ValueX, float UnitX);
+#endif
+#if REPEATED_COPY // built from FlightInstrument.cs
     public static Readout FitReadout(Vector2 valueSize, Vector2 unitSize, float outlinedStrokeWidth)
     {
         // Half the outline stroke is added to the padding so the stroke stays outside the text.
@@ -60,7 +77,9 @@ internal static class FighterSpeedTape
         float left = IndexBoxLeft;
         return new Readout(left, unitInkStart + unitSize.X + paddingX, MathF.Max(valueSize.Y, unitSize.Y) / 2f + verticalHalfStroke, inkLeft + (valueSize.X / 2f), unitInkStart + (unitSize.X / 2f));
     }
+#endif
 
+#if REPEATED_COPY // built from FlightInstrument.cs
     public static Tick? GetTick(
         double speedMps,
         int slot,
@@ -86,18 +105,23 @@ internal static class FighterSpeedTape
             Y: (float)displayedDelta * metresPerTick,
             Major: tickSpeed % MajorIntervalMps == 0d);
     }
+#endif
 
     /// <summary>
     /// The 999.95 cut-off switches format before F1 would round up to the longer "1000.0".
     /// </summary>
+#if REPEATED_COPY // built from FlightInstrument.cs
     public static string FormatIndex(double? speedMps)
         => speedMps is double value
             ? value.ToString(value < 999.95d ? "F1" : "0.0E+0", System.Globalization.CultureInfo.InvariantCulture)
             : "—";
+#endif
 
     /// <summary>
     /// Tick labels switch to scientific notation at 1000.
     /// </summary>
+#if REPEATED_COPY // built from FlightInstrument.cs
     public static string FormatTick(double speedMps)
         => speedMps.ToString(speedMps < 1000d ? "F0" : "0.0E+0", System.Globalization.CultureInfo.InvariantCulture);
+#endif
 }

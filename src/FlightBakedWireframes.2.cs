@@ -7,14 +7,16 @@ using MelonLoader;
 // Baked outlines for four convex hulls, read from embedded JSON resources.
 // A baked outline is used only while the collider still matches it: cooking
 // options, local bounds and scale.
-internal static class FlightBakedWireframes
+internal static partial class FlightBakedWireframes
 {
     public const int MaxEdges = 96;
 
+#if REPEATED_COPY // built from FlightBakedWireframes.cs
     private static readonly JsonSerializerOptions Json = new()
     {
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
     };
+#endif
 
     /// <summary>
     /// Resources are read on the first Match call. After that, every call uses the same dictionary.
@@ -24,6 +26,7 @@ internal static class FlightBakedWireframes
     private static readonly HashSet<string> ReportedMismatches =
         new(StringComparer.Ordinal);
 
+#if REPEATED_COPY // built from FlightBakedWireframes.cs
     public static bool HasBakedOutline(string meshName)
     {
         // Each name here must be handled by BakedName or be a baked MeshName itself, or it never
@@ -33,7 +36,9 @@ internal static class FlightBakedWireframes
             "SmallRock" or "LargeRock" or
             "Strucutre_SmallRock" or "Structure_Boulder";
     }
+#endif
 
+#if REPEATED_COPY // built from FlightBakedWireframes.cs
     private static string BakedName(string meshName) => meshName switch
     {
         "Structure_Ball" or "Structures_Ball" => "Ball",
@@ -41,7 +46,9 @@ internal static class FlightBakedWireframes
         "Structure_Boulder" => "LargeRock",
         _ => meshName,
     };
+#endif
 
+#if REPEATED_COPY // built from FlightBakedWireframes.cs
     public static MeshEdge[]? Match(
         ColliderShape shape,
         string gameVersion,
@@ -76,7 +83,9 @@ internal static class FlightBakedWireframes
 
         return null;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightBakedWireframes.cs
     private static Dictionary<string, Wireframe> Load()
     {
         var result = new Dictionary<string, Wireframe>(StringComparer.Ordinal);
@@ -101,12 +110,16 @@ internal static class FlightBakedWireframes
 
         return result;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightBakedWireframes.cs
     private static bool Near(Vec3 left, Vec3 right) =>
         Math.Abs(left.X - right.X) <= 0.0001f &&
         Math.Abs(left.Y - right.Y) <= 0.0001f &&
         Math.Abs(left.Z - right.Z) <= 0.0001f;
+#endif
 
+#if REPEATED_COPY // built from FlightBakedWireframes.cs
     private sealed record Wireframe(
         int FormatVersion,
         string GameVersion,
@@ -115,4 +128,5 @@ internal static class FlightBakedWireframes
         MeshLocalBounds Bounds,
         Vec3 Scale,
         MeshEdge[] Edges);
+#endif
 }

@@ -13,9 +13,11 @@ using System.Text.Json;
 
 namespace RumbleFlightTrainer
 {
-    internal static class FlightBakedWireframes
+    internal static partial class FlightBakedWireframes
     {
+#if REPEATED_COPY // built from FlightBakedWireframes.2.cs
         public const int MaxEdges = 96;
+#endif
 
         public static void Preload()
         {
@@ -146,8 +148,12 @@ namespace RumbleFlightTrainer
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         };
+#if REPEATED_COPY // built from FlightBakedWireframes.2.cs
         private static readonly Lazy<Dictionary<string, Wireframe>> Assets = new(Load);
+#endif
+#if REPEATED_COPY // built from FlightBakedWireframes.2.cs
         private static readonly HashSet<string> ReportedMismatches = new(StringComparer.Ordinal);
+#endif
 
         private sealed record Wireframe(
             int FormatVersion,

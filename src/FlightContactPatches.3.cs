@@ -8,7 +8,7 @@ internal sealed record HudContactPatch(
     Vector3? BodyNormal,
     Vector3? WorldPoint);
 
-internal static class FlightContactPatches
+internal static partial class FlightContactPatches
 {
     /// <summary>
     /// Two unit normals count as the same facing only when their dot product is at least this.
@@ -23,7 +23,9 @@ internal static class FlightContactPatches
     /// Squared length below which a vector counts as zero, which is a length under 0.001.
     /// Quaternion lengths in Yaw also use it.
     /// </summary>
+#if REPEATED_COPY // built from FlightContactPatches.cs
     private const float MinimumOffsetSquared = 1e-6f;
+#endif
 
     public static HudContactPatch[] Build(ContactGeometry[] geometry, HudBodyFrame? body)
     {
@@ -200,6 +202,7 @@ internal static class FlightContactPatches
     /// atan2(1,0)=π/2, which is 90° about Y. When forward points straight up or down, atan2(0,0)
     /// gives heading 0.
     /// </summary>
+#if REPEATED_COPY // built from FlightContactPatches.cs
     public static Quaternion? Yaw(Quat rotation)
     {
         var quaternion = new Quaternion(rotation.X, rotation.Y, rotation.Z, rotation.W);
@@ -209,6 +212,7 @@ internal static class FlightContactPatches
         var front = Vector3.Transform(Vector3.UnitZ, Quaternion.Normalize(quaternion));
         return Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.Atan2(front.X, front.Z));
     }
+#endif
 
     private static Vector3 UnitNormal(Vec3 normal)
     {

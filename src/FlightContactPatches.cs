@@ -18,20 +18,26 @@ internal readonly record struct HudBodyFrame(Vector3 Center, Quaternion Yaw)
 }
 
 /// <summary>A touched face, with its offset expressed in the body's yaw frame.</summary>
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
 internal sealed record HudContactPatch(
     ContactGeometry[] Points,
     Vector3? BodyDirection,
     Vector3? BodyNormal,
     Vector3? WorldPoint);
+#endif
 
-internal static class FlightContactPatches
+internal static partial class FlightContactPatches
 {
     /// <summary>
     /// Cosine of 5 degrees; valid because UnitNormal yields unit or zero normals, and a zero normal
     /// matches nothing.
     /// </summary>
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private const float SameFaceNormalDot = 0.9962f; // 5 degrees
+#endif
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private const float SameFacePlaneDistance = 0.015f; // 15 mm
+#endif
     private const float MinimumOffsetSquared = 1E-06f;
 
     public static Vector3? PlayerImpulse(ContactObservation contact)
@@ -53,6 +59,7 @@ internal static class FlightContactPatches
         return IsFinite(velocity) ? (secondInPair ? velocity : -velocity) : null;
     }
 
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     public static HudContactPatch[] Build(ContactGeometry[] geometry, HudBodyFrame? body)
     {
         if (geometry.Length == 0) return Array.Empty<HudContactPatch>();
@@ -72,7 +79,9 @@ internal static class FlightContactPatches
         }
         return faces.Select(face => Mark(face, body)).ToArray();
     }
+#endif
 
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private static HudContactPatch Mark(List<Point> face, HudBodyFrame? body)
     {
         Vector3? localContact = null, localNormal = null, worldPoint = null;
@@ -92,8 +101,10 @@ internal static class FlightContactPatches
         }
         return new HudContactPatch(face.Select(point => point.Geometry).ToArray(), localContact, localNormal, worldPoint);
     }
+#endif
 
     /// <summary>Closest point over the face's full triangulation, evaluated in its supporting plane.</summary>
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private static Vector3 ClosestPoint(List<Point> face, Vector3 center)
     {
         var anchor = face[0].Position;
@@ -129,7 +140,9 @@ internal static class FlightContactPatches
         }
         return best;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private static bool InsideTriangle(Vector3 point, Vector3 a, Vector3 b, Vector3 c, Vector3 normal)
     {
         var orientation = Vector3.Dot(Vector3.Cross(b - a, c - a), normal);
@@ -140,7 +153,9 @@ internal static class FlightContactPatches
                sign * Vector3.Dot(Vector3.Cross(c - b, point - b), normal) >= 0 &&
                sign * Vector3.Dot(Vector3.Cross(a - c, point - c), normal) >= 0;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private static Vector3 OnSegment(Vector3 point, Vector3 a, Vector3 b)
     {
         var edge = b - a;
@@ -150,7 +165,9 @@ internal static class FlightContactPatches
             ? a
             : a + Math.Clamp(Vector3.Dot(point - a, edge) / lengthSquared, 0f, 1f) * edge;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private static bool SameFace(Point a, Point b)
     {
         var between = a.Position - b.Position;
@@ -158,13 +175,17 @@ internal static class FlightContactPatches
                MathF.Abs(Vector3.Dot(between, a.Normal)) <= SameFacePlaneDistance &&
                MathF.Abs(Vector3.Dot(between, b.Normal)) <= SameFacePlaneDistance;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private static int Compare(Point a, Point b)
     {
         var order = CompareVector(a.Position, b.Position);
         return order != 0 ? order : CompareVector(a.Normal, b.Normal);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private static int CompareVector(Vector3 a, Vector3 b)
     {
         var order = a.X.CompareTo(b.X);
@@ -172,6 +193,7 @@ internal static class FlightContactPatches
         order = a.Y.CompareTo(b.Y);
         return order != 0 ? order : a.Z.CompareTo(b.Z);
     }
+#endif
 
     public static Quaternion? Yaw(Quat rotation)
     {
@@ -185,6 +207,7 @@ internal static class FlightContactPatches
         return Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.Atan2(forward.X, forward.Z));
     }
 
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private static Vector3 UnitNormal(Vec3 normal)
     {
         var vector = Vector(normal);
@@ -193,9 +216,16 @@ internal static class FlightContactPatches
             ? vector / MathF.Sqrt(lengthSquared)
             : Vector3.Zero;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     public static bool IsFinite(Vector3 value) => float.IsFinite(value.X) && float.IsFinite(value.Y) && float.IsFinite(value.Z);
+#endif
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     public static Vector3 Vector(Vec3 value) => new(value.X, value.Y, value.Z);
+#endif
 
+#if REPEATED_COPY // built from FlightContactPatches.3.cs
     private readonly record struct Point(ContactGeometry Geometry, Vector3 Position, Vector3 Normal);
+#endif
 }

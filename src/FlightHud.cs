@@ -3,7 +3,7 @@ using RumbleFlightTrainer.Probe;
 
 namespace RumbleFlightTrainer;
 
-internal sealed class FlightHudState
+internal sealed partial class FlightHudState
 {
     /// <summary>
     /// Impulses are kept for the last 4 physics ticks and every sum is divided by 4, giving a
@@ -354,6 +354,7 @@ internal sealed class FlightHudState
         }
     }
 
+#if REPEATED_COPY // built from FlightHudState.cs
     private Pair BeginContact(StructureKey key, ContactKey contact)
     {
         if (!structures.TryGetValue(key, out var record))
@@ -376,7 +377,9 @@ internal sealed class FlightHudState
         activePairs[contact] = key;
         return record.Pairs[contact] = new Pair(contact);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudState.cs
     private void EndPair(
         StructureKey key,
         ContactKey contact,
@@ -411,7 +414,9 @@ internal sealed class FlightHudState
             Break: null);
         record.EndingContacts.Clear();
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudState.cs
     private void EndStructure(StructureKey key, GameplayObservation end)
     {
         // The highest ended generation is kept. With generation 3 ended, generations 2 and 3 are
@@ -456,6 +461,7 @@ internal sealed class FlightHudState
             };
         }
     }
+#endif
 
     private bool HasEnded(StructureKey key)
     {
@@ -463,6 +469,7 @@ internal sealed class FlightHudState
             key.PoolGeneration <= generation;
     }
 
+#if REPEATED_COPY // built from FlightHudState.cs
     private void ConfirmContinuingLife(PhysicsSample sample)
     {
         if (sample.StructureTelemetry is not { } snapshot)
@@ -484,6 +491,7 @@ internal sealed class FlightHudState
             record.Loss = loss with { Kind = HudLossKind.SeparatedIntact };
         }
     }
+#endif
 
     private HudPairGeometry BuildGeometry(
         StructureKey key,
@@ -548,13 +556,16 @@ internal sealed class FlightHudState
         return motion is not null && motion.SameFixedStep ? motion.Sample : null;
     }
 
+#if REPEATED_COPY // built from FlightHudState.cs
     private static HudBodyFrame? MainBodyAt(int targetSegment, long? geometryTick, PhysicsSample? sample)
     {
         return sample is not null && sample.Tick == geometryTick && sample.Stamp.Segment == targetSegment
             ? HudBodyFrame.From(sample.Physics)
             : null;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudState.cs
     private static void ExpireImpulses(Pair pair, long? now)
     {
         if (now is not { } tick)
@@ -567,8 +578,9 @@ internal sealed class FlightHudState
             pair.Impulses.Dequeue();
         }
     }
+#endif
 
-    private sealed class Structure
+    private sealed partial class Structure
     {
         public Dictionary<ContactKey, Pair> Pairs { get; } = new();
         public List<HudPairGeometry> EndingContacts { get; } = new();
@@ -577,20 +589,22 @@ internal sealed class FlightHudState
         public long? EndTick { get; set; }
     }
 
-    private sealed class Pair
+    private sealed partial class Pair
     {
         public Queue<(long Tick, Vector3 Impulse, float DiagnosticMs)> Impulses { get; } = new(ImpulseWindowTicks);
 
+#if REPEATED_COPY // built from FlightHudState.cs
         public Pair(ContactKey contact)
         {
             Geometry = new HudPairGeometry(contact, null, [], null);
         }
+#endif
 
         public HudPairGeometry Geometry { get; set; }
     }
 }
 
-internal static class FlightMeshContours
+internal static partial class FlightMeshContours
 {
     // One sample per 360 / 32 degrees on each orthogonal local contour.
     private const int SamplesPerSection = 32;
@@ -598,12 +612,14 @@ internal static class FlightMeshContours
     /// <summary>
     /// Each entry is (across, up, normal). The section lies in the across/up plane.
     /// </summary>
+#if REPEATED_COPY // built from FlightMeshContours.cs
     private static readonly (Vector3 X, Vector3 Y, Vector3 Z)[] Planes =
     [
         (Vector3.UnitX, Vector3.UnitY, Vector3.UnitZ),
         (Vector3.UnitY, Vector3.UnitZ, Vector3.UnitX),
         (Vector3.UnitZ, Vector3.UnitX, Vector3.UnitY),
     ];
+#endif
 
     public static Vec3[][] Sample(
         MeshLocalBounds bounds,

@@ -17,6 +17,7 @@ internal readonly record struct HudPairFrame(
     public HudContactPatch[] Patches => Geometry.Patches;
 }
 
+#if REPEATED_COPY // built from HudStructureFrame.cs
 internal sealed record HudStructureFrame(
     StructureKey Key,
     HudPairFrame[] ActivePairs,
@@ -31,7 +32,9 @@ internal sealed record HudStructureFrame(
     /// </summary>
     public bool Touching => ActivePairs.Length > 0;
 }
+#endif
 
+#if REPEATED_COPY // built from FlightHudFrame.cs
 internal sealed record FlightHudFrame(
     Quaternion BodyYaw,
     Vector3 PushWorld,
@@ -99,3 +102,4 @@ internal sealed record FlightHudFrame(
         return "Structure Broke · " + hitWho;
     }
 }
+#endif

@@ -9,32 +9,54 @@ namespace RumbleFlightTrainer;
 /// Per-segment view of the player's contacts. Through activePairs, each contact pair belongs to at
 /// most one structure at a time.
 /// </summary>
-internal sealed class FlightHudState
+internal sealed partial class FlightHudState
 {
     /// <summary>
     /// Impulse sums are divided by this window length, not by how many ticks were measured, so
     /// sparse contact reads weaker.
     /// </summary>
+#if REPEATED_COPY // built from FlightHud.cs
     private const int ImpulseWindowTicks = 4;
+#endif
     private const double MultipleContactLossSeconds = 3.0;
     private const double BreakWithoutContactSeconds = 3.0;
+#if REPEATED_COPY // built from FlightHud.cs
     private readonly int physicsBodyId;
+#endif
+#if REPEATED_COPY // built from FlightHud.cs
     private readonly Dictionary<StructureKey, Structure> structures = new();
+#endif
+#if REPEATED_COPY // built from FlightHud.cs
     private readonly Dictionary<ContactKey, StructureKey> activePairs = new();
+#endif
+#if REPEATED_COPY // built from FlightHud.cs
     private readonly Dictionary<int, int> endedGenerations = new();
+#endif
     /// <summary>
     /// One entry per pair, structure and physics tick, so a repeated report of the same tick is
     /// never summed twice.
     /// </summary>
+#if REPEATED_COPY // built from FlightHud.cs
     private readonly HashSet<(ContactKey Contact, StructureKey Structure, long Tick)> measuredTicks = new();
+#endif
+#if REPEATED_COPY // built from FlightHud.cs
     private PhysicsSample? step;
+#endif
+#if REPEATED_COPY // built from FlightHud.cs
     private int? segment;
+#endif
+#if REPEATED_COPY // built from FlightHud.cs
     private Quaternion bodyYaw = Quaternion.Identity;
+#endif
+#if REPEATED_COPY // built from FlightHud.cs
     private int touchingCount;
+#endif
     private long contactStarts;
     private long? lossTick;
     private int structuresAtFirstLoss;
+#if REPEATED_COPY // built from FlightHud.cs
     private bool observerAvailable = true;
+#endif
     private HudBreak? recentBreak;
 
     public FlightHudState(int physicsBodyId)
@@ -42,6 +64,7 @@ internal sealed class FlightHudState
         this.physicsBodyId = physicsBodyId;
     }
 
+#if REPEATED_COPY // built from FlightHud.cs
     public void Observe(TraceRecord observation)
     {
         // A new segment discards everything tracked so far before this observation is applied.
@@ -62,7 +85,9 @@ internal sealed class FlightHudState
         else if (observation is GameplayObservation { Event: "structure_destroyed" or "structure_pool_return", Structure: { } endedKey } ended)
             EndStructure(endedKey, ended);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHud.cs
     public FlightHudFrame Read(double now, IReadOnlyDictionary<StructureKey, List<HudNearbyCollider>>? nearby = null)
     {
         var frames = new List<HudStructureFrame>(structures.Count);
@@ -133,6 +158,7 @@ internal sealed class FlightHudState
         return new FlightHudFrame(bodyYaw, all / ImpulseWindowTicks, frames.ToArray(), touchingCount,
             firm, hasLoose, observerAvailable, newest, recentBreak);
     }
+#endif
 
     /// <summary>
     /// Without a nearby map, a loss clears once a later contact has begun and its hold has passed.
@@ -153,6 +179,7 @@ internal sealed class FlightHudState
     /// endedGenerations and structuresAtFirstLoss are kept, so a structure ended in an earlier
     /// segment stays ended.
     /// </summary>
+#if REPEATED_COPY // built from FlightHud.cs
     private void Reset(int newSegment)
     {
         structures.Clear();
@@ -167,7 +194,9 @@ internal sealed class FlightHudState
         observerAvailable = true;
         recentBreak = null;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHud.cs
     private void ObserveContact(ContactObservation contact, StructureKey key)
     {
         // The tick falls back to the latest sample, and to 0 before any sample.
@@ -211,6 +240,7 @@ internal sealed class FlightHudState
             }
         }
     }
+#endif
 
     private Pair BeginContact(StructureKey key, ContactKey contact)
     {
@@ -298,8 +328,10 @@ internal sealed class FlightHudState
             };
     }
 
+#if REPEATED_COPY // built from FlightHud.cs
     private bool HasEnded(StructureKey key) =>
         endedGenerations.TryGetValue(key.InstanceId, out var ended) && key.PoolGeneration <= ended;
+#endif
 
     private void ConfirmContinuingLife(PhysicsSample sample)
     {
@@ -320,6 +352,7 @@ internal sealed class FlightHudState
                 }
     }
 
+#if REPEATED_COPY // built from FlightHud.cs
     private HudPairGeometry BuildGeometry(
         StructureKey key,
         ContactKey pair,
@@ -361,9 +394,12 @@ internal sealed class FlightHudState
         }
         return new HudPairGeometry(pair, tick, patches, placement);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHud.cs
     private static FixedMotionSample? SameStep(AgedMotionSample? motion) =>
         motion?.SameFixedStep == true ? motion.Sample : null;
+#endif
 
     private static HudBodyFrame? MainBodyAt(int targetSegment, long? geometryTick, PhysicsSample? sample)
     {
@@ -385,20 +421,30 @@ internal sealed class FlightHudState
             pair.Impulses.Dequeue();
     }
 
-    private sealed class Structure
+    private sealed partial class Structure
     {
+#if REPEATED_COPY // built from FlightHud.cs
         public Dictionary<ContactKey, Pair> Pairs { get; } = new();
+#endif
         public List<Loss> Losses { get; } = new();
+#if REPEATED_COPY // built from FlightHud.cs
         public List<HudPairGeometry> EndingContacts { get; } = new();
+#endif
+#if REPEATED_COPY // built from FlightHud.cs
         public long? EndTick { get; set; }
+#endif
     }
 
-    private sealed class Pair
+    private sealed partial class Pair
     {
         public Pair(ContactKey contact) =>
             Geometry = new HudPairGeometry(contact, null, Array.Empty<HudContactPatch>(), null);
+#if REPEATED_COPY // built from FlightHud.cs
         public HudPairGeometry Geometry { get; set; }
+#endif
+#if REPEATED_COPY // built from FlightHud.cs
         public Queue<(long Tick, Vector3 Impulse)> Impulses { get; } = new(ImpulseWindowTicks);
+#endif
     }
 
     private sealed record Loss(HudLossMark Mark, long ContactStarts, double EarliestClear, long EndTick);

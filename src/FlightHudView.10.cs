@@ -13,20 +13,26 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
+#if REPEATED_COPY // built from FlightHudView.6.2.cs
     private readonly partial record struct SceneImpact;
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.6.2.cs
     private sealed record BoxWidget(Transform Root, HudLine[] Edges)
     {
         public HudBoxPreview? Shape { get; set; }
         public Material? Color { get; set; }
         public bool HitWarning { get; set; }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private sealed record PlayerWidget(Transform Root, HudLine Front, HudLine Side)
     {
         public float HalfSpan { get; set; }
         public float Radius { get; set; }
     }
+#endif
 
     private sealed record MeshWidget(Transform Root)
     {

@@ -19,7 +19,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
-    private sealed class HudLine
+    private sealed partial class HudLine
     {
         private readonly LineRenderer stroke;
         private readonly LineRenderer outline;
@@ -114,6 +114,7 @@ internal sealed partial class FlightHudView : IDisposable
 
         private float outlineThickness;
 
+#if REPEATED_COPY // built from FlightHudView.7.2.cs
         public void SetOutline(Material material, float thickness)
         {
             outline.sharedMaterial = material;
@@ -123,7 +124,9 @@ internal sealed partial class FlightHudView : IDisposable
             // thickness 0.002 gives 0.014.
             outline.startWidth = outline.endWidth = width + 2f * thickness;
         }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.7.2.cs
         public void SetWidthCurve(AnimationCurve curve)
         {
             stroke.widthCurve = curve;
@@ -133,6 +136,7 @@ internal sealed partial class FlightHudView : IDisposable
             // the outline multiplier to include the thickness.
             outline.widthMultiplier = width + 2f * outlineThickness;
         }
+#endif
     }
 
     private sealed record IronBootsPanel(
@@ -180,9 +184,11 @@ internal sealed partial class FlightHudView : IDisposable
         SlipTube Overrun,
         TextMeshPro LastContact);
 
-    private sealed class WireGhost
+    private sealed partial class WireGhost
     {
+#if REPEATED_COPY // built from FlightHudView.7.2.cs
         public readonly List<HudLine> Lines = [];
+#endif
 
         /// <summary>
         /// A single flag for the whole ghost, kept next to its lines.

@@ -17,6 +17,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Members number from 0 for Wireframe to 10 for Text in declared order, so inserting or moving
     /// one renumbers those after it.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.8.2.cs
     private enum DrawOrder
     {
         Wireframe,
@@ -31,13 +32,17 @@ internal sealed partial class FlightHudView : IDisposable
         InstrumentLines,
         Text
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.8.2.cs
     private sealed record SpeedReadout(HudLine Border, TextMeshPro Value, TextMeshPro Unit,
         Vector2 CompactValueSize, Vector2 UnitSize)
     {
         public Vector2 ValueSize { get; set; }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.7.2.cs
     private sealed record SpeedTapePanel(
         Transform Root,
         HudLine[] Ticks,
@@ -46,6 +51,7 @@ internal sealed partial class FlightHudView : IDisposable
     {
         public double? ShownSpeed { get; set; }
     }
+#endif
 
     private sealed record SlipTube(
         GameObject Root,

@@ -16,30 +16,56 @@ namespace RumbleFlightTrainer;
 internal sealed partial class FlightHudView : IDisposable
 {
     private readonly GameObject root;
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<Material> materials = [];
+#endif
     private readonly Transform anchor;
     private readonly Transform physicsRoot;
     private readonly bool showPhysicsHud;
     private readonly Transform instrumentAnchor;
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Material lineOutline;
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Material hitWarningOutline;
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Material hitbox;
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Material[] structureMaterials;
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Material[] dimStructureMaterials;
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Dictionary<StructureKey, int> structureColors = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly HashSet<StructureKey> displayedStructures = [];
+#endif
     private readonly bool perStructureImpulseAtContact;
     private readonly bool showStructureVelocity;
     private readonly Arrow totalArrow;
     private readonly Arrow gravityArrow;
     private readonly Arrow[] branches = [];
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<Arrow> velocityArrows = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<Arrow> breakVelocityArrows = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<BreakOutline> breakOutlines = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.2.cs
     private readonly Dictionary<int, AnimationCurve> breakDashCurves = [];
+#endif
     private readonly Arrow playerVelocityArrow;
     private readonly bool showNormalSpeed;
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<Arrow> normalSpeedArrows = [];
+#endif
     private readonly bool showVelocityOnBreak;
     private readonly bool showNormalSpeedOnBreak;
     private readonly List<Marker> liveMarkers = [];
@@ -49,7 +75,9 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly HudPanelStyle ironBootsStyle;
     private Quaternion viewYaw = Quaternion.identity;
     private bool hasViewYaw;
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private const float FullArrowImpulse = 40f;
+#endif
     private const float MinimumArrowImpulse = 0.4f;
     private const float MinimumArrowSpeed = 0.1f;
     private const float VelocityArrowSeconds = 0.15f;
@@ -68,33 +96,61 @@ internal sealed partial class FlightHudView : IDisposable
     private bool flightPathShown;
     private readonly List<HudLine> heldMarkers = [];
     private readonly List<HudLine> heldPaths = [];
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Dictionary<StructureKey, bool> heldShown = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<StructureKey> heldStale = [];
+#endif
     private readonly System.Numerics.Vector3[] pathOffsets = new System.Numerics.Vector3[24];
     private readonly System.Numerics.Vector3[] scenePlayerOffsets = new System.Numerics.Vector3[24];
     private readonly Dictionary<StructureKey, System.Numerics.Vector3[]> sceneStructureOffsets = [];
     private bool scenePlayerValid;
+#if REPEATED_COPY // built from FlightHudView.cs
     private PathOutputs sceneOutputs;
+#endif
     private PathOutputs sceneWarningOutputs;
     private const float WarningSeconds = 0.4f;
     private const int WarningSamples = 21;
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<ProjectionBody> sceneBodies = [];
+#endif
     private float sceneSeconds;
     private System.Numerics.Vector3 sceneCenter;
     private const float ImpactLookAheadSeconds = 0.5f;
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<float> sceneHorizons = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<SceneImpact?> sceneImpacts = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<HudHeldStructure?> sceneItems = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Dictionary<StructureKey, float> sceneStructureHorizon = [];
+#endif
     private readonly List<PathStructure2> sceneRunBodies = [];
     private readonly List<PathStructure2> warningRunBodies = [];
     private const int CapsuleCapSteps = 16;
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<BoxWidget> boxes = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<MeshWidget> meshes = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<PlayerWidget> playerColliders = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly HashSet<int> drawnPlayerColliders = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Dictionary<int, HudPairGeometry> retainedPlayerColliders = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly HashSet<int> drawnStructureColliders = [];
+#endif
     private const float HeadingRadius = 0.84f;
     private const float HeadingHeight = 0.15f;
     private const float MajorHeadingTickHeight = 0.026f;
@@ -110,8 +166,12 @@ internal sealed partial class FlightHudView : IDisposable
     private IronBootsDiagram shownDiagram;
     private const int CapsuleWireSteps = 10;
     private const float ContactCrossMeters = 0.07f;
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<WireGhost> ghosts = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Dictionary<Material, Material> projectionMaterials = [];
+#endif
     private Material projectionOutline;
     private Material projectionWarningOutline;
     private const string LeaderboardFontName = "RUMBLE Text Material";
@@ -121,8 +181,12 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly SpeedTapeStyle speedTapeStyle;
     private SpeedTapePanel speedTape;
     private TMP_FontAsset hudFont;
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Dictionary<float, Material> hudTextMaterials = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private Material hudTextBackingMaterial;
+#endif
     private readonly System.Numerics.Vector3? climbRateOffset;
     private readonly ClimbRateStyle climbRateStyle;
     private TextMeshPro climbRateValue;
@@ -132,7 +196,9 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly System.Numerics.Vector3? xzLocationOffset;
     private readonly XzLocationStyle xzLocationStyle;
     private TextMeshPro xzLocationLabel;
+#if REPEATED_COPY // built from FlightHudView.cs
     private (float? X, float? Z) shownXzLocation;
+#endif
 
     /// <summary>
     /// Reuses one pooled outline per break that has a player contact with a box or mesh placement,
@@ -394,6 +460,7 @@ internal sealed partial class FlightHudView : IDisposable
         return valueLabel;
     }
 
+#if REPEATED_COPY // built from FlightHudView.cs
     private void SetClimbRateText(
         string text)
     {
@@ -417,6 +484,7 @@ internal sealed partial class FlightHudView : IDisposable
             climbRateUnitSize,
             (valueSize.x + HeadingLabelGap) * 0.5f);
     }
+#endif
 
     public FlightHudView(
         bool showPerStructureImpulse,

@@ -28,14 +28,24 @@ internal sealed partial class FlightHudView : IDisposable
     /// minimum.
     /// </summary>
     private const float FullArrowImpulse = 40.0f;
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private const float MinimumArrowImpulse = 0.4f;
+#endif
     /// <summary>
     /// Bounds both the arrow slots and the "+N more" count in the status line.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private const int LiveBranchLimit = 2;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private const int LossDashes = 6;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private const int CapsuleCapSteps = 16;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private const float InactiveWireframeBrightness = 0.5f;
+#endif
     /// <summary>
     /// Each pair differs in exactly one index bit, covering the 12 edges of a box. Corners must be
     /// ordered so bit 0, 1 and 2 each pick one side along one axis.
@@ -46,29 +56,71 @@ internal sealed partial class FlightHudView : IDisposable
         (0, 2), (1, 3), (4, 6), (5, 7),
         (0, 4), (1, 5), (2, 6), (3, 7),
     ];
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private readonly GameObject root;
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<Material> materials;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private readonly Transform anchor;
+#endif
     private readonly Material edging;
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Material hitbox;
+#endif
     private readonly Material lastHitbox;
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Material[] structureMaterials;
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Material[] dimStructureMaterials;
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Dictionary<StructureKey, int> structureColors;
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly HashSet<StructureKey> displayedStructures;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private readonly Arrow totalArrow;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private readonly Arrow[] branches;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private readonly List<Marker> liveMarkers;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private readonly List<Marker> lossMarkers;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private readonly TextMeshPro status;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private Quaternion viewYaw = Quaternion.identity;
+#endif
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private bool hasViewYaw;
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<BoxWidget> boxes = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<MeshWidget> meshes = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<PlayerWidget> playerColliders = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly HashSet<int> drawnPlayerColliders = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly Dictionary<int, HudPairGeometry> retainedPlayerColliders = [];
+#endif
+#if REPEATED_COPY // built from FlightHudView.cs
     private readonly HashSet<int> drawnStructureColliders = [];
+#endif
 
     public FlightHudView()
     {
@@ -157,10 +209,12 @@ internal sealed partial class FlightHudView : IDisposable
         }
     }
 
+#if REPEATED_COPY // built from FlightHudView.13.cs
     public void Hide()
     {
         root.SetActive(false);
     }
+#endif
 
     public void Draw(Transform headset, FlightHudFrame frame, HudNearbyCollider? playerReference, System.Numerics.Vector3 offset)
     {
@@ -388,6 +442,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Returns an empty string when there is nothing to report. The touching count appears only
     /// when more than one structure is touching.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.3.cs
     private static string Status(FlightHudFrame frame, string? outcome, bool missingLocation)
     {
         List<string> rows = [];
@@ -419,11 +474,13 @@ internal sealed partial class FlightHudView : IDisposable
         }
         return string.Join("\n", rows);
     }
+#endif
 
     /// <summary>
     /// Cull 0 is Off, ZTest 8 is Always and ZWrite 0 is Off, so lines show through scene geometry
     /// from both sides. Every material is recorded for Dispose.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
     private Material ColorMaterial(Shader shader, Color color)
     {
         Material material = new(shader);
@@ -435,6 +492,7 @@ internal sealed partial class FlightHudView : IDisposable
         material.renderQueue = 4000;
         return material;
     }
+#endif
 
     /// <summary>
     /// Points are in the child's local space, so they move with the anchor.
@@ -460,16 +518,19 @@ internal sealed partial class FlightHudView : IDisposable
         return line;
     }
 
+#if REPEATED_COPY // built from FlightHudView.3.cs
     private static GameObject Child(Transform parent, string name)
     {
         GameObject child = new(name);
         child.transform.SetParent(parent, false);
         return child;
     }
+#endif
 
     /// <summary>
     /// Returns segments + 1 points, and the last one equals the first to close the circle.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
     private static Vector3[] Arc(float radius, int segments)
     {
         Vector3[] points = new Vector3[segments + 1];
@@ -480,11 +541,13 @@ internal sealed partial class FlightHudView : IDisposable
         }
         return points;
     }
+#endif
     /// <summary>
     /// Each of the 6 periods is full width up to 0.55, fades to zero by 0.59, stays off until 0.96,
     /// then ramps back to full at the next period. The first dash therefore ends near 0.092 of the
     /// loop.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
     private static AnimationCurve DashWidth(int dashCount = LossDashes)
     {
         Keyframe[] keys = new Keyframe[dashCount * 4 + 1];
@@ -501,6 +564,7 @@ internal sealed partial class FlightHudView : IDisposable
 
         return new AnimationCurve(keys);
     }
+#endif
 
     private static Vector3 ToUnity(System.Numerics.Vector3 value)
     {
@@ -512,6 +576,7 @@ internal sealed partial class FlightHudView : IDisposable
         return new Quaternion(value.X, value.Y, value.Z, value.W);
     }
 
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
     public void Dispose()
     {
         if (root != null)
@@ -528,11 +593,16 @@ internal sealed partial class FlightHudView : IDisposable
         }
         materials.Clear();
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.8.cs
     private sealed record Arrow(LineRenderer Shaft, LineRenderer Head, LineRenderer? Badge);
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.8.cs
     private sealed record Marker(GameObject Root, LineRenderer Rim, LineRenderer? Dot, LineRenderer Face,
         LineRenderer Span);
+#endif
 
     private bool DrawContactGeometry(FlightHudFrame frame, Quaternion worldToView, Quaternion bodyToView,
         HudNearbyCollider? playerReference)
@@ -668,10 +738,12 @@ internal sealed partial class FlightHudView : IDisposable
     /// Removes the yaw stored with the placement and applies the current body yaw, so lost contacts
     /// turn with the body rather than staying fixed in the world.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private static Quaternion LossRotation(HudContactPlacement placement, Quaternion bodyToView)
     {
         return bodyToView * Quaternion.Inverse(ToUnity(placement.Origin.Yaw));
     }
+#endif
 
     private bool DrawContactMarkers(HudPairGeometry geometry, HudContactPlacement? placement,
         Quaternion worldToHud, Material color, bool measured, bool lost, List<Marker> pool,
@@ -893,11 +965,13 @@ internal sealed partial class FlightHudView : IDisposable
         return bestSpan;
     }
 
+#if REPEATED_COPY // built from FlightHudView.6.2.cs
     private sealed record BoxWidget(Transform Root, LineRenderer[] Edges)
     {
         public HudBoxPreview? Shape { get; set; }
         public Material? Color { get; set; }
     }
+#endif
 
     private sealed record PlayerWidget(Transform Root, LineRenderer Front, LineRenderer Side)
     {
@@ -906,16 +980,19 @@ internal sealed partial class FlightHudView : IDisposable
         public Material? Color { get; set; }
     }
 
+#if REPEATED_COPY // built from FlightHudView.10.cs
     private sealed record MeshWidget(Transform Root)
     {
         public List<LineRenderer> Lines { get; } = [];
         public HudMeshPreview? Shape { get; set; }
         public Material? Color { get; set; }
     }
+#endif
     /// <summary>
     /// All HUD materials ignore depth and share queue 4000, so this order decides overlap.
     /// Wireframes are lowest, then arrows, lost markers, live markers, and text on top.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.8.2.cs
     private enum DrawOrder
     {
         Wireframe,
@@ -927,4 +1004,5 @@ internal sealed partial class FlightHudView : IDisposable
         LiveRim,
         Text,
     }
+#endif
 }

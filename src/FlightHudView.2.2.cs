@@ -143,6 +143,7 @@ internal sealed partial class FlightHudView
         );
     }
 
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private UnityEngine.Vector3 ProjectionPoint(Vector3 world, Vector3? hudOrigin)
     {
         // With a HUD origin, points are taken relative to it and scaled by PhysicsPlacementScale;
@@ -151,6 +152,7 @@ internal sealed partial class FlightHudView
             ? ToUnity((world - origin) * PhysicsPlacementScale)
             : ToUnity(world);
     }
+#endif
 
     private HudLine CreateProjectionLine(Material material)
     {
@@ -204,6 +206,7 @@ internal sealed partial class FlightHudView
         return material;
     }
 
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private Material ProjectionOutline()
     {
         if (projectionOutline is null)
@@ -218,7 +221,9 @@ internal sealed partial class FlightHudView
         }
         return projectionOutline;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private static Vector3[][] FallbackWire(ProjectionBody body)
     {
         Vector3 half = body.HalfExtents;
@@ -270,6 +275,7 @@ internal sealed partial class FlightHudView
         }
         return edges.ToArray();
     }
+#endif
 
     /// <summary>
     /// Draws two capsule outlines, one in the XY plane and one in the ZY plane. Steps 0 to
@@ -279,6 +285,7 @@ internal sealed partial class FlightHudView
     /// top cap's start, drawing the other side and closing the loop, so the array holds 2 × steps +
     /// 3 points.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private static Vector3[][] BuildCapsuleWire()
     {
         float cylinder = 0.61249995f;
@@ -300,5 +307,6 @@ internal sealed partial class FlightHudView
         z[^1] = new Vector3(0f, cylinder, sphere);
         return new[] { x, z };
     }
+#endif
 
 }

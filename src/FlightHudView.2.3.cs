@@ -4,6 +4,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
+#if REPEATED_COPY // built from FlightHudView.2.cs
     private void DrawImpulses(FlightHudFrame frame, Quaternion worldToView, Vector3? capsuleCenter)
     {
         DrawPush(totalArrow, worldToView * ToUnity(frame.CombinedImpulseWorld));
@@ -43,9 +44,13 @@ internal sealed partial class FlightHudView : IDisposable
             branch.Root.localPosition = worldToView * ToUnity(renderedOffset ?? new()); DrawPush(branch, worldToView * ToUnity(structure.PushWorld), StructureMaterial(structure.Key), narrowHead: true);
         }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private Material StructureMaterial(StructureKey key) => structureMaterials[structureColors[key]];
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.2.cs
     private Arrow CreateArrow(Transform parent, string name, Material material, float width, DrawOrder order, bool badge = false)
     {
         var group = Child(parent, name).transform;
@@ -53,7 +58,9 @@ internal sealed partial class FlightHudView : IDisposable
             Line(group, "Head", material, width, order, [Vector3.left, Vector3.up, Vector3.right]),
             badge ? Line(group, "Structure circle", material, width, order, Arc(.007f, 24)) : null);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.2.cs
     private void DrawStructureVelocities(FlightHudFrame frame,
         IReadOnlyDictionary<StructureKey, HudStructureVelocity>? velocities, Quaternion worldToView, Quaternion bodyToView)
     {
@@ -86,7 +93,9 @@ internal sealed partial class FlightHudView : IDisposable
         HideUnused(velocityArrows, structureUsed);
         HideUnused(breakVelocityArrows, breakUsed);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.2.cs
     private void DrawBreakVelocity(Material color, Vector3 position, Vector3 velocity, ref int used)
     {
         var speed = velocity.magnitude;
@@ -128,7 +137,9 @@ internal sealed partial class FlightHudView : IDisposable
         instance.Shaft.SetWidthCurve(widths);
         instance.Root.gameObject.SetActive(true);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.2.cs
     private void DrawVelocityArrow(
         StructureKey key, Vector3 offset, Vector3 velocity, Quaternion rotation, ref int used)
     {
@@ -138,6 +149,7 @@ internal sealed partial class FlightHudView : IDisposable
         DrawMotionArrow(velocityArrows, ref used, StructureMaterial(key),
             rotation * offset, rotation * (velocity / speed), length, DrawOrder.StructureVelocity);
     }
+#endif
 
     private void DrawMotionArrow(
         List<Arrow> pool, ref int used, Material color, Vector3 position, Vector3 direction, float length, DrawOrder order)
@@ -162,12 +174,15 @@ internal sealed partial class FlightHudView : IDisposable
     /// <summary>
     /// Arrows past the used count are deactivated. Pools never shrink.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.3.cs
     private static void HideUnused(List<Arrow> arrows, int used)
     {
         for (var index = used; index < arrows.Count; index++)
             arrows[index].Root.gameObject.SetActive(false);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.3.cs
     private static void DrawPush(Arrow arrow, Vector3 impulse, Material? color = null, bool narrowHead = false)
     {
         var magnitude = impulse.magnitude;
@@ -194,7 +209,9 @@ internal sealed partial class FlightHudView : IDisposable
             badge.Transform.localPosition = direction * length + Vector3.back * .003f;
         }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.3.cs
     private static void SetArrowDirection(
         Arrow arrow, Vector3 direction, float length, float headLength, float headWidth)
     {
@@ -210,7 +227,9 @@ internal sealed partial class FlightHudView : IDisposable
         arrow.Head.SetPosition(1, tip);
         arrow.Head.SetPosition(2, back - side);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private Marker GetMarker(List<Marker> pool, int index, bool lost)
     {
         // Callers must request indices in order. Only one marker is added per call, so index must
@@ -239,7 +258,9 @@ internal sealed partial class FlightHudView : IDisposable
         pool.Add(new(root, rim, dot, face, normal));
         return pool[index];
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private static void DrawMarker(Marker marker, HudContactPatch patch, Vector3 position,
         Quaternion directionToHud, Material color, bool measured)
     {
@@ -256,12 +277,16 @@ internal sealed partial class FlightHudView : IDisposable
                 Vector3.forward, directionToHud * ToUnity(normal));
         marker.Root.SetActive(true);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private static void HideUnused(List<Marker> pool, int used)
     {
         for (var index = used; index < pool.Count; index++) pool[index].Root.SetActive(false);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private string Status(FlightHudFrame frame, string? outcome, bool missingLocation)
     {
         var lines = new List<string>();
@@ -282,6 +307,7 @@ internal sealed partial class FlightHudView : IDisposable
         if (outcome is not null) lines.Add(outcome);
         return string.Join("\n", lines);
     }
+#endif
 
     private Material ColorMaterial(Shader shader, Color color)
     {
@@ -296,6 +322,7 @@ internal sealed partial class FlightHudView : IDisposable
         material.renderQueue = 4000;
         return material;
     }
+#if REPEATED_COPY // built from FlightHudView.3.cs
     private static GameObject Child(Transform parent, string name)
     {
         var value = new GameObject(name);
@@ -303,6 +330,7 @@ internal sealed partial class FlightHudView : IDisposable
         value.transform.SetParent(parent, false);
         return value;
     }
+#endif
 
     private static Vector3[] Arc(float radius, int segments)
     {
@@ -336,8 +364,12 @@ internal sealed partial class FlightHudView : IDisposable
         return new(keys);
     }
 
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private static Vector3 ToUnity(System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
+#endif
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private static Quaternion ToUnity(System.Numerics.Quaternion q) => new(q.X, q.Y, q.Z, q.W);
+#endif
 
     public void Dispose()
     {
@@ -355,6 +387,7 @@ internal sealed partial class FlightHudView : IDisposable
         materials.Clear();
     }
 
+#if REPEATED_COPY // built from FlightHudView.3.cs
     private void DrawFlightPath(Transform headset, HudMotionSample? motion, Vector3? playerCenter,
         HitWarningMotion? playerPath)
     {
@@ -378,6 +411,7 @@ internal sealed partial class FlightHudView : IDisposable
         marker.SetPositionAndRotation(position, rotation);
         if (!marker.gameObject.activeSelf) marker.gameObject.SetActive(true);
     }
+#endif
 
     private static bool TryPlaceReticle(Transform headset, Vector3 origin, Vector3 travel, float distance,
         out Vector3 position, out Quaternion rotation)
@@ -433,12 +467,19 @@ internal sealed partial class FlightHudView : IDisposable
         line.Enabled = true;
     }
 
+#if REPEATED_COPY // built from FlightHudView.3.cs
     private void HideFlightPath()
     { HideReticle(); if (flightPathLine is not null) flightPathLine.Enabled = false; }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.3.cs
     private void HideReticle() { if (flightPathMarker != null && flightPathMarker.gameObject.activeSelf) flightPathMarker.gameObject.SetActive(false); }
+#endif
+#if REPEATED_COPY // built from FlightHudView.3.cs
     private static System.Numerics.Vector3 ToNumerics(Vector3 value) => new(value.x, value.y, value.z);
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private Transform CreateFlightPathMarker()
     {
         var marker = Child(root.transform, "Flight path marker").transform;
@@ -455,7 +496,9 @@ internal sealed partial class FlightHudView : IDisposable
         AddLine("Fin", [new(0, size, 0), new(0, 1.6f * size, 0)]);
         return marker;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private void DrawHeldStructures(Transform headset, IReadOnlyList<HudHeldStructure>? held, Vector3? playerCenter)
     {
         var markerUsed = 0; var pathUsed = 0;
@@ -528,6 +571,7 @@ internal sealed partial class FlightHudView : IDisposable
         foreach (var key in heldShown.Keys) if (held is null || !held.Any(item => item.Key == key)) heldStale.Add(key);
         foreach (var key in heldStale) heldShown.Remove(key);
     }
+#endif
 
     private HudLine CreateHeldMarker()
     {

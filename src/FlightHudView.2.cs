@@ -156,9 +156,11 @@ internal sealed partial class FlightHudView : IDisposable {
         }
     }
 
+#if REPEATED_COPY // built from FlightHudView.13.cs
     public void Hide() {
         root.SetActive(false);
     }
+#endif
 
     /// <summary>
     /// Runs once per frame, and the order matters. Colours are assigned before any structure arrow
@@ -294,6 +296,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// 0.255 and clamps to 0.14. The diameter passed on is min(0.45 × length, 0.014), together with
     /// 0.55 of that diameter.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private void DrawPlayerVelocity(
         HudMotionSample? motion, Quaternion worldToView, Vector3? capsuleCenter) {
         var arrow = playerVelocityArrow;
@@ -321,6 +324,7 @@ internal sealed partial class FlightHudView : IDisposable {
             arrow, view / speed, length, diameter,
             diameter * 0.55f);
     }
+#endif
 
     /// <summary>
     /// The net arrow stays wherever its root sits. The gravity and branch arrows are moved to their
@@ -427,9 +431,11 @@ internal sealed partial class FlightHudView : IDisposable {
     /// Throws if the key was not assigned this frame, so only keys that AssignStructureColors saw
     /// may be passed.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private Material StructureMaterial(StructureKey key) {
         return structureMaterials[structureColors[key]];
     }
+#endif
 
     private Material DimStructureMaterial(StructureKey key) {
         return dimStructureMaterials[structureColors[key]];
@@ -588,6 +594,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// get width 0.0025 and others 0.002. The material is reset on every reuse, and the diameter
     /// follows the same min(0.45 × length, 0.014) rule, with 0.55 of it passed alongside.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
     private void DrawMotionArrow(
         List<Arrow> pool, ref int used, Material color,
         Vector3 position, Vector3 direction, float length, DrawOrder order) {
@@ -609,5 +616,6 @@ internal sealed partial class FlightHudView : IDisposable {
             diameter * 0.55f);
         item.Root.gameObject.SetActive(true);
     }
+#endif
 }
 }

@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 namespace RumbleFlightTrainer;
 internal sealed partial class FlightHudView : IDisposable
 {
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private PathOutputs RunScene(
         IReadOnlyList<HudHeldStructure> held,
         List<PathStructure2> bodies,
@@ -52,6 +53,8 @@ internal sealed partial class FlightHudView : IDisposable
         if (withWarningOutputs) sceneWarningOutputs = warningOutputs;
         return outputs;
     }
+#endif
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private void TestPredictedHits(
         IReadOnlyList<HudHeldStructure>? held,
         UnityEngine.Vector3? playerCenter,
@@ -68,6 +71,8 @@ internal sealed partial class FlightHudView : IDisposable
             pathWorld, .4f, WarningSamples);
         predictedHits(held, warning, .4f);
     }
+#endif
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private void ComputeScene(
         IReadOnlyList<HudHeldStructure>? held,
         UnityEngine.Vector3? playerCenter,
@@ -132,11 +137,13 @@ internal sealed partial class FlightHudView : IDisposable
             sceneStructureHorizon[sceneBodies[i].Key] = sceneHorizons[i];
         }
     }
+#endif
     /// <summary>
     /// Stretches the first length/seconds of `source` across all samples of `target`. For example,
     /// with seconds 1, length 0.5 and 24 points, target[i] is taken at fractional index i * 0.5, so
     /// the last point lands at 11.5. If either value is &lt;= 0, every point becomes the first one.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private static void ResamplePlayer(
         System.Numerics.Vector3[] source,
         System.Numerics.Vector3[] target,
@@ -153,6 +160,8 @@ internal sealed partial class FlightHudView : IDisposable
             target[i] = System.Numerics.Vector3.Lerp(points[a], points[b], at - a);
         }
     }
+#endif
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private void LimitPaths(
         PathOutputs outputs,
         float seconds,
@@ -187,6 +196,7 @@ internal sealed partial class FlightHudView : IDisposable
             sceneImpacts.Add(impact);
         }
     }
+#endif
     private static (System.Numerics.Vector3 Position, System.Numerics.Quaternion Rotation)
         StructureAt(PathOutputs outputs, int index, float seconds, float time) {
         var points = outputs.Structures[index];
@@ -202,6 +212,7 @@ internal sealed partial class FlightHudView : IDisposable
         return (System.Numerics.Vector3.Lerp(points[a], points[b], u),
             System.Numerics.Quaternion.Slerp(rotations[a], rotations[b], u));
     }
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private static System.Numerics.Vector3 PlayerAt(PathOutputs outputs, float seconds, float time) {
         var points = outputs.Player;
         var at = seconds <= 0 ? 0 : Math.Clamp(time / seconds, 0, 1) * (points.Length - 1);
@@ -209,12 +220,14 @@ internal sealed partial class FlightHudView : IDisposable
         var b = Math.Min(points.Length - 1, a + 1);
         return System.Numerics.Vector3.Lerp(points[a], points[b], at - a);
     }
+#endif
 
     /// <summary>
     /// Squeezes the first `end` seconds of a path into all samples in place. The formula reduces to
     /// end / seconds * i, so with end 0.25 and seconds 0.5 sample i reads index i * 0.5. It returns
     /// early when `end` already covers the run.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private static void ResamplePath(PathOutputs outputs, int index, float seconds, float end) {
         if (end >= seconds - .001f) return;
         var count = outputs.Structures[index].Length;
@@ -233,6 +246,8 @@ internal sealed partial class FlightHudView : IDisposable
             outputs.Flags[index][i] = u < .5f ? flags[a] : flags[b];
         }
     }
+#endif
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private (bool LiveContact, UnityEngine.Vector3? Center) DrawContactGeometry(
         FlightHudFrame frame,
         UnityEngine.Quaternion worldToView,
@@ -366,6 +381,7 @@ internal sealed partial class FlightHudView : IDisposable
             if (!expired) capsuleCenter ??= center;
         }
     }
+#endif
     /// <summary>
     /// Uses the body-to-view rotation with the placement origin's yaw removed, instead of the
     /// current world-to-view rotation.
@@ -375,6 +391,7 @@ internal sealed partial class FlightHudView : IDisposable
         UnityEngine.Quaternion bodyToView
     ) =>
         bodyToView * UnityEngine.Quaternion.Inverse(ToUnity(placement.Origin.Yaw));
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private bool DrawContactMarkers(
         HudPairGeometry geometry,
         HudContactPlacement? placement,
@@ -414,6 +431,8 @@ internal sealed partial class FlightHudView : IDisposable
         }
         return incomplete;
     }
+#endif
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private void DrawBox(
         int index,
         HudBoxPreview box,
@@ -462,6 +481,8 @@ internal sealed partial class FlightHudView : IDisposable
         }
         widget.Root.gameObject.SetActive(true);
     }
+#endif
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private UnityEngine.Vector3 DrawPlayerCollider(
         int index,
         HudPlayerCollider player,
@@ -508,6 +529,8 @@ internal sealed partial class FlightHudView : IDisposable
         widget.Root.gameObject.SetActive(true);
         return center;
     }
+#endif
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private void DrawMesh(
         int index,
         HudMeshPreview mesh,
@@ -563,6 +586,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
         widget.Root.gameObject.SetActive(true);
     }
+#endif
     private void SetStructureOutline(HudLine line, bool hitWarning) =>
         line.SetOutline(
             hitWarning ? hitWarningOutline : lineOutline,
@@ -573,6 +597,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Picks the widest pair by squared distance, checking every pair. It needs at least one point.
     /// With one point it returns the same point twice, which the caller treats as no span.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private static (System.Numerics.Vector3 First, System.Numerics.Vector3 Second) PatchSpan(
         ContactGeometry[] points
     ) {
@@ -591,5 +616,8 @@ internal sealed partial class FlightHudView : IDisposable
         }
         return selected;
     }
+#endif
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private float HeadingDepth => .84f + headingStyle.OffsetZ;
+#endif
 }

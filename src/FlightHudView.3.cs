@@ -89,6 +89,7 @@ namespace RumbleFlightTrainer {
         /// are dashed. Live markers use radius 0.010 and 24 segments. Every line starts with the
         /// first structure material, and DrawMarker replaces it each time it draws.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.14.cs
         private Marker GetMarker(List<Marker> pool, int index, bool lost) {
             if (index < pool.Count) {
                 return pool[index];
@@ -117,6 +118,7 @@ namespace RumbleFlightTrainer {
             pool.Add(new Marker(go, rim, dot, face, span));
             return pool[index];
         }
+#endif
 
         /// <summary>
         /// Moves the marker, recolors its parts and reactivates its root, which HideUnused may have
@@ -124,6 +126,7 @@ namespace RumbleFlightTrainer {
         /// normal exists. Its arc lies in the local XY plane, so rotating local forward onto the
         /// normal, converted by directionToHud, turns the face to lie across that normal.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.14.cs
         private static void DrawMarker(Marker marker, HudContactPatch patch, Vector3 position,
             Quaternion directionToHud, Material color, bool measured) {
             marker.Root.transform.localPosition = position;
@@ -139,12 +142,15 @@ namespace RumbleFlightTrainer {
             }
             marker.Root.SetActive(true);
         }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.14.cs
         private static void HideUnused(List<Marker> pool, int used) {
             for (int a = used; a < pool.Count; a++) {
                 pool[a].Root.SetActive(false);
             }
         }
+#endif
 
         /// <summary>
         /// Builds newline-separated status lines and returns an empty string when no condition
@@ -205,6 +211,7 @@ namespace RumbleFlightTrainer {
         /// queue, so it renders after transparent objects. Materials made here go through Keep,
         /// which ties their lifetime to Dispose.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
         private Material ColorMaterial(Shader shader, Color color) {
             Material material = new Material(shader);
             Keep(material);
@@ -215,6 +222,7 @@ namespace RumbleFlightTrainer {
             material.renderQueue = 4000;
             return material;
         }
+#endif
 
         private static GameObject Child(Transform parent, string name) {
             GameObject go = new GameObject(name);
@@ -229,6 +237,7 @@ namespace RumbleFlightTrainer {
         /// which closes the circle on an open line. For example, 24 segments give 25 points spaced
         /// 15 degrees apart.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
         private static Vector3[] Arc(float radius, int segments) {
             Vector3[] points = new Vector3[segments + 1];
             for (int a = 0; a <= segments; a++) {
@@ -237,6 +246,7 @@ namespace RumbleFlightTrainer {
             }
             return points;
         }
+#endif
 
         /// <summary>
         /// Makes a width multiplier with four keys per dash: full width from a/n to (a+0.55)/n, a
@@ -244,6 +254,7 @@ namespace RumbleFlightTrainer {
         /// start. The final key is at 1. For n = 6 that is 25 keys, and the first dash runs from 0
         /// to about 0.092, falls by about 0.098 and stays off until 0.16.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
         private static AnimationCurve DashWidth(int dashCount = 6) {
             Keyframe[] keys = new Keyframe[dashCount * 4 + 1];
             for (int a = 0; a <= dashCount; a++) {
@@ -256,16 +267,21 @@ namespace RumbleFlightTrainer {
             }
             return new AnimationCurve(keys);
         }
+#endif
 
         /// <summary>
         /// Converts the System.Numerics types used by the core library into Unity types, component
         /// by component.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.14.cs
         private static Vector3 ToUnity(System.Numerics.Vector3 v) =>
             new Vector3(v.X, v.Y, v.Z);
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.14.cs
         private static Quaternion ToUnity(System.Numerics.Quaternion q) =>
             new Quaternion(q.X, q.Y, q.Z, q.W);
+#endif
 
         /// <summary>
         /// Deactivates the root before Destroy because Unity defers destruction to the end of the
@@ -273,6 +289,7 @@ namespace RumbleFlightTrainer {
         /// they are destroyed one by one. Clearing the list afterwards makes MaterialsLost return
         /// false.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
         public void Dispose() {
             if (root != null) {
                 root.SetActive(false);
@@ -285,6 +302,7 @@ namespace RumbleFlightTrainer {
             }
             materials.Clear();
         }
+#endif
 
         /// <summary>
         /// Creates the panel on the first call. It converts heights to values relative to
@@ -664,6 +682,7 @@ namespace RumbleFlightTrainer {
         /// headset.up replaces world up, because LookRotation with an up vector parallel to forward
         /// has no defined roll.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
         private static bool TryPlaceReticle(Transform headset, Vector3 origin, Vector3 travel,
             float distance, out Vector3 position, out Quaternion rotation) {
             position = origin + travel * distance;
@@ -681,6 +700,7 @@ namespace RumbleFlightTrainer {
             rotation = Quaternion.LookRotation(direction, helper);
             return true;
         }
+#endif
 
         /// <summary>
         /// Disabled or missing motion hides an existing line and returns. The line is created once

@@ -8,6 +8,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private void DrawHeading(Transform headset, Vector3 forward)
     {
         // This is captured before the lazy creation below, so a new panel is filled in even when
@@ -70,6 +71,7 @@ internal sealed partial class FlightHudView : IDisposable
         DrawLabels(panel.Numbers, HeadingNumberInterval, panel.NumberHeight, FighterHeading.Format);
         DrawLabels(panel.Directions, 45, panel.DirectionHeight, FighterHeading.Direction);
     }
+#endif
 
     /// <summary>
     /// This rounds the left edge of the window up to the next multiple of interval. With bearing
@@ -77,8 +79,10 @@ internal sealed partial class FlightHudView : IDisposable
     /// negative or above 360, so labels go through WrapDegrees. A null bearing uses 0 here, but
     /// PlaceMark then hides every mark.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private static int FirstMark(float? bearing, int interval, float halfSpan) =>
         Mathf.CeilToInt(((bearing ?? 0) - halfSpan) / interval) * interval;
+#endif
 
     private bool PlaceMark(Transform mark, float? bearing, int degrees, float height, float halfSpan)
     {
@@ -97,6 +101,7 @@ internal sealed partial class FlightHudView : IDisposable
         return true;
     }
 
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private HeadingPanel CreateHeadingPanel()
     {
         var panel = Child(root.transform, "Heading instruments").transform;
@@ -222,6 +227,7 @@ internal sealed partial class FlightHudView : IDisposable
             directionHeight,
             halfSpan);
     }
+#endif
 
     /// <summary>
     /// Every label this row can show is rendered once to find its worst-case vertical extent in
@@ -495,18 +501,21 @@ internal sealed partial class FlightHudView : IDisposable
     /// Two points 0.0008 apart form a dot because the line width and round caps cover the short
     /// segment.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private static void SetDiagramDot(HudLine line, System.Numerics.Vector2 point)
     {
         var center = DiagramPoint(point);
         line.SetPosition(0, center + Vector3.left * 0.0004f);
         line.SetPosition(1, center + Vector3.right * 0.0004f);
     }
+#endif
 
     private static Vector3 DiagramPoint(System.Numerics.Vector2 point) => new(point.X, point.Y, 0f);
 
     /// <summary>
     /// Widths here are scaled by the physics style, which also supplies the outline thickness.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private HudLine Line(
         Transform parent,
         string name,
@@ -522,6 +531,7 @@ internal sealed partial class FlightHudView : IDisposable
             physicsStyle.LineOutlineThicknessMeters,
             order,
             points);
+#endif
 
     private HudLine Line(
         Transform parent,
@@ -578,6 +588,7 @@ internal sealed partial class FlightHudView : IDisposable
         return renderer;
     }
 
+#if REPEATED_COPY // built from FlightHudView.6.cs
     private void DrawNormalSpeedArrows(
         FlightHudFrame frame,
         IReadOnlyDictionary<StructureKey, HudStructureVelocity>? velocities,
@@ -633,6 +644,7 @@ internal sealed partial class FlightHudView : IDisposable
 
         HideUnused(normalSpeedArrows, used);
     }
+#endif
 
     private void DrawNormalSpeedArrow(
         StructureKey key,
@@ -675,6 +687,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// height is clamped onto the axis segment, then the point moves out by the 0.225 radius. The
     /// half-height and radius match BuildCapsuleWire.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.2.cs
     private static System.Numerics.Vector3 ContactPoint(
         System.Numerics.Vector3 capsuleCenter,
         System.Numerics.Vector3 structure)
@@ -698,7 +711,9 @@ internal sealed partial class FlightHudView : IDisposable
               + delta / distance
               * 0.225f;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.2.2.cs
     private void Place(
         System.Numerics.Vector3[][] wire,
         System.Numerics.Vector3 position,
@@ -766,7 +781,9 @@ internal sealed partial class FlightHudView : IDisposable
             }
         }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.2.2.cs
     private void ApplyProjectionOutline(HudLine line, bool warning)
     {
         var radius = heldStyle.InPhysicsHud
@@ -804,6 +821,7 @@ internal sealed partial class FlightHudView : IDisposable
             projectionWarningOutline,
             Mathf.Max(radius * warningMultiplier, physicsStyle.HitWarningOutlineThicknessMeters));
     }
+#endif
 
     private Vector3 ProjectionPoint(
         System.Numerics.Vector3 world,
@@ -820,6 +838,7 @@ internal sealed partial class FlightHudView : IDisposable
         return ToUnity(world);
     }
 
+#if REPEATED_COPY // built from FlightHudView.2.2.cs
     private HudLine CreateProjectionLine(Material material)
     {
         var points = new[] { Vector3.zero, Vector3.up };
@@ -852,11 +871,13 @@ internal sealed partial class FlightHudView : IDisposable
         line.SetOutline(ProjectionOutline(), radius);
         return line;
     }
+#endif
 
     /// <summary>
     /// There is one translucent copy per source material, cached and tracked in materials. Colour
     /// is kept and alpha is set to the projection opacity.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.2.cs
     private Material ProjectionMaterial(Material source)
     {
         if (!projectionMaterials.TryGetValue(source, out var material))
@@ -874,6 +895,7 @@ internal sealed partial class FlightHudView : IDisposable
 
         return material;
     }
+#endif
 
     private Material ProjectionOutline()
     {

@@ -135,6 +135,7 @@ namespace RumbleFlightTrainer
         /// set here is only a default, because DrawHeldStructures sets each marker's material every
         /// time it is used.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
         private HudLine CreateHeldMarker()
         {
             float scale = FighterFlightPath.ApparentScale(velocityStyle.HeldDistanceMeters);
@@ -144,6 +145,7 @@ namespace RumbleFlightTrainer
             return Line(root.transform, "Held structure marker", structureMaterials[0], width, outline,
                 DrawOrder.InstrumentLines, Arc(size, 32));
         }
+#endif
 
         /// <summary>Runs the player and the held structures that have mass through one scene.</summary>
         private PathOutputs RunScene(IReadOnlyList<HudHeldStructure> held, List<PathStructure2> bodies,
@@ -410,6 +412,7 @@ namespace RumbleFlightTrainer
         /// neighbouring samples. With seconds 2, time 0.5 and 24 samples, the position is 0.25·23 =
         /// 5.75, blending samples 5 and 6 by 0.75; times outside the run clamp to its ends.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.3.3.cs
         private static (System.Numerics.Vector3 Center, System.Numerics.Quaternion Rotation) StructureAt(PathOutputs outputs, int index,
             float seconds, float time)
         {
@@ -422,6 +425,7 @@ namespace RumbleFlightTrainer
             return (System.Numerics.Vector3.Lerp(path[low], path[high], blend),
                 System.Numerics.Quaternion.Slerp(rotations[low], rotations[high], blend));
         }
+#endif
 
         /// <summary>
         /// Uses the same time-to-sample mapping as StructureAt on the player path.
@@ -649,10 +653,12 @@ namespace RumbleFlightTrainer
         /// Removes the placement's origin yaw before applying the body rotation; DrawContactMarkers
         /// multiplies the yaw back in, so loss markers end up rotated by bodyToView alone.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.3.3.cs
         private static Quaternion LossRotation(HudContactPlacement placement, Quaternion bodyToView)
         {
             return bodyToView * Quaternion.Inverse(ToUnity(placement.Origin.Yaw));
         }
+#endif
 
         /// <summary>Draws a marker for each contact patch; returns whether a patch gave no point.</summary>
         private bool DrawContactMarkers(HudPairGeometry geometry, HudContactPlacement placement,

@@ -10,14 +10,18 @@ namespace RumbleFlightTrainer;
 internal sealed partial class FlightHudView : IDisposable
 {
     private static readonly Color StatusTextColor = Color.white;
+#if REPEATED_COPY // built from FlightHudView.7.cs
     private static readonly Color OutcomeTextColor = new(1f, 0.84f, 0.62f);
+#endif
     private static readonly System.Numerics.Vector3[][] CapsuleWire = BuildCapsuleWire();
+#if REPEATED_COPY // built from FlightHudView.7.cs
     private static readonly System.Numerics.Vector3[][] ContactCross =
     [
         [new(-0.07f, 0, 0), new(0.07f, 0, 0)],
         [new(0, -0.07f, 0), new(0, 0.07f, 0)],
         [new(0, 0, -0.07f), new(0, 0, 0.07f)],
     ];
+#endif
 
     private void DrawSpeedTape(
         System.Numerics.Vector3 offset,
@@ -70,6 +74,7 @@ internal sealed partial class FlightHudView : IDisposable
             panel.Labels[label].gameObject.SetActive(false);
     }
 
+#if REPEATED_COPY // built from FlightHudView.7.cs
     private SpeedTapePanel CreateSpeedTape()
     {
         Transform root = Child(instrumentAnchor, "Speed tape").transform;
@@ -151,7 +156,9 @@ internal sealed partial class FlightHudView : IDisposable
             return label;
         }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.7.cs
     private void DrawSpeedReadout(SpeedReadout readout, string text)
     {
         if (readout.Value.text == text)
@@ -166,7 +173,9 @@ internal sealed partial class FlightHudView : IDisposable
             SizeSpeedReadout(readout, measured);
         readout.Value.text = text;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.7.cs
     private float SizeSpeedReadout(SpeedReadout readout, Vector2 valueSize)
     {
         readout.ValueSize = valueSize;
@@ -185,6 +194,7 @@ internal sealed partial class FlightHudView : IDisposable
         PlaceReadoutLabel(readout.Unit, readout.UnitSize, layout.UnitX);
         return layout.Left;
     }
+#endif
 
     /// <summary>
     /// Alpha is always opaque.
@@ -211,12 +221,14 @@ internal sealed partial class FlightHudView : IDisposable
     private static Vector2 MeasureTapeText(TextMeshPro label, string value) =>
         label.GetPreferredValues(value) * label.transform.localScale.x;
 
+#if REPEATED_COPY // built from FlightHudView.7.cs
     private static void PlaceReadoutLabel(TextMeshPro label, Vector2 size, float centreX)
     {
         // Dividing by the scale turns the metre size back into the label's own units.
         label.rectTransform.sizeDelta = size / label.transform.localScale.x;
         label.transform.localPosition = new Vector3(centreX, 0, -0.002f);
     }
+#endif
 
     private static void SetTapeText(TextMeshPro label, string value)
     {
@@ -224,6 +236,7 @@ internal sealed partial class FlightHudView : IDisposable
             label.text = value;
     }
 
+#if REPEATED_COPY // built from FlightHudView.7.cs
     private TextMeshPro CreateHudLabel(Transform parent, string name, Vector2 size,
         TextAlignmentOptions alignment, float fontSize, float outlineWidth,
         float? smallestOutlineFontSize = null)
@@ -272,6 +285,7 @@ internal sealed partial class FlightHudView : IDisposable
             AddTextBacking(text, source, backingRadius);
         return text;
     }
+#endif
 
     private void AddTextBacking(
         TextMeshPro text,
@@ -315,6 +329,7 @@ internal sealed partial class FlightHudView : IDisposable
         renderer.receiveShadows = false;
     }
 
+#if REPEATED_COPY // built from FlightHudView.7.cs
     private Material CreateHudTextMaterial(Material fontMaterial,
         float outlineWidth)
     {
@@ -340,6 +355,7 @@ internal sealed partial class FlightHudView : IDisposable
         material.EnableKeyword("OUTLINE_ON");
         return material;
     }
+#endif
 
     private void DrawXzLocation(System.Numerics.Vector3 offset, (float? X, float? Z) location)
     {
@@ -370,5 +386,7 @@ internal sealed partial class FlightHudView : IDisposable
         public Material? Color { get; set; }
     }
 
+#if REPEATED_COPY // built from FlightHudView.8.cs
     private sealed record Arrow(Transform Root, HudLine Shaft, HudLine Head, HudLine Badge);
+#endif
 }

@@ -164,10 +164,12 @@ internal sealed partial class FlightHudView : IDisposable {
     /// The warning state chooses both a different outline material and a different thickness from
     /// `physicsStyle`.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.3.3.cs
     private void SetStructureOutline(HudLine line, bool hitWarning) =>
         line.SetOutline(
             hitWarning ? hitWarningOutline : lineOutline,
             hitWarning ? physicsStyle.HitWarningOutlineThicknessMeters : physicsStyle.LineOutlineThicknessMeters);
+#endif
 
     /// <summary>
     /// Returns the two contact points farthest apart by checking every pair and comparing squared
@@ -175,6 +177,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// on `points[0]`. Example: points at x = 0, 1 and 3 give squared distances 1, 9 and 4, so the
     /// span is (0, 3). Because the test is a strict `&gt;`, the first pair found wins a tie.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private static (Vec3 Start, Vec3 End) PatchSpan(ContactGeometry[] points) {
         var start = FlightContactPatches.Vector(points[0].PointWorld);
         var span = (Start: start, End: start);
@@ -188,6 +191,7 @@ internal sealed partial class FlightHudView : IDisposable {
             }
         return span;
     }
+#endif
 
     /// <summary>
     /// This is the forward distance of the tape plane in front of the panel root, which shares the
@@ -259,6 +263,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// the bearing. Otherwise `MarkX` maps the angular offset onto half the tape width, and the
     /// mark is placed at the given height on the tape plane.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private bool PlaceMark(Transform mark, float? bearing, int degrees, float height, float halfSpan) {
         if (bearing == null || Mathf.Abs(degrees - bearing.Value) > halfSpan) return false;
         var x = FighterHeading.MarkX(
@@ -267,6 +272,7 @@ internal sealed partial class FlightHudView : IDisposable {
         mark.localPosition = new(x, height, HeadingDepth);
         return true;
     }
+#endif
 
     /// <summary>
     /// The angular half span comes from half the tape width, the tape depth and the styled angular
@@ -364,6 +370,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// interval of 45 measures 8 strings. The text is cleared afterwards so no measured value stays
     /// visible.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private static (float Bottom, float Top) MeasureRow(TextMeshPro label,
         int interval, Func<float, string> format, float outlineWidth,
         float smallestFont) {
@@ -381,6 +388,7 @@ internal sealed partial class FlightHudView : IDisposable {
         var radius = HudTextOutline.BackingRadiusMeters(outlineWidth, smallestFont);
         return (minimum - radius, maximum + radius);
     }
+#endif
 
     /// <summary>
     /// The root sits at the head with yaw only, so the horizon ignores pitch and roll.
@@ -448,6 +456,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// sample shares the previous structure, the previous plane normal is passed to `Build`;
     /// otherwise null is passed.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private void DrawIronBoots(Transform headset, Vector3 defaultHudPosition, Vec3 offset, IronBootsDisplay? frame) {
         if (frame is not { } shown) {
             if (ironBootsPanel is { Root.activeSelf: true })
@@ -532,11 +541,13 @@ internal sealed partial class FlightHudView : IDisposable {
             panel.LastContact.gameObject.SetActive(retained);
         if (!panel.Root.activeSelf) panel.Root.SetActive(true);
     }
+#endif
 
     /// <summary>
     /// The diagram is parented to `anchor` and scaled by the style. The local `Line` hides the
     /// member `Line` so that every stroke lands under `diagram`.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private IronBootsPanel CreateIronBootsPanel() {
         var panel = Child(anchor, "Iron Boots diagram");
         var diagram = panel.transform;
@@ -578,15 +589,18 @@ internal sealed partial class FlightHudView : IDisposable {
         return new(panel, box, player, foot, velocity, arrowhead, origin, originPoint,
             feet, contact, arc, angle, last);
     }
+#endif
 
     /// <summary>
     /// Maps 2D diagram points onto z = 0 and changes the point count only when it differs.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private static void SetDiagramPath(HudLine line, System.Numerics.Vector2[] points) {
         if (line.PositionCount != points.Length) line.PositionCount = points.Length;
         for (var point = 0; point < points.Length; point++)
             line.SetPosition(point, DiagramPoint(points[point]));
     }
+#endif
 
     /// <summary>
     /// The two points lie 0.0008 apart, so the wide line with its end caps appears as a dot centred
@@ -598,17 +612,22 @@ internal sealed partial class FlightHudView : IDisposable {
         line.SetPosition(1, position + Vector3.right * 0.0004f);
     }
 
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private static Vector3 DiagramPoint(System.Numerics.Vector2 point) => new(point.X, point.Y, 0f);
+#endif
 
     /// <summary>
     /// Physics strokes scale their width by `LineWidthScale` and use the physics outline thickness.
     /// The heading tape calls the other overload to pass its own width and outline.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.14.cs
     private HudLine Line(Transform parent, string name, Material material, float width,
         DrawOrder order, params Vector3[] points) =>
         Line(parent, name, material, width * physicsStyle.LineWidthScale,
             physicsStyle.LineOutlineThicknessMeters, order, points);
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private HudLine Line(Transform parent, string name, Material material, float width,
         float outlineThickness, DrawOrder order, params Vector3[] points) {
         var baseOrder = (int)order * 2;
@@ -619,12 +638,14 @@ internal sealed partial class FlightHudView : IDisposable {
         for (var pointIndex = 0; pointIndex < points.Length; pointIndex++) line.SetPosition(pointIndex, points[pointIndex]);
         return line;
     }
+#endif
 
     /// <summary>
     /// Positions are local to the owner, so lines follow their parent transforms. Width is constant
     /// along the line, and the 5 cap vertices round each end unless `CapVertices` is later set to
     /// 0.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private static LineRenderer CreateLineRenderer(GameObject owner, Material material, float width, int sortingOrder) {
         var lineRenderer = owner.AddComponent<LineRenderer>();
         lineRenderer.useWorldSpace = false;
@@ -638,4 +659,5 @@ internal sealed partial class FlightHudView : IDisposable {
         lineRenderer.numCapVertices = 5;
         return lineRenderer;
     }
+#endif
 }

@@ -12,7 +12,9 @@ namespace RumbleFlightTrainer
 {
     internal sealed partial class FlightHudView : IDisposable
     {
+#if REPEATED_COPY // built from FlightHudView.8.cs
         private sealed record Marker(GameObject Root, HudLine Rim, HudLine Dot, HudLine Face, HudLine Span);
+#endif
 
         /// <summary>
         /// Vector3 and Quaternion are the System.Numerics aliases, not Unity's. Trailing members
@@ -38,12 +40,15 @@ namespace RumbleFlightTrainer
             public bool HitWarning { get; set; }
         }
 
+#if REPEATED_COPY // built from FlightHudView.14.cs
         private sealed record PlayerWidget(Transform Root, HudLine Front, HudLine Side)
         {
             public float HalfSpan { get; set; }
             public float Radius { get; set; }
         }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.10.cs
         private sealed partial record MeshWidget
         {
             public MeshWidget(Transform Root)
@@ -56,6 +61,7 @@ namespace RumbleFlightTrainer
             public Material? Color { get; set; }
             public bool HitWarning { get; set; }
         }
+#endif
 
     }
 }

@@ -85,6 +85,7 @@ internal sealed partial class FlightHudView
         HideUnused(normalSpeedArrows, used);
     }
 
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private void DrawNormalSpeedArrow(
         StructureKey key,
         Vector3 centerOffset,
@@ -112,6 +113,7 @@ internal sealed partial class FlightHudView
         float length = Mathf.Min(speed * 0.15f * 0.085f, 0.14f);
         DrawMotionArrow(normalSpeedArrows, ref used, color, rotation * centerOffset, rotation * along, length, DrawOrder.StructureNormalSpeed);
     }
+#endif
 
     private void DrawPitchAndBank(
         Transform headset,

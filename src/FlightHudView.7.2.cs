@@ -7,6 +7,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
+#if REPEATED_COPY // built from FlightHudView.10.cs
     private sealed partial record MeshWidget(Transform Root)
     {
         public List<HudLine> Lines { get; } = new();
@@ -15,7 +16,9 @@ internal sealed partial class FlightHudView : IDisposable
         public Material? Color { get; set; }
         public bool HitWarning { get; set; }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.10.cs
     private sealed record HeadingPanel(
         Transform Root,
         TextMeshPro Index,
@@ -25,7 +28,9 @@ internal sealed partial class FlightHudView : IDisposable
         TextMeshPro[] Directions,
         float DirectionHeight,
         float HalfSpan);
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.11.cs
     private sealed record IronBootsPanel(
         GameObject Root,
         HudLine Box,
@@ -40,16 +45,26 @@ internal sealed partial class FlightHudView : IDisposable
         HudLine Arc,
         TextMeshPro Angle,
         TextMeshPro LastContact);
+#endif
 
     // A polyline stroke plus a second line at a wider width that serves as
     // its outline; hiding the stroke hides the outline as well.
-    private sealed class HudLine
+    private sealed partial class HudLine
     {
+#if REPEATED_COPY // built from FlightHudView.11.cs
         private readonly LineRenderer stroke;
+#endif
+#if REPEATED_COPY // built from FlightHudView.11.cs
         private readonly LineRenderer outline;
+#endif
+#if REPEATED_COPY // built from FlightHudView.11.cs
         private readonly float width;
+#endif
+#if REPEATED_COPY // built from FlightHudView.11.cs
         private float outlineThickness;
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.11.cs
         public HudLine(LineRenderer stroke, LineRenderer outline, float width, float outlineThickness)
         {
             this.stroke = stroke;
@@ -60,16 +75,22 @@ internal sealed partial class FlightHudView : IDisposable
             // positive one.
             outline.enabled = outlineThickness > 0f;
         }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.11.cs
         public Transform Transform => stroke.transform;
+#endif
 
         /// <summary>
         /// This changes only the stroke; the outline's material is set only through SetOutline.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.11.cs
         public Material Material { set => stroke.sharedMaterial = value; }
+#endif
 
         // The outline follows the stroke, but only while it has a positive
         // thickness.
+#if REPEATED_COPY // built from FlightHudView.11.cs
         public bool Enabled
         {
             // Only the stroke's state is reported, since the outline can be off while the stroke
@@ -81,20 +102,29 @@ internal sealed partial class FlightHudView : IDisposable
                 outline.enabled = value && outlineThickness > 0f;
             }
         }
+#endif
 
         /// <summary>
         /// Both renderers always get the same count, so each index passed to SetPosition is valid
         /// for both.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.11.cs
         public int PositionCount { get => stroke.positionCount; set => stroke.positionCount = outline.positionCount = value; }
+#endif
+#if REPEATED_COPY // built from FlightHudView.11.cs
         public int CapVertices { set => stroke.numCapVertices = outline.numCapVertices = value; }
+#endif
+#if REPEATED_COPY // built from FlightHudView.11.cs
         public bool Loop { set => stroke.loop = outline.loop = value; }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.11.cs
         public void SetPosition(int index, Vector3 position)
         {
             stroke.SetPosition(index, position);
             outline.SetPosition(index, position);
         }
+#endif
 
         public void SetOutline(Material material, float thickness)
         {
@@ -118,9 +148,11 @@ internal sealed partial class FlightHudView : IDisposable
         }
     }
 
-    private sealed class WireGhost
+    private sealed partial class WireGhost
     {
+#if REPEATED_COPY // built from FlightHudView.11.cs
         public bool Warning;
+#endif
         public readonly List<HudLine> Lines = new();
     }
 

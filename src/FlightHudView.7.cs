@@ -19,14 +19,18 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private static readonly Color StatusTextColor = Color.white;
+#endif
     private static readonly Color OutcomeTextColor = new(1.00f, 0.84f, 0.62f);
     private static readonly Color IronBootsRising = new(0.30f, 0.60f, 1.00f);
     private static readonly Color IronBootsGreen = new(0.30f, 1.00f, 0.40f);
     private static readonly Color IronBootsYellow = new(1.00f, 0.90f, 0.20f);
     private static readonly Color IronBootsOrange = new(1.00f, 0.55f, 0.10f);
     private static readonly Color IronBootsRed = new(1.00f, 0.20f, 0.20f);
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private static readonly System.Numerics.Vector3[][] CapsuleWire = BuildCapsuleWire();
+#endif
     /// <summary>
     /// Three 0.14-long segments centred on the origin, one along each of X, Y and Z, forming a
     /// small 3D cross.
@@ -225,6 +229,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Moves the tape to `offset` on every call, but rebuilds ticks and labels only when the speed
     /// differs from `ShownSpeed`, including a change to or from null.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private void DrawSpeedTape(System.Numerics.Vector3 offset, double? speedMps)
     {
         var panel = speedTape ??= CreateSpeedTape();
@@ -263,6 +268,7 @@ internal sealed partial class FlightHudView : IDisposable
         for (int i = nextLabel; i < panel.Labels.Length; i++)
             panel.Labels[i].gameObject.SetActive(false);
     }
+#endif
 
     private SpeedTapePanel CreateSpeedTape()
     {
@@ -380,12 +386,15 @@ internal sealed partial class FlightHudView : IDisposable
         return framed.Left;
     }
 
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private static Color32 ToColor(HudRgb rgb) => new(rgb.R, rgb.G, rgb.B, 255);
+#endif
 
     /// <summary>
     /// The compact width is three times the widest digit plus the point width, with the taller of
     /// the two heights. It is then widened, if needed, to fit the null-speed placeholder text.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private static Vector2 MeasureCompactSpeedValue(TextMeshPro label)
     {
         Vector2 digit = Vector2.zero;
@@ -395,13 +404,16 @@ internal sealed partial class FlightHudView : IDisposable
         var widest = new Vector2(3f * digit.x + point.x, Mathf.Max(digit.y, point.y));
         return Vector2.Max(widest, MeasureTapeText(label, FighterSpeedTape.FormatIndex(null)));
     }
+#endif
 
     /// <summary>
     /// TMP preferred sizes are in the label's local units. Multiplying by its uniform scale gives
     /// the size in the parent's units.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private static Vector2 MeasureTapeText(TextMeshPro label, string value)
         => label.GetPreferredValues(value) * label.transform.localScale.x;
+#endif
 
     private static void PlaceReadoutLabel(TextMeshPro label, Vector2 size, float centreX)
     {
@@ -413,11 +425,13 @@ internal sealed partial class FlightHudView : IDisposable
     /// <summary>
     /// Skips the assignment when the text is unchanged.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private static void SetTapeText(TextMeshPro label, string value)
     {
         if (label.text != value)
             label.text = value;
     }
+#endif
 
     /// <summary>
     /// Creates a TextMeshPro label with the shared HUD font and a cached outline material. When the
@@ -480,6 +494,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 
     // Eight opaque copies of the glyph mesh, offset in a ring behind the text.
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private void AddTextBacking(TextMeshPro text, Material fontMaterial, float radiusMeters)
     {
         // Created once from the first label's font material: black face, zero width, and the
@@ -509,7 +524,9 @@ internal sealed partial class FlightHudView : IDisposable
             ConfigureTextRenderer(renderer, WarningSamples - 1);
         }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private static void ConfigureTextRenderer(MeshRenderer renderer, int order)
     {
         renderer.sortingOrder = order;
@@ -517,6 +534,7 @@ internal sealed partial class FlightHudView : IDisposable
         renderer.shadowCastingMode = ShadowCastingMode.Off;
         renderer.receiveShadows = false;
     }
+#endif
 
     /// <summary>
     /// Copies the font material. The copy uses the mobile distance-field shader when `Shader.Find`
@@ -552,6 +570,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// The label is created on the first call, and `offset` is applied only then. Later calls only
     /// refresh the text.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private void DrawXzLocation(System.Numerics.Vector3 offset, (float? X, float? Z) location)
     {
         if (xzLocationLabel is null)
@@ -577,6 +596,9 @@ internal sealed partial class FlightHudView : IDisposable
         if (xzLocationLabel.text != text)
             xzLocationLabel.text = text;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.12.cs
     private sealed record SlipTube(GameObject Root, HudLine Ball, Material BallMaterial, HudLine Trend, HudLine TrendHead, Vector3 Center, Vector3 Axis);
+#endif
 }

@@ -6,9 +6,11 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
+#if REPEATED_COPY // built from FlightHudView.7.2.cs
     private sealed partial record SpeedTapePanel
     {
     }
+#endif
 
     private sealed record SpeedReadout(
         HudLine Border,

@@ -26,9 +26,12 @@ internal sealed partial class FlightHudView : IDisposable
     /// Counts labels over the full span of twice halfSpan, plus one for the starting mark; for
     /// example, halfSpan 45 and interval 10 give floor(9) + 1 = 10.
     /// </summary>
+#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     private int RollLabelCount(int interval, ref HorizonArgs a)
         => Mathf.FloorToInt(2f * a.halfSpan / interval) + 1;
+#endif
 
+#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     private TextMeshPro HeadingLabel(string name, HeadingTextStyle style, float fontSize, float outlineFontSize, ref HorizonArgs a)
     {
         var label = CreateHudLabel(a.panel, name, new Vector2(14f, 5f), TextAlignmentOptions.Center,
@@ -37,7 +40,9 @@ internal sealed partial class FlightHudView : IDisposable
         label.enableWordWrapping = false;
         return label;
     }
+#endif
 
+#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     private HudLine Confine(string name, bool left, ref ConfinedLinesArgs a)
     {
         var points = FighterHorizon.HalfArc(
@@ -57,7 +62,9 @@ internal sealed partial class FlightHudView : IDisposable
         return Line(a.panel, name, a.color, horizonStyle.LineWidth * a.scale,
             horizonStyle.LineOutlineWidth * a.scale, DrawOrder.Wireframe, unityPoints);
     }
+#endif
 
+#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     private HudLine Ring(string name, Material material, float width, DrawOrder order, Vector3[] points,
         ref IronBootsArgs a)
     {
@@ -72,6 +79,7 @@ internal sealed partial class FlightHudView : IDisposable
             order,
             points);
     }
+#endif
     internal static void Copy<T>(T[] source, ref T[] target)
     {
         // A new array is allocated only when the lengths differ, so an equal-length target is
@@ -81,6 +89,7 @@ internal sealed partial class FlightHudView : IDisposable
         Array.Copy(source, target, source.Length);
     }
 
+#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     private HudLine Tape(string name, Vector3[] points, ref SpeedTapePanelArgs a)
     {
         // The ??= operator builds the line material on the first call and stores it in the args,
@@ -89,7 +98,9 @@ internal sealed partial class FlightHudView : IDisposable
             hitbox.shader, ToColor(speedTapeStyle.LineColor)), speedTapeStyle.LineThicknessMeters,
             speedTapeStyle.LineOutlineThicknessMeters, DrawOrder.InstrumentLines, points);
     }
+#endif
 
+#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     private TextMeshPro TapeLabel(string name, float width, float fontSize, TextAlignmentOptions alignment,
         ref SpeedTapePanelArgs a)
     {
@@ -99,6 +110,7 @@ internal sealed partial class FlightHudView : IDisposable
         label.enableWordWrapping = false;
         return label;
     }
+#endif
 
     private sealed record AltitudeTapePanel(
         Transform Root,
@@ -119,12 +131,14 @@ internal sealed partial class FlightHudView : IDisposable
         public Vector2 ValueSize { get; set; }
     }
 
+#if REPEATED_COPY // built from FlightHudView.5.2.cs
     private sealed record BreakOutline(Transform Root)
     {
         public List<HudLine> Edges { get; } = new();
         public HudPlayerBreakContact Contact { get; set; }
         public Material Color { get; set; }
     }
+#endif
 
     private sealed record Arrow(
         Transform Root,

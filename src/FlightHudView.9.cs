@@ -16,7 +16,9 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
+#if REPEATED_COPY // built from FlightHudView.6.2.cs
 	private readonly record struct SceneImpact(float Seconds, bool Player, Vector3 StructureOffset, Quaternion StructureRotation, Vector3 PlayerOffset);
+#endif
 
 	private sealed record ElevationPanel(Transform Root, HudLine Bar, HudLine UpperCap, HudLine LowerCap, HudLine Ground, HudLine Pointer)
 	{
@@ -59,6 +61,7 @@ internal sealed partial class FlightHudView : IDisposable
 	/// The contact and lifetime fields default to zero or false, so only key, shape, wire and
 	/// rotation are needed. Equality compares the Wire array by reference, not by contents.
 	/// </summary>
+#if REPEATED_COPY // built from FlightHudView.6.2.cs
 	private readonly record struct ProjectionBody(
 		StructureKey Key,
 		Vector3 Center,
@@ -71,4 +74,5 @@ internal sealed partial class FlightHudView : IDisposable
 		bool Released = false,
 		float Age = 0,
 		float Retain = 0);
+#endif
 }

@@ -10,6 +10,7 @@ using Color = UnityEngine.Color;
 namespace RumbleFlightTrainer
 {
     // Rendering style of the speed tape.
+#if REPEATED_COPY // built from FighterAltitudeTape.cs
     internal readonly record struct SpeedTapeStyle(
         float LineThicknessMeters,
         float ValueFontSize,
@@ -65,28 +66,41 @@ namespace RumbleFlightTrainer
             DefaultShowScale,
             FighterSpeedTape.Length.Default);
     }
+#endif
 
     // Speed tape layout. All values here are constants or pure arithmetic.
-    internal static class FighterSpeedTape
+    internal static partial class FighterSpeedTape
     {
         // Default metres of tape corresponding to one tick slot.
+#if REPEATED_COPY // built from FighterHud.Speedometer.cs
         public const float MetresPerTick = 0.018f;
+#endif
 
         // Speed window below and above the current value, includes the edge
         // ticks.
         private const int HalfWindowMps = 6;
 
         // Visible tick count; the centre slot is the current value.
+#if REPEATED_COPY // built from FighterHud.Speedometer.cs
         public const int TickCount = 13;
+#endif
 
+#if REPEATED_COPY // built from FighterHud.Speedometer.cs
         public const float HalfHeight = 0.108f;
+#endif
 
         private const int MajorIntervalMps = 5;
 
+#if REPEATED_COPY // built from FighterHud.Speedometer.cs
         public const int MajorLabelCount = 3;
+#endif
 
+#if REPEATED_COPY // built from FighterHud.Speedometer.cs
         public const int CompactReadoutDigits = 3;
+#endif
+#if REPEATED_COPY // built from FighterHud.Speedometer.cs
         public const int CompactReadoutLength = CompactReadoutDigits + 1;
+#endif
 
         // Speed readout box placement and padding.
         private const float IndexBoxLeft = 0.015f;
@@ -111,15 +125,21 @@ namespace RumbleFlightTrainer
         }
 
         // Configurable tape length.
+#if REPEATED_COPY // built from FighterHud.Speedometer.cs
         public static readonly HudFloatSetting Length = new(0.416f, 0.1f, 0.6f);
+#endif
 
         // Metres per tick slot for a tape length.
+#if REPEATED_COPY // built from FighterHud.Speedometer.cs
         public static float MetresPerTickFor(float lengthMeters) =>
             lengthMeters / 12f;
+#endif
 
         // One displayed tick: a tape value (integer metres per second) and
         // its height on the localized tape.
+#if REPEATED_COPY // built from FighterHud.Speedometer.cs
         internal readonly record struct Tick(double SpeedMps, float Y, bool Major);
+#endif
 
         // Index placement. The sprite X range is [Left, Right], HalfHeight the
         // box's half height, and the two Xs the centres of the value and unit

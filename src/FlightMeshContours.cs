@@ -4,7 +4,7 @@ using System.Numerics;
 
 namespace RumbleFlightTrainer;
 
-internal static class FlightMeshContours
+internal static partial class FlightMeshContours
 {
     private static readonly (Vector3 Across, Vector3 Up, Vector3 Normal)[] Planes =
     {
@@ -13,11 +13,14 @@ internal static class FlightMeshContours
         (Vector3.UnitZ, Vector3.UnitX, Vector3.UnitY)
     };
 
+#if REPEATED_COPY // built from FlightHud.cs
     private const int SamplesPerSection = 32;
+#endif
 
     /// <summary>
     /// Returns empty for non-finite or negative size.
     /// </summary>
+#if REPEATED_COPY // built from FlightHud.cs
     public static Vec3[][] Sample(MeshLocalBounds bounds, Func<Vector3, Vector3, Vector3?> raycast)
     {
         var center = FlightContactPatches.Vector(bounds.Center);
@@ -62,4 +65,5 @@ internal static class FlightMeshContours
         }
         return contours.ToArray();
     }
+#endif
 }

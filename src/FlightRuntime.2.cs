@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 
 namespace RumbleFlightTrainer;
 
-internal sealed class FlightRuntime
+internal sealed partial class FlightRuntime
 {
     public const string Gym = "Gym";
 
@@ -123,13 +123,16 @@ internal sealed class FlightRuntime
         stopTrainer = stop;
     }
 
+#if REPEATED_COPY // built from FlightRuntime.cs
     public void DetachTrainer()
     {
         trainer = null;
         stopTrainer = null;
         Release();
     }
+#endif
 
+#if REPEATED_COPY // built from FlightRuntime.cs
     private void Release()
     {
         // Only the live runtime releases anything, so repeated or stale calls do nothing.
@@ -142,6 +145,7 @@ internal sealed class FlightRuntime
         ReleaseTelemetry();
         hooks.Dispose();
     }
+#endif
 
     public bool BeginFrame()
     {
@@ -188,6 +192,7 @@ internal sealed class FlightRuntime
         return true;
     }
 
+#if REPEATED_COPY // built from FlightRuntime.cs
     public void FixedUpdate()
     {
         // FixedUpdate never stops the trainer itself. It sets pendingStop, and the next BeginFrame
@@ -243,7 +248,9 @@ internal sealed class FlightRuntime
             pendingStop = "fixed_capture_error";
         }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightRuntime.cs
     internal static PlayerController? FindLocalController()
     {
         PlayerManager? manager = Singleton<PlayerManager>.instance;
@@ -256,6 +263,7 @@ internal sealed class FlightRuntime
                && controller.ControllerType == ControllerType.Player
             ? controller : null;
     }
+#endif
 
     private bool IsCurrent(Scene active)
     {
@@ -273,6 +281,7 @@ internal sealed class FlightRuntime
         Observations.StartSegment(frame, source, reason);
     }
 
+#if REPEATED_COPY // built from FlightRuntime.cs
     private void Publish(TraceRecord observation)
     {
         try
@@ -287,12 +296,15 @@ internal sealed class FlightRuntime
             StopTrainer("observation_error");
         }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightRuntime.cs
     private void StopTrainer(string reason)
     {
         stopTrainer?.Invoke(reason);
         Release();
     }
+#endif
 
     private void ReleaseTelemetry()
     {

@@ -17,26 +17,54 @@ namespace RumbleFlightTrainer;
 /// Owns one capture session for the local player. At most one instance is current at a time, and a
 /// replaced instance turns its entry points into no-ops.
 /// </summary>
-internal sealed class FlightRuntime
+internal sealed partial class FlightRuntime
 {
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public const string Gym = "Gym";
+#endif
 
     /// <summary>
     /// Registration of the injected Il2Cpp type happens once per process, not once per session.
     /// </summary>
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private static bool observerRegistered;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private static FlightRuntime? current;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private readonly Scene scene;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private readonly string sceneExitReason;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private readonly Rigidbody body;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private readonly MelonLogger.Instance logger;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private readonly FlightGameHooks hooks;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private Action<TraceRecord>? trainer;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private Action<string>? stopTrainer;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private int? frameProcessed;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private int? originId;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private bool originObserved;
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private string? pendingStop;
+#endif
     private Rigidbody? supportVrBody;
     private ConfigurableJoint? supportJoint;
 
@@ -83,15 +111,31 @@ internal sealed class FlightRuntime
         }
     }
 
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public PlayerController Controller { get; }
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public PlayerMovement Movement { get; }
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public int PhysicsBodyInstanceId => body.GetInstanceID();
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public FlightObservationStream Observations { get; }
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public StructureTelemetry? Telemetry { get; private set; }
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public Transform? Origin { get; private set; }
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public static StructureTelemetry? ActiveTelemetry => current?.Telemetry;
+#endif
 
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public static bool IsTrainerMap(string name) => name is Gym or "Park";
+#endif
 
     public static FlightRuntime? TryOpenTrainer(
         Scene scene,
@@ -131,11 +175,13 @@ internal sealed class FlightRuntime
             hitWarningEnabled);
     }
 
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public void AttachTrainer(Action<TraceRecord> observe, Action<string> stop)
     {
         trainer = observe;
         stopTrainer = stop;
     }
+#endif
 
     public void DetachTrainer()
     {
@@ -158,6 +204,7 @@ internal sealed class FlightRuntime
         hooks.Dispose();
     }
 
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     public bool BeginFrame()
     {
         if (!ReferenceEquals(current, this))
@@ -192,6 +239,7 @@ internal sealed class FlightRuntime
         // checked again.
         return ReferenceEquals(current, this);
     }
+#endif
 
     public void FixedUpdate()
     {
@@ -300,6 +348,7 @@ internal sealed class FlightRuntime
     /// The session stays valid only while the same scene is active and the local controller and its
     /// physics body are the same instances captured at open.
     /// </summary>
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private bool IsCurrent(Scene active) =>
         active == scene &&
         Controller != null &&
@@ -307,6 +356,7 @@ internal sealed class FlightRuntime
         Movement != null &&
         FindLocalController() == Controller &&
         Controller.PlayerPhysics?.PhysicsRigidbody == body;
+#endif
 
     private void Publish(TraceRecord observation)
     {
@@ -335,6 +385,7 @@ internal sealed class FlightRuntime
         Release();
     }
 
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     private void ReleaseTelemetry()
     {
         // Telemetry is detached before Dispose, so a failing Dispose still leaves it cleared and
@@ -344,7 +395,12 @@ internal sealed class FlightRuntime
         try { telemetry?.Dispose(); }
         catch (Exception caught) { logger.Warning("Could not release structure telemetry: " + caught.Message); }
     }
+#endif
 
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     internal static Vec3 ToVec3(Vector3 value) => new(value.x, value.y, value.z);
+#endif
+#if REPEATED_COPY // built from FlightRuntime.2.cs
     internal static Quat ToQuat(Quaternion value) => new(value.x, value.y, value.z, value.w);
+#endif
 }

@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace RumbleFlightTrainer
 {
+#if REPEATED_COPY // built from HeldStructureStyle.2.cs
     internal readonly record struct HeldStructureStyle(
         bool ShowPredictedPath,
         float PredictedPathSeconds,
@@ -12,4 +13,5 @@ namespace RumbleFlightTrainer
         float PathOutlineWidth,
         float HoldSeconds,
         bool InPhysicsHud);
+#endif
 }

@@ -3,12 +3,16 @@ using System.Numerics;
 
 namespace RumbleFlightTrainer;
 
+#if REPEATED_COPY // built from FlightHudModels.cs
 internal sealed record HudNearbyCollider(int ColliderId, HudContactPlacement Placement);
+#endif
 
+#if REPEATED_COPY // built from FlightHudModels.cs
 internal readonly record struct HudPairFrame(HudPairGeometry Geometry, Vector3 PushWorld, bool HasImpulse)
 {
     public HudContactPatch[] Patches => Geometry.Patches;
 }
+#endif
 
 internal sealed record HudStructureFrame(
     StructureKey Key,

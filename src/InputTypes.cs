@@ -2,19 +2,23 @@ using System;
 
 namespace RumbleFlightTrainer;
 
+#if REPEATED_COPY // built from TraceFile.cs
 internal sealed record ImpactSpeed(
     Vec3 PointWorld,
     float RelativeMetersPerSecond,
     float? ClosingMetersPerSecond);
+#endif
 
+#if REPEATED_COPY // built from TraceFile.cs
 internal sealed record TraceEvent(
     TraceStamp Stamp,
     string Event,
     string Source,
     long? LastPhysicsTick,
     string? Reason = null) : TraceRecord(Stamp);
+#endif
 
-internal sealed class FlightObservationStream
+internal sealed partial class FlightObservationStream
 {
     private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
     private readonly FlightBreakTimeline breakTimeline;
@@ -44,6 +48,7 @@ internal sealed class FlightObservationStream
         breakTimeline = new FlightBreakTimeline(capture);
     }
 
+#if REPEATED_COPY // built from TraceFile.cs
     public void CapturePhysics(int frame, PhysicsState state, StructureFrame? structures = null)
     {
         string? grounding = null;
@@ -66,20 +71,26 @@ internal sealed class FlightObservationStream
             NextStamp(frame), ++tick, state, deltaSeconds, grounding, structures);
         Publish(previousStep);
     }
+#endif
 
+#if REPEATED_COPY // built from TraceFile.cs
     public void CaptureContact(int frame, ContactObservation contact)
     {
         contact = contact with { Stamp = NextStamp(frame), PhysicsTick = LastPhysicsTick };
         Publish(contact);
     }
+#endif
 
+#if REPEATED_COPY // built from TraceFile.cs
     public ColliderDescriptorObservation CaptureCollider(int frame, ColliderDescriptor descriptor)
     {
         ColliderDescriptorObservation observation = new(NextStamp(frame), descriptor);
         Publish(observation);
         return observation;
     }
+#endif
 
+#if REPEATED_COPY // built from TraceFile.cs
     public long CaptureImpact(int frame, StructureImpactObservation impact)
     {
         TraceStamp stamp = NextStamp(frame);
@@ -87,13 +98,17 @@ internal sealed class FlightObservationStream
         // The returned sequence lets the caller correlate later records with this impact.
         return stamp.Sequence;
     }
+#endif
 
+#if REPEATED_COPY // built from TraceFile.cs
     public void DropStructureImpact(int frame, string source,
         StructureKey? structure, StructureKey? otherStructure = null)
     {
         Publish(new StructureImpactGap(NextStamp(frame), source, structure, otherStructure));
     }
+#endif
 
+#if REPEATED_COPY // built from TraceFile.cs
     public void CaptureGameplay(int frame, GameplayObservation observation)
     {
         observation = observation with
@@ -103,7 +118,9 @@ internal sealed class FlightObservationStream
         };
         Publish(observation);
     }
+#endif
 
+#if REPEATED_COPY // built from TraceFile.cs
     public void StartSegment(int frame, string source, string reason)
     {
         Segment++;
@@ -111,6 +128,7 @@ internal sealed class FlightObservationStream
         Publish(new TraceEvent(
             NextStamp(frame), "segment_started", source, null, reason));
     }
+#endif
 
     private TraceStamp NextStamp(int frame)
     {

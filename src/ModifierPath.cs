@@ -20,7 +20,7 @@ internal readonly record struct ModifierPath(
     float? HoldBreakSeconds,
     float? PlayerContactSeconds);
 
-internal static class ModifierPathModel
+internal static partial class ModifierPathModel
 {
     public const float StepSeconds = 0.02f;
     public const float Gravity = 9.81f;
@@ -48,6 +48,7 @@ internal static class ModifierPathModel
     public static float Travel(float seconds) =>
         HandMotionSeconds * (1f - MathF.Exp(-seconds / HandMotionSeconds));
 
+#if REPEATED_COPY // built from ModifierPathModel.cs
     public static Vector3 Target(ModifierDrive drive, float seconds = 0f)
     {
         float travel = Travel(seconds);
@@ -59,6 +60,7 @@ internal static class ModifierPathModel
         float reach = (int)drive.Kind == (int)ModifierKind.Hold ? HoldReach : FlickReach;
         return head + reach * (hand - head) + new Vector3(0f, TargetLift, 0f);
     }
+#endif
 
     /// <summary>
     /// Scales the whole head-to-hand difference by reach and adds half of reachOffset along its
@@ -191,9 +193,11 @@ internal static class ModifierPathModel
     /// Finds the nearest point on the vertical axis segment: center y 1 and point y 2 clamp to y
     /// 1.6125. The radius is part of the caller's threshold.
     /// </summary>
+#if REPEATED_COPY // built from ModifierPathModel.cs
     private static float Distance(PlayerCapsule capsule, Vector3 point)
     {
         float y = Math.Clamp(point.Y - capsule.Center.Y, -capsule.HalfLength, capsule.HalfLength);
         return (point - new Vector3(capsule.Center.X, capsule.Center.Y + y, capsule.Center.Z)).Length();
     }
+#endif
 }

@@ -12,6 +12,7 @@ internal enum ModifierKind
 /// Zero in Reach, Kp, Kd, BreakSpeed or GroundedBreakSpeed means the model's built-in constant is
 /// used instead.
 /// </summary>
+#if REPEATED_COPY // built from ModifierDrive.cs
 internal readonly record struct ModifierDrive(
     ModifierKind Kind,
     Vector3 Head,
@@ -29,42 +30,81 @@ internal readonly record struct ModifierDrive(
     float Kd = 0f,
     float BreakSpeed = 0f,
     float GroundedBreakSpeed = 0f);
+#endif
 
 /// <summary>
 /// Vertical segment of half length HalfLength swept by Radius; the defaults give a full height of 2
 /// × (0.6125 + 0.225) = 1.675.
 /// </summary>
+#if REPEATED_COPY // built from ModifierPath.cs
 internal readonly record struct PlayerCapsule(
     Vector3 Center,
     float HalfLength = 0.6125f,
     float Radius = 0.225f);
+#endif
 
 /// <summary>
 /// A null field means that event did not happen within the simulated time.
 /// </summary>
+#if REPEATED_COPY // built from ModifierPath.cs
 internal readonly record struct ModifierPath(
     float? HoldBreakSeconds,
     float? PlayerContactSeconds);
+#endif
 
-internal static class ModifierPathModel
+internal static partial class ModifierPathModel
 {
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float StepSeconds = 0.02f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float Gravity = 9.81f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float HoldSpringPerKg = 45f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float HoldDampingPerKg = 7.7f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float HoldReach = 3.46f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float FlickSpringPerKg = 20f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float FlickDampingPerKg = 2.4f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float FlickReach = 3.7f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float TargetLift = 0.36f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float HoldBreakSpeed = 8f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     internal static bool UseRecordedGains = true;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     internal static float HoldSpringCalibration = 1f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     internal static float FlickSpringCalibration = 1.4f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     internal static float HoldDampingCalibration = 1f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     internal static float FlickDampingCalibration = 1f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float HandMotionSeconds = 0.3f;
+#endif
+#if REPEATED_COPY // built from ModifierPath.cs
     public const float ContactExtentScale = 1.1f;
+#endif
 
     public static Vector3 Target(ModifierDrive drive, float seconds = 0f)
     {
@@ -87,9 +127,12 @@ internal static class ModifierPathModel
         return head + reach * displacement + new Vector3(0f, TargetLift, 0f);
     }
 
+#if REPEATED_COPY // built from ModifierPath.cs
     public static bool BreaksAt(ModifierKind kind, float speed) =>
         kind == ModifierKind.Hold && speed > HoldBreakSpeed;
+#endif
 
+#if REPEATED_COPY // built from ModifierPath.cs
     public static bool BreaksAt(in ModifierDrive drive, float speed, bool grounded)
     {
         if (drive.Kind != ModifierKind.Hold) return false;
@@ -98,7 +141,9 @@ internal static class ModifierPathModel
             : drive.BreakSpeed > 0f ? drive.BreakSpeed : HoldBreakSpeed;
         return speed >= limit;
     }
+#endif
 
+#if REPEATED_COPY // built from ModifierPath.cs
     public static float SpringPerKg(in ModifierDrive drive, float scale)
     {
         var hold = drive.Kind == ModifierKind.Hold;
@@ -111,7 +156,9 @@ internal static class ModifierPathModel
         }
         return (hold ? HoldSpringPerKg : FlickSpringPerKg) * scale;
     }
+#endif
 
+#if REPEATED_COPY // built from ModifierPath.cs
     public static float DampingPerKg(in ModifierDrive drive, float scale)
     {
         var hold = drive.Kind == ModifierKind.Hold;
@@ -124,7 +171,9 @@ internal static class ModifierPathModel
         }
         return (hold ? HoldDampingPerKg : FlickDampingPerKg) * scale;
     }
+#endif
 
+#if REPEATED_COPY // built from ModifierPath.cs
     public static float? Simulate(
         ModifierDrive drive,
         Vector3 center,
@@ -133,7 +182,9 @@ internal static class ModifierPathModel
         float seconds,
         Span<Vector3> offsets) => Simulate([drive], center, velocity, mass, seconds,
             offsets, null, 0f).HoldBreakSeconds;
+#endif
 
+#if REPEATED_COPY // built from ModifierPath.cs
     public static ModifierPath Simulate(
         ReadOnlySpan<ModifierDrive> drives,
         Vector3 center,
@@ -199,6 +250,7 @@ internal static class ModifierPathModel
         }
         return new ModifierPath(breakTime, contactTime);
     }
+#endif
 
     private static float Distance(PlayerCapsule capsule, Vector3 point)
     {

@@ -22,21 +22,37 @@ internal static partial class PathScene2
     /// <summary>
     /// Player capsule sizes in metres; CarriedPlayerMass is the mass Simulate passes to Run.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     public const float CarriedPlayerMass = 40f, PlayerFeetOffset = 0.97f, PlayerRadius = 0.225f;
+#endif
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     public const float PlayerHalfLength = 0.8375f, AttachedFrictionScale = 0.15f, ContactTolerance = .01f;
+#endif
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     public const float MinimumBounceSpeed = .4f, FloorCellMeters = .1f;
+#endif
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private const float Separation = 1.15f, FloorTolerance = .03f, AngularDamping = 0.05f, MaxAngularSpeed = 15f;
+#endif
     /// <summary>
     /// WallShrink scales half extents to 95% before the wall-block query in StructureBlocked.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private const float TorqueSpring = 1987f, TorqueDamper = 311f, WallShrink = .95f;
+#endif
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     public const float StepHeight = .35f;
+#endif
     /// <summary>
     /// ContactDistance (0.02) also serves as the step length in seconds: Index divides time by it
     /// and the flick integrals accumulate error times it.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     public const float ContactDistance = .02f, SleepThreshold = .005f, WakeReset = .4f;
+#endif
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     public const float GroundedSlideDeceleration = 10f, MaximumFriction = .9f;
+#endif
     private const float NoInputRate = 9f;
     internal static float BiasSeconds = .9f, ContactBiasSeconds = 2f;
     internal static bool HeldFlickExcludesHold = true, RiderFollowsStructure = true;
@@ -47,7 +63,9 @@ internal static partial class PathScene2
     /// A thread-static field gets no per-thread initialiser, so this starts null on every thread
     /// and each thread must create its own instance.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     [ThreadStatic] private static Scratch scratch;
+#endif
 
     /// <summary>
     /// Example: a flick controller with angular control and a contact angular acceleration of
@@ -61,14 +79,16 @@ internal static partial class PathScene2
     /// Reusable buffers; the 256-entry arrays bound how many contact points one floor patch can
     /// collect.
     /// </summary>
-    private sealed class Scratch
+    private sealed partial class Scratch
     {
         public readonly ContactSolver Solver = new();
         public readonly Manifold Manifold = new();
         public readonly Vector3[] FloorPoints = new Vector3[256];
         public readonly float[] FloorSeparations = new float[256];
         public readonly Vector3[] Candidates = new Vector3[256]; // 256 max convex-hull verts/8 box corners
+#if REPEATED_COPY // built from PathSimulationScene2.cs
         public readonly Dictionary<(int, int, int), PathFloor?> Cache = new();
+#endif
         /// <summary>
         /// Pools for Rent, one array per slot index.
         /// </summary>
@@ -83,6 +103,7 @@ internal static partial class PathScene2
     /// Every output array must have at least structures.Length entries; finalRotations may be
     /// shorter, and structures beyond its length are skipped.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     public static void Simulate(PathPlayer player, ReadOnlySpan<PathStructure2> structures, float? floorY,
         float seconds, Span<Vector3> playerOffsets, Vector3[][] structureOffsets, float?[] contactSeconds,
         float?[] holdBreakSeconds, Quaternion[]? finalRotations = null)
@@ -101,19 +122,23 @@ internal static partial class PathScene2
                 finalRotations[i] = output.Rotations[i][^1];
         }
     }
+#endif
 
     /// <summary>
     /// Grows the pool with empty slots up to index and replaces a slot only when it is too short.
     /// The returned array can be longer than asked and still hold old values: a slot of 100 asked
     /// for 50 comes back unchanged.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private static T[] Rent<T>(List<T[]> pool, int index, int length)
     {
         while (pool.Count <= index) pool.Add(Array.Empty<T>());
         if (pool[index].Length < length) pool[index] = new T[length];
         return pool[index];
     }
+#endif
 
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private static void FloorPatch(PathStructure2 structure, int index, PathFloor floor, Vector3 position, Quaternion rotation,
         float lowestOffset, Vector3 velocity, Vector3 spin, ContactSolver solver, Manifold manifold, Vector3[] points,
         float[] separations, Vector3[] candidates, float bounceThreshold)
@@ -139,6 +164,7 @@ internal static partial class PathScene2
         // Body index -1 stands for the static floor, so it gets a zero position.
         solver.AddPatch(-1, index, Vector3.Zero, position, rotation, manifold, material, bounceThreshold, ContactDistance);
     }
+#endif
 
     private static void PairPatch(PathStructure2 sa, PathStructure2 sb, ConvexShape? shapeA, ConvexShape? shapeB, int a, int b,
         Vector3 pa, Vector3 pb, Quaternion qa, Quaternion qb, ContactSolver solver, Manifold manifold, float bounceThreshold,
@@ -175,6 +201,7 @@ internal static partial class PathScene2
     /// shape is transformed at most once per step however many pairs use it, which assumes a body's
     /// pose does not change within a step.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private static WorldShape Place(WorldShape?[] placed, int index, ConvexShape shape, Vector3 centre, Quaternion rotation, int step)
     {
         WorldShape placedShape = placed[index] ??= new WorldShape();
@@ -185,13 +212,17 @@ internal static partial class PathScene2
         }
         return placedShape;
     }
+#endif
 
     /// <summary>
     /// A box uses its half-diagonal: half extents (0.5, 0.5, 1) give √1.5 ≈ 1.22.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private static float RadiusOf(PathStructure2 structure) => structure.Hull is { } hull ? hull.Radius :
         structure.Sphere ? structure.HalfExtents.X : structure.HalfExtents.Length();
+#endif
 
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     internal static Matrix3 InertiaOf(PathStructure2 structure)
     {
         Matrix3 unit;
@@ -213,6 +244,7 @@ internal static partial class PathScene2
         if (structure.Inertia > 0f && inertia.Trace > 1e-9f) inertia = inertia.Scaled(3f * structure.Inertia / inertia.Trace);
         return inertia;
     }
+#endif
 
     /// <summary>
     /// Each call decays every awake body's wake value, recharges it when the accumulated motion
@@ -221,6 +253,7 @@ internal static partial class PathScene2
     /// sleeping group lose their velocity and spin, and members of a group that wakes again have
     /// their sums cleared.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private static void UpdateSleep(ReadOnlySpan<PathStructure2> structures, int step, bool[] broke, int carried, bool[] attached,
         bool[] halted, bool[] sleeping, Vector3[] velocities, Vector3[] spins, float[] wake, Vector3[] sleepLinear,
         Vector3[] sleepAngular, Matrix3[] bodyInertia, Quaternion[] rotations, ContactSolver solver, List<(int, int)> links,
@@ -307,12 +340,14 @@ internal static partial class PathScene2
             }
         }
     }
+#endif
 
     /// <summary>
     /// Friction can be scaled down freely, but scaling up stops at 0.9 or the original value,
     /// whichever is higher. Examples: 0.6 × 2 gives 0.9, 1.0 × 2 stays 1.0, and 0.6 × 0.15 gives
     /// 0.09.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private static PathMaterial Scale(PathMaterial material, float friction)
     {
         PathMaterial scaled = material;
@@ -320,11 +355,13 @@ internal static partial class PathScene2
         scaled.StaticFriction = MathF.Min(material.StaticFriction * friction, MathF.Max(material.StaticFriction, MaximumFriction));
         return scaled;
     }
+#endif
 
     /// <summary>
     /// Fills into with contact points relative to the centre, rotated but not translated, and
     /// returns how many were written.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private static int ContactCandidates(PathStructure2 structure, Quaternion rotation, Vector3[] into)
     {
         Quaternion normalized = Quaternion.Normalize(rotation);
@@ -349,7 +386,9 @@ internal static partial class PathScene2
                 (i & 4) == 0 ? -h.Z : h.Z), normalized);
         return 8;
     }
+#endif
 
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private static PathFlags FlagsOf(PathStructure2 structure, Vector3 position, float lowestOffset, float? floor, bool rests,
         Vector3 player)
     {
@@ -360,6 +399,7 @@ internal static partial class PathScene2
         if (Distance(player, position) < Threshold(structure)) flags |= PathFlags.TouchingPlayer;
         return flags;
     }
+#endif
 
     private static Vector3 Drive(ModifierDrive? maybe, int index, int step, float time, Vector3 follow, Vector3 playerVelocity,
         Vector3[][] positions, Vector3[] velocities, bool[] broke, float?[] breaks, bool onFloor)
@@ -488,14 +528,18 @@ internal static partial class PathScene2
     /// Maps a sample to a step index at 0.02 s per step: 2 s, 11 samples and sample 3 give 0.6 s,
     /// which is step 30.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private static int Index(int sample, int samples, float seconds, int steps) =>
         Math.Clamp((int)MathF.Round((samples > 1 ? seconds * sample / (samples - 1) : 0f) / ContactDistance), 0, steps);
+#endif
 
     /// <summary>
     /// The capsule radius plus 110% of the structure's contact extent.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     private static float Threshold(PathStructure2 structure) =>
         new PlayerCapsule(Vector3.Zero, 0.6125f, PlayerRadius).Radius + 1.1f * structure.ContactExtent;
+#endif
 
     private static float Distance(Vector3 player, Vector3 structure)
     {
@@ -512,6 +556,7 @@ internal static partial class PathScene2
     /// about Y the X and Z rows match, the determinant is 0 (below 0.05), and the result falls back
     /// to a cube of the smallest extent.
     /// </summary>
+#if REPEATED_COPY // built from PathSimulationScene2.cs
     public static Vector3 EstimateHalfExtents(Quaternion rotation, Vector3 extents)
     {
         Matrix4x4 w = Matrix4x4.CreateFromQuaternion(Quaternion.Normalize(rotation));
@@ -531,6 +576,7 @@ internal static partial class PathScene2
         if (x <= AngularDamping || y <= AngularDamping || z <= AngularDamping) return new Vector3(smallest);
         return new Vector3(x, y, z);
     }
+#endif
 
     private static PathFloor? FloorBelow(Vector3 lowestPoint, ref WorldQuery query)
     {

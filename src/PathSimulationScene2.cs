@@ -33,7 +33,9 @@ internal static partial class PathScene2
     public const float SleepThreshold = 0.005f;
     public const float WakeReset = 0.4f;
     public const float GroundedSlideDeceleration = 10f;
+#if REPEATED_COPY // built from PathScene2.cs
     private const float NoInputRate = 9f;
+#endif
     public const float MaximumFriction = 0.9f;
 
     /// <summary>
@@ -42,19 +44,39 @@ internal static partial class PathScene2
     /// </summary>
     [ThreadStatic] private static Scratch? scratch;
 
-    private sealed class Scratch
+    private sealed partial class Scratch
     {
+#if REPEATED_COPY // built from PathScene2.cs
         public readonly ContactSolver Solver = new();
+#endif
+#if REPEATED_COPY // built from PathScene2.cs
         public readonly Manifold Manifold = new();
+#endif
+#if REPEATED_COPY // built from PathScene2.cs
         public readonly Vector3[] FloorPoints = new Vector3[256];
+#endif
+#if REPEATED_COPY // built from PathScene2.cs
         public readonly float[] FloorSeparations = new float[256];
+#endif
+#if REPEATED_COPY // built from PathScene2.cs
         public readonly Vector3[] Candidates = new Vector3[256];
+#endif
         public readonly Dictionary<(int X, int Z, int Elevation), PathFloor?> Cache = new();
+#if REPEATED_COPY // built from PathScene2.cs
         public readonly List<Vector3[]> Positions = new();
+#endif
+#if REPEATED_COPY // built from PathScene2.cs
         public readonly List<Quaternion[]> Rotations = new();
+#endif
+#if REPEATED_COPY // built from PathScene2.cs
         public readonly List<PathFlags[]> Flags = new();
+#endif
+#if REPEATED_COPY // built from PathScene2.cs
         public Vector3[] PlayerPositions = Array.Empty<Vector3>();
+#endif
+#if REPEATED_COPY // built from PathScene2.cs
         public bool[] PlayerGrounded = Array.Empty<bool>();
+#endif
     }
 
     private struct RunContext
@@ -91,7 +113,9 @@ internal static partial class PathScene2
         }
     }
 
+#if REPEATED_COPY // built from PathScene2.cs
     internal static float BiasSeconds = 0.9f;
+#endif
 
     private static T[] Rent<T>(List<T[]> pool, int index, int length)
     {
@@ -146,6 +170,7 @@ internal static partial class PathScene2
         solver.AddPatch(-1, index, Vector3.Zero, position, rotation, manifold, material, bounceThreshold, ContactDistance);
     }
 
+#if REPEATED_COPY // built from PathScene2.cs
     private static void PairPatch(
         PathStructure2 sa, PathStructure2 sb,
         ConvexShape? shapeA, ConvexShape? shapeB,
@@ -185,6 +210,7 @@ internal static partial class PathScene2
             sb.Material ?? PathMaterial.Fallback);
         solver.AddPatch(a, b, pa, pb, qb, manifold, material, bounceThreshold, ContactDistance);
     }
+#endif
 
     /// <summary>Returns the body's placed hull, materialising at most once per step.</summary>
     private static WorldShape Place(
@@ -394,6 +420,7 @@ internal static partial class PathScene2
     /// Constant solver input for the interval from
     /// <paramref name="step"/> to <c>step + 1</c>.
     /// </summary>
+#if REPEATED_COPY // built from PathScene2.cs
     private static Vector3 Drive(
         ModifierDrive? maybe,
         int index,
@@ -441,6 +468,7 @@ internal static partial class PathScene2
             ? new Vector3(accel.X, 0f, accel.Z)
             : accel + new Vector3(0f, 9.81f, 0f);
     }
+#endif
 
     /// <summary>
     /// Rotational PD toward the flick's target rotation, scaled by the
@@ -458,6 +486,7 @@ internal static partial class PathScene2
             / structure.Inertia;
     }
 
+#if REPEATED_COPY // built from PathScene2.cs
     private static Vector3 RotationVector(Quaternion q)
     {
         q = Quaternion.Normalize(q);
@@ -470,7 +499,9 @@ internal static partial class PathScene2
         return length < 1e-6f ? Vector3.Zero
             : axis / length * (2f * MathF.Atan2(length, q.W));
     }
+#endif
 
+#if REPEATED_COPY // built from PathScene2.cs
     private static Quaternion Integrate(
         Quaternion rotation, Vector3 spin, float dt)
     {
@@ -478,7 +509,9 @@ internal static partial class PathScene2
         return angle < 1e-6f ? rotation
             : Quaternion.Normalize(Quaternion.CreateFromAxisAngle(spin / angle, angle * dt) * rotation);
     }
+#endif
 
+#if REPEATED_COPY // built from PathScene2.cs
     public static float LowestOffset(PathStructure2 structure, Quaternion rotation)
     {
         Matrix4x4 m = Matrix4x4.CreateFromQuaternion(Quaternion.Normalize(rotation));
@@ -494,6 +527,7 @@ internal static partial class PathScene2
         // Box support depth below the centre. With no rotation this reduces to h.Y.
         return MathF.Abs(m.M12) * h.X + MathF.Abs(m.M22) * h.Y + MathF.Abs(m.M32) * h.Z;
     }
+#endif
 
     /// <summary>
     /// The sample time seconds·sample/(samples−1) is divided by the 0.02 s step. With 2 s and 5
@@ -507,6 +541,7 @@ internal static partial class PathScene2
         new PlayerCapsule(Vector3.Zero, 0.6125f, PlayerRadius).Radius
             + 1.1f * structure.ContactExtent;
 
+#if REPEATED_COPY // built from PathScene2.cs
     private static float Distance(Vector3 player, Vector3 structure)
     {
         PlayerCapsule capsule = new(player, 0.6125f, PlayerRadius);
@@ -516,6 +551,7 @@ internal static partial class PathScene2
         return (structure - new Vector3(capsule.Center.X, capsule.Center.Y + along,
             capsule.Center.Z)).Length();
     }
+#endif
 
     /// <summary>
     /// Box extents whose rotated bounds match the measured world extents.
@@ -579,9 +615,11 @@ internal static partial class PathScene2
 }
 
 /// <summary>Convex hull points with their bounding radius.</summary>
-internal sealed class PathHull
+internal sealed partial class PathHull
 {
+#if REPEATED_COPY // built from PathHull.cs
     private ConvexShape? shape;
+#endif
 
     public PathHull(Vector3[] points)
     {
@@ -592,12 +630,18 @@ internal sealed class PathHull
         Radius = radius;
     }
 
+#if REPEATED_COPY // built from PathHull.cs
     public Vector3[] Points { get; }
+#endif
+#if REPEATED_COPY // built from PathHull.cs
     public float Radius { get; }
+#endif
 
     /// <summary>
     /// Convex shape and inertia, derived once on first use.
     /// Points are never rewritten.
     /// </summary>
+#if REPEATED_COPY // built from PathHull.cs
     public ConvexShape Shape => shape ??= ConvexShape.FromHull(this);
+#endif
 }

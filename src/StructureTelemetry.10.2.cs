@@ -41,6 +41,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Bundles the inputs of one hit-warning check. As a readonly struct it is copied when passed,
     /// so no callee can change the caller's values.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
     private readonly record struct HudHitWarningContext(
         CombatManager Manager,
         Player Player,
@@ -52,8 +53,10 @@ internal sealed partial class StructureTelemetry : IDisposable
         float ScoreThreshold,
         Vector3 PlayerCenter,
         float PullForce);
+#endif
 
 
+#if REPEATED_COPY // built from StructureTelemetry.12.cs
     private readonly record struct HudModifierForce(
         nint Routine,
         string Modifier,
@@ -66,6 +69,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         bool Continues)
     {
     }
+#endif
 
     /// <summary>
     /// ContactEndedAt may be left out and then stays null.
@@ -83,6 +87,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// <summary>
     /// TorqueBefore falls back to Vector3.zero and Drive to null when the caller omits them.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
     internal readonly record struct HudModifierStep(
         StructureTelemetry Owner,
         StructureKey Key,
@@ -94,4 +99,5 @@ internal sealed partial class StructureTelemetry : IDisposable
         Vector3 ForceBefore,
         Vector3 TorqueBefore = default,
         ModifierDrive? Drive = null);
+#endif
 }

@@ -25,7 +25,9 @@ namespace RumbleFlightTrainer
 {
     internal sealed partial class StructureTelemetry : IDisposable
     {
+#if REPEATED_COPY // built from StructureTelemetry.9.cs
         private sealed partial record ActiveContact;
+#endif
 
         /// <summary>
         /// Snapshot of one boundary: its native pointer, transform values and integer X/Z cell.

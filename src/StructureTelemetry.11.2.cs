@@ -5,22 +5,31 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class StructureTelemetry : IDisposable
 {
+#if REPEATED_COPY // built from StructureTelemetry.12.cs
     private readonly partial record struct HudModifierForce;
+#endif
 
-    private sealed class MapPathWorld : IPathWorld
+    private sealed partial class MapPathWorld : IPathWorld
     {
+#if REPEATED_COPY // built from StructureTelemetry.12.cs
         private readonly StructureTelemetry owner;
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.12.cs
         public MapPathWorld(StructureTelemetry owner)
         {
             this.owner = owner;
         }
+#endif
 
         public float BounceThreshold => Physics.bounceThreshold;
 
+#if REPEATED_COPY // built from StructureTelemetry.12.cs
         public PathFloor? FloorBelow(System.Numerics.Vector3 origin) =>
             owner.ReadFloorAt(new Vector3(origin.X, origin.Y, origin.Z));
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.12.cs
         public bool Blocked(System.Numerics.Vector3 center, System.Numerics.Quaternion rotation,
             System.Numerics.Vector3 halfExtents, PathShape shape)
         {
@@ -55,16 +64,21 @@ internal sealed partial class StructureTelemetry : IDisposable
                 return false;
             }
         }
+#endif
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.12.cs
     private enum HudHitApproach
     {
         Miss = 0,
         GentleSupport = 1,
         Hit = 2,
     }
+#endif
 }
 
+#if REPEATED_COPY // built from HudNormalSpeed.cs
 internal readonly record struct HudNormalSpeed(float Value, float? EstimateGapSquared = null);
+#endif
 internal readonly record struct HudStructureVelocity(Vector3 CenterOffset, Vector3 RelativeVelocity,
     HudNormalSpeed? Normal = null);

@@ -26,22 +26,31 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class StructureTelemetry : IDisposable
 {
-    private readonly record struct HudPlayerHitbox(Collider Collider, Bounds Bounds, Vector3 Position, Quaternion Rotation)
+    private readonly partial record struct HudPlayerHitbox(Collider Collider, Bounds Bounds, Vector3 Position, Quaternion Rotation)
     {
         /// <summary>
         /// Declaring the property explicitly, initialised from the same-named parameter, replaces
         /// the generated one, while deconstruction and equality still go through it.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
         public Collider Collider { get; init; } = Collider;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
         public Bounds Bounds { get; init; } = Bounds;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
         public Vector3 Position { get; init; } = Position;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
         public Quaternion Rotation { get; init; } = Rotation;
+#endif
     }
 
     /// <summary>
     /// Gathers every input of a single hit-warning evaluation into one readonly value, so it can be
     /// passed around as a unit without later changes leaking back.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
     private readonly record struct HudHitWarningContext(
         CombatManager Manager,
         Player Player,
@@ -65,12 +74,15 @@ internal sealed partial class StructureTelemetry : IDisposable
         public Vector3 PlayerCenter { get; init; } = PlayerCenter;
         public float PullForce { get; init; } = PullForce;
     }
+#endif
 
     /// <summary>
     /// A class record, so copies share one instance by reference while equality still compares
     /// Base, Scale and Outline.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.10.2.cs
     private sealed record HudMeshShape(ColliderShape Base, Vec3 Scale, ColliderShape Outline);
+#endif
 
     internal readonly partial record struct HudModifierStep(
         StructureTelemetry Owner,
@@ -88,6 +100,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Pair is nullable and ContactEndedAt defaults to null when omitted, so readers must handle
     /// both being absent.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.10.2.cs
     private sealed record IronBootsTarget(
         Structure Structure,
         ContactKey? Pair,
@@ -97,4 +110,5 @@ internal sealed partial class StructureTelemetry : IDisposable
         IronBootsApproach Approach,
         bool ShowOnLoss,
         double? ContactEndedAt = null);
+#endif
 }

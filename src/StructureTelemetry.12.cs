@@ -10,7 +10,9 @@ namespace RumbleFlightTrainer
 {
     internal sealed partial class StructureTelemetry : System.IDisposable
     {
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
         internal readonly partial record struct HudModifierStep;
+#endif
 
         private readonly record struct HudModifierForce(
             nint Routine,
@@ -27,12 +29,14 @@ namespace RumbleFlightTrainer
         /// The owner's terrain layer is read on every call, so no probe reports anything as blocked
         /// until that layer is set.
         /// </summary>
-        private sealed class MapPathWorld(StructureTelemetry owner) : IPathWorld
+        private sealed partial class MapPathWorld(StructureTelemetry owner) : IPathWorld
         {
             /// <summary>
             /// Returns Unity's global bounce threshold as it stands at the moment of each read.
             /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.11.2.cs
             public float BounceThreshold => Physics.bounceThreshold;
+#endif
 
             public PathFloor? FloorBelow(System.Numerics.Vector3 origin)
             {

@@ -11,8 +11,12 @@ internal sealed partial class StructureTelemetry : IDisposable
     private const int MaxStructureImpactsPerTick = 16;
     private const int MaxPreviousMotionTicks = 3;
     private const float FrameToleranceSquared = 1e-8f;
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private long fixedTick;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private double fixedGameTime;
+#endif
     private int structureImpactAttempts;
 
     private const float NearbyRadius = 4f;
@@ -62,13 +66,16 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// rigidbody's parents. This catches colliders attached to a structure body outside the
     /// structure's hierarchy.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private static Structure FindStructure(Collider collider)
     {
         var owner = collider.GetComponentInParent<Structure>();
         var body = collider.attachedRigidbody;
         return owner != null ? owner : body == null ? null : body.GetComponentInParent<Structure>();
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private void StartFixedCapture(
         long tick,
         PhysicsState player,
@@ -99,6 +106,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                 && receiver.gameObject.activeInHierarchy)
                 CacheBody(null, ReadBody(receiver), session.ElapsedSeconds, null);
     }
+#endif
 
     private StructureMotion ReadFixedStructureMotion(
         Structure structure,
@@ -137,6 +145,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             frozen));
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private int SampleRequestedBodies()
     {
         var count = 0;
@@ -168,6 +177,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         return count;
     }
+#endif
 
     private bool RequestBody(
         Rigidbody rigidbody,
@@ -199,6 +209,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         && record.Owner == owner
         && record.Sample.Tick == fixedTick;
 
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private void InvalidateImpactCapture(StructureKey key)
     {
         foreach (var (id, request) in requestedBodies)
@@ -208,6 +219,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         foreach (var (id, _) in descriptors)
             if (id.Owner == key) descriptors.Remove(id);
     }
+#endif
 
     private AgedMotionSample MotionAt(
         int? id,
@@ -231,6 +243,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return new(sample, observedAt - sample.SampleSeconds, matchesLatest);
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private ContactObservation CaptureContactDetails(
         ContactObservation contact,
         Tracked entry,
@@ -296,6 +309,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             return contact;
         }
     }
+#endif
 
     /// <summary>
     /// Records a player contact as seen from the structure's collision callback. Only colliders on
@@ -529,6 +543,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return scope.Sequence;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private long CaptureEnvironmentImpact(EnvironmentCollision scope)
     {
         var collision = scope.Collision;
@@ -572,6 +587,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                 new(surface.gameObject.layer, scope.Phase,
                     structureBodyId == null)));
     }
+#endif
 
     private Vec3? TryCollisionLinearVelocity(
         UnityEngine.Collision collision)
@@ -614,23 +630,29 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Keeps the low 32 bits of the raw id. 0x0000000500000007 gives 7, and 0xFFFFFFFF gives -1
     /// after the cast.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private static int ColliderId(EntityId entity) =>
         (int)(entity.m_rawData & uint.MaxValue);
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private static int? AttachedBodyId(Collider collider)
     {
         var body = collider == null ? null : collider.attachedRigidbody;
         return body == null ? null : body.GetInstanceID();
     }
+#endif
 
     /// <summary>
     /// Combat-only entries never count. Until must reach at least the tick now being simulated,
     /// which is one before NextPhysicsTick.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private bool LocallyRelevant(Structure structure) =>
         TryTracked(structure, out var entry) && entry is not null
         && !entry.CombatOnly && IsActive(entry)
         && entry.Until >= session.NextPhysicsTick - 1;
+#endif
 
     private ImpactParticipant Participant(
         Structure structure,

@@ -19,7 +19,9 @@ namespace RumbleFlightTrainer;
 // a collider's attachedRigidbody is never used by itself to identify the receiver.
 internal sealed partial class StructureTelemetry : IDisposable
 {
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private readonly Dictionary<int, Rigidbody> receivingBodies = new();
+#endif
     private readonly Dictionary<int, BodyRequest> requestedBodies = new();
     private readonly Dictionary<int, (StructureKey? Key, FixedMotionSample Sample)> fixedBodies = new();
     /// <summary>
@@ -48,7 +50,9 @@ internal sealed partial class StructureTelemetry : IDisposable
     private readonly HashSet<StructureKey> hudHitWarnings = new();
     private readonly HashSet<StructureKey> hudTouchingKeys = new();
     private readonly Dictionary<StructureKey, (double Position, double Rotation)> restStates = new();
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private readonly List<(Vector3 Position, Quaternion Rotation, Vector3 Scale)> hudPoses = new();
+#endif
     private readonly Dictionary<StructureKey, List<HudNearbyCollider>> hudNearby = new();
     private readonly Dictionary<StructureKey, HudStructureVelocity> hudVelocities = new();
     private readonly Dictionary<(StructureKey Key, int Collider), HudMeshShape> hudMeshes = new();
@@ -319,6 +323,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Collider types are tried in a fixed order. Any other type gives an "unsupported" shape with
     /// every field null.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private ColliderShape ReadShape(Collider collider)
     {
         if (collider.TryCast<BoxCollider>() is { } box)
@@ -360,12 +365,14 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         return new("unsupported", null, null, null, null, null, null, null, null, null, null, null, null);
     }
+#endif
 
     /// <summary>
     /// FlightMeshContours supplies probe segments in collider-local space. Each segment is cast in
     /// world space and the hit is mapped back to local space. A miss returns null for that segment,
     /// and any exception returns an empty array.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private Vec3[][] CaptureMeshContours(Collider collider, Rigidbody? attached, MeshLocalBounds bounds)
     {
         try
@@ -389,12 +396,14 @@ internal sealed partial class StructureTelemetry : IDisposable
             return [];
         }
     }
+#endif
 
     /// <summary>
     /// Returns the rigidbody pose times the inverse of its transform pose times the collider's
     /// transform matrix. When the rigidbody and its transform agree, this equals the collider's
     /// plain localToWorld matrix.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private static Matrix4x4 ColliderPhysicsFrame(Collider collider, Rigidbody? attached)
     {
         Matrix4x4 visual = collider.transform.localToWorldMatrix;
@@ -410,11 +419,13 @@ internal sealed partial class StructureTelemetry : IDisposable
         return Matrix4x4.TRS(attached.position, attached.rotation, Vector3.one)
             * currentVisual.inverse * visual;
     }
+#endif
 
     /// <summary>
     /// Maps a collider-local segment into world space and raycasts only against this collider,
     /// limited to the segment length.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private static RaycastHit? CastCollider(
         Collider collider, Matrix4x4 colliderToWorld, Vector3 start, Vector3 end)
     {
@@ -428,16 +439,19 @@ internal sealed partial class StructureTelemetry : IDisposable
             && collider.Raycast(new(worldStart, delta / distance), out RaycastHit hit, distance)
                 ? hit : null;
     }
+#endif
 
     /// <summary>
     /// Origin comes from transforming the zero point; the axes come from transforming unit vectors,
     /// so they keep any scale and shear.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private static AffineFrame Frame(Matrix4x4 matrix) => new(
         FlightRuntime.ToVec3(matrix.MultiplyPoint3x4(Vector3.zero)),
         FlightRuntime.ToVec3(matrix.MultiplyVector(Vector3.right)),
         FlightRuntime.ToVec3(matrix.MultiplyVector(Vector3.up)),
         FlightRuntime.ToVec3(matrix.MultiplyVector(Vector3.forward)));
+#endif
 
     /// <summary>
     /// A null baseline never matches, so the caller then reports the frame explicitly.
@@ -452,24 +466,31 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// <summary>
     /// Distances are compared squared against the squared tolerance, which avoids a square root.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private static bool Near(Vec3 a, Vec3 b) =>
         (new Vector3(a.X, a.Y, a.Z) - new Vector3(b.X, b.Y, b.Z)).sqrMagnitude <= FrameToleranceSquared;
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private static Pose ReadPose(Rigidbody rigidbody) => new(
         FlightRuntime.ToVec3(rigidbody.position),
         FlightRuntime.ToQuat(rigidbody.rotation));
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private static BodyKinematics ReadBody(Rigidbody rigidbody) => new(
         rigidbody.GetInstanceID(),
         ReadPose(rigidbody),
         FlightRuntime.ToVec3(rigidbody.worldCenterOfMass),
         FlightRuntime.ToVec3(rigidbody.linearVelocity),
         FlightRuntime.ToVec3(rigidbody.angularVelocity));
+#endif
 
     /// <summary>
     /// Rejects any non-finite component. It also rejects rotations whose squared length is at most
     /// 1e-6, such as the all-zero quaternion.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private static bool Valid(BodyKinematics motion)
     {
         Quat q = motion.WorldPose.Rotation;
@@ -478,6 +499,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             float.IsFinite(q.X) && float.IsFinite(q.Y) && float.IsFinite(q.Z) &&
             float.IsFinite(q.W) && q.X * q.X + q.Y * q.Y + q.Z * q.Z + q.W * q.W > 1e-6f;
     }
+#endif
 
     private static bool Finite(Vec3 value) =>
         float.IsFinite(value.X) && float.IsFinite(value.Y) && float.IsFinite(value.Z);

@@ -200,6 +200,7 @@ namespace RumbleFlightTrainer
         /// both in world space and in the structure transform's local space; the normal is negated
         /// when structureSide is true.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
         private static ContactGeometry[] ReadPlayerContactPoints(
             Collision collision,
             Transform structure,
@@ -221,6 +222,7 @@ namespace RumbleFlightTrainer
             }
             return points;
         }
+#endif
 
         /// <summary>
         /// The set dedupes by instance id, so a null body or one seen before gets no second
@@ -377,6 +379,7 @@ namespace RumbleFlightTrainer
         /// Each new instance id gets the next generation number. Entries are never removed here, so
         /// an id keeps its key for the life of the keys dictionary.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
         private StructureKey KeyFor(Structure structure)
         {
             int id = structure!.GetInstanceID();
@@ -388,12 +391,14 @@ namespace RumbleFlightTrainer
 
             return key;
         }
+#endif
 
         /// <summary>
         /// The result is cached per instance id and never recomputed. A structure counts as caged
         /// if its own name contains "cage" in any case, or if a direct child has one of the four
         /// names; deeper descendants are not checked.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
         private bool IsCaged(Structure structure)
         {
             int id = structure!.GetInstanceID();
@@ -416,6 +421,7 @@ namespace RumbleFlightTrainer
             cages[id] = cached;
             return cached;
         }
+#endif
 
         private static bool IsActive(Tracked entry)
         {
@@ -576,6 +582,7 @@ namespace RumbleFlightTrainer
         /// <summary>
         /// Only the tracked entry is dropped; the structure's key and cage result stay cached.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
         private void Forget(StructureKey key)
         {
             if (!tracked.Remove(key, out Tracked entry))
@@ -591,6 +598,7 @@ namespace RumbleFlightTrainer
                 }
             });
         }
+#endif
 
         /// <summary>
         /// Exceptions are swallowed and reported, so one failing step does not stop the caller,
@@ -653,6 +661,7 @@ namespace RumbleFlightTrainer
         /// carries out after the current update, and each step is guarded so one failure does not
         /// stop the rest.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
         public void Dispose()
         {
             if (disposed)
@@ -683,6 +692,7 @@ namespace RumbleFlightTrainer
             }
             observers.Clear();
         }
+#endif
 
         /// <summary>
         /// Each part is read only when requested, and bounds also need a body position; otherwise

@@ -12,6 +12,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class StructureTelemetry : IDisposable
 {
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private void ObserveContact(int receiverId, Collision collision, string phase)
     {
         var pair = collision.m_Pair;
@@ -93,19 +94,23 @@ internal sealed partial class StructureTelemetry : IDisposable
                 entry, structureCollider, playerCollider);
         session.CaptureContact(Time.frameCount, observation);
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private string PlayerHitbox(int colliderId)
     {
         if (colliderId == footId) return "foot";
         if (colliderId == capsuleId) return "capsule";
         return "other";
     }
+#endif
 
     /// <summary>
     /// A destroyed structure is accepted only in the physics tick it was destroyed in; later
     /// contacts with it return null and are dropped. Otherwise Promote decides, and it refuses
     /// inactive, returned and caged structures.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private Tracked? FindContactEntry(Structure structure, long? tick)
     {
         if (TryTracked(structure, out var direct) && direct?.Destroyed == true)
@@ -116,6 +121,7 @@ internal sealed partial class StructureTelemetry : IDisposable
 
         return Promote(structure);
     }
+#endif
 
     private static ContactGeometry[] ReadPlayerContactPoints(
         Collision collision, Transform structure, int count, bool structureSide)
@@ -139,6 +145,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return reified;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private void AddObserver(Rigidbody? receiver, HashSet<int> receivers)
     {
         // receivers.Add makes this a no-op for a body that already has an observer.
@@ -148,11 +155,13 @@ internal sealed partial class StructureTelemetry : IDisposable
         observer.Bind(this, receiver.GetInstanceID());
         receivingBodies[receiver.GetInstanceID()] = receiver;
     }
+#endif
 
     /// <summary>
     /// Returns true when structures in range may have been left unsampled: capacity was reached,
     /// capacity is zero, or the result buffer was full.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private bool SampleNearby(int capacity)
     {
         nearby.Clear();
@@ -189,7 +198,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             return false;
         }
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private Tracked? Promote(Structure structure, bool combatOnly = false)
     {
         if (!structure.gameObject.activeInHierarchy || returned.Contains(structure.GetInstanceID()) ||
@@ -227,6 +238,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         catch (Exception error) { ReportFailure("structure_destroy_listener", error); }
         return entry;
     }
+#endif
 
     private StructureKey KeyFor(Structure structure)
     {
@@ -258,9 +270,12 @@ internal sealed partial class StructureTelemetry : IDisposable
         return cached;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private static bool IsActive(Tracked entry) =>
         !entry.Destroyed && entry.Structure != null && entry.Structure.gameObject.activeInHierarchy;
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private StructureMotion? ReadMotion(Structure structure, StructureKey key, string name)
     {
         var rigidbody = structure.Rigidbody;
@@ -275,11 +290,13 @@ internal sealed partial class StructureTelemetry : IDisposable
             FlightRuntime.ToVec3(rigidbody.angularVelocity),
             structure.PhysicsFrozen);
     }
+#endif
 
     /// <summary>
     /// ironBootsTarget is cleared before CloseContacts, so the EndContact calls it makes cannot
     /// stamp an end time on a target that is being discarded.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     public void ResetContacts()
     {
         // Contacts and impact evidence cannot carry across the coordinate boundary.
@@ -299,7 +316,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         fixedBodies.Clear(); requestedBodies.Clear(); descriptors.Clear();
         structureImpactAttempts = 0;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private void ExpireInvalidContacts()
     {
         // Keys are collected first because removing from the dictionary while enumerating it would
@@ -312,13 +331,17 @@ internal sealed partial class StructureTelemetry : IDisposable
             if (contacts.Remove(key, out var active))
                 EndContact(active.Last, "interrupted", "collider_disabled_or_removed");
     }
+#endif
 
     /// <summary>
     /// The Unity null check also covers destroyed colliders.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private static bool ColliderActive(Collider collider) =>
         collider != null && collider.enabled && collider.gameObject.activeInHierarchy;
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private void CloseContacts(StructureKey? structure, string reason)
     {
         ended.Clear();
@@ -329,7 +352,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             if (contacts.Remove(key, out var active))
                 EndContact(active.Last, "interrupted", reason);
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private void EndContact(ContactObservation last, string phase, string? reason)
     {
         ironBootsGate.End(last.Pair);
@@ -354,6 +379,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             ObservedFixedGameTimeSeconds = Time.inFixedTimeStep ? Time.fixedTimeAsDouble : null
         });
     }
+#endif
 
     private void Forget(StructureKey key)
     {
@@ -367,24 +393,30 @@ internal sealed partial class StructureTelemetry : IDisposable
         });
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     public void Guard(string source, Action action)
     {
         try { action(); }
         catch (Exception error) { ReportFailure(source, error); }
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private void ReportFailure(string source, Exception error)
     {
         // Only the first failure from each source is logged.
         if (warnings.Add(source))
             logger.Warning($"Flight telemetry {source} failed: {error.Message}");
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.3.cs
     private void Record(string kind, string source, Tracked? entry = null,
         string? detail = null, long? collisionSequence = null)
         => session.CaptureGameplay(Time.frameCount, new GameplayObservation(
             default, null, kind, source, null, entry?.Key, entry?.Name,
             null, detail, null, null, null, collisionSequence));
+#endif
 
     public void Dispose()
     {
@@ -434,6 +466,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         activeHitRegistration = registration.Previous;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.4.cs
     public void ReadPlayerHitScore(
         CombatManager manager, UnityEngine.Vector3 playerVelocity,
         UnityEngine.Vector3 structureVelocity, int tier, float score)
@@ -448,6 +481,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             structure.BaseStructureTier > 0 && float.IsFinite(threshold)
                 ? threshold : null);
     }
+#endif
 
     public void MatchPlayerHitScore(ICombatEvent combat)
     {
@@ -463,9 +497,11 @@ internal sealed partial class StructureTelemetry : IDisposable
         entry.HitScore = (session.Segment, hit.Timestamp, score);
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.4.cs
     private PlayerHitScore? ReadStoredHitScore(Tracked? entry, int? timestamp) =>
         entry?.HitScore is { Item1: var segment, Item2: var stored, Item3: var score } &&
         segment == session.Segment && stored == timestamp ? score : null;
+#endif
 
     public void OnFetch(Structure structure)
     {
@@ -507,6 +543,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         nearby.Remove(key); sampledKeys.Remove(key);
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.4.cs
     public void OnKill(Structure structure)
     {
         if (TryTracked(structure, out var entry))
@@ -514,7 +551,9 @@ internal sealed partial class StructureTelemetry : IDisposable
                 collisionSequence: entry is { } value
                     ? DirectEnvironmentImpact(value.Key) : null);
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private void OnDestroyed(Tracked entry)
     {
         // Only the first destroyed event counts. DestructionTick is the tick FindContactEntry
@@ -544,7 +583,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         // contact records.
         CloseContacts(entry.Key, "structure_destroyed");
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     public void OnModifier(IProcessor processor, StackConfiguration? configuration)
     {
         // Accepted if either the processor or the configuration's processor is the local player's.
@@ -553,17 +594,22 @@ internal sealed partial class StructureTelemetry : IDisposable
         var entry = structure == null ? null : Promote(structure);
         if (entry != null) entry.LocalModifierObserved = true;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private static Structure? ModifierStructure(StackConfiguration? configuration)
     {
         var target = configuration?.TargetProcessable;
         var processable = target == null ? null : target.TryCast<ProcessableComponent>();
         return processable == null ? null : processable.GetComponentInParent<Structure>();
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private bool IsLocalProcessor(IProcessor? processor)
     {
         var local = processor?.TryCast<PlayerStackProcessor>();
         return local is not null && local == controller.PlayerProcessor;
     }
+#endif
 }

@@ -470,7 +470,9 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// True while the innermost registration targets a structure. A masking registration with a
     /// null structure makes it false.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
     public bool PlayerHitRegistrationActive => activeHitRegistration?.Structure is not null;
+#endif
 
     /// <summary>
     /// Opens a registration for a hit attempt. Only the local player's controller hitting a real
@@ -478,6 +480,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// null-target one is pushed, so the outer one does not receive this hit's score; if none is
     /// open, nothing is pushed and null is returned.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
     public PlayerHitRegistration? BeginPlayerHitRegistration(Il2CppRUMBLE.MoveSystem.Structure structure,
         Il2CppRUMBLE.Players.Player player)
     {
@@ -485,13 +488,16 @@ internal sealed partial class StructureTelemetry : IDisposable
         if (target == null && activeHitRegistration == null) return null;
         return activeHitRegistration = new PlayerHitRegistration(this, target, activeHitRegistration);
     }
+#endif
 
     /// <summary>
     /// Restores the registration that was active before this one, so registrations must end in the
     /// reverse order of beginning.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
     public void EndPlayerHitRegistration(PlayerHitRegistration registration) =>
         activeHitRegistration = registration.Previous;
+#endif
 
     public void ReadPlayerHitScore(Il2CppRUMBLE.MoveSystem.CombatManager manager, Vector3 playerVelocity,
         Vector3 structureVelocity, int tier, float score)
@@ -510,6 +516,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// local player on the registered structure, and Promote returns an entry that is not
     /// destroyed. The score is stamped with the session segment and the hit timestamp.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
     public void MatchPlayerHitScore(Il2CppRUMBLE.MoveSystem.ICombatEvent combat)
     {
         if (activeHitRegistration is not { Structure: { } structure, Score: { } score } ||
@@ -519,6 +526,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             return;
         entry.HitScore = (session.Segment, hit.Timestamp, score);
     }
+#endif
 
     /// <summary>
     /// Returns the stored score only when it was recorded in the current session segment with the
@@ -539,6 +547,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// and forgotten, and its instance id leaves the cage and returned sets. A structure with no
     /// prior key only has those two sets cleared.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
     public void OnFetch(Il2CppRUMBLE.MoveSystem.Structure structure)
     {
         ClearFlickDisplay(structure);
@@ -555,12 +564,14 @@ internal sealed partial class StructureTelemetry : IDisposable
         cages.Remove(identity);
         returned.Remove(identity);
     }
+#endif
 
     /// <summary>
     /// Marks the instance as returned, records the return and closes its contacts. A live entry is
     /// forgotten and its impact capture invalidated, while a destroyed one keeps both; either way,
     /// the key loses its nearby and sampled marks.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
     public void OnReturn(Il2CppRUMBLE.MoveSystem.Structure structure)
     {
         ClearFlickDisplay(structure);
@@ -580,6 +591,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         nearby.Remove(key);
         sampledKeys.Remove(key);
     }
+#endif
 
     /// <summary>
     /// Records a kill request together with any direct environment impact for the key. The entry

@@ -23,6 +23,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class StructureTelemetry : IDisposable
 {
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private void RefreshCombatSource()
     {
         if (combatManager == null)
@@ -68,7 +69,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             Guard("combat_listener_cleanup", ReleaseCombatSource);
         }
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private void ReleaseCombatSource()
     {
         // Fields are cleared before RemoveListener, so a throw there still leaves the source empty
@@ -79,7 +82,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         combatEvent = null;
         if (owner != null && listener != null) owner.RemoveListener(listener);
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private void OnCombat(ICombatEvent combat)
     {
         if (disposed) return;
@@ -112,7 +117,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         StructureCollisionEvent collision = combat.TryCast<StructureCollisionEvent>();
         if (collision != null) RecordStructureCollision(collision, combat.Timestamp);
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     public CombatHealthSample BeginCombatHealth(Player player, StructureSnapshot snapshot, string kind, int timestamp)
     {
         // The pattern test bypasses Unity's overloaded null check, so the explicit == null also
@@ -130,7 +137,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             ReadHudBreakEstimate(entry, new(ReadCombatVelocity(snapshot.Velocity), null, null, null, null)));
         return activeCombatHealth = sample;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     public void EndCombatHealth(CombatHealthSample before, bool completed)
     {
         // The stack is restored before the other checks, so it unwinds even after disposal or a
@@ -142,7 +151,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             session.CaptureCombatHealth(Time.frameCount, before.Structure, before.Event,
                 before.CombatTimestamp, before.HealthBefore, data.HealthPoints);
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private void RecordLocalCombat(string kind, Player player, StructureSnapshot snapshot, int timestamp,
         CombatMeasurement measurement = null, JumpOnStructureEvent jump = null)
     {
@@ -207,6 +218,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             hitScore
         ));
     }
+#endif
 
     private void RecordStructureCollision(StructureCollisionEvent collision, int timestamp)
     {
@@ -260,6 +272,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     private static CombatVelocity ReadCombatVelocity(Il2CppRUMBLE.Physics.VelocitySnapshot snapshot) =>
         new(FlightRuntime.ToVec3(snapshot.Positional), FlightRuntime.ToVec3(snapshot.Angular));
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private StructureKey? CombatCounterpartKey(Structure structure)
     {
         // Caged structures get no key. Returned ones reuse an existing key and never get a new
@@ -270,7 +283,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             return keys.TryGetValue(instanceId, out StructureKey key) ? key : null;
         return KeyFor(structure);
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private bool TryTracked(Structure structure, out Tracked entry)
     {
         entry = null;
@@ -278,7 +293,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             keys.TryGetValue(structure.GetInstanceID(), out StructureKey key) &&
             tracked.TryGetValue(key, out entry);
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private bool IsSettled(StructureKey key, Rigidbody body, Vector3 velocity, Vector3 angularVelocity)
     {
         double now = session.ElapsedSeconds;
@@ -297,7 +314,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         // Sleeping bodies count as settled at once; awake ones must stay slow for RestSeconds.
         return body.IsSleeping() || now - state.Start >= RestSeconds;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private void ResetHudHitWarnings(bool enabled, bool observeModifiers)
     {
         hudHitWarnings.Clear();
@@ -324,6 +343,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         foreach (ActiveContact contact in contacts.Values)
             if (contact.Last.Structure is { } key) hudTouchingKeys.Add(key);
     }
+#endif
 
     private HudHitWarningContext? EnsureHudWarningContext()
     {
@@ -484,6 +504,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private static Vector3 PredictedVrVelocity(
         HudHitWarningContext context, System.Numerics.Vector3[] player,
         float seconds, float time)
@@ -501,6 +522,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             (playerVelocity - context.BodyVelocity);
         return float.IsFinite(predicted.sqrMagnitude) ? predicted : context.VrVelocity;
     }
+#endif
 
     private static bool PassesHudHitScore(
         Structure structure, HudHitWarningContext context, Vector3 impactVelocity,
@@ -526,6 +548,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return float.IsFinite(factor) && factor > context.ScoreThreshold;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private bool IsFreeStructure(StructureKey key)
     {
         // A structure counts as free when untracked, never seen held, or last held more than 0.25
@@ -534,6 +557,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             entry.HeldObservedSeconds is not { } heldAt ||
             session.ElapsedSeconds - heldAt > 0.25;
     }
+#endif
 
     private HudHitApproach? ProjectPredictedHit(
         ReleasedPredictor predictor, Structure structure, Rigidbody structureBody,
@@ -552,6 +576,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return approach;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.6.cs
     private HudHitApproach TestPoses(
         Rigidbody structureBody, Collider collider, Bounds bounds,
         Vector3 position, Quaternion rotation, Vector3 centerOfMass,
@@ -616,7 +641,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         return gentleSupport ? HudHitApproach.GentleSupport : HudHitApproach.Miss;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.6.cs
     public void TestPredictedHits(
         System.Collections.Generic.IReadOnlyList<HudHeldStructure> held, PathOutputs outputs, float seconds)
     {
@@ -684,4 +711,5 @@ internal sealed partial class StructureTelemetry : IDisposable
             }
         }
     }
+#endif
 }

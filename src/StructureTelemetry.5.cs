@@ -257,6 +257,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             null, null, timestamp, measurement, null, null, breakEvidence, ironBootsApproach, contactEstimate, null, hitScore));
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
     private void RecordStructureCollision(StructureCollisionEvent collision, int timestamp)
     {
         StructureSnapshot firstSnapshot = collision.FirstStructureSnapshot;
@@ -280,9 +281,12 @@ internal sealed partial class StructureTelemetry : IDisposable
             timestamp, new CombatMeasurement(ReadCombatVelocity(firstSnapshot.Velocity), ReadCombatVelocity(secondSnapshot.Velocity), FlightRuntime.ToVec3(collision.CollisionPoint), null, null), null,
             null, null, null, null, null, null));
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
     private static CombatVelocity ReadCombatVelocity(Il2CppRUMBLE.Physics.VelocitySnapshot snapshot)
         => new(FlightRuntime.ToVec3(snapshot.Positional), FlightRuntime.ToVec3(snapshot.Angular));
+#endif
 
     private StructureKey? CombatCounterpartKey(Structure structure)
     {
@@ -346,6 +350,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             if (contact.Last.Structure is { } key) hudTouchingKeys.Add(key);
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
     private HudHitWarningContext? EnsureHudWarningContext()
     {
         // The flag is set before the read, so a null context is also cached until the next reset.
@@ -356,7 +361,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         return hudWarningContext;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
     private HudHitWarningContext? ReadHudHitWarningContext(Vector3 playerCenter, float pullForce)
     {
         try
@@ -391,7 +398,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             return null;
         }
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
     private void AddHudHitWarning(StructureKey key, Structure structure, Collider collider, HudHitWarningContext context)
     {
         // Each key is considered at most once between resets.
@@ -451,6 +460,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         catch (Exception error) { ReportFailure("hud_hit_warning", error); }
     }
+#endif
 
     private static Vector3 PredictedVrVelocity(HudHitWarningContext context, System.Numerics.Vector3[] player, float seconds, float time)
     {
@@ -468,6 +478,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return float.IsFinite(velocity.sqrMagnitude) ? velocity : context.VrVelocity;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
     private static bool PassesHudHitScore(Structure structure, HudHitWarningContext context, Vector3 impactVelocity, Vector3? playerVelocity = null)
     {
         float speed = impactVelocity.magnitude;
@@ -484,6 +495,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         // The manager's velocity factor must be finite and strictly greater than the threshold.
         return float.IsFinite(score) && score > context.ScoreThreshold;
     }
+#endif
 
     private bool IsFreeStructure(StructureKey key)
     {
@@ -494,6 +506,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return true;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
     private HudHitApproach? ProjectPredictedHit(ReleasedPredictor predictor, Structure structure,
         Rigidbody structureBody, Collider collider, Bounds bounds, Vector3 position, Quaternion rotation,
         Vector3 centerOfMass, HudHitWarningContext context, out Vector3 impactVelocity)
@@ -505,4 +518,5 @@ internal sealed partial class StructureTelemetry : IDisposable
         return TestPoses(structureBody, collider, bounds, position, rotation, centerOfMass,
             context, out impactVelocity);
     }
+#endif
 }

@@ -13,6 +13,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// penetrates a player hitbox shifted by the planned player displacement. Returns null when the
     /// structure is ineligible or no hit passes the filters.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.6.cs
     public float? FindPredictedImpact(HudHeldStructure item, PathOutputs outputs, int index, float seconds)
     {
         if (item.Source == null || EnsureHudWarningContext() is not HudHitWarningContext context)
@@ -87,12 +88,14 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         return null;
     }
+#endif
 
     /// <summary>
     /// The tier is base plus state tier, plus the first speed tier whose range holds the speed.
     /// Speeds outside every range fall to the last tier, and zero or negative speed adds no speed
     /// tier.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.6.cs
     private static int ReadHudImpactTier(Structure structure, float speed)
     {
         var tiers = structure.speedTiers;
@@ -106,6 +109,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         return structure.GetTotalTier();
     }
+#endif
 
     private static Vector3 ReadHudGravity(Rigidbody rigidbody, bool grounded)
     {
@@ -120,6 +124,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// GentleSupport when some hitbox only saw gentle contact, or Miss. impactTime is 0 unless
     /// there is a hit.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.6.cs
     private HudHitApproach ProjectHudHitApproach(Collider collider, Bounds bounds, Vector3 position,
         Quaternion rotation, Vector3 centerOfMass, Vector3 angularVelocity, HitWarningMotion motion,
         float horizon, out float impactTime)
@@ -197,6 +202,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             ? HudHitApproach.Hit
             : supported ? HudHitApproach.GentleSupport : HudHitApproach.Miss;
     }
+#endif
 
     /// <summary>
     /// The returned collections are instance fields that are cleared at the start of the next call,
@@ -310,6 +316,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// The first call for a key in a frame records offset and relative velocity. Later calls only
     /// refine the normal speed.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.6.cs
     private void AddHudVelocity(StructureKey key, Structure structure, Vector3 playerCenter, Vector3 playerVelocity,
         Collider collider, Collider? capsule)
     {
@@ -342,22 +349,26 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         catch (Exception exception) { ReportFailure("hud_normal_speed_estimate", exception); }
     }
+#endif
 
     /// <summary>
     /// Alternates ClosestPoint between the two colliders, starting from the capsule bounds center.
     /// The pair is approximate, and overlapping colliders can give a zero gap.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.6.cs
     private static (Vector3 Structure, Vector3 Capsule) ClosestHudSurfaces(Collider structure, Collider capsule)
     {
         var capsulePoint = structure.ClosestPoint(capsule.bounds.center);
         var structurePoint = structure.ClosestPoint(capsule.ClosestPoint(capsulePoint));
         return (structurePoint, capsule.ClosestPoint(structurePoint));
     }
+#endif
 
     /// <summary>
     /// Returns the signed speed along the normal. For example, velocity (0,-3,0) on normal (0,-2,0)
     /// gives 3. Returns null for near-zero or non-finite input.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.6.cs
     private static float? ProjectHudSpeed(Vector3 velocity, Vector3 normal)
     {
         var length = normal.magnitude;
@@ -365,7 +376,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         var speed = Vector3.Dot(velocity, normal / length);
         return float.IsFinite(speed) ? speed : null;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.6.cs
     private HudPlayerBreakContact? ReadHudBreakEstimate(Tracked entry, CombatMeasurement combat)
     {
         var physics = controller.PlayerPhysics;
@@ -378,7 +391,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         if (pill?.NormalMetersPerSecond != null) return pill;
         return ReadBreakContact(physics.FootCollider, structure, ref entry, combat) ?? pill;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.7.cs
     private HudPlayerBreakContact? ReadHudBreakEstimate(StructureKey key, CombatMeasurement combat,
         Collider hitbox, Collider structure, HudPlayerCollider player)
     {
@@ -416,7 +431,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             GapEstimated: true, NormalExact: true, hitbox.GetInstanceID(),
             normalSpeed.HasValue ? FlightContactPatches.Vector(FlightRuntime.ToVec3(normal)) : null);
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.7.cs
     private Vector3 EstimateBreakNormal(Collider hitbox, Collider structure,
         Vector3 playerPoint, Vector3 gap)
     {
@@ -446,7 +463,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         // A zero normal makes ProjectHudSpeed return null.
         return Vector3.zero;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.7.cs
     public HudNearbyCollider? ReadHudPlayerReference()
     {
         var collider = controller.PlayerPhysics.pillBodyCollider;
@@ -456,6 +475,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return new HudNearbyCollider(collider.GetInstanceID(),
             new HudContactPlacement(frame, player, null, null));
     }
+#endif
 
     private HudPlayerCollider? ReadHudPlayerCollider(Collider collider)
     {
@@ -464,6 +484,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return HudPlayerCollider.Build(ReadShape(collider), frame);
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.7.cs
     private int QueryHudColliders(Vector3 center)
     {
         try
@@ -486,4 +507,5 @@ internal sealed partial class StructureTelemetry : IDisposable
             return 0;
         }
     }
+#endif
 }

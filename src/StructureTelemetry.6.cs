@@ -302,11 +302,17 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Gravity is zero for a grounded, gravity-free or kinematic body; otherwise it is the global
     /// Physics.gravity.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.6.2.cs
     private static Vector3 ReadHudGravity(Rigidbody rigidbody, bool grounded) =>
         grounded || !rigidbody.useGravity || rigidbody.isKinematic ?
         Vector3.zero : Physics.gravity;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.6.2.cs
     private static System.Numerics.Vector3 Numerics(Vector3 value) => new(value.x, value.y, value.z);
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.6.2.cs
     private static Vector3 UnityVector(System.Numerics.Vector3 value) => new(value.X, value.Y, value.Z);
+#endif
     /// <summary>
     /// Sweeps a motion model against each hitbox and returns the earliest impact time over all
     /// hitboxes. Any hitbox whose overlap window starts at or after the best time so far is

@@ -17,6 +17,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             entries.Add(new(collider.GetInstanceID(), placement));
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.7.cs
     private HudContactPlacement ReadHudOutlinePlacement(StructureKey key, Collider collider, HudBodyFrame origin)
     {
         int colliderId = collider.GetInstanceID();
@@ -62,7 +63,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         return placement;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.7.cs
     private IronBootsBreakEvidence? MeasureIronBootsBreak(Tracked entry, CombatMeasurement motion,
         out IronBootsApproach? jumpDiagram)
     {
@@ -104,13 +107,16 @@ internal sealed partial class StructureTelemetry : IDisposable
             }
         return evidence;
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.7.cs
     private static HudStructureCollider ReadIronBootsBox(BoxCollider box)
     {
         Rigidbody? ownership = box.attachedRigidbody;
         HudColliderFrame frame = HudColliderFrame.From(Frame(ColliderPhysicsFrame(box, ownership)));
         return new(new("box", ToVec3(box.center), ToVec3(box.size)), frame);
     }
+#endif
 
     private void SampleIronBoots(long tick, double observedAt, ContactObservation contact, Tracked entry,
         Collider playerCollider, Collider structureCollider)
@@ -281,6 +287,7 @@ internal sealed partial class StructureTelemetry : IDisposable
 
     public bool ObserveHudModifierSteps { get; private set; }
 
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     public HudModifierStep? BeginHudModifierStep(nint routine, string modifier,
         Il2CppRUMBLE.MoveSystem.IProcessor? processor,
         Il2CppRUMBLE.MoveSystem.StackConfiguration? configuration,
@@ -307,6 +314,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             Time.fixedTimeAsDouble, fixedDelta, target.GetAccumulatedForce(fixedDelta),
             target.GetAccumulatedTorque(fixedDelta), readDrive?.Invoke());
     }
+#endif
 
     public void EndHudModifierStep(HudModifierStep step, bool continues)
     {
@@ -365,9 +373,12 @@ internal sealed partial class StructureTelemetry : IDisposable
         return rigidbody.worldCenterOfMass + (rigidbody.transform.position - rigidbody.position);
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     public Vector3? ReadPlayerCenter()
         => body == null ? null : RenderedCenterOfMass(body);
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     private static void StoreDrive(Tracked entry, ModifierDrive drive, double fixedTime, nint routine)
     {
         bool hold = drive.Kind == ModifierKind.Hold;
@@ -410,4 +421,5 @@ internal sealed partial class StructureTelemetry : IDisposable
             entry.FlickDriveSeconds = entry.HeldObservedSeconds ?? default;
         }
     }
+#endif
 }

@@ -183,12 +183,14 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// Returns null for a missing or inactive collider. Callers pass possibly-null physics
 	/// colliders straight in.
 	/// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.6.2.cs
 	private HudPlayerCollider? ReadHudPlayerCollider(Collider? collider) {
 		if (collider == null || !ColliderActive(collider)) return null;
 		HudColliderFrame frame = HudColliderFrame.From(Frame(
 			ColliderPhysicsFrame(collider, collider.attachedRigidbody)));
 		return HudPlayerCollider.Build(ReadShape(collider), frame);
 	}
+#endif
 
 	/// <summary>
 	/// Fills `hudOverlap` with the colliders within `HudRangeMetres` and returns how many there
@@ -220,6 +222,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// Outlines are skipped for structures already marked destroyed. The list for a key is created
 	/// even when this collider yields no box or mesh to add.
 	/// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
 	private void AddHudOutline(StructureKey key, Collider collider, HudBodyFrame origin) {
 		if (destroyedHudKeys.Contains(key)) return;
 		if (!hudNearby.TryGetValue(key, out List<HudNearbyCollider>? nearby))
@@ -228,6 +231,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 		if (placement.Box != null || placement.Mesh != null)
 			nearby.Add(new HudNearbyCollider(collider.GetInstanceID(), placement));
 	}
+#endif
 
 	/// <summary>
 	/// Places a structure collider's outline in the given body frame. Collider shapes are cached
@@ -362,6 +366,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// returns early whenever the contact is not loaded, not the gate's current foot contact, or
 	/// not against a box.
 	/// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
 	private void SampleIronBoots(long tick, double observedAt, ContactObservation contact,
 			Tracked entry, Collider playerCollider, Collider structureCollider) {
 		try {
@@ -425,7 +430,9 @@ internal sealed partial class StructureTelemetry : IDisposable {
 				playerOrigin, geometry, showOnLoss, null);
 		} catch (Exception ex) { ReportFailure("iron_boots_contact", ex); }
 	}
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
 	private void SampleIronBootsVelocity(long tick) {
 		// Cleared first, so a missing body or a failed read leaves no sample from an earlier tick.
 		ironBootsPreSolve = null;
@@ -434,11 +441,13 @@ internal sealed partial class StructureTelemetry : IDisposable {
 			if (vr != null) ironBootsPreSolve = (tick, vr, vr.linearVelocity.y);
 		} catch (Exception ex) { ReportFailure("iron_boots_vertical_velocity", ex); }
 	}
+#endif
 
 	/// <summary>
 	/// Uses the stored pre-solve value only for the same tick and body. For example, a sample (100,
 	/// body, -2.5) gives -2.5 at tick 100, but at tick 101 the fallback or live velocity is used.
 	/// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
 	private float? ReadIronBootsVerticalVelocity(Rigidbody? vrBody, long? tick,
 			float? fallback = null) {
 		if (vrBody == null) return null;
@@ -447,20 +456,24 @@ internal sealed partial class StructureTelemetry : IDisposable {
 				? presolve.Item3
 				: fallback ?? vrBody.linearVelocity.y;
 	}
+#endif
 
 	/// <summary>
 	/// Drops the current target and tells the session a new contact began at this frame.
 	/// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
 	private void StartIronBootsContact() {
 		ironBootsTarget = null;
 		session.StartIronBootsContact(Time.frameCount);
 	}
+#endif
 
 	/// <summary>
 	/// The target is shown only to the same tracking origin and VR body it was recorded with. While
 	/// contact holds, its show flag is refreshed and any end time cleared. The end time is stamped
 	/// once, at first loss, so the hold period counts from then.
 	/// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
 	public IronBootsDisplay? ReadIronBoots(Transform? trackingOrigin, double now, double holdSeconds) {
 		try {
 			IronBootsTarget? target = ironBootsTarget;
@@ -482,12 +495,14 @@ internal sealed partial class StructureTelemetry : IDisposable {
 				: null;
 		} catch (Exception ex) { ReportFailure("iron_boots_read", ex); return null; }
 	}
+#endif
 
 	/// <summary>
 	/// `AfterBreak` returns the same instance when the break changes nothing, and the target is
 	/// then left alone. Otherwise the target is replaced by one with no contact pair, so it counts
 	/// as ended and is always shown.
 	/// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
 	public void RetainIronBootsBreak(GameplayObservation destruction) {
 		if (!ironBootsEnabled) return;
 		IronBootsTarget? target = ironBootsTarget;
@@ -503,12 +518,14 @@ internal sealed partial class StructureTelemetry : IDisposable {
 					? target?.ContactEndedAt
 					: null) ?? destruction.Stamp.TimeSeconds);
 	}
+#endif
 
 	/// <summary>
 	/// The contact counts as active only if its pair is still tracked on the same structure with
 	/// both colliders active. The structure object must also be live, the player's current foot or
 	/// capsule collider must match, and a foot contact must still be found near the recorded feet.
 	/// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
 	private bool IsIronBootsContactActive(IronBootsTarget target) {
 		if (target.Pair is not ContactKey pair || !contacts.TryGetValue(pair, out ActiveContact? active)
 			|| active.Last.Structure != target.Approach.Structure
@@ -521,5 +538,8 @@ internal sealed partial class StructureTelemetry : IDisposable {
 				body.worldCenterOfMass.y,
 				target.Approach.Feet) != null;
 	}
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
 	public bool ObserveHudModifierSteps { get; private set; }
+#endif
 }

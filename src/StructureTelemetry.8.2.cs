@@ -35,6 +35,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return floor;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     public (PathFloor Floor, string Name, int Layer)? ReadFloorHit(Vector3 origin)
     {
         try
@@ -69,7 +70,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         catch { return null; }
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     public static PathMaterial ReadMaterial(Collider collider)
     {
         try
@@ -86,10 +89,12 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         catch { return PathMaterial.Fallback; }
     }
+#endif
 
     /// <summary>
     /// Any combine mode name not listed here, including Average, maps to Average.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     static PathCombine ToCombine(string name) => name switch
     {
         "Minimum" => PathCombine.Minimum,
@@ -97,6 +102,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         "Maximum" => PathCombine.Maximum,
         _ => PathCombine.Average,
     };
+#endif
 
     PathMaterial ReadStructureMaterial(StructureKey key, Collider collider)
     {
@@ -179,6 +185,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return wire;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     public HitWarningMotion? ReadPlayerMotion()
     {
         if (body == null) return null;
@@ -195,10 +202,12 @@ internal sealed partial class StructureTelemetry : IDisposable
             Numerics(ReadHudGravity(body, controller.PlayerMovement.IsGrounded())),
             default, 0, default, default, stationary);
     }
+#endif
 
     static Vector3 Abs(Vector3 value) => new(Mathf.Abs(value.x), Mathf.Abs(value.y),
         Mathf.Abs(value.z));
 
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     bool ReadAcceleration(StructureKey key, double now, Vector3 velocity,
         Vector3 spin, out Vector3 acceleration, out Vector3 angular)
     {
@@ -232,7 +241,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         return float.IsFinite(acceleration.sqrMagnitude) &&
             float.IsFinite(angular.sqrMagnitude);
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     public void ReadHeldStructures(double retainSeconds, List<HudHeldStructure> held)
     {
         // The caller's list is refilled on every call, never appended to.
@@ -307,7 +318,9 @@ internal sealed partial class StructureTelemetry : IDisposable
                 observedAcceleration, observedAngular, hasAcceleration));
         }
     }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     HitWarningDrive ReadHudModifierDrive(StructureKey key, Rigidbody target, bool grounded)
     {
         if (!tracked.TryGetValue(key, out Tracked entry) ||
@@ -329,7 +342,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         return HitWarningDrive.Forecast(velocity, force.StepSeconds,
             initial, force.Repeated && force.Continues);
     }
+#endif
 
+#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     bool ApplyHudHitWarning(HitWarningMotion candidate,
         out HudHitApproach projected, ref AddHudHitWarningGroup group, ref CollectGroupPreviewGroup preview)
     {
@@ -347,12 +362,16 @@ internal sealed partial class StructureTelemetry : IDisposable
         hudHitWarnings.Add(group.key);
         return true;
     }
+#endif
 
     // Returns whether the warning criteria pass for this trigger velocity.
+#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     bool PassesApproachingHitScore(Vector3 impactVelocity,
         ref AddHudHitWarningGroup group) => PassesHudHitScore(
             group.structure, group.context, impactVelocity);
+#endif
 
+#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     void CollectGroupWarningPreview(StructureKey key, Il2CppRUMBLE.MoveSystem.Structure structure,
         Collider collider, ref CollectGroupPreviewGroup preview)
     {
@@ -361,9 +380,11 @@ internal sealed partial class StructureTelemetry : IDisposable
         if (EnsureHudWarningContext() is not { } context) return;
         AddHudHitWarning(key, structure, collider, context);
     }
+#endif
 
     // Returns the break estimate for one player collider, or null when the hitbox
     // is inactive or is not a player collider.
+#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     HudPlayerBreakContact ReadPlayerBreak(Collider hitbox,
         Collider shape, ref CollectGroupCollidersGroup collider)
     {
@@ -371,13 +392,16 @@ internal sealed partial class StructureTelemetry : IDisposable
             ReadHudPlayerCollider(hitbox) is not { } player) return null;
         return ReadHudBreakEstimate(collider.entry.Key, collider.combat, hitbox, shape, player);
     }
+#endif
 
     private sealed record BodyRequest(Rigidbody Body,
         Il2CppRUMBLE.MoveSystem.Structure Structure, StructureKey Key, long Until);
 
+#if REPEATED_COPY // built from StructureTelemetry.9.cs
     internal sealed partial record EnvironmentCollision(StructureKey Key, string Name,
         Collision Collision, Collider Surface, string Phase)
     {
         public long? Sequence { get; set; }
     }
+#endif
 }

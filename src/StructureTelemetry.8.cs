@@ -50,6 +50,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 
     /// <summary>Stores one faithful velocity change and whether the same held structure continues next fixed step.</summary>
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
     public void EndHudModifierStep(HudModifierStep step, bool continues)
     {
         // A step whose entry has since been removed or destroyed is dropped without any record.
@@ -91,13 +92,16 @@ internal sealed partial class StructureTelemetry : IDisposable
         entry.ModifierForce = new HudModifierForce(step.Routine, step.Modifier, bodyId, step.FixedTime,
             session.ElapsedSeconds, step.StepSeconds, velocity, repeated, continues);
     }
+#endif
 
     /// <summary>
     /// Adds the offset between the transform and the rigidbody position, so the point follows the
     /// drawn object rather than the physics pose.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
     private static Vector3 RenderedCenterOfMass(Rigidbody rigidbody) =>
         rigidbody.worldCenterOfMass + (rigidbody.transform.position - rigidbody.position);
+#endif
 
     public Vector3? ReadPlayerCenter()
     {
@@ -163,6 +167,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 
     /// <summary>Returns the nearest physical or world floor below without treating every asset trigger as ground.</summary>
+#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
     public PathFloor? ReadFloorAt(Vector3 origin)
     {
         PathFloor? floor = ReadFloorHit(origin)?.Floor;
@@ -177,6 +182,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         return floor;
     }
+#endif
 
     /// <summary>Returns the same contact with the layer and renderer Unity used to compute it.</summary>
     public (PathFloor Floor, string Name, int Layer)? ReadFloorHit(Vector3 origin)
@@ -241,6 +247,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         _ => PathCombine.Average
     };
 
+#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
     private PathMaterial ReadStructureMaterial(StructureKey key, Collider collider)
     {
         // Each structure's material is read and logged once, then served from the cache.
@@ -252,10 +259,14 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         return material;
     }
+#endif
 
     /// <summary>Exposes the same scene surfaces Unity collides with, with their owner-specific materials.</summary>
+#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
     public IPathWorld PathWorld => pathWorld ??= new MapPathWorld(this);
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
     private System.Numerics.Vector3[][] ReadWire(Tracked entry, Rigidbody rigidbody)
     {
         // Cached results include null, so a structure whose outline failed or was empty is not
@@ -312,6 +323,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         heldWires[entry.Key] = wire;
         return wire;
     }
+#endif
 
     public HitWarningMotion? ReadPlayerMotion()
     {
@@ -332,7 +344,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             System.Numerics.Vector3.Zero, 0f, default, default, neutral);
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
     private static Vector3 Abs(Vector3 value) => new(Mathf.Abs(value.x), Mathf.Abs(value.y), Mathf.Abs(value.z));
+#endif
 
     /// <summary>
     /// Differentiates the current velocity against a recent sample. Samples are kept for 0.5 s; among those

@@ -19,7 +19,7 @@ namespace RumbleFlightTrainer
         /// One entry per observed structure. Structure, Key and Name are fixed at construction, and
         /// every other member is settable afterwards.
         /// </summary>
-        private sealed class Tracked
+        private sealed partial class Tracked
         {
             public Tracked(Structure structure, StructureKey key, string name, long until)
             {
@@ -71,9 +71,13 @@ namespace RumbleFlightTrainer
             /// UnityEvent.RemoveListener only detaches the same delegate instance that was added,
             /// so the listener is kept here beside the event it was added to.
             /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.9.cs
             public UnityEvent DestroyedEvent { get; set; }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.9.cs
             public UnityAction DestroyedListener { get; set; }
+#endif
 
             /// <summary>
             /// Unlike HoldDrive, which holds a single drive, this keeps one hold entry per key.
@@ -81,16 +85,21 @@ namespace RumbleFlightTrainer
             public Dictionary<nint, (ModifierDrive Hold, double HoldFixedTime, double HoldSeconds)> HoldDrives { get; } = new();
         }
 
+#if REPEATED_COPY // built from StructureTelemetry.9.cs
         internal sealed partial record EnvironmentCollision
         {
         }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.9.cs
         private sealed record ActiveContact(Collider PlayerCollider, Collider OtherCollider, ContactObservation Last);
+#endif
 
         /// <summary>
         /// Previous links each registration to another one, so registrations can form a chain.
         /// Score is the only member that can change after creation.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.10.cs
         internal sealed record PlayerHitRegistration(
             StructureTelemetry Owner,
             Structure Structure,
@@ -98,10 +107,12 @@ namespace RumbleFlightTrainer
         {
             public PlayerHitScore Score { get; set; }
         }
+#endif
 
         /// <summary>
         /// Outer lets one sample refer to an enclosing sample of the same type.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.10.cs
         internal sealed record CombatHealthSample(
             Player Player,
             StructureKey Structure,
@@ -113,13 +124,15 @@ namespace RumbleFlightTrainer
         {
             public HudPlayerBreakContact ContactEstimate { get; set; }
         }
+#endif
 
         /// <summary>
         /// Value equality compares all four members, so the same collider captured at two different
         /// poses gives unequal values.
         /// </summary>
-        private readonly record struct HudPlayerHitbox : IEquatable<HudPlayerHitbox>
+        private readonly partial record struct HudPlayerHitbox : IEquatable<HudPlayerHitbox>
         {
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
             public HudPlayerHitbox(
                 Collider Collider,
                 Bounds Bounds,
@@ -131,14 +144,23 @@ namespace RumbleFlightTrainer
                 this.Position = Position;
                 this.Rotation = Rotation;
             }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
             public Collider Collider { get; init; }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
             public Bounds Bounds { get; init; }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
             public Vector3 Position { get; init; }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.11.cs
             public Quaternion Rotation { get; init; }
+#endif
 
             public void Deconstruct(out Collider Collider, out Bounds Bounds, out Vector3 Position, out Quaternion Rotation)
             {

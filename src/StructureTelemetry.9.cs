@@ -24,14 +24,17 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Mutable per-structure state beside a fixed structure, key and name; ReadHoldTarget reads
     /// HoldDrives, FlickDrive and FlickDriveSeconds from it.
     /// </summary>
-    private sealed class Tracked
+    private sealed partial class Tracked
     {
         /// <summary>
         /// StepElapsed is compared with the caller's current time in ReadHoldTarget, so it holds a
         /// timestamp on the same clock; FixedTime is not used there.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public Dictionary<nint, (ModifierDrive Drive, double FixedTime, double StepElapsed)> HoldDrives { get; } = [];
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public Tracked(Structure structure, StructureKey key, string name, long until)
         {
             Structure = structure;
@@ -39,32 +42,69 @@ internal sealed partial class StructureTelemetry : IDisposable
             Name = name;
             Until = until;
         }
+#endif
 
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public Structure Structure { get; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public StructureKey Key { get; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public string Name { get; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public long Until { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public bool CombatOnly { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public bool LocalModifierObserved { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public HudModifierForce? ModifierForce { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public double? HeldObservedSeconds { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public ModifierDrive? HoldDrive { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public ModifierDrive? FlickDrive { get; set; }
+#endif
         public (FlickState State, Quaternion Orientation, double Time)? FlickController { get; set; }
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public double HoldDriveFixedTime { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public double FlickDriveFixedTime { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public double HoldDriveSeconds { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public double FlickDriveSeconds { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public (int Damage, int Combo, PlayerHitScore Score)? HitScore { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public bool Destroyed { get; set; }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public long? DestructionTick { get; set; }
+#endif
         public UnityEvent? DestroyedEvent { get; set; }
         public UnityAction? DestroyedListener { get; set; }
     }
 
     private sealed partial record ActiveContact(Collider PlayerCollider, Collider OtherCollider, ContactObservation Last);
 
+#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
     private sealed record BodyRequest(Rigidbody Body, Structure Structure, StructureKey Key, long Until);
+#endif
 
     internal sealed record EnvironmentCollision(
         StructureKey Key,

@@ -34,8 +34,12 @@ namespace RumbleFlightTrainer
         /// Structure impacts beyond 16 in one tick are dropped and reported. Stored body samples
         /// older than 3 ticks are pruned when the next tick starts.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         const int MaxStructureImpactsPerTick = 16, MaxPreviousMotionTicks = 3;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         const float FrameToleranceSquared = 0.00000001f;
+#endif
         /// <summary>
         /// long.MinValue and NaN are placeholders that StartFixedCapture overwrites with the
         /// current tick and fixed game time.
@@ -46,25 +50,53 @@ namespace RumbleFlightTrainer
         /// Counts impact attempts in the current tick. It is reset to zero in StartFixedCapture and
         /// checked against MaxStructureImpactsPerTick.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         int structureImpactAttempts;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         const float NearbyRadius = 4f;
+#endif
         /// <summary>
         /// MaxNearby caps how many body requests can be pending at once. KeepAfterRelevanceTicks
         /// sets how long a request lives past the next physics tick. MaxContactPoints caps the
         /// stored points per impact.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         const int MaxNearby = 24, MaxNearbyResults = 64, MaxSnapshots = 16, KeepAfterRelevanceTicks = 100, MaxContactPoints = 8;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         readonly FlightObservationStream session;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         readonly PlayerController controller;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         readonly Rigidbody body;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         readonly MelonLogger.Instance logger;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         readonly short actor;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         readonly int footId, capsuleId;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         readonly bool ironBootsEnabled;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         int generation;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         int? terrainLayer;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         bool nearbyFailed, contactFailed, disposed;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         ReleasedPredictor releasedPredictor;
+#endif
         const int ElevationLogLimit = 12;
         Vector3 groundReadFeet;
         float? groundY;
@@ -72,29 +104,73 @@ namespace RumbleFlightTrainer
         int elevationLogs;
         const int ContactWindowSteps = 10;
         long nextFlickCast;
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         CombatManager combatManager;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         UnityEvent<ICombatEvent> combatEvent;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         UnityAction<ICombatEvent> combatListener;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         bool combatManagerFailed, combatListenerFailed;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         CombatHealthSample activeCombatHealth;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         PlayerHitRegistration activeHitRegistration;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         HudHitWarningContext? hudWarningContext;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         bool hudWarningContextRead, hudWarningEnabled;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         Vector3 hudWarningPlayerCenter;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         float hudWarningPull;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         const float RestSpeed = 0.15f, RestSpin = 0.3f;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         const double RestSeconds = 0.1;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         float lastHitSeconds;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         const float HudRangeMetres = 2.5f;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         Il2CppReferenceArray<Collider> hudOverlap;
+#endif
         const int HudOwnerCacheLimit = 1024;
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         bool hudOverlapFailed;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         readonly IronBootsContactGate ironBootsGate;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         (long, Rigidbody, float)? ironBootsPreSolve;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         IronBootsTarget ironBootsTarget;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         bool? floorAvailable;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         int floorLogs;
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         MapPathWorld pathWorld;
+#endif
         const double SlipBallDriveSeconds = 0.1;
         SlipBallTarget slipBallTarget;
         long? slipBallSupportTick;
@@ -105,7 +181,9 @@ namespace RumbleFlightTrainer
         /// Set while a structure is touching terrain, so that DirectEnvironmentImpact can link a
         /// later event for the same structure key to that impact's sequence number.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         internal EnvironmentCollision ActiveEnvironmentCollision { get; set; }
+#endif
         /// <summary>
         /// Checks the collider's own parents first, then the parents of its attached rigidbody.
         /// This still finds a structure whose collider sits outside the structure hierarchy but is
@@ -146,6 +224,7 @@ namespace RumbleFlightTrainer
                 if (candidate != null && candidate.gameObject.activeInHierarchy) CacheBody(null, ReadBody(candidate), session.ElapsedSeconds, null);
             }
         }
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         StructureMotion ReadFixedStructureMotion(Structure structure, StructureKey key, string name)
         {
             // The time is taken before the read, so the sample never claims a later time than the
@@ -156,16 +235,19 @@ namespace RumbleFlightTrainer
                 motion.LinearVelocityWorld, motion.AngularVelocityWorld), sampledAt, motion.Frozen);
             return motion;
         }
+#endif
         /// <summary>
         /// Invalid kinematics are dropped silently. Because entries are keyed by body id, a new
         /// sample replaces any earlier one for that body, even one cached under a different owner.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         void CacheBody(StructureKey? owner, BodyKinematics motion, double sampledAt, bool? frozen)
         {
             if (!Valid(motion)) return;
             fixedBodies[motion.BodyId] = (owner, new FixedMotionSample(motion, fixedTick, session.Segment, sampledAt,
                 fixedGameTime, fixedSimulationMode, frozen));
         }
+#endif
         int SampleRequestedBodies()
         {
             var sampled = 0;
@@ -199,6 +281,7 @@ namespace RumbleFlightTrainer
         /// already exist. Callers store this as the "limited" flag. A null body, a main rigidbody
         /// already sampled this tick, or a successful add or refresh all return false.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         bool RequestBody(Rigidbody rigidbody, Structure structure, StructureKey key)
         {
             if (rigidbody == null) return false;
@@ -211,10 +294,13 @@ namespace RumbleFlightTrainer
             requestedBodies[id] = new BodyRequest(rigidbody, structure, key, session.NextPhysicsTick + KeepAfterRelevanceTicks);
             return false;
         }
+#endif
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         bool HasCurrentSample(int id, StructureKey owner)
         {
             return fixedBodies.TryGetValue(id, out var item) && item.Item1 == owner && item.Item2.Tick == fixedTick;
         }
+#endif
         void InvalidateImpactCapture(StructureKey key)
         {
             foreach (var item in requestedBodies.ToArray())
@@ -229,6 +315,7 @@ namespace RumbleFlightTrainer
         /// only when the sample comes from the last physics tick and its fixed game time equals the
         /// observed one.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         AgedMotionSample MotionAt(int? id, StructureKey? owner, double observedAt, double? observedFixedTime)
         {
             if (!id.HasValue || !fixedBodies.TryGetValue(id.Value, out var item) || item.Item1 != owner ||
@@ -237,6 +324,7 @@ namespace RumbleFlightTrainer
             return new AgedMotionSample(sample, observedAt - sample.SampleSeconds, sample.Tick == session.LastPhysicsTick &&
                 observedFixedTime == sample.FixedGameTimeSeconds);
         }
+#endif
         ContactObservation CaptureContactDetails(ContactObservation contact, Tracked entry, Collider own, Collider other,
             Rigidbody otherBody, double now)
         {
@@ -278,6 +366,7 @@ namespace RumbleFlightTrainer
         /// collider. Nothing is captured outside a physics tick or for colliders not on a receiving
         /// body.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         internal void CaptureStructureSidePlayerContact(Structure structure, Collision collision, string phase)
         {
             if (disposed || structure == null || collision == null || session.LastPhysicsTick is not long tick) return;
@@ -305,11 +394,13 @@ namespace RumbleFlightTrainer
             session.CaptureContact(Time.frameCount, CaptureContactDetails(observation, entry, ownCollider, other, otherBody,
                 session.ElapsedSeconds));
         }
+#endif
         /// <summary>
         /// Runs only if at least one of the two structures is locally relevant. Because of the
         /// post-increment, attempts 0 to 15 pass and the 17th and later impacts in a tick are
         /// reported as dropped.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         public void OnStructureCollision(Structure first, Structure second, Collision collision)
         {
             if (disposed || first == null || second == null || collision == null) return;
@@ -358,10 +449,12 @@ namespace RumbleFlightTrainer
                 firstToward == null ? "callback_receiver_unresolved" : "toward_first", motion, colliderPair,
                 TryCollisionLinearVelocity(collision), null));
         }
+#endif
         /// <summary>
         /// Only applies to a tracked, active structure touching a collider on the terrain layer
         /// that belongs to no structure. It does nothing until terrainLayer has been set.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         internal void BeginEnvironmentCollision(Structure structure, Collision collision, string phase)
         {
             if (disposed || terrainLayer == null || collision == null || !TryTracked(structure, out var entry) || entry == null ||
@@ -376,17 +469,20 @@ namespace RumbleFlightTrainer
                 scope.Sequence = CaptureEnvironmentImpact(scope);
             else if (phase == "enter") session.DropStructureImpact(Time.frameCount, "Structure.OnCollisionEnter", entry.Key, null);
         }
+#endif
         /// <summary>
         /// Returns the impact sequence for the active scope if its key matches. Otherwise it
         /// captures the impact once on demand and stores the result on the scope. If the guarded
         /// capture fails, it returns null.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         long? DirectEnvironmentImpact(StructureKey key)
         {
             var scope = ActiveEnvironmentCollision; if (scope == null || scope.Key != key) return null;
             Guard("structure_environment_impact", () => scope.Sequence ??= CaptureEnvironmentImpact(scope));
             return scope.Sequence;
         }
+#endif
         long CaptureEnvironmentImpact(EnvironmentCollision scope)
         {
             var collision = scope.Collision; var surface = scope.Surface;
@@ -422,6 +518,7 @@ namespace RumbleFlightTrainer
         /// Relative velocity as this body's minus the other body's, read from the native header.
         /// Non-finite results and read failures both give null, and failures are reported.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         Vec3? TryCollisionLinearVelocity(Collision collision)
         {
             try
@@ -432,17 +529,20 @@ namespace RumbleFlightTrainer
             }
             catch (Exception exception) { ReportFailure("collision_linear_velocity", exception); return null; }
         }
+#endif
         /// <summary>
         /// Example: if the receiver resolves to first and the other collider resolves to second or
         /// to nothing, it returns true. If the receiver is unresolved but the other resolves to
         /// first, it returns false. Any other combination returns null.
         /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         static bool? ReceiverIsFirst(Structure receiver, Structure other, Structure first, Structure second)
         {
             if (receiver == first && (other == second || other == null) || other == second && receiver == null) return true;
             if (receiver == second && (other == first || other == null) || other == first && receiver == null) return false;
             return null;
         }
+#endif
         /// <summary>
         /// Keeps the low 32 bits of the raw entity data as an int id.
         /// </summary>
@@ -459,6 +559,7 @@ namespace RumbleFlightTrainer
             return TryTracked(structure, out var entry) && entry != null && !entry.CombatOnly && IsActive(entry) &&
                 entry.Until >= session.NextPhysicsTick - 1;
         }
+#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         ImpactParticipant Participant(Structure structure, Collider collider, out bool limited)
         {
             var key = CombatCounterpartKey(structure);
@@ -472,5 +573,6 @@ namespace RumbleFlightTrainer
             return new ImpactParticipant(key, structure.name, collider == null ? null : collider.GetInstanceID(),
                 body == null ? null : body.GetInstanceID(), geometry);
         }
+#endif
     }
 }

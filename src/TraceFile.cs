@@ -38,29 +38,53 @@ internal sealed record TraceEvent(
 
 internal sealed record IronBootsContactStarted(TraceStamp Stamp) : TraceRecord(Stamp);
 
-internal sealed class FlightObservationStream
+internal sealed partial class FlightObservationStream
 {
+#if REPEATED_COPY // built from InputTypes.cs
     private readonly Stopwatch clock = Stopwatch.StartNew();
+#endif
+#if REPEATED_COPY // built from InputTypes.cs
     private readonly FlightBreakTimeline breakTimeline;
+#endif
     private readonly Queue<GameplayObservation> pendingBreaks = new();
+#if REPEATED_COPY // built from InputTypes.cs
     private long sequence;
+#endif
+#if REPEATED_COPY // built from InputTypes.cs
     private long tick;
+#endif
+#if REPEATED_COPY // built from InputTypes.cs
     private PhysicsSample? previousStep;
+#endif
 
+#if REPEATED_COPY // built from InputTypes.cs
     public FlightObservationStream(CaptureMetadata capture)
     {
         GameVersion = capture.GameVersion;
         breakTimeline = new FlightBreakTimeline(capture);
     }
+#endif
 
+#if REPEATED_COPY // built from InputTypes.cs
     public event Action<TraceRecord>? ObservationCaptured;
+#endif
 
+#if REPEATED_COPY // built from InputTypes.cs
     public int Segment { get; private set; } = 1;
+#endif
+#if REPEATED_COPY // built from InputTypes.cs
     public long NextPhysicsTick => tick + 1;
+#endif
+#if REPEATED_COPY // built from InputTypes.cs
     public long? LastPhysicsTick => previousStep?.Tick;
+#endif
+#if REPEATED_COPY // built from InputTypes.cs
     public string GameVersion { get; }
+#endif
 
+#if REPEATED_COPY // built from InputTypes.cs
     public double ElapsedSeconds => clock.Elapsed.TotalSeconds;
+#endif
 
     public void CapturePhysics(
         int frame,
@@ -207,11 +231,14 @@ internal sealed class FlightObservationStream
             reason));
     }
 
+#if REPEATED_COPY // built from InputTypes.cs
     private TraceStamp NextStamp(int frame)
     {
         return new TraceStamp(++sequence, ElapsedSeconds, Segment, frame);
     }
+#endif
 
+#if REPEATED_COPY // built from InputTypes.cs
     private void Publish(TraceRecord record)
     {
         var analysis = breakTimeline.Observe(record);
@@ -224,4 +251,5 @@ internal sealed class FlightObservationStream
         }
         ObservationCaptured?.Invoke(record);
     }
+#endif
 }

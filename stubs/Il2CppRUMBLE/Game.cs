@@ -33,9 +33,13 @@ namespace Il2CppRUMBLE.Players.Subsystems
 
 namespace Il2CppRUMBLE.Utilities
 {
-    public class PIDController : Il2CppSystem.Object { }
-    public class PIDControllerVelocity : Il2CppSystem.Object { }
-    public class PIDControllerAngularVelocity : Il2CppSystem.Object { }
+    public class PIDController<T> : Il2CppSystem.Object
+    {
+        [System.Flags]
+        public enum ControlModes { Proportional = 1, Integral = 2, Derivative = 4 }
+    }
+    public class PIDControllerVelocity : PIDController<Vector3> { }
+    public class PIDControllerAngularVelocity : PIDController<Vector3> { }
     public class SceneSingleton<T> : MonoBehaviour { public SceneSingleton(nint pointer) : base(pointer) { } }
 }
 
