@@ -1,34 +1,310 @@
 // Stand-in for the game's assemblies: the game types that the mod reads, patches and calls.
-// Their methods are NoInlining so that Harmony patches on them fire.
+// They keep what the host sets on them; their methods are NoInlining so that Harmony patches on
+// them fire, and each does the plain work its name says.
 using System.Runtime.CompilerServices;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace Il2CppRUMBLE.MoveSystem
 {
-    public class Structure : MonoBehaviour { public Structure(nint pointer) : base(pointer) { } }
-    public class StackConfiguration : Il2CppSystem.Object { }
-    public interface IProcessor { }
-    public interface ICombatEvent { }
-    public class CombatManager : MonoBehaviour { public CombatManager(nint pointer) : base(pointer) { } }
-    public class StructureSnapshot : Il2CppSystem.Object { }
-    public class StructureCollisionEvent : Il2CppSystem.Object, ICombatEvent { }
-    public class JumpOnStructureEvent : Il2CppSystem.Object, ICombatEvent { }
-    public class PlayerHitEvent : Il2CppSystem.Object, ICombatEvent { }
-    public class PlayerHitFromBeneathEvent : Il2CppSystem.Object, ICombatEvent { }
-    public class HoldModifier : Il2CppSystem.Object, IProcessor { }
-    public class FlickModifier : Il2CppSystem.Object, IProcessor { }
+    public class Structure : MonoBehaviour
+    {
+        public Structure(nint pointer) : base(pointer) { }
+        public Structure() { }
+
+        [Serializable]
+        public struct SpeedTier
+        {
+            public Vector2 VelocityRange;
+            public int Tier;
+        }
+
+        public string resourceName;
+        public bool PhysicsFrozen;
+        public bool Indistructable;
+        public bool IsInPool = true;
+        public int BaseStructureTier;
+        public int StateTier;
+        public Il2CppStructArray<SpeedTier> speedTiers;
+        public UnityEvent onStructureDestroyed = new();
+        public JointControl ActiveJointControl;
+        public Rigidbody Rigidbody => GetComponent<Rigidbody>();
+        public Collider Collider => GetComponent<Collider>();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int GetStateTier() => StateTier;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int GetTotalTier() => BaseStructureTier + StateTier;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnFetchFromPool() { IsInPool = false; gameObject.SetActive(true); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnReturnToPool() { IsInPool = true; gameObject.SetActive(false); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Kill() { onStructureDestroyed.Invoke(); OnReturnToPool(); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnCollisionEnter(Collision collision) => CombatManager.instance?.OnStructureCollision(this, collision);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OnCollisionStay(Collision collision) { }
+    }
+
+    /// <summary>The modifier that holds a structure's joint to a body.</summary>
+    public class JointControl : Il2CppSystem.Object
+    {
+        public Rigidbody AttachedBody;
+    }
+
+    public class ProcessableComponent : MonoBehaviour
+    {
+        public ProcessableComponent(nint pointer) : base(pointer) { }
+        public ProcessableComponent() { }
+    }
+
+    public class IProcessor : Il2CppSystem.Object { }
+    public class PlayerStackProcessor : IProcessor { }
+
+    public class StackConfiguration : Il2CppSystem.Object
+    {
+        public IProcessor Processor;
+        public Il2CppSystem.Object TargetProcessable;
+    }
+
+    public class ICombatEvent : Il2CppSystem.Object
+    {
+        public int Timestamp;
+    }
+
+    public class StructureSnapshot : Il2CppSystem.Object
+    {
+        public Structure Structure;
+        public string StructureName;
+        public Il2CppRUMBLE.Physics.VelocitySnapshot Velocity;
+    }
+
+    public class StructureCollisionEvent : ICombatEvent
+    {
+        public StructureSnapshot FirstStructureSnapshot;
+        public StructureSnapshot SecondStructureSnapshot;
+        public Vector3 CollisionPoint;
+    }
+
+    public class PlayerHitEvent : ICombatEvent
+    {
+        public Il2CppRUMBLE.Players.Player Player;
+        public StructureSnapshot StructureSnapshot;
+    }
+
+    public class PlayerHitFromBeneathEvent : ICombatEvent
+    {
+        public Il2CppRUMBLE.Players.Player Player;
+        public StructureSnapshot StructureSnapshot;
+    }
+
+    public class JumpOnStructureEvent : ICombatEvent
+    {
+        public Il2CppRUMBLE.Players.Player Player;
+        public StructureSnapshot StructureSnapshot;
+        public Il2CppRUMBLE.Physics.VelocitySnapshot PlayerPhysicsBodyVelocitySnapshot;
+        public Il2CppRUMBLE.Physics.VelocitySnapshot PlayerVRBodyVelocitySnapshot;
+    }
+
+    public class HoldModifier : IProcessor
+    {
+        public float ForcePercentage = 1f;
+        public float GroundedForcePercentage = 1f;
+        public float VelocityTreshold = 1f;
+        public float GroundedVelocityTreshold = 1f;
+        public float headOffset;
+        public float holdForceScalar = 1f;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Execute(IProcessor processor, StackConfiguration configuration) { }
+    }
+
+    public class FlickModifier : IProcessor
+    {
+        public float TorqueMultiplier = 1f;
+        public float headOffset;
+        public float holdForceScalar = 1f;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Execute(IProcessor processor, StackConfiguration configuration) { }
+    }
+
+    /// <summary>The scene's combat referee: it registers events and hands them to its listeners.</summary>
+    public class CombatManager : Il2CppRUMBLE.Utilities.SceneSingleton<CombatManager>
+    {
+        public CombatManager(nint pointer) : base(pointer) { }
+        public CombatManager() { }
+
+        public static UnityEvent<ICombatEvent> OnProcessCombatEvent = new();
+        public float MinStructureSpeedForImpact = 1f;
+        public string environmentLayerName = "Environment";
+        public float minDotForJumpEvent = 0.5f;
+        public float playerJumpEventDotFactorPlayerVelocity = 1f;
+        public float playerStructureVelocityFactorTreshold = 1f;
+        private readonly List<(Structure, Il2CppRUMBLE.Players.Player)> registered = new();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RegisterPlayerHitEvent(Structure structure, Il2CppRUMBLE.Players.Player player)
+        {
+            var body = structure.Rigidbody;
+            GetPjotrVelocityFactor(body == null ? Vector3.zero : body.velocity, 0, Vector3.zero, 0);
+            registered.Add((structure, player));
+            RegisterCombatEvent(new PlayerHitEvent { Player = player, StructureSnapshot = Snapshot(structure), Timestamp = Time.frameCount });
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetPjotrVelocityFactor(Vector3 structureVelocity, int structureActor, Vector3 playerVelocity, int playerActor)
+            => (structureVelocity - playerVelocity).magnitude;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RegisterCombatEvent(ICombatEvent combatEvent) => OnProcessCombatEvent.Invoke(combatEvent);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RegisterStructureCollisionEvent(Structure first, Structure second, Collision collision)
+            => RegisterCombatEvent(new StructureCollisionEvent
+            {
+                FirstStructureSnapshot = Snapshot(first),
+                SecondStructureSnapshot = Snapshot(second),
+                CollisionPoint = collision.contactCount > 0 ? collision.GetContact(0).point : first.transform.position,
+                Timestamp = Time.frameCount,
+            });
+
+        public bool HasEventRegistered(Structure structure, Il2CppRUMBLE.Players.Player player) => registered.Contains((structure, player));
+
+        public Il2CppReferenceArray<Structure> GetStructuresInRange(Vector3 position, float range, bool includeInPool, out int count)
+        {
+            var found = UnityEngine.SceneManagement.SceneManager.AllObjects.SelectMany(o => o.GetComponentsInChildren<Structure>()).Distinct()
+                .Where(structure => (includeInPool || !structure.IsInPool) && (structure.transform.position - position).magnitude <= range)
+                .ToArray();
+            count = found.Length;
+            return found;
+        }
+
+        internal void OnStructureCollision(Structure structure, Collision collision)
+        {
+            if (collision.gameObject != null && collision.gameObject.GetComponentInParent<Structure>() is { } other && other != structure)
+                RegisterStructureCollisionEvent(structure, other, collision);
+        }
+
+        private static StructureSnapshot Snapshot(Structure structure)
+        {
+            var body = structure.Rigidbody;
+            return new StructureSnapshot
+            {
+                Structure = structure,
+                StructureName = structure.resourceName ?? structure.name,
+                Velocity = new Il2CppRUMBLE.Physics.VelocitySnapshot
+                {
+                    Positional = body == null ? Vector3.zero : body.velocity,
+                    Angular = body == null ? Vector3.zero : body.angularVelocity,
+                },
+            };
+        }
+    }
 }
 
 namespace Il2CppRUMBLE.Players
 {
-    public class Player : Il2CppSystem.Object { }
-    public class PlayerController : MonoBehaviour { public PlayerController(nint pointer) : base(pointer) { } }
+    public enum ControllerType { PC, Remote }
+
+    public class PlayerData : Il2CppSystem.Object
+    {
+        public short HealthPoints = 20;
+    }
+
+    public class Player : Il2CppSystem.Object
+    {
+        public PlayerController Controller;
+        public PlayerData Data = new();
+    }
+
+    public class PlayerController : MonoBehaviour
+    {
+        public PlayerController(nint pointer) : base(pointer) { }
+        public PlayerController() { }
+        public int ActorNo;
+        public bool IsInitialized = true;
+        public ControllerType ControllerType = ControllerType.PC;
+        public Il2CppRUMBLE.Players.Player AssignedPlayer;
+        public Il2CppRUMBLE.MoveSystem.PlayerStackProcessor PlayerProcessor = new();
+        public Subsystems.PlayerPhysics PlayerPhysics => GetComponentInChildren<Subsystems.PlayerPhysics>();
+        public Subsystems.PlayerMovement PlayerMovement => GetComponentInChildren<Subsystems.PlayerMovement>();
+        public Subsystems.PlayerVR PlayerVR => GetComponentInChildren<Subsystems.PlayerVR>();
+        public Subsystems.Hitboxes.PlayerHitboxSystem PlayerHitboxSystem => GetComponentInChildren<Subsystems.Hitboxes.PlayerHitboxSystem>();
+    }
 }
 
 namespace Il2CppRUMBLE.Players.Subsystems
 {
-    public class PlayerMovement : MonoBehaviour { public PlayerMovement(nint pointer) : base(pointer) { } }
-    public class PlayerVR : MonoBehaviour { public PlayerVR(nint pointer) : base(pointer) { } }
+    public class PlayerPhysics : MonoBehaviour
+    {
+        public PlayerPhysics(nint pointer) : base(pointer) { }
+        public PlayerPhysics() { }
+        public Rigidbody PhysicsRigidbody;
+        public Rigidbody VRrigidbody;
+    }
+
+    public class PlayerMovement : MonoBehaviour
+    {
+        public PlayerMovement(nint pointer) : base(pointer) { }
+        public PlayerMovement() { }
+        public bool Grounded;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool IsGrounded() => Grounded;
+    }
+
+    /// <summary>A tracked device: headset or hand.</summary>
+    public class DeviceTransform : Il2CppSystem.Object
+    {
+        public Transform Transform;
+    }
+
+    public class PlayerVR : MonoBehaviour
+    {
+        public PlayerVR(nint pointer) : base(pointer) { }
+        public PlayerVR() { }
+        public Transform Origin;
+        public DeviceTransform Headset = new();
+
+        /// <summary>The floor point under the headset, at the origin's height.</summary>
+        public Vector3 GetFeetPosition()
+        {
+            var head = Headset.Transform == null ? transform.position : Headset.Transform.position;
+            return new Vector3(head.x, Origin == null ? transform.position.y : Origin.position.y, head.z);
+        }
+    }
+}
+
+namespace Il2CppRUMBLE.Players.Subsystems.Hitboxes
+{
+    public class PlayerHitbox : MonoBehaviour
+    {
+        public PlayerHitbox(nint pointer) : base(pointer) { }
+        public PlayerHitbox() { }
+        public Collider AttachedCollider => GetComponent<Collider>();
+    }
+
+    public class PlayerVCMuteHitbox : PlayerHitbox
+    {
+        public PlayerVCMuteHitbox(nint pointer) : base(pointer) { }
+        public PlayerVCMuteHitbox() { }
+    }
+
+    public class PlayerHitboxSystem : MonoBehaviour
+    {
+        public PlayerHitboxSystem(nint pointer) : base(pointer) { }
+        public PlayerHitboxSystem() { }
+        public Il2CppSystem.Collections.Generic.List<PlayerHitbox> Hitboxes = new();
+    }
 }
 
 namespace Il2CppRUMBLE.Utilities
@@ -37,20 +313,56 @@ namespace Il2CppRUMBLE.Utilities
     {
         [System.Flags]
         public enum ControlModes { Proportional = 1, Integral = 2, Derivative = 4 }
+        public ControlModes activeControlModes = ControlModes.Proportional | ControlModes.Integral | ControlModes.Derivative;
+        public T proportionalGain;
+        public T integralGain;
+        public T derivativeGain;
     }
     public class PIDControllerVelocity : PIDController<Vector3> { }
     public class PIDControllerAngularVelocity : PIDController<Vector3> { }
-    public class SceneSingleton<T> : MonoBehaviour { public SceneSingleton(nint pointer) : base(pointer) { } }
+
+    /// <summary>One instance per scene, set when the component wakes.</summary>
+    public class SceneSingleton<T> : MonoBehaviour where T : SceneSingleton<T>
+    {
+        public SceneSingleton(nint pointer) : base(pointer) => instance = (T)this;
+        public SceneSingleton() => instance = (T)this;
+        public static T instance { get; set; }
+    }
+
+    /// <summary>One instance for the whole game.</summary>
+    public class Singleton<T> : MonoBehaviour where T : Singleton<T>
+    {
+        public Singleton(nint pointer) : base(pointer) => instance = (T)this;
+        public Singleton() => instance = (T)this;
+        public static T instance { get; set; }
+    }
 }
 
 namespace Il2CppRUMBLE.Physics
 {
-    public class VelocitySnapshot : Il2CppSystem.Object { }
+    public class VelocitySnapshot : Il2CppSystem.Object
+    {
+        public Vector3 Positional;
+        public Vector3 Angular;
+    }
 }
 
 namespace Il2CppRUMBLE.Managers
 {
-    public class SceneManager : MonoBehaviour { public SceneManager(nint pointer) : base(pointer) { } }
+    public class PlayerManager : Il2CppRUMBLE.Utilities.Singleton<PlayerManager>
+    {
+        public PlayerManager(nint pointer) : base(pointer) { }
+        public PlayerManager() { }
+        public bool IsInitialized = true;
+        public Il2CppRUMBLE.Players.Player LocalPlayer;
+    }
+
+    public class SceneManager : Il2CppRUMBLE.Utilities.Singleton<SceneManager>
+    {
+        public SceneManager(nint pointer) : base(pointer) { }
+        public SceneManager() { }
+        public bool IsLoadingScene;
+    }
 }
 
 namespace Il2CppBucketheadEntertainment.Behaviours.Movement.Physics
