@@ -242,6 +242,8 @@ internal sealed class FlightGameHooks : IDisposable
             catch (Exception error)
             { logger.Warning($"Could not remove flight hook {method.Name}: {error.Message}"); }
         }
+        // The next Install patches again.
+        if (shared == this) shared = null;
     }
 
     /// <summary>

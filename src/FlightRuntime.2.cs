@@ -49,6 +49,7 @@ internal sealed partial class FlightRuntime
 
     public static bool IsTrainerMap(string? name) => name is Gym or "Park";
 
+#if REPEATED_COPY // built from FlightRuntime.cs
     public static FlightRuntime? TryOpenTrainer(Scene scene, MelonLogger.Instance logger)
     {
         if (!IsTrainerMap(scene.name))
@@ -57,7 +58,9 @@ internal sealed partial class FlightRuntime
         }
         return TryOpen(scene, logger);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightRuntime.cs
     private static FlightRuntime? TryOpen(Scene scene, MelonLogger.Instance logger)
     {
         FlightRuntime? active = current;
@@ -80,7 +83,9 @@ internal sealed partial class FlightRuntime
         }
         return current = new FlightRuntime(scene, controller, movement, body, logger);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightRuntime.cs
     private FlightRuntime(Scene scene, PlayerController controller,
         PlayerMovement movement, Rigidbody body, MelonLogger.Instance logger)
     {
@@ -90,7 +95,7 @@ internal sealed partial class FlightRuntime
         this.logger = logger;
         Controller = controller;
         Movement = movement;
-        hooks = new FlightGameHooks(logger);
+        hooks = FlightGameHooks.Install(logger);
         // If setup throws, no runtime owns the hooks. They are disposed before rethrowing, and
         // current is left unassigned.
         try
@@ -116,6 +121,7 @@ internal sealed partial class FlightRuntime
             throw;
         }
     }
+#endif
 
     public void AttachTrainer(Action<TraceRecord> observe, Action<string> stop)
     {
@@ -162,7 +168,7 @@ internal sealed partial class FlightRuntime
         }
         frameProcessed = frame;
 
-        Scene active = SceneManager.GetActiveScene();
+        Scene active = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
         // A stop deferred by FixedUpdate wins. Otherwise a scene change is checked before player
         // identity, so the scene-exit reason takes precedence.
         string? stop = pendingStop ?? (active != this.scene

@@ -85,7 +85,7 @@ internal sealed partial class FlightRuntime
         this.logger = logger;
         Controller = controller;
         Movement = movement;
-        hooks = new FlightGameHooks(logger, hitWarningEnabled);
+        hooks = FlightGameHooks.Install(logger);
         // If building the stream or telemetry throws, the hooks are disposed before rethrowing.
         // Nothing is stored in current yet, so nothing else would release them.
         try
@@ -137,11 +137,18 @@ internal sealed partial class FlightRuntime
     public static bool IsTrainerMap(string name) => name is Gym or "Park";
 #endif
 
+    /// <summary>
+    /// Installs the game hooks ahead of the first runtime; the hooks always follow flick steps,
+    /// so TryOpenTrainer's flickDisplay needs nothing more.
+    /// </summary>
+    public static void Prepare(MelonLogger.Instance logger) => FlightGameHooks.Install(logger);
+
     public static FlightRuntime? TryOpenTrainer(
         Scene scene,
         MelonLogger.Instance logger,
         float ironBootsVerticalVelocityThreshold,
-        bool hitWarningEnabled) =>
+        bool hitWarningEnabled,
+        bool flickDisplay) =>
         IsTrainerMap(scene.name) ? TryOpen(scene, logger, ironBootsVerticalVelocityThreshold, hitWarningEnabled) : null;
 
     private static FlightRuntime? TryOpen(
@@ -247,7 +254,7 @@ internal sealed partial class FlightRuntime
             return;
         try
         {
-            var active = SceneManager.GetActiveScene();
+            var active = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
             if (!IsCurrent(active))
             {
                 // This only records the reason. The stop itself runs in the next BeginFrame.

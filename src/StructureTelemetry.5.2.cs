@@ -405,6 +405,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.5.cs
     private void AddHudHitWarning(
         StructureKey key, Structure structure, Collider collider, HudHitWarningContext context)
     {
@@ -503,6 +504,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             ReportFailure("hud_hit_warning", exception);
         }
     }
+#endif
 
 #if REPEATED_COPY // built from StructureTelemetry.5.cs
     private static Vector3 PredictedVrVelocity(

@@ -400,7 +400,6 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
     private void AddHudHitWarning(StructureKey key, Structure structure, Collider collider, HudHitWarningContext context)
     {
         // Each key is considered at most once between resets.
@@ -460,7 +459,6 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
         catch (Exception error) { ReportFailure("hud_hit_warning", error); }
     }
-#endif
 
     private static Vector3 PredictedVrVelocity(HudHitWarningContext context, System.Numerics.Vector3[] player, float seconds, float time)
     {

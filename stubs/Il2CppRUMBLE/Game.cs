@@ -27,6 +27,7 @@ namespace Il2CppRUMBLE.MoveSystem
         public int BaseStructureTier;
         public int StateTier;
         public Il2CppStructArray<SpeedTier> speedTiers;
+        public bool IsGrounded;
         public UnityEvent onStructureDestroyed = new();
         public JointControl ActiveJointControl;
         public Rigidbody Rigidbody => GetComponent<Rigidbody>();
@@ -230,7 +231,7 @@ namespace Il2CppRUMBLE.Players
     {
         public PlayerController(nint pointer) : base(pointer) { }
         public PlayerController() { }
-        public int ActorNo;
+        public short ActorNo;
         public bool IsInitialized = true;
         public ControllerType ControllerType = ControllerType.PC;
         public Il2CppRUMBLE.Players.Player AssignedPlayer;
@@ -249,6 +250,8 @@ namespace Il2CppRUMBLE.Players.Subsystems
         public PlayerPhysics(nint pointer) : base(pointer) { }
         public PlayerPhysics() { }
         public Rigidbody PhysicsRigidbody;
+        public SphereCollider FootCollider;
+        public CapsuleCollider pillBodyCollider;
         public Rigidbody VRrigidbody;
     }
 
@@ -257,6 +260,7 @@ namespace Il2CppRUMBLE.Players.Subsystems
         public PlayerMovement(nint pointer) : base(pointer) { }
         public PlayerMovement() { }
         public bool Grounded;
+        public Vector2 CurrentRawWalkInput;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsGrounded() => Grounded;
@@ -304,6 +308,7 @@ namespace Il2CppRUMBLE.Players.Subsystems.Hitboxes
         public PlayerHitboxSystem(nint pointer) : base(pointer) { }
         public PlayerHitboxSystem() { }
         public Il2CppSystem.Collections.Generic.List<PlayerHitbox> Hitboxes = new();
+        public int CollisionMask = ~0;
     }
 }
 

@@ -32,6 +32,12 @@ namespace Il2CppTMPro
         public RectTransform rectTransform => rect ??= new RectTransform();
         public Mesh mesh { get; } = new();
         public void ForceMeshUpdate() { }
+        public void UpdateMeshPadding() { }
+        public Vector2 GetPreferredValues(string value)
+        {
+            var lines = (value ?? "").Split('\n');
+            return new Vector2(lines.Max(l => l.Length) * fontSize * 0.06f, lines.Length * fontSize * 0.1f);
+        }
 
         public Bounds textBounds
         {

@@ -36,6 +36,13 @@ namespace UnityEngine
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
         public float maxAngularVelocity { get; set; } = 7f;
+        public float maxLinearVelocity { get; set; } = 1e16f;
+        public float maxDepenetrationVelocity { get; set; } = 1e32f;
+        public float sleepThreshold { get; set; } = 0.005f;
+        // Force added since the last simulation step, as mass times velocity change over the step.
+        internal Vector3 accumulatedForce, accumulatedTorque;
+        public Vector3 GetAccumulatedForce(float step) => accumulatedForce;
+        public Vector3 GetAccumulatedTorque(float step) => accumulatedTorque;
         public Vector3 centerOfMass { get; set; }
         public Vector3 inertiaTensor { get; set; } = Vector3.one;
         public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
@@ -162,6 +169,7 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
+        public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.CookForFasterSimulation | MeshColliderCookingOptions.EnableMeshCleaning | MeshColliderCookingOptions.WeldColocatedVertices | MeshColliderCookingOptions.UseFastMidphase;
         internal override Vector3 LocalCenter => sharedMesh?.bounds.center ?? Vector3.zero;
         internal override Vector3 LocalHalfExtents => sharedMesh?.bounds.extents ?? Vector3.zero;
     }
@@ -204,6 +212,10 @@ namespace UnityEngine
         public GameObject gameObject => collider?.gameObject;
         public Transform transform => collider?.transform;
         public int contactCount => contacts.Length;
+        /// <summary>Set when the receiver is the pair's other collider.</summary>
+        public bool Flipped { get; set; }
+        public ContactPairHeader m_Header { get; set; }
+        public ContactPair m_Pair { get; set; }
         public ContactPoint GetContact(int index) => contacts[index];
         public int GetContacts(ContactPoint[] buffer)
         {
@@ -211,6 +223,22 @@ namespace UnityEngine
             Array.Copy(contacts, buffer, n);
             return n;
         }
+    }
+
+    /// <summary>The two bodies of a native contact pair.</summary>
+    public struct ContactPairHeader
+    {
+        public Vector3 m_ThisBodyLinearVelocity;
+        public Vector3 m_OtherBodyLinearVelocity;
+    }
+
+    /// <summary>The two colliders of a native contact pair.</summary>
+    public struct ContactPair
+    {
+        public Collider collider;
+        public Collider otherCollider;
+        public EntityId m_ColliderID;
+        public EntityId m_OtherColliderID;
     }
 
     public class Joint : Component
@@ -233,6 +261,8 @@ namespace UnityEngine
 
     public class ConfigurableJoint : Joint
     {
+        public float massScale { get; set; } = 1f;
+        public float connectedMassScale { get; set; } = 1f;
         public ConfigurableJointMotion xMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion yMotion { get; set; } = ConfigurableJointMotion.Free;
         public ConfigurableJointMotion zMotion { get; set; } = ConfigurableJointMotion.Free;

@@ -216,6 +216,7 @@ namespace UnityEngine
             var lo = Vector3.Min(min, p); var hi = Vector3.Max(max, p);
             center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f;
         }
+        public float SqrDistance(Vector3 p) => (Vector3.Max(min, Vector3.Min(max, p)) - p).sqrMagnitude;
         public bool Contains(Vector3 p) =>
             p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public bool Intersects(Bounds b) =>
