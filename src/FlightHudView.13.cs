@@ -106,9 +106,7 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly System.Numerics.Vector3[] scenePlayerOffsets = new System.Numerics.Vector3[24];
     private readonly Dictionary<StructureKey, System.Numerics.Vector3[]> sceneStructureOffsets = [];
     private bool scenePlayerValid;
-#if REPEATED_COPY // built from FlightHudView.cs
     private PathOutputs sceneOutputs;
-#endif
     private PathOutputs sceneWarningOutputs;
     private const float WarningSeconds = 0.4f;
     private const int WarningSamples = 21;

@@ -361,6 +361,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
     }
 
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
     private Marker GetMarker(List<Marker> pool, int index, bool lost)
     {
         if (index < pool.Count)
@@ -407,7 +408,9 @@ internal sealed partial class FlightHudView : IDisposable
         }
         return pool[index];
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
     private static void DrawMarker(Marker marker, HudContactPatch patch, Vector3 position,
         Quaternion directionToHud, Material color, bool measured)
     {
@@ -429,6 +432,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
         marker.Root.SetActive(true);
     }
+#endif
 
     private static void HideUnused(List<Marker> pool, int used)
     {

@@ -60,7 +60,6 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.cs
     private void DrawStructureVelocities(FlightHudFrame frame,
         IReadOnlyDictionary<StructureKey, HudStructureVelocity>? velocities, Quaternion worldToView, Quaternion bodyToView)
     {
@@ -93,7 +92,6 @@ internal sealed partial class FlightHudView : IDisposable
         HideUnused(velocityArrows, structureUsed);
         HideUnused(breakVelocityArrows, breakUsed);
     }
-#endif
 
 #if REPEATED_COPY // built from FlightHudView.2.cs
     private void DrawBreakVelocity(Material color, Vector3 position, Vector3 velocity, ref int used)
@@ -229,7 +227,6 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.14.cs
     private Marker GetMarker(List<Marker> pool, int index, bool lost)
     {
         // Callers must request indices in order. Only one marker is added per call, so index must
@@ -258,9 +255,7 @@ internal sealed partial class FlightHudView : IDisposable
         pool.Add(new(root, rim, dot, face, normal));
         return pool[index];
     }
-#endif
 
-#if REPEATED_COPY // built from FlightHudView.14.cs
     private static void DrawMarker(Marker marker, HudContactPatch patch, Vector3 position,
         Quaternion directionToHud, Material color, bool measured)
     {
@@ -277,7 +272,6 @@ internal sealed partial class FlightHudView : IDisposable
                 Vector3.forward, directionToHud * ToUnity(normal));
         marker.Root.SetActive(true);
     }
-#endif
 
 #if REPEATED_COPY // built from FlightHudView.14.cs
     private static void HideUnused(List<Marker> pool, int used)
@@ -479,7 +473,6 @@ internal sealed partial class FlightHudView : IDisposable
     private static System.Numerics.Vector3 ToNumerics(Vector3 value) => new(value.x, value.y, value.z);
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.4.cs
     private Transform CreateFlightPathMarker()
     {
         var marker = Child(root.transform, "Flight path marker").transform;
@@ -496,7 +489,6 @@ internal sealed partial class FlightHudView : IDisposable
         AddLine("Fin", [new(0, size, 0), new(0, 1.6f * size, 0)]);
         return marker;
     }
-#endif
 
 #if REPEATED_COPY // built from FlightHudView.4.cs
     private void DrawHeldStructures(Transform headset, IReadOnlyList<HudHeldStructure>? held, Vector3? playerCenter)

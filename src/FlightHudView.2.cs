@@ -464,6 +464,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// counter starts at zero and pooled arrows past it are hidden, so arrows from earlier frames
     /// never linger.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
     private void DrawStructureVelocities(
         FlightHudFrame frame,
         IReadOnlyDictionary<StructureKey, HudStructureVelocity> velocities,
@@ -516,6 +517,7 @@ internal sealed partial class FlightHudView : IDisposable {
         HideUnused(velocityArrows, used);
         HideUnused(breakVelocityArrows, breakUsed);
     }
+#endif
 
     private void DrawBreakVelocity(
         Material color, Vector3 position, Vector3 velocity, ref int used) {

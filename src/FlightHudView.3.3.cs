@@ -247,7 +247,6 @@ internal sealed partial class FlightHudView : IDisposable
         }
     }
 #endif
-#if REPEATED_COPY // built from FlightHudView.4.cs
     private (bool LiveContact, UnityEngine.Vector3? Center) DrawContactGeometry(
         FlightHudFrame frame,
         UnityEngine.Quaternion worldToView,
@@ -381,7 +380,6 @@ internal sealed partial class FlightHudView : IDisposable
             if (!expired) capsuleCenter ??= center;
         }
     }
-#endif
     /// <summary>
     /// Uses the body-to-view rotation with the placement origin's yaw removed, instead of the
     /// current world-to-view rotation.

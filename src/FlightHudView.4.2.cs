@@ -101,7 +101,6 @@ internal sealed partial class FlightHudView : IDisposable
         return true;
     }
 
-#if REPEATED_COPY // built from FlightHudView.5.cs
     private HeadingPanel CreateHeadingPanel()
     {
         var panel = Child(root.transform, "Heading instruments").transform;
@@ -227,7 +226,6 @@ internal sealed partial class FlightHudView : IDisposable
             directionHeight,
             halfSpan);
     }
-#endif
 
     /// <summary>
     /// Every label this row can show is rendered once to find its worst-case vertical extent in
@@ -372,6 +370,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
     }
 
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private IronBootsPanel CreateIronBootsPanel()
     {
         var panel = Child(anchor, "Iron Boots diagram");
@@ -482,6 +481,7 @@ internal sealed partial class FlightHudView : IDisposable
             angle,
             lastContact);
     }
+#endif
 
     private static void SetDiagramPath(HudLine line, System.Numerics.Vector2[] points)
     {

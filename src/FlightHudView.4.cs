@@ -23,6 +23,7 @@ namespace RumbleFlightTrainer
         /// Assembles the marker from a circle, two horizontal wings and an upward fin, with all
         /// sizes multiplied by the apparent scale for the configured viewing distance.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
         private Transform CreateFlightPathMarker()
         {
             Transform marker = Child(root.transform, "Flight path marker").transform;
@@ -40,6 +41,7 @@ namespace RumbleFlightTrainer
             Line("Fin", new[] { new Vector3(0, size, 0), new Vector3(0, 1.6f * size, 0) }, marker, color, width, outline);
             return marker;
         }
+#endif
 
         /// <summary>
         /// marker and path count how many pooled reticles and path lines this call uses; the loops
@@ -472,6 +474,7 @@ namespace RumbleFlightTrainer
         /// Returns whether any live pair lacked a usable placement or had a patch with no point,
         /// plus the view-space center of the reference player collider when one was given.
         /// </summary>
+#if REPEATED_COPY // built from FlightHudView.3.3.cs
         private (bool ReticleAtPlayer, Vector3? Capsule) DrawContactGeometry(FlightHudFrame frame, Quaternion worldToView,
             Quaternion bodyToView, HudNearbyCollider playerReference, IReadOnlySet<StructureKey> hitWarnings)
         {
@@ -648,6 +651,7 @@ namespace RumbleFlightTrainer
             HideUnused(lossMarkers, lossMarkerCount);
             return (emptyPatch, capsuleCenter);
         }
+#endif
 
         /// <summary>
         /// Removes the placement's origin yaw before applying the body rotation; DrawContactMarkers

@@ -280,6 +280,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// mode, and compass labels only when `ShowCompassLabels` is also set. Otherwise the arrays
     /// stay empty and the draw loops do nothing.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private HeadingPanel CreateHeadingPanel() {
         var panel = Child(root.transform, "Heading instruments").transform;
         var ticks = Array.Empty<HudLine>();
@@ -362,6 +363,7 @@ internal sealed partial class FlightHudView : IDisposable {
         return new(panel, index, ticks, numbers, numberHeight, directions,
             directionHeight, halfSpan);
     }
+#endif
 
     /// <summary>
     /// Writes every label text from 0 up to 360 in steps of `interval` into one label and forces a
@@ -547,7 +549,6 @@ internal sealed partial class FlightHudView : IDisposable {
     /// The diagram is parented to `anchor` and scaled by the style. The local `Line` hides the
     /// member `Line` so that every stroke lands under `diagram`.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private IronBootsPanel CreateIronBootsPanel() {
         var panel = Child(anchor, "Iron Boots diagram");
         var diagram = panel.transform;
@@ -589,7 +590,6 @@ internal sealed partial class FlightHudView : IDisposable {
         return new(panel, box, player, foot, velocity, arrowhead, origin, originPoint,
             feet, contact, arc, angle, last);
     }
-#endif
 
     /// <summary>
     /// Maps 2D diagram points onto z = 0 and changes the point count only when it differs.

@@ -217,7 +217,9 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly Vector3[] smoothOffsets = new Vector3[FlightPathPrediction.Steps + 2];
     private UnityEngine.Vector3[] pathPoints;
     private Vector3 smoothStart;
+#if REPEATED_COPY // built from FlightHudView.13.cs
     private PathOutputs sceneOutputs = new(Array.Empty<FlightPathPoint>(), FlightPathPoint.Inactive, default, false, Vector3.Zero, false, 0f, false);
+#endif
 #if REPEATED_COPY // built from FlightHudView.13.cs
     private PathOutputs sceneWarningOutputs;
 #endif

@@ -54,7 +54,9 @@ internal sealed partial class StructureTelemetry : IDisposable
     private const float HudRangeMetres = 2.5f;
     private Il2CppReferenceArray<Collider> hudOverlap;
     private bool hudOverlapFailed;
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private readonly IronBootsContactGate ironBootsGate = new();
+#endif
     private (long Tick, Rigidbody Rigidbody, float Scale)? ironBootsPreSolve;
     private IronBootsTarget ironBootsTarget;
     private bool? floorAvailable;
@@ -204,10 +206,12 @@ internal sealed partial class StructureTelemetry : IDisposable
         return false;
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private bool HasCurrentSample(int id, StructureKey owner) =>
         fixedBodies.TryGetValue(id, out var record)
         && record.Owner == owner
         && record.Sample.Tick == fixedTick;
+#endif
 
 #if REPEATED_COPY // built from StructureTelemetry.cs
     private void InvalidateImpactCapture(StructureKey key)
@@ -221,6 +225,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
+#if REPEATED_COPY // built from StructureTelemetry.cs
     private AgedMotionSample MotionAt(
         int? id,
         StructureKey? owner,
@@ -242,6 +247,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             && observedFixedTime == sample.FixedGameTimeSeconds;
         return new(sample, observedAt - sample.SampleSeconds, matchesLatest);
     }
+#endif
 
 #if REPEATED_COPY // built from StructureTelemetry.cs
     private ContactObservation CaptureContactDetails(

@@ -23,7 +23,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     private readonly Dictionary<int, Rigidbody> receivingBodies = new();
 #endif
     private readonly Dictionary<int, BodyRequest> requestedBodies = new();
-    private readonly Dictionary<int, (StructureKey? Key, FixedMotionSample Sample)> fixedBodies = new();
+    private readonly Dictionary<int, (StructureKey? Owner, FixedMotionSample Motion)> fixedBodies = new();
     /// <summary>
     /// Descriptor cache keyed by collider instance id together with structure key, so one collider
     /// seen under different structure keys keeps separate descriptors.
@@ -49,7 +49,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     private readonly List<HudPlayerHitbox> hudHitboxes = new();
     private readonly HashSet<StructureKey> hudHitWarnings = new();
     private readonly HashSet<StructureKey> hudTouchingKeys = new();
-    private readonly Dictionary<StructureKey, (double Position, double Rotation)> restStates = new();
+    private readonly Dictionary<StructureKey, (double FirstSeconds, double LastSeconds)> restStates = new();
 #if REPEATED_COPY // built from StructureTelemetry.3.2.cs
     private readonly List<(Vector3 Position, Quaternion Rotation, Vector3 Scale)> hudPoses = new();
 #endif

@@ -543,7 +543,6 @@ internal sealed partial class StructureTelemetry : IDisposable
         nearby.Remove(key); sampledKeys.Remove(key);
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.4.cs
     public void OnKill(Structure structure)
     {
         if (TryTracked(structure, out var entry))
@@ -551,7 +550,6 @@ internal sealed partial class StructureTelemetry : IDisposable
                 collisionSequence: entry is { } value
                     ? DirectEnvironmentImpact(value.Key) : null);
     }
-#endif
 
 #if REPEATED_COPY // built from StructureTelemetry.5.cs
     private void OnDestroyed(Tracked entry)

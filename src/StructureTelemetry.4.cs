@@ -597,6 +597,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Records a kill request together with any direct environment impact for the key. The entry
     /// itself is left in place.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
     public void OnKill(Il2CppRUMBLE.MoveSystem.Structure structure)
     {
         ClearFlickDisplay(structure);
@@ -604,4 +605,5 @@ internal sealed partial class StructureTelemetry : IDisposable
             Record("structure_kill_requested", "Structure.Kill", entry,
                 environmentImpactBytes: entry is null ? null : DirectEnvironmentImpact(entry.Key));
     }
+#endif
 }

@@ -378,7 +378,6 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.6.cs
     private HudPlayerBreakContact? ReadHudBreakEstimate(Tracked entry, CombatMeasurement combat)
     {
         var physics = controller.PlayerPhysics;
@@ -391,7 +390,6 @@ internal sealed partial class StructureTelemetry : IDisposable
         if (pill?.NormalMetersPerSecond != null) return pill;
         return ReadBreakContact(physics.FootCollider, structure, ref entry, combat) ?? pill;
     }
-#endif
 
 #if REPEATED_COPY // built from StructureTelemetry.7.cs
     private HudPlayerBreakContact? ReadHudBreakEstimate(StructureKey key, CombatMeasurement combat,

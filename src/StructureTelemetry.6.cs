@@ -673,6 +673,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Reads the body capsule first and returns it if it has a normal speed. Otherwise it returns
     /// the foot contact, falling back to the body result when the foot gives nothing.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.6.2.cs
     private HudPlayerBreakContact ReadHudBreakEstimate(Tracked entry, CombatMeasurement combat)
     {
         var player = controller.PlayerPhysics;
@@ -732,4 +733,5 @@ internal sealed partial class StructureTelemetry : IDisposable
             normalSpeed <= 0, currentIncursion);
         }
     }
+#endif
 }

@@ -207,7 +207,6 @@ internal sealed partial class StructureTelemetry : IDisposable
     static Vector3 Abs(Vector3 value) => new(Mathf.Abs(value.x), Mathf.Abs(value.y),
         Mathf.Abs(value.z));
 
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
     bool ReadAcceleration(StructureKey key, double now, Vector3 velocity,
         Vector3 spin, out Vector3 acceleration, out Vector3 angular)
     {
@@ -241,9 +240,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return float.IsFinite(acceleration.sqrMagnitude) &&
             float.IsFinite(angular.sqrMagnitude);
     }
-#endif
 
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
     public void ReadHeldStructures(double retainSeconds, List<HudHeldStructure> held)
     {
         // The caller's list is refilled on every call, never appended to.
@@ -318,7 +315,6 @@ internal sealed partial class StructureTelemetry : IDisposable
                 observedAcceleration, observedAngular, hasAcceleration));
         }
     }
-#endif
 
 #if REPEATED_COPY // built from StructureTelemetry.8.cs
     HitWarningDrive ReadHudModifierDrive(StructureKey key, Rigidbody target, bool grounded)

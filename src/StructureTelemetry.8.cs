@@ -352,6 +352,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Differentiates the current velocity against a recent sample. Samples are kept for 0.5 s; among those
     /// aged 150 to 300 ms, the one nearest 200 ms is the reference.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
     private bool ReadAcceleration(StructureKey key, double now, Vector3 velocity, Vector3 spin,
         out Vector3 acceleration, out Vector3 angular)
     {
@@ -386,8 +387,10 @@ internal sealed partial class StructureTelemetry : IDisposable
         // outputs.
         return float.IsFinite(acceleration.sqrMagnitude) && float.IsFinite(angular.sqrMagnitude);
     }
+#endif
 
     /// <summary>Copies only structures whose release grip is still considered held at the shared time base.</summary>
+#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
     public void ReadHeldStructures(double retainSeconds, List<HudHeldStructure> held)
     {
         // The caller's list is reused, so it is cleared first.
@@ -456,6 +459,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                 measuredAcceleration, measuredSpin, measured));
         }
     }
+#endif
 
     private HitWarningDrive ReadHudModifierDrive(StructureKey key, Rigidbody target, bool grounded)
     {

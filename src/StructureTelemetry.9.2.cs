@@ -61,7 +61,7 @@ namespace RumbleFlightTrainer
 
             public double FlickDriveSeconds { get; set; }
 
-            public (int WholeScore, int FractionScore, PlayerHitScore Value)? HitScore { get; set; }
+            public (int Segment, int Timestamp, PlayerHitScore Score)? HitScore { get; set; }
 
             public bool Destroyed { get; set; }
 
@@ -82,7 +82,9 @@ namespace RumbleFlightTrainer
             /// <summary>
             /// Unlike HoldDrive, which holds a single drive, this keeps one hold entry per key.
             /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.9.cs
             public Dictionary<nint, (ModifierDrive Hold, double HoldFixedTime, double HoldSeconds)> HoldDrives { get; } = new();
+#endif
         }
 
 #if REPEATED_COPY // built from StructureTelemetry.9.cs

@@ -30,9 +30,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         /// StepElapsed is compared with the caller's current time in ReadHoldTarget, so it holds a
         /// timestamp on the same clock; FixedTime is not used there.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public Dictionary<nint, (ModifierDrive Drive, double FixedTime, double StepElapsed)> HoldDrives { get; } = [];
-#endif
 
 #if REPEATED_COPY // built from StructureTelemetry.9.2.cs
         public Tracked(Structure structure, StructureKey key, string name, long until)

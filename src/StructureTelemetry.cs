@@ -153,9 +153,7 @@ namespace RumbleFlightTrainer
 #if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         bool hudOverlapFailed;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         readonly IronBootsContactGate ironBootsGate;
-#endif
 #if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         (long, Rigidbody, float)? ironBootsPreSolve;
 #endif
@@ -295,12 +293,10 @@ namespace RumbleFlightTrainer
             return false;
         }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         bool HasCurrentSample(int id, StructureKey owner)
         {
             return fixedBodies.TryGetValue(id, out var item) && item.Item1 == owner && item.Item2.Tick == fixedTick;
         }
-#endif
         void InvalidateImpactCapture(StructureKey key)
         {
             foreach (var item in requestedBodies.ToArray())
@@ -315,7 +311,6 @@ namespace RumbleFlightTrainer
         /// only when the sample comes from the last physics tick and its fixed game time equals the
         /// observed one.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
         AgedMotionSample MotionAt(int? id, StructureKey? owner, double observedAt, double? observedFixedTime)
         {
             if (!id.HasValue || !fixedBodies.TryGetValue(id.Value, out var item) || item.Item1 != owner ||
@@ -324,7 +319,6 @@ namespace RumbleFlightTrainer
             return new AgedMotionSample(sample, observedAt - sample.SampleSeconds, sample.Tick == session.LastPhysicsTick &&
                 observedFixedTime == sample.FixedGameTimeSeconds);
         }
-#endif
         ContactObservation CaptureContactDetails(ContactObservation contact, Tracked entry, Collider own, Collider other,
             Rigidbody otherBody, double now)
         {
