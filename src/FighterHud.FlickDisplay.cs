@@ -41,9 +41,9 @@ internal readonly record struct FlickDisplayStyle(
         // The removed keys are registered as hidden entries just before the deletes below, which
         // then report whether each one was removed.
         TrainerPreferenceEntries.Entry(category, "InPhysicsHud", false,
-            "Removed.", hide: true);
+            "Removed.", is_hidden: true);
         TrainerPreferenceEntries.Entry(category, "TargetAxesOutlineColor", string.Empty,
-            "Removed.", hide: true);
+            "Removed.", is_hidden: true);
         // The flag collects the result of both deletes, and `|=` keeps a true from the first.
         bool stalePreferences = category.DeleteEntry("InPhysicsHud");
         stalePreferences |= category.DeleteEntry("TargetAxesOutlineColor");

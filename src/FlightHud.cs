@@ -212,8 +212,8 @@ internal sealed partial class FlightHudState
                         key,
                         [],
                         Vector3.Zero,
-                        HasMeasuredImpulse: false,
-                        HasDiagnosticImpulse: false,
+                        HasImpulse: false,
+                        PartialImpulse: false,
                         [],
                         colliders));
                 }

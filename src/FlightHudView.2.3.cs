@@ -565,6 +565,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private HudLine CreateHeldMarker()
     {
         // Inside the physics HUD, no apparent-distance scale or .84 division is applied, and size
@@ -577,4 +578,5 @@ internal sealed partial class FlightHudView : IDisposable
             structureMaterials[0], lineWidth, outline, DrawOrder.InstrumentLines,
             Arc(size, 32));
     }
+#endif
 }

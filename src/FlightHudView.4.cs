@@ -137,7 +137,6 @@ namespace RumbleFlightTrainer
         /// set here is only a default, because DrawHeldStructures sets each marker's material every
         /// time it is used.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
         private HudLine CreateHeldMarker()
         {
             float scale = FighterFlightPath.ApparentScale(velocityStyle.HeldDistanceMeters);
@@ -147,7 +146,6 @@ namespace RumbleFlightTrainer
             return Line(root.transform, "Held structure marker", structureMaterials[0], width, outline,
                 DrawOrder.InstrumentLines, Arc(size, 32));
         }
-#endif
 
         /// <summary>Runs the player and the held structures that have mass through one scene.</summary>
         private PathOutputs RunScene(IReadOnlyList<HudHeldStructure> held, List<PathStructure2> bodies,

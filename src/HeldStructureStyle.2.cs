@@ -3,6 +3,7 @@ namespace RumbleFlightTrainer;
 /// <summary>
 /// Readonly record struct, so two bundles with identical settings compare equal.
 /// </summary>
+#if REPEATED_COPY // built from HeldStructureStyle.cs
 internal readonly record struct HeldStructureStyle(
     bool Show,
     float LineWidth,
@@ -16,3 +17,4 @@ internal readonly record struct HeldStructureStyle(
     float PathOutlineWidth,
     float HoldSeconds,
     bool InPhysicsHud);
+#endif

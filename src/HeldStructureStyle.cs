@@ -5,7 +5,6 @@ using UnityEngine;
 
 namespace RumbleFlightTrainer
 {
-#if REPEATED_COPY // built from HeldStructureStyle.2.cs
     internal readonly record struct HeldStructureStyle(
         bool ShowPredictedPath,
         float PredictedPathSeconds,
@@ -13,5 +12,4 @@ namespace RumbleFlightTrainer
         float PathOutlineWidth,
         float HoldSeconds,
         bool InPhysicsHud);
-#endif
 }

@@ -121,7 +121,7 @@ namespace RumbleFlightTrainer
         public static float LadderYaw(SlipBallFaceOrientation orientation,
             Vector3? travel, Vector3 headForward, float previousYaw)
         {
-            Vector3 direction = orientation == SlipBallFaceOrientation.Inside && travel.HasValue
+            Vector3 direction = orientation == SlipBallFaceOrientation.Travel && travel.HasValue
                 ? travel.Value
                 : headForward;
             // Horizontal length squared must exceed 0.0025, a length of 0.05. The negated test
