@@ -228,5 +228,5 @@ internal static partial class FlightContactPatches
     public static bool IsFinite(Vector3 value) =>
         float.IsFinite(value.X) && float.IsFinite(value.Y) && float.IsFinite(value.Z);
 
-    public static Vector3 Vector(Vec3 value) => new(value.X, value.Y, value.Z);
+    public static Vector3 Vector(this Vec3 value) => new(value.X, value.Y, value.Z);
 }

@@ -117,6 +117,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 
     private static System.Numerics.Vector3 Numerics(Vector3 value) => new(value.x, value.y, value.z);
+    private static System.Numerics.Vector3 Numerics(Vec3 value) => FlightContactPatches.Vector(value);
     private static Vector3 UnityVector(System.Numerics.Vector3 value) => new(value.X, value.Y, value.Z);
 
     /// <summary>
