@@ -750,7 +750,7 @@ namespace RumbleFlightTrainer
                 now,
                 playerWorld,
                 style.ShowGround,
-                includeStructure: true) ?? default;
+                bounds: true) ?? default;
             // Player height is null when this frame has no motion sample.
             return new ElevationHeights(playerWorld?.Y, ground, sea, structure);
         }
