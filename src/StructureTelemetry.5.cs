@@ -456,8 +456,28 @@ internal sealed partial class StructureTelemetry : IDisposable
                 Numerics(context.PlayerCenter - centerOfMass), context.PullForce, structureBody.mass, grounded);
             if (turn.IsActive)
                 AssessHudMotion(motion with { Turn = turn }, out _, ref context, ref structureBody);
+
+            // The motion is taken relative to the player's body and swept against the hitboxes for
+            // 0.35 s. A hit that fails the score still counts as a hit, so the turned path is not
+            // tried; the score uses the motion's own velocity at the hit time.
+            bool AssessHudMotion(HitWarningMotion candidate, out HudHitApproach result,
+                ref HudHitWarningContext warning, ref Rigidbody body)
+            {
+                HitWarningMotion relative = candidate.RelativeTo(
+                    Numerics(warning.BodyVelocity), Numerics(warning.BodyAcceleration));
+                result = ProjectHudHitApproach(collider, bounds, position, rotation, centerOfMass,
+                    body.angularVelocity, relative, 0.35f, out float time);
+                if (result != HudHitApproach.Hit) return false;
+                if (HudPlayerOverlapsImpact(UnityVector(candidate.VelocityAt(time)), warning))
+                    hudHitWarnings.Add(key);
+                return true;
+            }
         }
         catch (Exception error) { ReportFailure("hud_hit_warning", error); }
+
+        // An impact warns only when the game would score it against the player.
+        bool HudPlayerOverlapsImpact(Vector3 impactVelocity, HudHitWarningContext warning)
+            => PassesHudHitScore(structure, warning, impactVelocity);
     }
 
     private static Vector3 PredictedVrVelocity(HudHitWarningContext context, System.Numerics.Vector3[] player, float seconds, float time)

@@ -266,7 +266,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 			shape = cached.Outline;
 		}
 		var structureCollider = new HudStructureCollider(shape, frame);
-		HudContactPlacement placement = structureCollider.Place(origin, null);
+		HudContactPlacement placement = structureCollider.Place(origin, null, null);
 		// When neither a box nor a mesh could be placed, a box preview is built from the mesh's
 		// local bounds in the collider frame. Without those bounds it uses the world-space bounds
 		// under an identity frame, so the box is axis-aligned in world space.

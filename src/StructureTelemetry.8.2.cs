@@ -241,6 +241,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             float.IsFinite(angular.sqrMagnitude);
     }
 
+#if REPEATED_COPY // built from StructureTelemetry.8.cs
     public void ReadHeldStructures(double retainSeconds, List<HudHeldStructure> held)
     {
         // The caller's list is refilled on every call, never appended to.
@@ -315,6 +316,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                 observedAcceleration, observedAngular, hasAcceleration));
         }
     }
+#endif
 
 #if REPEATED_COPY // built from StructureTelemetry.8.cs
     HitWarningDrive ReadHudModifierDrive(StructureKey key, Rigidbody target, bool grounded)

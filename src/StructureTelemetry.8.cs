@@ -390,7 +390,6 @@ internal sealed partial class StructureTelemetry : IDisposable
 #endif
 
     /// <summary>Copies only structures whose release grip is still considered held at the shared time base.</summary>
-#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
     public void ReadHeldStructures(double retainSeconds, List<HudHeldStructure> held)
     {
         // The caller's list is reused, so it is cleared first.
@@ -414,7 +413,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                 ReadHudModifierDrive(entry.Key, rigidbody, grounded), default, false);
             // Order concurrent routines stably and take the first recent one as the primary hold drive.
             List<ModifierDrive> all = [.. entry.HoldDrives.OrderBy(pair => pair.Key.ToInt64()).Select(pair => pair.Value)
-                .Where(drive => GetRecentDrive(drive.Drive, drive.Seconds) != null).Select(drive => drive.Drive)];
+                .Where(drive => GetRecentDrive(drive.Drive, drive.StepElapsed) != null).Select(drive => drive.Drive)];
             // With no recent per-routine drive, the last single hold drive is used if still
             // recent.
             ModifierDrive? hold = all.Count > 0 ? all[0] : GetRecentDrive(entry.HoldDrive, entry.HoldDriveSeconds);
@@ -422,8 +421,8 @@ internal sealed partial class StructureTelemetry : IDisposable
             ModifierDrive? flick = GetRecentDrive(entry.FlickDrive, entry.FlickDriveSeconds);
             // Flick controller state is attached only when it was sampled within half a fixed step
             // of the flick drive.
-            if (flick is { } flicked && entry.FlickController is { } state && Math.Abs(state.FixedTime - entry.FlickDriveFixedTime) < Time.fixedDeltaTime * 0.5)
-                flick = flicked with { Controller = state.State, TargetRotation = state.Target };
+            if (flick is { } flicked && entry.FlickController is { } state && Math.Abs(state.Time - entry.FlickDriveFixedTime) < Time.fixedDeltaTime * 0.5)
+                flick = flicked with { Controller = state.State, TargetRotation = state.Orientation };
             float radius = 0f;
             System.Numerics.Vector3 half = System.Numerics.Vector3.Zero;
             var vessel = rigidbody.rotation;
@@ -458,8 +457,11 @@ internal sealed partial class StructureTelemetry : IDisposable
                 heldHulls.TryGetValue(entry.Key, out PathHull physicsHull) ? physicsHull : null,
                 measuredAcceleration, measuredSpin, measured));
         }
+
+        // A drive counts while its stamp lies within retainSeconds of now, like the hold itself.
+        ModifierDrive? GetRecentDrive(ModifierDrive? drive, double seconds) =>
+            drive is not null && FighterFlightPath.HeldRecently(now, seconds, retainSeconds) ? drive : null;
     }
-#endif
 
     private HitWarningDrive ReadHudModifierDrive(StructureKey key, Rigidbody target, bool grounded)
     {

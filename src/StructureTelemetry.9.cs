@@ -474,8 +474,8 @@ internal sealed partial class StructureTelemetry : IDisposable
             AddHudHitWarning(key, structure, collider, value);
     }
 
-    private HudPlayerBreakContact ReadHudLocalBreakContact(
-        Collider hitbox, Collider shape, Tracked entry, bool combat)
+    private HudPlayerBreakContact ReadBreakContact(
+        Collider hitbox, Collider shape, ref Tracked entry, CombatMeasurement combat)
     {
         // Returns null when the hitbox is inactive or no player collider can be read for it.
         if (!ColliderActive(hitbox) ||

@@ -308,7 +308,7 @@ namespace Il2CppRUMBLE.Players.Subsystems.Hitboxes
         public PlayerHitboxSystem(nint pointer) : base(pointer) { }
         public PlayerHitboxSystem() { }
         public Il2CppSystem.Collections.Generic.List<PlayerHitbox> Hitboxes = new();
-        public int CollisionMask = ~0;
+        public LayerMask CollisionMask = ~0;
     }
 }
 

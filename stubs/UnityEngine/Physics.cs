@@ -391,9 +391,17 @@ namespace UnityEngine
         }
     }
 
-    public static class LayerMask
+    /// <summary>A set of layers as bits; the names of the 32 layers are the host's to set.</summary>
+    public struct LayerMask
     {
-        private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        public static int NameToLayer(string name) => Array.IndexOf(names, name);
+        private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI",
+            "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "" };
+        public int value;
+        public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(names, name);
+        public static string LayerToName(int layer) => layer is >= 0 and < 32 ? names[layer] : "";
+        /// <summary>Host side: names a layer, as the project settings do.</summary>
+        public static void SetLayerName(int layer, string name) => names[layer] = name;
+        public static implicit operator int(LayerMask mask) => mask.value;
+        public static implicit operator LayerMask(int value) => new() { value = value };
     }
 }
