@@ -347,7 +347,7 @@ internal sealed partial class FlightBreakTimeline
         HudContactPatch patch = null;
         if (fixedStep is not null && HudBodyFrame.From(fixedStep.Physics) is { } frame) {
             var structureCollider = contact.Frames is null ? null : HudStructureCollider.Resolve(
-                key, contact.Pair, contact.Stamp.Segment, tick, contact.Frames);
+                key, contact.Pair, contact.Stamp.Segment, tick, contact.Frames, null, null);
             var playerCollider = HudPlayerCollider.Build(
                 contact.Pair, contact.Stamp.Segment, contact.PlayerBodyId, contact.Frames,
                 contact.Frames?.PlayerBody?.WorldPose);
@@ -478,6 +478,51 @@ internal sealed partial class FlightBreakTimeline
         => FlightContactPatches.Vector(body.LinearVelocityWorld)
             + Vector3.Cross(FlightContactPatches.Vector(body.AngularVelocityWorld),
                 point - FlightContactPatches.Vector(body.WorldCenterOfMass));
+
+    /// <summary>
+    /// Measures a break impact at each reported point. Point motion needs a usable breaking sample
+    /// and, unless the counterpart is static, a usable counterpart sample; without it the
+    /// precomputed relative velocity stands for every point and the impact is a linear estimate.
+    /// Normals are turned toward the counterpart when negateNormal is set. With neither point
+    /// motion nor a relative velocity, or with no finite point, there is no impact.
+    /// </summary>
+    private static BreakImpact MeasureImpact(TraceStamp stamp, long tick, string phase,
+        int breakingId, int? counterpartId, bool counterpartIsStructure, bool normalKnown,
+        AgedMotionSample breaking, AgedMotionSample other, int reportedPointCount,
+        IEnumerable<ImpactPoint> points, bool negateNormal, Vec3? gameContactPoint,
+        bool staticCounterpart, Vector3? linearRelative)
+    {
+        bool hasPointMotion = UsableImpact(breaking, breakingId, tick, stamp, true)
+            && (staticCounterpart || counterpartId is int otherId
+                && UsableImpact(other, otherId, tick, stamp, counterpartIsStructure));
+        if (!hasPointMotion && linearRelative is null) return null;
+        var measurement = new PointImpactMeasurement
+        {
+            hasPointMotion = hasPointMotion,
+            breaking = breaking,
+            staticCounterpart = staticCounterpart,
+            other = other,
+            linearRelative = linearRelative,
+            normalKnown = normalKnown,
+            negateNormal = negateNormal,
+        };
+        var speeds = new List<ImpactSpeed>();
+        Vec3? firstNormal = null;
+        foreach (var point in points ?? [])
+        {
+            firstNormal ??= point.NormalWorld;
+            if (PointImpact(point.PointWorld, point.NormalWorld, ref measurement) is { } speed)
+                speeds.Add(speed);
+        }
+        // The game's own contact point takes the normal of the first reported point.
+        var gameSpeed = gameContactPoint is { } gamePoint
+            ? PointImpact(gamePoint, firstNormal ?? default, ref measurement) : null;
+        if (speeds.Count == 0 && gameSpeed is null) return null;
+        return new BreakImpact(stamp, tick, phase, breakingId, counterpartId, reportedPointCount,
+            hasPointMotion ? breaking.AgeSeconds : null,
+            hasPointMotion && !staticCounterpart ? other.AgeSeconds : null,
+            speeds.ToArray(), gameSpeed, !hasPointMotion);
+    }
 
     private static ImpactSpeed PointImpact(
         Vec3 worldPoint, Vec3 worldNormal, ref PointImpactMeasurement measurement)

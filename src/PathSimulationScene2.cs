@@ -98,7 +98,7 @@ internal static partial class PathScene2
     {
         // At least two samples are kept, so the last sample maps to the full duration in Index.
         PathOutputs outputs = new(structures.Length, Math.Max(2, playerOffsets.Length));
-        Run(player, structures, floorY is { } value ? new FlatPathWorld(value) : null,
+        Run(player, structures, floorY is { } value ? new FlatPathWorld(value, PathMaterial.Fallback) : null,
             seconds, outputs, CarriedPlayerMass, null);
         for (int sample = 0; sample < playerOffsets.Length; sample++)
             playerOffsets[sample] = outputs.Player[sample];
@@ -368,11 +368,13 @@ internal static partial class PathScene2
 
     private static PathMaterial Scale(PathMaterial material, float friction)
     {
-        PathMaterial scaled = material;
-        scaled.DynamicFriction = MathF.Min(material.DynamicFriction * friction,
-            MathF.Max(material.DynamicFriction, MaximumFriction));
-        scaled.StaticFriction = MathF.Min(material.StaticFriction * friction,
-            MathF.Max(material.StaticFriction, MaximumFriction));
+        PathMaterial scaled = material with
+        {
+            DynamicFriction = MathF.Min(material.DynamicFriction * friction,
+                MathF.Max(material.DynamicFriction, MaximumFriction)),
+            StaticFriction = MathF.Min(material.StaticFriction * friction,
+                MathF.Max(material.StaticFriction, MaximumFriction)),
+        };
         return scaled;
     }
 
@@ -606,7 +608,7 @@ internal static partial class PathScene2
         PathStructure2 structure, Vector3 center, Quaternion rotation, ref RunContext c) =>
         c.world?.Blocked(center + new Vector3(0f, StepHeight, 0f), rotation,
             structure.HalfExtents * WallShrink,
-            structure.Sphere ? PathShape.Sphere : PathShape.Convex) ?? false;
+            structure.Sphere ? PathShape.Sphere : PathShape.Box) ?? false;
 
     private static bool Blocked(Vector3 center, ref RunContext c) =>
         c.world?.Blocked(center + new Vector3(0f, StepHeight, 0f), Quaternion.Identity,
