@@ -71,6 +71,13 @@ namespace UnityEngine
                 ForceMode.Acceleration => force * dt,
                 _ => force,
             };
+            accumulatedForce += mode switch
+            {
+                ForceMode.Force => force,
+                ForceMode.Impulse => force / dt,
+                ForceMode.Acceleration => force * mass,
+                _ => force * (mass / dt),
+            };
         }
     }
 
@@ -290,6 +297,7 @@ namespace UnityEngine
                 body.position += body.linearVelocity * step;
                 var w = body.angularVelocity;
                 if (w.sqrMagnitude > 0f) body.rotation = Quaternion.AngleAxis(w.magnitude * step * Mathf.Rad2Deg, w) * body.rotation;
+                body.accumulatedForce = body.accumulatedTorque = Vector3.zero;
             }
         }
     }
