@@ -21,6 +21,7 @@ internal static class FighterFlightPath
     public static readonly HudFloatSetting PathSeconds = new(1f, .2f, 3f);
     public static readonly HudFloatSetting ProjectionInterval = new(.5f, .1f, 1f);
     public static readonly HudFloatSetting ProjectionOpacity = new(.5f, .05f, 1f);
+    public static readonly HudFloatSetting PredictionTicks = new(1f, 1f, 5f);
     public static readonly HudFloatSetting ProjectionLineScale = new(3f, 1f, 10f);
     public static readonly HudFloatSetting ProjectionOutlineScale = new(2f, 0f, 10f);
     public static readonly HudFloatSetting PathThickness = new(.002f, .0005f, .008f);

@@ -23,7 +23,11 @@ namespace RumbleFlightTrainer
     /// <summary>
     /// A 3D position or Euler-angle vector.
     /// </summary>
-    internal readonly record struct Vec3(float X, float Y, float Z);
+    internal readonly record struct Vec3(float X, float Y, float Z)
+    {
+        public static implicit operator Vec3(System.Numerics.Vector3 value) => new(value.X, value.Y, value.Z);
+        public static implicit operator System.Numerics.Vector3(Vec3 value) => new(value.X, value.Y, value.Z);
+    }
 
     /// <summary>
     /// A rotation quaternion.

@@ -6,4 +6,4 @@ namespace RumbleFlightTrainer;
 internal enum HudPanelKind { Physics, IronBoots, SlipBall }
 
 [Flags]
-internal enum HudInstrumentInputs { None = 0, PlayerMotion = 1 }
+internal enum HudInstrumentInputs { None = 0, PlayerMotion = 1, PlayerVelocity = 2 }

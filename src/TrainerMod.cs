@@ -91,7 +91,7 @@ namespace RumbleFlightTrainer
         private static readonly HudFloatSetting SlipBallTrendSeconds =
             new(0.25f, 0f, 1f);
         private Vector3 slipBallHudOffset;
-        private HudPanelStyle slipBallStyle = null!;
+        private HudPanelStyle slipBallStyle = default;
         /// <summary>
         /// Placeholder until ReadSlipBallSettings replaces it during OnInitializeMelon.
         /// </summary>
@@ -106,9 +106,9 @@ namespace RumbleFlightTrainer
         private Vector3 hudOffset;
         private Vector3 ironBootsHudOffset;
         private HudInstrumentSettings instrumentSettings = null!;
-        private HudPanelStyle physicsStyle = null!;
-        private HudPanelStyle ironBootsStyle = null!;
-        private FlickDisplayStyle flickDisplayStyle = null!;
+        private HudPanelStyle physicsStyle = default;
+        private HudPanelStyle ironBootsStyle = default;
+        private FlickDisplayStyle flickDisplayStyle = default;
         private HudPaletteSettings paletteSettings = null!;
         private HudPaletteColors paletteColors;
         /// <summary>
@@ -311,7 +311,7 @@ namespace RumbleFlightTrainer
             showPerStructureImpulse = preferences.HudEntry(
                 physics, "HudShowPerStructureImpulse", false,
                 "Show airborne gravity and the strongest individual contact impulse arrows.",
-                oldKey: "HudShowImpulse").Value;
+                oldIdentifier: "HudShowImpulse").Value;
             perStructureImpulseAtContact = preferences.HudEntry(
                 physics, "HudPerStructureImpulseAtContact", false,
                 "Start individual impulse arrows at their contact points. False starts them at the HUD origin.").Value;
@@ -617,7 +617,7 @@ namespace RumbleFlightTrainer
                 var observationSeconds = runtime.Observations.ElapsedSeconds;
                 var frame = state.Read(
                     observationSeconds,
-                    nearbyStructures?.Nearby);
+                    nearbyStructures?.Colliders);
                 var observedController = runtime.Controller.PlayerVR;
                 var observedHeadset = runtime.Origin == null || observedController == null
                     ? null
@@ -703,8 +703,8 @@ namespace RumbleFlightTrainer
                     hudOffset,
                     ironBootsHudOffset,
                     ironBootsDisplay,
-                    nearbyStructures?.Relative,
-                    nearbyStructures?.Normal,
+                    nearbyStructures?.Velocities,
+                    nearbyStructures?.HitWarnings,
                     heldStructures,
                     playerCenter,
                     telemetry?.ReadPlayerMotion(),
@@ -752,7 +752,7 @@ namespace RumbleFlightTrainer
                 style.ShowGround,
                 bounds: true) ?? default;
             // Player height is null when this frame has no motion sample.
-            return new ElevationHeights(playerWorld?.Y, ground, sea, structure);
+            return new ElevationHeights(playerWorld?.y, ground, sea, structure);
         }
 
         /// <summary>
@@ -1025,7 +1025,7 @@ namespace RumbleFlightTrainer
                 key,
                 defaultValue,
                 description,
-                offsetOld: legacyPanelOrigin.HasValue
+                legacyFormat: legacyPanelOrigin.HasValue
                     ? (0.0f, value => value + legacyPanelOrigin.Value)
                     : null);
         }
