@@ -236,8 +236,8 @@ internal sealed partial class FlightHudView : IDisposable
         var radius = lost ? .017f : .01f;
         var segments = lost ? 72 : 24;
         var arc = Arc(radius, segments);
-        var rimOrder = lost ? DrawOrder.LostContactFace : DrawOrder.StructureNormalSpeed;
-        var dotOrder = lost ? DrawOrder.LostContactNormal : DrawOrder.LiveContactOutline;
+        var rimOrder = lost ? DrawOrder.LossFace : DrawOrder.StructureNormalSpeed;
+        var dotOrder = lost ? DrawOrder.LossRim : DrawOrder.LiveRim;
         // This is a placeholder material. DrawMarker sets the real color on every draw.
         var structureColor = structureMaterials[0];
         var rim = Line(root.transform, "Outline", structureColor, .0024f, dotOrder, arc);

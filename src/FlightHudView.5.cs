@@ -419,7 +419,7 @@ internal sealed partial class FlightHudView : IDisposable {
         var color = ColorMaterial(hitbox.shader, ToColor(horizonStyle.LineColor));
         var scale = FighterHorizon.StrokeScale(horizonStyle.DistanceMeters);
         HudLine Stroke(string name, bool left) {
-            var line = Line(panel, name, color, 0.0017f, DrawOrder.Timer,
+            var line = Line(panel, name, color, 0.0017f, DrawOrder.InstrumentLines,
                 Vector3.zero, new(0f, 0.0001f, 0f));
             line.PositionCount = 16;
             line.CapVertices = 0;

@@ -161,7 +161,7 @@ internal sealed partial class FlightHudView
     {
         // A structure with no assigned colour index gets one from its pool generation modulo the
         // material count. For example, generation 7 with 5 materials picks index 2.
-        int fallback = (int)(key.PoolGeneration % (ulong)structureMaterials.Length);
+        int fallback = (int)((uint)key.PoolGeneration % (ulong)structureMaterials.Length);
         return structureMaterials[structureColors.TryGetValue(key, out int color) ? color : fallback];
     }
 
