@@ -501,6 +501,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// <summary>
     /// Points are in the child's local space, so they move with the anchor.
     /// </summary>
+#if REPEATED_COPY // built from FlightHudView.4.2.cs
     private static LineRenderer Line(Transform parent, string name, Material material, float width,
         DrawOrder order, params Vector3[] points)
     {
@@ -521,6 +522,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
         return line;
     }
+#endif
 
 #if REPEATED_COPY // built from FlightHudView.3.cs
     private static GameObject Child(Transform parent, string name)

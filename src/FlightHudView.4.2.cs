@@ -515,7 +515,6 @@ internal sealed partial class FlightHudView : IDisposable
     /// <summary>
     /// Widths here are scaled by the physics style, which also supplies the outline thickness.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.14.cs
     private HudLine Line(
         Transform parent,
         string name,
@@ -531,7 +530,6 @@ internal sealed partial class FlightHudView : IDisposable
             physicsStyle.LineOutlineThicknessMeters,
             order,
             points);
-#endif
 
     private HudLine Line(
         Transform parent,
