@@ -499,6 +499,25 @@ internal sealed partial class FlightHudView : IDisposable
         value.text = FighterAltitudeTape.FormatIndex(null);
         unit.text = "m";
         return new(panel, ticks, labels, readout);
+
+        // The tape's lines share one material in the style's line colour; labels take its text
+        // colour and outline, like the speed tape's.
+        HudLine Line(string name, UnityEngine.Vector3[] points) =>
+            this.Line(panel, name,
+                ColorMaterial(hitbox.shader, lineColor ??= ToColor(altitudeStyle.LineColor)),
+                altitudeStyle.LineThicknessMeters,
+                altitudeStyle.LineOutlineThicknessMeters,
+                DrawOrder.InstrumentLines, points);
+
+        TextMeshPro Label(string name, float width, float fontSize, TextAlignmentOptions alignment)
+        {
+            var label = CreateHudLabel(panel, name, new Vector2(width, 2),
+                alignment, fontSize, altitudeStyle.TextOutlineWidth,
+                altitudeStyle.SmallestFontSize);
+            label.color = ToColor(altitudeStyle.TextColor);
+            label.enableWordWrapping = false;
+            return label;
+        }
     }
 
     /// <summary>
