@@ -315,7 +315,7 @@ namespace RumbleFlightTrainer {
             ElevationPanel panel = elevationPanel ?? (elevationPanel = CreateElevationPanel());
             ElevationHeights relative = heights.RelativeTo(altitudeDatum);
             if (!elevationStyle.ShowGround) {
-                relative.Ground = null;
+                relative = relative with { Ground = null };
             }
             if (panel.Shown == relative) {
                 return;
@@ -382,6 +382,12 @@ namespace RumbleFlightTrainer {
                 line.Enabled = false;
             }
             return new ElevationPanel(g, bar, upper, lower, ground, pointer);
+
+            // Every marker line shares one material in the style's colour and its stroke widths.
+            HudLine ElevationLine(string name, Vector3[] points) =>
+                Line(g, name, lineColor ??= ColorMaterial(hitbox.shader, ToColor(elevationStyle.LineColor)),
+                    elevationStyle.LineThicknessMeters, elevationStyle.LineOutlineThicknessMeters,
+                    DrawOrder.InstrumentLines, points);
         }
 
         /// <summary>
@@ -472,7 +478,33 @@ namespace RumbleFlightTrainer {
                 cycle,
                 axisDrift,
                 plasticShift);
+
+            // Readout labels sit side by side on the readout root, centred on their x.
+            Il2CppTMPro.TextMeshPro Label(string name, float x, float size) {
+                Il2CppTMPro.TextMeshPro label = CreateHudLabel(readoutRoot, name, new Vector2(20f, 2f),
+                    Il2CppTMPro.TextAlignmentOptions.Center, size, physicsStyle.TextOutlineWidth);
+                label.transform.localPosition = new Vector3(x, 0f, 0f);
+                label.enableWordWrapping = false;
+                return label;
+            }
         }
+
+        /// <summary>
+        /// An axis is a segment plus a roll tick under their own child of the origin, both starting
+        /// with their endpoints at zero.
+        /// </summary>
+        private FlickAxisView CreateFlickAxisView(Transform origin, string name, float width) {
+            Transform axisRoot = Child(origin, name).transform;
+            return new FlickAxisView(
+                CreateSegment(axisRoot, "Axis", hitbox, width, new[] { Vector3.zero, Vector3.zero }),
+                CreateSegment(axisRoot, "Structure roll tick", hitbox, width, new[] { Vector3.zero, Vector3.zero }));
+        }
+
+        /// <summary>
+        /// A flick display line; its material is replaced on every draw.
+        /// </summary>
+        private HudLine CreateSegment(Transform parent, string name, Material material, float width, Vector3[] points)
+            => Line(parent, name, material, width, DrawOrder.InstrumentLines, points);
 
         /// <summary>
         /// Each structure gets three anchors: center of mass, geometric goal and controller
