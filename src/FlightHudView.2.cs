@@ -369,7 +369,7 @@ internal sealed partial class FlightHudView : IDisposable {
                 var itemAnchor = perStructureImpulseAtContact
                     ? item.ImpulseContactOffset(frame.GeometryTick) : null;
                 var arrow = branches[i];
-                arrow.Root.localPosition = worldToView * ToUnity(itemAnchor ?? Vec3.Zero);
+                arrow.Root.localPosition = worldToView * ToUnity(itemAnchor ?? default(Vec3));
                 DrawPush(arrow, worldToView * ToUnity(item.PushWorld),
                          StructureMaterial(item.Key), true);
             }

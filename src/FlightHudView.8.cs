@@ -80,7 +80,7 @@ internal sealed partial class FlightHudView : IDisposable
             points);
     }
 #endif
-    internal static void Copy<T>(T[] source, ref T[] target)
+    internal static void Store<T>(T[] source, ref T[] target)
     {
         // A new array is allocated only when the lengths differ, so an equal-length target is
         // overwritten in place; target must be non-null because its Length is read.
