@@ -111,6 +111,12 @@ internal sealed partial class FlightHudView : IDisposable {
     }
 
     /// <summary>
+    /// A mesh point in collider space, as an offset from the preview's center.
+    /// </summary>
+    private static Vector3 MeshOffset(Vec3 point, HudMeshPreview mesh)
+        => ToUnity(mesh.Offsets.Point(FlightContactPatches.Vector(point)));
+
+    /// <summary>
     /// A mesh preview is drawn either as separate two-point edges or, when `Edges` is null, as one
     /// polyline per section. Lines are pooled per widget, and the mesh widgets themselves are
     /// pooled by index in the same order-dependent way as boxes.
