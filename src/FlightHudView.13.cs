@@ -484,6 +484,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
+#if REPEATED_COPY // built from FlightHudView.2.cs
     public FlightHudView(
         bool showPerStructureImpulse,
         bool perStructureImpulseAtContact,
@@ -620,12 +621,14 @@ internal sealed partial class FlightHudView : IDisposable
             throw;
         }
     }
+#endif
 
     public void Hide()
     {
         root.SetActive(false);
     }
 
+#if REPEATED_COPY // built from FlightHudView.2.cs
     public void Draw(
         Transform headset,
         FlightHudFrame frame,
@@ -766,6 +769,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
         DrawIronBoots(headset, translation, ironBootsOffset, ironBoots);
     }
+#endif
 
     private void DrawPlayerVelocity(
         HudMotionSample? motion,

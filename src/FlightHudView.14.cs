@@ -122,6 +122,7 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly HashSet<int> drawnStructureColliders = [];
 #endif
 
+#if REPEATED_COPY // built from FlightHudView.2.cs
     public FlightHudView()
     {
         root = new GameObject("Flight Trainer HUD");
@@ -208,6 +209,7 @@ internal sealed partial class FlightHudView : IDisposable
             throw;
         }
     }
+#endif
 
 #if REPEATED_COPY // built from FlightHudView.13.cs
     public void Hide()
@@ -216,6 +218,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
+#if REPEATED_COPY // built from FlightHudView.2.cs
     public void Draw(Transform headset, FlightHudFrame frame, HudNearbyCollider? playerReference, System.Numerics.Vector3 offset)
     {
         Vector3 gaze = headset.forward;
@@ -294,6 +297,7 @@ internal sealed partial class FlightHudView : IDisposable
             root.SetActive(true);
         }
     }
+#endif
 
     /// <summary>
     /// Throws KeyNotFoundException if the key has no color index.
@@ -303,6 +307,7 @@ internal sealed partial class FlightHudView : IDisposable
         return structureMaterials[structureColors[key]];
     }
 
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
     private static Arrow CreateArrow(Transform parent, string name, Material material,
         float width, bool branch)
     {
@@ -313,7 +318,9 @@ internal sealed partial class FlightHudView : IDisposable
         LineRenderer? badge = branch ? Line(root, "Structure circle", material, width, order, Arc(0.0070f, 24)) : null;
         return new Arrow(shaft, head, badge);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.2.3.cs
     private static void DrawPush(Arrow arrow, Vector3 impulse, Material? color = null)
     {
         float magnitude = impulse.magnitude;
@@ -360,6 +367,7 @@ internal sealed partial class FlightHudView : IDisposable
             arrow.Badge.transform.localPosition = tip + Vector3.back * 0.003f;
         }
     }
+#endif
 
 #if REPEATED_COPY // built from FlightHudView.2.3.cs
     private Marker GetMarker(List<Marker> pool, int index, bool lost)
@@ -610,6 +618,7 @@ internal sealed partial class FlightHudView : IDisposable
         LineRenderer Span);
 #endif
 
+#if REPEATED_COPY // built from FlightHudView.3.3.cs
     private bool DrawContactGeometry(FlightHudFrame frame, Quaternion worldToView, Quaternion bodyToView,
         HudNearbyCollider? playerReference)
     {
@@ -739,6 +748,7 @@ internal sealed partial class FlightHudView : IDisposable
         HideUnused(lossMarkers, lossMarkerCount);
         return missingLocation;
     }
+#endif
 
     /// <summary>
     /// Removes the yaw stored with the placement and applies the current body yaw, so lost contacts
@@ -751,6 +761,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private bool DrawContactMarkers(HudPairGeometry geometry, HudContactPlacement? placement,
         Quaternion worldToHud, Material color, bool measured, bool lost, List<Marker> pool,
         ref int count)
@@ -791,7 +802,9 @@ internal sealed partial class FlightHudView : IDisposable
         }
         return missingLocation;
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private void DrawBox(int index, HudBoxPreview box, HudContactPlacement placement, Material color,
         Quaternion rotation)
     {
@@ -834,7 +847,9 @@ internal sealed partial class FlightHudView : IDisposable
         }
         widget.Root.gameObject.SetActive(true);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private void DrawPlayerCollider(int index, HudPlayerCollider player,
         HudContactPlacement placement, Quaternion rotation, Material color)
     {
@@ -888,7 +903,9 @@ internal sealed partial class FlightHudView : IDisposable
         }
         widget.Root.gameObject.SetActive(true);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHudView.5.cs
     private void DrawMesh(int index, HudMeshPreview mesh, HudContactPlacement placement, Material color,
         Quaternion rotation)
     {
@@ -944,6 +961,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
         widget.Root.gameObject.SetActive(true);
     }
+#endif
 
     /// <summary>
     /// Brute-force farthest pair. It needs at least one point, and if all points coincide it
