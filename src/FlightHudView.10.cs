@@ -26,13 +26,11 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.14.cs
     private sealed record PlayerWidget(Transform Root, HudLine Front, HudLine Side)
     {
         public float HalfSpan { get; set; }
         public float Radius { get; set; }
     }
-#endif
 
     private sealed record MeshWidget(Transform Root)
     {

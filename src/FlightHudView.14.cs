@@ -997,12 +997,14 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
+#if REPEATED_COPY // built from FlightHudView.10.cs
     private sealed record PlayerWidget(Transform Root, LineRenderer Front, LineRenderer Side)
     {
         public float HalfSpan { get; set; }
         public float Radius { get; set; }
         public Material? Color { get; set; }
     }
+#endif
 
 #if REPEATED_COPY // built from FlightHudView.10.cs
     private sealed record MeshWidget(Transform Root)
