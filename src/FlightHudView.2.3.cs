@@ -473,6 +473,7 @@ internal sealed partial class FlightHudView : IDisposable
     private static System.Numerics.Vector3 ToNumerics(Vector3 value) => new(value.x, value.y, value.z);
 #endif
 
+#if REPEATED_COPY // built from FlightHudView.4.cs
     private Transform CreateFlightPathMarker()
     {
         var marker = Child(root.transform, "Flight path marker").transform;
@@ -489,6 +490,7 @@ internal sealed partial class FlightHudView : IDisposable
         AddLine("Fin", [new(0, size, 0), new(0, 1.6f * size, 0)]);
         return marker;
     }
+#endif
 
 #if REPEATED_COPY // built from FlightHudView.4.cs
     private void DrawHeldStructures(Transform headset, IReadOnlyList<HudHeldStructure>? held, Vector3? playerCenter)

@@ -23,7 +23,6 @@ namespace RumbleFlightTrainer
         /// Assembles the marker from a circle, two horizontal wings and an upward fin, with all
         /// sizes multiplied by the apparent scale for the configured viewing distance.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
         private Transform CreateFlightPathMarker()
         {
             Transform marker = Child(root.transform, "Flight path marker").transform;
@@ -32,16 +31,15 @@ namespace RumbleFlightTrainer
             float size = velocityStyle.SizeMeters * scale;
             float width = velocityStyle.LineWidth * scale / 0.84f;
             float outline = velocityStyle.LineOutlineWidth * scale / 0.84f;
-            Line("Circle", Arc(size, 32), marker, color, width, outline);
+            Line(marker, "Circle", color, width, outline, DrawOrder.InstrumentLines, Arc(size, 32));
             // Wings run from the circle's edge at ±size out to ±2·size, and the fin runs from size
             // up to 1.6·size; with size 0.02 the right wing spans x = 0.02 to 0.04 and the fin
             // spans y = 0.02 to 0.032.
-            Line("Left wing", new[] { new Vector3(-size, 0, 0), new Vector3(-2 * size, 0, 0) }, marker, color, width, outline);
-            Line("Right wing", new[] { new Vector3(size, 0, 0), new Vector3(2 * size, 0, 0) }, marker, color, width, outline);
-            Line("Fin", new[] { new Vector3(0, size, 0), new Vector3(0, 1.6f * size, 0) }, marker, color, width, outline);
+            Line(marker, "Left wing", color, width, outline, DrawOrder.InstrumentLines, new[] { new Vector3(-size, 0, 0), new Vector3(-2 * size, 0, 0) });
+            Line(marker, "Right wing", color, width, outline, DrawOrder.InstrumentLines, new[] { new Vector3(size, 0, 0), new Vector3(2 * size, 0, 0) });
+            Line(marker, "Fin", color, width, outline, DrawOrder.InstrumentLines, new[] { new Vector3(0, size, 0), new Vector3(0, 1.6f * size, 0) });
             return marker;
         }
-#endif
 
         /// <summary>
         /// marker and path count how many pooled reticles and path lines this call uses; the loops
