@@ -247,7 +247,7 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly List<PathStructure2> sceneRunBodies = new(), warningRunBodies = new();
 #endif
     private int sceneTick;
-    private readonly List<(StructureKey Key, bool Live)> sceneHeldKeys = new();
+    private readonly List<(StructureKey Key, bool Mass)> sceneHeldKeys = new();
 
 #if REPEATED_COPY // built from FlightHudView.13.cs
     private const int CapsuleCapSteps = 16, CapsuleWireSteps = 10;
