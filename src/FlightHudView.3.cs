@@ -513,12 +513,8 @@ namespace RumbleFlightTrainer {
         /// local space.
         /// </summary>
         private FlickStructureView CreateStructureView(Transform parent, int slot) {
-            FlickAxisView Axis(Transform origin, string name, float width) {
-                Transform axisRoot = Child(origin, name).transform;
-                return new FlickAxisView(
-                    CreateSegment(axisRoot, "Axis", hitbox, width, new[] { Vector3.zero, Vector3.zero }),
-                    CreateSegment(axisRoot, "Structure roll tick", hitbox, width, new[] { Vector3.zero, Vector3.zero }));
-            }
+            FlickAxisView Axis(Transform origin, string name, float width) =>
+                CreateFlickAxisView(origin, name, width);
             GameObject root = Child(parent, $"Flick structure {slot + 1}");
             Transform bodyCenter = Child(root.transform, "Structure center of mass").transform;
             Transform goal = Child(root.transform, "Structure geometric goal").transform;
