@@ -116,7 +116,7 @@ namespace RumbleFlightTrainer
             return hasReading;
         }
 
-        // Heading from the travel when inside, otherwise from the head; the
+        // Heading from the travel when facing travel, otherwise from the head; the
         // previous heading is kept when the direction is nearly vertical.
         public static float LadderYaw(SlipBallFaceOrientation orientation,
             Vector3? travel, Vector3 headForward, float previousYaw)
