@@ -182,7 +182,7 @@ namespace Il2CppRUMBLE.MoveSystem
 
         public Il2CppReferenceArray<Structure> GetStructuresInRange(Vector3 position, float range, bool includeInPool, out int count)
         {
-            var found = UnityEngine.SceneManagement.SceneManager.AllObjects.SelectMany(o => o.GetComponentsInChildren<Structure>()).Distinct()
+            var found = UnityEngine.SceneManagement.SceneManager.AllComponents<Structure>()
                 .Where(structure => (includeInPool || !structure.IsInPool) && (structure.transform.position - position).magnitude <= range)
                 .ToArray();
             count = found.Length;

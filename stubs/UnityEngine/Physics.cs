@@ -312,7 +312,7 @@ namespace UnityEngine
         public static void SyncTransforms() { }
 
         internal static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction triggers) =>
-            SceneManagement.SceneManager.AllObjects.SelectMany(o => o.GetComponentsInChildren<Collider>()).Distinct()
+            SceneManagement.SceneManager.AllComponents<Collider>()
                 .Where(c => c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0 &&
                             !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
 

@@ -94,5 +94,6 @@ namespace UnityEngine.SceneManagement
 
         internal static void Forget(GameObject go) => go.scene.data?.Objects.Remove(go);
         internal static IEnumerable<GameObject> AllObjects => scenes.SelectMany(s => s.Objects);
+        internal static IEnumerable<T> AllComponents<T>() where T : class => AllObjects.SelectMany(o => o.GetComponentsInChildren<T>()).Distinct();
     }
 }
