@@ -67,6 +67,252 @@ internal static partial class PathScene2
     [ThreadStatic] private static Scratch scratch;
 #endif
 
+    /// <summary>The window in seconds that the optional warning outputs cover.</summary>
+    private const float WarningSeconds = 0.4f;
+
+    /// <summary>
+    /// Steps the player and the structures at 0.02 s over the given seconds and samples the
+    /// offsets from each start, the rotations and the flags into outputs (and the first 0.4 s into
+    /// warning outputs). Holds and flicks drive their bodies, floor and pair contacts go through
+    /// the contact solver, a body blocked by a wall halts, and resting groups sleep. A structure
+    /// under the player's feet carries the player and weighs carriedMass more.
+    /// </summary>
+    public static void Run(PathPlayer player, ReadOnlySpan<PathStructure2> structures, IPathWorld? world,
+        float seconds, PathOutputs outputs, float carriedMass, PathOutputs? warning)
+    {
+        Scratch s = scratch ??= new Scratch();
+        int count = structures.Length;
+        int steps = Math.Max(1, (int)MathF.Ceiling(MathF.Max(seconds, warning is null ? 0f : WarningSeconds)
+            / ContactDistance - 1e-3f));
+        WorldQuery query = new() { world = world, cache = s.Cache };
+        s.Cache.Clear();
+        float bounceThreshold = MathF.Max(MinimumBounceSpeed, world?.BounceThreshold ?? 0f);
+        ContactSolver solver = s.Solver;
+        solver.Reset();
+        solver.Resize(count);
+
+        Vector3[][] positions = new Vector3[count][];
+        Quaternion[][] rotations = new Quaternion[count][];
+        PathFlags[][] flags = new PathFlags[count][];
+        if (s.PlayerPositions.Length <= steps) s.PlayerPositions = new Vector3[steps + 1];
+        if (s.PlayerGrounded.Length <= steps) s.PlayerGrounded = new bool[steps + 1];
+        Vector3[] velocities = new Vector3[count], spins = new Vector3[count], integrals = new Vector3[count];
+        Vector3[] angularIntegrals = new Vector3[count], sleepLinear = new Vector3[count];
+        Vector3[] sleepAngular = new Vector3[count], bias = new Vector3[count], separatingAxes = new Vector3[count * count];
+        bool[] broke = new bool[count], halted = new bool[count], sleeping = new bool[count];
+        bool[] onFloor = new bool[count], left = new bool[count], attached = new bool[count];
+        float[] wake = new float[count];
+        float?[] breaks = new float?[count], contacts = new float?[count], blocked = new float?[count];
+        Matrix3[] bodyInertia = new Matrix3[count];
+        Quaternion[] current = new Quaternion[count];
+        WorldShape?[] placed = new WorldShape?[count];
+        int[] groups = new int[count];
+        List<(int, int)> links = new();
+        for (int i = 0; i < count; i++)
+        {
+            PathStructure2 structure = structures[i];
+            positions[i] = Rent(s.Positions, i, steps + 1);
+            rotations[i] = Rent(s.Rotations, i, steps + 1);
+            flags[i] = Rent(s.Flags, i, steps + 1);
+            positions[i][0] = structure.Center;
+            rotations[i][0] = current[i] = structure.OrientedRotation;
+            velocities[i] = structure.Velocity;
+            spins[i] = structure.AngularVelocity;
+            bodyInertia[i] = InertiaOf(structure);
+            wake[i] = WakeReset;
+            onFloor[i] = structure.Grounded;
+            attached[i] = structure.Hold.HasValue || structure.Hold2.HasValue || structure.Flick.HasValue;
+            left[i] = Distance(player.Center, structure.Center) >= Threshold(structure);
+        }
+
+        Vector3 playerPosition = player.Center, playerVelocity = player.Velocity;
+        bool playerGrounded = player.Grounded;
+        float? playerBlocked = null;
+        s.PlayerPositions[0] = playerPosition;
+        s.PlayerGrounded[0] = playerGrounded;
+        for (int i = 0; i < count; i++)
+            flags[i][0] = FlagsOf(structures[i], positions[i][0], LowestOffset(structures[i], rotations[i][0]),
+                FloorUnder(structures[i], positions[i][0], rotations[i][0], ref query)?.Height, onFloor[i], playerPosition);
+
+        for (int step = 0; step < steps; step++)
+        {
+            float time = step * ContactDistance, next = time + ContactDistance;
+            Vector3 follow = playerPosition - player.Center;
+            Vector3 feet = playerPosition - new Vector3(0f, PlayerFeetOffset, 0f);
+            // The carried structure is the one whose top lies at the player's feet.
+            int carried = -1;
+            for (int i = 0; i < count && playerGrounded; i++)
+            {
+                Vector3 p = positions[i][step];
+                float top = p.Y + LowestOffset(structures[i], rotations[i][step]);
+                Vector2 across = new(feet.X - p.X, feet.Z - p.Z);
+                if (MathF.Abs(feet.Y - top) <= FloorTolerance + ContactTolerance && across.Length() <= RadiusOf(structures[i]))
+                    carried = i;
+            }
+
+            solver.Begin();
+            for (int i = 0; i < count; i++)
+            {
+                PathStructure2 structure = structures[i];
+                Quaternion rotation = rotations[i][step];
+                bool still = halted[i] || sleeping[i];
+                Vector3 acceleration = new(0f, -9.81f, 0f), angular = Vector3.Zero;
+                if (!still)
+                {
+                    bool exact = false;
+                    if (structure.Flick is { } flick)
+                    {
+                        exact = ExactFlickPosition && flick.Controller.HasValue;
+                        acceleration += exact
+                            ? FlickPositionDrive(flick, i, step, time, follow, player.Velocity, positions, velocities,
+                                current, integrals)
+                            : Drive(flick, i, step, time, follow, player.Velocity, positions, velocities, broke, breaks, onFloor[i]);
+                    }
+                    if (!(HeldFlickExcludesHold && structure.Flick.HasValue))
+                    {
+                        acceleration += Drive(structure.Hold, i, step, time, follow, player.Velocity, positions,
+                            velocities, broke, breaks, onFloor[i]);
+                        acceleration += Drive(structure.Hold2, i, step, time, follow, player.Velocity, positions,
+                            velocities, broke, breaks, onFloor[i]);
+                    }
+                    // The observed acceleration left over from the model at the start fades out
+                    // over BiasSeconds, or ContactBiasSeconds while in contact.
+                    if (step == 0 && structure.HasObserved && !(exact && ExactFlickSkipsBias))
+                        bias[i] = structure.ObservedAcceleration - acceleration;
+                    float fade = 1f - time / (structure.InContact ? ContactBiasSeconds : BiasSeconds);
+                    if (fade > 0f) acceleration += bias[i] * fade;
+                    angular = ExactRotation(structure) && structure.Flick?.TargetRotation is { } target
+                        ? FlickAngularDrive(structure, step, rotation, spins[i], target, ref angularIntegrals[i],
+                            bodyInertia[i].Inverse())
+                        : Torque(structure, rotation, spins[i]);
+                }
+                solver.Velocity[i] = still ? Vector3.Zero : velocities[i] + acceleration * ContactDistance;
+                solver.Spin[i] = still ? Vector3.Zero : spins[i] + angular * ContactDistance;
+                float mass = MathF.Max(structure.Mass, 1e-3f) + (carried == i ? carriedMass : 0f);
+                solver.InverseMass[i] = still ? 0f : 1f / mass;
+                solver.InverseInertia[i] = still ? Matrix3.Zero
+                    : bodyInertia[i].Scaled(mass / MathF.Max(structure.Mass, 1e-3f)).Rotated(rotation).Inverse();
+            }
+
+            for (int i = 0; i < count; i++)
+            {
+                if (FloorUnder(structures[i], positions[i][step], rotations[i][step], ref query) is { } floor)
+                    FloorPatch(structures[i], i, floor, positions[i][step], rotations[i][step],
+                        LowestOffset(structures[i], rotations[i][step]), solver.Velocity[i], solver.Spin[i], solver,
+                        s.Manifold, s.FloorPoints, s.FloorSeparations, s.Candidates, bounceThreshold);
+                for (int j = i + 1; j < count; j++)
+                    PairPatch(structures[i], structures[j], structures[i].Hull?.Shape, structures[j].Hull?.Shape, i, j,
+                        positions[i][step], positions[j][step], rotations[i][step], rotations[j][step], solver,
+                        s.Manifold, bounceThreshold, ref separatingAxes[i * count + j], placed, step);
+            }
+            solver.Solve();
+
+            for (int i = 0; i < count; i++)
+            {
+                PathStructure2 structure = structures[i];
+                Vector3 position = positions[i][step];
+                Quaternion rotation = rotations[i][step];
+                if (!halted[i] && !sleeping[i])
+                {
+                    velocities[i] = solver.Velocity[i];
+                    Vector3 spin = solver.Spin[i] / (1f + AngularDamping * ContactDistance);
+                    spins[i] = spin.Length() > MaxAngularSpeed ? Vector3.Normalize(spin) * MaxAngularSpeed : spin;
+                    Vector3 moved = position + (velocities[i] + solver.PositionVelocity[i]) * ContactDistance;
+                    Quaternion turned = Integrate(rotation, spins[i] + solver.PositionSpin[i], ContactDistance);
+                    if (StructureBlocked(structure, moved, turned, ref query))
+                    {
+                        halted[i] = true;
+                        blocked[i] ??= next;
+                        velocities[i] = spins[i] = Vector3.Zero;
+                    }
+                    else
+                    {
+                        position = moved;
+                        rotation = turned;
+                    }
+                }
+                positions[i][step + 1] = position;
+                rotations[i][step + 1] = current[i] = rotation;
+                onFloor[i] = solver.TouchesFloor[i];
+            }
+            UpdateSleep(structures, step, broke, carried, attached, halted, sleeping, velocities, spins, wake,
+                sleepLinear, sleepAngular, bodyInertia, current, solver, links, groups);
+
+            // The player falls unless supported, slows on the ground without input, rides the
+            // structure that carries it and stops against walls.
+            if (carried >= 0 && RiderFollowsStructure)
+            {
+                playerPosition += positions[carried][step + 1] - positions[carried][step];
+                playerVelocity = velocities[carried] + new Vector3(playerVelocity.X, 0f, playerVelocity.Z);
+            }
+            else
+            {
+                if (!playerGrounded) playerVelocity.Y -= 9.81f * ContactDistance;
+                if (playerGrounded && !player.HasInput)
+                {
+                    float keep = MathF.Exp(-NoInputRate * ContactDistance);
+                    playerVelocity = new Vector3(playerVelocity.X * keep, playerVelocity.Y, playerVelocity.Z * keep);
+                }
+                Vector3 moved = playerPosition + playerVelocity * ContactDistance;
+                if (PlayerBlocked(moved, ref query))
+                {
+                    playerBlocked ??= next;
+                    moved = new Vector3(playerPosition.X, moved.Y, playerPosition.Z);
+                    playerVelocity = new Vector3(0f, playerVelocity.Y, 0f);
+                }
+                if (FloorBelow(moved - new Vector3(0f, PlayerFeetOffset, 0f), ref query) is { } ground
+                    && moved.Y - PlayerFeetOffset <= ground.Height)
+                {
+                    moved.Y = ground.Height + PlayerFeetOffset;
+                    playerVelocity.Y = MathF.Max(playerVelocity.Y, 0f);
+                    playerGrounded = true;
+                }
+                playerPosition = moved;
+            }
+            s.PlayerPositions[step + 1] = playerPosition;
+            s.PlayerGrounded[step + 1] = playerGrounded;
+
+            for (int i = 0; i < count; i++)
+            {
+                Vector3 position = positions[i][step + 1];
+                Quaternion rotation = rotations[i][step + 1];
+                float lowest = LowestOffset(structures[i], rotation);
+                flags[i][step + 1] = FlagsOf(structures[i], position, lowest,
+                    FloorUnder(structures[i], position, rotation, ref query)?.Height, onFloor[i], playerPosition);
+                // Contact counts only after the structure has been out of reach of the player.
+                if (Distance(playerPosition, position) >= Threshold(structures[i])) left[i] = true;
+                else if (left[i]) contacts[i] ??= next;
+            }
+        }
+
+        Fill(outputs, seconds);
+        if (warning is not null) Fill(warning, MathF.Min(seconds, WarningSeconds));
+
+        void Fill(PathOutputs into, float window)
+        {
+            int samples = into.Player.Length;
+            for (int k = 0; k < samples; k++)
+            {
+                int at = Index(k, samples, window, steps);
+                into.Player[k] = s.PlayerPositions[at] - player.Center;
+                into.PlayerGrounded[k] = s.PlayerGrounded[at];
+                for (int i = 0; i < into.Structures.Length && i < count; i++)
+                {
+                    into.Structures[i][k] = positions[i][at] - positions[i][0];
+                    into.Rotations[i][k] = rotations[i][at];
+                    into.Flags[i][k] = flags[i][at];
+                }
+            }
+            for (int i = 0; i < into.Structures.Length && i < count; i++)
+            {
+                into.ContactSeconds[i] = contacts[i] <= window + 1e-4f ? contacts[i] : null;
+                into.HoldBreakSeconds[i] = breaks[i] <= window + 1e-4f ? breaks[i] : null;
+                into.BlockedSeconds[i] = blocked[i] <= window + 1e-4f ? blocked[i] : null;
+            }
+            into.PlayerBlockedSeconds = playerBlocked <= window + 1e-4f ? playerBlocked : null;
+        }
+    }
+
     /// <summary>
     /// Example: a flick controller with angular control and a contact angular acceleration of
     /// length 3 exceeds the limit of 2, so the result is false and exact rotation is not used.

@@ -753,5 +753,58 @@ namespace RumbleFlightTrainer
             var hit = ReadFloorHit(feet + Vector3.up * 0.05f);
             return groundY = hit?.Item1.Height;
         }
+
+        /// <summary>
+        /// The map's bound is the largest trigger volume around the body. Its lower and upper
+        /// limits are searched straight down and up from the body and reused while the volume's
+        /// pose and the body's probe cell stay the same; with no volume both are null.
+        /// </summary>
+        private (float? Minimum, float? Maximum) ReadBoundaryLimits(Vector3 bodyPosition)
+        {
+            try
+            {
+                Collider? boundary = Physics.OverlapSphere(bodyPosition, 0f, ~0,
+                        QueryTriggerInteraction.Collide)
+                    .Where(collider => collider != null && collider.isTrigger)
+                    .OrderByDescending(collider => collider.bounds.size.sqrMagnitude)
+                    .FirstOrDefault();
+                if (boundary == null)
+                {
+                    boundaryProbe = null;
+                    return (null, null);
+                }
+
+                Transform pose = boundary.transform;
+                var cell = ElevationMarkers.ProbeCell(bodyPosition.x, bodyPosition.z);
+                if (boundaryProbe is { } cached && cached.Boundary == boundary.Pointer
+                    && cached.Position == pose.position && cached.Rotation == pose.rotation
+                    && cached.Scale == pose.lossyScale && cached.Cell == cell)
+                {
+                    return (cached.Lower, cached.Upper);
+                }
+
+                bool Contains(float y)
+                {
+                    var point = new Vector3(bodyPosition.x, y, bodyPosition.z);
+                    return (boundary.ClosestPoint(point) - point).sqrMagnitude < 1e-6f;
+                }
+                float? lower = ElevationMarkers.FindLimit(bodyPosition.y, -1, Contains);
+                float? upper = ElevationMarkers.FindLimit(bodyPosition.y, 1, Contains);
+                boundaryProbe = new BoundaryProbe(boundary.Pointer, pose.position, pose.rotation,
+                    pose.lossyScale, cell, lower, upper);
+                if (elevationLogs < ElevationLogLimit)
+                {
+                    elevationLogs++;
+                    logger.Msg($"Elevation bounds from {boundary.name}: lower {lower?.ToString("0.00") ?? "none"}, " +
+                        $"upper {upper?.ToString("0.00") ?? "none"}.");
+                }
+                return (lower, upper);
+            }
+            catch
+            {
+                boundaryProbe = null;
+                return (null, null);
+            }
+        }
     }
 }
