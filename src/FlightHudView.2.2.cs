@@ -45,6 +45,74 @@ internal sealed partial class FlightHudView
         return length < 0.0001f ? axis : axis + outward / length * 0.225f;
     }
 
+    /// <summary>
+    /// Places wireframe copies every ProjectionIntervalSeconds along the predicted paths, when
+    /// projections are on: the player's capsule (physics HUD only) and each scene body up to its
+    /// horizon. Each predicted hit adds the body and the capsule at the hit with the warning
+    /// outline and a cross where the body touches the capsule. Copies left over are hidden.
+    /// </summary>
+    private void DrawProjections(UnityEngine.Vector3? playerCenter, bool projections)
+    {
+        int used = 0;
+        if (playerCenter is { } centerWorld && sceneOutputs is { } outputs)
+        {
+            Vector3 player = ToNumerics(centerWorld);
+            Vector3? hudOrigin = heldStyle.InPhysicsHud ? player : null;
+            float interval = Mathf.Max(0.05f, flightPathStyle.ProjectionIntervalSeconds);
+            float playerSeconds = flightPathStyle.PredictedPathSeconds;
+            if (projections && flightPathStyle.ShowPlayerProjections && heldStyle.InPhysicsHud && scenePlayerValid)
+            {
+                for (float time = interval; time <= playerSeconds + 0.001f; time += interval)
+                {
+                    Vector3 offset = SamplePath(scenePlayerOffsets, time / playerSeconds);
+                    Place(CapsuleWire, player + offset, Quaternion.Identity, hitbox, ref used, hudOrigin);
+                }
+            }
+            for (int index = 0; index < sceneBodies.Count && index < outputs.Structures.Length; index++)
+            {
+                ProjectionBody body = sceneBodies[index];
+                Vector3[][] wire = body.Wire ?? FallbackWire(body);
+                Material material = StructureMaterial(body.Key);
+                float horizon = index < sceneHorizons.Count ? sceneHorizons[index] : 0f;
+                if (projections && flightPathStyle.ShowStructureProjections)
+                {
+                    for (float time = interval; time < horizon - 0.001f; time += interval)
+                    {
+                        Vector3 offset = SamplePath(outputs.Structures[index], time / horizon);
+                        Quaternion[] turns = outputs.Rotations[index];
+                        Quaternion rotation = turns[Mathf.Clamp(Mathf.RoundToInt(time / horizon * (turns.Length - 1)), 0, turns.Length - 1)];
+                        Place(wire, body.Center + offset, rotation, material, ref used, hudOrigin);
+                    }
+                }
+                if (index < sceneImpacts.Count && sceneImpacts[index] is { } hit)
+                {
+                    Vector3 structure = body.Center + hit.StructureOffset;
+                    Vector3 capsule = player + hit.PlayerOffset;
+                    Place(wire, structure, hit.StructureRotation, material, ref used, hudOrigin, true);
+                    Place(CapsuleWire, capsule, Quaternion.Identity, hitbox, ref used, hudOrigin, true);
+                    Place(ContactCross, ContactPoint(capsule, structure), Quaternion.Identity, material, ref used,
+                        hudOrigin, true);
+                }
+            }
+        }
+        for (int spare = used; spare < ghosts.Count; spare++)
+        {
+            foreach (HudLine line in ghosts[spare].Lines)
+            {
+                line.Enabled = false;
+            }
+        }
+    }
+
+    /// <summary>Blends the samples of a path at a fraction of its length, clamped to its ends.</summary>
+    private static Vector3 SamplePath(Vector3[] path, float fraction)
+    {
+        float position = Mathf.Clamp01(fraction) * (path.Length - 1);
+        int low = Mathf.Min(path.Length - 1, (int)position);
+        int high = Mathf.Min(path.Length - 1, low + 1);
+        return Vector3.Lerp(path[low], path[high], position - low);
+    }
+
     private void Place(
         Vector3[][] wire,
         Vector3 position,

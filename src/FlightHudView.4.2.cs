@@ -115,13 +115,15 @@ internal sealed partial class FlightHudView : IDisposable
             HeadingDepth,
             headingStyle.AngularSpanDegrees);
 
-        TextMeshPro Label(string name, HeadingTextStyle style, float scale, float smallestFont) =>
-            CreateText(
-                panel,
-                name,
-                style,
-                scale,
-                HudTextOutline.BackingRadiusMeters(style.OutlineWidth, smallestFont));
+        // The outline and its backing are sized for the smallest font in the row.
+        TextMeshPro Label(string name, HeadingTextStyle style, float scale, float smallestFont)
+        {
+            var label = CreateHudLabel(panel, name, new Vector2(14f, 5f), TextAlignmentOptions.Center,
+                scale, style.OutlineWidth, smallestFont);
+            label.color = ToColor(style.Color);
+            label.enableWordWrapping = false;
+            return label;
+        }
 
         var smallestLabel = Mathf.Min(
             headingStyle.Text.ValueSize,

@@ -424,6 +424,7 @@ internal sealed partial class FlightHudView : IDisposable {
         var panel = Child(root.transform, "Artificial horizon").transform;
         var color = ColorMaterial(hitbox.shader, ToColor(horizonStyle.LineColor));
         var scale = FighterHorizon.StrokeScale(horizonStyle.DistanceMeters);
+#if UNCALLED_HELPER // reads an ellipse size and a depth that nothing defines; the arcs come from Confine
         HudLine Stroke(string name, bool left) {
             var line = Line(panel, name, color, 0.0017f, DrawOrder.InstrumentLines,
                 Vector3.zero, new(0f, 0.0001f, 0f));
@@ -442,7 +443,9 @@ internal sealed partial class FlightHudView : IDisposable {
             }
             return line;
         }
-        return new(panel, Stroke("Horizon left", true), Stroke("Horizon right", false));
+#endif
+        var arcs = new ConfinedLinesArgs { panel = panel, color = color, scale = scale };
+        return new(panel, Confine("Horizon left", true, ref arcs), Confine("Horizon right", false, ref arcs));
     }
 
     /// <summary>

@@ -117,6 +117,74 @@ internal sealed partial class FlightHudView : IDisposable
     /// hold-target ghost, drift arrow, feet dome, travel-direction line, both tubes and a hidden
     /// "Last contact" label.
     /// </summary>
+    /// <summary>
+    /// Hides the panel and forgets the frames when there is no sample. Otherwise it places the
+    /// panel like the Iron Boots panel and draws the contact face, hold-target ghost, feet, drift
+    /// arrow, travel marker and both tubes from the diagram of the sample. The view frame gives the
+    /// panel's up; with Travel orientation the shapes turn with the travel frame.
+    /// </summary>
+    private void DrawSlipBall(Transform headset, Vector3 defaultHudPosition, System.Numerics.Vector3 offset,
+        SlipBallDisplay? frame)
+    {
+        if (frame is not { } current || SlipBallMath.FaceNormal(current.Sample) is not { } normal)
+        {
+            if (slipBallPanel is { Root.activeSelf: true })
+                slipBallPanel.Root.SetActive(false);
+            shownSlipBall = null;
+            slipBallFrame.Reset();
+            slipBallViewFrame.Reset();
+            return;
+        }
+
+        var sample = current.Sample;
+        var forward = headset.forward;
+        var viewForward = new System.Numerics.Vector3(forward.x, forward.y, forward.z);
+        float deltaSeconds = Time.deltaTime;
+        var previousUp = slipBallViewFrame.Up;
+        var viewUp = slipBallViewFrame.Update(normal, System.Numerics.Vector3.Zero, viewForward, deltaSeconds);
+        var travelUp = slipBallFrame.Update(normal, sample.PlayerVelocity, viewForward, deltaSeconds);
+        var diagram = SlipBallMath.Build(sample, viewUp ?? viewForward, previousUp, slipBallOptions,
+            slipBallOptions.FaceOrientation == SlipBallFaceOrientation.Travel ? travelUp : null);
+        if (diagram is null)
+        {
+            slipBallPanel?.Root.SetActive(false);
+            return;
+        }
+
+        var panel = slipBallPanel ??= CreateSlipBallPanel();
+        var worldPosition = defaultHudPosition
+                           + headset.right * offset.X
+                           + headset.up * offset.Y
+                           + headset.forward * offset.Z;
+        panel.Root.transform.SetPositionAndRotation(worldPosition, headset.rotation);
+        shownSlipBall = sample;
+        SetDiagramPath(panel.Face, diagram.Face);
+        panel.Face.Material = StructureMaterial(sample.Structure);
+        panel.Ghost.Enabled = diagram.Ghost is not null;
+        if (diagram.Ghost is { } ghost)
+            SetDiagramPath(panel.Ghost, ghost);
+        SetDiagramDot(panel.Feet, diagram.Feet);
+        panel.Drift.Enabled = panel.Arrowhead.Enabled = diagram.ShowDrift;
+        panel.Drift.SetPosition(0, DiagramPoint(diagram.Feet));
+        panel.Drift.SetPosition(1, DiagramPoint(diagram.DriftTip));
+        SetDiagramPath(panel.Arrowhead, diagram.Arrowhead);
+        // The travel marker is a small chevron at the face's edge pointing along the marker.
+        panel.TravelMarker.Enabled = diagram.TravelMarker is not null;
+        if (diagram.TravelMarker is { } marker)
+        {
+            var tip = marker * (SlipBallMath.PanelSize * 0.6f);
+            var back = marker * (SlipBallMath.PanelSize * 0.5f);
+            var side = new System.Numerics.Vector2(-marker.Y, marker.X) * (SlipBallMath.PanelSize * 0.06f);
+            SetDiagramPath(panel.TravelMarker, new[] { back + side, tip, back - side });
+        }
+        DrawSlipTube(panel.Sideways, slipBallOptions.ShowSidewaysBall, diagram.Sideways, diagram.SidewaysAcceleration);
+        DrawSlipTube(panel.Overrun, slipBallOptions.ShowOverrunBall, diagram.Overrun, diagram.OverrunAcceleration);
+        if (panel.LastContact.gameObject.activeSelf != current.Retained)
+            panel.LastContact.gameObject.SetActive(current.Retained);
+        if (!panel.Root.activeSelf)
+            panel.Root.SetActive(true);
+    }
+
     private SlipBallPanel CreateSlipBallPanel()
     {
         var panel = Child(anchor, "Slip Ball panel");

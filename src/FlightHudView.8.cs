@@ -42,7 +42,14 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
+    /// <summary>What CreateHorizonPanel hands to Confine: the panel, the line colour and the stroke scale.</summary>
+    private struct ConfinedLinesArgs
+    {
+        public Transform panel;
+        public Material color;
+        public float scale;
+    }
+
     private HudLine Confine(string name, bool left, ref ConfinedLinesArgs a)
     {
         var points = FighterHorizon.HalfArc(
@@ -62,7 +69,6 @@ internal sealed partial class FlightHudView : IDisposable
         return Line(a.panel, name, a.color, horizonStyle.LineWidth * a.scale,
             horizonStyle.LineOutlineWidth * a.scale, DrawOrder.Wireframe, unityPoints);
     }
-#endif
 
 #if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     private HudLine Ring(string name, Material material, float width, DrawOrder order, Vector3[] points,
