@@ -91,6 +91,7 @@ internal sealed partial class FlightHudView : IDisposable {
         // Each of these passes runs if any one of its parts is enabled.
         showFlightPath = flightPathStyle.ShowPredictedPath || flightPathStyle.ShowProjections;
         showHeld = heldStyle.ShowPredictedPath || velocityStyle.HeldShowReticle;
+        root = new UnityEngine.GameObject("Flight Trainer HUD");
 
         try {
             anchor = Child(root.transform, "Physics HUD").transform;

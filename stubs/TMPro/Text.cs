@@ -54,6 +54,7 @@ namespace Il2CppTMPro
         }
     }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public class TextMeshPro : TMP_Text { }
 }
 

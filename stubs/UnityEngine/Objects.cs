@@ -71,6 +71,13 @@ namespace UnityEngine
         public MonoBehaviour(nint pointer) : base(pointer) { }
     }
 
+    /// <summary>Names a component that the engine adds with the one it marks.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public sealed class RequireComponent(Type type) : Attribute
+    {
+        public Type Type { get; } = type;
+    }
+
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new();
@@ -98,6 +105,10 @@ namespace UnityEngine
             var component = ctor != null ? (T)ctor.Invoke(new object[] { (nint)0 }) : Activator.CreateInstance<T>();
             component.owner = this;
             components.Add(component);
+            // Components the engine adds along with this one, as a text adds its mesh renderer.
+            foreach (var required in typeof(T).GetCustomAttributes<RequireComponent>(true))
+                if (!components.Any(existing => required.Type.IsInstanceOfType(existing)))
+                    typeof(GameObject).GetMethod(nameof(AddComponent))!.MakeGenericMethod(required.Type).Invoke(this, null);
             return component;
         }
         public T GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault();
