@@ -16,6 +16,7 @@ namespace RumbleFlightTrainer.Example;
 public sealed class GameHost
 {
     private float fixedBacklog;
+    private readonly List<Func<Keyboard, UnityEngine.InputSystem.Controls.KeyControl>> pressed = new();
 
     public TrainerMod Mod { get; private set; } = null!;
     public PlayerController Controller { get; private set; } = null!;
@@ -120,6 +121,9 @@ public sealed class GameHost
     public void Frame(float seconds = 1f / 50f)
     {
         Time.Step(seconds);
+        foreach (var key in pressed)
+            key(Keyboard.current).Press();
+        pressed.Clear();
         for (fixedBacklog += seconds; fixedBacklog >= Time.fixedDeltaTime - 1e-6f; fixedBacklog -= Time.fixedDeltaTime)
             Time.StepFixed(() =>
             {
@@ -189,7 +193,8 @@ public sealed class GameHost
         });
     }
 
-    public static void Press(Func<Keyboard, UnityEngine.InputSystem.Controls.KeyControl> key) => key(Keyboard.current).Press();
+    /// <summary>Presses a key during the next frame, as the player does between frames.</summary>
+    public void Press(Func<Keyboard, UnityEngine.InputSystem.Controls.KeyControl> key) => pressed.Add(key);
 
     /// <summary>The texts of active HUD labels in the active scene, as the player would read them.</summary>
     public static List<string> VisibleTexts() => AllObjects()

@@ -53,13 +53,13 @@ host.Run(0.5f);
 Show();
 
 Section("F7 marks a discontinuity");
-GameHost.Press(keyboard => keyboard.f7Key);
+host.Press(keyboard => keyboard.f7Key);
 host.Frame();
 Section("F8 switches the HUD off, F8 again back on");
-GameHost.Press(keyboard => keyboard.f8Key);
+host.Press(keyboard => keyboard.f8Key);
 host.Frame();
 Console.WriteLine($"HUD texts shown after F8: {GameHost.VisibleTexts().Count}");
-GameHost.Press(keyboard => keyboard.f8Key);
+host.Press(keyboard => keyboard.f8Key);
 host.Run(0.2f);
 
 Section("Park");

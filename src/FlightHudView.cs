@@ -24,7 +24,7 @@ internal sealed partial class FlightHudView : IDisposable
 {
     private readonly Vector3? altitudeOffset;
     private readonly AltitudeTapeStyle altitudeStyle;
-    private readonly AltitudeDatum altitudeDatum;
+    private readonly AltitudeDatum altitudeDatum = AltitudeDatum.WorldOrigin;
     private AltitudeTapePanel altitudeTape;
 #if REPEATED_COPY // built from FlightHudView.13.cs
     private readonly Vector3? climbRateOffset;
@@ -157,7 +157,7 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly PitchLadderStyle pitchLadderStyle;
     private readonly BankAngleStyle bankAngleStyle;
     private readonly bool showPitchLadder, showBankAngle;
-    private readonly FaceAttitudeTracker faceAttitude;
+    private readonly FaceAttitudeTracker faceAttitude = new();
     private PitchLadderPanel pitchLadderPanel;
     private BankScalePanel bankScalePanel;
     private Material attitudeGrey;
@@ -215,7 +215,7 @@ internal sealed partial class FlightHudView : IDisposable
     private bool scenePlayerValid;
 #endif
     private readonly Vector3[] smoothOffsets = new Vector3[FlightPathPrediction.Steps + 2];
-    private UnityEngine.Vector3[] pathPoints;
+    private UnityEngine.Vector3[] pathPoints = new UnityEngine.Vector3[FlightPathPrediction.Steps + 2];
     private Vector3 smoothStart;
 #if REPEATED_COPY // built from FlightHudView.13.cs
     private PathOutputs sceneOutputs = new(Array.Empty<FlightPathPoint>(), FlightPathPoint.Inactive, default, false, Vector3.Zero, false, 0f, false);

@@ -790,9 +790,11 @@ namespace RumbleFlightTrainer
                 }
                 float? lower = ElevationMarkers.FindLimit(bodyPosition.y, -1, Contains);
                 float? upper = ElevationMarkers.FindLimit(bodyPosition.y, 1, Contains);
+                bool newBoundary = boundaryProbe?.Boundary != boundary.Pointer;
                 boundaryProbe = new BoundaryProbe(boundary.Pointer, pose.position, pose.rotation,
                     pose.lossyScale, cell, lower, upper);
-                if (elevationLogs < ElevationLogLimit)
+                // Only a change of boundary is logged, up to ElevationLogLimit messages.
+                if (newBoundary && elevationLogs < ElevationLogLimit)
                 {
                     elevationLogs++;
                     logger.Msg($"Elevation bounds from {boundary.name}: lower {lower?.ToString("0.00") ?? "none"}, " +

@@ -336,7 +336,7 @@ namespace UnityEngine
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1,
             QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>
-            Colliders(layerMask, triggers).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
+            Colliders(layerMask, triggers).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius + 1e-8f).ToArray();
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1,
             QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)
