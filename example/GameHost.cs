@@ -62,12 +62,14 @@ public sealed class GameHost
     /// <summary>Forgets the loaded preferences, as quitting the game does, so the next start reads the file.</summary>
     public static void Restart() => MelonPreferences.ResetForHost();
 
-    /// <summary>Unloads the mod as the loader does on quit.</summary>
+    /// <summary>Unloads the mod and saves the preferences, as the loader does on quit.</summary>
     public void Quit()
     {
         Mod.OnApplicationQuit();
         Mod.OnDeinitializeMelon();
         Mod.Unregister();
+        // The loader writes every preference file when the game quits.
+        MelonPreferences.Save();
     }
 
     /// <summary>Loads a scene; a trainer map gets its floor, managers, the local player and a disc.</summary>

@@ -18,7 +18,10 @@ internal sealed class Session : IDisposable
 
     public Session()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "rft-tests", Guid.NewGuid().ToString("N"));
+        // One folder for every session, emptied first: the trainer fixes its config path once.
+        var folder = Path.Combine(Path.GetTempPath(), "rft-tests");
+        if (Directory.Exists(Path.Combine(folder, "UserData")))
+            Directory.Delete(Path.Combine(folder, "UserData"), true);
         Directory.CreateDirectory(folder);
         Directory.SetCurrentDirectory(folder);
         GameHost.Restart();
@@ -36,6 +39,12 @@ internal sealed class Session : IDisposable
         started = true;
         if (map != null)
             Host.LoadMap(map);
+    }
+
+    public void Quit()
+    {
+        Host.Quit();
+        started = false;
     }
 
     /// <summary>Quits the game and starts it again, so the trainer reads its files anew.</summary>

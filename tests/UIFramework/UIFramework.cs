@@ -31,7 +31,7 @@ namespace UIFramework
 
 namespace UIFramework.UiExtensions
 {
-    public sealed record DropdownItem(string Value, string Name);
+    public sealed record DropdownItem(string Name, string Value);
 
     public sealed class DynamicDropdownDescriptor : ValueValidator
     {
