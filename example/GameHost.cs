@@ -79,7 +79,10 @@ public sealed class GameHost
         new GameObject("Game managers").AddComponent<SceneManager>();
         var managers = new GameObject("Player manager").AddComponent<PlayerManager>();
         new GameObject("Combat manager").AddComponent<CombatManager>();
+        // The project's layer names: the map's static geometry is on the environment layer.
+        LayerMask.SetLayerName(9, "Environment");
         var floor = new GameObject("Floor").AddComponent<BoxCollider>();
+        floor.gameObject.layer = 9;
         floor.size = new UnityEngine.Vector3(60f, 1f, 60f);
         floor.transform.position = new UnityEngine.Vector3(0f, -0.5f, 0f);
         var bounds = new GameObject("Map bounds").AddComponent<BoxCollider>();
