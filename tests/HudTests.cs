@@ -1,0 +1,95 @@
+using RumbleFlightTrainer.Example;
+using UnityEngine;
+using Xunit;
+
+public class HudTests
+{
+    private const string Prefix = "RumbleFlightTrainer";
+
+    /// <summary>Starts once for the default files, edits them as a player would, and starts again in the Gym.</summary>
+    private static void StartWith(Session session, params (string Section, string Key, string Value)[] edits)
+    {
+        session.Start(map: null);
+        session.Quit();
+        foreach (var (section, key, value) in edits)
+            GameHost.EditConfig(section, key, value);
+        GameHost.Restart();
+        session.Start();
+    }
+
+    private static IEnumerable<GameObject> HudObjects() => Session.HudRoot() is { } root
+        ? root.GetComponentsInChildren<Transform>().Select(transform => transform.gameObject)
+        : [];
+
+    private static bool Drawn(string name) => HudObjects().Any(o => o.name == name && o.activeInHierarchy
+        && o.GetComponent<LineRenderer>() is { enabled: true });
+
+    [Fact]
+    public void TapesAndReadoutsShowTheValuesOfThePlayersMotion()
+    {
+        using var session = new Session();
+        StartWith(session,
+            ($"{Prefix}_Instrument_speed", "Enabled", "true"),
+            ($"{Prefix}_Instrument_altitude", "Enabled", "true"),
+            ($"{Prefix}_Instrument_climbRate", "Enabled", "true"),
+            ($"{Prefix}_Instrument_xzLocation", "Enabled", "true"),
+            ($"{Prefix}_Instrument_heading", "Enabled", "true"),
+            ($"{Prefix}_Instrument_heading", "ShowCompassLabels", "true"));
+        session.Host.PlayerVelocity = new UnityEngine.Vector3(3f, 4f, 0f);
+        session.Host.Run(4f);
+
+        var texts = GameHost.VisibleTexts();
+        Assert.Contains("Current speed: 5.0", texts);
+        Assert.Contains("Vertical speed: +4.0", texts);
+        Assert.Contains(texts, text => text.StartsWith("Current altitude: ") && float.Parse(text[18..]) > 1f);
+        Assert.Contains(texts, text => text.StartsWith("X/Z location: X +") && text.EndsWith("Z 0.0 m"));
+        Assert.Contains("Current heading: 90°", texts);
+        Assert.Contains("Compass direction: E", texts);
+    }
+
+    [Fact]
+    public void DisabledInstrumentsBuildNothingAndStoppingRemovesEveryHudObject()
+    {
+        using var session = new Session();
+        session.Start();
+        var before = UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects().Select(o => o.name).ToList();
+        session.Host.PlayerVelocity = new UnityEngine.Vector3(0f, 0f, 4f);
+        session.Host.Run(4f);
+
+        // The defaults show the physics HUD only: no tape, heading, horizon or path objects exist.
+        Assert.NotEmpty(HudObjects());
+        Assert.DoesNotContain(HudObjects(), o => o.name is "Speed tape" or "Heading instruments" or "Artificial horizon"
+            or "Predicted path" or "Slip Ball panel");
+        Assert.DoesNotContain(GameHost.VisibleTexts(), text => text.StartsWith("Current"));
+
+        session.Host.Press(keyboard => keyboard.f8Key);
+        session.Host.Frame();
+        Assert.Equal(before, UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects().Select(o => o.name));
+    }
+
+    [Fact]
+    public void PathsProjectionsHorizonAndElevationAreDrawnInThePalettesColours()
+    {
+        using var session = new Session();
+        StartWith(session,
+            (Prefix, "HudPalette", "\"muted\""),
+            (Prefix, "HudPlayerColor", "\"1\""),
+            ($"{Prefix}_Instrument_flightPath", "ShowPredictedPath", "true"),
+            ($"{Prefix}_Instrument_flightPath", "ShowPlayerProjections", "true"),
+            ($"{Prefix}_Instrument_flightPath", "HeldShowPredictedPath", "true"),
+            ($"{Prefix}_Instrument_horizon", "Enabled", "true"),
+            ($"{Prefix}_Instrument_altitude", "ShowElevationMarkers", "true"));
+        session.Host.PlayerVelocity = new UnityEngine.Vector3(0f, 0f, 4f);
+        session.Host.Run(4f);
+
+        Assert.True(Drawn("Predicted path"));
+        Assert.True(Drawn("Projection"));
+        Assert.True(Drawn("Horizon left") && Drawn("Horizon right"));
+        Assert.True(Drawn("Lower bound") && Drawn("Upper bound") && Drawn("You"));
+
+        // The player's colour is the palette's first swatch (Teal, #4FA3A5).
+        var path = HudObjects().First(o => o.name == "Predicted path").GetComponent<LineRenderer>();
+        var color = path.sharedMaterial.GetColor("_Color");
+        Assert.Equal(new Color(0x4F / 255f, 0xA3 / 255f, 0xA5 / 255f), new Color(color.r, color.g, color.b));
+    }
+}
