@@ -16,6 +16,7 @@ namespace RumbleFlightTrainer.Example;
 public sealed class GameHost
 {
     private float fixedBacklog;
+    private bool wasOnDisc;
     private readonly List<Func<Keyboard, UnityEngine.InputSystem.Controls.KeyControl>> pressed = new();
 
     public TrainerMod Mod { get; private set; } = null!;
@@ -28,8 +29,11 @@ public sealed class GameHost
     /// <summary>The player's velocity for the coming steps, as the game's movement would set it.</summary>
     public UnityEngine.Vector3 PlayerVelocity { get; set; }
 
-    /// <summary>Thrown from the next fixed step's player read when set, as a broken game object would.</summary>
-    public bool Faulty { get; set; }
+    /// <summary>
+    /// While set, the disc lies under the player's feet and the engine reports the contact each
+    /// fixed step; clearing it reports the contact's end.
+    /// </summary>
+    public bool OnDisc { get; set; }
 
     /// <summary>Creates the mod as the loader does: registers it and calls both initialize steps.</summary>
     public void Start()
@@ -134,6 +138,9 @@ public sealed class GameHost
             {
                 MoveBodies(Time.fixedDeltaTime);
                 Mod.OnFixedUpdate();
+                if (OnDisc || wasOnDisc)
+                    ReportFeetOnDisc(OnDisc ? "OnCollisionStay" : "OnCollisionExit");
+                wasOnDisc = OnDisc;
             });
         Mod.OnUpdate();
         MelonCoroutines.StepForHost();
@@ -151,15 +158,18 @@ public sealed class GameHost
     {
         if (PlayerBody == null || PlayerBody.gameObject == null)
             return;
-        if (Faulty)
-            throw new InvalidOperationException("The player body could not be read.");
         PlayerBody.linearVelocity = PlayerVelocity;
         PlayerBody.position += PlayerVelocity * step;
         Headset.position = PlayerBody.position + new UnityEngine.Vector3(0f, 0.75f, 0f);
         Headset.rotation = PlayerVelocity.sqrMagnitude > 0.01f
             ? Quaternion.LookRotation(new UnityEngine.Vector3(PlayerVelocity.x, 0f, PlayerVelocity.z) + UnityEngine.Vector3.forward * 1e-3f, UnityEngine.Vector3.up)
             : Headset.rotation;
-        if (Disc != null && Disc.gameObject.activeSelf)
+        if (OnDisc)
+        {
+            Disc.transform.position = PlayerBody.position - new UnityEngine.Vector3(0f, 0.9375f, 0f);
+            Disc.Rigidbody.linearVelocity = PlayerVelocity;
+        }
+        else if (Disc != null && Disc.gameObject.activeSelf)
         {
             var body = Disc.Rigidbody;
             body.position += body.linearVelocity * step;
@@ -179,6 +189,27 @@ public sealed class GameHost
         Disc.Rigidbody.linearVelocity = velocity;
         new HoldModifier().Execute(Controller.PlayerProcessor,
             new StackConfiguration { Processor = Controller.PlayerProcessor, TargetProcessable = Disc });
+    }
+
+    /// <summary>The engine's contact report between the player's body and the disc under it (stay or exit).</summary>
+    private void ReportFeetOnDisc(string message)
+    {
+        var body = PlayerBody.GetComponent<CapsuleCollider>();
+        var disc = Disc.Collider;
+        var feet = PlayerBody.position - new UnityEngine.Vector3(0f, 0.8375f, 0f);
+        PlayerBody.gameObject.SendMessage(message, new Collision
+        {
+            collider = disc,
+            relativeVelocity = Disc.Rigidbody.linearVelocity - PlayerBody.linearVelocity,
+            impulse = new UnityEngine.Vector3(0f, PlayerBody.mass * 9.81f * Time.fixedDeltaTime, 0f),
+            contacts = new[] { new ContactPoint { point = feet, normal = UnityEngine.Vector3.up, thisCollider = body, otherCollider = disc } },
+            m_Pair = new ContactPair
+            {
+                collider = body, otherCollider = disc,
+                m_ColliderID = new EntityId { m_rawData = (uint)body.GetInstanceID() },
+                m_OtherColliderID = new EntityId { m_rawData = (uint)disc.GetInstanceID() },
+            },
+        });
     }
 
     /// <summary>The disc strikes the player: the combat manager registers the hit.</summary>

@@ -47,9 +47,16 @@ for (int step = 0; step < 20; step++)
 }
 host.HitPlayer();
 host.DiscHitsFloor();
+host.PlayerVelocity = new Vector3(0f, 0f, 1f);
+host.OnDisc = true;
+host.Run(1f);
+Section("Gym: standing on the disc");
+Show();
+host.OnDisc = false;
 host.Disc.Kill();
 host.PlayerVelocity = new Vector3(2f, 3f, 3f);
 host.Run(0.5f);
+Section("Gym: climbing away after the disc broke");
 Show();
 
 Section("F7 marks a discontinuity");
@@ -84,5 +91,5 @@ static void Show()
     foreach (var text in GameHost.VisibleTexts())
         Console.WriteLine($"  {text.Replace('\n', ' ')}");
     var lines = GameHost.VisibleLines();
-    Console.WriteLine($"HUD lines drawn: {lines.Count} ({string.Join(", ", lines.Distinct().Take(15))})");
+    Console.WriteLine($"HUD lines drawn: {lines.Count} ({string.Join(", ", lines.Distinct())})");
 }

@@ -159,7 +159,7 @@ internal sealed partial class FlightHudView : IDisposable
         panel.Root.transform.SetPositionAndRotation(worldPosition, headset.rotation);
         shownSlipBall = sample;
         SetDiagramPath(panel.Face, diagram.Face);
-        panel.Face.Material = StructureMaterial(sample.Structure);
+        panel.Face.Material = StructureMaterialOrFallback(sample.Structure);
         panel.Ghost.Enabled = diagram.Ghost is not null;
         if (diagram.Ghost is { } ghost)
             SetDiagramPath(panel.Ghost, ghost);

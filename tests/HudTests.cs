@@ -93,3 +93,41 @@ public class HudTests
         Assert.Equal(new Color(0x4F / 255f, 0xA3 / 255f, 0xA5 / 255f), new Color(color.r, color.g, color.b));
     }
 }
+
+public class HudContactTests
+{
+    [Fact]
+    public void StandingOnAStructureDrawsTheSlipBallContactGeometryAndAttitude()
+    {
+        using var session = new Session();
+        session.Start(map: null);
+        session.Quit();
+        GameHost.EditConfig("RumbleFlightTrainer_Instrument_pitchLadder", "Enabled", "true");
+        GameHost.EditConfig("RumbleFlightTrainer_Instrument_bankAngle", "Enabled", "true");
+        GameHost.Restart();
+        session.Start();
+        session.Host.Run(3.5f);
+        session.Host.FetchDisc();
+        session.Host.PlayerVelocity = new UnityEngine.Vector3(0f, 0f, 1f);
+        session.Host.OnDisc = true;
+        session.Host.Run(1f);
+
+        var lines = GameHost.VisibleLines();
+        Assert.Contains("Face outline", lines);
+        Assert.Contains("Ball", lines);
+        Assert.Contains("Feet", lines);
+        Assert.Contains("Contact point", lines);
+        Assert.Contains("Bank arc", lines);
+        Assert.Contains(GameHost.VisibleTexts(), text => text.StartsWith("Rung label"));
+        Assert.DoesNotContain(session.Log, line => line.Contains("Flight HUD error"));
+
+        // Stepping off keeps the panel for the last-contact hold, timed on the trace clock, then hides it.
+        session.Host.OnDisc = false;
+        session.Host.Disc.Rigidbody.linearVelocity = UnityEngine.Vector3.zero;
+        session.Host.Run(0.2f);
+        Assert.Contains("Face outline", GameHost.VisibleLines());
+        Thread.Sleep(1100);
+        session.Host.Run(0.1f);
+        Assert.DoesNotContain("Face outline", GameHost.VisibleLines());
+    }
+}
