@@ -117,6 +117,7 @@ public sealed class GameHost
         Disc.resourceName = "Disc";
         var discBody = Disc.gameObject.AddComponent<Rigidbody>();
         discBody.mass = 30f;
+        Disc.gameObject.AddComponent<ProcessableComponent>();
         var discShape = Disc.gameObject.AddComponent<BoxCollider>();
         discShape.size = new UnityEngine.Vector3(0.8f, 0.2f, 0.8f);
         Disc.transform.position = new UnityEngine.Vector3(1.5f, 1.2f, 0.5f);
@@ -188,7 +189,7 @@ public sealed class GameHost
     {
         Disc.Rigidbody.linearVelocity = velocity;
         new HoldModifier().Execute(Controller.PlayerProcessor,
-            new StackConfiguration { Processor = Controller.PlayerProcessor, TargetProcessable = Disc });
+            new StackConfiguration { Processor = Controller.PlayerProcessor, TargetProcessable = Disc.GetComponent<ProcessableComponent>() });
     }
 
     /// <summary>The engine's contact report between the player's body and the disc under it (stay or exit).</summary>

@@ -89,18 +89,31 @@ public class RuntimeTests
             AccessTools.Method(typeof(Structure), nameof(Structure.OnCollisionEnter)),
             AccessTools.Method(typeof(CombatManager), nameof(CombatManager.RegisterPlayerHitEvent)),
             AccessTools.Method(typeof(HoldModifier), nameof(HoldModifier.Execute)),
+            AccessTools.Method(typeof(HoldModifier._Execute_d__0), nameof(HoldModifier._Execute_d__0.MoveNext)),
+            AccessTools.Method(typeof(FlickModifier._Execute_d__0), nameof(FlickModifier._Execute_d__0.MoveNext)),
         };
         // Hooks left from an earlier start in this process come off first, so these install anew.
         FlightGameHooks.Install(Logger).Dispose();
         int logStart = MelonLogger.Lines.Count;
         var (runtime, records, _) = Open();
-        // The game's generated coroutines are missing here: each is warned about once, the rest install.
+        // The combat manager's hit routines are missing here: each is warned about once, the rest install.
         var log = MelonLogger.Lines.Skip(logStart).ToList();
-        Assert.Single(log, line => line.Contains("Flight hook for HoldModifier skipped"));
-        Assert.All(patched.Take(4), method => Assert.NotEmpty(Harmony.GetPatchInfo(method)!.Owners));
+        Assert.Single(log, line => line.Contains("Flight hook for ProcessPlayerHitEvent.MasterClient skipped"));
+        Assert.All(patched, method => Assert.NotEmpty(Harmony.GetPatchInfo(method)!.Owners));
 
         Step(runtime, session.Host.PlayerBody, UnityEngine.Vector3.zero);
         session.Host.FetchDisc();
+        // With held structures observed, as the HUD asks each frame, each hold step is followed:
+        // the disc becomes a held structure with the hold's drive.
+        for (int step = 0; step < 3; step++)
+        {
+            runtime.Telemetry!.ReadNearbyHudStructures(false, false, true, 0f, observeHeld: true, heldRetainSeconds: 1f);
+            session.Host.HoldDisc(new UnityEngine.Vector3(0f, 0f, 1f));
+            Step(runtime, session.Host.PlayerBody, UnityEngine.Vector3.zero);
+        }
+        var held = new List<HudHeldStructure>();
+        runtime.Telemetry!.ReadHeldStructures(1f, held);
+        Assert.Contains(held, item => item.Hold is { Kind: ModifierKind.Hold } && item.Source == session.Host.Disc);
         session.Host.HitPlayer();
         session.Host.DiscHitsFloor();
         session.Host.Disc.Kill();

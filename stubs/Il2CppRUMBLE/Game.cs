@@ -124,8 +124,35 @@ namespace Il2CppRUMBLE.MoveSystem
         public float headOffset;
         public float holdForceScalar = 1f;
 
+        /// <summary>Runs one step of the hold's coroutine; the game steps it once a fixed step while the hold lasts.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Execute(IProcessor processor, StackConfiguration configuration) { }
+        public void Execute(IProcessor processor, StackConfiguration configuration)
+        {
+            var routine = new _Execute_d__0 { __4__this = this, processor = processor, config = configuration };
+            var head = ModifierRoutine.Head(processor);
+            routine.__8__1 = ModifierRoutine.Closure<__c__DisplayClass0_0>(configuration);
+            routine._headTransform_5__1 = routine._handTransform_5__2 = head;
+            routine._velocityPIDController_5__3 = new Il2CppRUMBLE.Utilities.PIDControllerVelocity();
+            routine.MoveNext();
+        }
+
+        /// <summary>The values the hold's coroutine keeps, named as the interop layer shows them.</summary>
+        public sealed class __c__DisplayClass0_0 : ModifierRoutine.Captured { }
+
+        /// <summary>The hold's coroutine: each step pulls the structure toward the hand.</summary>
+        public sealed class _Execute_d__0 : Il2CppSystem.Object
+        {
+            public HoldModifier __4__this { get; set; }
+            public IProcessor processor { get; set; }
+            public StackConfiguration config { get; set; }
+            public __c__DisplayClass0_0 __8__1 { get; set; }
+            public Transform _headTransform_5__1 { get; set; }
+            public Transform _handTransform_5__2 { get; set; }
+            public Il2CppRUMBLE.Utilities.PIDControllerVelocity _velocityPIDController_5__3 { get; set; }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public bool MoveNext() => ModifierRoutine.Pull(__8__1, _handTransform_5__2, __4__this.holdForceScalar);
+        }
     }
 
     public class FlickModifier : IProcessor
@@ -134,8 +161,75 @@ namespace Il2CppRUMBLE.MoveSystem
         public float headOffset;
         public float holdForceScalar = 1f;
 
+        /// <summary>Runs one step of the flick's coroutine; the game steps it once a fixed step while the flick lasts.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Execute(IProcessor processor, StackConfiguration configuration) { }
+        public void Execute(IProcessor processor, StackConfiguration configuration)
+        {
+            var routine = new _Execute_d__0 { __4__this = this, processor = processor, config = configuration };
+            var head = ModifierRoutine.Head(processor);
+            routine.__8__1 = ModifierRoutine.Closure<__c__DisplayClass0_0>(configuration);
+            routine.__8__1.leftHand = routine.__8__1.rightHand = routine.__8__1.chest = routine._head_5__1 = head;
+            routine._targetFlickRotation_5__2 = head == null ? Quaternion.identity : head.rotation;
+            routine._velocityPIDController_5__3 = new Il2CppRUMBLE.Utilities.PIDControllerVelocity();
+            routine._angularVelocityPIDController_5__4 = new Il2CppRUMBLE.Utilities.PIDControllerAngularVelocity();
+            routine.MoveNext();
+        }
+
+        /// <summary>The values the flick's coroutine keeps, named as the interop layer shows them.</summary>
+        public sealed class __c__DisplayClass0_0 : ModifierRoutine.Captured
+        {
+            public Transform leftHand { get; set; }
+            public Transform rightHand { get; set; }
+            public Transform chest { get; set; }
+        }
+
+        /// <summary>The flick's coroutine: each step pulls the structure toward the hands.</summary>
+        public sealed class _Execute_d__0 : Il2CppSystem.Object
+        {
+            public FlickModifier __4__this { get; set; }
+            public IProcessor processor { get; set; }
+            public StackConfiguration config { get; set; }
+            public __c__DisplayClass0_0 __8__1 { get; set; }
+            public Transform _head_5__1 { get; set; }
+            public Quaternion _targetFlickRotation_5__2 { get; set; }
+            public Il2CppRUMBLE.Utilities.PIDControllerVelocity _velocityPIDController_5__3 { get; set; }
+            public Il2CppRUMBLE.Utilities.PIDControllerAngularVelocity _angularVelocityPIDController_5__4 { get; set; }
+            public float _currentRootY_5__5 { get; set; }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public bool MoveNext() => ModifierRoutine.Pull(__8__1, __8__1?.rightHand, __4__this.holdForceScalar);
+        }
+    }
+
+    /// <summary>What the modifiers' coroutines share: the structure they move and a plain pull toward a hand.</summary>
+    public static class ModifierRoutine
+    {
+        public class Captured : Il2CppSystem.Object
+        {
+            public Structure structure { get; set; }
+            public Rigidbody rb { get; set; }
+            public float n { get; set; } = 1f;
+            public float n2 { get; set; }
+        }
+
+        /// <summary>The headset of the player whose processor runs the modifier.</summary>
+        internal static Transform Head(IProcessor processor) => UnityEngine.SceneManagement.SceneManager
+            .AllComponents<Il2CppRUMBLE.Players.PlayerController>()
+            .FirstOrDefault(controller => controller.PlayerProcessor == processor)?.PlayerVR?.Headset.Transform;
+
+        internal static T Closure<T>(StackConfiguration configuration) where T : Captured, new()
+        {
+            var structure = (configuration?.TargetProcessable as Component)?.GetComponentInParent<Structure>();
+            return new T { structure = structure, rb = structure == null ? null : structure.Rigidbody };
+        }
+
+        internal static bool Pull(Captured captured, Transform hand, float scale)
+        {
+            if (captured?.rb == null || hand == null)
+                return false;
+            captured.rb.AddForce((hand.position - captured.rb.position) * (captured.rb.mass * scale));
+            return true;
+        }
     }
 
     /// <summary>The scene's combat referee: it registers events and hands them to its listeners.</summary>
