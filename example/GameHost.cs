@@ -213,6 +213,14 @@ public sealed class GameHost
         });
     }
 
+    /// <summary>One step of the flick modifier on the disc, throwing it from the hands.</summary>
+    public void FlickDisc(UnityEngine.Vector3 velocity)
+    {
+        Disc.Rigidbody.linearVelocity = velocity;
+        new FlickModifier().Execute(Controller.PlayerProcessor,
+            new StackConfiguration { Processor = Controller.PlayerProcessor, TargetProcessable = Disc.GetComponent<ProcessableComponent>() });
+    }
+
     /// <summary>The disc strikes the player: the combat manager registers the hit.</summary>
     public void HitPlayer() => CombatManager.instance.RegisterPlayerHitEvent(Disc, LocalPlayer);
 

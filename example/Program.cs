@@ -45,6 +45,15 @@ for (int step = 0; step < 20; step++)
     host.HoldDisc(new Vector3(0f, 0f, 4f));
     host.Frame();
 }
+Section("Gym: holding the disc");
+Show();
+for (int step = 0; step < 10; step++)
+{
+    host.FlickDisc(new Vector3(0f, 2f, 6f));
+    host.Frame();
+}
+Section("Gym: flicking the disc");
+Show();
 host.HitPlayer();
 host.DiscHitsFloor();
 host.PlayerVelocity = new Vector3(0f, 0f, 1f);

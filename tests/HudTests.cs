@@ -131,3 +131,32 @@ public class HudContactTests
         Assert.DoesNotContain("Face outline", GameHost.VisibleLines());
     }
 }
+
+public class HudHeldTests
+{
+    [Fact]
+    public void AHeldStructureGetsItsMarkerPredictedPathAndBoxPreview()
+    {
+        using var session = new Session();
+        session.Start(map: null);
+        session.Quit();
+        GameHost.EditConfig("RumbleFlightTrainer_Instrument_flightPath", "HeldShowPredictedPath", "true");
+        GameHost.EditConfig("RumbleFlightTrainer_Instrument_velocity", "HeldShowReticle", "true");
+        GameHost.Restart();
+        session.Start();
+        session.Host.Run(3.5f);
+        Assert.DoesNotContain("Box edge", GameHost.VisibleLines());
+
+        session.Host.FetchDisc();
+        session.Host.PlayerVelocity = new UnityEngine.Vector3(0f, 0f, 2f);
+        for (int step = 0; step < 20; step++)
+        {
+            session.Host.HoldDisc(new UnityEngine.Vector3(0f, 0f, 2f));
+            session.Host.Frame();
+        }
+        var lines = GameHost.VisibleLines();
+        Assert.Contains("Held structure marker", lines);
+        Assert.Contains("Box edge", lines);
+        Assert.True(lines.Count(name => name == "Predicted path") >= 1);
+    }
+}
