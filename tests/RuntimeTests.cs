@@ -96,9 +96,11 @@ public class RuntimeTests
         FlightGameHooks.Install(Logger).Dispose();
         int logStart = MelonLogger.Lines.Count;
         var (runtime, records, _) = Open();
-        // The combat manager's hit routines are missing here: each is warned about once, the rest install.
         var log = MelonLogger.Lines.Skip(logStart).ToList();
-        Assert.Single(log, line => line.Contains("Flight hook for ProcessPlayerHitEvent.MasterClient skipped"));
+        Assert.Single(log, line => line.Contains("17 of 17 hooks OK"));
+        // A routine that is not there is reported, not patched.
+        Assert.Null(CombatRoutine.FindByOriginalName("ProcessNoSuchEvent", "MasterClient", "playerHitEvent", out var missing));
+        Assert.Equal("original names are not available from these bindings", missing);
         Assert.All(patched, method => Assert.NotEmpty(Harmony.GetPatchInfo(method)!.Owners));
 
         Step(runtime, session.Host.PlayerBody, UnityEngine.Vector3.zero);
@@ -122,6 +124,8 @@ public class RuntimeTests
         Assert.Contains("structure_kill_requested", events);
         Assert.Contains("structure_pool_return", events);
         Assert.Contains(records, record => record is StructureImpactObservation);
+        var health = Assert.Single(records.OfType<CombatHealthObservation>());
+        Assert.Equal(("player_hit", 1), (health.Event, health.Damage));
 
         runtime.DetachTrainer();
         Assert.All(patched, method => Assert.True(Harmony.GetPatchInfo(method) is not { Owners.Count: > 0 }));

@@ -259,8 +259,84 @@ namespace Il2CppRUMBLE.MoveSystem
         public float GetPjotrVelocityFactor(Vector3 structureVelocity, int structureActor, Vector3 playerVelocity, int playerActor)
             => (structureVelocity - playerVelocity).magnitude;
 
+        /// <summary>Hands the event to the listeners, then runs the routine that applies it to the player's health.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RegisterCombatEvent(ICombatEvent combatEvent) => OnProcessCombatEvent.Invoke(combatEvent);
+        public void RegisterCombatEvent(ICombatEvent combatEvent)
+        {
+            OnProcessCombatEvent.Invoke(combatEvent);
+            switch (combatEvent)
+            {
+                case PlayerHitEvent hit:
+                    new HitClosure.__ProcessPlayerHitEvent_g__MasterClient_0_d { __4__this = new HitClosure { __4__this = this, playerHitEvent = hit } }.MoveNext();
+                    break;
+                case PlayerHitFromBeneathEvent below:
+                    new BelowClosure.__ProcessPlayerHitFromBeneathEvent_g__MasterClient_0_d { __4__this = new BelowClosure { __4__this = this, playerHitEvent = below } }.MoveNext();
+                    break;
+                case JumpOnStructureEvent jump:
+                    var closure = new JumpClosure { __4__this = this, jumpOnStructureEvent = jump };
+                    if (jump.Player?.Controller != null && jump.Player.Controller.ControllerType == Il2CppRUMBLE.Players.ControllerType.Remote)
+                        new JumpClosure.__ProcessJumpOnStructureEvent_g__RemoteClient_1_d { __4__this = closure }.MoveNext();
+                    else
+                        new JumpClosure.__ProcessJumpOnStructureEvent_g__MasterClient_0_d { __4__this = closure }.MoveNext();
+                    break;
+            }
+        }
+
+        /// <summary>One point of damage to the player the event names, as the health routines apply it.</summary>
+        private static bool Damage(Il2CppRUMBLE.Players.Player player)
+        {
+            if (player?.Data != null && player.Data.HealthPoints > 0)
+                player.Data.HealthPoints--;
+            return false;
+        }
+
+        // The routines that change health, named as the interop layer shows local-function coroutines.
+        public sealed class HitClosure : Il2CppSystem.Object
+        {
+            public CombatManager __4__this { get; set; }
+            public PlayerHitEvent playerHitEvent { get; set; }
+            public Il2CppSystem.Object activeGuardStone { get; set; }
+
+            public sealed class __ProcessPlayerHitEvent_g__MasterClient_0_d : Il2CppSystem.Object
+            {
+                public HitClosure __4__this { get; set; }
+                [MethodImpl(MethodImplOptions.NoInlining)]
+                public bool MoveNext() => Damage(__4__this.playerHitEvent.Player);
+            }
+        }
+
+        public sealed class BelowClosure : Il2CppSystem.Object
+        {
+            public CombatManager __4__this { get; set; }
+            public ICombatEvent playerHitEvent { get; set; }
+
+            public sealed class __ProcessPlayerHitFromBeneathEvent_g__MasterClient_0_d : Il2CppSystem.Object
+            {
+                public BelowClosure __4__this { get; set; }
+                [MethodImpl(MethodImplOptions.NoInlining)]
+                public bool MoveNext() => Damage((__4__this.playerHitEvent as PlayerHitFromBeneathEvent)?.Player);
+            }
+        }
+
+        public sealed class JumpClosure : Il2CppSystem.Object
+        {
+            public CombatManager __4__this { get; set; }
+            public JumpOnStructureEvent jumpOnStructureEvent { get; set; }
+
+            public sealed class __ProcessJumpOnStructureEvent_g__MasterClient_0_d : Il2CppSystem.Object
+            {
+                public JumpClosure __4__this { get; set; }
+                [MethodImpl(MethodImplOptions.NoInlining)]
+                public bool MoveNext() => Damage(__4__this.jumpOnStructureEvent.Player);
+            }
+
+            public sealed class __ProcessJumpOnStructureEvent_g__RemoteClient_1_d : Il2CppSystem.Object
+            {
+                public JumpClosure __4__this { get; set; }
+                [MethodImpl(MethodImplOptions.NoInlining)]
+                public bool MoveNext() => Damage(__4__this.jumpOnStructureEvent.Player);
+            }
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RegisterStructureCollisionEvent(Structure first, Structure second, Collision collision)
