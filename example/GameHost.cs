@@ -112,6 +112,10 @@ public sealed class GameHost
         vr.Origin = Child(vr.gameObject, "Origin").transform;
         Headset = Child(vr.Origin.gameObject, "Headset").transform;
         vr.Headset.Transform = Headset;
+        vr.LeftHand.Transform = Child(Headset.gameObject, "Left hand").transform;
+        vr.LeftHand.Transform.localPosition = new UnityEngine.Vector3(-0.25f, -0.45f, 0.35f);
+        vr.RightHand.Transform = Child(Headset.gameObject, "Right hand").transform;
+        vr.RightHand.Transform.localPosition = new UnityEngine.Vector3(0.25f, -0.45f, 0.35f);
 
         Disc = new GameObject("Disc").AddComponent<Structure>();
         Disc.resourceName = "Disc";

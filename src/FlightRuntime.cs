@@ -75,7 +75,8 @@ internal sealed partial class FlightRuntime
         Rigidbody body,
         MelonLogger.Instance logger,
         float ironBootsVerticalVelocityThreshold,
-        bool hitWarningEnabled)
+        bool hitWarningEnabled,
+        bool flickDisplay)
     {
         this.scene = scene;
         // This is the reason code used when the active scene stops matching the scene this session
@@ -102,7 +103,10 @@ internal sealed partial class FlightRuntime
                 hooks.EnvironmentCollisionProbeInstalled);
             Observations = new FlightObservationStream(metadata);
             Observations.ObservationCaptured += Publish;
-            Telemetry = new StructureTelemetry(Observations, controller, body, logger, scene.name == Gym, ironBootsVerticalVelocityThreshold);
+            Telemetry = new StructureTelemetry(Observations, controller, body, logger, scene.name == Gym, ironBootsVerticalVelocityThreshold)
+            {
+                ObserveFlickDisplay = flickDisplay,
+            };
         }
         catch
         {
@@ -138,8 +142,7 @@ internal sealed partial class FlightRuntime
 #endif
 
     /// <summary>
-    /// Installs the game hooks ahead of the first runtime; the hooks always follow flick steps,
-    /// so TryOpenTrainer's flickDisplay needs nothing more.
+    /// Installs the game hooks ahead of the first runtime.
     /// </summary>
     public static void Prepare(MelonLogger.Instance logger) => FlightGameHooks.Install(logger);
 
@@ -149,13 +152,14 @@ internal sealed partial class FlightRuntime
         float ironBootsVerticalVelocityThreshold,
         bool hitWarningEnabled,
         bool flickDisplay) =>
-        IsTrainerMap(scene.name) ? TryOpen(scene, logger, ironBootsVerticalVelocityThreshold, hitWarningEnabled) : null;
+        IsTrainerMap(scene.name) ? TryOpen(scene, logger, ironBootsVerticalVelocityThreshold, hitWarningEnabled, flickDisplay) : null;
 
     private static FlightRuntime? TryOpen(
         Scene scene,
         MelonLogger.Instance logger,
         float ironBootsVerticalVelocityThreshold,
-        bool hitWarningEnabled)
+        bool hitWarningEnabled,
+        bool flickDisplay)
     {
         // An instance still valid for this scene and player is reused. Otherwise the old one is
         // stopped, which clears current before a new one is built.
@@ -179,7 +183,8 @@ internal sealed partial class FlightRuntime
             body,
             logger,
             ironBootsVerticalVelocityThreshold,
-            hitWarningEnabled);
+            hitWarningEnabled,
+            flickDisplay);
     }
 
 #if REPEATED_COPY // built from FlightRuntime.2.cs

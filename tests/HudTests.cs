@@ -160,3 +160,38 @@ public class HudHeldTests
         Assert.True(lines.Count(name => name == "Predicted path") >= 1);
     }
 }
+
+public class HudFlickTests
+{
+    private static List<string> FlickFor(Session session)
+    {
+        session.Host.Run(3.5f);
+        session.Host.FetchDisc();
+        for (int step = 0; step < 10; step++)
+        {
+            session.Host.FlickDisc(new UnityEngine.Vector3(0f, 2f, 6f));
+            session.Host.Frame();
+        }
+        return GameHost.VisibleLines();
+    }
+
+    [Fact]
+    public void AFlickShowsItsAxesOnlyWhileTheFlickDisplayIsOn()
+    {
+        using var session = new Session();
+        session.Start();
+        var lines = FlickFor(session);
+        Assert.Contains("Axis", lines);
+        Assert.Contains("Structure roll tick", lines);
+
+        // Once the flick's steps stop, its display goes.
+        session.Host.Run(0.2f);
+        Assert.DoesNotContain("Structure roll tick", GameHost.VisibleLines());
+
+        session.Quit();
+        GameHost.EditConfig("RumbleFlightTrainer_FlickDisplay", "FlickDisplayEnabled", "false");
+        GameHost.Restart();
+        session.Start();
+        Assert.DoesNotContain("Structure roll tick", FlickFor(session));
+    }
+}

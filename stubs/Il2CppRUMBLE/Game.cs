@@ -128,12 +128,17 @@ namespace Il2CppRUMBLE.MoveSystem
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Execute(IProcessor processor, StackConfiguration configuration)
         {
-            var routine = new _Execute_d__0 { __4__this = this, processor = processor, config = configuration };
-            var head = ModifierRoutine.Head(processor);
-            routine.__8__1 = ModifierRoutine.Closure<__c__DisplayClass0_0>(configuration);
-            routine._headTransform_5__1 = routine._handTransform_5__2 = head;
-            routine._velocityPIDController_5__3 = new Il2CppRUMBLE.Utilities.PIDControllerVelocity();
-            routine.MoveNext();
+            ModifierRoutine.Continue(configuration, () =>
+            {
+                var (head, _, hand) = ModifierRoutine.Devices(processor);
+                return new _Execute_d__0
+                {
+                    __4__this = this, processor = processor, config = configuration,
+                    __8__1 = ModifierRoutine.Closure<__c__DisplayClass0_0>(configuration),
+                    _headTransform_5__1 = head, _handTransform_5__2 = hand,
+                    _velocityPIDController_5__3 = new Il2CppRUMBLE.Utilities.PIDControllerVelocity(),
+                };
+            }).MoveNext();
         }
 
         /// <summary>The values the hold's coroutine keeps, named as the interop layer shows them.</summary>
@@ -165,14 +170,21 @@ namespace Il2CppRUMBLE.MoveSystem
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Execute(IProcessor processor, StackConfiguration configuration)
         {
-            var routine = new _Execute_d__0 { __4__this = this, processor = processor, config = configuration };
-            var head = ModifierRoutine.Head(processor);
-            routine.__8__1 = ModifierRoutine.Closure<__c__DisplayClass0_0>(configuration);
-            routine.__8__1.leftHand = routine.__8__1.rightHand = routine.__8__1.chest = routine._head_5__1 = head;
-            routine._targetFlickRotation_5__2 = head == null ? Quaternion.identity : head.rotation;
-            routine._velocityPIDController_5__3 = new Il2CppRUMBLE.Utilities.PIDControllerVelocity();
-            routine._angularVelocityPIDController_5__4 = new Il2CppRUMBLE.Utilities.PIDControllerAngularVelocity();
-            routine.MoveNext();
+            ModifierRoutine.Continue(configuration, () =>
+            {
+                var (head, left, right) = ModifierRoutine.Devices(processor);
+                var routine = new _Execute_d__0
+                {
+                    __4__this = this, processor = processor, config = configuration,
+                    __8__1 = ModifierRoutine.Closure<__c__DisplayClass0_0>(configuration), _head_5__1 = head,
+                    _velocityPIDController_5__3 = new Il2CppRUMBLE.Utilities.PIDControllerVelocity(),
+                    _angularVelocityPIDController_5__4 = new Il2CppRUMBLE.Utilities.PIDControllerAngularVelocity(),
+                };
+                routine.__8__1.leftHand = left;
+                routine.__8__1.rightHand = right;
+                routine.__8__1.chest = head;
+                return routine;
+            }).MoveNext();
         }
 
         /// <summary>The values the flick's coroutine keeps, named as the interop layer shows them.</summary>
@@ -196,8 +208,14 @@ namespace Il2CppRUMBLE.MoveSystem
             public Il2CppRUMBLE.Utilities.PIDControllerAngularVelocity _angularVelocityPIDController_5__4 { get; set; }
             public float _currentRootY_5__5 { get; set; }
 
+            /// <summary>The first step takes the head's rotation as the target; every step pulls toward the hands.</summary>
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public bool MoveNext() => ModifierRoutine.Pull(__8__1, __8__1?.rightHand, __4__this.holdForceScalar);
+            public bool MoveNext()
+            {
+                if (_targetFlickRotation_5__2.w == 0f && _targetFlickRotation_5__2.x == 0f && _head_5__1 != null)
+                    _targetFlickRotation_5__2 = _head_5__1.rotation;
+                return ModifierRoutine.Pull(__8__1, __8__1?.rightHand, __4__this.holdForceScalar);
+            }
         }
     }
 
@@ -212,10 +230,29 @@ namespace Il2CppRUMBLE.MoveSystem
             public float n2 { get; set; }
         }
 
-        /// <summary>The headset of the player whose processor runs the modifier.</summary>
-        internal static Transform Head(IProcessor processor) => UnityEngine.SceneManagement.SceneManager
-            .AllComponents<Il2CppRUMBLE.Players.PlayerController>()
-            .FirstOrDefault(controller => controller.PlayerProcessor == processor)?.PlayerVR?.Headset.Transform;
+        /// <summary>The headset and hands of the player whose processor runs the modifier.</summary>
+        internal static (Transform Head, Transform Left, Transform Right) Devices(IProcessor processor)
+        {
+            var vr = UnityEngine.SceneManagement.SceneManager.AllComponents<Il2CppRUMBLE.Players.PlayerController>()
+                .FirstOrDefault(controller => controller.PlayerProcessor == processor)?.PlayerVR;
+            return vr == null ? default : (vr.Headset.Transform, vr.LeftHand.Transform, vr.RightHand.Transform);
+        }
+
+        private static readonly Dictionary<(Type, Structure), (object Routine, double FixedTime)> running = new();
+
+        /// <summary>
+        /// The structure's running coroutine of that kind when it was stepped in the previous fixed
+        /// step, else a new one: a modifier executed every fixed step keeps one coroutine.
+        /// </summary>
+        internal static T Continue<T>(StackConfiguration configuration, Func<T> start) where T : class
+        {
+            var key = (typeof(T), (configuration?.TargetProcessable as Component)?.GetComponentInParent<Structure>());
+            var now = Time.fixedTimeAsDouble;
+            var routine = running.TryGetValue(key, out var last) && now - last.FixedTime <= Time.fixedDeltaTime * 1.5
+                ? (T)last.Routine : start();
+            running[key] = (routine, now);
+            return routine;
+        }
 
         internal static T Closure<T>(StackConfiguration configuration) where T : Captured, new()
         {
@@ -448,6 +485,8 @@ namespace Il2CppRUMBLE.Players.Subsystems
         public PlayerVR() { }
         public Transform Origin;
         public DeviceTransform Headset = new();
+        /// <summary>The tracked hands; the stand-in modifiers pull toward them.</summary>
+        public DeviceTransform LeftHand = new(), RightHand = new();
 
         /// <summary>The floor point under the headset, at the origin's height.</summary>
         public Vector3 GetFeetPosition()
