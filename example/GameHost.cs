@@ -109,6 +109,7 @@ public sealed class GameHost
         PlayerBody.position = new UnityEngine.Vector3(0f, 0.9f, 0f);
         Child(player, "Movement").AddComponent<PlayerMovement>().Grounded = true;
         var vr = Child(player, "VR").AddComponent<PlayerVR>();
+        physics.VRrigidbody = vr.gameObject.AddComponent<Rigidbody>();
         vr.Origin = Child(vr.gameObject, "Origin").transform;
         Headset = Child(vr.Origin.gameObject, "Headset").transform;
         vr.Headset.Transform = Headset;
@@ -164,6 +165,7 @@ public sealed class GameHost
         if (PlayerBody == null || PlayerBody.gameObject == null)
             return;
         PlayerBody.linearVelocity = PlayerVelocity;
+        Controller.PlayerPhysics.VRrigidbody.linearVelocity = PlayerVelocity;
         PlayerBody.position += PlayerVelocity * step;
         Headset.position = PlayerBody.position + new UnityEngine.Vector3(0f, 0.75f, 0f);
         Headset.rotation = PlayerVelocity.sqrMagnitude > 0.01f

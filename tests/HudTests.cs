@@ -97,7 +97,7 @@ public class HudTests
 public class HudContactTests
 {
     [Fact]
-    public void StandingOnAStructureDrawsTheSlipBallContactGeometryAndAttitude()
+    public void LandingOnAStructureDrawsIronBootsSlipBallContactGeometryAndAttitude()
     {
         using var session = new Session();
         session.Start(map: null);
@@ -108,8 +108,11 @@ public class HudContactTests
         session.Start();
         session.Host.Run(3.5f);
         session.Host.FetchDisc();
-        session.Host.PlayerVelocity = new UnityEngine.Vector3(0f, 0f, 1f);
+        // Landing on the disc, then riding it.
+        session.Host.PlayerVelocity = new UnityEngine.Vector3(0f, -3f, 1f);
         session.Host.OnDisc = true;
+        session.Host.Frame();
+        session.Host.PlayerVelocity = new UnityEngine.Vector3(0f, 0f, 1f);
         session.Host.Run(1f);
 
         var lines = GameHost.VisibleLines();
@@ -118,6 +121,8 @@ public class HudContactTests
         Assert.Contains("Feet", lines);
         Assert.Contains("Contact point", lines);
         Assert.Contains("Bank arc", lines);
+        Assert.Contains("Box cross-section", lines);
+        Assert.Contains(GameHost.VisibleTexts(), text => text.StartsWith("Approach angle: "));
         Assert.Contains(GameHost.VisibleTexts(), text => text.StartsWith("Rung label"));
         Assert.DoesNotContain(session.Log, line => line.Contains("Flight HUD error"));
 
