@@ -107,6 +107,12 @@ public sealed class GameHost
         physics.pillBodyCollider.radius = 0.225f;
         physics.pillBodyCollider.height = 1.675f;
         PlayerBody.position = new UnityEngine.Vector3(0f, 0.9f, 0f);
+        var hitboxes = Child(player, "Hitboxes").AddComponent<Il2CppRUMBLE.Players.Subsystems.Hitboxes.PlayerHitboxSystem>();
+        var torso = Child(physics.gameObject, "Hitbox torso");
+        var torsoShape = torso.AddComponent<BoxCollider>();
+        torsoShape.isTrigger = true;
+        torsoShape.size = new UnityEngine.Vector3(0.45f, 1.2f, 0.3f);
+        hitboxes.Hitboxes.Add(torso.AddComponent<Il2CppRUMBLE.Players.Subsystems.Hitboxes.PlayerHitbox>());
         Child(player, "Movement").AddComponent<PlayerMovement>().Grounded = true;
         var vr = Child(player, "VR").AddComponent<PlayerVR>();
         physics.VRrigidbody = vr.gameObject.AddComponent<Rigidbody>();

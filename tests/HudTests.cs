@@ -200,3 +200,40 @@ public class HudFlickTests
         Assert.DoesNotContain("Structure roll tick", FlickFor(session));
     }
 }
+
+public class HudHitWarningTests
+{
+    private static bool WarningDrawn() => Session.HudRoot()!.GetComponentsInChildren<LineRenderer>()
+        .Where(line => line.enabled && line.gameObject.activeInHierarchy)
+        .Select(line => line.sharedMaterial.GetColor("_Color"))
+        .Any(color => Mathf.Abs(color.r - 1f) < 0.01f && Mathf.Abs(color.g - 0x2A / 255f) < 0.01f);
+
+    [Fact]
+    public void AHeldStructureHeadingForThePlayerIsOutlinedInTheWarningColour()
+    {
+        using var session = new Session();
+        session.Start();
+        session.Host.Run(3.5f);
+        session.Host.FetchDisc();
+        var disc = session.Host.Disc;
+        disc.Rigidbody.useGravity = false;
+
+        // Held while moving away: no warning.
+        disc.transform.position = session.Host.PlayerBody.position + new UnityEngine.Vector3(0f, 0.3f, 1.5f);
+        for (int step = 0; step < 3; step++)
+        {
+            session.Host.HoldDisc(new UnityEngine.Vector3(0f, 0f, 3f));
+            session.Host.Frame();
+        }
+        Assert.False(WarningDrawn());
+
+        // Sent at the player: the warning outline appears before it arrives.
+        disc.transform.position = session.Host.PlayerBody.position + new UnityEngine.Vector3(0f, 0.3f, 1.5f);
+        for (int step = 0; step < 3; step++)
+        {
+            session.Host.HoldDisc(new UnityEngine.Vector3(0f, 0f, -6f));
+            session.Host.Frame();
+        }
+        Assert.True(WarningDrawn());
+    }
+}
