@@ -130,4 +130,38 @@ public class RuntimeTests
         runtime.DetachTrainer();
         Assert.All(patched, method => Assert.True(Harmony.GetPatchInfo(method) is not { Owners.Count: > 0 }));
     }
+
+    [Fact]
+    public void ABrokenStructureIsExplainedByThePlayersHitButNotByTheFloorUnderIt()
+    {
+        using var session = new Session();
+        session.Host.LoadMap("Gym");
+        var (runtime, records, _) = Open();
+        BreakAnalysis Break(Action cause)
+        {
+            records.Clear();
+            Step(runtime, session.Host.PlayerBody, UnityEngine.Vector3.zero);
+            session.Host.FetchDisc();
+            session.Host.HoldDisc(new UnityEngine.Vector3(0f, -5f, 0f));
+            Step(runtime, session.Host.PlayerBody, UnityEngine.Vector3.zero);
+            cause();
+            session.Host.Disc.Kill();
+            // A break that names a player contact waits for its measurement over the next steps.
+            for (int step = 0; step < 30; step++)
+                Step(runtime, session.Host.PlayerBody, UnityEngine.Vector3.zero);
+            return records.OfType<GameplayObservation>().Single(record => record.Event == "structure_destroyed").Break!;
+        }
+
+        var hit = Break(session.Host.HitPlayer);
+        var kill = records.OfType<GameplayObservation>().Single(record => record.Event == "structure_kill_requested");
+        Assert.Equal(kill.Stamp, hit.KillRequest);
+        Assert.True(hit.TimelineComplete);
+        Assert.Equal("player_hit", Assert.Single(hit.Candidates).Event);
+
+        // Landing on the floor is no wall hit, so nothing explains that break.
+        var landed = Break(session.Host.DiscHitsFloor);
+        Assert.Contains(records, record => record is StructureImpactObservation);
+        Assert.Empty(landed.Candidates);
+        runtime.DetachTrainer();
+    }
 }
