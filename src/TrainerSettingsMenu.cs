@@ -16,10 +16,11 @@ internal static class TrainerSettingsMenu
 {
 	/// <summary>
 	/// The descriptor instance is the validator. The returned SetItems builds a List of
-	/// DropdownItem from (value, name) pairs and passes it to SetDropdownItems; it can be called
-	/// later to replace the options. The initial items are applied before returning.
+	/// DropdownItem from (name, value) pairs, as the callers pass them, and passes it to
+	/// SetDropdownItems; it can be called later to replace the options. The initial items are
+	/// applied before returning.
 	/// </summary>
-	public static (ValueValidator Validator, Action<IEnumerable<(string Value, string Name)>> SetItems)? CreateDropdown(IEnumerable<(string Value, string Name)> items, MelonLogger.Instance logger)
+	public static (ValueValidator Validator, Action<IEnumerable<(string Name, string Value)>> SetItems)? CreateDropdown(IEnumerable<(string Name, string Value)> items, MelonLogger.Instance logger)
 	{
 		var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => assembly.GetName().Name == "UIFramework");
 		if (assembly is null)
@@ -33,11 +34,11 @@ internal static class TrainerSettingsMenu
 			var setItems = descriptorType.GetMethod("SetDropdownItems", [listType])!;
 			var validator = (ValueValidator)Activator.CreateInstance(descriptorType)!;
 
-			void SetItems(IEnumerable<(string Value, string Name)> options)
+			void SetItems(IEnumerable<(string Name, string Value)> options)
 			{
 				var list = (IList)Activator.CreateInstance(listType)!;
-				foreach (var (value, name) in options)
-					list.Add(Activator.CreateInstance(itemType, value, name));
+				foreach (var (name, value) in options)
+					list.Add(Activator.CreateInstance(itemType, name, value));
 				setItems.Invoke(validator, [list]);
 			}
 
