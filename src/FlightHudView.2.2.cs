@@ -76,11 +76,10 @@ internal sealed partial class FlightHudView
                 float horizon = index < sceneHorizons.Count ? sceneHorizons[index] : 0f;
                 if (projections && flightPathStyle.ShowStructureProjections)
                 {
+                    // Each body's samples were stretched over its horizon, so they are read over it.
                     for (float time = interval; time < horizon - 0.001f; time += interval)
                     {
-                        Vector3 offset = SamplePath(outputs.Structures[index], time / horizon);
-                        Quaternion[] turns = outputs.Rotations[index];
-                        Quaternion rotation = turns[Mathf.Clamp(Mathf.RoundToInt(time / horizon * (turns.Length - 1)), 0, turns.Length - 1)];
+                        var (offset, rotation) = StructureAt(outputs, index, horizon, time);
                         Place(wire, body.Center + offset, rotation, material, ref used, hudOrigin);
                     }
                 }
