@@ -6,17 +6,6 @@ public class HudTests
 {
     private const string Prefix = "RumbleFlightTrainer";
 
-    /// <summary>Starts once for the default files, edits them as a player would, and starts again in the Gym.</summary>
-    private static void StartWith(Session session, params (string Section, string Key, string Value)[] edits)
-    {
-        session.Start(map: null);
-        session.Quit();
-        foreach (var (section, key, value) in edits)
-            GameHost.EditConfig(section, key, value);
-        GameHost.Restart();
-        session.Start();
-    }
-
     private static IEnumerable<GameObject> HudObjects() => Session.HudRoot() is { } root
         ? root.GetComponentsInChildren<Transform>().Select(transform => transform.gameObject)
         : [];
@@ -28,7 +17,7 @@ public class HudTests
     public void TapesAndReadoutsShowTheValuesOfThePlayersMotion()
     {
         using var session = new Session();
-        StartWith(session,
+        session.StartWith(
             ($"{Prefix}_Instrument_speed", "Enabled", "true"),
             ($"{Prefix}_Instrument_altitude", "Enabled", "true"),
             ($"{Prefix}_Instrument_climbRate", "Enabled", "true"),
@@ -71,7 +60,7 @@ public class HudTests
     public void PathsProjectionsHorizonAndElevationAreDrawnInThePalettesColours()
     {
         using var session = new Session();
-        StartWith(session,
+        session.StartWith(
             (Prefix, "HudPalette", "\"muted\""),
             (Prefix, "HudPlayerColor", "\"1\""),
             ($"{Prefix}_Instrument_flightPath", "ShowPredictedPath", "true"),
@@ -100,12 +89,9 @@ public class HudContactTests
     public void LandingOnAStructureDrawsIronBootsSlipBallContactGeometryAndAttitude()
     {
         using var session = new Session();
-        session.Start(map: null);
-        session.Quit();
-        GameHost.EditConfig("RumbleFlightTrainer_Instrument_pitchLadder", "Enabled", "true");
-        GameHost.EditConfig("RumbleFlightTrainer_Instrument_bankAngle", "Enabled", "true");
-        GameHost.Restart();
-        session.Start();
+        session.StartWith(
+            ("RumbleFlightTrainer_Instrument_pitchLadder", "Enabled", "true"),
+            ("RumbleFlightTrainer_Instrument_bankAngle", "Enabled", "true"));
         session.Host.Run(3.5f);
         session.Host.FetchDisc();
         // Landing on the disc, then riding it.
@@ -143,12 +129,9 @@ public class HudHeldTests
     public void AHeldStructureGetsItsMarkerPredictedPathAndBoxPreview()
     {
         using var session = new Session();
-        session.Start(map: null);
-        session.Quit();
-        GameHost.EditConfig("RumbleFlightTrainer_Instrument_flightPath", "HeldShowPredictedPath", "true");
-        GameHost.EditConfig("RumbleFlightTrainer_Instrument_velocity", "HeldShowReticle", "true");
-        GameHost.Restart();
-        session.Start();
+        session.StartWith(
+            ("RumbleFlightTrainer_Instrument_flightPath", "HeldShowPredictedPath", "true"),
+            ("RumbleFlightTrainer_Instrument_velocity", "HeldShowReticle", "true"));
         session.Host.Run(3.5f);
         Assert.DoesNotContain("Box edge", GameHost.VisibleLines());
 

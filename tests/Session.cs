@@ -41,6 +41,17 @@ internal sealed class Session : IDisposable
             Host.LoadMap(map);
     }
 
+    /// <summary>Starts once for the default files, edits them as a player would, and starts again.</summary>
+    public void StartWith(params (string Section, string Key, string Value)[] edits)
+    {
+        Start(map: null);
+        Quit();
+        foreach (var (section, key, value) in edits)
+            RumbleFlightTrainer.Example.GameHost.EditConfig(section, key, value);
+        RumbleFlightTrainer.Example.GameHost.Restart();
+        Start();
+    }
+
     public void Quit()
     {
         Host.Quit();

@@ -30,13 +30,10 @@ public class SettingsTests
     public void OutOfRangeAndNonFiniteValuesFallBackToTheirDefaults()
     {
         using var session = new Session();
-        session.Start(map: null);
-        session.Quit();
-        GameHost.EditConfig("RumbleFlightTrainer_Instrument_altitude", "ElevationBarLengthMeters", "5.0");
-        GameHost.EditConfig("RumbleFlightTrainer_Instrument_altitude", "ElevationOffsetX", "nan");
-        GameHost.EditConfig("RumbleFlightTrainer_Instrument_altitude", "ShowElevationMarkers", "true");
-        GameHost.Restart();
-        session.Start();
+        session.StartWith(
+            ("RumbleFlightTrainer_Instrument_altitude", "ElevationBarLengthMeters", "5.0"),
+            ("RumbleFlightTrainer_Instrument_altitude", "ElevationOffsetX", "nan"),
+            ("RumbleFlightTrainer_Instrument_altitude", "ShowElevationMarkers", "true"));
         Assert.Contains(session.Log, line => line.Contains("ElevationBarLengthMeters was 5, outside 0.1 to 0.6. Using 0.3."));
         session.Host.Run(3.5f);
         var bar = UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()
