@@ -116,14 +116,9 @@ internal sealed partial class FlightHudView : IDisposable
             headingStyle.AngularSpanDegrees);
 
         // The outline and its backing are sized for the smallest font in the row.
-        TextMeshPro Label(string name, HeadingTextStyle style, float scale, float smallestFont)
-        {
-            var label = CreateHudLabel(panel, name, new Vector2(14f, 5f), TextAlignmentOptions.Center,
-                scale, style.OutlineWidth, smallestFont);
-            label.color = ToColor(style.Color);
-            label.enableWordWrapping = false;
-            return label;
-        }
+        var labels = new HorizonArgs { panel = panel, halfSpan = halfSpan };
+        TextMeshPro Label(string name, HeadingTextStyle style, float scale, float smallestFont) =>
+            HeadingLabel(name, style, scale, smallestFont, ref labels);
 
         var smallestLabel = Mathf.Min(
             headingStyle.Text.ValueSize,

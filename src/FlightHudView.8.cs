@@ -26,12 +26,16 @@ internal sealed partial class FlightHudView : IDisposable
     /// Counts labels over the full span of twice halfSpan, plus one for the starting mark; for
     /// example, halfSpan 45 and interval 10 give floor(9) + 1 = 10.
     /// </summary>
-#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     private int RollLabelCount(int interval, ref HorizonArgs a)
         => Mathf.FloorToInt(2f * a.halfSpan / interval) + 1;
-#endif
 
-#if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
+    /// <summary>What CreateHeadingPanel hands to HeadingLabel and RollLabelCount: its panel and half span.</summary>
+    private struct HorizonArgs
+    {
+        public Transform panel;
+        public float halfSpan;
+    }
+
     private TextMeshPro HeadingLabel(string name, HeadingTextStyle style, float fontSize, float outlineFontSize, ref HorizonArgs a)
     {
         var label = CreateHudLabel(a.panel, name, new Vector2(14f, 5f), TextAlignmentOptions.Center,
@@ -40,7 +44,6 @@ internal sealed partial class FlightHudView : IDisposable
         label.enableWordWrapping = false;
         return label;
     }
-#endif
 
     /// <summary>What CreateHorizonPanel hands to Confine: the panel, the line colour and the stroke scale.</summary>
     private struct ConfinedLinesArgs
