@@ -303,11 +303,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
 
         var panel = ironBootsPanel ??= CreateIronBootsPanel();
-        var worldPosition = defaultHudPosition
-                           + headset.right * offset.X
-                           + headset.up * offset.Y
-                           + headset.forward * offset.Z;
-        panel.Root.transform.SetPositionAndRotation(worldPosition, headset.rotation);
+        PlaceOnHeadset(panel.Root.transform, headset, defaultHudPosition, offset);
         // Geometry and text change only with the sample. Placement above and the last-contact
         // toggle below run every frame.
         if (changed)
@@ -479,6 +475,20 @@ internal sealed partial class FlightHudView : IDisposable
             lastContact);
     }
 #endif
+
+    /// <summary>
+    /// Puts a panel at the HUD position shifted along the headset's own axes, turned with the
+    /// headset.
+    /// </summary>
+    private static void PlaceOnHeadset(Transform panel, Transform headset, Vector3 defaultHudPosition,
+        System.Numerics.Vector3 offset)
+    {
+        var worldPosition = defaultHudPosition
+                           + headset.right * offset.X
+                           + headset.up * offset.Y
+                           + headset.forward * offset.Z;
+        panel.SetPositionAndRotation(worldPosition, headset.rotation);
+    }
 
     private static void SetDiagramPath(HudLine line, System.Numerics.Vector2[] points)
     {

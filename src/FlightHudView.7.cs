@@ -130,15 +130,13 @@ internal sealed partial class FlightHudView : IDisposable
         {
             if (slipBallPanel is { Root.activeSelf: true })
                 slipBallPanel.Root.SetActive(false);
-            shownSlipBall = null;
             slipBallFrame.Reset();
             slipBallViewFrame.Reset();
             return;
         }
 
         var sample = current.Sample;
-        var forward = headset.forward;
-        var viewForward = new System.Numerics.Vector3(forward.x, forward.y, forward.z);
+        var viewForward = ToNumerics(headset.forward);
         float deltaSeconds = Time.deltaTime;
         var previousUp = slipBallViewFrame.Up;
         var viewUp = slipBallViewFrame.Update(normal, System.Numerics.Vector3.Zero, viewForward, deltaSeconds);
@@ -152,12 +150,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
 
         var panel = slipBallPanel ??= CreateSlipBallPanel();
-        var worldPosition = defaultHudPosition
-                           + headset.right * offset.X
-                           + headset.up * offset.Y
-                           + headset.forward * offset.Z;
-        panel.Root.transform.SetPositionAndRotation(worldPosition, headset.rotation);
-        shownSlipBall = sample;
+        PlaceOnHeadset(panel.Root.transform, headset, defaultHudPosition, offset);
         SetDiagramPath(panel.Face, diagram.Face);
         panel.Face.Material = StructureMaterialOrFallback(sample.Structure);
         panel.Ghost.Enabled = diagram.Ghost is not null;
