@@ -106,6 +106,7 @@ internal sealed partial class FlightRuntime
             Telemetry = new StructureTelemetry(Observations, controller, body, logger, scene.name == Gym, ironBootsVerticalVelocityThreshold)
             {
                 ObserveFlickDisplay = flickDisplay,
+                ObserveModifierSteps = hitWarningEnabled,
             };
         }
         catch

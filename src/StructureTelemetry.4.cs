@@ -27,6 +27,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         (Il2CppRUMBLE.Utilities.PIDController<Vector3>.ControlModes)(-1);
 
     public bool ObserveFlickDisplay { get; init; }
+    public bool ObserveModifierSteps { get; init; }
 
     /// <summary>
     /// Rebuilds a per-routine model of the flick PID controller each fixed step and stores it on

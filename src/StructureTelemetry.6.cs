@@ -456,7 +456,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         // the nearby and velocity maps are returned empty.
         if (!collect)
         {
-            ResetHudHitWarnings(false, observeHeld);
+            ResetHudHitWarnings(false, observeHeld || ObserveModifierSteps);
             hudMeshes.Clear();
             hudShapes.Clear();
             return (hudNearby, hudVelocities, hudHitWarnings);
@@ -469,7 +469,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         HudBodyFrame playerFrame = new(
             FlightContactPatches.Vector(FlightRuntime.ToVec3(playerCenter)),
             System.Numerics.Quaternion.Identity);
-        ResetHudHitWarnings(showHitWarning, showHitWarning || observeHeld);
+        ResetHudHitWarnings(showHitWarning, showHitWarning || observeHeld || ObserveModifierSteps);
         hudWarningPlayerCenter = playerCenter;
         hudWarningPull = hitWarningPullForce;
         // When the overlap query has failed, this loop is skipped. Tracked structures are then

@@ -121,6 +121,24 @@ public class HudContactTests
         session.Host.Run(0.1f);
         Assert.DoesNotContain("Face outline", GameHost.VisibleLines());
     }
+
+    [Fact]
+    public void TheSlipBallShowsTheHoldTargetWithThePhysicsHudOff()
+    {
+        using var session = new Session();
+        session.StartWith(
+            ("RumbleFlightTrainer_PhysicsHud", "PhysicsHudEnabled", "false"),
+            ("RumbleFlightTrainer_SlipBallHud", "SlipBallShowHoldTarget", "true"));
+        session.Host.Run(3.5f);
+        session.Host.FetchDisc();
+        session.Host.OnDisc = true;
+        for (int step = 0; step < 10; step++)
+        {
+            session.Host.HoldDisc(UnityEngine.Vector3.zero);
+            session.Host.Frame();
+        }
+        Assert.Contains("Hold target ghost", GameHost.VisibleLines());
+    }
 }
 
 public class HudHeldTests
