@@ -209,6 +209,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// The returned collections are instance fields that are cleared at the start of the next call,
     /// so callers must not keep them across calls.
     /// </summary>
+#if REPEATED_COPY // built from StructureTelemetry.6.cs
     public (IReadOnlyDictionary<StructureKey, List<HudNearbyCollider>> Structures,
         IReadOnlyDictionary<StructureKey, HudStructureVelocity> Velocities,
         IReadOnlySet<StructureKey> HitWarnings) ReadNearbyHudStructures(
@@ -312,6 +313,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             if (!hudNearby.ContainsKey(key.Key)) hudMeshes.Remove(key);
         return (hudNearby, hudVelocities, hudHitWarnings);
     }
+#endif
 
     /// <summary>
     /// The first call for a key in a frame records offset and relative velocity. Later calls only

@@ -109,7 +109,7 @@ public class RuntimeTests
         // the disc becomes a held structure with the hold's drive.
         for (int step = 0; step < 3; step++)
         {
-            runtime.Telemetry!.ReadNearbyHudStructures(false, false, true, 0f, observeHeld: true, heldRetainSeconds: 1f);
+            runtime.Telemetry!.ReadNearbyHudStructures(false, false, true, 0f, observeHeld: true, heldRetainSeconds: 1f, collect: true);
             session.Host.HoldDisc(new UnityEngine.Vector3(0f, 0f, 1f));
             Step(runtime, session.Host.PlayerBody, UnityEngine.Vector3.zero);
         }
