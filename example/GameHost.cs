@@ -35,9 +35,13 @@ public sealed class GameHost
     /// </summary>
     public bool OnDisc { get; set; }
 
+    /// <summary>The optional settings-menu mod when it is installed; Start registers it before the trainer.</summary>
+    public MelonMod? Menu { get; set; }
+
     /// <summary>Creates the mod as the loader does: registers it and calls both initialize steps.</summary>
     public void Start()
     {
+        Menu?.Register();
         Mod = new TrainerMod();
         Mod.Register();
         Mod.OnInitializeMelon();
@@ -72,6 +76,7 @@ public sealed class GameHost
         Mod.OnApplicationQuit();
         Mod.OnDeinitializeMelon();
         Mod.Unregister();
+        Menu?.Unregister();
         // The loader writes every preference file when the game quits.
         MelonPreferences.Save();
     }

@@ -11,10 +11,30 @@ Directory.CreateDirectory(workspace);
 Directory.SetCurrentDirectory(workspace);
 
 Section("First start: default settings are written");
-var host = new GameHost();
+// The settings-menu mod is installed, so the loader registers it before the trainer.
+var host = new GameHost { Menu = new UIFramework.MenuMod() };
 host.Start();
 host.LoadMap("Gym");
 host.Run(3.5f);
+Show();
+
+Section("Settings menu: a palette chosen, the speed instrument switched on and saved");
+var menu = UIFramework.UI.Registered.Single();
+Console.WriteLine($"Tabs registered: {string.Join(", ", menu.Categories.Select(tab => tab.DisplayName))}");
+var palette = menu.Categories[0].GetEntry<string>("HudPalette");
+var playerColor = menu.Categories[0].GetEntry<string>("HudPlayerColor");
+palette.EditedValue = "muted";
+host.Frame();
+var choices = (UIFramework.UiExtensions.DynamicDropdownDescriptor)playerColor.Validator;
+Console.WriteLine($"Player colours for {palette.EditedValue}: {string.Join(", ", choices.Items.Select(item => $"{item.Value} {item.Name}"))}; chosen {playerColor.EditedValue}");
+// Saving commits what the menu edited, then raises its saved event.
+var speed = menu.Categories.First(tab => tab.Identifier == "RumbleFlightTrainer_Instrument_speed").GetEntry<bool>("Enabled");
+speed.Value = speed.EditedValue = true;
+palette.Value = palette.EditedValue;
+playerColor.Value = playerColor.EditedValue;
+menu.Save();
+host.PlayerVelocity = new Vector3(3f, 0f, 4f);
+host.Run(0.2f);
 Show();
 host.Quit();
 
@@ -32,7 +52,7 @@ foreach (var key in new[] { "ShowPredictedPath", "ShowPlayerProjections", "ShowS
 GameHost.EditConfig(Prefix + "_Instrument_velocity", "ShowReticle", "true");
 GameHost.EditConfig(Prefix + "_Instrument_velocity", "HeldShowReticle", "true");
 GameHost.Restart();
-host = new GameHost();
+host = new GameHost { Menu = new UIFramework.MenuMod() };
 host.Start();
 host.LoadMap("Gym");
 host.Run(3.5f);

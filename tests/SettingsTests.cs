@@ -92,8 +92,8 @@ public class SettingsTests
         Assert.DoesNotContain(session.Log, line => line.Contains("UIFramework"));
         session.Host.Run(3.5f);
 
-        var menu = new UIFramework.MenuMod();
-        menu.Register();
+        // The menu mod installed: the host registers it before the trainer, as the loader does.
+        session.Host.Menu = new UIFramework.MenuMod();
         try
         {
             session.Restart();
@@ -111,7 +111,6 @@ public class SettingsTests
         }
         finally
         {
-            menu.Unregister();
             UIFramework.UI.Registered.Clear();
         }
     }

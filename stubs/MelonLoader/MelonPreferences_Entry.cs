@@ -14,7 +14,7 @@ public abstract class MelonPreferences_Entry
     public string Description { get; }
     public bool IsHidden { get; }
     public bool DontSaveDefault { get; }
-    internal readonly ValueValidator Validator;
+    public readonly ValueValidator Validator;
     internal readonly string OldIdentifier;
 
     protected MelonPreferences_Entry(MelonPreferences_Category category, string identifier, string displayName,

@@ -1,9 +1,9 @@
-// Test data: a stand-in for the optional settings-menu mod. It keeps what a mod registers and
-// raises the saved event when a test saves the menu; the descriptors keep what they are given.
+// Stand-in for the optional settings-menu mod UIFramework. It keeps what a mod registers and
+// raises the saved event when the host saves the menu; the descriptors keep what they are given.
 using MelonLoader;
 using MelonLoader.Preferences;
 
-[assembly: MelonInfo(typeof(UIFramework.MenuMod), "UIFramework", "1.0", "tests")]
+[assembly: MelonInfo(typeof(UIFramework.MenuMod), "UIFramework", "1.0", "stand-in")]
 
 namespace UIFramework
 {
