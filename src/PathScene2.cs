@@ -73,9 +73,11 @@ internal static partial class PathScene2
     /// <summary>
     /// Steps the player and the structures at 0.02 s over the given seconds and samples the
     /// offsets from each start, the rotations and the flags into outputs (and the first 0.4 s into
-    /// warning outputs). Holds and flicks drive their bodies, floor and pair contacts go through
-    /// the contact solver, a body blocked by a wall halts, and resting groups sleep. A structure
-    /// under the player's feet carries the player and weighs carriedMass more.
+    /// warning outputs). Holds and flicks drive their bodies (a flick's target turns with the hands,
+    /// its integrals go on from the live ones, held bodies slide with attached friction), floor and
+    /// pair contacts go through the contact solver, a body blocked by a wall halts, and resting
+    /// groups sleep. A structure under the player's feet carries the player and weighs carriedMass
+    /// more; off it, the player is grounded only on the floor.
     /// </summary>
     public static void Run(PathPlayer player, ReadOnlySpan<PathStructure2> structures, IPathWorld? world,
         float seconds, PathOutputs outputs, float carriedMass, PathOutputs? warning)
@@ -99,12 +101,13 @@ internal static partial class PathScene2
         Vector3[] velocities = new Vector3[count], spins = new Vector3[count], integrals = new Vector3[count];
         Vector3[] angularIntegrals = new Vector3[count], sleepLinear = new Vector3[count];
         Vector3[] sleepAngular = new Vector3[count], bias = new Vector3[count], separatingAxes = new Vector3[count * count];
+        Vector3[] angularBias = new Vector3[count];
         bool[] broke = new bool[count], halted = new bool[count], sleeping = new bool[count];
         bool[] onFloor = new bool[count], left = new bool[count], attached = new bool[count];
         float[] wake = new float[count];
         float?[] breaks = new float?[count], contacts = new float?[count], blocked = new float?[count];
         Matrix3[] bodyInertia = new Matrix3[count];
-        Quaternion[] current = new Quaternion[count];
+        Quaternion[] current = new Quaternion[count], targets = new Quaternion[count];
         WorldShape?[] placed = new WorldShape?[count];
         int[] groups = new int[count];
         List<(int, int)> links = new();
@@ -123,6 +126,13 @@ internal static partial class PathScene2
             onFloor[i] = structure.Grounded;
             attached[i] = structure.Hold.HasValue || structure.Hold2.HasValue || structure.Flick.HasValue;
             left[i] = Distance(player.Center, structure.Center) >= Threshold(structure);
+            targets[i] = structure.Flick?.TargetRotation ?? Quaternion.Identity;
+            // The flick integrals go on from the live controller's values.
+            if (structure.Flick?.Controller is { } control)
+            {
+                if (control.HasIntegral) integrals[i] = control.Integral;
+                if (control.HasAngular) angularIntegrals[i] = control.AngularIntegral;
+            }
         }
 
         Vector3 playerPosition = player.Center, playerVelocity = player.Velocity;
@@ -149,6 +159,7 @@ internal static partial class PathScene2
                 if (MathF.Abs(feet.Y - top) <= FloorTolerance + ContactTolerance && across.Length() <= RadiusOf(structures[i]))
                     carried = i;
             }
+            Vector3 carrier = carried >= 0 ? velocities[carried] : Vector3.Zero;
 
             solver.Begin();
             for (int i = 0; i < count; i++)
@@ -175,16 +186,33 @@ internal static partial class PathScene2
                         acceleration += Drive(structure.Hold2, i, step, time, follow, player.Velocity, positions,
                             velocities, broke, breaks, onFloor[i]);
                     }
-                    // The observed acceleration left over from the model at the start fades out
-                    // over BiasSeconds, or ContactBiasSeconds while in contact.
+                    bool exactTurn = ExactRotation(structure) && structure.Flick?.TargetRotation is not null;
+                    angular = exactTurn
+                        ? FlickAngularDrive(structure, step, rotation, spins[i], targets[i], ref angularIntegrals[i],
+                            bodyInertia[i].Inverse())
+                        : Torque(structure, rotation, spins[i], targets[i]);
+                    // The observed linear and angular accelerations left over from the model at the
+                    // start fade out over BiasSeconds, or ContactBiasSeconds while in contact.
                     if (step == 0 && structure.HasObserved && !(exact && ExactFlickSkipsBias))
                         bias[i] = structure.ObservedAcceleration - acceleration;
+                    if (step == 0 && structure.HasObserved && !(exactTurn && ExactFlickSkipsBias))
+                        angularBias[i] = structure.ObservedAngularAcceleration - angular;
                     float fade = 1f - time / (structure.InContact ? ContactBiasSeconds : BiasSeconds);
-                    if (fade > 0f) acceleration += bias[i] * fade;
-                    angular = ExactRotation(structure) && structure.Flick?.TargetRotation is { } target
-                        ? FlickAngularDrive(structure, step, rotation, spins[i], target, ref angularIntegrals[i],
-                            bodyInertia[i].Inverse())
-                        : Torque(structure, rotation, spins[i]);
+                    if (fade > 0f)
+                    {
+                        acceleration += bias[i] * fade;
+                        angular += angularBias[i] * fade;
+                    }
+                }
+                // The flick target turns with the hand line, its rate limited to FlickLineRateLimit,
+                // and with the yaw, as the game advances it each step.
+                if (FlickTargetFollowsHands && structure.Flick?.Controller is { HasHandLine: true } hands)
+                {
+                    Vector3 rate = hands.HandLineRate.Length() > FlickLineRateLimit
+                        ? Vector3.Normalize(hands.HandLineRate) * FlickLineRateLimit : hands.HandLineRate;
+                    targets[i] = FlickControl.Advance(targets[i], FlickControl.Turn(hands.HandLine, rate * time),
+                        hands.Yaw + hands.YawRate * time, FlickControl.Turn(hands.HandLine, rate * next),
+                        hands.Yaw + hands.YawRate * next);
                 }
                 solver.Velocity[i] = still ? Vector3.Zero : velocities[i] + acceleration * ContactDistance;
                 solver.Spin[i] = still ? Vector3.Zero : spins[i] + angular * ContactDistance;
@@ -199,7 +227,7 @@ internal static partial class PathScene2
                 if (FloorUnder(structures[i], positions[i][step], rotations[i][step], ref query) is { } floor)
                     FloorPatch(structures[i], i, floor, positions[i][step], rotations[i][step],
                         LowestOffset(structures[i], rotations[i][step]), solver.Velocity[i], solver.Spin[i], solver,
-                        s.Manifold, s.FloorPoints, s.FloorSeparations, s.Candidates, bounceThreshold);
+                        s.Manifold, s.FloorPoints, s.FloorSeparations, s.Candidates, bounceThreshold, attached[i]);
                 for (int j = i + 1; j < count; j++)
                     PairPatch(structures[i], structures[j], structures[i].Hull?.Shape, structures[j].Hull?.Shape, i, j,
                         positions[i][step], positions[j][step], rotations[i][step], rotations[j][step], solver,
@@ -243,7 +271,7 @@ internal static partial class PathScene2
             if (carried >= 0 && RiderFollowsStructure)
             {
                 playerPosition += positions[carried][step + 1] - positions[carried][step];
-                playerVelocity = velocities[carried] + new Vector3(playerVelocity.X, 0f, playerVelocity.Z);
+                playerVelocity = velocities[carried] + new Vector3(playerVelocity.X - carrier.X, 0f, playerVelocity.Z - carrier.Z);
             }
             else
             {
@@ -260,8 +288,9 @@ internal static partial class PathScene2
                     moved = new Vector3(playerPosition.X, moved.Y, playerPosition.Z);
                     playerVelocity = new Vector3(0f, playerVelocity.Y, 0f);
                 }
+                playerGrounded = false;
                 if (FloorBelow(moved - new Vector3(0f, PlayerFeetOffset, 0f), ref query) is { } ground
-                    && moved.Y - PlayerFeetOffset <= ground.Height)
+                    && moved.Y - PlayerFeetOffset <= ground.Height + ContactTolerance)
                 {
                     moved.Y = ground.Height + PlayerFeetOffset;
                     playerVelocity.Y = MathF.Max(playerVelocity.Y, 0f);

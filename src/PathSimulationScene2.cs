@@ -140,7 +140,8 @@ internal static partial class PathScene2
         Vector3[] points,
         float[] separations,
         Vector3[] candidates,
-        float bounceThreshold)
+        float bounceThreshold,
+        bool attached)
     {
         // Margin is the distance covered in one 0.02 s step plus 0.02 m slop, counting only
         // downward speed and spin at the rim. Falling at 5 m/s with no spin gives 0.02 + 5 × 0.02
@@ -166,6 +167,8 @@ internal static partial class PathScene2
         if (count == 0) return;
         manifold.SetReduced(points.AsSpan(0, count), separations.AsSpan(0, count), Vector3.UnitY);
         PathMaterial material = PathMaterial.Combine(structure.Material ?? PathMaterial.Fallback, floor.Material);
+        // A held or flicked body slides on the floor with its friction scaled by AttachedFrictionScale.
+        if (attached) material = Scale(material, AttachedFrictionScale);
         // Body index −1 marks the floor side of the patch.
         solver.AddPatch(-1, index, Vector3.Zero, position, rotation, manifold, material, bounceThreshold, ContactDistance);
     }
@@ -476,6 +479,7 @@ internal static partial class PathScene2
     /// Rotational PD toward the flick's target rotation, scaled by the
     /// body's mass.
     /// </summary>
+#if REPEATED_COPY // built from PathScene2.cs
     private static Vector3 Torque(PathStructure2 structure, Quaternion rotation, Vector3 spin)
     {
         if (structure.Flick is not { } drive || drive.TargetRotation is not { } target
@@ -487,6 +491,7 @@ internal static partial class PathScene2
             * (TorqueSpring * error - TorqueDamper * spin)
             / structure.Inertia;
     }
+#endif
 
 #if REPEATED_COPY // built from PathScene2.cs
     private static Vector3 RotationVector(Quaternion q)
