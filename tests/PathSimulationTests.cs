@@ -49,4 +49,42 @@ public class PathSimulationTests
         var held = thrown with { Velocity = Vector3.Zero, Center = hand, Hold = Hold(50f) };
         Assert.Null(Simulate(held, 0f).HoldBreak);
     }
+
+    [Fact]
+    public void APlayerLeavingALedgeFallsAndOneLeavingAMovingBoxKeepsItsSpeed()
+    {
+        // Walking off a ledge 2 m above the floor, the player falls and lands on it.
+        var player = new Vector3[16];
+        PathScene2.Simulate(StandingPlayer with { Velocity = Vector3.UnitX * 2f }, [], -2f, 1.5f, player, [], [], []);
+        Assert.True(player[5].Y < -1f);
+        Assert.Equal(-2f, player[^1].Y, 2);
+
+        // Riding a tumbling box thrown at 3 m/s, the player drops off it and goes on at 3 m/s.
+        var box = new PathStructure2(new Vector3(0f, -0.25f, 0f), Vector3.UnitX * 3f, 20f, 0.3f, null, null,
+            Quaternion.Identity, Vector3.UnitZ * 3f, HalfExtents: new Vector3(0.25f));
+        PathScene2.Simulate(StandingPlayer with { Velocity = Vector3.UnitX * 3f, HasInput = true }, [box], null, 1.5f,
+            player, [new Vector3[16]], new float?[1], new float?[1]);
+        Assert.Equal(4.5f, player[^1].X, 1);
+    }
+
+    [Fact]
+    public void TurningHandsTurnAFlickedBox()
+    {
+        // The flick target follows the hand line turning about Y; with still hands the box keeps its rotation.
+        Quaternion FinalRotation(Vector3 handTurn)
+        {
+            var hands = new FlickState(default, default, default, default, false, default, default, default, default,
+                false, 1f, Vector3.UnitX, handTurn, 0f, 0f, true);
+            var flick = new ModifierDrive(ModifierKind.Flick, new Vector3(0f, 1.6f, 0f), new Vector3(2f, 1.2f, 0f), 1f,
+                TargetRotation: Quaternion.Identity, Controller: hands);
+            var box = new PathStructure2(new Vector3(2f, 1.2f, 0f), Vector3.Zero, 300f, 0.3f, null, flick,
+                Quaternion.Identity, Inertia: 12.5f, HalfExtents: new Vector3(0.25f));
+            var rotations = new Quaternion[1];
+            PathScene2.Simulate(StandingPlayer, [box], null, 1f, new Vector3[16], [new Vector3[16]], new float?[1],
+                new float?[1], rotations);
+            return rotations[0];
+        }
+        Assert.True(Quaternion.Dot(Quaternion.Identity, FinalRotation(Vector3.Zero)) > 0.999f);
+        Assert.True(MathF.Abs(Quaternion.Dot(Quaternion.Identity, FinalRotation(Vector3.UnitY))) < 0.95f);
+    }
 }
