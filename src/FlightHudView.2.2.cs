@@ -58,6 +58,13 @@ internal sealed partial class FlightHudView
         {
             Vector3 player = ToNumerics(centerWorld);
             Vector3? hudOrigin = heldStyle.InPhysicsHud ? player : null;
+            // The offsets were predicted from the centre of the last prediction run, so player
+            // copies are placed from that centre, not from where the player is now.
+            if (projectionStale)
+            {
+                projectionReference = sceneCenter;
+                projectionStale = false;
+            }
             float interval = Mathf.Max(0.05f, flightPathStyle.ProjectionIntervalSeconds);
             float playerSeconds = flightPathStyle.PredictedPathSeconds;
             if (projections && flightPathStyle.ShowPlayerProjections && heldStyle.InPhysicsHud && scenePlayerValid)
@@ -65,7 +72,7 @@ internal sealed partial class FlightHudView
                 for (float time = interval; time <= playerSeconds + 0.001f; time += interval)
                 {
                     Vector3 offset = SamplePath(scenePlayerOffsets, time / playerSeconds);
-                    Place(CapsuleWire, player + offset, Quaternion.Identity, hitbox, ref used, hudOrigin);
+                    Place(CapsuleWire, projectionReference + offset, Quaternion.Identity, hitbox, ref used, hudOrigin);
                 }
             }
             for (int index = 0; index < sceneBodies.Count && index < outputs.Structures.Length; index++)
@@ -86,7 +93,7 @@ internal sealed partial class FlightHudView
                 if (index < sceneImpacts.Count && sceneImpacts[index] is { } hit)
                 {
                     Vector3 structure = body.Center + hit.StructureOffset;
-                    Vector3 capsule = player + hit.PlayerOffset;
+                    Vector3 capsule = projectionReference + hit.PlayerOffset;
                     Place(wire, structure, hit.StructureRotation, material, ref used, hudOrigin, true);
                     Place(CapsuleWire, capsule, Quaternion.Identity, hitbox, ref used, hudOrigin, true);
                     Place(ContactCross, ContactPoint(capsule, structure), Quaternion.Identity, material, ref used,

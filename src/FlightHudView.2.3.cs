@@ -306,10 +306,10 @@ internal sealed partial class FlightHudView : IDisposable
     private Material ColorMaterial(Shader shader, Color color)
     {
         var material = new Material(shader);
-        materials.Add(material);
+        Keep(material);
         material.SetColor("_Color", color);
         // No culling, ZTest Always, no depth writes, and queue 4000 draw these lines over the
-        // scene from both sides. Each material is kept in the list so Dispose can destroy it.
+        // scene from both sides. Each material goes through Keep so Dispose can destroy it.
         material.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off);
         material.SetInt("_ZTest", (int)UnityEngine.Rendering.CompareFunction.Always);
         material.SetInt("_ZWrite", 0);

@@ -504,7 +504,7 @@ namespace RumbleFlightTrainer {
         /// A flick display line; its material is replaced on every draw.
         /// </summary>
         private HudLine CreateSegment(Transform parent, string name, Material material, float width, Vector3[] points)
-            => Line(parent, name, material, width, DrawOrder.InstrumentLines, points);
+            => Line(parent, name, material, width, FlickDisplayOutline, DrawOrder.InstrumentLines, points);
 
         /// <summary>
         /// Each structure gets three anchors: center of mass, geometric goal and controller
@@ -607,9 +607,9 @@ namespace RumbleFlightTrainer {
         }
 
 		/// <summary>
-		/// A fixed multiplier applied to every flick stroke width and outline thickness.
+		/// The style's multiplier applied to every flick stroke width and outline thickness.
 		/// </summary>
-		private float FlickDisplayStrokeScale => 1f;
+		private float FlickDisplayStrokeScale => flickDisplayStyle.LineWidthScale;
 
 		private float FlickDisplayOutline => flickDisplayStyle.LineOutlineThicknessMeters * FlickDisplayStrokeScale;
 

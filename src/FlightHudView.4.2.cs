@@ -326,13 +326,13 @@ internal sealed partial class FlightHudView : IDisposable
             panel.LastContact.text = sample.EstimatedContact ? "Last contact (estimated)" : "Last contact";
             SetDiagramPath(panel.Arc, diagram.Arc);
             panel.Arc.Enabled = diagram.Arc.Length > 0 && sample.Alignment is not null;
-            var warning = sample.Alignment is { } alignment
-                       && alignment.MeetsDownCutoff
-                       && alignment.MeetsOriginCutoff;
-            var arcMaterial = warning ? hitbox : hitWarningOutline;
+            // One arc material is made on first use and recoloured with the warning colour.
+            var warningColor = IronBootsWarningColor(IronBootsWarning.Evaluate(sample));
+            var arcMaterial = ironBootsArcMaterial ??= ColorMaterial(hitbox.shader, warningColor);
+            arcMaterial.SetColor("_Color", warningColor);
             panel.Arc.Material = arcMaterial;
             // The angle text takes the arc colour moved 30% toward white.
-            panel.Angle.color = Color.Lerp(arcMaterial.color, Color.white, 0.3f);
+            panel.Angle.color = Color.Lerp(warningColor, Color.white, 0.3f);
             panel.Angle.text = sample.Alignment is { } readout
                 ? FormattableString.Invariant($"{readout.AngleDegrees:F0} deg")
                 : string.Empty;
@@ -907,7 +907,7 @@ internal sealed partial class FlightHudView : IDisposable
         if (projectionOutline is null)
         {
             projectionOutline = new Material(lineOutline);
-            materials.Add(projectionOutline);
+            Keep(projectionOutline);
             var color = lineOutline.GetColor("_Color");
             projectionOutline.SetColor("_Color", new Color(
                 color.r,

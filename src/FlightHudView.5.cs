@@ -556,14 +556,15 @@ internal sealed partial class FlightHudView : IDisposable {
 
     /// <summary>
     /// The diagram is parented to `anchor` and scaled by the style. The local `Line` hides the
-    /// member `Line` so that every stroke lands under `diagram`.
+    /// member `Line` so that every stroke lands under `diagram` with the Iron Boots stroke and outline.
     /// </summary>
     private IronBootsPanel CreateIronBootsPanel() {
         var panel = Child(anchor, "Iron Boots diagram");
         var diagram = panel.transform;
         diagram.localScale = Vector3.one * ironBootsStyle.Scale;
         HudLine Line(string name, Material material, float width, DrawOrder order, params Vector3[] points) =>
-            this.Line(diagram, name, material, width, order, points);
+            this.Line(diagram, name, material, width * ironBootsStyle.LineWidthScale,
+                ironBootsStyle.LineOutlineThicknessMeters, order, points);
         var box = Line("Box cross-section", hitbox, 0.0016f, DrawOrder.Wireframe);
         box.Loop = true;
         var player = Line("Player profile", hitbox, 0.0018f, DrawOrder.Wireframe);

@@ -152,7 +152,9 @@ internal sealed partial class FlightHudView : IDisposable
         var panel = slipBallPanel ??= CreateSlipBallPanel();
         PlaceOnHeadset(panel.Root.transform, headset, defaultHudPosition, offset);
         SetDiagramPath(panel.Face, diagram.Face);
-        panel.Face.Material = StructureMaterialOrFallback(sample.Structure);
+        var faceMaterial = StructureMaterialOrFallback(sample.Structure);
+        panel.Face.Material = faceMaterial;
+        panel.Ghost.Material = dimStructureMaterials[Array.IndexOf(structureMaterials, faceMaterial)];
         panel.Ghost.Enabled = diagram.Ghost is not null;
         if (diagram.Ghost is { } ghost)
             SetDiagramPath(panel.Ghost, ghost);
@@ -338,7 +340,13 @@ internal sealed partial class FlightHudView : IDisposable
         // The first line drawn creates the single colour material, and every later line of this
         // tape reuses it.
         HudLine Line2(string name, Vector3[] points) => Line(panel, name, lineColor ??= ColorMaterial(hitbox.shader, ToColor(speedTapeStyle.LineColor)), speedTapeStyle.LineThicknessMeters, speedTapeStyle.LineOutlineThicknessMeters, DrawOrder.InstrumentLines, points);
-        TextMeshPro Text2(string name, float width, float fontSize, UnityTextAlignment alignment) => CreateHudLabel(panel, name, new Vector2(width, 2f), alignment, fontSize, speedTapeStyle.TextOutlineWidth);
+        TextMeshPro Text2(string name, float width, float fontSize, UnityTextAlignment alignment)
+        {
+            var label = CreateHudLabel(panel, name, new Vector2(width, 2f), alignment, fontSize, speedTapeStyle.TextOutlineWidth, speedTapeStyle.SmallestFontSize);
+            label.color = ToColor(speedTapeStyle.TextColor);
+            label.enableWordWrapping = false;
+            return label;
+        }
 
         // With the scale off, both pools stay empty and the tick loops in `DrawSpeedTape` do
         // nothing.
