@@ -81,6 +81,15 @@ public class HudTests
         var color = path.sharedMaterial.GetColor("_Color");
         Assert.Equal(new Color(0x4F / 255f, 0xA3 / 255f, 0xA5 / 255f), new Color(color.r, color.g, color.b));
     }
+
+    [Fact]
+    public void TheSpeedTapesLabelsTakeItsTextColour()
+    {
+        using var session = new Session();
+        session.StartWith(($"{Prefix}_Instrument_speed", "Enabled", "true"), ($"{Prefix}_Instrument_speed", "TextColor", "\"#FF0000\""));
+        session.Host.Run(4f);
+        Assert.Equal(new Color(1f, 0f, 0f), HudObjects().First(o => o.name == "Current speed").GetComponent<Il2CppTMPro.TextMeshPro>().color);
+    }
 }
 
 public class HudContactTests
