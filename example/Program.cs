@@ -31,6 +31,12 @@ foreach (var key in new[] { "ShowPredictedPath", "ShowPlayerProjections", "ShowS
     GameHost.EditConfig(Prefix + "_Instrument_flightPath", key, "true");
 GameHost.EditConfig(Prefix + "_Instrument_velocity", "ShowReticle", "true");
 GameHost.EditConfig(Prefix + "_Instrument_velocity", "HeldShowReticle", "true");
+// Style values: Iron Boots and flick strokes and outlines, the speed tape's text colour.
+GameHost.EditConfig(Prefix + "_IronBootsHud", "LineThicknessMm", "3.2");
+GameHost.EditConfig(Prefix + "_IronBootsHud", "LineOutlineThicknessMm", "2.0");
+GameHost.EditConfig(Prefix + "_FlickDisplay", "LineThicknessMm", "21.0");
+GameHost.EditConfig(Prefix + "_FlickDisplay", "LineOutlineThicknessMm", "2.0");
+GameHost.EditConfig(Prefix + "_Instrument_speed", "TextColor", "\"#FFFF00\"");
 GameHost.Restart();
 host = new GameHost();
 host.Start();
@@ -54,6 +60,7 @@ for (int step = 0; step < 10; step++)
 }
 Section("Gym: flicking the disc");
 Show();
+ShowStyle("Axis");
 host.HitPlayer();
 host.DiscHitsFloor();
 host.PlayerVelocity = new Vector3(0f, -3f, 1f);
@@ -63,6 +70,7 @@ host.PlayerVelocity = new Vector3(0f, 0f, 1f);
 host.Run(1f);
 Section("Gym: standing on the disc");
 Show();
+ShowStyle("Box cross-section", "Approach angle arc", "Current speed");
 host.OnDisc = false;
 host.Disc.Kill();
 host.PlayerVelocity = new Vector3(2f, 3f, 3f);
@@ -95,6 +103,16 @@ foreach (var file in Directory.GetFiles(MelonEnvironment.UserDataDirectory, "*",
     Console.WriteLine($"{Path.GetRelativePath(workspace, file)} ({new FileInfo(file).Length} bytes)");
 
 static void Section(string title) => Console.WriteLine($"\n== {title} ==");
+
+// Stroke and outline widths (mm) and colours of the named lines and texts, as the edited styles draw them.
+static void ShowStyle(params string[] names)
+{
+    var roots = UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects();
+    foreach (var line in roots.SelectMany(r => r.GetComponentsInChildren<LineRenderer>()).Where(l => names.Contains(l.name) && l.enabled && l.gameObject.activeInHierarchy).DistinctBy(l => l.name))
+        Console.WriteLine(FormattableString.Invariant($"  {line.name}: {line.startWidth * 1000f:F1} mm ({line.transform.GetChild(0).GetComponent<LineRenderer>().startWidth * 1000f:F1} mm with its outline), colour {line.sharedMaterial.GetColor("_Color")}"));
+    foreach (var text in roots.SelectMany(r => r.GetComponentsInChildren<Il2CppTMPro.TextMeshPro>()).Where(t => names.Contains(t.name) && t.gameObject.activeInHierarchy).DistinctBy(t => t.name))
+        Console.WriteLine($"  {text.name}: text colour {text.color}");
+}
 
 static void Show()
 {
