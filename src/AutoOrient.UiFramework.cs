@@ -7,7 +7,7 @@ internal enum IronBootsWarningKind { Rising, Approaching, Breaking, Broke }
 
 internal enum SlipBallFaceOrientation { Travel, View }
 
-internal enum HudLossKind { Separated, SeparatedIntact, Broken, SignalLost, Exited }
+internal enum HudLossKind { Separated, SeparatedIntact, Broken, SignalLost, Exited, Destroyed }
 
 #if REPEATED_COPY // built from ModifierPathModel.cs
 internal enum ModifierKind { Hold, Flick }

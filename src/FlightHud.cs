@@ -354,7 +354,6 @@ internal sealed partial class FlightHudState
         }
     }
 
-#if REPEATED_COPY // built from FlightHudState.cs
     private Pair BeginContact(StructureKey key, ContactKey contact)
     {
         if (!structures.TryGetValue(key, out var record))
@@ -377,9 +376,7 @@ internal sealed partial class FlightHudState
         activePairs[contact] = key;
         return record.Pairs[contact] = new Pair(contact);
     }
-#endif
 
-#if REPEATED_COPY // built from FlightHudState.cs
     private void EndPair(
         StructureKey key,
         ContactKey contact,
@@ -414,9 +411,7 @@ internal sealed partial class FlightHudState
             Break: null);
         record.EndingContacts.Clear();
     }
-#endif
 
-#if REPEATED_COPY // built from FlightHudState.cs
     private void EndStructure(StructureKey key, GameplayObservation end)
     {
         // The highest ended generation is kept. With generation 3 ended, generations 2 and 3 are
@@ -461,7 +456,6 @@ internal sealed partial class FlightHudState
             };
         }
     }
-#endif
 
     private bool HasEnded(StructureKey key)
     {
@@ -469,7 +463,6 @@ internal sealed partial class FlightHudState
             key.PoolGeneration <= generation;
     }
 
-#if REPEATED_COPY // built from FlightHudState.cs
     private void ConfirmContinuingLife(PhysicsSample sample)
     {
         if (sample.StructureTelemetry is not { } snapshot)
@@ -491,7 +484,6 @@ internal sealed partial class FlightHudState
             record.Loss = loss with { Kind = HudLossKind.SeparatedIntact };
         }
     }
-#endif
 
     private HudPairGeometry BuildGeometry(
         StructureKey key,
@@ -556,16 +548,13 @@ internal sealed partial class FlightHudState
         return motion is not null && motion.SameFixedStep ? motion.Sample : null;
     }
 
-#if REPEATED_COPY // built from FlightHudState.cs
     private static HudBodyFrame? MainBodyAt(int targetSegment, long? geometryTick, PhysicsSample? sample)
     {
         return sample is not null && sample.Tick == geometryTick && sample.Stamp.Segment == targetSegment
             ? HudBodyFrame.From(sample.Physics)
             : null;
     }
-#endif
 
-#if REPEATED_COPY // built from FlightHudState.cs
     private static void ExpireImpulses(Pair pair, long? now)
     {
         if (now is not { } tick)
@@ -578,7 +567,6 @@ internal sealed partial class FlightHudState
             pair.Impulses.Dequeue();
         }
     }
-#endif
 
     private sealed partial class Structure
     {
@@ -593,12 +581,10 @@ internal sealed partial class FlightHudState
     {
         public Queue<(long Tick, Vector3 Impulse, float DiagnosticMs)> Impulses { get; } = new(ImpulseWindowTicks);
 
-#if REPEATED_COPY // built from FlightHudState.cs
         public Pair(ContactKey contact)
         {
             Geometry = new HudPairGeometry(contact, null, [], null);
         }
-#endif
 
         public HudPairGeometry Geometry { get; set; }
     }

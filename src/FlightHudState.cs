@@ -18,8 +18,10 @@ internal sealed partial class FlightHudState
 #if REPEATED_COPY // built from FlightHud.cs
     private const int ImpulseWindowTicks = 4;
 #endif
+#if REPEATED_COPY // built from FlightHud.cs
     private const double MultipleContactLossSeconds = 3.0;
     private const double BreakWithoutContactSeconds = 3.0;
+#endif
 #if REPEATED_COPY // built from FlightHud.cs
     private readonly int physicsBodyId;
 #endif
@@ -51,18 +53,22 @@ internal sealed partial class FlightHudState
 #if REPEATED_COPY // built from FlightHud.cs
     private int touchingCount;
 #endif
+#if REPEATED_COPY // built from FlightHud.cs
     private long contactStarts;
     private long? lossTick;
     private int structuresAtFirstLoss;
+#endif
 #if REPEATED_COPY // built from FlightHud.cs
     private bool observerAvailable = true;
 #endif
+#if REPEATED_COPY // built from FlightHud.cs
     private HudBreak? recentBreak;
 
     public FlightHudState(int physicsBodyId)
     {
         this.physicsBodyId = physicsBodyId;
     }
+#endif
 
 #if REPEATED_COPY // built from FlightHud.cs
     public void Observe(TraceRecord observation)
@@ -165,6 +171,7 @@ internal sealed partial class FlightHudState
     /// With a map, losses are cleared when the structure has no live collider or is touched again.
     /// Otherwise only the newest loss stays.
     /// </summary>
+#if REPEATED_COPY // built from FlightHud.cs
     private void PruneLosses(Structure structure, double now, bool live, bool nearby)
     {
         if (!live)
@@ -174,6 +181,7 @@ internal sealed partial class FlightHudState
         else if (structure.Losses.Count > 1)
             structure.Losses.RemoveRange(0, structure.Losses.Count - 1);
     }
+#endif
 
     /// <summary>
     /// endedGenerations and structuresAtFirstLoss are kept, so a structure ended in an earlier
@@ -242,6 +250,7 @@ internal sealed partial class FlightHudState
     }
 #endif
 
+#if REPEATED_COPY // built from FlightHud.cs
     private Pair BeginContact(StructureKey key, ContactKey contact)
     {
         if (!structures.TryGetValue(key, out var structure))
@@ -260,7 +269,9 @@ internal sealed partial class FlightHudState
         activePairs[contact] = key;
         return structure.Pairs[contact] = new Pair(contact);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHud.cs
     private void EndPair(StructureKey key, ContactKey contact, long endTick, double now, HudLossKind kind)
     {
         var structure = structures[key];
@@ -295,7 +306,9 @@ internal sealed partial class FlightHudState
             endTick));
         structure.EndingContacts.Clear();
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHud.cs
     private void EndStructure(StructureKey key, GameplayObservation end)
     {
         // Keeps the highest ended pool generation per instance. Any key at or below it counts as
@@ -327,12 +340,14 @@ internal sealed partial class FlightHudState
                 }
             };
     }
+#endif
 
 #if REPEATED_COPY // built from FlightHud.cs
     private bool HasEnded(StructureKey key) =>
         endedGenerations.TryGetValue(key.InstanceId, out var ended) && key.PoolGeneration <= ended;
 #endif
 
+#if REPEATED_COPY // built from FlightHud.cs
     private void ConfirmContinuingLife(PhysicsSample sample)
     {
         var frame = sample.StructureTelemetry;
@@ -351,6 +366,7 @@ internal sealed partial class FlightHudState
                         };
                 }
     }
+#endif
 
 #if REPEATED_COPY // built from FlightHud.cs
     private HudPairGeometry BuildGeometry(
@@ -401,6 +417,7 @@ internal sealed partial class FlightHudState
         motion?.SameFixedStep == true ? motion.Sample : null;
 #endif
 
+#if REPEATED_COPY // built from FlightHud.cs
     private static HudBodyFrame? MainBodyAt(int targetSegment, long? geometryTick, PhysicsSample? sample)
     {
         // Gives a body frame only for geometry from the same tick and segment as the latest
@@ -412,7 +429,9 @@ internal sealed partial class FlightHudState
         if (!FlightContactPatches.IsFinite(origin) || yaw is not { } rotation) return null;
         return new HudBodyFrame(origin, rotation);
     }
+#endif
 
+#if REPEATED_COPY // built from FlightHud.cs
     private static void ExpireImpulses(Pair pair, long? now)
     {
         // Before the first sample no tick is known, so nothing expires.
@@ -420,13 +439,16 @@ internal sealed partial class FlightHudState
         while (pair.Impulses.TryPeek(out var impulse) && impulse.Tick <= now.Value - ImpulseWindowTicks)
             pair.Impulses.Dequeue();
     }
+#endif
 
     private sealed partial class Structure
     {
 #if REPEATED_COPY // built from FlightHud.cs
         public Dictionary<ContactKey, Pair> Pairs { get; } = new();
 #endif
+#if REPEATED_COPY // built from FlightHud.cs
         public List<Loss> Losses { get; } = new();
+#endif
 #if REPEATED_COPY // built from FlightHud.cs
         public List<HudPairGeometry> EndingContacts { get; } = new();
 #endif
@@ -437,8 +459,10 @@ internal sealed partial class FlightHudState
 
     private sealed partial class Pair
     {
+#if REPEATED_COPY // built from FlightHud.cs
         public Pair(ContactKey contact) =>
             Geometry = new HudPairGeometry(contact, null, Array.Empty<HudContactPatch>(), null);
+#endif
 #if REPEATED_COPY // built from FlightHud.cs
         public HudPairGeometry Geometry { get; set; }
 #endif
@@ -447,5 +471,7 @@ internal sealed partial class FlightHudState
 #endif
     }
 
+#if REPEATED_COPY // built from FlightHud.cs
     private sealed record Loss(HudLossMark Mark, long ContactStarts, double EarliestClear, long EndTick);
+#endif
 }
