@@ -35,6 +35,9 @@ public sealed class GameHost
     /// </summary>
     public bool OnDisc { get; set; }
 
+    /// <summary>While set, the disc breaks in the next fixed step, after that step's contact report, as a hit during physics breaks it.</summary>
+    public bool BreakDisc { get; set; }
+
     /// <summary>Creates the mod as the loader does: registers it and calls both initialize steps.</summary>
     public void Start()
     {
@@ -153,6 +156,11 @@ public sealed class GameHost
                 if (OnDisc || wasOnDisc)
                     ReportFeetOnDisc(OnDisc ? "OnCollisionStay" : "OnCollisionExit");
                 wasOnDisc = OnDisc;
+                if (BreakDisc)
+                {
+                    BreakDisc = false;
+                    Disc.Kill();
+                }
             });
         Mod.OnUpdate();
         MelonCoroutines.StepForHost();

@@ -64,7 +64,16 @@ host.Run(1f);
 Section("Gym: standing on the disc");
 Show();
 host.OnDisc = false;
-host.Disc.Kill();
+host.Run(0.1f);
+Section("Gym: stepped off the disc");
+ShowLoss();
+host.OnDisc = true;
+host.BreakDisc = true;
+host.Frame();
+host.OnDisc = false;
+host.Frame();
+Section("Gym: the disc broke under the player");
+ShowLoss();
 host.PlayerVelocity = new Vector3(2f, 3f, 3f);
 host.Run(0.5f);
 Section("Gym: climbing away after the disc broke");
@@ -103,4 +112,13 @@ static void Show()
         Console.WriteLine($"  {text.Replace('\n', ' ')}");
     var lines = GameHost.VisibleLines();
     Console.WriteLine($"HUD lines drawn: {lines.Count} ({string.Join(", ", lines.Distinct())})");
+}
+
+// The contact status text, and how many lost-contact markers and break outlines are drawn.
+static void ShowLoss()
+{
+    var drawn = UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()
+        .SelectMany(root => root.GetComponentsInChildren<Transform>()).Where(o => o.gameObject.activeInHierarchy).ToList();
+    Console.WriteLine($"{GameHost.VisibleTexts().FirstOrDefault(text => text.StartsWith("Contact status")) ?? "Contact status: (none)"}; "
+        + $"lost-contact markers: {drawn.Count(o => o.name == "Lost contact")}, break outlines: {drawn.Count(o => o.name == "Broken structure outline")}");
 }

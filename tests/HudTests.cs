@@ -123,6 +123,35 @@ public class HudContactTests
     }
 }
 
+public class HudLossTests
+{
+    private static bool Shown(string name) => Session.HudRoot()!.GetComponentsInChildren<Transform>()
+        .Any(o => o.name == name && o.gameObject.activeInHierarchy);
+
+    [Fact]
+    public void SteppingOffShowsTheLostContactAndABreakUnderThePlayerShowsWhyItBroke()
+    {
+        using var session = new Session();
+        session.Start();
+        session.Host.Run(3.5f);
+        session.Host.FetchDisc();
+        session.Host.OnDisc = true;
+        session.Host.Run(0.2f);
+        session.Host.OnDisc = false;
+        session.Host.Run(0.1f);
+        Assert.Contains("Contact status: Lost Contact", GameHost.VisibleTexts());
+        Assert.True(Shown("Lost contact"));
+
+        session.Host.OnDisc = true;
+        session.Host.BreakDisc = true;
+        session.Host.Frame();
+        session.Host.OnDisc = false;
+        session.Host.Frame();
+        Assert.Contains(GameHost.VisibleTexts(), text => text.StartsWith("Contact status: Structure Broke, "));
+        Assert.True(Shown("Broken structure outline"));
+    }
+}
+
 public class HudHeldTests
 {
     [Fact]
