@@ -63,6 +63,7 @@ internal sealed class ConvexShape
     {
         float volume = 0.0f;
         var sum = Matrix3.Zero;
+        var moment = Vector3.Zero;
         for (int f = 0; f < shape.Faces.Length; f++)
         {
             var face = shape.Faces[f];
@@ -81,6 +82,7 @@ internal sealed class ConvexShape
                 if (Vector3.Dot(Vector3.Cross(p - apex, q - apex), shape.FaceNormals[f]) < 0.0f) (p, q) = (q, p);
                 float det = Vector3.Dot(apex, Vector3.Cross(p, q));
                 volume += det / 6.0f;
+                moment += (apex + p + q) * (det / 24.0f);
                 // Covariance of a tetrahedron with one vertex at the origin: det/120 times the sum
                 // of its vertices' outer products plus the outer product of their sum.
                 sum += (Matrix3.Outer(apex) + Matrix3.Outer(p) + Matrix3.Outer(q) + Matrix3.Outer(apex + p + q)).Scaled(det / 120.0f);
@@ -88,8 +90,10 @@ internal sealed class ConvexShape
         }
         // Solid sphere per unit mass, 0.4·r². For r = 1 this gives 0.4 on each axis.
         if (volume <= 1e-9f) return Matrix3.Diagonal(new Vector3(shape.Radius * shape.Radius * 0.4f));
+        // Move the covariance to the centroid: C - V·c·cᵀ.
+        sum += Matrix3.Outer(moment / volume).Scaled(-volume);
         float trace = sum.Trace;
-        // Inertia about the local origin is trace(C)·E - C. Dividing by the volume makes it per
+        // Inertia about the centroid is trace(C)·E - C. Dividing by the volume makes it per
         // unit mass.
         var origin = new Matrix3(trace - sum.XX, -sum.XY, -sum.XZ, trace - sum.YY, -sum.YZ, trace - sum.ZZ);
         return origin.Scaled(1.0f / volume);
