@@ -44,13 +44,13 @@ internal sealed class FlightGameHooks : IDisposable
         Patch(typeof(HoldModifier), nameof(HoldModifier.Execute), nameof(HoldPrefix));
         Patch(typeof(FlickModifier), nameof(FlickModifier.Execute), nameof(FlickPrefix));
         // The step hooks add a postfix to each coroutine's MoveNext. Each postfix closes the step
-        // its prefix opened.
+        // its prefix opened, or the finalizer does when MoveNext throws.
         if (hitWarningEnabled)
         {
             Patch(typeof(HoldModifier._Execute_d__18), nameof(HoldModifier._Execute_d__18.MoveNext),
-                nameof(HoldStepPrefix), after: nameof(ModifierStepPostfix));
+                nameof(HoldStepPrefix), after: nameof(ModifierStepPostfix), finalizer: nameof(ModifierStepFinalizer));
             Patch(typeof(FlickModifier._Execute_d__19), nameof(FlickModifier._Execute_d__19.MoveNext),
-                nameof(FlickStepPrefix), after: nameof(ModifierStepPostfix));
+                nameof(FlickStepPrefix), after: nameof(ModifierStepPostfix), finalizer: nameof(ModifierStepFinalizer));
         }
         Patch(typeof(CombatManager), nameof(CombatManager.RegisterPlayerHitEvent), nameof(PlayerHitPrefix), finalizer: nameof(PlayerHitFinalizer));
         Patch(typeof(CombatManager), nameof(CombatManager.GetPjotrVelocityFactor), nameof(PlayerHitScorePostfix), postfix: true);
@@ -412,6 +412,13 @@ internal sealed class FlightGameHooks : IDisposable
         {
             step.Owner.Guard("hud_modifier_force_end", () => step.Owner.EndHudModifierStep(step, __result));
         }
+    }
+
+    private static Exception? ModifierStepFinalizer(Exception? __exception, Nullable<StructureTelemetry.HudModifierStep> __state)
+    {
+        // The postfix is skipped when MoveNext throws, so the step is closed here as finished.
+        if (__exception is not null) ModifierStepPostfix(false, __state);
+        return __exception;
     }
 
     private sealed record EnvironmentFrame(StructureTelemetry Owner, StructureTelemetry.EnvironmentCollision? Previous);

@@ -168,13 +168,13 @@ internal sealed class FlightGameHooks : IDisposable
         // hold force prediction.
         holdRoutine = observeModifiers
             ? PatchModifier(typeof(Il2CppRUMBLE.MoveSystem.HoldModifier),
-                nameof(HoldStepPrefix), nameof(ModifierStepPostfix))
+                nameof(HoldStepPrefix), nameof(ModifierStepPostfix), nameof(HoldStepFinalizer))
             : null;
         // Flick is hooked when either flag is set, since its postfix serves both the display and
         // the force prediction.
         flickRoutine = (observeModifiers || flickDisplay)
             ? PatchModifier(typeof(Il2CppRUMBLE.MoveSystem.FlickModifier),
-                nameof(FlickStepPrefix), nameof(FlickStepPostfix))
+                nameof(FlickStepPrefix), nameof(FlickStepPostfix), nameof(FlickStepFinalizer))
             : null;
         // The finalizer closes the player-hit registration that the prefix opened, even when
         // RegisterPlayerHitEvent throws, so the registration does not stay open past the call.
@@ -248,10 +248,10 @@ internal sealed class FlightGameHooks : IDisposable
 
     /// <summary>
     /// Resolves the coroutine type behind a hold or flick modifier and patches its MoveNext with a
-    /// step prefix and postfix. Returns the bindings only when the patch went in, so callers keep
-    /// null for a coroutine that is missing or failed to patch.
+    /// step prefix, postfix and finalizer. Returns the bindings only when the patch went in, so
+    /// callers keep null for a coroutine that is missing or failed to patch.
     /// </summary>
-    private ModifierRoutineBindings PatchModifier(Type type, string prefix, string postfix)
+    private ModifierRoutineBindings PatchModifier(Type type, string prefix, string postfix, string finalizer)
     {
         var label = $"{type.Name} coroutine";
         // Find reports a hard failure as null plus an error, and a partial success as bindings
@@ -275,7 +275,7 @@ internal sealed class FlightGameHooks : IDisposable
 
         // A hook with missing members is recorded as Degraded, with the list as its detail. For
         // example, Missing holding Reach and Target gives the detail "missing Reach, Target".
-        if (!Patch(bindings.Type, "MoveNext", prefix, after: postfix, label: label, degraded: missing))
+        if (!Patch(bindings.Type, "MoveNext", prefix, finalizer: finalizer, after: postfix, label: label, degraded: missing))
             return null;
         return bindings;
     }
@@ -934,6 +934,23 @@ internal sealed class FlightGameHooks : IDisposable
     {
         if (__state is { Owner: var owner } step && Active == owner)
             owner.Guard("hud_modifier_force_end", () => owner.EndHudModifierStep(step, __result));
+    }
+
+    /// <summary>
+    /// The postfix is skipped when MoveNext throws, so the finalizer then ends the step as not
+    /// continuing.
+    /// </summary>
+    private static Exception HoldStepFinalizer(Exception __exception, StructureTelemetry.HudModifierStep? __state)
+    {
+        if (__exception != null) ModifierStepPostfix(false, __state);
+        return __exception;
+    }
+
+    private static Exception FlickStepFinalizer(
+        Exception __exception, (StructureTelemetry.HudModifierStep? Step, bool StartsCast) __state)
+    {
+        if (__exception != null) ModifierStepPostfix(false, __state.Step);
+        return __exception;
     }
 
     // How one install turned out. The split lets the log say how many hooks are in and how many of
