@@ -439,7 +439,7 @@ internal sealed partial class FlightHudView : IDisposable {
                     HeadingDepthMeters);
                 line.SetPosition(side, point);
                 point.y += 0.0001f;
-                line.SetPosition(side + 8, point);
+                line.SetPosition(15 - side, point);
             }
             return line;
         }
