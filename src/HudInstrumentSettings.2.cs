@@ -633,9 +633,9 @@ internal sealed class HudInstrumentSettings
 
             bool ReadHeldInPhysicsHud()
             {
-                // Looked up without creating it, so a file that never had the old key leaves no
-                // trace of it.
-                MelonPreferences_Entry<bool>? legacy = category.GetEntry<bool>("HeldInPhysicsHud");
+                // Created hidden so a stored value is loaded, and deleted below so the old key
+                // leaves no trace.
+                MelonPreferences_Entry<bool>? legacy = category.CreateEntry("HeldInPhysicsHud", true, null, null, true, true);
 
                 // The legacy value seeds the new entry, and true stays the reset value.
                 MelonPreferences_Entry<bool> configured = TrainerPreferenceEntries.Entry(

@@ -265,12 +265,13 @@ namespace RumbleFlightTrainer
                         2, description, logger, !initial.HasValue ? key + "Meters" : null, 1000,
                         initial) / 1000;
 
-                // Merges the old HeldInPhysicsHud switch into InPhysicsHud. A saved old value
-                // seeds the new entry, and true is used when there is none. The default is fixed
-                // at true, and the old key is deleted and the category flagged for saving.
+                // Merges the old HeldInPhysicsHud switch into InPhysicsHud. The old key is created
+                // hidden so a saved value is loaded; that value seeds the new entry, and true is used
+                // when there is none. The default is fixed at true, and the old key is deleted and
+                // the category flagged for saving.
                 bool ReadPredictionInPhysicsHud()
                 {
-                    MelonPreferences_Entry<bool>? heldEntry = category.GetEntry<bool>("HeldInPhysicsHud");
+                    MelonPreferences_Entry<bool>? heldEntry = category.CreateEntry("HeldInPhysicsHud", true, null, null, true, true);
                     MelonPreferences_Entry<bool> entry = TrainerPreferenceEntries.Entry<bool>(category,
                         "InPhysicsHud", heldEntry?.Value ?? true,
                         "Draw the predicted paths and projections in the scaled physics HUD around your capsule " +

@@ -48,7 +48,7 @@ public class SettingsTests
     {
         using var session = new Session();
         Directory.CreateDirectory(Path.GetDirectoryName(Session.ConfigPath)!);
-        File.WriteAllText(Session.ConfigPath, "[RumbleFlightTrainer_Instrument_flightPath]\nShowReticle = true\nHeldSizeMeters = 0.05\n");
+        File.WriteAllText(Session.ConfigPath, "[RumbleFlightTrainer_Instrument_flightPath]\nShowReticle = true\nHeldSizeMeters = 0.05\nHeldInPhysicsHud = false\n");
         session.Start(map: null);
         session.Quit();
         var config = File.ReadAllText(Session.ConfigPath);
@@ -59,6 +59,8 @@ public class SettingsTests
         var flightPath = config[config.IndexOf("[RumbleFlightTrainer_Instrument_flightPath]")..];
         flightPath = flightPath[..flightPath.IndexOf("\n[")];
         Assert.DoesNotContain("ShowReticle", flightPath);
+        Assert.Contains("\nInPhysicsHud = false", flightPath);
+        Assert.DoesNotContain("HeldInPhysicsHud", flightPath);
     }
 
     [Fact]
