@@ -14,7 +14,7 @@ namespace RumbleFlightTrainer
         internal readonly partial record struct HudModifierStep;
 #endif
 
-        private readonly record struct HudModifierForce(
+        private readonly partial record struct HudModifierForce(
             nint Routine,
             string Modifier,
             int BodyId,
