@@ -23,6 +23,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class StructureTelemetry : IDisposable
 {
+    private float hudPoseStepSeconds = 0.02f;
 #if REPEATED_COPY // built from StructureTelemetry.5.cs
     private void RefreshCombatSource()
     {
@@ -572,6 +573,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         // fall back to the sweep.
         if (!predictor.TryGetPoses(structure, 0.35f, 0.02f, hudPoses))
             return null;
+        hudPoseStepSeconds = 0.02f;
         HudHitApproach approach = TestPoses(
             structureBody, collider, bounds, position, rotation, centerOfMass,
             context, out impactVelocity);
@@ -588,12 +590,12 @@ internal sealed partial class StructureTelemetry : IDisposable
         float extent = bounds.extents.magnitude + (bounds.center - centerOfMass).magnitude;
         var origin = Quaternion.Inverse(structureBody.rotation);
         bool gentleSupport = false;
-        // Each pose is taken as the structure's centre of mass at time frame * 0.02 s; the
+        // Each pose is taken as the structure's centre of mass at time frame * step seconds; the
         // collider is placed by turning its offset from that centre through the rotation change
         // since now.
         for (int frame = 0; frame < hudPoses.Count; ++frame)
         {
-            float time = frame * 0.02f;
+            float time = frame * hudPoseStepSeconds;
             // The hitboxes are shifted by the player's predicted displacement, v*t + a*t*t/2. At
             // 0.1 s with 2 m/s and no acceleration that is 0.2 m.
             Vector3 correction = context.BodyVelocity * time +
@@ -699,6 +701,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             }
             var bounds = collider.bounds;
             var transform = collider.transform;
+            hudPoseStepSeconds = sampleSeconds;
             var result = TestPoses(
                 body, collider, bounds, transform.position, transform.rotation,
                 centerOfMass, context, out Vector3 impactVelocity);

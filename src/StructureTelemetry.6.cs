@@ -20,7 +20,7 @@ internal sealed partial class StructureTelemetry : IDisposable
 {
     /// <summary>
     /// Tests each pose in hudPoses, which the caller filled, against every player hitbox. Pose
-    /// index times 0.02 s gives its time. The first penetrating contact that is not gentle support
+    /// index times hudPoseStepSeconds, which the caller set, gives its time. The first penetrating contact that is not gentle support
     /// returns Hit at once. If any contact was gentle, the result is GentleSupport; otherwise it is
     /// Miss.
     /// </summary>
@@ -42,7 +42,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         {
             // The hitboxes are moved under constant acceleration, d = v·t + ½·a·t². For example,
             // velocity (0, 0, 2) at t = 0.1 moves them 0.2 m, plus 0.005·a.
-            float elapsed = index * 0.02f;
+            float elapsed = index * hudPoseStepSeconds;
             Vector3 displacement = context.BodyVelocity * elapsed +
                 0.5f * context.BodyAcceleration * elapsed * elapsed;
             // As TestPredictedHits builds the tuple, the first element is the structure's
@@ -159,6 +159,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             }
             Bounds bounds = collider.bounds;
             Transform transform = collider.transform;
+            hudPoseStepSeconds = step;
             HudHitApproach approach = TestPoses(
                 structureBody, collider, bounds, transform.position,
                 transform.rotation, centerOfMass, context,
