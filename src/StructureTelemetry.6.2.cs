@@ -262,7 +262,8 @@ internal sealed partial class StructureTelemetry : IDisposable
         {
             foreach (var entry in tracked.Values)
             {
-                if (entry.CombatOnly || !IsActive(entry)) continue;
+                if (entry.CombatOnly || !IsActive(entry) || returned.Contains(entry.Structure.GetInstanceID()) ||
+                    IsCaged(entry.Structure)) continue;
                 var collider = entry.Structure.Collider;
                 if (!ColliderActive(collider) || (collider.ClosestPoint(playerCenter) - playerCenter).sqrMagnitude > HudRangeMetres * HudRangeMetres)
                     continue;
@@ -298,7 +299,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                 // A contact point normal replaces only an estimated normal. Estimated normals
                 // carry a gap, and the point with the smallest separation is used.
                 if (showNormal && hudVelocities.TryGetValue(key, out var velocity) &&
-                    velocity.Normal?.EstimateGapSquared == null &&
+                    velocity.Normal is not { EstimateGapSquared: null } &&
                     contact.Last.Points.MinBy(point => point.Separation) is { } point &&
                     ProjectHudSpeed(velocity.RelativeVelocity,
                         new Vector3(point.NormalTowardPlayer.X, point.NormalTowardPlayer.Y,

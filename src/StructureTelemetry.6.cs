@@ -505,7 +505,8 @@ internal sealed partial class StructureTelemetry : IDisposable
         {
             foreach (Tracked entry in tracked.Values)
             {
-                if (entry.CombatOnly || !IsActive(entry))
+                if (entry.CombatOnly || !IsActive(entry) ||
+                    returned.Contains(entry.Structure.GetInstanceID()) || IsCaged(entry.Structure))
                     continue;
                 Collider collider = entry.Structure.Collider;
                 if (!ColliderActive(collider) ||
