@@ -726,11 +726,11 @@ internal sealed partial class StructureTelemetry : IDisposable
             return new(bodyNormalSpeed > 0 ? bodyNormalSpeed : null,
                 bodyNormalSpeed <= 0, currentIncursion);
         }
-        Vec3 relativeVelocity = (sample.RelativeVelocity ?? sample.PlayerVelocity) -
-            sample.StructureVelocity;
-        // Here a positive dot product counts as approach speed, and it is scaled by the
+        Vec3 relativeVelocity = sample.RelativeVelocity ??
+            (sample.PlayerVelocity - sample.StructureVelocity.Value);
+        // Here a negative dot product counts as approach speed, and it is scaled by the
         // measurement's Scale.
-        float normalSpeed = relativeVelocity.Dot(contact.NormalTowardPlayer) * combat.Scale;
+        float normalSpeed = -relativeVelocity.Dot(contact.NormalTowardPlayer) * combat.Scale;
         return new(normalSpeed > 0 ? normalSpeed : null,
             normalSpeed <= 0, currentIncursion);
         }
