@@ -279,7 +279,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             if (collider != null)
             {
                 // The outline is placed at the center of mass with no rotation. Each point is then
-                // rotated by the inverse body rotation and offset by that center.
+                // offset by that center and rotated by the inverse body rotation.
                 var inverse = System.Numerics.Quaternion.Conjugate(Numerics(rigidbody.rotation));
                 var center = Numerics(rigidbody.worldCenterOfMass);
                 HudContactPlacement placement = ReadHudOutlinePlacement(entry.Key, collider,
@@ -294,8 +294,8 @@ internal sealed partial class StructureTelemetry : IDisposable
                         var localPoints = new List<System.Numerics.Vector3>(hullEdges.Length * 2);
                         foreach (MeshEdge edge in hullEdges)
                         {
-                            var start = System.Numerics.Vector3.Transform(edge.Start, inverse) - center;
-                            var end = System.Numerics.Vector3.Transform(edge.End, inverse) - center;
+                            var start = System.Numerics.Vector3.Transform(edge.Start - center, inverse);
+                            var end = System.Numerics.Vector3.Transform(edge.End - center, inverse);
                             edges.Add([start, end]);
                             localPoints.Add(start);
                             localPoints.Add(end);
@@ -308,13 +308,13 @@ internal sealed partial class StructureTelemetry : IDisposable
                     else if (mesh.Sections is { } sections)
                         foreach (Vec3[] section in sections)
                             edges.Add(section.Select(point =>
-                                System.Numerics.Vector3.Transform(point, inverse) - center).ToArray());
+                                System.Numerics.Vector3.Transform(point - center, inverse)).ToArray());
                 }
                 else if (placement.Box is { } box)
                     foreach ((int first, int second) in FlightBoxPreview.Edges)
                         edges.Add([
-                            System.Numerics.Vector3.Transform(box.Corners[first], inverse) - center,
-                            System.Numerics.Vector3.Transform(box.Corners[second], inverse) - center]);
+                            System.Numerics.Vector3.Transform(box.Corners[first] - center, inverse),
+                            System.Numerics.Vector3.Transform(box.Corners[second] - center, inverse)]);
                 // With no edges the wire stays null.
                 if (edges.Count > 0) wire = [.. edges];
             }
