@@ -51,16 +51,16 @@ namespace RumbleFlightTrainer
                 return;
             }
 
-            Collider playerCollider = collision.collider;
-            if (playerCollider == null)
+            Collider structureCollider = collision.collider;
+            if (structureCollider == null)
             {
                 return;
             }
 
-            Collider otherCollider = flipped ? pair.otherCollider : pair.collider;
-            Rigidbody? playerBody = playerCollider.attachedRigidbody;
-            Structure structure = FindStructure(playerCollider);
-            int otherLayer = playerCollider.gameObject.layer;
+            Collider playerCollider = flipped ? pair.otherCollider : pair.collider;
+            Rigidbody? structureBody = structureCollider.attachedRigidbody;
+            Structure structure = FindStructure(structureCollider);
+            int structureLayer = structureCollider.gameObject.layer;
             // "is null" catches a C# null reference; "== null" uses the engine's overloaded
             // equality, which is also true for a destroyed object.
             if (structure is null || structure == null)
@@ -115,9 +115,9 @@ namespace RumbleFlightTrainer
                 contactKey,
                 PlayerHitbox(contactKey.PlayerColliderId),
                 receiverId,
-                playerBody == null ? (int?)null : playerBody.GetInstanceID(),
+                structureBody == null ? (int?)null : structureBody.GetInstanceID(),
                 "structure",
-                otherLayer,
+                structureLayer,
                 target.Key,
                 target.Name,
                 points,
@@ -139,9 +139,9 @@ namespace RumbleFlightTrainer
                 observation = CaptureContactDetails(
                     observation,
                     target,
-                    otherCollider,
                     playerCollider,
-                    playerBody,
+                    structureCollider,
+                    structureBody,
                     now);
             }
 
@@ -155,12 +155,12 @@ namespace RumbleFlightTrainer
 
             // Both colliders are kept so ExpireInvalidContacts can later detect one being disabled
             // or removed.
-            contacts[contactKey] = new ActiveContact(otherCollider, playerCollider, observation);
+            contacts[contactKey] = new ActiveContact(playerCollider, structureCollider, observation);
             if (tick.HasValue)
             {
                 long captureTick = tick.Value;
-                SampleIronBoots(captureTick, now, observation, target, otherCollider, playerCollider);
-                SampleSlipBall(captureTick, now, observation, target, otherCollider, playerCollider);
+                SampleIronBoots(captureTick, now, observation, target, playerCollider, structureCollider);
+                SampleSlipBall(captureTick, now, observation, target, playerCollider, structureCollider);
             }
 
             session.CaptureContact(Time.frameCount, observation);

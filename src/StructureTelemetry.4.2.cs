@@ -31,13 +31,13 @@ internal sealed partial class StructureTelemetry : IDisposable
             return;
         }
 
-        var playerCollider = collision.collider;
-        if (playerCollider == null)
+        var structureCollider = collision.collider;
+        if (structureCollider == null)
             return;
-        var structureCollider = flipped ? pair.otherCollider : pair.collider;
-        var body = playerCollider.attachedRigidbody;
-        var candidate = FindStructure(playerCollider);
-        var environmentLayer = playerCollider.gameObject.layer;
+        var playerCollider = flipped ? pair.otherCollider : pair.collider;
+        var body = structureCollider.attachedRigidbody;
+        var candidate = FindStructure(structureCollider);
+        var environmentLayer = structureCollider.gameObject.layer;
         // The "is null" test checks the managed reference, and "== null" uses Unity's check for a
         // destroyed native object.
         if (candidate is null || candidate == null)
@@ -76,7 +76,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         {
             observation = observation with { RelativeLinearVelocity = TryCollisionLinearVelocity(collision) };
             observation = CaptureContactDetails(
-                observation, entry, structureCollider, playerCollider, body, elapsed);
+                observation, entry, playerCollider, structureCollider, body, elapsed);
         }
         // A Kill/destruction snapshot has a different on-screen meaning from a
         // normal collision. Record the contact itself, but neither extend a live
@@ -87,11 +87,11 @@ internal sealed partial class StructureTelemetry : IDisposable
             return;
         }
         // Kept so a later exit or interruption can report this last observation.
-        contacts[pairKey] = new ActiveContact(structureCollider, playerCollider, observation);
+        contacts[pairKey] = new ActiveContact(playerCollider, structureCollider, observation);
         // Iron boots sampling needs a known physics tick.
         if (tick is { } recordedTick)
             SampleIronBoots(recordedTick, elapsed, observation,
-                entry, structureCollider, playerCollider);
+                entry, playerCollider, structureCollider);
         session.CaptureContact(Time.frameCount, observation);
     }
 #endif
