@@ -104,7 +104,7 @@ namespace RumbleFlightTrainer
             // pair since the set was last cleared carries the impulse.
             Vec3? pairImpulse = count > 0 && impulsesThisTick.Add(contactKey)
                 ? FlightRuntime.ToVec3(collision.impulse)
-                : (Vec3?)null;
+                : null;
             // The nearby motion sample is attached only when this structure's key is not in
             // sampledKeys and a sample exists for it. The fixed game time is filled only inside a
             // fixed step.
@@ -115,7 +115,7 @@ namespace RumbleFlightTrainer
                 contactKey,
                 PlayerHitbox(contactKey.PlayerColliderId),
                 receiverId,
-                structureBody == null ? (int?)null : structureBody.GetInstanceID(),
+                structureBody == null ? null : structureBody.GetInstanceID(),
                 "structure",
                 structureLayer,
                 target.Key,
@@ -123,11 +123,11 @@ namespace RumbleFlightTrainer
                 points,
                 count,
                 pairImpulse,
-                count > 0 ? (bool?)collision.Flipped : null,
+                count > 0 ? collision.Flipped : null,
                 tick,
                 sampledKeys.Contains(target.Key) || !nearby.TryGetValue(target.Key, out StructureMotion sample) ? null : sample,
                 null,
-                Time.inFixedTimeStep ? Time.fixedTimeAsDouble : (double?)null,
+                Time.inFixedTimeStep ? Time.fixedTimeAsDouble : null,
                 null,
                 null,
                 null,
@@ -575,7 +575,7 @@ namespace RumbleFlightTrainer
                 Reason = reason,
                 ObservedFixedGameTimeSeconds = Time.inFixedTimeStep
                     ? Time.fixedTimeAsDouble
-                    : (double?)null
+                    : null
             });
         }
 

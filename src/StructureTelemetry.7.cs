@@ -68,7 +68,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 			&& fixedBodies.TryGetValue(hitboxBody.GetInstanceID(), out var fixedMotion)
 			&& fixedMotion.Motion.Segment == session.Segment
 			&& fixedMotion.Motion.Tick == session.LastPhysicsTick
-			? (Vec3?)fixedMotion.Motion.Body.LinearVelocityWorld
+			? fixedMotion.Motion.Body.LinearVelocityWorld
 			: null;
 		// When the hitbox is on the player's own body, the combat measurement's player velocity
 		// wins. Otherwise the fixed-step record comes first, then the live rigidbody velocity. A
