@@ -263,7 +263,7 @@ namespace RumbleFlightTrainer
 
             try
             {
-                var values = combatManager.GetStructuresInRange(body.worldCenterOfMass, 4f, false, out int reported);
+                var values = combatManager.GetStructuresInRange(body.worldCenterOfMass, NearbyRadius, false, out int reported);
                 if (values == null)
                 {
                     return false;

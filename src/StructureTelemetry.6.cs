@@ -510,7 +510,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                     continue;
                 Collider collider = entry.Structure.Collider;
                 if (!ColliderActive(collider) ||
-                    (collider.ClosestPoint(playerCenter) - playerCenter).sqrMagnitude > 6.25f)
+                    (collider.ClosestPoint(playerCenter) - playerCenter).sqrMagnitude > HudRangeMetres * HudRangeMetres)
                     continue;
                 AddHudOutline(entry.Key, collider, playerFrame);
                 CheckHitWarning(entry.Key, entry.Structure, collider);
