@@ -99,7 +99,7 @@ namespace RumbleFlightTrainer
 
             double now = session.ElapsedSeconds;
             int count = collision.contactCount;
-            ContactGeometry[] points = ReadPlayerContactPoints(collision, structure!.transform, count, false);
+            ContactGeometry[] points = ReadPlayerContactPoints(collision, structure.transform, count, false);
             // HashSet.Add is false for a key already present, so only the first observation of a
             // pair since the set was last cleared carries the impulse.
             Vec3? pairImpulse = count > 0 && impulsesThisTick.Add(contactKey)
@@ -272,13 +272,13 @@ namespace RumbleFlightTrainer
                 // The loop reads only as many entries as the smallest of the reported count,
                 // MaxNearbyResults and the array length. For example, with 3 reported and an array
                 // of 16, indices 0 to 2 are read.
-                int limit = Math.Min(reported, Math.Min(MaxNearbyResults, values!.Length));
+                int limit = Math.Min(reported, Math.Min(MaxNearbyResults, values.Length));
                 for (int index = 0; index < limit; index++)
                 {
-                    Structure structure = values![index];
+                    Structure structure = values[index];
                     // The same exclusions as Promote apply: inactive, returned and caged
                     // structures are skipped.
-                    if (structure == null || !structure!.gameObject!.activeInHierarchy || returned.Contains(structure!.GetInstanceID()) || IsCaged(structure))
+                    if (structure == null || !structure.gameObject.activeInHierarchy || returned.Contains(structure.GetInstanceID()) || IsCaged(structure))
                     {
                         continue;
                     }
@@ -289,7 +289,7 @@ namespace RumbleFlightTrainer
                         StructureMotion? sample = ReadFixedStructureMotion(
                             structure,
                             key,
-                            structure!.name!);
+                            structure.name);
                         if (sample != null)
                         {
                             nearby[key] = sample;
@@ -307,7 +307,7 @@ namespace RumbleFlightTrainer
                 // && binds tighter than ||, so the result is true either when the reported count
                 // exceeds the cap or when a nonzero count filled the whole array.
                 return reported > MaxNearbyResults ||
-                    reported > 0 && reported >= values!.Length;
+                    reported > 0 && reported >= values.Length;
             }
             catch (Exception error)
             {
@@ -324,8 +324,8 @@ namespace RumbleFlightTrainer
         /// </summary>
         private Tracked? Promote(Structure structure, bool combatOnly = false)
         {
-            if (!structure!.gameObject!.activeInHierarchy ||
-                returned.Contains(structure!.GetInstanceID()) ||
+            if (!structure.gameObject.activeInHierarchy ||
+                returned.Contains(structure.GetInstanceID()) ||
                 IsCaged(structure))
             {
                 return null;
@@ -346,7 +346,7 @@ namespace RumbleFlightTrainer
                 return null;
             }
 
-            Tracked entry = new Tracked(structure, key, structure!.name!, until)
+            Tracked entry = new Tracked(structure, key, structure.name, until)
             {
                 CombatOnly = combatOnly
             };
@@ -355,7 +355,7 @@ namespace RumbleFlightTrainer
             tracked.Add(key, entry);
             try
             {
-                entry.DestroyedEvent = structure!.onStructureDestroyed;
+                entry.DestroyedEvent = structure.onStructureDestroyed;
                 if (entry.DestroyedEvent != null)
                 {
                     // The handler runs inside Guard so an exception in OnDestroyed is reported
@@ -382,7 +382,7 @@ namespace RumbleFlightTrainer
 #if REPEATED_COPY // built from StructureTelemetry.4.2.cs
         private StructureKey KeyFor(Structure structure)
         {
-            int id = structure!.GetInstanceID();
+            int id = structure.GetInstanceID();
             if (!keys.TryGetValue(id, out StructureKey key))
             {
                 key = new StructureKey(id, ++generation);
@@ -401,17 +401,17 @@ namespace RumbleFlightTrainer
 #if REPEATED_COPY // built from StructureTelemetry.4.2.cs
         private bool IsCaged(Structure structure)
         {
-            int id = structure!.GetInstanceID();
+            int id = structure.GetInstanceID();
             if (cages.TryGetValue(id, out bool cached))
             {
                 return cached;
             }
 
-            Transform transform = structure!.transform!;
-            cached = transform.name!.Contains("cage", StringComparison.OrdinalIgnoreCase);
+            Transform transform = structure.transform;
+            cached = transform.name.Contains("cage", StringComparison.OrdinalIgnoreCase);
             for (int index = 0; index < transform.childCount && !cached; index++)
             {
-                string child = transform.GetChild(index).name!;
+                string child = transform.GetChild(index).name;
                 cached = child.Equals("Ballcage", StringComparison.OrdinalIgnoreCase) ||
                     child.Equals("Cubecage", StringComparison.OrdinalIgnoreCase) ||
                     child.Equals("Wallcage", StringComparison.OrdinalIgnoreCase) ||
@@ -429,12 +429,12 @@ namespace RumbleFlightTrainer
             // check covers objects destroyed without the flag being set.
             return !entry.Destroyed &&
                 entry.Structure != null &&
-                entry.Structure!.gameObject!.activeInHierarchy;
+                entry.Structure.gameObject.activeInHierarchy;
         }
 
         private StructureMotion? ReadMotion(Structure structure, StructureKey key, string name)
         {
-            Rigidbody? rigidbody = structure!.Rigidbody;
+            Rigidbody? rigidbody = structure.Rigidbody;
             // Structures without a rigidbody produce no sample, and callers skip them.
             if (rigidbody == null)
             {
@@ -444,12 +444,12 @@ namespace RumbleFlightTrainer
             return new StructureMotion(
                 key,
                 name,
-                rigidbody!.GetInstanceID(),
-                new Pose(FlightRuntime.ToVec3(rigidbody!.position), FlightRuntime.ToQuat(rigidbody.rotation)),
-                FlightRuntime.ToVec3(rigidbody!.worldCenterOfMass),
-                FlightRuntime.ToVec3(rigidbody!.linearVelocity),
-                FlightRuntime.ToVec3(rigidbody!.angularVelocity),
-                structure!.PhysicsFrozen);
+                rigidbody.GetInstanceID(),
+                new Pose(FlightRuntime.ToVec3(rigidbody.position), FlightRuntime.ToQuat(rigidbody.rotation)),
+                FlightRuntime.ToVec3(rigidbody.worldCenterOfMass),
+                FlightRuntime.ToVec3(rigidbody.linearVelocity),
+                FlightRuntime.ToVec3(rigidbody.angularVelocity),
+                structure.PhysicsFrozen);
         }
 
         /// <summary>
