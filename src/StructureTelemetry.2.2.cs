@@ -421,30 +421,30 @@ internal sealed partial class StructureTelemetry : IDisposable
         double? observedFixedTime = Time.inFixedTimeStep
             ? Time.fixedTimeAsDouble : null;
         var pair = collision.m_Pair;
-        var otherCollider = collision.Flipped
+        var receiverCollider = collision.Flipped
             ? pair.otherCollider : pair.collider;
-        var collider = collision.collider;
+        var otherCollider = collision.collider;
+        var receiverStructure = receiverCollider == null
+            ? null : FindStructure(receiverCollider);
         var otherStructure = otherCollider == null
             ? null : FindStructure(otherCollider);
-        var selfStructure = collider == null
-            ? null : FindStructure(collider);
         // When the receiver cannot be matched to first or second, both participant colliders stay
         // null and the direction is labelled unresolved.
         var directionFirst = ReceiverIsFirst(
+            receiverStructure,
             otherStructure,
-            selfStructure,
             first,
             second);
         var firstCollider = directionFirst switch
         {
-            true => otherCollider,
-            false => collider,
+            true => receiverCollider,
+            false => otherCollider,
             _ => null
         };
         var secondCollider = directionFirst switch
         {
-            true => collider,
-            false => otherCollider,
+            true => otherCollider,
+            false => receiverCollider,
             _ => null
         };
         var firstParticipant = Participant(
@@ -491,8 +491,8 @@ internal sealed partial class StructureTelemetry : IDisposable
             collision.Flipped
                 ? ColliderId(pair.m_ColliderID)
                 : ColliderId(pair.m_OtherColliderID),
-            AttachedBodyId(otherCollider),
-            AttachedBodyId(collider));
+            AttachedBodyId(receiverCollider),
+            AttachedBodyId(otherCollider));
         session.CaptureImpact(Time.frameCount, new StructureImpactObservation(
             new TraceStamp(),
             null,

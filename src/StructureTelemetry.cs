@@ -410,16 +410,16 @@ namespace RumbleFlightTrainer
             var now = session.ElapsedSeconds;
             var fixedTime = Time.inFixedTimeStep ? Time.fixedTimeAsDouble : (double?)null;
             var pair = collision.m_Pair;
-            var first2 = collision.Flipped ? pair.otherCollider : pair.collider;
-            var second2 = collision.collider;
-            var firstOwner = first2 == null ? null : FindStructure(first2);
-            var secondOwner = second2 == null ? null : FindStructure(second2);
+            var receiverCollider = collision.Flipped ? pair.otherCollider : pair.collider;
+            var otherCollider = collision.collider;
+            var receiverOwner = receiverCollider == null ? null : FindStructure(receiverCollider);
+            var otherOwner = otherCollider == null ? null : FindStructure(otherCollider);
             // Resolves which callback collider belongs to first. When this can't be decided, both
             // participants get a null collider and the observation is labelled
             // "callback_receiver_unresolved".
-            var firstToward = ReceiverIsFirst(firstOwner, secondOwner, first, second);
-            var firstCollider = firstToward.HasValue ? (firstToward.Value ? first2 : second2) : null;
-            var secondCollider = firstToward.HasValue ? (firstToward.Value ? second2 : first2) : null;
+            var firstToward = ReceiverIsFirst(receiverOwner, otherOwner, first, second);
+            var firstCollider = firstToward.HasValue ? (firstToward.Value ? receiverCollider : otherCollider) : null;
+            var secondCollider = firstToward.HasValue ? (firstToward.Value ? otherCollider : receiverCollider) : null;
             var firstParticipant = Participant(first, firstCollider, out var firstLimited);
             var secondParticipant = Participant(second, secondCollider, out var secondLimited);
             var count = collision.contactCount;
@@ -437,7 +437,7 @@ namespace RumbleFlightTrainer
             // the callback colliders in callback order.
             var colliderPair = new ImpactColliderPair(collision.Flipped ? ColliderId(pair.m_OtherColliderID) :
                 ColliderId(pair.m_ColliderID), collision.Flipped ? ColliderId(pair.m_ColliderID) :
-                ColliderId(pair.m_OtherColliderID), AttachedBodyId(first2), AttachedBodyId(second2));
+                ColliderId(pair.m_OtherColliderID), AttachedBodyId(receiverCollider), AttachedBodyId(otherCollider));
             session.CaptureImpact(Time.frameCount, new StructureImpactObservation(new TraceStamp(), null, fixedTime,
                 firstParticipant, secondParticipant, points, count,
                 firstToward == null ? "callback_receiver_unresolved" : "toward_first", motion, colliderPair,
