@@ -329,23 +329,23 @@ internal sealed partial class StructureTelemetry : IDisposable
         if (disposed || structure == null || collision == null
             || session.LastPhysicsTick is not { } tick)
             return;
-        var otherCollider = collision.collider;
-        var otherBody = otherCollider == null
-            ? null : otherCollider.attachedRigidbody;
-        if (otherBody == null
-            || !receivingBodies.ContainsKey(otherBody.GetInstanceID())
-            || otherCollider == null)
+        var playerCollider = collision.collider;
+        var playerBody = playerCollider == null
+            ? null : playerCollider.attachedRigidbody;
+        if (playerBody == null
+            || !receivingBodies.ContainsKey(playerBody.GetInstanceID())
+            || playerCollider == null)
             return;
         var pair = collision.m_Pair;
-        // Flipped decides which side of the native pair is the player-side collider.
-        var player = collision.Flipped
+        // Flipped decides which side of the native pair is the structure-side collider.
+        var structureCollider = collision.Flipped
             ? pair.otherCollider : pair.collider;
-        var structureCount = collision.contactCount;
-        if (player == null || structureCount == 0)
+        var contactCount = collision.contactCount;
+        if (structureCollider == null || contactCount == 0)
             return;
         var key = new ContactKey(
-            otherCollider.GetInstanceID(),
-            player.GetInstanceID());
+            playerCollider.GetInstanceID(),
+            structureCollider.GetInstanceID());
         var entry = FindContactEntry(structure, tick);
         // Skip when this collider pair already has geometry with points for the same structure in
         // this tick.
@@ -355,11 +355,11 @@ internal sealed partial class StructureTelemetry : IDisposable
                 && previous.Last.GeometryTick == tick
                 && previous.Last.Points.Length != 0))
             return;
-        var ownerBody = player.attachedRigidbody;
+        var structureBody = structureCollider.attachedRigidbody;
         var points = ReadPlayerContactPoints(
             collision,
             structure.transform,
-            structureCount,
+            contactCount,
             true);
         session.CaptureContact(Time.frameCount, CaptureContactDetails(
             new ContactObservation(
@@ -368,14 +368,14 @@ internal sealed partial class StructureTelemetry : IDisposable
                 phase,
                 key,
                 PlayerHitbox(key.PlayerColliderId),
-                otherBody.GetInstanceID(),
-                ownerBody == null ? null : ownerBody.GetInstanceID(),
+                playerBody.GetInstanceID(),
+                structureBody == null ? null : structureBody.GetInstanceID(),
                 "structure",
-                player.gameObject.layer,
+                structureCollider.gameObject.layer,
                 entry.Key,
                 entry.Name,
                 points,
-                structureCount,
+                contactCount,
                 null,
                 !collision.Flipped,
                 tick,
@@ -387,7 +387,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                 null,
                 TryCollisionLinearVelocity(collision),
                 true),
-            entry, otherCollider, player, ownerBody, session.ElapsedSeconds));
+            entry, playerCollider, structureCollider, structureBody, session.ElapsedSeconds));
     }
 
     /// <summary>
