@@ -126,7 +126,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             StructureKey? key = contact.Last.Structure;
             if (key.HasValue && tracked.TryGetValue(key.Value, out Tracked? item))
             {
-                item.Until = tick + 100;
+                item.Until = tick + KeepAfterRelevanceTicks;
                 touchingKeys.Add(key.Value);
             }
         }
@@ -154,7 +154,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                         // dropped.
                         expired.Add(item.Key); continue;
                     }
-                    item.Until = tick + 100;
+                    item.Until = tick + KeepAfterRelevanceTicks;
                 }
                 ordered.Add(item);
             }
@@ -177,7 +177,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             .OrderByDescending(item => touchingKeys.Contains(item.Key))
             .ThenByDescending(item => item.LocalModifierObserved)
             .ThenBy(item => item.CombatOnly)
-            .ThenByDescending(item => item.Until).ThenBy(item => item.Key.InstanceId).Take(16)
+            .ThenByDescending(item => item.Until).ThenBy(item => item.Key.InstanceId).Take(MaxSnapshots)
             .Select(item => ReadFixedStructureMotion(item.Structure, item.Key, item.Name))
             .OfType<StructureMotion>()];
         sampledKeys.Clear();
@@ -195,7 +195,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             active,
             !nearbyFailed && combatManager != null,
             broadSampled,
-            ordered.Count > 16,
+            ordered.Count > MaxSnapshots,
             !contactFailed && observers.Count > 0,
             requestedBodies.Count >= MaxNearby);
     }

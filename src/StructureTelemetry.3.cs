@@ -333,7 +333,7 @@ namespace RumbleFlightTrainer
 
             StructureKey key = KeyFor(structure);
             // For example, with NextPhysicsTick 500 the entry stays tracked until tick 600.
-            long until = session.NextPhysicsTick + 100L;
+            long until = session.NextPhysicsTick + KeepAfterRelevanceTicks;
             if (tracked.TryGetValue(key, out Tracked? existing))
             {
                 existing.Until = until;
