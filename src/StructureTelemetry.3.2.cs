@@ -282,8 +282,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             return [];
         }
 
-        var wires = contours;
-        return wires;
+        return contours;
     }
 
     private static UnityEngine.Matrix4x4 ColliderPhysicsFrame(
