@@ -86,18 +86,18 @@ internal sealed partial class StructureTelemetry : IDisposable
         var left = leftHand.position;
         var right = rightHand.position;
         // The commanded position is built from the head, the midpoint of both hands, the
-        // modifier's head offset and the reach values; line is the remaining position error toward
+        // modifier's head offset and the reach values; positionError is the remaining error toward
         // it.
         var inputPosition = ModifierPathModel.ConstructPosition(Numerics(head.position), Numerics((left + right) * 0.5f),
             headOffset, reach, reachOffset);
         var commandedTarget = new Vector3(inputPosition.X, inputPosition.Y, inputPosition.Z);
-        var line = commandedTarget - body.transform.position;
+        var positionError = commandedTarget - body.transform.position;
         var target = bindings.Target(routine);
         var rotation = body.transform.rotation;
         var orientationError = FlickControl.ErrorDegrees(Numerics(rotation), Numerics(target));
         // The integrals accumulate error times dt. Once either becomes non-finite, the state is
         // flagged unknown.
-        state.PositionIntegral += line * dt;
+        state.PositionIntegral += positionError * dt;
         state.AngularIntegral += new Vector3(orientationError.X, orientationError.Y, orientationError.Z) * dt;
         if (!Finite(state.PositionIntegral) || !Finite(state.AngularIntegral)) state.Known = false;
         var handLine = right - left;
@@ -133,22 +133,22 @@ internal sealed partial class StructureTelemetry : IDisposable
         var offset = Quaternion.Inverse(body.rotation) * (body.position - body.worldCenterOfMass);
         var requestedHoldForce = Convert.ToSingle(modifier.holdForceScalar, System.Globalization.CultureInfo.InvariantCulture);
         var velocity = Numerics(body.linearVelocity);
-        var localAngularVelocity = Numerics(body.angularVelocity);
+        var angularVelocity = Numerics(body.angularVelocity);
         // Rotates the body's angular velocity by the inverse of its rotation before it enters the
         // torque model.
-        var spinPrewarp = System.Numerics.Vector3.Transform(localAngularVelocity, System.Numerics.Quaternion.Conjugate(Numerics(rotation)));
+        var localSpin = System.Numerics.Vector3.Transform(angularVelocity, System.Numerics.Quaternion.Conjugate(Numerics(rotation)));
         var commandedAcceleration = validPosition
-            ? FlickControl.PositionAcceleration(Numerics(line), velocity, Numerics(state.PositionIntegral), Numerics(positionKp),
+            ? FlickControl.PositionAcceleration(Numerics(positionError), velocity, Numerics(state.PositionIntegral), Numerics(positionKp),
                 Numerics(positionKi), Numerics(positionKd), requestedHoldForce, dt)
             : System.Numerics.Vector3.Zero;
         var commandedTorque = validAngular
-            ? FlickControl.TorqueLocal(orientationError, Numerics(state.AngularIntegral), spinPrewarp, Numerics(angularKp),
+            ? FlickControl.TorqueLocal(orientationError, Numerics(state.AngularIntegral), localSpin, Numerics(angularKp),
                 Numerics(angularKi), Numerics(angularKd), body.mass, torqueMultiplier, dt)
             : System.Numerics.Vector3.Zero;
         // Each sample pairs the measured velocities with the acceleration and torque the model
         // says were commanded this step, plus the inertia data needed to turn that torque into
         // angular acceleration.
-        state.Samples.Add(new FlickSample(now, dt, velocity, localAngularVelocity,
+        state.Samples.Add(new FlickSample(now, dt, velocity, angularVelocity,
             commandedAcceleration, commandedTorque, Numerics(body.rotation), Numerics(body.inertiaTensorRotation),
             Numerics(body.inertiaTensor)));
         // The window holds at most 11 samples, which is 10 intervals.
