@@ -321,7 +321,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         // A sleeping body settles at once; otherwise the body must stay calm for 0.1 s. For
         // example, with the first calm reading at 1.00 s, readings at 1.05 s and 1.12 s give false
         // and then true.
-        return body.IsSleeping() || now - state.FirstSeconds >= 0.1;
+        return body.IsSleeping() || now - state.FirstSeconds >= RestSeconds;
     }
 
     private void ResetHudHitWarnings(bool enabled, bool observeModifiers)
