@@ -574,10 +574,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         if (!predictor.TryGetPoses(structure, 0.35f, 0.02f, hudPoses))
             return null;
         hudPoseStepSeconds = 0.02f;
-        HudHitApproach approach = TestPoses(
+        return TestPoses(
             structureBody, collider, bounds, position, rotation, centerOfMass,
             context, out impactVelocity);
-        return approach;
     }
 
 #if REPEATED_COPY // built from StructureTelemetry.6.cs
