@@ -47,21 +47,21 @@ internal sealed partial class StructureTelemetry : IDisposable
                 0.5f * context.BodyAcceleration * elapsed * elapsed;
             // As TestPredictedHits builds the tuple, the first element is the structure's
             // predicted center of mass, followed by its predicted rotation and velocity.
-            var (playerCenter, playerRotation, playerVelocity) = hudPoses[index];
-            Quaternion deltaRotation = playerRotation * inverseBodyRotation;
+            var (predictedCenter, predictedRotation, predictedVelocity) = hudPoses[index];
+            Quaternion deltaRotation = predictedRotation * inverseBodyRotation;
             // The collider's transform is placed by rotating its current offset from the center of
             // mass with the delta rotation and attaching it to the predicted center.
-            Vector3 shifted = playerCenter + deltaRotation * (position - centerOfMass);
+            Vector3 shifted = predictedCenter + deltaRotation * (position - centerOfMass);
             Quaternion shiftedRotation = deltaRotation * rotation;
             // Structure velocity minus the hitboxes' velocity at this time, v + a·t.
-            Vector3 relative = playerVelocity -
+            Vector3 relative = predictedVelocity -
                 (context.BodyVelocity + context.BodyAcceleration * elapsed);
             foreach (HudPlayerHitbox hitbox in hudHitboxes)
             {
                 var playerBounds = new Bounds(hitbox.Bounds.center + displacement, hitbox.Bounds.size);
                 // Skips hitboxes whose moved bounds lie farther from the predicted center than the
                 // trigger distance. Both sides are squared, so no square root is taken.
-                if (playerBounds.SqrDistance(playerCenter) > triggerDistance * triggerDistance)
+                if (playerBounds.SqrDistance(predictedCenter) > triggerDistance * triggerDistance)
                     continue;
                 // The hitbox is collider A, so the returned direction is the way to push the
                 // hitbox out of the structure.
@@ -85,7 +85,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                 }
                 // Reports the structure velocity of the hitting pose, and saves its time for the
                 // caller's PredictedVrVelocity call.
-                impactVelocity = playerVelocity;
+                impactVelocity = predictedVelocity;
                 lastHitSeconds = elapsed;
                 return HudHitApproach.Hit;
             }
@@ -131,15 +131,15 @@ internal sealed partial class StructureTelemetry : IDisposable
                     (1 << collider.gameObject.layer)) == 0 ||
                 structure.PhysicsFrozen || structure.Indistructable || structure.IsInPool)
                 continue;
-            System.Numerics.Vector3[] ball = outputs.Structures[currentIndex];
-            System.Numerics.Quaternion[] attitude = outputs.Rotations[currentIndex];
+            System.Numerics.Vector3[] positions = outputs.Structures[currentIndex];
+            System.Numerics.Quaternion[] rotations = outputs.Rotations[currentIndex];
             // Time between path samples; Math.Max keeps the divisor at 1 or more for paths of
             // length 0 or 1. For example, 1 s over 51 samples gives 0.02 s.
-            float step = seconds / Math.Max(1, ball.Length - 1);
+            float step = seconds / Math.Max(1, positions.Length - 1);
             // Limits the poses to 0.35 s. With a step of 0.02 s, 0.35/0.02 = 17.5, which truncates
             // to 17, plus 1 gives 18 poses. The small epsilon stops an exact quotient such as 7
             // from truncating to 6.
-            int count = Math.Min(ball.Length,
+            int count = Math.Min(positions.Length,
                 (int)(0.35f / step + 0.0001f) + 1);
             Vector3 centerOfMass = structureBody.worldCenterOfMass;
             hudPoses.Clear();
@@ -148,12 +148,12 @@ internal sealed partial class StructureTelemetry : IDisposable
                 // The first pose uses the measured velocity. Later poses use the finite difference
                 // of consecutive path points divided by the step.
                 Vector3 velocity = samples == 0 ? item.VelocityWorld :
-                    UnityVector((ball[samples] - ball[samples - 1]) / step);
-                System.Numerics.Quaternion rotation = attitude[samples];
+                    UnityVector((positions[samples] - positions[samples - 1]) / step);
+                System.Numerics.Quaternion rotation = rotations[samples];
                 // Path entries are offsets from the current world center of mass, so they are
                 // added to it here.
                 hudPoses.Add((
-                    centerOfMass + UnityVector(ball[samples]),
+                    centerOfMass + UnityVector(positions[samples]),
                     new(rotation.X, rotation.Y, rotation.Z, rotation.W),
                     velocity));
             }
@@ -197,10 +197,10 @@ internal sealed partial class StructureTelemetry : IDisposable
             structure.PhysicsFrozen || structure.Indistructable || structure.IsInPool ||
             destroyedHudKeys.Contains(item.Key))
             return null;
-        System.Numerics.Vector3[] ball = outputs.Structures[index];
-        System.Numerics.Quaternion[] attitude = outputs.Rotations[index];
+        System.Numerics.Vector3[] positions = outputs.Structures[index];
+        System.Numerics.Quaternion[] rotations = outputs.Rotations[index];
         System.Numerics.Vector3[] player = outputs.Player;
-        int count = ball.Length;
+        int count = positions.Length;
         float step = seconds / Math.Max(1, count - 1);
         // At least two points are needed, because each segment reads lower and lower + 1. The step
         // is 0 or less when seconds is 0 or less.
@@ -227,23 +227,23 @@ internal sealed partial class StructureTelemetry : IDisposable
             int lower = Math.Min(count - 2, (int)sample);
             float ratio = Math.Min(1, sample - lower);
             Vector3 displacement = UnityVector(
-                System.Numerics.Vector3.Lerp(ball[lower], ball[lower + 1], ratio));
-            System.Numerics.Quaternion previousRotation = attitude[lower];
-            System.Numerics.Quaternion nextRotation = attitude[lower + 1];
+                System.Numerics.Vector3.Lerp(positions[lower], positions[lower + 1], ratio));
+            System.Numerics.Quaternion previousRotation = rotations[lower];
+            System.Numerics.Quaternion nextRotation = rotations[lower + 1];
             System.Numerics.Quaternion rawRotation =
                 System.Numerics.Quaternion.Slerp(previousRotation, nextRotation, ratio);
             Quaternion templateRotation = new(
                 rawRotation.X, rawRotation.Y, rawRotation.Z, rawRotation.W);
             // Structure velocity, taken as constant over the current segment.
-            Vector3 relative = UnityVector(
-                (ball[lower + 1] - ball[lower]) / step);
+            Vector3 structureVelocity = UnityVector(
+                (positions[lower + 1] - positions[lower]) / step);
             // The player path is indexed with the structure path's indices, so it needs at least
             // count entries. Its values are added to the hitboxes' current positions.
-            Vector3 playerCenter = UnityVector(
+            Vector3 playerDisplacement = UnityVector(
                 System.Numerics.Vector3.Lerp(player[lower], player[lower + 1], ratio));
             Vector3 playerVelocity = UnityVector(
                 (player[lower + 1] - player[lower]) / step);
-            Vector3 relativeVelocity = relative - playerVelocity;
+            Vector3 relativeVelocity = structureVelocity - playerVelocity;
             Vector3 shifted = centerOfMass + displacement;
             Quaternion deltaRotation = templateRotation * inverseBodyRotation;
             // The predicted center of mass plus the rotated collider offset gives the collider's
@@ -253,11 +253,11 @@ internal sealed partial class StructureTelemetry : IDisposable
             foreach (HudPlayerHitbox hitbox in hudHitboxes)
             {
                 var playerBounds = new Bounds(
-                    hitbox.Bounds.center + playerCenter, hitbox.Bounds.size);
+                    hitbox.Bounds.center + playerDisplacement, hitbox.Bounds.size);
                 if (playerBounds.SqrDistance(shifted) > triggerDistance * triggerDistance)
                     continue;
                 if (!Physics.ComputePenetration(hitbox.Collider,
-                    hitbox.Position + playerCenter, hitbox.Rotation,
+                    hitbox.Position + playerDisplacement, hitbox.Rotation,
                     collider, moved, movedRotation, out Vector3 direction, out _))
                     continue;
                 if (elapsed == 0 && Vector3.Dot(relativeVelocity, direction) <= 0)
@@ -268,7 +268,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                     continue;
                 // Reports the structure's own segment velocity as the impact velocity. A score
                 // that fails moves on to the remaining hitboxes and later samples.
-                if (PassesHudHitScore(structure, context, relative,
+                if (PassesHudHitScore(structure, context, structureVelocity,
                     PredictedVrVelocity(
                         context, player, seconds, elapsed)))
                     return elapsed;
@@ -655,8 +655,8 @@ internal sealed partial class StructureTelemetry : IDisposable
     private static (Vector3 StructureSurface, Vector3 CapsuleSurface) ClosestHudSurfaces(
         Collider structure, Collider capsule)
     {
-        Vector3 capsulePoint = structure.ClosestPoint(capsule.bounds.center);
-        Vector3 structurePoint = structure.ClosestPoint(capsule.ClosestPoint(capsulePoint));
+        Vector3 nearCapsuleCenter = structure.ClosestPoint(capsule.bounds.center);
+        Vector3 structurePoint = structure.ClosestPoint(capsule.ClosestPoint(nearCapsuleCenter));
         return (structurePoint, capsule.ClosestPoint(structurePoint));
     }
     /// <summary>
