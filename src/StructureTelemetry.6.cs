@@ -474,7 +474,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         hudWarningPlayerCenter = playerCenter;
         hudWarningPull = hitWarningPullForce;
         // When the overlap query has failed, this loop is skipped. Tracked structures are then
-        // scanned within 2.5 m instead (6.25 is 2.5 squared).
+        // scanned within HudRangeMetres (2.5 m) instead.
         int count = hudOverlapFailed ? 0 : QueryHudColliders(playerCenter);
         for (int index = 0; index < count; index++)
         {
