@@ -385,14 +385,14 @@ internal sealed partial class StructureTelemetry : IDisposable
     private HudPlayerBreakContact? ReadHudBreakEstimate(Tracked entry, CombatMeasurement combat)
     {
         var physics = controller.PlayerPhysics;
-        var structure = entry.Structure.Collider;
-        if (!ColliderActive(structure)) return null;
+        var structureCollider = entry.Structure.Collider;
+        if (!ColliderActive(structureCollider)) return null;
 
         // A pill result with a normal speed wins. Otherwise the foot result is used, falling back
         // to the pill result without speed.
-        var pill = ReadBreakContact(physics.pillBodyCollider, structure, ref entry, combat);
+        var pill = ReadBreakContact(physics.pillBodyCollider, structureCollider, ref entry, combat);
         if (pill?.NormalMetersPerSecond != null) return pill;
-        return ReadBreakContact(physics.FootCollider, structure, ref entry, combat) ?? pill;
+        return ReadBreakContact(physics.FootCollider, structureCollider, ref entry, combat) ?? pill;
     }
 
 #if REPEATED_COPY // built from StructureTelemetry.7.cs
