@@ -50,10 +50,10 @@ internal sealed partial class StructureTelemetry : IDisposable {
 		HudContactPlacement sourceBox = ReadHudOutlinePlacement(key, structure, frame) with {
 			Player = player
 		};
-		System.Numerics.Vector3 structurePoint = FlightContactPatches.Vector(FlightRuntime.ToVec3(patchPoint));
-		// If the player collider gives no surface point, the structure-side patch point is used
+		System.Numerics.Vector3 contactPoint = FlightContactPatches.Vector(FlightRuntime.ToVec3(patchPoint));
+		// If the player collider gives no surface point, the hitbox-side patch point is used
 		// for the player as well.
-		System.Numerics.Vector3 playerPoint = player.PointOnSurface(structurePoint) ?? structurePoint;
+		System.Numerics.Vector3 playerPoint = player.PointOnSurface(contactPoint) ?? contactPoint;
 		HudBoxPreview? sourcePreview = sourceBox.Box;
 		// The centre is taken from the box preview first, then from the mesh outline, and last
 		// from the world bounds of the structure collider.
@@ -61,10 +61,10 @@ internal sealed partial class StructureTelemetry : IDisposable {
 			?? sourceBox.Mesh?.Center
 			?? FlightContactPatches.Vector(FlightRuntime.ToVec3(structure.bounds.center));
 		Rigidbody hitboxBody = hitbox.attachedRigidbody;
-		bool playerBody = hitboxBody == body;
+		bool onPlayerBody = hitboxBody == body;
 		// A recorded fixed-step velocity is used only if it belongs to the current segment and the
 		// last physics tick, so a stale reading from an earlier step is never mixed in.
-		Vec3? structureMotion = hitboxBody != null
+		Vec3? recordedVelocity = hitboxBody != null
 			&& fixedBodies.TryGetValue(hitboxBody.GetInstanceID(), out var fixedMotion)
 			&& fixedMotion.Motion.Segment == session.Segment
 			&& fixedMotion.Motion.Tick == session.LastPhysicsTick
@@ -73,11 +73,11 @@ internal sealed partial class StructureTelemetry : IDisposable {
 		// When the hitbox is on the player's own body, the combat measurement's player velocity
 		// wins. Otherwise the fixed-step record comes first, then the live rigidbody velocity. A
 		// hitbox with no rigidbody falls back to the player body's velocity.
-		Vec3 playerVelocity = playerBody
+		Vec3 playerVelocity = onPlayerBody
 			? combat.PlayerPhysicsBody?.Positional
-				?? structureMotion
+				?? recordedVelocity
 				?? FlightRuntime.ToVec3(hitboxBody == null ? body.linearVelocity : hitboxBody.linearVelocity)
-			: structureMotion
+			: recordedVelocity
 				?? FlightRuntime.ToVec3(hitboxBody == null ? body.linearVelocity : hitboxBody.linearVelocity);
 		// Structure velocity minus player velocity. For example, a structure at (0,0,-3) and a
 		// player at (0,0,2) give (0,0,-5).
