@@ -329,19 +329,16 @@ internal sealed partial class StructureTelemetry : IDisposable {
 				Collider collider = entry.Structure.Collider;
 				if (ColliderActive(collider) && collider.TryCast<BoxCollider>() is { } box) {
 					PlayerPhysics? physics = controller.PlayerPhysics;
-					long jumpTick = tick;
 					int segment = session.Segment;
 					double observedAt = session.ElapsedSeconds;
 					StructureKey structureKey = entry.Key;
-					System.Numerics.Vector3 footPoint = foot;
-					System.Numerics.Vector3 structurePoint = structure;
 					System.Numerics.Vector3 velocity = FlightContactPatches.Vector(playerBody.Positional);
 					HudStructureCollider jumpBox = ReadIronBootsBox(box);
 					IronBootsAlignment? jumpAlignment = evidence?.Alignment;
 					HudPlayerCollider? jumpPill = ReadHudPlayerCollider(physics?.pillBodyCollider);
 					HudPlayerCollider? jumpFeet = ReadHudPlayerCollider(physics?.FootCollider);
-					jumpDiagram = new IronBootsApproach(jumpTick, segment, observedAt, structureKey,
-						footPoint, structurePoint, velocity, jumpBox,
+					jumpDiagram = new IronBootsApproach(tick, segment, observedAt, structureKey,
+						foot, structure, velocity, jumpBox,
 						jumpAlignment, jumpPill, null, jumpFeet, true);
 				}
 			} catch (Exception ex) { ReportFailure("iron_boots_jump_diagram", ex); }
