@@ -221,8 +221,8 @@ internal sealed partial class StructureTelemetry : IDisposable
             if (ironBootsTarget is not { } observation || trackingOrigin == null ||
                 trackingOrigin != observation.TrackingOrigin)
                 return null;
-            var vrBody = controller.PlayerPhysics;
-            if (vrBody == null || vrBody.VRrigidbody != observation.VrBody)
+            var physics = controller.PlayerPhysics;
+            if (physics == null || physics.VRrigidbody != observation.VrBody)
                 return null;
             if (IsIronBootsContactActive(observation))
             {
