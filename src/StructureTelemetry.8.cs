@@ -469,7 +469,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         // of session time.
         if (!tracked.TryGetValue(key, out Tracked entry) ||
             entry.ModifierForce is not { } force || force.BodyId != target.GetInstanceID() ||
-            session.ElapsedSeconds - force.ObservedSeconds > 0.1) return default;
+            session.ElapsedSeconds - force.ObservedSeconds > RestSeconds) return default;
         double age = Time.fixedTimeAsDouble - force.FixedTime;
         // The record must be no more than 1.5 fixed steps old and not ahead of the current fixed
         // time.
