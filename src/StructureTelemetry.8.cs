@@ -425,8 +425,8 @@ internal sealed partial class StructureTelemetry : IDisposable
                 flick = flicked with { Controller = state.State, TargetRotation = state.Orientation };
             float radius = 0f;
             System.Numerics.Vector3 half = System.Numerics.Vector3.Zero;
-            var vessel = rigidbody.rotation;
-            System.Numerics.Quaternion attitude = new(vessel.x, vessel.y, vessel.z, vessel.w);
+            var rotation = rigidbody.rotation;
+            System.Numerics.Quaternion attitude = new(rotation.x, rotation.y, rotation.z, rotation.w);
             bool ball = entry.Name.Contains("Ball", StringComparison.OrdinalIgnoreCase);
             if (entry.Structure.Collider is { } collider)
             {
