@@ -24,7 +24,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         var floor = ReadFloorHit(origin)?.Floor;
         // Logs only when floor availability flips, and at most 12 times, so a floor flickering
         // every frame cannot flood the log.
-        if (floorAvailable != floor.HasValue && floorLogs < 12)
+        if (floorAvailable != floor.HasValue && floorLogs < ElevationLogLimit)
         {
             floorAvailable = floor.HasValue;
             floorLogs++;
