@@ -334,11 +334,9 @@ internal sealed partial class StructureTelemetry : IDisposable
             count++;
         }
 
-        foreach (var pair in entry.HoldDrives.Values)
+        foreach (var hold in entry.HoldDrives.Values)
         {
-            var drive = pair.Drive;
-            var stepped = pair.StepElapsed;
-            Add(drive, stepped);
+            Add(hold.Drive, hold.StepElapsed);
         }
 
         if (entry.FlickDrive is { } flick)
