@@ -437,9 +437,9 @@ internal sealed partial class StructureTelemetry : IDisposable
         projected = ProjectHudHitApproach(
             collider, bounds, position, rotation,
             centerOfMass, angularVelocity, relative, 0.35f,
-            out var heldSeconds);
-        // The impact velocity is taken at the time the projection reports through heldSeconds.
-        var impactVelocity = UnityVector(candidate.VelocityAt(heldSeconds));
+            out var impactSeconds);
+        // The impact velocity is taken at the time the projection reports through impactSeconds.
+        var impactVelocity = UnityVector(candidate.VelocityAt(impactSeconds));
         // A warning needs both a projected hit and a passing score check.
         if (projected != HudHitApproach.Hit ||
             !TryStaticHudHitWarning(impactVelocity, structure, context))
@@ -473,12 +473,12 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 
     private HudPlayerBreakContact ReadBreakContact(
-        Collider hitbox, Collider shape, ref Tracked entry, CombatMeasurement combat)
+        Collider hitbox, Collider structureCollider, ref Tracked entry, CombatMeasurement combat)
     {
         // Returns null when the hitbox is inactive or no player collider can be read for it.
         if (!ColliderActive(hitbox) ||
             ReadHudPlayerCollider(hitbox) is not { } playerCollider)
             return null;
-        return ReadHudBreakEstimate(entry.Key, combat, hitbox, shape, playerCollider);
+        return ReadHudBreakEstimate(entry.Key, combat, hitbox, structureCollider, playerCollider);
     }
 }
