@@ -751,7 +751,7 @@ namespace RumbleFlightTrainer
             groundReadFeet = feet;
             // The probe starts 0.05 units above the feet, and a null hit stores and returns null.
             var hit = ReadFloorHit(feet + Vector3.up * 0.05f);
-            return groundY = hit?.Item1.Height;
+            return groundY = hit?.Floor.Height;
         }
 
         /// <summary>

@@ -579,12 +579,12 @@ internal sealed partial class StructureTelemetry : IDisposable
         // Drops cached meshes and shapes whose structure key is not in this call's nearby set.
         foreach (var key in hudMeshes.Keys)
         {
-            if (!hudNearby.ContainsKey(key.Item1))
+            if (!hudNearby.ContainsKey(key.Key))
                 hudMeshes.Remove(key);
         }
         foreach (var key in hudShapes.Keys)
         {
-            if (!hudNearby.ContainsKey(key.Item1))
+            if (!hudNearby.ContainsKey(key.Key))
                 hudShapes.Remove(key);
         }
         return (hudNearby, hudVelocities, hudHitWarnings);

@@ -201,7 +201,7 @@ namespace RumbleFlightTrainer
         void StartFixedCapture(long tick, PhysicsState player, double playerSampleSeconds)
         {
             var oldBodies = new List<int>();
-            foreach (var item in fixedBodies) if (tick - item.Value.Item2.Tick > MaxPreviousMotionTicks) oldBodies.Add(item.Key);
+            foreach (var item in fixedBodies) if (tick - item.Value.Motion.Tick > MaxPreviousMotionTicks) oldBodies.Add(item.Key);
             foreach (var id in oldBodies) fixedBodies.Remove(id);
             // The tick, game time and simulation mode must be set before any CacheBody call,
             // because CacheBody stamps each sample with these fields.
@@ -295,14 +295,14 @@ namespace RumbleFlightTrainer
 #endif
         bool HasCurrentSample(int id, StructureKey owner)
         {
-            return fixedBodies.TryGetValue(id, out var item) && item.Item1 == owner && item.Item2.Tick == fixedTick;
+            return fixedBodies.TryGetValue(id, out var item) && item.Owner == owner && item.Motion.Tick == fixedTick;
         }
         void InvalidateImpactCapture(StructureKey key)
         {
             foreach (var item in requestedBodies.ToArray())
                 if (item.Value.Key == key) requestedBodies.Remove(item.Key);
-            foreach (var item in fixedBodies.ToArray()) if (item.Value.Item1 == key) fixedBodies.Remove(item.Key);
-            foreach (var item in descriptors.ToArray()) if (item.Key.Item2 == key) descriptors.Remove(item.Key);
+            foreach (var item in fixedBodies.ToArray()) if (item.Value.Owner == key) fixedBodies.Remove(item.Key);
+            foreach (var item in descriptors.ToArray()) if (item.Key.Key == key) descriptors.Remove(item.Key);
         }
         /// <summary>
         /// Returns null when there is no id, no sample, the sample has a different owner or
@@ -313,9 +313,9 @@ namespace RumbleFlightTrainer
         /// </summary>
         AgedMotionSample MotionAt(int? id, StructureKey? owner, double observedAt, double? observedFixedTime)
         {
-            if (!id.HasValue || !fixedBodies.TryGetValue(id.Value, out var item) || item.Item1 != owner ||
-                item.Item2.Segment != session.Segment || item.Item2.SampleSeconds > observedAt) return null;
-            var sample = item.Item2;
+            if (!id.HasValue || !fixedBodies.TryGetValue(id.Value, out var item) || item.Owner != owner ||
+                item.Motion.Segment != session.Segment || item.Motion.SampleSeconds > observedAt) return null;
+            var sample = item.Motion;
             return new AgedMotionSample(sample, observedAt - sample.SampleSeconds, sample.Tick == session.LastPhysicsTick &&
                 observedFixedTime == sample.FixedGameTimeSeconds);
         }
