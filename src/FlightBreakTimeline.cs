@@ -128,7 +128,7 @@ internal sealed partial class FlightBreakTimeline
             || match?.PlayerContact is { Placement: not null, NormalMetersPerSecond: not null })
             return analysis;
 
-        var host = match?.PlayerContact;
+        var playerContact = match?.PlayerContact;
         var measurementTick = impactTick ?? match?.Tick;
         // Without a match at the measurement tick, fall back to the contact pair open when the
         // structure was destroyed, at its last geometry tick.
@@ -152,8 +152,8 @@ internal sealed partial class FlightBreakTimeline
             // there was none.
             if (contactMeasurement is not null
                 && contactMeasurement.NormalMetersPerSecond is not null
-                || host is null)
-                host = contactMeasurement;
+                || playerContact is null)
+                playerContact = contactMeasurement;
         }
         var single = candidates.Count == 1 && candidates[0].Actor == localActor
             ? candidates[0] : null;
@@ -164,8 +164,8 @@ internal sealed partial class FlightBreakTimeline
             estimate = (match ?? single)?.PlayerContactEstimate ?? estimate;
         // A placed contact is shown as is. An unplaced one gives way to the estimate when there is
         // one.
-        return analysis with { ObservedPlayerContact = host?.Placement is null
-            ? estimate ?? host : host };
+        return analysis with { ObservedPlayerContact = playerContact?.Placement is null
+            ? estimate ?? playerContact : playerContact };
     }
 
     /// <summary>
@@ -215,17 +215,17 @@ internal sealed partial class FlightBreakTimeline
         bool observerFirst = combat.Structure == key;
         var counterpart = observerFirst ? combat.OtherStructure : combat.Structure;
         if (counterpart == key) counterpart = null;
-        BreakImpact fixedStep = null;
+        BreakImpact impact = null;
         float? speed = null;
         IronBootsBreakEvidence? ironBoots = null;
         IronBootsApproach jump = null;
         HudPlayerBreakContact player = null;
-        int? hostileClosure = null;
+        int? playerDamage = null;
         if (combat.LastPhysicsTick is long tick) {
             if (collision) {
                 var registration = MatchRegistration(combat, key, counterpart, tick, oldest);
                 if (registration is not null) {
-                    fixedStep = StructureImpact(combat, key, tick, registration);
+                    impact = StructureImpact(combat, key, tick, registration);
                     // Registration speed is used only when neither body was frozen. Otherwise the
                     // combat band's velocities are tried.
                     if (registration.Motion.First is not { Sample.Frozen: true }
@@ -238,21 +238,21 @@ internal sealed partial class FlightBreakTimeline
                     : null;
             } else {
                 if (combat.CombatTimestamp is long timestamp)
-                    hostileClosure = history.OfType<CombatHealthObservation>().Where(row =>
+                    playerDamage = history.OfType<CombatHealthObservation>().Where(row =>
                         row.Structure == key && row.Tick == tick && row.Event == combat.Event
                         && row.CombatTimestamp == timestamp)
-                        .Select(row => (int?)row.Damage).Max();
+                        .Select(row => row.Damage).Max();
                 var contact = MatchPlayerContact(key, tick, oldest)
                     ?? history.OfType<ContactObservation>().LastOrDefault(row =>
                         row.Structure == key && row.Stamp.TimeSeconds >= oldest
                         && row.PhysicsTick < tick && row.Phase == "enter" && row.Points.Length > 0);
                 var fixedStepNow = history.OfType<PhysicsSample>().LastOrDefault(row => row.Tick == tick);
                 if (contact?.PhysicsTick is long contactTick) {
-                    fixedStep = PlayerImpact(contact, contactTick);
+                    impact = PlayerImpact(contact, contactTick);
                     var contactStep = contactTick == tick
                         ? fixedStepNow
                         : history.OfType<PhysicsSample>().LastOrDefault(row => row.Tick == contactTick);
-                    player = CapturePlayerBreakContact(key, contactTick, contact, fixedStep,
+                    player = CapturePlayerBreakContact(key, contactTick, contact, impact,
                         contactStep, contactTick == tick ? combat.Combat : null);
                 }
                 // A frozen structure side withholds the contact's relative velocity. The next
@@ -267,7 +267,7 @@ internal sealed partial class FlightBreakTimeline
                 // Jump evidence is attached only for a jump on this structure at the impact tick
                 // that did no positive damage and came after the latest iron-boots contact start.
                 // "not > 0" also passes when no health row was found.
-                if (combat.Event == "jump_on_structure" && hostileClosure is not > 0
+                if (combat.Event == "jump_on_structure" && playerDamage is not > 0
                     && combat.Structure == key && tick == impactTick
                     && combat.Stamp.Sequence > ironBootsContactSequence) {
                     if (combat.IronBoots is { MatchesDirection: true } ironBootsEvidence)
@@ -281,8 +281,8 @@ internal sealed partial class FlightBreakTimeline
             combat.Actor, collision ? counterpart : null,
             collision ? (observerFirst ? combat.Detail : combat.StructureName) : null,
             combat.CombatTimestamp,
-            combat.Combat, fixedStep, speed, null, ironBoots, jump, player,
-            collision ? null : combat.PlayerContactEstimate, hostileClosure, false,
+            combat.Combat, impact, speed, null, ironBoots, jump, player,
+            collision ? null : combat.PlayerContactEstimate, playerDamage, false,
             combat.HitScore);
     }
 
