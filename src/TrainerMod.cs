@@ -587,12 +587,12 @@ namespace RumbleFlightTrainer
                 // Another mod's scene and material cleanup can unload these assets
                 // after the runtime has reacquired the game scene. Rebuild the whole
                 // HUD instead of continuing with references Unity has released.
-                var ownershipTimeSeconds = Time.realtimeSinceStartupAsDouble;
-                if (ownershipTimeSeconds >= nextMaterialCheck)
+                var now = Time.realtimeSinceStartupAsDouble;
+                if (now >= nextMaterialCheck)
                 {
                     // The next check is scheduled before probing, so a probe that throws is not
                     // retried every frame.
-                    nextMaterialCheck = ownershipTimeSeconds + 1.0;
+                    nextMaterialCheck = now + 1.0;
                     if (view.MaterialsLost())
                     {
                         LoggerInstance.Warning(
@@ -619,18 +619,17 @@ namespace RumbleFlightTrainer
                     observationSeconds,
                     nearbyStructures?.Colliders);
                 var observedController = runtime.Controller.PlayerVR;
-                var observedHeadset = runtime.Origin == null || observedController == null
+                var headset = runtime.Origin == null || observedController == null
                     ? null
                     : observedController.Headset?.Transform;
                 // The call happens before the missing-headset exit, so state also sees a null id.
                 // It is skipped entirely when no instrument needs inputs.
                 if (RequiredInputs != HudInstrumentInputs.None &&
-                    state.ObserveInstrumentHeadset(observedHeadset?.GetInstanceID()) &&
+                    state.ObserveInstrumentHeadset(headset?.GetInstanceID()) &&
                     frame.Motion != null)
                 {
                     frame = frame with { Motion = null };
                 }
-                var headset = observedHeadset;
                 // A missing headset hides the HUD for this frame but keeps the runtime.
                 if (headset == null)
                 {
@@ -1018,7 +1017,7 @@ namespace RumbleFlightTrainer
             float defaultValue,
             float? legacyPanelOrigin)
         {
-            // With a legacy origin, the offsetOld lambda adds that origin's axis to a value: 0.1
+            // With a legacy origin, the legacyFormat lambda adds that origin's axis to a value: 0.1
             // with an origin of 0.2 gives 0.3.
             return preferences.HudEntry(
                 category,
