@@ -352,21 +352,21 @@ namespace RumbleFlightTrainer
                 "Seconds to hold lost contacts and break reports. Zero hides retained contacts.")
                 .Value;
             float rawIronBootsHoldSeconds = preferences.HudEntry(
-                ironBoots, "IronBootsLastContactHoldSeconds", 5.0f,
+                ironBoots, "IronBootsLastContactHoldSeconds", IronBootsDisplay.DefaultLastContactHoldSeconds,
                 "Seconds to show the Iron Boots diagram after contact ends. Zero hides the retained diagram.")
                 .Value;
             // Unlike the pull force, a negative hold is not clamped. A value of -1 and a NaN both
             // fall back to 5 seconds.
             ironBootsLastContactHoldSeconds = float.IsFinite(rawIronBootsHoldSeconds) && rawIronBootsHoldSeconds >= 0.0f
                 ? rawIronBootsHoldSeconds
-                : 5.0f;
+                : IronBootsDisplay.DefaultLastContactHoldSeconds;
             float rawIronBootsThreshold = preferences.HudEntry(
-                ironBoots, "IronBootsVerticalVelocityThreshold", 1.0f,
+                ironBoots, "IronBootsVerticalVelocityThreshold", IronBootsContactGate.DefaultVerticalVelocityThreshold,
                 "Show Iron Boots feedback during foot contact while the VR body's vertical velocity in m/s is below this value. Negative means downward.")
                 .Value;
             // Only non-finite values are replaced; any finite value, negative included, is kept.
             ironBootsVerticalVelocityThreshold =
-                float.IsFinite(rawIronBootsThreshold) ? rawIronBootsThreshold : 1.0f;
+                float.IsFinite(rawIronBootsThreshold) ? rawIronBootsThreshold : IronBootsContactGate.DefaultVerticalVelocityThreshold;
 
             var offsetsRebased = preferences.General.Entry(
                 "HudOffsetsRebased", false,
