@@ -818,22 +818,22 @@ internal sealed class FlightGameHooks : IDisposable
             var head = bindings.Head(routine);
             var hand = bindings.Hand(routine);
             if (head == null || hand == null) return null;
-            var force = bindings.Modifier<Il2CppRUMBLE.MoveSystem.HoldModifier>(routine);
+            var modifier = bindings.Modifier<Il2CppRUMBLE.MoveSystem.HoldModifier>(routine);
 
             // Convert.ToSingle with the invariant culture turns the game's numeric field into a
             // float, whatever its declared numeric type.
-            var holdForce = Convert.ToSingle(force.ForcePercentage, System.Globalization.CultureInfo.InvariantCulture);
+            var holdForce = Convert.ToSingle(modifier.ForcePercentage, System.Globalization.CultureInfo.InvariantCulture);
             var holdGrounded = Convert.ToSingle(
-                force.GroundedForcePercentage, System.Globalization.CultureInfo.InvariantCulture);
+                modifier.GroundedForcePercentage, System.Globalization.CultureInfo.InvariantCulture);
             var reach = bindings.Reach(closure);
             var reachOffset = bindings.ReachOffset(closure);
-            var headOffset = Convert.ToSingle(force.headOffset, System.Globalization.CultureInfo.InvariantCulture);
+            var headOffset = Convert.ToSingle(modifier.headOffset, System.Globalization.CultureInfo.InvariantCulture);
             var (kp, ki, kd) = ReadGains(bindings.VelocityPid(routine));
             // Break speeds pass through Finite, so a NaN or negative threshold is sent as 0.
             var breakSpeed = Finite(Convert.ToSingle(
-                force.VelocityTreshold, System.Globalization.CultureInfo.InvariantCulture));
+                modifier.VelocityTreshold, System.Globalization.CultureInfo.InvariantCulture));
             var groundedBreakSpeed = Finite(Convert.ToSingle(
-                force.GroundedVelocityTreshold, System.Globalization.CultureInfo.InvariantCulture));
+                modifier.GroundedVelocityTreshold, System.Globalization.CultureInfo.InvariantCulture));
             if (!breakSpeedsLogged)
             {
                 breakSpeedsLogged = true;
@@ -866,15 +866,15 @@ internal sealed class FlightGameHooks : IDisposable
             var right = bindings.RightHand(closure);
             var head = bindings.Head(routine);
             if (left == null || right == null || head == null) return null;
-            var force = bindings.Modifier<Il2CppRUMBLE.MoveSystem.FlickModifier>(routine);
-            var bodyForce = Convert.ToSingle(force.holdForceScalar, System.Globalization.CultureInfo.InvariantCulture);
+            var modifier = bindings.Modifier<Il2CppRUMBLE.MoveSystem.FlickModifier>(routine);
+            var bodyForce = Convert.ToSingle(modifier.holdForceScalar, System.Globalization.CultureInfo.InvariantCulture);
             // The body point is the midpoint of the two hands: hands at (0, 1, 0) and (0.4, 1, 2)
             // give (0.2, 1, 1).
             var body = (right.position + left.position) * 0.5f;
             var target = bindings.Target(routine);
             var reach = bindings.Reach(closure);
             var reachOffset = bindings.ReachOffset(closure);
-            var headOffset = Convert.ToSingle(force.headOffset, System.Globalization.CultureInfo.InvariantCulture);
+            var headOffset = Convert.ToSingle(modifier.headOffset, System.Globalization.CultureInfo.InvariantCulture);
             var (kp, ki, kd) = ReadGains(bindings.VelocityPid(routine));
             // The scalar is divided by 1000, so 500 becomes 0.5. A fixed 0.6 goes where hold
             // passes its grounded force, the Unity target rotation is copied component by
