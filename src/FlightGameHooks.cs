@@ -456,8 +456,7 @@ internal sealed class FlightGameHooks : IDisposable
     {
         if (__state != null)
         {
-            var registration = __state;
-            registration.Owner.EndPlayerHitRegistration(registration);
+            __state.Owner.EndPlayerHitRegistration(__state);
         }
         return __exception;
     }
@@ -656,8 +655,7 @@ internal sealed class FlightGameHooks : IDisposable
     {
         if (__state != null)
         {
-            var frame = __state;
-            frame.Owner.ActiveEnvironmentCollision = frame.Previous;
+            __state.Owner.ActiveEnvironmentCollision = __state.Previous;
         }
         return __exception;
     }
@@ -741,7 +739,7 @@ internal sealed class FlightGameHooks : IDisposable
         // The HUD step and the cast flag travel together as one tuple, because a patch gets a
         // single __state.
         __state = (BeginModifierStep(__instance, flickRoutine, "flick",
-            (routine, bindings, closure) => ReadFlickDrive(routine, bindings, closure)), startsCast);
+            ReadFlickDrive), startsCast);
     }
 
     /// <summary>
