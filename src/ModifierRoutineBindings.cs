@@ -50,23 +50,23 @@ internal sealed class ModifierRoutineBindings
         configuration = Require<StackConfiguration>(movement, "config");
         display = Closure(movement, modifier)
             ?? throw new MissingMemberException(movement.FullName, "__8__N (closure)");
-        Type drive = display.PropertyType;
-        structure = Require<Structure>(drive, "structure");
-        body = Require<Rigidbody>(drive, "rb");
-        reach = Require<float>(drive, "n");
-        reachOffset = Require<float>(drive, "n2");
+        Type closure = display.PropertyType;
+        structure = Require<Structure>(closure, "structure");
+        body = Require<Rigidbody>(closure, "rb");
+        reach = Require<float>(closure, "n");
+        reachOffset = Require<float>(closure, "n2");
         // Flick routines bind a local named head, while other routines bind headTransform; either
         // way a miss is only recorded, and Head then returns null.
         head = Local<Transform>(movement, flick ? "head" : "headTransform");
         velocityPid = Local<PIDControllerVelocity>(movement, "velocityPIDController");
         if (flick)
         {
-            leftHand = Optional<Transform>(drive, "leftHand");
-            rightHand = Optional<Transform>(drive, "rightHand");
+            leftHand = Optional<Transform>(closure, "leftHand");
+            rightHand = Optional<Transform>(closure, "rightHand");
             target = Local<Quaternion>(movement, "targetFlickRotation");
             angularPid = Local<PIDControllerAngularVelocity>(movement, "angularVelocityPIDController");
             rootYaw = Local<float>(movement, "currentRootY");
-            chest = Optional<Transform>(drive, "chest");
+            chest = Optional<Transform>(closure, "chest");
         }
         else
         {
@@ -81,9 +81,9 @@ internal sealed class ModifierRoutineBindings
         try
         {
             // A null routine ends with null bindings and whatever description the lookup supplied.
-            CombatRoutine? type = CombatRoutine.Find(modifier, out description);
-            if (type is null) return null;
-            var result = new ModifierRoutineBindings(type, modifier,
+            CombatRoutine? routine = CombatRoutine.Find(modifier, out description);
+            if (routine is null) return null;
+            var result = new ModifierRoutineBindings(routine, modifier,
                 modifier == typeof(FlickModifier));
             // Partial bindings are still returned, with the unresolved names listed, e.g.
             // "(missing chest)".
