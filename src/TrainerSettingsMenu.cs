@@ -81,13 +81,13 @@ internal static class TrainerSettingsMenu
 	{
 		// Unlike the builders, this looks up UIFramework among registered melons, not among loaded
 		// assemblies.
-		var assembly = MelonBase.RegisteredMelons.FirstOrDefault(mod => mod.Info.Name == "UIFramework");
-		if (assembly is null)
+		var melon = MelonBase.RegisteredMelons.FirstOrDefault(mod => mod.Info.Name == "UIFramework");
+		if (melon is null)
 			return null;
 
 		try
 		{
-			var uiType = assembly.MelonAssembly.Assembly.GetType("UIFramework.UI", throwOnError: true)!;
+			var uiType = melon.MelonAssembly.Assembly.GetType("UIFramework.UI", throwOnError: true)!;
 			var registerMethod = uiType.GetMethod("RegisterMelon", [typeof(MelonBase), typeof(MelonPreferences_Category[])]) ?? throw new MissingMethodException(uiType.FullName, "RegisterMelon");
 			// The event is looked up on RegisterMelon's return type before the call, so a missing
 			// event throws before anything is registered.
