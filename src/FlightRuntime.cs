@@ -75,7 +75,7 @@ internal sealed partial class FlightRuntime
         Rigidbody body,
         MelonLogger.Instance logger,
         float ironBootsVerticalVelocityThreshold,
-        bool hitWarningEnabled,
+        bool observeModifierSteps,
         bool flickDisplay)
     {
         this.scene = scene;
@@ -106,7 +106,7 @@ internal sealed partial class FlightRuntime
             Telemetry = new StructureTelemetry(Observations, controller, body, logger, scene.name == Gym, ironBootsVerticalVelocityThreshold)
             {
                 ObserveFlickDisplay = flickDisplay,
-                ObserveModifierSteps = hitWarningEnabled,
+                ObserveModifierSteps = observeModifierSteps,
             };
         }
         catch
@@ -151,15 +151,15 @@ internal sealed partial class FlightRuntime
         Scene scene,
         MelonLogger.Instance logger,
         float ironBootsVerticalVelocityThreshold,
-        bool hitWarningEnabled,
+        bool observeModifierSteps,
         bool flickDisplay) =>
-        IsTrainerMap(scene.name) ? TryOpen(scene, logger, ironBootsVerticalVelocityThreshold, hitWarningEnabled, flickDisplay) : null;
+        IsTrainerMap(scene.name) ? TryOpen(scene, logger, ironBootsVerticalVelocityThreshold, observeModifierSteps, flickDisplay) : null;
 
     private static FlightRuntime? TryOpen(
         Scene scene,
         MelonLogger.Instance logger,
         float ironBootsVerticalVelocityThreshold,
-        bool hitWarningEnabled,
+        bool observeModifierSteps,
         bool flickDisplay)
     {
         // An instance still valid for this scene and player is reused. Otherwise the old one is
@@ -184,7 +184,7 @@ internal sealed partial class FlightRuntime
             body,
             logger,
             ironBootsVerticalVelocityThreshold,
-            hitWarningEnabled,
+            observeModifierSteps,
             flickDisplay);
     }
 
