@@ -330,7 +330,7 @@ internal sealed class FlightGameHooks : IDisposable
             // Uses Unity's == instead of "is null" so that destroyed transforms also count as
             // missing.
             if (head == null || hand == null) return null;
-            float converged = Convert.ToSingle(routine.__4__this.ForcePercentage, CultureInfo.InvariantCulture);
+            float forcePercentage = Convert.ToSingle(routine.__4__this.ForcePercentage, CultureInfo.InvariantCulture);
             float grounded = Convert.ToSingle(
                 routine.__4__this.GroundedForcePercentage, CultureInfo.InvariantCulture);
             float n = routine.__8__1?.n ?? 0f;
@@ -354,7 +354,7 @@ internal sealed class FlightGameHooks : IDisposable
             // / 2500 = 0.5.
             return new ModifierDrive(
                 ModifierKind.HoldTowards, ToNumerics(head.position), ToNumerics(hand.position),
-                converged / 2500f, default, default,
+                forcePercentage / 2500f, default, default,
                 grounded / 2500f,
                 null,
                 Finite(n), Finite(n2), FiniteOffset(offset),
@@ -374,7 +374,7 @@ internal sealed class FlightGameHooks : IDisposable
             FlickModifier.__c__DisplayClass19_0? closure = routine.__8__1;
             Transform? head = routine._head_5__2;
             if (closure?.rightHand == null || closure.leftHand == null || head == null) return null;
-            float converged = Convert.ToSingle(
+            float forceScalar = Convert.ToSingle(
                 routine.__4__this.holdForceScalar, CultureInfo.InvariantCulture);
             // Midpoint of the two hands. Hands at x = 0 and x = 2 give a centre at x = 1.
             Vector3 handCenter = (closure.rightHand.position + closure.leftHand.position) * 0.5f;
@@ -388,7 +388,7 @@ internal sealed class FlightGameHooks : IDisposable
             // 0.5. Flick has no break speeds, so both are passed as zero.
             return new ModifierDrive(
                 ModifierKind.FlickTowards, ToNumerics(head.position), ToNumerics(handCenter),
-                converged / 1000f, default, default,
+                forceScalar / 1000f, default, default,
                 0.6f,
                 new System.Numerics.Quaternion(rotation.x, rotation.y, rotation.z, rotation.w),
                 Finite(n), Finite(n2), FiniteOffset(offset),
