@@ -191,9 +191,9 @@ public sealed class TrainerMod : MelonMod
                 showPlayerVelocity, instrumentSettings, physicsHudEnabled,
                 physicsStyle, ironBootsStyle, paletteColors);
             // The player reference is read only when something on the physics HUD can use it.
-            bool hasStructures = physicsHudEnabled || frame.Structures.Length > 0 || frame.Breaks.Any(broken => broken.PlayerContact?.Placement != null)
+            bool impactInspectionRequired = physicsHudEnabled || frame.Structures.Length > 0 || frame.Breaks.Any(broken => broken.PlayerContact?.Placement != null)
                 || (showPerStructureImpulse && frame.GravityImpulseWorld != Vector3.Zero);
-            HudNearbyCollider playerReference = hasStructures ? telemetry?.ReadHudPlayerReference() : null;
+            HudNearbyCollider playerReference = impactInspectionRequired ? telemetry?.ReadHudPlayerReference() : null;
             // The Iron Boots diagram is read only in Gym.
             var ironBoots = activeMap.name == "Gym" && ironBootsHudEnabled ? telemetry?.ReadIronBoots(
                 currentRuntime.Origin, elapsed, ironBootsLastContactHoldSeconds) : default;
@@ -209,10 +209,10 @@ public sealed class TrainerMod : MelonMod
             else heldStructures.Clear();
             Action<IReadOnlyList<HudHeldStructure>, PathOutputs, float> predictionTester =
                 showHitWarning && telemetry != null ? telemetry.TestPredictedHits : null;
-            Func<HudHeldStructure, PathOutputs, int, float, float?> anglePredictor =
+            Func<HudHeldStructure, PathOutputs, int, float, float?> predictedImpactFinder =
                 telemetry != null ? telemetry.FindPredictedImpact : null;
             view.Draw(headset, frame, playerReference, hudOffset, ironBootsHudOffset, ironBoots,
-                nearby?.Velocities, nearby?.ActiveDamaging, heldStructures, playerCenter, telemetry?.ReadPlayerMotion(), pathWorld, predictionTester, anglePredictor);
+                nearby?.Velocities, nearby?.ActiveDamaging, heldStructures, playerCenter, telemetry?.ReadPlayerMotion(), pathWorld, predictionTester, predictedImpactFinder);
         }
         catch (Exception e) { DisableAfterError(e); }
     }
@@ -243,17 +243,17 @@ public sealed class TrainerMod : MelonMod
         // Without a complete player, body, origin and headset, the timer resets and the HUD stays
         // closed.
         if (ReadReadyTarget() is not { } target) { mapReadySince = null; return false; }
-        double elapsed = Time.realtimeSinceStartupAsDouble;
+        double now = Time.realtimeSinceStartupAsDouble;
         // The timer restarts whenever any of the four instance ids changes, so a re-created player
         // or headset waits the full delay again. For example, if it was ready at 10.0 s, the HUD
         // opens on the first frame at or after 13.0 s.
         if (!mapReadySince.HasValue ||
             readyTarget != target)
         {
-            mapReadySince = elapsed; readyTarget = target;
+            mapReadySince = now; readyTarget = target;
             LoggerInstance.Msg($"{map.name} player and headset transform ready. Flight HUD starts in {StartupDelaySeconds:0} seconds.");
         }
-        return elapsed - mapReadySince!.Value >= StartupDelaySeconds;
+        return now - mapReadySince!.Value >= StartupDelaySeconds;
     }
 
     private static (int, int, int, int)? ReadReadyTarget()
