@@ -333,12 +333,12 @@ namespace RumbleFlightTrainer
                 physics, "HudShowHitWarning", true,
                 "Enable collision prediction and the palette-colored outline warning. False disables both.")
                 .Value;
-            float rawPullForce = preferences.HudEntry(physics, "HudHitWarningPullForce", 300.0f,
+            float rawPullForce = preferences.HudEntry(physics, "HudHitWarningPullForce", FlightHitWarningSweep.DefaultPullForce,
                 "Sideways force toward the player for moving structures in the prediction, in newtons. Zero disables the extra bend.")
                 .Value;
             // NaN or infinity falls back to 300 N; a negative value clamps to zero, so -50 becomes
             // 0.
-            hitWarningPullForce = float.IsFinite(rawPullForce) ? MathF.Max(0.0f, rawPullForce) : 300.0f;
+            hitWarningPullForce = float.IsFinite(rawPullForce) ? MathF.Max(0.0f, rawPullForce) : FlightHitWarningSweep.DefaultPullForce;
             showNormalSpeedOnBreak = preferences.HudEntry(
                 physics, "HudShowNormalSpeedOnBreak", false,
                 "Draw an arrow along the contact normal on retained breaks. The sign of normal speed sets its direction.")
