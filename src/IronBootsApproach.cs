@@ -26,7 +26,7 @@ internal sealed record IronBootsApproach(long Tick, int Segment, double SampleSe
             var normal = FlightContactPatches.Vector(point.NormalTowardPlayer);
             float normalLength = normal.Length();
             // Near-zero normals are skipped because their direction is undefined.
-            if (!IsLoaded(point, impulse) || !float.IsFinite(normalLength) || normalLength <= .00001f) continue;
+            if (!IsLoaded(point, impulse) || !float.IsFinite(normalLength) || normalLength <= IronBootsAlignment.NormalizeEpsilon) continue;
             /* The capsule may report sides or top points as well as its lower spheres. Those
              * are valid contacts but must not be measured as the local foot patch. */
             if (contact.PlayerHitbox == "capsule" &&
