@@ -85,7 +85,7 @@ namespace RumbleFlightTrainer
         /// entries.
         /// </summary>
         private static readonly HudFloatSetting SlipBallHold =
-            new(1f, 0f, 5f);
+            new(SlipBallDisplay.DefaultLastContactHoldSeconds, 0f, 5f);
         private static readonly HudFloatSetting SlipBallFullScale =
             new(1f, 0.2f, 5f);
         private static readonly HudFloatSetting SlipBallTrendSeconds =
