@@ -618,10 +618,10 @@ namespace RumbleFlightTrainer
                 var frame = state.Read(
                     observationSeconds,
                     nearbyStructures?.Colliders);
-                var observedController = runtime.Controller.PlayerVR;
-                var headset = runtime.Origin == null || observedController == null
+                var playerVr = runtime.Controller.PlayerVR;
+                var headset = runtime.Origin == null || playerVr == null
                     ? null
-                    : observedController.Headset?.Transform;
+                    : playerVr.Headset?.Transform;
                 // The call happens before the missing-headset exit, so state also sees a null id.
                 // It is skipped entirely when no instrument needs inputs.
                 if (RequiredInputs != HudInstrumentInputs.None &&
