@@ -331,8 +331,8 @@ internal sealed partial class FlightBreakTimeline
         // Final fallback for relative velocity. It needs the combat band to belong to the
         // contact's other body, an unfrozen structure and a usable player sample for this tick.
         if (relative is null && combat is not null
-            && contact.OtherBodyId is int scriptId
-            && contact.Frames?.StructureCollider?.Definition?.Descriptor.ReferenceBodyId == scriptId
+            && contact.OtherBodyId is int otherBodyId
+            && contact.Frames?.StructureCollider?.Definition?.Descriptor.ReferenceBodyId == otherBodyId
             && contact.Impact is not { Second.Sample.Frozen: true }
             && UsableImpact(contact.Impact?.First, contact.PlayerBodyId, tick, contact.Stamp, false)) {
             var vector = FlightContactPatches.Vector(combat.FirstStructure.Positional)
