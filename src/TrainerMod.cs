@@ -85,7 +85,7 @@ namespace RumbleFlightTrainer
         /// entries.
         /// </summary>
         private static readonly HudFloatSetting SlipBallHold =
-            new(1f, 0f, 5f);
+            new(SlipBallDisplay.DefaultLastContactHoldSeconds, 0f, 5f);
         private static readonly HudFloatSetting SlipBallFullScale =
             new(1f, 0.2f, 5f);
         private static readonly HudFloatSetting SlipBallTrendSeconds =
@@ -333,12 +333,12 @@ namespace RumbleFlightTrainer
                 physics, "HudShowHitWarning", true,
                 "Enable collision prediction and the palette-colored outline warning. False disables both.")
                 .Value;
-            float rawPullForce = preferences.HudEntry(physics, "HudHitWarningPullForce", 300.0f,
+            float rawPullForce = preferences.HudEntry(physics, "HudHitWarningPullForce", FlightHitWarningSweep.DefaultPullForce,
                 "Sideways force toward the player for moving structures in the prediction, in newtons. Zero disables the extra bend.")
                 .Value;
             // NaN or infinity falls back to 300 N; a negative value clamps to zero, so -50 becomes
             // 0.
-            hitWarningPullForce = float.IsFinite(rawPullForce) ? MathF.Max(0.0f, rawPullForce) : 300.0f;
+            hitWarningPullForce = float.IsFinite(rawPullForce) ? MathF.Max(0.0f, rawPullForce) : FlightHitWarningSweep.DefaultPullForce;
             showNormalSpeedOnBreak = preferences.HudEntry(
                 physics, "HudShowNormalSpeedOnBreak", false,
                 "Draw an arrow along the contact normal on retained breaks. The sign of normal speed sets its direction.")
@@ -352,21 +352,21 @@ namespace RumbleFlightTrainer
                 "Seconds to hold lost contacts and break reports. Zero hides retained contacts.")
                 .Value;
             float rawIronBootsHoldSeconds = preferences.HudEntry(
-                ironBoots, "IronBootsLastContactHoldSeconds", 5.0f,
+                ironBoots, "IronBootsLastContactHoldSeconds", IronBootsDisplay.DefaultLastContactHoldSeconds,
                 "Seconds to show the Iron Boots diagram after contact ends. Zero hides the retained diagram.")
                 .Value;
             // Unlike the pull force, a negative hold is not clamped. A value of -1 and a NaN both
             // fall back to 5 seconds.
             ironBootsLastContactHoldSeconds = float.IsFinite(rawIronBootsHoldSeconds) && rawIronBootsHoldSeconds >= 0.0f
                 ? rawIronBootsHoldSeconds
-                : 5.0f;
+                : IronBootsDisplay.DefaultLastContactHoldSeconds;
             float rawIronBootsThreshold = preferences.HudEntry(
-                ironBoots, "IronBootsVerticalVelocityThreshold", 1.0f,
+                ironBoots, "IronBootsVerticalVelocityThreshold", IronBootsContactGate.DefaultVerticalVelocityThreshold,
                 "Show Iron Boots feedback during foot contact while the VR body's vertical velocity in m/s is below this value. Negative means downward.")
                 .Value;
             // Only non-finite values are replaced; any finite value, negative included, is kept.
             ironBootsVerticalVelocityThreshold =
-                float.IsFinite(rawIronBootsThreshold) ? rawIronBootsThreshold : 1.0f;
+                float.IsFinite(rawIronBootsThreshold) ? rawIronBootsThreshold : IronBootsContactGate.DefaultVerticalVelocityThreshold;
 
             var offsetsRebased = preferences.General.Entry(
                 "HudOffsetsRebased", false,
@@ -587,12 +587,12 @@ namespace RumbleFlightTrainer
                 // Another mod's scene and material cleanup can unload these assets
                 // after the runtime has reacquired the game scene. Rebuild the whole
                 // HUD instead of continuing with references Unity has released.
-                var ownershipTimeSeconds = Time.realtimeSinceStartupAsDouble;
-                if (ownershipTimeSeconds >= nextMaterialCheck)
+                var now = Time.realtimeSinceStartupAsDouble;
+                if (now >= nextMaterialCheck)
                 {
                     // The next check is scheduled before probing, so a probe that throws is not
                     // retried every frame.
-                    nextMaterialCheck = ownershipTimeSeconds + 1.0;
+                    nextMaterialCheck = now + 1.0;
                     if (view.MaterialsLost())
                     {
                         LoggerInstance.Warning(
@@ -618,19 +618,18 @@ namespace RumbleFlightTrainer
                 var frame = state.Read(
                     observationSeconds,
                     nearbyStructures?.Colliders);
-                var observedController = runtime.Controller.PlayerVR;
-                var observedHeadset = runtime.Origin == null || observedController == null
+                var playerVr = runtime.Controller.PlayerVR;
+                var headset = runtime.Origin == null || playerVr == null
                     ? null
-                    : observedController.Headset?.Transform;
+                    : playerVr.Headset?.Transform;
                 // The call happens before the missing-headset exit, so state also sees a null id.
                 // It is skipped entirely when no instrument needs inputs.
                 if (RequiredInputs != HudInstrumentInputs.None &&
-                    state.ObserveInstrumentHeadset(observedHeadset?.GetInstanceID()) &&
+                    state.ObserveInstrumentHeadset(headset?.GetInstanceID()) &&
                     frame.Motion != null)
                 {
                     frame = frame with { Motion = null };
                 }
-                var headset = observedHeadset;
                 // A missing headset hides the HUD for this frame but keeps the runtime.
                 if (headset == null)
                 {
@@ -1018,7 +1017,7 @@ namespace RumbleFlightTrainer
             float defaultValue,
             float? legacyPanelOrigin)
         {
-            // With a legacy origin, the offsetOld lambda adds that origin's axis to a value: 0.1
+            // With a legacy origin, the legacyFormat lambda adds that origin's axis to a value: 0.1
             // with an origin of 0.2 gives 0.3.
             return preferences.HudEntry(
                 category,
