@@ -435,11 +435,11 @@ internal sealed partial class FlightHudView : IDisposable
                 climbRateStyle.UnitFontSize);
             captionLabel.text = "Climb/Sink";
             // The caption sits above the value: half the value's height (measured on a sample
-            // reading) plus half the caption's height, plus half the label gap.
+            // reading) plus half the caption's height, plus 0.003.
             var offsetY = (MeasureTapeText(valueLabel, "+8.8").y +
                 MeasureTapeText(captionLabel, captionLabel.text).y) * 0.5f;
             captionLabel.transform.localPosition =
-                Vector3.up * (offsetY + HeadingLabelGap * 0.5f);
+                Vector3.up * (offsetY + 0.003f);
         }
 
         if (climbRateStyle.ShowUnits)
@@ -476,11 +476,11 @@ internal sealed partial class FlightHudView : IDisposable
         PlaceReadoutLabel(
             value,
             valueSize,
-            -(HeadingLabelGap + climbRateUnitSize.x) * 0.5f);
+            -(0.006f + climbRateUnitSize.x) * 0.5f);
         PlaceReadoutLabel(
             unit,
             climbRateUnitSize,
-            (valueSize.x + HeadingLabelGap) * 0.5f);
+            (valueSize.x + 0.006f) * 0.5f);
     }
 #endif
 

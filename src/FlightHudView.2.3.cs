@@ -196,7 +196,7 @@ internal sealed partial class FlightHudView : IDisposable
         var length = .019f + .077f * Mathf.Clamp01(magnitude / FullArrowImpulse);
         SetArrowDirection(
             arrow, direction, length, narrowHead ? .012f : .016f,
-            narrowHead ? HeadingLabelGap : .0095f);
+            narrowHead ? .006f : .0095f);
         // Color and badge placement are applied only to arrows that have a badge. Other arrows
         // keep the material they were created with.
         if (color is not null && arrow.Badge is { } badge)
@@ -241,7 +241,7 @@ internal sealed partial class FlightHudView : IDisposable
         // This is a placeholder material. DrawMarker sets the real color on every draw.
         var structureColor = structureMaterials[0];
         var rim = Line(root.transform, "Outline", structureColor, .0024f, dotOrder, arc);
-        var face = Line(root.transform, "Contact face", structureColor, .0018f, rimOrder, Arc(radius + HeadingLabelGap, segments));
+        var face = Line(root.transform, "Contact face", structureColor, .0018f, rimOrder, Arc(radius + .006f, segments));
         var normal = Line(root.transform, "Contact span", structureColor, .0022f, rimOrder,
             [Vector3.zero, Vector3.one]);
         var dot = Line(root.transform, "Contact point", structureColor, lost ? .005f : .009f,

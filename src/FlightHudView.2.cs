@@ -293,7 +293,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// <summary>
     /// Draws the player's world velocity, rotated into the view frame, as an arrow from the capsule
     /// centre, or from the anchor origin when there is none. Length is speed × 0.01275, clamped
-    /// between ElevationPointerHalfHeight and 0.14. A speed of 5 gives 0.064, while 20 would give
+    /// between 0.008 and 0.14. A speed of 5 gives 0.064, while 20 would give
     /// 0.255 and clamps to 0.14. The diameter passed on is min(0.45 × length, 0.014), together with
     /// 0.55 of that diameter.
     /// </summary>
@@ -318,7 +318,7 @@ internal sealed partial class FlightHudView : IDisposable {
         }
         var length = Mathf.Clamp(
             speed * 0.15f * 0.085f,
-            ElevationPointerHalfHeight, 0.14f);
+            0.008f, 0.14f);
         var diameter = Mathf.Min(length * 0.45f, 0.014f);
         arrow.Root.localPosition = capsuleCenter ?? Vector3.zero;
         SetArrowDirection(
@@ -542,17 +542,17 @@ internal sealed partial class FlightHudView : IDisposable {
         item.Head.Material = color;
         var length = Mathf.Clamp(
             speed * 0.15f * 0.085f,
-            ElevationPointerHalfHeight, 0.14f);
+            0.008f, 0.14f);
         var direction = velocity / speed;
         var diameter = Mathf.Min(
             length * 0.45f, 0.014f);
         SetArrowDirection(
             item, direction, length, diameter, diameter * 0.55f);
-        // The segment count is four times the length measured in ElevationCapHalfWidth units,
+        // The segment count is four times the length measured in 0.012 units,
         // rounded up and clamped to 1..12, which gives 4 to 48 segments. The shaft points are then
         // rewritten at even spacing along the direction.
         var segments = 4 * Mathf.Clamp(
-            Mathf.CeilToInt(length / ElevationCapHalfWidth), 1, 12);
+            Mathf.CeilToInt(length / 0.012f), 1, 12);
         item.Shaft.PositionCount = segments + 1;
         for (var i = 0; i <= segments; i++) {
             item.Shaft.SetPosition(i, direction * (length * i / segments));
@@ -585,7 +585,7 @@ internal sealed partial class FlightHudView : IDisposable {
         }
         var length = Mathf.Clamp(
             speed * 0.15f * 0.085f,
-            ElevationPointerHalfHeight, 0.14f);
+            0.008f, 0.14f);
         DrawMotionArrow(
             velocityArrows, ref used, StructureMaterial(key),
             rotation * offset, rotation * (velocity / speed), length,

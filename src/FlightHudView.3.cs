@@ -32,7 +32,7 @@ namespace RumbleFlightTrainer {
         /// infinite. Otherwise the length grows linearly and is capped: 0.019 + 0.077 *
         /// clamp01(magnitude / FullArrowImpulse). For example, half of FullArrowImpulse gives 0.019
         /// + 0.0385 = 0.0575, and any impulse at or above it gives 0.096. A narrow head uses
-        /// ElevationCapHalfWidth as its length and 0.006 as its half-width.
+        /// 0.012 as its length and 0.006 as its half-width.
         /// </summary>
         private static void DrawPush(Arrow arrow, Vector3 impulse, Material color = null, bool narrowHead = false) {
             float magnitude = impulse.magnitude;
@@ -49,7 +49,7 @@ namespace RumbleFlightTrainer {
             Vector3 direction = impulse / magnitude;
             float length = 0.019f + 0.077f * Mathf.Clamp01(magnitude / FullArrowImpulse);
             SetArrowDirection(arrow, direction, length,
-                narrowHead ? ElevationCapHalfWidth : 0.016f, narrowHead ? 0.006f : 0.0095f);
+                narrowHead ? 0.012f : 0.016f, narrowHead ? 0.006f : 0.0095f);
             // Materials and badge position change only when both a color and a badge exist;
             // otherwise the arrow keeps its current materials. The badge sits at the tip, pulled
             // 0.003 along Vector3.back.
@@ -107,7 +107,7 @@ namespace RumbleFlightTrainer {
             HudLine span = Line(go.transform, "Contact span", structureColor, 0.0022f, ringOrder, new[] { Vector3.zero, Vector3.one });
             // A two-point line only 0.002 long, drawn at its full width, so it shows as a small
             // dot.
-            HudLine dot = Line(go.transform, "Contact point", structureColor, lost ? ElevationPointerGap : 0.009f, dotOrder,
+            HudLine dot = Line(go.transform, "Contact point", structureColor, lost ? 0.005f : 0.009f, dotOrder,
                 new[] { Vector3.left * 0.001f, Vector3.right * 0.001f });
             if (lost) {
                 // One shared curve gives the rim and the face six dashes along their length.

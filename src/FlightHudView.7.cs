@@ -220,9 +220,9 @@ internal sealed partial class FlightHudView : IDisposable
             UnityTextAlignment.Center, slipBallStyle.TextFontSize,
             slipBallStyle.TextOutlineWidth);
         lastContact.text = "Last contact";
-        // Placed above the panel at the half span plus `ElevationPointerLength`, and 4 mm along
+        // Placed above the panel at the half span plus 0.016, and 4 mm along
         // negative Z. It starts hidden.
-        lastContact.transform.localPosition = new Vector3(0f, TubeHalfSpan + ElevationPointerLength, -0.004f);
+        lastContact.transform.localPosition = new Vector3(0f, TubeHalfSpan + 0.016f, -0.004f);
         lastContact.gameObject.SetActive(false);
 
         return new SlipBallPanel(panel, plane, footprint, holdTarget, dome, drift,

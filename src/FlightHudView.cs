@@ -434,12 +434,12 @@ internal sealed partial class FlightHudView : IDisposable
         var halfLength = altitudeStyle.HalfLength;
         if (altitudeStyle.ShowScale)
         {
-            // The caps run from the pointer length (0.016) back to the scale line at ±halfLength,
+            // The caps run from 0.016 back to the scale line at ±halfLength,
             // marking the ends of the tape.
             Line("Upper scale cap",
-                new[] { new UnityEngine.Vector3(ElevationPointerLength, halfLength, 0f), new UnityEngine.Vector3(0f, halfLength, 0f) });
+                new[] { new UnityEngine.Vector3(0.016f, halfLength, 0f), new UnityEngine.Vector3(0f, halfLength, 0f) });
             Line("Lower scale cap",
-                new[] { new UnityEngine.Vector3(ElevationPointerLength, -halfLength, 0f), new UnityEngine.Vector3(0f, -halfLength, 0f) });
+                new[] { new UnityEngine.Vector3(0.016f, -halfLength, 0f), new UnityEngine.Vector3(0f, -halfLength, 0f) });
             if (altitudeStyle.DrawScaleLine)
             {
                 Line("Vertical scale line",
@@ -657,7 +657,7 @@ internal sealed partial class FlightHudView : IDisposable
                 // One dash group per 0.018 of length, clamped to 1 to 24 groups, with four
                 // segments each; for example, a 0.05 edge gives ceil(2.78)=3 groups, so 12
                 // segments and 13 points, while a 1 m edge is capped at 96 segments.
-                var dash = 4 * Mathf.Clamp(Mathf.CeilToInt(length / ElevationGroundHalfWidth), 1, 24);
+                var dash = 4 * Mathf.Clamp(Mathf.CeilToInt(length / 0.018f), 1, 24);
                 line.PositionCount = dash + 1;
                 for (var point = 0; point <= dash; point++)
                     line.SetPosition(
@@ -789,8 +789,8 @@ internal sealed partial class FlightHudView : IDisposable
         // example, a 0.04 value, a 0.02 unit and the 0.006 gap put the value at -0.013 and the
         // unit at 0.023, so together they span -0.033 to 0.033.
         PlaceReadoutLabel(value, valueSize,
-            -(HeadingLabelGap + climbRateUnitSize.x) / 2f);
-        PlaceReadoutLabel(unit, climbRateUnitSize, (valueSize.x + HeadingLabelGap) / 2f);
+            -(0.006f + climbRateUnitSize.x) / 2f);
+        PlaceReadoutLabel(unit, climbRateUnitSize, (valueSize.x + 0.006f) / 2f);
     }
 
     /// <summary>
