@@ -44,7 +44,7 @@ internal sealed partial class FlightHudView : IDisposable
         PathScene2.Run(
             new(ToNumerics(center), motion.Velocity, moving, !motion.NoMovementInput),
             CollectionsMarshal.AsSpan(bodies), pathWorld, seconds, outputs,
-            FullArrowImpulse, warningOutputs);
+            PathScene2.CarriedPlayerMass, warningOutputs);
         if (held is not null && ReleasedPredictor.Active is { } predictor) {
             ReleasedPaths.Apply(predictor, held, bodies, outputs, seconds, ToNumerics(center));
             if (warningOutputs is not null)

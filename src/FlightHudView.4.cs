@@ -178,7 +178,7 @@ namespace RumbleFlightTrainer
             // CollectionsMarshal.AsSpan exposes the list's backing array directly, so bodies must
             // not be added to or removed from while Run is using the span.
             PathScene2.Run(new PathPlayer(ToNumerics(center), motion.Velocity, rising, !motion.NoMovementInput),
-                CollectionsMarshal.AsSpan(bodies), pathWorld, seconds, outputs, FullArrowImpulse, warningOutputs);
+                CollectionsMarshal.AsSpan(bodies), pathWorld, seconds, outputs, PathScene2.CarriedPlayerMass, warningOutputs);
             if (held != null)
             {
                 ReleasedPredictor predictor = ReleasedPredictor.Active;
