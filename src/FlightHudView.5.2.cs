@@ -242,9 +242,9 @@ internal sealed partial class FlightHudView : IDisposable
         float? smallestOutlineFontSize = null)
     {
         var text = Child(parent, name).AddComponent<TextMeshPro>();
-        // Every label is scaled uniformly by MajorTickWidth. The measurements above depend on this
+        // Every label is scaled uniformly by 0.024. The measurements above depend on this
         // uniform scale.
-        text.transform.localScale = Vector3.one * MajorTickWidth;
+        text.transform.localScale = Vector3.one * 0.024f;
         text.rectTransform.sizeDelta = size;
         // Top pivot keeps the “N” row in place however tall the string is.
         text.rectTransform.pivot = new Vector2(0.5f,
@@ -277,7 +277,7 @@ internal sealed partial class FlightHudView : IDisposable
         text.color = Color.white;
         text.UpdateMeshPadding();
         ConfigureTextRenderer(text.GetComponent<MeshRenderer>(),
-            WarningSamples);
+            21);
         float backingRadius = HudTextOutline.BackingRadiusMeters(
             outlineWidth, referenceFontSize);
         // A backing is added only for a positive radius.
@@ -317,7 +317,7 @@ internal sealed partial class FlightHudView : IDisposable
             var renderer = copy.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = hudTextBackingMaterial;
             // One sorting step lower, so the backing draws behind the text.
-            ConfigureTextRenderer(renderer, WarningSamples - 1);
+            ConfigureTextRenderer(renderer, 20);
         }
     }
 

@@ -512,9 +512,9 @@ internal sealed partial class FlightHudView : IDisposable
     {
         var labelObject = Child(parent, name);
         var label = labelObject.AddComponent<TextMeshPro>();
-        // Every label uses uniform scale `MajorTickWidth`, which `MeasureTapeText` and
+        // Every label uses uniform scale 0.024, which `MeasureTapeText` and
         // `PlaceReadoutLabel` depend on when converting sizes.
-        label.transform.localScale = Vector3.one * MajorTickWidth;
+        label.transform.localScale = Vector3.one * 0.024f;
         label.rectTransform.sizeDelta = size;
         // Top-aligned labels pivot on their top edge. All others pivot on their vertical centre.
         label.rectTransform.pivot = new Vector2(
@@ -552,9 +552,9 @@ internal sealed partial class FlightHudView : IDisposable
 
         // Recomputes mesh padding after the material is assigned.
         label.UpdateMeshPadding();
-        // Backing copies use `WarningSamples - 1`, one below the label, so the text sorts after
+        // Backing copies use 20, one below the label, so the text sorts after
         // them.
-        ConfigureTextRenderer(labelObject.GetComponent<MeshRenderer>(), WarningSamples);
+        ConfigureTextRenderer(labelObject.GetComponent<MeshRenderer>(), 21);
 
         float backingRadius = HudTextOutline.BackingRadiusMeters(outlineWidth, outlineLimit);
         if (backingRadius > 0f)
@@ -590,7 +590,7 @@ internal sealed partial class FlightHudView : IDisposable
             backing.AddComponent<MeshFilter>().sharedMesh = mesh;
             var renderer = backing.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = hudTextBackingMaterial;
-            ConfigureTextRenderer(renderer, WarningSamples - 1);
+            ConfigureTextRenderer(renderer, 20);
         }
     }
 #endif
