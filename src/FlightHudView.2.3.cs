@@ -340,7 +340,7 @@ internal sealed partial class FlightHudView : IDisposable
         return points;
     }
 
-    private static AnimationCurve DashWidth(int dashCount = 6)
+    private static AnimationCurve DashWidth(int dashCount = LossDashes)
     {
         // Four keys per dash, 6 by default, for 25 keys. Width is 1 up to .55 of each dash, falls
         // to 0 by .59, stays 0 until .96, then rises for the next dash.
@@ -435,7 +435,7 @@ internal sealed partial class FlightHudView : IDisposable
         {
             // The width scale is fixed when the line is first created. Later changes to distance
             // do not resize an existing line.
-            var scale = hudOrigin is null ? FighterFlightPath.ApparentScale(distance) / .84f : 1;
+            var scale = hudOrigin is null ? FighterFlightPath.ApparentScale(distance) / HudPlaneMeters : 1;
             line = Line(root.transform, "Predicted path", color,
                 width * scale, outline * scale, DrawOrder.InstrumentLines, new Vector3[24]);
         }

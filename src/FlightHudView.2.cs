@@ -133,7 +133,7 @@ internal sealed partial class FlightHudView : IDisposable {
                 // Two branch arrows show the two largest per-structure pushes. The first-slot
                 // material is only a starting value, because DrawImpulses passes each touched
                 // structure's own material.
-                branches = new Arrow[2];
+                branches = new Arrow[LiveBranchLimit];
                 for (var i = 0; i < branches.Length; i++) {
                     branches[i] = CreateArrow(
                         pushRoot, $"Branch {i + 1}", structureMaterials[0],
@@ -210,7 +210,7 @@ internal sealed partial class FlightHudView : IDisposable {
         }
         // The view origin sits 0.84 units ahead of and 0.23 below the eyes, along the headset's
         // own axes. The physics offset is then applied along those same axes.
-        var viewOrigin = headset.position + forward * 0.84f - headset.up * 0.23f;
+        var viewOrigin = headset.position + forward * HudPlaneMeters - headset.up * 0.23f;
         var physicsOrigin = viewOrigin
             + headset.right * offset.X
             + headset.up * offset.Y
@@ -317,7 +317,7 @@ internal sealed partial class FlightHudView : IDisposable {
             return;
         }
         var length = Mathf.Clamp(
-            speed * 0.15f * 0.085f,
+            speed * VelocityArrowSeconds * 0.085f,
             0.008f, 0.14f);
         var diameter = Mathf.Min(length * 0.45f, 0.014f);
         arrow.Root.localPosition = capsuleCenter ?? Vector3.zero;
@@ -541,7 +541,7 @@ internal sealed partial class FlightHudView : IDisposable {
         item.Shaft.Material = color;
         item.Head.Material = color;
         var length = Mathf.Clamp(
-            speed * 0.15f * 0.085f,
+            speed * VelocityArrowSeconds * 0.085f,
             0.008f, 0.14f);
         var direction = velocity / speed;
         var diameter = Mathf.Min(
@@ -584,7 +584,7 @@ internal sealed partial class FlightHudView : IDisposable {
             return;
         }
         var length = Mathf.Clamp(
-            speed * 0.15f * 0.085f,
+            speed * VelocityArrowSeconds * 0.085f,
             0.008f, 0.14f);
         DrawMotionArrow(
             velocityArrows, ref used, StructureMaterial(key),

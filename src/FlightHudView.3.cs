@@ -37,7 +37,7 @@ namespace RumbleFlightTrainer {
         private static void DrawPush(Arrow arrow, Vector3 impulse, Material color = null, bool narrowHead = false) {
             float magnitude = impulse.magnitude;
             // The 0.4 threshold also keeps the division on the direction line away from zero.
-            bool visible = float.IsFinite(magnitude) && magnitude >= 0.4f;
+            bool visible = float.IsFinite(magnitude) && magnitude >= MinimumArrowImpulse;
             arrow.Shaft.Enabled = visible;
             arrow.Head.Enabled = visible;
             if (arrow.Badge != null) {
@@ -749,7 +749,7 @@ namespace RumbleFlightTrainer {
             if (line == null) {
                 float scale = hudOrigin == null
                               ? FighterFlightPath.ApparentScale(
-                                    FighterFlightPath.DistanceMeters.Default) / 0.84f
+                                    FighterFlightPath.DistanceMeters.Default) / HudPlaneMeters
                               : 1f;
                 line = Line(root.transform, "Predicted path", color, width * scale,
                     outline * scale, DrawOrder.InstrumentLines, new Vector3[24]);

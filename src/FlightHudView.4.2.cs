@@ -154,7 +154,7 @@ internal sealed partial class FlightHudView : IDisposable
                 marker + new Vector3(0.012f, -0.018f, 0));
             // The pool holds one tick per 5 degrees of the full circle. Only the ones inside the
             // span are placed each redraw, and PlaceMark hides the rest.
-            ticks = new HudLine[360 / 5];
+            ticks = new HudLine[360 / HeadingTickInterval];
             for (var index = 0; index < ticks.Length; index++)
             {
                 ticks[index] = TapeLine("Heading tick", Vector3.zero, Vector3.up);
@@ -676,7 +676,7 @@ internal sealed partial class FlightHudView : IDisposable
         var arrow = direction * Mathf.Sign(normalSpeed);
         // Length is 0.15 × 0.085 metres per m/s, capped at 0.14. For example, 5 m/s gives about
         // 0.064, and the cap is reached near 11 m/s.
-        var length = Mathf.Min(magnitude * 0.15f * 0.085f, 0.14f);
+        var length = Mathf.Min(magnitude * VelocityArrowSeconds * 0.085f, 0.14f);
         DrawMotionArrow(
             normalSpeedArrows,
             ref used,

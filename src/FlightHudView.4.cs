@@ -29,8 +29,8 @@ namespace RumbleFlightTrainer
             Material color = ColorMaterial(hitbox.shader, ToColor(velocityStyle.LineColor));
             float scale = FighterFlightPath.ApparentScale(velocityStyle.DistanceMeters);
             float size = velocityStyle.SizeMeters * scale;
-            float width = velocityStyle.LineWidth * scale / 0.84f;
-            float outline = velocityStyle.LineOutlineWidth * scale / 0.84f;
+            float width = velocityStyle.LineWidth * scale / HudPlaneMeters;
+            float outline = velocityStyle.LineOutlineWidth * scale / HudPlaneMeters;
             Line(marker, "Circle", color, width, outline, DrawOrder.InstrumentLines, Arc(size, 32));
             // Wings run from the circle's edge at ±size out to ±2·size, and the fin runs from size
             // up to 1.6·size; with size 0.02 the right wing spans x = 0.02 to 0.04 and the fin
@@ -139,8 +139,8 @@ namespace RumbleFlightTrainer
         {
             float scale = FighterFlightPath.ApparentScale(velocityStyle.HeldDistanceMeters);
             float size = velocityStyle.HeldSizeMeters * scale;
-            float width = velocityStyle.HeldLineWidth * scale / 0.84f;
-            float outline = velocityStyle.HeldLineOutlineWidth * scale / 0.84f;
+            float width = velocityStyle.HeldLineWidth * scale / HudPlaneMeters;
+            float outline = velocityStyle.HeldLineOutlineWidth * scale / HudPlaneMeters;
             return Line(root.transform, "Held structure marker", structureMaterials[0], width, outline,
                 DrawOrder.InstrumentLines, Arc(size, 32));
         }
@@ -189,7 +189,7 @@ namespace RumbleFlightTrainer
                     // to its callback.
                     ReleasedPaths.Apply(predictor, held, bodies, outputs, seconds, ToNumerics(center));
                     if (warningOutputs != null)
-                        ReleasedPaths.Apply(predictor, held, bodies, warningOutputs, 0.4f, ToNumerics(center));
+                        ReleasedPaths.Apply(predictor, held, bodies, warningOutputs, WarningSeconds, ToNumerics(center));
                 }
             }
             // Only a call that asked for warning outputs overwrites sceneWarningOutputs;
@@ -206,13 +206,12 @@ namespace RumbleFlightTrainer
         {
             if (predictedHits == null || held == null || held.Count == 0 || playerCenter == null || playerPath == null)
                 return;
-            const float seconds = 0.4f;
             // Reuses the warning outputs ComputeScene stored when its run covered 0.4 s. Otherwise
             // it runs a separate 0.4 s scene into warningRunBodies, leaving sceneRunBodies and the
             // stored scene untouched.
             PathOutputs outputs = sceneWarningOutputs ?? RunScene(held, warningRunBodies,
-                playerCenter.GetValueOrDefault(), playerPath.GetValueOrDefault(), pathWorld, seconds, WarningSamples);
-            predictedHits(held, outputs, seconds);
+                playerCenter.GetValueOrDefault(), playerPath.GetValueOrDefault(), pathWorld, WarningSeconds, WarningSamples);
+            predictedHits(held, outputs, WarningSeconds);
         }
 
         /// <summary>

@@ -243,9 +243,9 @@ internal sealed partial class FlightHudView : IDisposable {
         // Example: bearing 93 with a half span of 20 gives `FirstMark` = ceil(73 / 5) * 5 = 75, so
         // ticks fall at 75, 80, and onward. Degrees stay unwrapped here and are wrapped only for
         // label text.
-        var firstTick = FirstMark(bearing, 5, panel.HalfSpan);
+        var firstTick = FirstMark(bearing, HeadingTickInterval, panel.HalfSpan);
         for (var number = 0; number < panel.Ticks.Length; number++) {
-            var degrees = firstTick + number * 5;
+            var degrees = firstTick + number * HeadingTickInterval;
             var tick = panel.Ticks[number];
             tick.Enabled = PlaceMark(tick.Transform, bearing, degrees, 0.15f, panel.HalfSpan);
             // Point 1 sets the tick's length. Multiples of `HeadingNumberInterval` get the major

@@ -37,9 +37,9 @@ internal sealed partial class FlightHudView : IDisposable
     /// </summary>
     private static readonly System.Numerics.Vector3[][] ContactCross =
     [
-        [new System.Numerics.Vector3(-0.07f, 0f, 0f), new System.Numerics.Vector3(0.07f, 0f, 0f)],
-        [new System.Numerics.Vector3(0f, -0.07f, 0f), new System.Numerics.Vector3(0f, 0.07f, 0f)],
-        [new System.Numerics.Vector3(0f, 0f, -0.07f), new System.Numerics.Vector3(0f, 0f, 0.07f)]
+        [new System.Numerics.Vector3(-ContactCrossMeters, 0f, 0f), new System.Numerics.Vector3(ContactCrossMeters, 0f, 0f)],
+        [new System.Numerics.Vector3(0f, -ContactCrossMeters, 0f), new System.Numerics.Vector3(0f, ContactCrossMeters, 0f)],
+        [new System.Numerics.Vector3(0f, 0f, -ContactCrossMeters), new System.Numerics.Vector3(0f, 0f, ContactCrossMeters)]
     ];
 
     /// <summary>
