@@ -236,23 +236,23 @@ internal sealed partial class FlightHudView : IDisposable
         var radius = lost ? .017f : .01f;
         var segments = lost ? 72 : 24;
         var arc = Arc(radius, segments);
-        var rimOrder = lost ? DrawOrder.LossFace : DrawOrder.StructureNormalSpeed;
-        var dotOrder = lost ? DrawOrder.LossRim : DrawOrder.LiveRim;
+        var faceOrder = lost ? DrawOrder.LossFace : DrawOrder.StructureNormalSpeed;
+        var rimOrder = lost ? DrawOrder.LossRim : DrawOrder.LiveRim;
         // This is a placeholder material. DrawMarker sets the real color on every draw.
         var structureColor = structureMaterials[0];
-        var rim = Line(root.transform, "Outline", structureColor, .0024f, dotOrder, arc);
-        var face = Line(root.transform, "Contact face", structureColor, .0018f, rimOrder, Arc(radius + .006f, segments));
-        var normal = Line(root.transform, "Contact span", structureColor, .0022f, rimOrder,
+        var rim = Line(root.transform, "Outline", structureColor, .0024f, rimOrder, arc);
+        var face = Line(root.transform, "Contact face", structureColor, .0018f, faceOrder, Arc(radius + .006f, segments));
+        var span = Line(root.transform, "Contact span", structureColor, .0022f, faceOrder,
             [Vector3.zero, Vector3.one]);
         var dot = Line(root.transform, "Contact point", structureColor, lost ? .005f : .009f,
-            dotOrder, [Vector3.left * .001f, Vector3.right * .001f]);
+            rimOrder, [Vector3.left * .001f, Vector3.right * .001f]);
         if (lost)
         {
             var widths = DashWidth();
             rim.SetWidthCurve(widths);
             face.SetWidthCurve(widths);
         }
-        pool.Add(new(root, rim, dot, face, normal));
+        pool.Add(new(root, rim, dot, face, span));
         return pool[index];
     }
 
@@ -417,12 +417,12 @@ internal sealed partial class FlightHudView : IDisposable
         // No reticle is placed when it would sit within 5 cm of the headset or the distance is
         // non-finite. This also keeps the division below away from zero.
         if (!float.IsFinite(distanceToMarker) || distanceToMarker < .05f) return false;
-        var marker = toward / distanceToMarker;
-        if (!FighterFlightPath.InView(ToNumerics(marker), ToNumerics(headset.forward))) return false;
+        var direction = toward / distanceToMarker;
+        if (!FighterFlightPath.InView(ToNumerics(direction), ToNumerics(headset.forward))) return false;
         // LookRotation needs an up vector that is not parallel to the view direction. Within about
         // 5.7° of vertical, the headset's up is used.
-        var up = Mathf.Abs(marker.y) > .995f ? headset.up! : Vector3.up;
-        rotation = Quaternion.LookRotation(marker, up);
+        var up = Mathf.Abs(direction.y) > .995f ? headset.up : Vector3.up;
+        rotation = Quaternion.LookRotation(direction, up);
         return true;
     }
 
