@@ -323,9 +323,9 @@ internal sealed partial class FlightHudView : IDisposable
             // A placement may carry both a box and a mesh, and both are outlined when present.
             if (placement.Box is { } box)
             {
-                foreach (var (a, b) in FlightBoxPreview.Edges)
+                foreach (var (from, to) in FlightBoxPreview.Edges)
                 {
-                    DrawEdge(box.Corners[a], box.Corners[b]);
+                    DrawEdge(box.Corners[from], box.Corners[to]);
                 }
             }
             mesh = placement.Mesh;
@@ -333,9 +333,9 @@ internal sealed partial class FlightHudView : IDisposable
             {
                 // Explicit mesh edges take priority; sections are only used when there are no
                 // edges.
-                if (mesh.Edges is { } shape)
+                if (mesh.Edges is { } edges)
                 {
-                    foreach (var edge in shape)
+                    foreach (var edge in edges)
                     {
                         DrawEdge(MeshPoint(edge.Start), MeshPoint(edge.End));
                     }
@@ -782,8 +782,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
 
         // A missing sample becomes a zero vector and is hidden by the visibility check below.
-        var velocity = motion?.LinearVelocityWorld ?? new Vec3();
-        var (x, y, z) = velocity;
+        var (x, y, z) = motion?.LinearVelocityWorld ?? new Vec3();
         var local = worldToView * new Vector3(
             x,
             y,
@@ -802,17 +801,17 @@ internal sealed partial class FlightHudView : IDisposable
 
         // The length grows with speed and is clamped to 8–140 mm. For example, 10 m/s gives 10 ×
         // 0.15 × 0.085 = 0.1275 m, and 20 m/s would give 0.255 but is capped at 0.14.
-        var capLength = Mathf.Clamp(speed * VelocityArrowSeconds * 0.085f, 0.008f, 0.14f);
-        // The width is 45% of the length, capped at 14 mm; from about 0.031 m of length onward the
-        // cap applies.
-        var capWidth = Mathf.Min(capLength * 0.45f, 0.014f);
+        var length = Mathf.Clamp(speed * VelocityArrowSeconds * 0.085f, 0.008f, 0.14f);
+        // The head length is 45% of the length, capped at 14 mm; from about 0.031 m of length
+        // onward the cap applies.
+        var headLength = Mathf.Min(length * 0.45f, 0.014f);
         // Without a capsule centre the arrow starts at the panel origin.
         arrow.Root.localPosition = capsuleCenter.GetValueOrDefault();
         SetArrowDirection(
             arrow,
             local / speed,
-            capLength,
-            capWidth,
-            capWidth * 0.55f);
+            length,
+            headLength,
+            headLength * 0.55f);
     }
 }

@@ -544,10 +544,10 @@ internal sealed partial class FlightHudView : IDisposable {
             speed * VelocityArrowSeconds * 0.085f,
             0.008f, 0.14f);
         var direction = velocity / speed;
-        var diameter = Mathf.Min(
+        var headLength = Mathf.Min(
             length * 0.45f, 0.014f);
         SetArrowDirection(
-            item, direction, length, diameter, diameter * 0.55f);
+            item, direction, length, headLength, headLength * 0.55f);
         // The segment count is four times the length measured in 0.012 units,
         // rounded up and clamped to 1..12, which gives 4 to 48 segments. The shaft points are then
         // rewritten at even spacing along the direction.
