@@ -22,8 +22,8 @@ namespace RumbleFlightTrainer {
         /// can reuse them. When `used` is at or beyond the count, nothing changes.
         /// </summary>
         private static void HideUnused(List<Arrow> arrows, int used) {
-            for (int a = used; a < arrows.Count; a++) {
-                arrows[a].Root.gameObject.SetActive(false);
+            for (int index = used; index < arrows.Count; index++) {
+                arrows[index].Root.gameObject.SetActive(false);
             }
         }
 
@@ -353,8 +353,8 @@ namespace RumbleFlightTrainer {
         /// what to show.
         /// </summary>
         private ElevationPanel CreateElevationPanel() {
-            Transform g = Child(instrumentAnchor, "Elevation markers").transform;
-            g.localPosition = ToUnity(ElevationMarkerSettings.PanelAnchor + elevationStyle.OffsetMeters);
+            Transform panel = Child(instrumentAnchor, "Elevation markers").transform;
+            panel.localPosition = ToUnity(ElevationMarkerSettings.PanelAnchor + elevationStyle.OffsetMeters);
             Material lineColor = null;
             float half = elevationStyle.HalfLength;
             float serifOutline = elevationStyle.OutlinedStrokeWidth / 2f;
@@ -381,11 +381,11 @@ namespace RumbleFlightTrainer {
             foreach (HudLine line in new[] { bar, upper, lower, ground, pointer }) {
                 line.Enabled = false;
             }
-            return new ElevationPanel(g, bar, upper, lower, ground, pointer);
+            return new ElevationPanel(panel, bar, upper, lower, ground, pointer);
 
             // Every marker line shares one material in the style's colour and its stroke widths.
             HudLine ElevationLine(string name, Vector3[] points) =>
-                Line(g, name, lineColor ??= ColorMaterial(hitbox.shader, ToColor(elevationStyle.LineColor)),
+                Line(panel, name, lineColor ??= ColorMaterial(hitbox.shader, ToColor(elevationStyle.LineColor)),
                     elevationStyle.LineThicknessMeters, elevationStyle.LineOutlineThicknessMeters,
                     DrawOrder.InstrumentLines, points);
         }
@@ -552,9 +552,9 @@ namespace RumbleFlightTrainer {
             view.Target.Axis.Material = structureColor;
             view.Target.Tick.Material = structureColor;
             Material outline = FlickTargetOutline(structureColor);
-            float gap = flickDisplayStyle.TargetOutlineThicknessMeters;
-            view.Target.Axis.SetOutline(outline, gap);
-            view.Target.Tick.SetOutline(outline, gap);
+            float outlineThickness = flickDisplayStyle.TargetOutlineThicknessMeters;
+            view.Target.Axis.SetOutline(outline, outlineThickness);
+            view.Target.Tick.SetOutline(outline, outlineThickness);
             view.Body.Axis.Material = structureColor;
             view.Body.Tick.Material = structureColor;
             SetAxis(view.Target, sample.Target, 0.41f, positionScale);
@@ -766,10 +766,10 @@ namespace RumbleFlightTrainer {
             // world mode each point is origin plus offset.
             Vector3 relative = hudOrigin is Vector3 player
                                ? (origin - player) * PhysicsPlacementScale : Vector3.zero;
-            for (int a = 0; a < pathOffsets.Length; a++) {
-                System.Numerics.Vector3 offset = pathOffsets[a];
+            for (int index = 0; index < pathOffsets.Length; index++) {
+                System.Numerics.Vector3 offset = pathOffsets[index];
                 Vector3 worldOffset = new Vector3(offset.X, offset.Y, offset.Z);
-                pathPoints[a] = hudOrigin == null ? origin + worldOffset
+                pathPoints[index] = hudOrigin == null ? origin + worldOffset
                     : anchor.position + relative + worldOffset * PhysicsPlacementScale;
             }
             line.SetPositions(pathPoints, pathOffsets.Length);
