@@ -42,35 +42,35 @@ namespace RumbleFlightTrainer
         }
 
         /// <summary>
-        /// marker and path count how many pooled reticles and path lines this call uses; the loops
-        /// after the main loop disable every pooled entry past those counts.
+        /// markerUsed and pathUsed count how many pooled reticles and path lines this call uses; the
+        /// loops after the main loop disable every pooled entry past those counts.
         /// </summary>
         private void DrawHeldStructures(Transform headset, IReadOnlyList<HudHeldStructure> held, Vector3? playerCenter)
         {
-            int marker = 0;
-            int path = 0;
+            int markerUsed = 0;
+            int pathUsed = 0;
             if (held != null)
             {
                 foreach (HudHeldStructure item in held)
                 {
-                    Vector3 vector = item.VelocityWorld;
-                    System.Numerics.Vector3? direction = FighterFlightPath.Direction(new Vec3(vector.x, vector.y, vector.z));
+                    Vector3 velocity = item.VelocityWorld;
+                    System.Numerics.Vector3? direction = FighterFlightPath.Direction(new Vec3(velocity.x, velocity.y, velocity.z));
                     // A key not yet in heldShown reads as false, and feeding the previous
                     // visibility into IsMoving gives the show/hide decision memory across frames.
                     heldShown.TryGetValue(item.Key, out bool wasShown);
-                    bool show = direction.HasValue && FighterFlightPath.IsMoving(vector.magnitude, wasShown);
+                    bool show = direction.HasValue && FighterFlightPath.IsMoving(velocity.magnitude, wasShown);
                     heldShown[item.Key] = show;
                     if (show && direction.HasValue)
                     {
                         System.Numerics.Vector3 vectorNumerics = direction.GetValueOrDefault();
                         Material heldColor = StructureMaterial(item.Key);
-                        Vector3? velocityOrigin = null;
+                        Vector3? hudOrigin = null;
                         if (heldStyle.InPhysicsHud)
                         {
                             // With a stored run, the path origin is the smoothed player position;
                             // without one it falls back to the given player center, and then to
                             // the headset.
-                            velocityOrigin = currentRun != null ? ToUnity(SmoothPlayer(0)) : playerCenter != null ? playerCenter.Value : headset.position;
+                            hudOrigin = currentRun != null ? ToUnity(SmoothPlayer(0)) : playerCenter != null ? playerCenter.Value : headset.position;
                         }
                         bool scenePath = currentRun != null && currentRun.Structures.ContainsKey(item.Key);
                         // smoothPath needs the structure to be in the current run and
@@ -81,21 +81,21 @@ namespace RumbleFlightTrainer
                         // the run and either has no stored horizon or a horizon of at least 0.04
                         // s. A structure inside the run whose smoothing failed gets no path this
                         // frame.
-                        if (heldStyle.ShowPredictedPath && (smoothPath || (!scenePath && (!sceneStructureHorizon.TryGetValue(item.Key, out float stopped) || !(stopped < 0.04f)))))
+                        if (heldStyle.ShowPredictedPath && (smoothPath || (!scenePath && (!sceneStructureHorizon.TryGetValue(item.Key, out float horizon) || !(horizon < 0.04f)))))
                         {
                             // New slots start as null; the line is passed by ref and written back,
                             // so a slot can still be null later, which is why the hiding loop
                             // checks for null.
-                            if (path == heldPaths.Count)
+                            if (pathUsed == heldPaths.Count)
                                 heldPaths.Add(null);
-                            HudLine line = heldPaths[path];
+                            HudLine line = heldPaths[pathUsed];
                             // Smoothed paths start at smoothStart with smoothOffsets; otherwise
                             // the path starts at the structure's center with the stored scene
                             // offsets, or null offsets if none are stored.
                             DrawPredictedPath(ref line, true, item.Motion, smoothPath ? ToUnity(smoothStart) : item.CenterWorld,
                                 heldStyle.PredictedPathSeconds, heldColor, heldStyle.PathWidth, heldStyle.PathOutlineWidth,
-                                velocityOrigin, smoothPath ? smoothOffsets : sceneStructureOffsets.GetValueOrDefault(item.Key));
-                            heldPaths[path++] = line;
+                                hudOrigin, smoothPath ? smoothOffsets : sceneStructureOffsets.GetValueOrDefault(item.Key));
+                            heldPaths[pathUsed++] = line;
                         }
                         Vector3 heldDirection = new Vector3(vectorNumerics.X, vectorNumerics.Y, vectorNumerics.Z);
                         if (velocityStyle.HeldShowReticle && TryPlaceReticle(headset, item.CenterWorld,
@@ -104,9 +104,9 @@ namespace RumbleFlightTrainer
                             // Reticles are created only when the pool runs out, and each one is
                             // recolored every frame, so reuse across structures keeps colors
                             // right.
-                            if (marker == heldMarkers.Count)
+                            if (markerUsed == heldMarkers.Count)
                                 heldMarkers.Add(CreateHeldMarker());
-                            HudLine mark = heldMarkers[marker++];
+                            HudLine mark = heldMarkers[markerUsed++];
                             mark.Material = heldColor;
                             mark.Transform.SetPositionAndRotation(point, rotation);
                             mark.Enabled = true;
@@ -114,9 +114,9 @@ namespace RumbleFlightTrainer
                     }
                 }
             }
-            for (int index = marker; index < heldMarkers.Count; index++)
+            for (int index = markerUsed; index < heldMarkers.Count; index++)
                 heldMarkers[index].Enabled = false;
-            for (int index = path; index < heldPaths.Count; index++)
+            for (int index = pathUsed; index < heldPaths.Count; index++)
                 if (heldPaths[index] != null)
                     heldPaths[index].Enabled = false;
             // Keys of structures no longer held are collected first and removed afterwards,
