@@ -312,14 +312,14 @@ internal sealed partial class FlightHudView : IDisposable
                     if (!breakPlayer)
                         DrawContactMarkers(geometry, placement, rotation, material, true,
                             lossMarkers, ref lossMarkerCount);
-                    var player = geometry.Pair.PlayerColliderId;
+                    var playerColliderId = geometry.Pair.PlayerColliderId;
                     // Keeps only the newest geometry per player collider across all losses. Those
                     // colliders are drawn after the breaks loop as expired.
                     if (lossMarkerCount > before || breakPlayer && placement.Player is not null) {
-                        if (retainedPlayerColliders.TryGetValue(player, out var retained) &&
+                        if (retainedPlayerColliders.TryGetValue(playerColliderId, out var retained) &&
                             !(geometry.Tick > retained.Tick))
                             continue;
-                        retainedPlayerColliders[player] = geometry;
+                        retainedPlayerColliders[playerColliderId] = geometry;
                     }
                 }
             }
