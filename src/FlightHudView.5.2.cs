@@ -42,7 +42,7 @@ internal sealed partial class FlightHudView : IDisposable
 
         DrawSpeedReadout(panel.Readout, FighterSpeedTape.FormatIndex(speedMps));
         // Index of the next free label. Only major ticks take one, in tick order.
-        int label = 0;
+        int nextLabel = 0;
         for (int i = 0; i < panel.Ticks.Length; i++)
         {
             var nominal = speedMps is { } current
@@ -58,20 +58,20 @@ internal sealed partial class FlightHudView : IDisposable
                 (value.Major ? MajorTickWidth : MinorTickWidth));
             if (value.Major)
             {
-                var text = panel.Labels[label++];
+                var label = panel.Labels[nextLabel++];
                 // Labels sit left of the tick, pushed out by half the outline stroke, and slightly
                 // toward the viewer (z -0.002) so they draw in front of the lines.
-                text.transform.localPosition = new Vector3(
+                label.transform.localPosition = new Vector3(
                     -0.067f - speedTapeStyle.OutlinedStrokeWidth / 2,
                     value.Y, -0.002f);
-                SetTapeText(text, FighterSpeedTape.FormatTick(value.SpeedMps));
-                if (!text.gameObject.activeSelf)
-                    text.gameObject.SetActive(true);
+                SetTapeText(label, FighterSpeedTape.FormatTick(value.SpeedMps));
+                if (!label.gameObject.activeSelf)
+                    label.gameObject.SetActive(true);
             }
         }
         // Labels not claimed by a major tick this frame are hidden.
-        for (; label < panel.Labels.Length; label++)
-            panel.Labels[label].gameObject.SetActive(false);
+        for (; nextLabel < panel.Labels.Length; nextLabel++)
+            panel.Labels[nextLabel].gameObject.SetActive(false);
     }
 
 #if REPEATED_COPY // built from FlightHudView.7.cs
