@@ -58,12 +58,12 @@ internal sealed partial class FlightHudView : IDisposable
         // the end of the tube's straight section.
         const float MetresPerTubeUnit = 0.038500004f;
         float fullScale = slipBallOptions.FullScaleMps;
-        float boundary = SlipBallMath.BallDeflection(slip, fullScale);
-        Vector3 ballCenter = tube.Center + tube.Axis * (boundary * MetresPerTubeUnit);
+        float deflection = SlipBallMath.BallDeflection(slip, fullScale);
+        Vector3 ballCenter = tube.Center + tube.Axis * (deflection * MetresPerTubeUnit);
         SetSlipBall(tube.Ball, ballCenter);
         // The colour input falls as the ball moves out. A deflection of -0.25 gives 0.75, and a
         // ball at the end gives 0.
-        tube.BallMaterial.SetColor("_Color", SlipBallColor(1f - MathF.Abs(boundary)));
+        tube.BallMaterial.SetColor("_Color", SlipBallColor(1f - MathF.Abs(deflection)));
 
         const float HalfBall = SlipBallDiameter / 2f;
         const float PositionMarkRadius = HalfBall;
@@ -72,14 +72,14 @@ internal sealed partial class FlightHudView : IDisposable
         // The arrow is drawn only when its tip lies clear of the ball by more than 2 mm. For
         // example, a gap of 0.5 deflection units is 0.01925 m, which must exceed the ball radius
         // plus 0.002.
-        bool drawTrend = trend is { } t && MathF.Abs(t - boundary) * MetresPerTubeUnit > PositionMarkRadius + 0.002f;
+        bool drawTrend = trend is { } t && MathF.Abs(t - deflection) * MetresPerTubeUnit > PositionMarkRadius + 0.002f;
         tube.Trend.Enabled = tube.TrendHead.Enabled = drawTrend;
         if (!drawTrend)
             return;
 
         float trendValue = trend!.Value;
         // +1 or -1, the direction along the axis from the ball toward the trend marker.
-        float sign = MathF.Sign(trendValue - boundary);
+        float sign = MathF.Sign(trendValue - deflection);
         var marker = tube.Center + tube.Axis * (trendValue * MetresPerTubeUnit);
         // The shaft starts at the ball's edge on the marker side, not at its centre.
         var start = ballCenter + tube.Axis * (sign * PositionMarkRadius);
@@ -92,13 +92,13 @@ internal sealed partial class FlightHudView : IDisposable
         // The head length is the smaller of 4 mm and the shaft's visible length. Because
         // `drawTrend` requires that length to exceed 2 mm, `head` always falls between 2 mm and 4
         // mm.
-        float head = Mathf.Min(HeadCap, (trendValue - boundary) * sign * MetresPerTubeUnit - PositionMarkRadius);
+        float head = Mathf.Min(HeadCap, (trendValue - deflection) * sign * MetresPerTubeUnit - PositionMarkRadius);
         // The wings sit `head` back from the tip toward the ball, each spread 0.7·head sideways,
         // forming a V whose point is the marker.
-        var anchor = marker - tube.Axis * (sign * head);
-        tube.TrendHead.SetPosition(0, anchor + normal * (head * WingOffset));
+        var wingBase = marker - tube.Axis * (sign * head);
+        tube.TrendHead.SetPosition(0, wingBase + normal * (head * WingOffset));
         tube.TrendHead.SetPosition(1, marker);
-        tube.TrendHead.SetPosition(2, anchor - normal * (head * WingOffset));
+        tube.TrendHead.SetPosition(2, wingBase - normal * (head * WingOffset));
     }
 
     /// <summary>
@@ -189,9 +189,9 @@ internal sealed partial class FlightHudView : IDisposable
         slipBallGrey ??= ColorMaterial(hitbox.shader, new Color(0.45f, 0.45f, 0.45f));
 
         var parent = panel.transform;
-        var footprint = PanelLine(parent, "Face outline", structureMaterials[0], 0.0016f,
+        var face = PanelLine(parent, "Face outline", structureMaterials[0], 0.0016f,
             DrawOrder.Wireframe);
-        footprint.Loop = true;
+        face.Loop = true;
         var holdTarget = PanelLine(parent, "Hold target ghost", dimStructureMaterials[0],
             0.001f, DrawOrder.Wireframe);
         holdTarget.Loop = true;
@@ -199,12 +199,12 @@ internal sealed partial class FlightHudView : IDisposable
             DrawOrder.StructurePush, Vector3.zero, Vector3.one);
         var driftHead = PanelLine(parent, "Drift arrowhead", hitbox, 0.0022f,
             DrawOrder.StructurePush);
-        var dome = PanelLine(parent, "Feet", hitbox, 0.0055f,
+        var feet = PanelLine(parent, "Feet", hitbox, 0.0055f,
             DrawOrder.LiveRim, Vector3.zero, Vector3.one);
         // Starts with three zeroed points and disabled until something else gives it a shape.
-        var plane = PanelLine(parent, "Travel direction", hitbox, 0.0012f,
+        var travelMarker = PanelLine(parent, "Travel direction", hitbox, 0.0012f,
             DrawOrder.InstrumentLines, Vector3.zero, Vector3.zero, Vector3.zero);
-        plane.Enabled = false;
+        travelMarker.Enabled = false;
 
         const float TubeHalfSpan = 0.05f;
         // Both tubes sit beyond the 0.05 half span plus `SlipTubeGap`. The sideways tube goes
@@ -225,7 +225,7 @@ internal sealed partial class FlightHudView : IDisposable
         lastContact.transform.localPosition = new Vector3(0f, TubeHalfSpan + 0.016f, -0.004f);
         lastContact.gameObject.SetActive(false);
 
-        return new SlipBallPanel(panel, plane, footprint, holdTarget, dome, drift,
+        return new SlipBallPanel(panel, travelMarker, face, holdTarget, feet, drift,
             driftHead, sideways, overrun, lastContact);
     }
 
@@ -339,8 +339,8 @@ internal sealed partial class FlightHudView : IDisposable
         Material? lineColor = null;
         // The first line drawn creates the single colour material, and every later line of this
         // tape reuses it.
-        HudLine Line2(string name, Vector3[] points) => Line(panel, name, lineColor ??= ColorMaterial(hitbox.shader, ToColor(speedTapeStyle.LineColor)), speedTapeStyle.LineThicknessMeters, speedTapeStyle.LineOutlineThicknessMeters, DrawOrder.InstrumentLines, points);
-        TextMeshPro Text2(string name, float width, float fontSize, UnityTextAlignment alignment)
+        HudLine TapeLine(string name, Vector3[] points) => Line(panel, name, lineColor ??= ColorMaterial(hitbox.shader, ToColor(speedTapeStyle.LineColor)), speedTapeStyle.LineThicknessMeters, speedTapeStyle.LineOutlineThicknessMeters, DrawOrder.InstrumentLines, points);
+        TextMeshPro TapeLabel(string name, float width, float fontSize, UnityTextAlignment alignment)
         {
             var label = CreateHudLabel(panel, name, new Vector2(width, 2f), alignment, fontSize, speedTapeStyle.TextOutlineWidth, speedTapeStyle.SmallestFontSize);
             label.color = ToColor(speedTapeStyle.TextColor);
@@ -355,18 +355,18 @@ internal sealed partial class FlightHudView : IDisposable
         if (speedTapeStyle.ShowScale)
         {
             float half = speedTapeStyle.HalfLength;
-            Line2("Upper scale cap",
+            TapeLine("Upper scale cap",
             [
                 new Vector3(-0.016f, half, 0f),
                 new Vector3(0f, half, 0f)
             ]);
-            Line2("Lower scale cap",
+            TapeLine("Lower scale cap",
             [
                 new Vector3(-0.016f, -half, 0f),
                 new Vector3(0f, -half, 0f)
             ]);
             if (speedTapeStyle.DrawScaleLine)
-                Line2("Vertical scale line",
+                TapeLine("Vertical scale line",
                 [
                     new Vector3(0f, half, 0f),
                     new Vector3(0f, -half, 0f)
@@ -376,13 +376,13 @@ internal sealed partial class FlightHudView : IDisposable
             ticks = new HudLine[13];
             for (int i = 0; i < ticks.Length; i++)
             {
-                ticks[i] = Line2("Speed tick", [Vector3.left * MinorTickWidth, Vector3.zero]);
+                ticks[i] = TapeLine("Speed tick", [Vector3.left * MinorTickWidth, Vector3.zero]);
                 ticks[i].Enabled = false;
             }
             labels = new TextMeshPro[3];
             for (int i = 0; i < labels.Length; i++)
             {
-                labels[i] = Text2("Speed tick value", 3.4f, speedTapeStyle.TickFontSize, UnityTextAlignment.Right);
+                labels[i] = TapeLabel("Speed tick value", 3.4f, speedTapeStyle.TickFontSize, UnityTextAlignment.Right);
                 labels[i].gameObject.SetActive(false);
             }
         }
@@ -391,19 +391,19 @@ internal sealed partial class FlightHudView : IDisposable
         if (speedTapeStyle.ShowBox)
         {
             // Created with no points. `SizeSpeedReadout` fills in its four corners.
-            border = Line2("Speed readout box", []);
+            border = TapeLine("Speed readout box", []);
             border.PositionCount = 4;
             border.Loop = true;
         }
 
-        var current = Text2("Current speed", 4.9f, speedTapeStyle.ValueFontSize, UnityTextAlignment.Right);
-        var unit = Text2("Speed unit", 4.9f, speedTapeStyle.UnitFontSize, UnityTextAlignment.Left);
+        var current = TapeLabel("Current speed", 4.9f, speedTapeStyle.ValueFontSize, UnityTextAlignment.Right);
+        var unit = TapeLabel("Speed unit", 4.9f, speedTapeStyle.UnitFontSize, UnityTextAlignment.Left);
         var readout = new SpeedReadout(border, current, unit, MeasureCompactSpeedValue(current), MeasureTapeText(unit, "m/s"));
         // Sizes the box for the compact value width and returns its left edge. The connector uses
         // that edge to run from the scale at x = 0 to the box.
         float readoutLeft = SizeSpeedReadout(readout, readout.CompactValueSize);
         if (speedTapeStyle.DrawConnector)
-            Line2("Speed index connector",
+            TapeLine("Speed index connector",
             [
                 Vector3.zero,
                 new Vector3(readoutLeft, 0f, 0f)
