@@ -26,8 +26,8 @@ internal sealed partial class FlightHudView : IDisposable
     /// Counts labels over the full span of twice halfSpan, plus one for the starting mark; for
     /// example, halfSpan 45 and interval 10 give floor(9) + 1 = 10.
     /// </summary>
-    private int RollLabelCount(int interval, ref HorizonArgs a)
-        => Mathf.FloorToInt(2f * a.halfSpan / interval) + 1;
+    private int RollLabelCount(int interval, ref HorizonArgs args)
+        => Mathf.FloorToInt(2f * args.halfSpan / interval) + 1;
 
     /// <summary>What CreateHeadingPanel hands to HeadingLabel and RollLabelCount: its panel and half span.</summary>
     private struct HorizonArgs
@@ -36,9 +36,9 @@ internal sealed partial class FlightHudView : IDisposable
         public float halfSpan;
     }
 
-    private TextMeshPro HeadingLabel(string name, HeadingTextStyle style, float fontSize, float outlineFontSize, ref HorizonArgs a)
+    private TextMeshPro HeadingLabel(string name, HeadingTextStyle style, float fontSize, float outlineFontSize, ref HorizonArgs args)
     {
-        var label = CreateHudLabel(a.panel, name, new Vector2(14f, 5f), TextAlignmentOptions.Center,
+        var label = CreateHudLabel(args.panel, name, new Vector2(14f, 5f), TextAlignmentOptions.Center,
             fontSize, style.OutlineWidth, outlineFontSize);
         label.color = ToColor(style.Color);
         label.enableWordWrapping = false;
@@ -53,7 +53,7 @@ internal sealed partial class FlightHudView : IDisposable
         public float scale;
     }
 
-    private HudLine Confine(string name, bool left, ref ConfinedLinesArgs a)
+    private HudLine Confine(string name, bool left, ref ConfinedLinesArgs args)
     {
         var points = FighterHorizon.HalfArc(
             horizonStyle.DistanceMeters,
@@ -67,20 +67,20 @@ internal sealed partial class FlightHudView : IDisposable
         // Each arc point is converted one by one with ToUnity before it is handed to Line.
         for (var pointIndex = 0; pointIndex < points.Length; pointIndex++)
             unityPoints[pointIndex] = ToUnity(points[pointIndex]);
-        // The stroke width and outline width both scale with a.scale, while the draw order is
+        // The stroke width and outline width both scale with args.scale, while the draw order is
         // always Wireframe.
-        return Line(a.panel, name, a.color, horizonStyle.LineWidth * a.scale,
-            horizonStyle.LineOutlineWidth * a.scale, DrawOrder.Wireframe, unityPoints);
+        return Line(args.panel, name, args.color, horizonStyle.LineWidth * args.scale,
+            horizonStyle.LineOutlineWidth * args.scale, DrawOrder.Wireframe, unityPoints);
     }
 
 #if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     private HudLine Ring(string name, Material material, float width, DrawOrder order, Vector3[] points,
-        ref IronBootsArgs a)
+        ref IronBootsArgs args)
     {
         // Only the main width is multiplied by LineWidthScale; the outline thickness is passed
         // through as the style gives it.
         return Line(
-            a.transform,
+            args.transform,
             name,
             material,
             width * ironBootsStyle.LineWidthScale,
@@ -99,11 +99,11 @@ internal sealed partial class FlightHudView : IDisposable
     }
 
 #if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
-    private HudLine Tape(string name, Vector3[] points, ref SpeedTapePanelArgs a)
+    private HudLine Tape(string name, Vector3[] points, ref SpeedTapePanelArgs args)
     {
         // The ??= operator builds the line material on the first call and stores it in the args,
         // so later tape lines reuse that same material.
-        return Line(a.panel, name, a.lineColor ??= ColorMaterial(
+        return Line(args.panel, name, args.lineColor ??= ColorMaterial(
             hitbox.shader, ToColor(speedTapeStyle.LineColor)), speedTapeStyle.LineThicknessMeters,
             speedTapeStyle.LineOutlineThicknessMeters, DrawOrder.InstrumentLines, points);
     }
@@ -111,9 +111,9 @@ internal sealed partial class FlightHudView : IDisposable
 
 #if UNCALLED_HELPER // no caller; its argument struct is defined nowhere
     private TextMeshPro TapeLabel(string name, float width, float fontSize, TextAlignmentOptions alignment,
-        ref SpeedTapePanelArgs a)
+        ref SpeedTapePanelArgs args)
     {
-        var label = CreateHudLabel(a.panel, name, new Vector2(width, 2f), alignment, fontSize,
+        var label = CreateHudLabel(args.panel, name, new Vector2(width, 2f), alignment, fontSize,
             speedTapeStyle.TextOutlineWidth, speedTapeStyle.SmallestFontSize);
         label.color = ToColor(speedTapeStyle.TextColor);
         label.enableWordWrapping = false;
