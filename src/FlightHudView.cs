@@ -374,7 +374,7 @@ internal sealed partial class FlightHudView : IDisposable
     private float? AltitudeOf(HudMotionSample? motion)
         => motion is { } sample
             ? altitudeDatum.Height(sample.BodyWorldPose.Position.Y)
-            : (float?)null;
+            : null;
 
     /// <summary>
     /// The offset is applied on every call, so the tape can move even when the altitude is
@@ -553,16 +553,16 @@ internal sealed partial class FlightHudView : IDisposable
     {
         if (readout.Value.text == text) return;
         // Only longer text can exceed the compact size.
-        var exactSize = readout.CompactValueSize;
+        var valueSize = readout.CompactValueSize;
         // Text of five characters or fewer is assumed to fit the compact size; longer text is
         // measured and widened, never made smaller than compact.
         if (text.Length > 5)
         {
-            exactSize = Vector2.Max(exactSize, MeasureTapeText(readout.Value, text));
+            valueSize = Vector2.Max(valueSize, MeasureTapeText(readout.Value, text));
         }
         // The box is relaid only when the needed size differs from the current one, so it grows
         // for long text and goes back to compact once the text is short again.
-        if (exactSize != readout.ValueSize) SizeAltitudeReadout(readout, exactSize);
+        if (valueSize != readout.ValueSize) SizeAltitudeReadout(readout, valueSize);
         readout.Value.text = text;
     }
 
