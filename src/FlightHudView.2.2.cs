@@ -231,7 +231,7 @@ internal sealed partial class FlightHudView
     private HudLine CreateProjectionLine(Material material)
     {
         // Two placeholder points, which Place overwrites.
-        UnityEngine.Vector3[] direction = new[] { UnityEngine.Vector3.zero, UnityEngine.Vector3.up };
+        UnityEngine.Vector3[] placeholderPoints = new[] { UnityEngine.Vector3.zero, UnityEngine.Vector3.up };
         HudLine line;
         float outlineThickness;
         if (heldStyle.InPhysicsHud)
@@ -244,7 +244,7 @@ internal sealed partial class FlightHudView
                 ProjectionMaterial(material),
                 0.0016f,
                 DrawOrder.Wireframe,
-                direction
+                placeholderPoints
             );
             outlineThickness = physicsStyle.LineOutlineThicknessMeters;
         }
@@ -258,7 +258,7 @@ internal sealed partial class FlightHudView
                 flightPathStyle.PathWidth * flightPathStyle.ProjectionLineScale,
                 outlineThickness,
                 DrawOrder.Wireframe,
-                direction
+                placeholderPoints
             );
         }
         line.SetOutline(ProjectionOutline(), outlineThickness);

@@ -673,7 +673,7 @@ internal sealed partial class FlightHudView : IDisposable
             ? dimStructureMaterials[structureColors[key]]
             : StructureMaterial(key);
         // A negative speed flips the arrow to point along the reverse of direction.
-        var arrow = direction * Mathf.Sign(normalSpeed);
+        var signedDirection = direction * Mathf.Sign(normalSpeed);
         // Length is 0.15 × 0.085 metres per m/s, capped at 0.14. For example, 5 m/s gives about
         // 0.064, and the cap is reached near 11 m/s.
         var length = Mathf.Min(magnitude * VelocityArrowSeconds * 0.085f, 0.14f);
@@ -682,7 +682,7 @@ internal sealed partial class FlightHudView : IDisposable
             ref used,
             material,
             rotation * centerOffset,
-            rotation * arrow,
+            rotation * signedDirection,
             length,
             DrawOrder.StructureNormalSpeed);
     }

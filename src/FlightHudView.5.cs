@@ -431,15 +431,15 @@ internal sealed partial class FlightHudView : IDisposable {
             line.PositionCount = 16;
             line.CapVertices = 0;
             line.Loop = true;
-            for (var side = 0; side < 8; side++) {
-                var direction = side * (Mathf.PI / 14f) - Mathf.PI / 2f;
+            for (var index = 0; index < 8; index++) {
+                var direction = index * (Mathf.PI / 14f) - Mathf.PI / 2f;
                 direction = left ? Mathf.PI - direction : direction;
                 var point = new Vector3(
                     Mathf.Cos(direction) * scale.X, Mathf.Sin(direction) * scale.Y,
                     HeadingDepthMeters);
-                line.SetPosition(side, point);
+                line.SetPosition(index, point);
                 point.y += 0.0001f;
-                line.SetPosition(15 - side, point);
+                line.SetPosition(15 - index, point);
             }
             return line;
         }

@@ -142,9 +142,9 @@ internal sealed partial class FlightHudView
         if (reading is { } solved)
         {
             // The grey material is built once, on first need, and cached in attitudeGrey.
-            markerColor = solved.Fallback || solved.Structure is not StructureKey mark
+            markerColor = solved.Fallback || solved.Structure is not StructureKey structure
                 ? (attitudeGrey ??= ColorMaterial(hitbox.shader, new Color(0.55f, 0.55f, 0.55f)))
-                : StructureMaterialOrFallback(mark);
+                : StructureMaterialOrFallback(structure);
         }
 
         if (showPitchLadder)
