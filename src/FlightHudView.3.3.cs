@@ -201,16 +201,16 @@ internal sealed partial class FlightHudView : IDisposable
         StructureAt(PathOutputs outputs, int index, float seconds, float time) {
         var points = outputs.Structures[index];
         var rotations = outputs.Rotations[index];
-        // Fractional sample index. For example, with seconds 0.5, time 0.2 and 24 points, at = 0.4
-        // * 23 = 9.2, so the result lies between samples 9 and 10 with u = 0.2.
-        var at = seconds <= 0
+        // Fractional sample index. For example, with seconds 0.5, time 0.2 and 24 points, position
+        // = 0.4 * 23 = 9.2, so the result lies between samples 9 and 10 with blend = 0.2.
+        var position = seconds <= 0
             ? 0
             : Math.Clamp(time / seconds, 0, 1) * (points.Length - 1);
-        var a = Math.Min(points.Length - 1, (int)at);
-        var b = Math.Min(points.Length - 1, a + 1);
-        var u = at - a;
-        return (System.Numerics.Vector3.Lerp(points[a], points[b], u),
-            System.Numerics.Quaternion.Slerp(rotations[a], rotations[b], u));
+        var low = Math.Min(points.Length - 1, (int)position);
+        var high = Math.Min(points.Length - 1, low + 1);
+        var blend = position - low;
+        return (System.Numerics.Vector3.Lerp(points[low], points[high], blend),
+            System.Numerics.Quaternion.Slerp(rotations[low], rotations[high], blend));
     }
 #if REPEATED_COPY // built from FlightHudView.4.cs
     private static System.Numerics.Vector3 PlayerAt(PathOutputs outputs, float seconds, float time) {
