@@ -71,23 +71,23 @@ internal sealed partial class FlightHudView : IDisposable
                         structure.Key, velocity.CenterOffset, velocity.RelativeVelocity, worldToView, ref structureUsed);
         var breakUsed = 0;
         if (showVelocityOnBreak)
-            foreach (var impact in frame.Breaks)
-                if (impact.PlayerContact?.Placement is { } contact && impact.PlayerContact.RelativeVelocityWorld is { } bodyVelocity)
+            foreach (var structureBreak in frame.Breaks)
+                if (structureBreak.PlayerContact?.Placement is { } contact && structureBreak.PlayerContact.RelativeVelocityWorld is { } relativeVelocity)
                 {
                     var rotation = LossRotation(contact, bodyToView);
-                    var playerPosition = rotation * ToUnity(contact.Offset(impact.PlayerContact.CenterWorld));
+                    var playerPosition = rotation * ToUnity(contact.Offset(structureBreak.PlayerContact.CenterWorld));
                     // When both hit-score velocities exist, two arrows are drawn: the structure's
                     // at the contact point and the player's at the hitbox center. Otherwise one
                     // arrow shows the body's relative velocity.
-                    if (impact.HitScore is { PlayerVelocity: { } playerVelocity, StructureVelocity: { } structureVelocity })
+                    if (structureBreak.HitScore is { PlayerVelocity: { } playerVelocity, StructureVelocity: { } structureVelocity })
                     {
-                        DrawBreakVelocity(StructureMaterial(impact.Key), playerPosition, rotation * ToUnity(structureVelocity), ref breakUsed);
+                        DrawBreakVelocity(StructureMaterial(structureBreak.Key), playerPosition, rotation * ToUnity(structureVelocity), ref breakUsed);
                         var hitboxPosition = contact.Player is { } player
                             ? rotation * ToUnity(contact.Offset(player.Center)) : playerPosition;
                         DrawBreakVelocity(hitbox, hitboxPosition, rotation * ToUnity(playerVelocity), ref breakUsed);
                     }
                     else
-                        DrawBreakVelocity(StructureMaterial(impact.Key), playerPosition, rotation * ToUnity(bodyVelocity), ref breakUsed);
+                        DrawBreakVelocity(StructureMaterial(structureBreak.Key), playerPosition, rotation * ToUnity(relativeVelocity), ref breakUsed);
                 }
         HideUnused(velocityArrows, structureUsed);
         HideUnused(breakVelocityArrows, breakUsed);
