@@ -33,19 +33,19 @@ internal sealed partial class FlightHudView
             {
                 // A structure with no velocity entry, or with no normal component, is skipped and
                 // takes no arrow.
-                if (!velocities.TryGetValue(structure.Key, out HudStructureVelocity motion))
+                if (!velocities.TryGetValue(structure.Key, out HudStructureVelocity velocity))
                 {
                     continue;
                 }
-                if (motion.Normal is { } normal)
+                if (velocity.Normal is { } normal)
                 {
                     // The direction is the reverse of the centre offset, pointing from the
                     // structure's centre back toward the offset's origin; a normal that came with
                     // a gap estimate is drawn dimmed.
                     DrawNormalSpeedArrow(
                         structure.Key,
-                        motion.CenterOffset,
-                        -motion.CenterOffset.normalized,
+                        velocity.CenterOffset,
+                        -velocity.CenterOffset.normalized,
                         normal.Value,
                         worldToView,
                         normal.EstimateGapSquared.HasValue,
