@@ -71,23 +71,23 @@ internal sealed partial class FlightHudView : IDisposable
                         structure.Key, velocity.CenterOffset, velocity.RelativeVelocity, worldToView, ref structureUsed);
         var breakUsed = 0;
         if (showVelocityOnBreak)
-            foreach (var impact in frame.Breaks)
-                if (impact.PlayerContact?.Placement is { } contact && impact.PlayerContact.RelativeVelocityWorld is { } bodyVelocity)
+            foreach (var structureBreak in frame.Breaks)
+                if (structureBreak.PlayerContact?.Placement is { } contact && structureBreak.PlayerContact.RelativeVelocityWorld is { } relativeVelocity)
                 {
                     var rotation = LossRotation(contact, bodyToView);
-                    var playerPosition = rotation * ToUnity(contact.Offset(impact.PlayerContact.CenterWorld));
+                    var playerPosition = rotation * ToUnity(contact.Offset(structureBreak.PlayerContact.CenterWorld));
                     // When both hit-score velocities exist, two arrows are drawn: the structure's
                     // at the contact point and the player's at the hitbox center. Otherwise one
                     // arrow shows the body's relative velocity.
-                    if (impact.HitScore is { PlayerVelocity: { } playerVelocity, StructureVelocity: { } structureVelocity })
+                    if (structureBreak.HitScore is { PlayerVelocity: { } playerVelocity, StructureVelocity: { } structureVelocity })
                     {
-                        DrawBreakVelocity(StructureMaterial(impact.Key), playerPosition, rotation * ToUnity(structureVelocity), ref breakUsed);
+                        DrawBreakVelocity(StructureMaterial(structureBreak.Key), playerPosition, rotation * ToUnity(structureVelocity), ref breakUsed);
                         var hitboxPosition = contact.Player is { } player
                             ? rotation * ToUnity(contact.Offset(player.Center)) : playerPosition;
                         DrawBreakVelocity(hitbox, hitboxPosition, rotation * ToUnity(playerVelocity), ref breakUsed);
                     }
                     else
-                        DrawBreakVelocity(StructureMaterial(impact.Key), playerPosition, rotation * ToUnity(bodyVelocity), ref breakUsed);
+                        DrawBreakVelocity(StructureMaterial(structureBreak.Key), playerPosition, rotation * ToUnity(relativeVelocity), ref breakUsed);
                 }
         HideUnused(velocityArrows, structureUsed);
         HideUnused(breakVelocityArrows, breakUsed);
@@ -196,7 +196,7 @@ internal sealed partial class FlightHudView : IDisposable
         var length = .019f + .077f * Mathf.Clamp01(magnitude / FullArrowImpulse);
         SetArrowDirection(
             arrow, direction, length, narrowHead ? .012f : .016f,
-            narrowHead ? HeadingLabelGap : .0095f);
+            narrowHead ? .006f : .0095f);
         // Color and badge placement are applied only to arrows that have a badge. Other arrows
         // keep the material they were created with.
         if (color is not null && arrow.Badge is { } badge)
@@ -236,23 +236,23 @@ internal sealed partial class FlightHudView : IDisposable
         var radius = lost ? .017f : .01f;
         var segments = lost ? 72 : 24;
         var arc = Arc(radius, segments);
-        var rimOrder = lost ? DrawOrder.LossFace : DrawOrder.StructureNormalSpeed;
-        var dotOrder = lost ? DrawOrder.LossRim : DrawOrder.LiveRim;
+        var faceOrder = lost ? DrawOrder.LossFace : DrawOrder.StructureNormalSpeed;
+        var rimOrder = lost ? DrawOrder.LossRim : DrawOrder.LiveRim;
         // This is a placeholder material. DrawMarker sets the real color on every draw.
         var structureColor = structureMaterials[0];
-        var rim = Line(root.transform, "Outline", structureColor, .0024f, dotOrder, arc);
-        var face = Line(root.transform, "Contact face", structureColor, .0018f, rimOrder, Arc(radius + HeadingLabelGap, segments));
-        var normal = Line(root.transform, "Contact span", structureColor, .0022f, rimOrder,
+        var rim = Line(root.transform, "Outline", structureColor, .0024f, rimOrder, arc);
+        var face = Line(root.transform, "Contact face", structureColor, .0018f, faceOrder, Arc(radius + .006f, segments));
+        var span = Line(root.transform, "Contact span", structureColor, .0022f, faceOrder,
             [Vector3.zero, Vector3.one]);
         var dot = Line(root.transform, "Contact point", structureColor, lost ? .005f : .009f,
-            dotOrder, [Vector3.left * .001f, Vector3.right * .001f]);
+            rimOrder, [Vector3.left * .001f, Vector3.right * .001f]);
         if (lost)
         {
             var widths = DashWidth();
             rim.SetWidthCurve(widths);
             face.SetWidthCurve(widths);
         }
-        pool.Add(new(root, rim, dot, face, normal));
+        pool.Add(new(root, rim, dot, face, span));
         return pool[index];
     }
 
@@ -340,7 +340,7 @@ internal sealed partial class FlightHudView : IDisposable
         return points;
     }
 
-    private static AnimationCurve DashWidth(int dashCount = 6)
+    private static AnimationCurve DashWidth(int dashCount = LossDashes)
     {
         // Four keys per dash, 6 by default, for 25 keys. Width is 1 up to .55 of each dash, falls
         // to 0 by .59, stays 0 until .96, then rises for the next dash.
@@ -417,12 +417,12 @@ internal sealed partial class FlightHudView : IDisposable
         // No reticle is placed when it would sit within 5 cm of the headset or the distance is
         // non-finite. This also keeps the division below away from zero.
         if (!float.IsFinite(distanceToMarker) || distanceToMarker < .05f) return false;
-        var marker = toward / distanceToMarker;
-        if (!FighterFlightPath.InView(ToNumerics(marker), ToNumerics(headset.forward))) return false;
+        var direction = toward / distanceToMarker;
+        if (!FighterFlightPath.InView(ToNumerics(direction), ToNumerics(headset.forward))) return false;
         // LookRotation needs an up vector that is not parallel to the view direction. Within about
         // 5.7° of vertical, the headset's up is used.
-        var up = Mathf.Abs(marker.y) > .995f ? headset.up! : Vector3.up;
-        rotation = Quaternion.LookRotation(marker, up);
+        var up = Mathf.Abs(direction.y) > .995f ? headset.up : Vector3.up;
+        rotation = Quaternion.LookRotation(direction, up);
         return true;
     }
 
@@ -435,7 +435,7 @@ internal sealed partial class FlightHudView : IDisposable
         {
             // The width scale is fixed when the line is first created. Later changes to distance
             // do not resize an existing line.
-            var scale = hudOrigin is null ? FighterFlightPath.ApparentScale(distance) / .84f : 1;
+            var scale = hudOrigin is null ? FighterFlightPath.ApparentScale(distance) / HudPlaneMeters : 1;
             line = Line(root.transform, "Predicted path", color,
                 width * scale, outline * scale, DrawOrder.InstrumentLines, new Vector3[24]);
         }

@@ -22,8 +22,8 @@ namespace RumbleFlightTrainer {
         /// can reuse them. When `used` is at or beyond the count, nothing changes.
         /// </summary>
         private static void HideUnused(List<Arrow> arrows, int used) {
-            for (int a = used; a < arrows.Count; a++) {
-                arrows[a].Root.gameObject.SetActive(false);
+            for (int index = used; index < arrows.Count; index++) {
+                arrows[index].Root.gameObject.SetActive(false);
             }
         }
 
@@ -32,12 +32,12 @@ namespace RumbleFlightTrainer {
         /// infinite. Otherwise the length grows linearly and is capped: 0.019 + 0.077 *
         /// clamp01(magnitude / FullArrowImpulse). For example, half of FullArrowImpulse gives 0.019
         /// + 0.0385 = 0.0575, and any impulse at or above it gives 0.096. A narrow head uses
-        /// ElevationCapHalfWidth as its length and 0.006 as its half-width.
+        /// 0.012 as its length and 0.006 as its half-width.
         /// </summary>
         private static void DrawPush(Arrow arrow, Vector3 impulse, Material color = null, bool narrowHead = false) {
             float magnitude = impulse.magnitude;
             // The 0.4 threshold also keeps the division on the direction line away from zero.
-            bool visible = float.IsFinite(magnitude) && magnitude >= 0.4f;
+            bool visible = float.IsFinite(magnitude) && magnitude >= MinimumArrowImpulse;
             arrow.Shaft.Enabled = visible;
             arrow.Head.Enabled = visible;
             if (arrow.Badge != null) {
@@ -49,7 +49,7 @@ namespace RumbleFlightTrainer {
             Vector3 direction = impulse / magnitude;
             float length = 0.019f + 0.077f * Mathf.Clamp01(magnitude / FullArrowImpulse);
             SetArrowDirection(arrow, direction, length,
-                narrowHead ? ElevationCapHalfWidth : 0.016f, narrowHead ? 0.006f : 0.0095f);
+                narrowHead ? 0.012f : 0.016f, narrowHead ? 0.006f : 0.0095f);
             // Materials and badge position change only when both a color and a badge exist;
             // otherwise the arrow keeps its current materials. The badge sits at the tip, pulled
             // 0.003 along Vector3.back.
@@ -107,7 +107,7 @@ namespace RumbleFlightTrainer {
             HudLine span = Line(go.transform, "Contact span", structureColor, 0.0022f, ringOrder, new[] { Vector3.zero, Vector3.one });
             // A two-point line only 0.002 long, drawn at its full width, so it shows as a small
             // dot.
-            HudLine dot = Line(go.transform, "Contact point", structureColor, lost ? ElevationPointerGap : 0.009f, dotOrder,
+            HudLine dot = Line(go.transform, "Contact point", structureColor, lost ? 0.005f : 0.009f, dotOrder,
                 new[] { Vector3.left * 0.001f, Vector3.right * 0.001f });
             if (lost) {
                 // One shared curve gives the rim and the face six dashes along their length.
@@ -353,8 +353,8 @@ namespace RumbleFlightTrainer {
         /// what to show.
         /// </summary>
         private ElevationPanel CreateElevationPanel() {
-            Transform g = Child(instrumentAnchor, "Elevation markers").transform;
-            g.localPosition = ToUnity(ElevationMarkerSettings.PanelAnchor + elevationStyle.OffsetMeters);
+            Transform panel = Child(instrumentAnchor, "Elevation markers").transform;
+            panel.localPosition = ToUnity(ElevationMarkerSettings.PanelAnchor + elevationStyle.OffsetMeters);
             Material lineColor = null;
             float half = elevationStyle.HalfLength;
             float serifOutline = elevationStyle.OutlinedStrokeWidth / 2f;
@@ -381,11 +381,11 @@ namespace RumbleFlightTrainer {
             foreach (HudLine line in new[] { bar, upper, lower, ground, pointer }) {
                 line.Enabled = false;
             }
-            return new ElevationPanel(g, bar, upper, lower, ground, pointer);
+            return new ElevationPanel(panel, bar, upper, lower, ground, pointer);
 
             // Every marker line shares one material in the style's colour and its stroke widths.
             HudLine ElevationLine(string name, Vector3[] points) =>
-                Line(g, name, lineColor ??= ColorMaterial(hitbox.shader, ToColor(elevationStyle.LineColor)),
+                Line(panel, name, lineColor ??= ColorMaterial(hitbox.shader, ToColor(elevationStyle.LineColor)),
                     elevationStyle.LineThicknessMeters, elevationStyle.LineOutlineThicknessMeters,
                     DrawOrder.InstrumentLines, points);
         }
@@ -552,9 +552,9 @@ namespace RumbleFlightTrainer {
             view.Target.Axis.Material = structureColor;
             view.Target.Tick.Material = structureColor;
             Material outline = FlickTargetOutline(structureColor);
-            float gap = flickDisplayStyle.TargetOutlineThicknessMeters;
-            view.Target.Axis.SetOutline(outline, gap);
-            view.Target.Tick.SetOutline(outline, gap);
+            float outlineThickness = flickDisplayStyle.TargetOutlineThicknessMeters;
+            view.Target.Axis.SetOutline(outline, outlineThickness);
+            view.Target.Tick.SetOutline(outline, outlineThickness);
             view.Body.Axis.Material = structureColor;
             view.Body.Tick.Material = structureColor;
             SetAxis(view.Target, sample.Target, 0.41f, positionScale);
@@ -749,7 +749,7 @@ namespace RumbleFlightTrainer {
             if (line == null) {
                 float scale = hudOrigin == null
                               ? FighterFlightPath.ApparentScale(
-                                    FighterFlightPath.DistanceMeters.Default) / 0.84f
+                                    FighterFlightPath.DistanceMeters.Default) / HudPlaneMeters
                               : 1f;
                 line = Line(root.transform, "Predicted path", color, width * scale,
                     outline * scale, DrawOrder.InstrumentLines, new Vector3[24]);
@@ -766,10 +766,10 @@ namespace RumbleFlightTrainer {
             // world mode each point is origin plus offset.
             Vector3 relative = hudOrigin is Vector3 player
                                ? (origin - player) * PhysicsPlacementScale : Vector3.zero;
-            for (int a = 0; a < pathOffsets.Length; a++) {
-                System.Numerics.Vector3 offset = pathOffsets[a];
+            for (int index = 0; index < pathOffsets.Length; index++) {
+                System.Numerics.Vector3 offset = pathOffsets[index];
                 Vector3 worldOffset = new Vector3(offset.X, offset.Y, offset.Z);
-                pathPoints[a] = hudOrigin == null ? origin + worldOffset
+                pathPoints[index] = hudOrigin == null ? origin + worldOffset
                     : anchor.position + relative + worldOffset * PhysicsPlacementScale;
             }
             line.SetPositions(pathPoints, pathOffsets.Length);

@@ -42,7 +42,7 @@ internal sealed partial class FlightHudView : IDisposable
 
         DrawSpeedReadout(panel.Readout, FighterSpeedTape.FormatIndex(speedMps));
         // Index of the next free label. Only major ticks take one, in tick order.
-        int label = 0;
+        int nextLabel = 0;
         for (int i = 0; i < panel.Ticks.Length; i++)
         {
             var nominal = speedMps is { } current
@@ -58,20 +58,20 @@ internal sealed partial class FlightHudView : IDisposable
                 (value.Major ? MajorTickWidth : MinorTickWidth));
             if (value.Major)
             {
-                var text = panel.Labels[label++];
+                var label = panel.Labels[nextLabel++];
                 // Labels sit left of the tick, pushed out by half the outline stroke, and slightly
                 // toward the viewer (z -0.002) so they draw in front of the lines.
-                text.transform.localPosition = new Vector3(
+                label.transform.localPosition = new Vector3(
                     -0.067f - speedTapeStyle.OutlinedStrokeWidth / 2,
                     value.Y, -0.002f);
-                SetTapeText(text, FighterSpeedTape.FormatTick(value.SpeedMps));
-                if (!text.gameObject.activeSelf)
-                    text.gameObject.SetActive(true);
+                SetTapeText(label, FighterSpeedTape.FormatTick(value.SpeedMps));
+                if (!label.gameObject.activeSelf)
+                    label.gameObject.SetActive(true);
             }
         }
         // Labels not claimed by a major tick this frame are hidden.
-        for (; label < panel.Labels.Length; label++)
-            panel.Labels[label].gameObject.SetActive(false);
+        for (; nextLabel < panel.Labels.Length; nextLabel++)
+            panel.Labels[nextLabel].gameObject.SetActive(false);
     }
 
 #if REPEATED_COPY // built from FlightHudView.7.cs
@@ -242,9 +242,9 @@ internal sealed partial class FlightHudView : IDisposable
         float? smallestOutlineFontSize = null)
     {
         var text = Child(parent, name).AddComponent<TextMeshPro>();
-        // Every label is scaled uniformly by MajorTickWidth. The measurements above depend on this
+        // Every label is scaled uniformly by 0.024. The measurements above depend on this
         // uniform scale.
-        text.transform.localScale = Vector3.one * MajorTickWidth;
+        text.transform.localScale = Vector3.one * 0.024f;
         text.rectTransform.sizeDelta = size;
         // Top pivot keeps the “N” row in place however tall the string is.
         text.rectTransform.pivot = new Vector2(0.5f,
@@ -277,7 +277,7 @@ internal sealed partial class FlightHudView : IDisposable
         text.color = Color.white;
         text.UpdateMeshPadding();
         ConfigureTextRenderer(text.GetComponent<MeshRenderer>(),
-            WarningSamples);
+            21);
         float backingRadius = HudTextOutline.BackingRadiusMeters(
             outlineWidth, referenceFontSize);
         // A backing is added only for a positive radius.
@@ -317,7 +317,7 @@ internal sealed partial class FlightHudView : IDisposable
             var renderer = copy.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = hudTextBackingMaterial;
             // One sorting step lower, so the backing draws behind the text.
-            ConfigureTextRenderer(renderer, WarningSamples - 1);
+            ConfigureTextRenderer(renderer, 20);
         }
     }
 

@@ -374,7 +374,7 @@ internal sealed partial class FlightHudView : IDisposable
     private float? AltitudeOf(HudMotionSample? motion)
         => motion is { } sample
             ? altitudeDatum.Height(sample.BodyWorldPose.Position.Y)
-            : (float?)null;
+            : null;
 
     /// <summary>
     /// The offset is applied on every call, so the tape can move even when the altitude is
@@ -434,12 +434,12 @@ internal sealed partial class FlightHudView : IDisposable
         var halfLength = altitudeStyle.HalfLength;
         if (altitudeStyle.ShowScale)
         {
-            // The caps run from the pointer length (0.016) back to the scale line at ±halfLength,
+            // The caps run from 0.016 back to the scale line at ±halfLength,
             // marking the ends of the tape.
             Line("Upper scale cap",
-                new[] { new UnityEngine.Vector3(ElevationPointerLength, halfLength, 0f), new UnityEngine.Vector3(0f, halfLength, 0f) });
+                new[] { new UnityEngine.Vector3(0.016f, halfLength, 0f), new UnityEngine.Vector3(0f, halfLength, 0f) });
             Line("Lower scale cap",
-                new[] { new UnityEngine.Vector3(ElevationPointerLength, -halfLength, 0f), new UnityEngine.Vector3(0f, -halfLength, 0f) });
+                new[] { new UnityEngine.Vector3(0.016f, -halfLength, 0f), new UnityEngine.Vector3(0f, -halfLength, 0f) });
             if (altitudeStyle.DrawScaleLine)
             {
                 Line("Vertical scale line",
@@ -553,16 +553,16 @@ internal sealed partial class FlightHudView : IDisposable
     {
         if (readout.Value.text == text) return;
         // Only longer text can exceed the compact size.
-        var exactSize = readout.CompactValueSize;
+        var valueSize = readout.CompactValueSize;
         // Text of five characters or fewer is assumed to fit the compact size; longer text is
         // measured and widened, never made smaller than compact.
         if (text.Length > 5)
         {
-            exactSize = Vector2.Max(exactSize, MeasureTapeText(readout.Value, text));
+            valueSize = Vector2.Max(valueSize, MeasureTapeText(readout.Value, text));
         }
         // The box is relaid only when the needed size differs from the current one, so it grows
         // for long text and goes back to compact once the text is short again.
-        if (exactSize != readout.ValueSize) SizeAltitudeReadout(readout, exactSize);
+        if (valueSize != readout.ValueSize) SizeAltitudeReadout(readout, valueSize);
         readout.Value.text = text;
     }
 
@@ -657,7 +657,7 @@ internal sealed partial class FlightHudView : IDisposable
                 // One dash group per 0.018 of length, clamped to 1 to 24 groups, with four
                 // segments each; for example, a 0.05 edge gives ceil(2.78)=3 groups, so 12
                 // segments and 13 points, while a 1 m edge is capped at 96 segments.
-                var dash = 4 * Mathf.Clamp(Mathf.CeilToInt(length / ElevationGroundHalfWidth), 1, 24);
+                var dash = 4 * Mathf.Clamp(Mathf.CeilToInt(length / 0.018f), 1, 24);
                 line.PositionCount = dash + 1;
                 for (var point = 0; point <= dash; point++)
                     line.SetPosition(
@@ -789,8 +789,8 @@ internal sealed partial class FlightHudView : IDisposable
         // example, a 0.04 value, a 0.02 unit and the 0.006 gap put the value at -0.013 and the
         // unit at 0.023, so together they span -0.033 to 0.033.
         PlaceReadoutLabel(value, valueSize,
-            -(HeadingLabelGap + climbRateUnitSize.x) / 2f);
-        PlaceReadoutLabel(unit, climbRateUnitSize, (valueSize.x + HeadingLabelGap) / 2f);
+            -(0.006f + climbRateUnitSize.x) / 2f);
+        PlaceReadoutLabel(unit, climbRateUnitSize, (valueSize.x + 0.006f) / 2f);
     }
 
     /// <summary>
