@@ -52,11 +52,11 @@ internal sealed record FlightHudFrame(
 
     private static string FormatBreak(HudBreak item)
     {
-        BreakCandidate? item_ = item.Analysis?.Match;
-        string line = DescribeBreak(item_);
+        BreakCandidate? match = item.Analysis?.Match;
+        string line = DescribeBreak(match);
         // Only "player_hit" gets the speed and score lines, not "player_hit_from_beneath".
-        if (item_?.Event != "player_hit"
-            || item_.HitScore is not { } hit) return line;
+        if (match?.Event != "player_hit"
+            || match.HitScore is not { } hit) return line;
         string angle = hit.AngleDegrees is { } degrees ? FormattableString.Invariant($"{degrees:F0} deg") : "Angle n/a";
         string multiplier = hit.Multiplier is { } ratio ? FormattableString.Invariant($"x{ratio:F2}") : "Multiplier n/a";
         string threshold = hit.Threshold is { } limit ? FormattableString.Invariant($" (>{limit:G})") : string.Empty;
