@@ -106,7 +106,7 @@ internal sealed partial class FlightHudState
             observerAvailable = currentStep.StructureTelemetry?.ContactObserverAvailable == true;
             // Uses the same window as the impulse queues, so a repeated report for a tick still
             // inside the window is not counted twice.
-            measuredTicks.RemoveWhere(impulse => impulse.Tick <= currentStep.Tick - ImpulseWindowTicks);
+            measuredTicks.RemoveWhere(measured => measured.Tick <= currentStep.Tick - ImpulseWindowTicks);
             ConfirmContinuingLife(currentStep);
         }
         else if (observation is ContactObservation { Structure: { } contactStructure } contact &&
@@ -282,12 +282,12 @@ internal sealed partial class FlightHudState
     {
         // A contact without its own tick falls back to the latest sample's tick, then to 0.
         var contactTick = contact.PhysicsTick ?? step?.Tick ?? 0;
-        var sameActiveStructure = activePairs.TryGetValue(contact.Pair, out var activeStructure);
+        var hasActiveStructure = activePairs.TryGetValue(contact.Pair, out var activeStructure);
         // An exit counts only if the pair is still active on this same structure. A late exit for
         // a structure the pair has since moved to is ignored.
         if (contact.Phase is "exit" or "interrupted")
         {
-            if (sameActiveStructure && activeStructure == key)
+            if (hasActiveStructure && activeStructure == key)
             {
                 var lossKind = contact.Phase == "exit" ? HudLossKind.Exited : HudLossKind.SignalLost;
                 EndPair(key, contact.Pair, contactTick, contact.Stamp.TimeSeconds, lossKind);
@@ -306,7 +306,7 @@ internal sealed partial class FlightHudState
             return;
         }
 
-        if (sameActiveStructure && activeStructure != key)
+        if (hasActiveStructure && activeStructure != key)
         {
             // The exit was lost, leaving stale geometry on a recycled row.
             EndPair(activeStructure, contact.Pair, contactTick, contact.Stamp.TimeSeconds, HudLossKind.SignalLost);
@@ -555,9 +555,9 @@ internal sealed partial class FlightHudState
             : null;
     }
 
-    private static void ExpireImpulses(Pair pair, long? now)
+    private static void ExpireImpulses(Pair pair, long? currentTick)
     {
-        if (now is not { } tick)
+        if (currentTick is not { } tick)
         {
             return;
         }
