@@ -33,7 +33,7 @@ internal static class FighterHorizon
         var side = left ? -1f : 1f;
         for (var i = 0; i <= HalfSegments; i++)
         {
-            var angle = inner + (outer - inner) * i / 48f;
+            var angle = inner + (outer - inner) * i / HalfSegments;
             points[i] = new Vector3(side * distanceMeters * MathF.Sin(angle), 0f, distanceMeters * MathF.Cos(angle));
         }
         return points;
