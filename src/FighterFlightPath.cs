@@ -32,8 +32,8 @@ internal static class FighterFlightPath
     public static float ApparentScale(float distanceMeters) => distanceMeters / ReferenceDistanceMeters;
     public static Vector3? Direction(Vec3 velocity)
     {
-        var (xValue, yValue, zValue) = velocity;
-        float x = xValue, y = yValue, z = zValue; if (!float.IsFinite(x) || !float.IsFinite(y) || !float.IsFinite(z)) return null;
+        var (x, y, z) = velocity;
+        if (!float.IsFinite(x) || !float.IsFinite(y) || !float.IsFinite(z)) return null;
         // Squares are summed in double so large finite components cannot overflow to infinity; a
         // zero vector has no direction and yields null.
         double magnitude = Math.Sqrt((double)x * x + (double)y * y + (double)z * z); if (magnitude <= 0) return null;
@@ -72,8 +72,7 @@ internal readonly record struct HudMotionSample(long Tick, TraceStamp Stamp, Pos
     {
         get
         {
-            var (xValue, _, zValue) = BodyWorldPose.Position;
-            float x = xValue, z = zValue;
+            var (x, _, z) = BodyWorldPose.Position;
             float? worldX = float.IsFinite(x) ? x : null;
             float? worldZ = float.IsFinite(z) ? z : null;
             return (worldX, worldZ);
@@ -83,8 +82,7 @@ internal readonly record struct HudMotionSample(long Tick, TraceStamp Stamp, Pos
     {
         get
         {
-            var (xValue, yValue, zValue) = LinearVelocityWorld;
-            float x = xValue, y = yValue, z = zValue;
+            var (x, y, z) = LinearVelocityWorld;
             if (!float.IsFinite(x) || !float.IsFinite(y) || !float.IsFinite(z)) return null;
             return Math.Sqrt((double)x * x + (double)y * y + (double)z * z);
         }
