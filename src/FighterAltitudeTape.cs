@@ -169,7 +169,7 @@ namespace RumbleFlightTrainer
             }
 
             // Math.Round without a MidpointRounding argument rounds halves to even.
-            var rounded = Math.Round((double)altitude, 1);
+            var rounded = Math.Round(altitude, 1);
 
             // Rounds to plain zero, or negative zero below the floor: both "0.0"
             if (rounded == 0d)

@@ -187,7 +187,7 @@ namespace RumbleFlightTrainer
             // they wrap to large unsigned values.
             if (!double.IsFinite(speedMps) || speedMps < 0d ||
                 speedMps >= 9007199254740986d ||
-                (uint)slot >= (uint)TickCount)
+                (uint)slot >= TickCount)
             {
                 return null;
             }
