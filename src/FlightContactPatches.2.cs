@@ -93,7 +93,7 @@ internal sealed record HudMeshPreview(
         var edges = shape.MeshEdges;
         // Edges are used only if there are 6 to 96 of them, none has the same start and end, and
         // all points are finite; otherwise contours are tried.
-        if ((edges?.Length ?? 0) is >= 6 and <= 96 && edges!.All(edge =>
+        if ((edges?.Length ?? 0) is >= 6 and <= FlightBakedWireframes.MaxEdges && edges!.All(edge =>
                 edge.Start != edge.End && FlightContactPatches.IsFinite(FlightContactPatches.Vector(edge.Start)) &&
                 FlightContactPatches.IsFinite(FlightContactPatches.Vector(edge.End))))
             return new HudMeshPreview(center, offsets, null, edges);
@@ -115,14 +115,14 @@ internal sealed record HudPlayerCollider(Vector3 Center, Vector3 Axis, float Hal
 
     public Vector3? PointOnSurface(Vector3 point)
     {
-        var distanceOnAxis = AxisPoint(point);
-        var offset = point - distanceOnAxis;
+        var axisPoint = AxisPoint(point);
+        var offset = point - axisPoint;
         var distance = offset.Length();
         // Written as a negated comparison so a NaN distance also returns null, like a point on the
         // axis, which has no outward direction.
         return !(distance > 0.000001f)
             ? null
-            : distanceOnAxis + (offset * (Radius / distance));
+            : axisPoint + (offset * (Radius / distance));
     }
 
     /// <summary>
