@@ -18,7 +18,7 @@ internal sealed record HudBoxPreview(
     /// </summary>
     public bool Contains(ContactGeometry point) =>
         SurfaceDistance(point.PointWorld.Vector()) <=
-            0.02f + MathF.Abs(point.Separation);
+            FlightBoxPreview.FaceToleranceMetres + MathF.Abs(point.Separation);
 
     // Metres from a world point to the box's surface. Inside the box, the
     // distance to the nearest face.
