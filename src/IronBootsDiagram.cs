@@ -84,13 +84,13 @@ internal sealed record IronBootsDiagram(
         Vector2 center = (min + max) * .5f;
         Vector2 Project(Vector2 point) => (point - center) * scale;
 
-        Vector2 contactPoint = Project(feet);
+        Vector2 feetPoint = Project(feet);
         Vector2 structureOrigin = Project(origin);
-        Vector2 assignedVelocityTip = Project(tip);
+        Vector2 velocityTip = Project(tip);
         Vector2 tangent = new(-direction.Y, direction.X);
-        Vector2 arrowBase = assignedVelocityTip - direction * .012f;
+        Vector2 arrowBase = velocityTip - direction * .012f;
         Vector2[] arrowhead = hasVelocity
-            ? new[] { arrowBase + tangent * .006f, assignedVelocityTip, arrowBase - tangent * .006f }
+            ? new[] { arrowBase + tangent * .006f, velocityTip, arrowBase - tangent * .006f }
             : Array.Empty<Vector2>();
         Vector2 fromContact = origin - feet;
         // This is a zero vector when the origin coincides with the feet.
@@ -99,38 +99,38 @@ internal sealed record IronBootsDiagram(
         float cosine = Vector2.Dot(direction, toOrigin);
         // Signed angle from velocity to origin, counterclockwise positive. With no velocity, both
         // terms are zero and the angle is zero.
-        float anglePointsUp = MathF.Atan2(sine, cosine);
+        float signedAngle = MathF.Atan2(sine, cosine);
         // When the two directions are exactly opposite, the sign of atan2 depends on rounding. The
         // sign is picked from direction.X, which equals tangent.Y, so a half-turn always sweeps
         // the same way.
-        if (MathF.Abs(sine) < DirectionTolerance && cosine < 0) anglePointsUp = tangent.Y > 0 ? -MathF.PI : MathF.PI;
+        if (MathF.Abs(sine) < DirectionTolerance && cosine < 0) signedAngle = tangent.Y > 0 ? -MathF.PI : MathF.PI;
         const int ArcSegments = 24;
-        // 48% of the contact-to-origin distance, kept within 0.014 to 0.03. A distance of 0.05
+        // 48% of the feet-to-origin distance, kept within 0.014 to 0.03. A distance of 0.05
         // gives 0.024.
-        float radius = Math.Clamp(Vector2.Distance(contactPoint, structureOrigin) * .48f, .014f, .03f);
+        float radius = Math.Clamp(Vector2.Distance(feetPoint, structureOrigin) * .48f, .014f, .03f);
         // There is no arc when the directions are aligned or there is no velocity.
-        Vector2[] arc = MathF.Abs(anglePointsUp) < DirectionTolerance
+        Vector2[] arc = MathF.Abs(signedAngle) < DirectionTolerance
             ? Array.Empty<Vector2>()
             : new Vector2[ArcSegments + 1];
         for (int index = 0; index < arc.Length; index++)
-            arc[index] = contactPoint + Rotate(direction, anglePointsUp * index / ArcSegments) * radius;
+            arc[index] = feetPoint + Rotate(direction, signedAngle * index / ArcSegments) * radius;
         // Below about 0.35 rad the label would sit on the arrow, so it turns a further 0.75 rad.
-        Vector2 outward = MathF.Abs(anglePointsUp) < .35f
-            ? Rotate(direction, anglePointsUp * .5f + .75f)
-            : Rotate(direction, anglePointsUp * .5f);
-        Vector2 label = contactPoint + outward * (radius + .026f);
+        Vector2 outward = MathF.Abs(signedAngle) < .35f
+            ? Rotate(direction, signedAngle * .5f + .75f)
+            : Rotate(direction, signedAngle * .5f);
+        Vector2 label = feetPoint + outward * (radius + .026f);
         return new IronBootsDiagram(
             planeNormal,
             section.Select(Project).ToArray(),
             Array.ConvertAll(playerSection, point => Project(point)),
             Array.ConvertAll(footSection, point => Project(point)),
             Project(Vector2.Zero),
-            contactPoint,
+            feetPoint,
             structureOrigin,
-            assignedVelocityTip,
+            velocityTip,
             arrowhead,
             arc,
-            hasVelocity ? label : contactPoint + new Vector2(0, .025f));
+            hasVelocity ? label : feetPoint + new Vector2(0, .025f));
 
         Vector2 Local(Vector3 delta) => new(Vector3.Dot(delta, planeRight), Vector3.Dot(delta, planeUp));
         List<Vector2> SectionFor(Vector3 normal, out Vector3 right, out Vector3 up)
@@ -181,7 +181,7 @@ internal sealed record IronBootsDiagram(
     }
 
     /// <summary>Clip the exact box polygon with the cutting plane and return plane-local coordinates.</summary>
-    private static List<Vector2> Intersect(Vector3[] corners, Vector3 feet, Vector3 normal,
+    private static List<Vector2> Intersect(Vector3[] corners, Vector3 cutPoint, Vector3 normal,
         Vector3 right, Vector3 up)
     {
         List<Vector2> section = new(6);
@@ -197,7 +197,7 @@ internal sealed record IronBootsDiagram(
         Span<float> signs = stackalloc float[8];
         for (int index = 0; index < corners.Length; index++)
         {
-            Vector3 delta = corners[index] - feet;
+            Vector3 delta = corners[index] - cutPoint;
             signs[index] = Vector3.Dot(delta, normal);
             if (MathF.Abs(signs[index]) <= PlaneTolerance) Add(delta);
         }
@@ -207,7 +207,7 @@ internal sealed record IronBootsDiagram(
             // Only edges whose ends are strictly on opposite sides are split. With a = 0.2 and b =
             // -0.6, t = 0.25.
             if (a > PlaneTolerance && b < -PlaneTolerance || a < -PlaneTolerance && b > PlaneTolerance)
-                Add(Vector3.Lerp(corners[first] - feet, corners[second] - feet, a / (a - b)));
+                Add(Vector3.Lerp(corners[first] - cutPoint, corners[second] - cutPoint, a / (a - b)));
         }
         foreach (Vector2 point in section) center += point;
         if (section.Count > 0)
