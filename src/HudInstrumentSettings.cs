@@ -162,7 +162,7 @@ namespace RumbleFlightTrainer
 
             // One iteration per definition. The local functions below are declared again on each
             // pass, so they always use this pass's category, definition, isSpeed flag and
-            // hadRemovedColorField.
+            // removedLegacyEntry.
             foreach (HudInstrumentDefinition definition in HudInstrumentCatalog.Definitions)
             {
                 MelonPreferences_Category category = preferences.Instruments[definition];
@@ -187,7 +187,7 @@ namespace RumbleFlightTrainer
 
                 // Set when a legacy entry is deleted from this category, either a colour preset or
                 // HeldInPhysicsHud, so the category is saved once at the end of this iteration.
-                bool hadRemovedColorField = false;
+                bool removedLegacyEntry = false;
                 bool isSpeed = definition == HudInstrumentCatalog.Speed;
 
                 // initial is the value a newly created entry starts with, which may be a migrated
@@ -234,7 +234,7 @@ namespace RumbleFlightTrainer
                             entry.Value = entry.EditedValue = value.ToString();
                         // The delete result is ORed in, so a save happens only if at least one
                         // removal reported true.
-                        hadRemovedColorField |= category.DeleteEntry(presetKey);
+                        removedLegacyEntry |= category.DeleteEntry(presetKey);
                     }
 
                     // A string that does not parse is left as stored. A warning is logged and the
@@ -279,7 +279,7 @@ namespace RumbleFlightTrainer
                     entry.DefaultValue = true;
                     bool value = entry.Value;
                     if (heldEntry != null)
-                        hadRemovedColorField |= category.DeleteEntry("HeldInPhysicsHud");
+                        removedLegacyEntry |= category.DeleteEntry("HeldInPhysicsHud");
                     return value;
                 }
 
@@ -288,8 +288,8 @@ namespace RumbleFlightTrainer
                 // After the pitch and bank branches, this means every instrument other than flight
                 // path and velocity. Those two get no Enabled entry here; their enabled state is
                 // worked out after the loop.
-                bool isRateInstrument = !isFlightPath && !isVelocity;
-                bool enabled = !isRateInstrument || Switch("Enabled", false, false,
+                bool isMainInstrument = !isFlightPath && !isVelocity;
+                bool enabled = !isMainInstrument || Switch("Enabled", false, false,
                     "Show this instrument when the flight HUD is on.");
 
                 bool isClimbRate = definition == HudInstrumentCatalog.ClimbRate;
@@ -325,9 +325,9 @@ namespace RumbleFlightTrainer
                     ? AltitudeSettings.ReadSwitches(category)
                     : default;
                 // Only definitions with a panel anchor have stored offsets. Offsets are added to
-                // the toggles only for the rate instruments on the next line.
+                // the toggles only for the main instruments on the next line.
                 Vector3 offset = definition.PanelAnchor.HasValue ? ReadPlacement(category, definition, legacyMainOffset) : Vector3.Zero;
-                if (isRateInstrument)
+                if (isMainInstrument)
                     toggles.Add(definition, new HudInstrumentOptions(enabled, offset));
                 if (isSpeed)
                 {
@@ -389,7 +389,7 @@ namespace RumbleFlightTrainer
                         TrainerPreferenceEntries.Entry<T>(legacy, key, fallback, "", true).Value;
                     // New ShowCompassLabels entries start with the old compass instrument's
                     // Enabled value, while the built-in default stays false.
-                    bool ShowCompassLabels = Switch("ShowCompassLabels", Legacy("Enabled", false), false,
+                    bool showCompassLabels = Switch("ShowCompassLabels", Legacy("Enabled", false), false,
                         "Show compass directions with the tape or the nearest direction when the tape is off.");
                     // The heading tape keeps its vertical and forward offsets in its own style
                     // record, read through ReadOffset.
@@ -439,7 +439,7 @@ namespace RumbleFlightTrainer
                             "Black compass text outline. Zero hides it.", logger,
                             initialValue: Legacy("TextOutlineWidth", FlightInstrumentStyle.TextOutline.Default)));
                     headingStyle = new HeadingTapeStyle(degreeText, tickLabelSize, ticksColour, tickThickness,
-                        tickOutline, ShowCompassLabels, compassText, verticalOffset, forwardOffset,
+                        tickOutline, showCompassLabels, compassText, verticalOffset, forwardOffset,
                         scaleLength, widthDegrees);
                 }
 
@@ -559,12 +559,12 @@ namespace RumbleFlightTrainer
                         inputs |= definition.Inputs;
                 }
 
-                // A rate instrument adds its data needs only when its Enabled switch is on.
-                if (isRateInstrument && enabled)
+                // A main instrument adds its data needs only when its Enabled switch is on.
+                if (isMainInstrument && enabled)
                     inputs |= definition.Inputs;
 
                 // Saved per category, and only when a legacy entry was removed from it.
-                if (hadRemovedColorField)
+                if (removedLegacyEntry)
                     category.SaveToFile(false);
             }
 
