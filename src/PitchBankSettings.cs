@@ -72,7 +72,7 @@ internal static class PitchBankSettings
             ?? category.CreateEntry("Orientation", orientation,
                 "Orientation",
                 "Travel centers the ladder on your direction of travel along the face; View centers it on where you face.",
-                validator: dropdown?.Item1);
+                validator: dropdown?.Validator);
         // Set after creation so that a migrated legacy value seeds the entry while Travel stays
         // its default.
         orientationEntry.DefaultValue = nameof(SlipBallFaceOrientation.Travel);
