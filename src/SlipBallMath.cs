@@ -152,7 +152,7 @@ internal static class SlipBallMath
     /// Travel orientation.
     /// </summary>
     public static SlipBallDiagram? Build(SlipBallSample sample, Vector3 preferredUp, Vector3? previousUp)
-        => Build(sample, preferredUp, previousUp, new SlipBallOptions(true, true, true, 1f, DefaultTrendArrowSeconds, SlipBallFaceOrientation.Travel));
+        => Build(sample, preferredUp, previousUp, new SlipBallOptions(true, true, true, DefaultFullScaleMps, DefaultTrendArrowSeconds, SlipBallFaceOrientation.Travel));
 
     public static SlipBallDiagram? Build(SlipBallSample sample, Vector3 preferredUp, Vector3? previousUp, SlipBallOptions options, Vector3? diagramUp = null)
     {
@@ -163,17 +163,14 @@ internal static class SlipBallMath
         var axes = ViewAxes(normal, preferredUp, previousUp);
         if (axes is not { } rendererAxes) return null;
 
-        var renderer = rendererAxes;
         // The drawn shapes use the diagram axes, which come from diagramUp if given, with the
         // renderer up as the fallback. If those axes cannot be built, the renderer axes are used.
-        var diagramAxes = diagramUp is { } currentUp ? ViewAxes(normal, currentUp, renderer.Up) ?? rendererAxes : rendererAxes;
+        var diagramAxes = diagramUp is { } currentUp ? ViewAxes(normal, currentUp, rendererAxes.Up) ?? rendererAxes : rendererAxes;
         var diagramRight = diagramAxes.Right;
         var diagramUpAxis = diagramAxes.Up;
 
         Vector2 ToDiagram(Vector3 delta) => new(Vector3.Dot(delta, diagramRight), Vector3.Dot(delta, diagramUpAxis));
-        Vector2 ToRenderer(Vector3 delta) => new(Vector3.Dot(delta, renderer.Right), Vector3.Dot(delta, renderer.Up));
-
-        bool isUpRevealed = diagramUp.HasValue;
+        Vector2 ToRenderer(Vector3 delta) => new(Vector3.Dot(delta, rendererAxes.Right), Vector3.Dot(delta, rendererAxes.Up));
 
         var corners = selectedFace.Corners();
         var projected = new Vector2[4];
@@ -238,17 +235,17 @@ internal static class SlipBallMath
         }
 
         // Drift components are also in renderer axes, and a non-finite component becomes 0.
-        var drift2 = ToRenderer(Drift(sample, normal));
-        float driftRight = float.IsFinite(drift2.X) ? drift2.X : 0;
-        float driftUp = float.IsFinite(drift2.Y) ? drift2.Y : 0;
+        var rendererDrift = ToRenderer(Drift(sample, normal));
+        float driftRight = float.IsFinite(rendererDrift.X) ? rendererDrift.X : 0;
+        float driftUp = float.IsFinite(rendererDrift.Y) ? rendererDrift.Y : 0;
 
-        Vector2? diagramUp2 = null;
-        if (isUpRevealed)
+        Vector2? rendererUpInDiagram = null;
+        if (diagramUp.HasValue)
         {
             // Expresses the renderer up in diagram axes, so the display can show the rotation
             // between the two frames.
             var up = ToDiagram(rendererAxes.Up);
-            if (up.LengthSquared() > 0.000001f) diagramUp2 = Vector2.Normalize(up);
+            if (up.LengthSquared() > 0.000001f) rendererUpInDiagram = Vector2.Normalize(up);
         }
 
         // The corners are scaled only here, because the ghost above was built from the unscaled
@@ -270,7 +267,7 @@ internal static class SlipBallMath
             trendRight,
             trendUp,
             SlipBallAttitude.From(normal, rendererAxes.Up),
-            diagramUp2);
+            rendererUpInDiagram);
     }
 }
 
