@@ -11,6 +11,6 @@ internal sealed record SlipBallOptions(
     bool ShowHoldTarget = false,
     bool ShowSidewaysBall = true,
     bool ShowOverrunBall = true,
-    float FullScaleMps = 1f,
-    float TrendArrowSeconds = 0.25f,
+    float FullScaleMps = SlipBallMath.DefaultFullScaleMps,
+    float TrendArrowSeconds = SlipBallMath.DefaultTrendArrowSeconds,
     SlipBallFaceOrientation FaceOrientation = SlipBallFaceOrientation.Travel);
