@@ -37,26 +37,26 @@ internal sealed class SlipBallTravelFrame
 
         var travelUp = UsingTravel ? travel / speed : Unit(SlipBallMath.ProjectOntoPlane(viewForward, unitNormal));
         // The previous up is re-projected because the normal may change between calls.
-        var target = up is { } previous ? Unit(SlipBallMath.ProjectOntoPlane(previous, unitNormal)) : null;
-        if (travelUp is not { } t1)
+        var previousUp = up is { } previous ? Unit(SlipBallMath.ProjectOntoPlane(previous, unitNormal)) : null;
+        if (travelUp is not { } targetUp)
         {
-            return up = target ?? up;
+            return up = previousUp ?? up;
         }
-        if (target is not { } t)
+        if (previousUp is not { } startUp)
         {
-            return up = t1;
+            return up = targetUp;
         }
         // The negated test also catches a NaN delta; the previous direction is kept without
         // easing.
         if (!(deltaSeconds > 0f))
         {
-            return up = t;
+            return up = startUp;
         }
 
-        var angle = MathF.Atan2(Vector3.Dot(unitNormal, Vector3.Cross(t, t1)), Vector3.Dot(t, t1));
+        var angle = MathF.Atan2(Vector3.Dot(unitNormal, Vector3.Cross(startUp, targetUp)), Vector3.Dot(startUp, targetUp));
         // The fraction is 1 − exp(−dt/0.15); a 0.15 s step covers about 63% of the angle.
         var (sin, cos) = MathF.SinCos(angle * (1f - MathF.Exp(-deltaSeconds / EaseSeconds)));
-        return up = Vector3.Normalize((t * cos) + (Vector3.Cross(unitNormal, t) * sin)); // Rodrigues about unitNormal
+        return up = Vector3.Normalize((startUp * cos) + (Vector3.Cross(unitNormal, startUp) * sin)); // Rodrigues about unitNormal
     }
 
     private static Vector3? Unit(Vector3 value)
