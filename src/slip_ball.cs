@@ -84,8 +84,8 @@ namespace RumbleFlightTrainer
                     // the reading is the view axes' Right vector.
                     if ((retainedFaceTravel
                         ? faceFrame.Up
-                        : faceFrame.Update(faceNormal, sample.PlayerVelocity, headForward, deltaSeconds)) is { } responseAnchor
-                        && SlipBallMath.ViewAxes(faceNormal, responseAnchor, responseAnchor) is { } axes
+                        : faceFrame.Update(faceNormal, sample.PlayerVelocity, headForward, deltaSeconds)) is { } faceUp
+                        && SlipBallMath.ViewAxes(faceNormal, faceUp, faceUp) is { } axes
                         && SlipBallAttitude.From(faceNormal, axes.Right) is { } attitude)
                     {
                         reading = new FaceAttitudeReading(
