@@ -24,9 +24,9 @@ namespace RumbleFlightTrainer
             float b)
         {
             var inverted = (r: 1 - r, g: 1 - g, b: 1 - b);
-            float structure = Luminance(r, g, b);
+            float structureLuminance = Luminance(r, g, b);
             if (MathF.Abs(
-                Luminance(inverted.r, inverted.g, inverted.b) - structure)
+                Luminance(inverted.r, inverted.g, inverted.b) - structureLuminance)
                 >= MinLuminanceDifference)
             {
                 return inverted;
@@ -34,7 +34,7 @@ namespace RumbleFlightTrainer
 
             // For mid-grey (0.5, 0.5, 0.5), the difference is 0 and L is not above 0.5, so the
             // result is white.
-            return structure > 0.5f
+            return structureLuminance > 0.5f
                 ? (0f, 0f, 0f)
                 : (1f, 1f, 1f);
         }
@@ -44,9 +44,9 @@ namespace RumbleFlightTrainer
         /// </summary>
         public static bool UsesGuard(float r, float g, float b)
         {
-            float structure = Luminance(r, g, b);
+            float structureLuminance = Luminance(r, g, b);
             return MathF.Abs(
-                Luminance(1 - r, 1 - g, 1 - b) - structure)
+                Luminance(1 - r, 1 - g, 1 - b) - structureLuminance)
                 < MinLuminanceDifference;
         }
     }
