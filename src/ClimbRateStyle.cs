@@ -1,7 +1,7 @@
 namespace RumbleFlightTrainer;
 
 /// <summary>
-/// Exact non-default ClimbRateDisplay values accepted by the fighter hybrid.
+/// Text style of the climb/sink readout.
 /// </summary>
 internal readonly record struct ClimbRateStyle(
     HudRgb TextColor,

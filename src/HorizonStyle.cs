@@ -9,7 +9,7 @@ using MelonLoader;
 
 namespace RumbleFlightTrainer;
 
-/// <summary>Exact non-default appearance values accepted by the fighter hybrid.</summary>
+/// <summary>Appearance of the horizon line.</summary>
 internal readonly record struct HorizonStyle(
     HudRgb LineColor,
     float LineWidth,

@@ -1,7 +1,7 @@
 namespace RumbleFlightTrainer;
 
 /// <summary>
-/// Exact non-default XzLocationDisplay values accepted by the fighter hybrid.
+/// Text style of the X/Z location readout.
 /// </summary>
 internal readonly record struct XzLocationStyle(
     HudRgb TextColor,
