@@ -84,7 +84,7 @@ internal static partial class ModifierPathModel
 
     public static bool BreaksAt(in ModifierDrive drive, float speed, bool grounded)
     {
-        if ((int)drive.Kind != (int)ModifierKind.Hold) return false;
+        if (drive.Kind != ModifierKind.Hold) return false;
         // A positive grounded speed wins when grounded, then a positive drive speed, then the
         // default of 8; Simulate always passes false for grounded.
         float breakSpeed = grounded && drive.GroundedBreakSpeed > 0f ? drive.GroundedBreakSpeed :
@@ -94,7 +94,7 @@ internal static partial class ModifierPathModel
 
     public static float SpringPerKg(in ModifierDrive drive, float scale)
     {
-        bool hold = (int)drive.Kind == (int)ModifierKind.Hold;
+        bool hold = drive.Kind == ModifierKind.Hold;
         // Hold Kp 1 gives 1*2500*0.02 = 50 before scale and calibration; flick Kp 1 gives
         // 1000*0.02*1.4 = 28 at the default calibration.
         if (UseRecordedGains && drive.Kp > 0f)
@@ -105,7 +105,7 @@ internal static partial class ModifierPathModel
 
     public static float DampingPerKg(in ModifierDrive drive, float scale)
     {
-        bool hold = (int)drive.Kind == (int)ModifierKind.Hold;
+        bool hold = drive.Kind == ModifierKind.Hold;
         // Multiplies by the step squared: hold Kd 1 gives 2500*0.0004 = 1, and flick Kd 1 gives
         // 0.4 before scale and calibration.
         if (UseRecordedGains && drive.Kd > 0f)
@@ -145,7 +145,6 @@ internal static partial class ModifierPathModel
         // Contact counts only after the path has been outside that distance, so an object that
         // starts inside is reported only after it leaves and re-enters.
         bool inRange = capsule is { } initialCapsule && Distance(initialCapsule, position) >= contactDistance;
-        Vector3 last = center;
         for (int output = 0; output < offsets.Length; output++)
         {
             // Five offsets over 1 s sample 0, 0.25, 0.5, 0.75 and 1; a single offset samples time
@@ -160,7 +159,7 @@ internal static partial class ModifierPathModel
                 Vector3 acceleration = new(0f, -Gravity, 0f);
                 foreach (var drive in drives)
                 {
-                    if ((int)drive.Kind == (int)ModifierKind.Hold && holdBreak.HasValue) continue;
+                    if (drive.Kind == ModifierKind.Hold && holdBreak.HasValue) continue;
                     float scale = drive.ForceScale;
                     float spring = SpringPerKg(in drive, scale);
                     float damping = DampingPerKg(in drive, scale);
@@ -182,8 +181,7 @@ internal static partial class ModifierPathModel
                     else if (inRange) contactTime = time;
                 }
             }
-            last = position;
-            offsets[output] = last - center;
+            offsets[output] = position - center;
         }
 
         return new ModifierPath(holdBreak, contactTime);
