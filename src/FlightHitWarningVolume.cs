@@ -159,11 +159,10 @@ namespace RumbleFlightTrainer {
 			return Velocity + seconds * Acceleration + Drive.VelocityChange(seconds) + Turn.VelocityChange(seconds);
 		}
 		public HitWarningMotion RelativeTo(Vector3 velocity, Vector3 acceleration) {
-			HitWarningMotion result = this with {
+			return this with {
 				Velocity = Velocity - velocity,
 				Acceleration = Acceleration - acceleration
 			};
-			return result;
 		}
 
 		public Quaternion RotationAt(float seconds) {
