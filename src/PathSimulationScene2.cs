@@ -246,25 +246,25 @@ internal static partial class PathScene2
     /// </summary>
     internal static Matrix3 InertiaOf(PathStructure2 structure)
     {
-        Matrix3 inertia;
-        if (structure.Hull is { } hull) inertia = hull.Shape.UnitInertia;
-        else if (structure.Sphere) inertia = Matrix3.Diagonal(
+        Matrix3 unit;
+        if (structure.Hull is { } hull) unit = hull.Shape.UnitInertia;
+        else if (structure.Sphere) unit = Matrix3.Diagonal(
             new Vector3(0.4f * structure.HalfExtents.X * structure.HalfExtents.X));
         else
         {
             Vector3 h = structure.HalfExtents;
             // Solid cuboid from half extents: m(h₁² + h₂²)/3. A 1 m cube (h = 0.5) gives 0.1667
             // per kilogram on each axis.
-            inertia = Matrix3.Diagonal(new Vector3(h.Y * h.Y + h.Z * h.Z,
+            unit = Matrix3.Diagonal(new Vector3(h.Y * h.Y + h.Z * h.Z,
                 h.X * h.X + h.Z * h.Z, h.X * h.X + h.Y * h.Y) / 3f);
         }
         // Mass is floored at 1e-3 so a massless body still gets an invertible tensor.
-        Matrix3 target = inertia.Scaled(MathF.Max(structure.Mass, 1e-3f));
+        Matrix3 inertia = unit.Scaled(MathF.Max(structure.Mass, 1e-3f));
         // A positive Inertia rescales the tensor so its mean diagonal equals Inertia, keeping the
         // shape's axis ratios. For example, trace 0.6 with Inertia 0.5 is scaled by 2.5.
-        if (structure.Inertia > 0f && target.Trace > 1e-9f)
-            target = target.Scaled(3f * structure.Inertia / target.Trace);
-        return target;
+        if (structure.Inertia > 0f && inertia.Trace > 1e-9f)
+            inertia = inertia.Scaled(3f * structure.Inertia / inertia.Trace);
+        return inertia;
     }
 
     private static void UpdateSleep(
@@ -277,15 +277,15 @@ internal static partial class PathScene2
     {
         int count = structures.Length;
         solver.CopyLinks(links);
-        PathStructure2 unheld;
+        PathStructure2 structure;
         for (int i = 0; i < count; i++)
         {
             if (halted[i] || sleeping[i]) continue;
-            unheld = structures[i];
+            structure = structures[i];
             // Driven bodies and the carried controller never bank motion.
-            if ((unheld.Hold.HasValue && !broke[i]) ||
-                (unheld.Hold2.HasValue && !broke[i]) ||
-                unheld.Flick.HasValue || carried == i)
+            if ((structure.Hold.HasValue && !broke[i]) ||
+                (structure.Hold2.HasValue && !broke[i]) ||
+                structure.Flick.HasValue || carried == i)
             {
                 wake[i] = WakeReset;
                 sleepLinear[i] = sleepAngular[i] = Vector3.Zero;
@@ -305,7 +305,7 @@ internal static partial class PathScene2
                 // body space.
                 float banked = .5f * (sleepLinear[i].LengthSquared()
                     + Vector3.Dot(localSpin, bodyInertia[i].Times(localSpin))
-                        / MathF.Max(unheld.Mass, 1e-3f));
+                        / MathF.Max(structure.Mass, 1e-3f));
                 int neighbours = 0;
                 foreach ((int a, int b) in links)
                 {
@@ -313,12 +313,12 @@ internal static partial class PathScene2
                 }
                 // Each contact link raises the bar, so stacked bodies need more motion to stay
                 // awake. Two neighbours give 3 × 0.005 = 0.015.
-                float banking = (1 + neighbours) * SleepThreshold;
-                if (banked >= banking)
+                float threshold = (1 + neighbours) * SleepThreshold;
+                if (banked >= threshold)
                 {
                     // Life is capped at 2, so wake never exceeds WakeReset + 0.02 per neighbour.
                     // Banked 0.03 against 0.015 with two neighbours gives 0.4 + 0.04 = 0.44.
-                    float life = MathF.Min(banked / banking, 2f);
+                    float life = MathF.Min(banked / threshold, 2f);
                     wake[i] = life * WakeReset * .5f + ContactDistance * neighbours;
                     sleepLinear[i] = sleepAngular[i] = Vector3.Zero;
                 }
@@ -344,21 +344,21 @@ internal static partial class PathScene2
         {
             if (halted[i]) continue;
             int group = root(i, groups);
-            bool keepAwake = true;
-            // keepAwake stays true only while no live member of the group still has wake left. A
+            bool groupAsleep = true;
+            // groupAsleep stays true only while no live member of the group still has wake left. A
             // true value puts the body to sleep, so a whole group sleeps or wakes together.
-            for (int j = 0; j < count && keepAwake; j++)
+            for (int j = 0; j < count && groupAsleep; j++)
             {
                 if (!halted[j] && root(j, groups) == group
-                    && !sleeping[j] && wake[j] > 0f) keepAwake = false;
+                    && !sleeping[j] && wake[j] > 0f) groupAsleep = false;
             }
-            if (keepAwake && !sleeping[i])
+            if (groupAsleep && !sleeping[i])
             {
                 sleeping[i] = true;
                 velocities[i] = Vector3.Zero;
                 spins[i] = Vector3.Zero;
             }
-            else if (!keepAwake && sleeping[i])
+            else if (!groupAsleep && sleeping[i])
             {
                 // A body woken by its group restarts with zero wake and an empty bank. It must
                 // bank fresh motion before it can keep others awake.
@@ -371,14 +371,13 @@ internal static partial class PathScene2
 
     private static PathMaterial Scale(PathMaterial material, float friction)
     {
-        PathMaterial scaled = material with
+        return material with
         {
             DynamicFriction = MathF.Min(material.DynamicFriction * friction,
                 MathF.Max(material.DynamicFriction, MaximumFriction)),
             StaticFriction = MathF.Min(material.StaticFriction * friction,
                 MathF.Max(material.StaticFriction, MaximumFriction)),
         };
-        return scaled;
     }
 
     private static int ContactCandidates(
@@ -594,14 +593,14 @@ internal static partial class PathScene2
         if (c.world is null) return null;
         // The probe starts StepHeight above the lowest point, so ledges up to 0.35 m higher still
         // count as floor.
-        Vector3 threshold = lowestPoint + new Vector3(0f, StepHeight, 0f);
+        Vector3 probe = lowestPoint + new Vector3(0f, StepHeight, 0f);
         // Keys use 0.1 m cells in X and Z and half-metre bands in height. Point (0.37, 1.1, −0.05)
         // maps to (3, 2, −1). Misses are cached as null too.
-        var cacheKey = ((int)MathF.Floor(threshold.X / FloorCellMeters),
-            (int)MathF.Floor(threshold.Z / FloorCellMeters),
-            (int)MathF.Round(threshold.Y * 2f));
+        var cacheKey = ((int)MathF.Floor(probe.X / FloorCellMeters),
+            (int)MathF.Floor(probe.Z / FloorCellMeters),
+            (int)MathF.Round(probe.Y * 2f));
         if (!c.cache.TryGetValue(cacheKey, out PathFloor? hit))
-            c.cache[cacheKey] = hit = c.world.FloorBelow(threshold);
+            c.cache[cacheKey] = hit = c.world.FloorBelow(probe);
         return hit;
     }
 
