@@ -574,7 +574,7 @@ internal static partial class PathScene2
         float smallest = MathF.Min(extents.X, MathF.Min(extents.Y, extents.Z));
         // The absolute rotation matrix becomes singular at some angles. At 45° about Y the
         // determinant is 0, so the smallest measured extent is returned instead.
-        if (MathF.Abs(determinant) < AngularDamping) return new Vector3(smallest);
+        if (MathF.Abs(determinant) < 0.05f) return new Vector3(smallest);
         // Cramer's rule solves world extents = |R| · half extents for the half extents.
         float x = (extents.X * (e * i - f * h) - b * (extents.Y * i - f * extents.Z)
             + c * (extents.Y * h - e * extents.Z)) / determinant;
@@ -584,7 +584,7 @@ internal static partial class PathScene2
             + extents.X * (d * h - e * g)) / determinant;
         // Solutions at or below 0.05 m, including negative ones from noisy extents, fall back the
         // same way.
-        return x <= AngularDamping || y <= AngularDamping || z <= AngularDamping ? new Vector3(smallest)
+        return x <= 0.05f || y <= 0.05f || z <= 0.05f ? new Vector3(smallest)
             : new Vector3(x, y, z);
     }
 
