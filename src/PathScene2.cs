@@ -679,9 +679,9 @@ internal static partial class PathScene2
     private static Vector3 Drive(ModifierDrive? maybe, int index, int step, float time, Vector3 follow, Vector3 playerVelocity,
         Vector3[][] positions, Vector3[] velocities, bool[] broke, float?[] breaks, bool onFloor)
     {
-        // Only a drive whose Kind is the enum default stops after its index is marked broken;
-        // other kinds keep returning acceleration.
-        if (maybe is not { } drive || drive.Kind == default(ModifierKind) && broke[index]) return Vector3.Zero;
+        // Only a Hold stops after its index is marked broken; other kinds keep returning
+        // acceleration.
+        if (maybe is not { } drive || drive.Kind == ModifierKind.Hold && broke[index]) return Vector3.Zero;
         // Only a Hold touching the floor uses the grounded scale and the horizontal-only result.
         bool grounded = drive.Kind == ModifierKind.Hold & onFloor;
         float scale = grounded ? drive.GroundScale : drive.ForceScale;
@@ -717,11 +717,11 @@ internal static partial class PathScene2
             Head = drive.Head + follow, Hand = drive.Hand + follow,
             HeadVelocity = drive.HeadVelocity - playerVelocity, HandVelocity = drive.HandVelocity - playerVelocity
         };
-        Vector3 hand = ModifierPathModel.Target(drive, time);
+        Vector3 target = ModifierPathModel.Target(drive, time);
         // The error is measured at the controller's origin offset rotated into world space, not at
         // the body centre.
         Vector3 current = positions[index][step] + Vector3.Transform(control.OriginOffset, rotations[index]);
-        Vector3 error = hand - current;
+        Vector3 error = target - current;
         // Skipping step 0 leaves the integral unchanged on the first step.
         if (step > 0) integrals[index] += error * ContactDistance;
         // 9.81 upward is added so the PID output does not have to hold the body against gravity.
