@@ -91,8 +91,8 @@ namespace RumbleFlightTrainer
         /// </summary>
         public void Reset()
         {
-            foreach (Remembered material in previous.Values)
-                spare.Push(material);
+            foreach (Remembered remembered in previous.Values)
+                spare.Push(remembered);
             previous.Clear();
             normalCount = frictionCount = patchCount = 0;
         }
@@ -144,7 +144,7 @@ namespace RumbleFlightTrainer
                 DynamicFriction = material.DynamicFriction,
                 Key = (((long)(a + 1)) << 32) | (uint)b
             };
-            previous.TryGetValue(patch.Key, out Remembered material2);
+            previous.TryGetValue(patch.Key, out Remembered remembered);
             Quaternion inverseB = Quaternion.Conjugate(rotationB);
             float restitutionSpeed = 0;
             for (int i = 0; i < manifold.Count; i++)
@@ -177,11 +177,11 @@ namespace RumbleFlightTrainer
                 // Stored in B's local frame so matching against last step survives B moving and
                 // turning.
                 row.Local = Vector3.Transform(point - centreB, inverseB);
-                if (material2 != null && separation < ContactSolverWarmGap)
-                    for (int n = 0; n < material2.Normals; n++)
-                        if ((material2.NormalPoints[n] - row.Local).LengthSquared() < MatchDistanceSquared)
+                if (remembered != null && separation < ContactSolverWarmGap)
+                    for (int n = 0; n < remembered.Normals; n++)
+                        if ((remembered.NormalPoints[n] - row.Local).LengthSquared() < MatchDistanceSquared)
                         {
-                            row.Impulse = material2.NormalImpulses[n];
+                            row.Impulse = remembered.NormalImpulses[n];
                             break;
                         }
                 if (normalCount == normals.Length)
@@ -215,15 +215,15 @@ namespace RumbleFlightTrainer
                 Row f0 = MakeRow(a, b, point - centreA, point - centreB, tangent, patchCount);
                 Row f1 = MakeRow(a, b, point - centreA, point - centreB, bitangent, patchCount);
                 f1.Local = f0.Local = Vector3.Transform(point - centreB, inverseB);
-                if (material2 != null)
-                    for (int n = 0; n < material2.Anchors; n++)
-                        if ((material2.AnchorPoints[n] - f0.Local).LengthSquared() < MatchDistanceSquared)
+                if (remembered != null)
+                    for (int n = 0; n < remembered.Anchors; n++)
+                        if ((remembered.AnchorPoints[n] - f0.Local).LengthSquared() < MatchDistanceSquared)
                         {
                             // The remembered friction is a world vector, projected onto this
                             // step's tangent basis, because the tangent follows the slide
                             // direction and changes between steps.
-                            f0.Impulse = Vector3.Dot(material2.AnchorImpulses[n], tangent);
-                            f1.Impulse = Vector3.Dot(material2.AnchorImpulses[n], bitangent);
+                            f0.Impulse = Vector3.Dot(remembered.AnchorImpulses[n], tangent);
+                            f1.Impulse = Vector3.Dot(remembered.AnchorImpulses[n], bitangent);
                             break;
                         }
                 frictions[frictionCount++] = f0;
@@ -329,7 +329,7 @@ namespace RumbleFlightTrainer
                     // Sum of this patch's accumulated normal impulses in the current pass.
                     // Friction is limited by it, so the normal rows of a patch must be solved
                     // before its friction rows.
-                    float maxNormal = 0;
+                    float normalSum = 0;
                     for (int i = patch.NormalFirst; i < patch.NormalFirst + patch.NormalCount; i++)
                     {
                         ref Row row = ref normals[i];
@@ -342,7 +342,7 @@ namespace RumbleFlightTrainer
                         delta = total - row.Impulse;
                         row.Impulse = total;
                         if (delta != 0) Apply(row, delta);
-                        maxNormal += total;
+                        normalSum += total;
                         if (includePosition && row.PositionTarget > 0)
                         {
                             float positionSpeed = PositionSpeed(row);
@@ -361,7 +361,7 @@ namespace RumbleFlightTrainer
                         // solve. Patches are rebuilt by every AddPatch, so Broken starts false
                         // each step.
                         float coefficient = patch.Broken ? patch.DynamicFriction : patch.StaticFriction;
-                        float limit = coefficient * maxNormal;
+                        float limit = coefficient * normalSum;
                         float speed = Speed(row);
                         // Accumulated impulse that would stop sliding along this one direction.
                         // Tangent and bitangent are clamped independently against the same limit.
@@ -371,7 +371,7 @@ namespace RumbleFlightTrainer
                             if (!patch.Broken)
                             {
                                 patch.Broken = true;
-                                limit = patch.DynamicFriction * maxNormal;
+                                limit = patch.DynamicFriction * normalSum;
                             }
                             impulse = Math.Clamp(impulse, -limit, limit);
                         }
@@ -386,31 +386,31 @@ namespace RumbleFlightTrainer
 
         private void Remember()
         {
-            foreach (Remembered material in previous.Values)
-                spare.Push(material);
+            foreach (Remembered remembered in previous.Values)
+                spare.Push(remembered);
             previous.Clear();
             for (int p = 0; p < patchCount; p++)
             {
                 ref Patch patch = ref patches[p];
-                Remembered material = spare.Count > 0
+                Remembered remembered = spare.Count > 0
                     ? spare.Pop()
                     : new Remembered();
-                material.Normals = patch.NormalCount;
+                remembered.Normals = patch.NormalCount;
                 for (int i = 0; i < patch.NormalCount; i++)
                 {
-                    material.NormalPoints[i] = normals[patch.NormalFirst + i].Local;
-                    material.NormalImpulses[i] = normals[patch.NormalFirst + i].Impulse;
+                    remembered.NormalPoints[i] = normals[patch.NormalFirst + i].Local;
+                    remembered.NormalImpulses[i] = normals[patch.NormalFirst + i].Impulse;
                 }
                 // Rows were added as tangent/bitangent pairs, hence half.
-                material.Anchors = patch.FrictionCount / 2;
-                for (int i = 0; i < material.Anchors; i++)
+                remembered.Anchors = patch.FrictionCount / 2;
+                for (int i = 0; i < remembered.Anchors; i++)
                 {
                     Row t0 = frictions[patch.FrictionFirst + 2 * i];
                     Row t1 = frictions[patch.FrictionFirst + 2 * i + 1];
-                    material.AnchorPoints[i] = t0.Local;
-                    material.AnchorImpulses[i] = t0.Direction * t0.Impulse + t1.Direction * t1.Impulse;
+                    remembered.AnchorPoints[i] = t0.Local;
+                    remembered.AnchorImpulses[i] = t0.Direction * t0.Impulse + t1.Direction * t1.Impulse;
                 }
-                previous[patch.Key] = material;
+                previous[patch.Key] = remembered;
             }
         }
 
