@@ -25,16 +25,16 @@ internal sealed class Manifold
         {
             // With four or fewer points, all are kept: the deepest first, then the one farthest
             // from it, then the rest in input order.
-            int state = 0;
-            for (int i = 1; i < n; i++) if (separations[i] < separations[state]) state = i;
+            int deepest = 0;
+            for (int i = 1; i < n; i++) if (separations[i] < separations[deepest]) deepest = i;
             Count = 0;
-            Add(points[state], separations[state]);
+            Add(points[deepest], separations[deepest]);
             int second = -1;
             // Starting at -1 lets a coincident point still be taken as second.
             float best = -1.0f;
-            for (int i = 0; i < n; i++) if (i != state && (points[i] - points[state]).LengthSquared() > best) { second = i; best = (points[i] - points[state]).LengthSquared(); }
+            for (int i = 0; i < n; i++) if (i != deepest && (points[i] - points[deepest]).LengthSquared() > best) { second = i; best = (points[i] - points[deepest]).LengthSquared(); }
             if (second >= 0) Add(points[second], separations[second]);
-            for (int i = 0; i < n; i++) if (i != state && i != second) Add(points[i], separations[i]);
+            for (int i = 0; i < n; i++) if (i != deepest && i != second) Add(points[i], separations[i]);
             return;
         }
         int b = 0;
