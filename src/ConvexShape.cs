@@ -95,8 +95,8 @@ internal sealed class ConvexShape
         float trace = sum.Trace;
         // Inertia about the centroid is trace(C)·E - C. Dividing by the volume makes it per
         // unit mass.
-        var origin = new Matrix3(trace - sum.XX, -sum.XY, -sum.XZ, trace - sum.YY, -sum.YZ, trace - sum.ZZ);
-        return origin.Scaled(1.0f / volume);
+        var inertia = new Matrix3(trace - sum.XX, -sum.XY, -sum.XZ, trace - sum.YY, -sum.YZ, trace - sum.ZZ);
+        return inertia.Scaled(1.0f / volume);
     }
 
     // Group the reduced hull vertices by every plane they lie on, within a tolerance scaled by
