@@ -115,10 +115,10 @@ internal static class PairContact
                     if (separation > bestEdge) { bestEdge = separation; edgeAxis = axis; }
                 }
         }
-        float scale = MathF.Max(best, bestB);
+        float bestFaceSeparation = MathF.Max(best, bestB);
         // An edge must beat the best face by 0.005. Otherwise face contact wins, which gives
         // several points.
-        if (bestEdge > scale + EdgeBias)
+        if (bestEdge > bestFaceSeparation + EdgeBias)
         {
             var va = pa[0];
             var vb = pb[0];
