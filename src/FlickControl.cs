@@ -115,14 +115,14 @@ internal static class FlickControl
         var delta = Quaternion.Normalize(new Quaternion(
             Vector3.Cross(previous, current), 1F + dot));
         var e = SignedEuler(delta) * Radians;
-        var personal = Quaternion.CreateFromAxisAngle(Vector3.UnitX, e.X)
+        var turn = Quaternion.CreateFromAxisAngle(Vector3.UnitX, e.X)
             * Quaternion.CreateFromAxisAngle(Vector3.UnitY, e.Y)
             * Quaternion.CreateFromAxisAngle(Vector3.UnitZ, e.Z);
         var handYaw = Yaw(yaw);
         // The rebuilt turn is conjugated by the hand yaw so it acts in the yawed hand frame, then
         // the yaw change between steps is applied on top.
         return Quaternion.Normalize(
-            Yaw(DeltaAngle(previousYaw, yaw)) * handYaw * personal
+            Yaw(DeltaAngle(previousYaw, yaw)) * handYaw * turn
             * Quaternion.Conjugate(handYaw) * target);
     }
 
