@@ -380,7 +380,7 @@ namespace UnityEngine
             for (int i = 0; i < 3; i++)
             {
                 float push = b.max[i] - a.min[i], pull = a.max[i] - b.min[i];
-                if (push < best) { best = push; direction = Vector3.zero; var d = direction; d[i] = 1f; direction = d; }
+                if (push < best) { best = push; var d = Vector3.zero; d[i] = 1f; direction = d; }
                 if (pull < best) { best = pull; var d = Vector3.zero; d[i] = -1f; direction = d; }
             }
             distance = best;
