@@ -47,8 +47,8 @@ internal sealed class Session : IDisposable
         Start(map: null);
         Quit();
         foreach (var (section, key, value) in edits)
-            RumbleFlightTrainer.Example.GameHost.EditConfig(section, key, value);
-        RumbleFlightTrainer.Example.GameHost.Restart();
+            GameHost.EditConfig(section, key, value);
+        GameHost.Restart();
         Start();
     }
 
