@@ -149,13 +149,13 @@ internal static partial class ModifierPathModel
         {
             // Five offsets over 1 s sample 0, 0.25, 0.5, 0.75 and 1; a single offset samples time
             // 0.
-            float target = offsets.Length > 1 ? seconds * output / (offsets.Length - 1) : 0f;
+            float sampleTime = offsets.Length > 1 ? seconds * output / (offsets.Length - 1) : 0f;
             // After contact, stepping stops and later samples repeat the contact position.
-            while (contactTime is null && time + 1e-6f < target)
+            while (contactTime is null && time + 1e-6f < sampleTime)
             {
                 // Reaching 0.25 takes twelve 0.02 steps and a final 0.01 step; the 1e-6 slack
                 // skips tiny rounding leftovers.
-                float step = MathF.Min(StepSeconds, target - time);
+                float step = MathF.Min(StepSeconds, sampleTime - time);
                 Vector3 acceleration = new(0f, -Gravity, 0f);
                 foreach (var drive in drives)
                 {
