@@ -155,13 +155,13 @@ internal static partial class PathScene2
         int candidateCount = ContactCandidates(structure, rotation, candidates);
         for (int i = 0; i < candidateCount; i++)
         {
-            Vector3 c = candidates[i];
-            float s = position.Y + c.Y - floor.Height;
+            Vector3 corner = candidates[i];
+            float separation = position.Y + corner.Y - floor.Height;
             // Candidates beyond the margin are skipped. Once the 256-slot buffer is full, further
             // candidates are dropped.
-            if (s > predictive || count == points.Length) continue;
-            points[count] = position + c;
-            separations[count] = s;
+            if (separation > predictive || count == points.Length) continue;
+            points[count] = position + corner;
+            separations[count] = separation;
             count++;
         }
         if (count == 0) return;
