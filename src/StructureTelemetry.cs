@@ -34,10 +34,10 @@ namespace RumbleFlightTrainer
         /// Structure impacts beyond 16 in one tick are dropped and reported. Stored body samples
         /// older than 3 ticks are pruned when the next tick starts.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         const int MaxStructureImpactsPerTick = 16, MaxPreviousMotionTicks = 3;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         const float FrameToleranceSquared = 0.00000001f;
 #endif
         /// <summary>
@@ -50,10 +50,10 @@ namespace RumbleFlightTrainer
         /// Counts impact attempts in the current tick. It is reset to zero in StartFixedCapture and
         /// checked against MaxStructureImpactsPerTick.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         int structureImpactAttempts;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         const float NearbyRadius = 4f;
 #endif
         /// <summary>
@@ -61,40 +61,40 @@ namespace RumbleFlightTrainer
         /// sets how long a request lives past the next physics tick. MaxContactPoints caps the
         /// stored points per impact.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         const int MaxNearby = 24, MaxNearbyResults = 64, MaxSnapshots = 16, KeepAfterRelevanceTicks = 100, MaxContactPoints = 8;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         readonly FlightObservationStream session;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         readonly PlayerController controller;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         readonly Rigidbody body;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         readonly MelonLogger.Instance logger;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         readonly short actor;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         readonly int footId, capsuleId;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         readonly bool ironBootsEnabled;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         int generation;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         int? terrainLayer;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         bool nearbyFailed, contactFailed, disposed;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         ReleasedPredictor releasedPredictor;
 #endif
         const int ElevationLogLimit = 12;
@@ -104,69 +104,69 @@ namespace RumbleFlightTrainer
         int elevationLogs;
         const int ContactWindowSteps = 10;
         long nextFlickCast;
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         CombatManager combatManager;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         UnityEvent<ICombatEvent> combatEvent;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         UnityAction<ICombatEvent> combatListener;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         bool combatManagerFailed, combatListenerFailed;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         CombatHealthSample activeCombatHealth;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         PlayerHitRegistration activeHitRegistration;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         HudHitWarningContext? hudWarningContext;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         bool hudWarningContextRead, hudWarningEnabled;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         Vector3 hudWarningPlayerCenter;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         float hudWarningPull;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         const float RestSpeed = 0.15f, RestSpin = 0.3f;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         const double RestSeconds = 0.1;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         float lastHitSeconds;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         const float HudRangeMetres = 2.5f;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         Il2CppReferenceArray<Collider> hudOverlap;
 #endif
         const int HudOwnerCacheLimit = 1024;
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         bool hudOverlapFailed;
 #endif
         readonly IronBootsContactGate ironBootsGate;
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         (long, Rigidbody, float)? ironBootsPreSolve;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         IronBootsTarget ironBootsTarget;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         bool? floorAvailable;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         int floorLogs;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         MapPathWorld pathWorld;
 #endif
         const double SlipBallDriveSeconds = 0.1;
@@ -179,7 +179,7 @@ namespace RumbleFlightTrainer
         /// Set while a structure is touching terrain, so that DirectEnvironmentImpact can link a
         /// later event for the same structure key to that impact's sequence number.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         internal EnvironmentCollision ActiveEnvironmentCollision { get; set; }
 #endif
         /// <summary>
@@ -222,7 +222,7 @@ namespace RumbleFlightTrainer
                 if (candidate != null && candidate.gameObject.activeInHierarchy) CacheBody(null, ReadBody(candidate), session.ElapsedSeconds, null);
             }
         }
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         StructureMotion ReadFixedStructureMotion(Structure structure, StructureKey key, string name)
         {
             // The time is taken before the read, so the sample never claims a later time than the
@@ -238,7 +238,7 @@ namespace RumbleFlightTrainer
         /// Invalid kinematics are dropped silently. Because entries are keyed by body id, a new
         /// sample replaces any earlier one for that body, even one cached under a different owner.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         void CacheBody(StructureKey? owner, BodyKinematics motion, double sampledAt, bool? frozen)
         {
             if (!Valid(motion)) return;
@@ -279,7 +279,7 @@ namespace RumbleFlightTrainer
         /// already exist. Callers store this as the "limited" flag. A null body, a main rigidbody
         /// already sampled this tick, or a successful add or refresh all return false.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         bool RequestBody(Rigidbody rigidbody, Structure structure, StructureKey key)
         {
             if (rigidbody == null) return false;
@@ -360,7 +360,7 @@ namespace RumbleFlightTrainer
         /// collider. Nothing is captured outside a physics tick or for colliders not on a receiving
         /// body.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         internal void CaptureStructureSidePlayerContact(Structure structure, Collision collision, string phase)
         {
             if (disposed || structure == null || collision == null || session.LastPhysicsTick is not long tick) return;
@@ -394,7 +394,7 @@ namespace RumbleFlightTrainer
         /// post-increment, attempts 0 to 15 pass and the 17th and later impacts in a tick are
         /// reported as dropped.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         public void OnStructureCollision(Structure first, Structure second, Collision collision)
         {
             if (disposed || first == null || second == null || collision == null) return;
@@ -448,7 +448,7 @@ namespace RumbleFlightTrainer
         /// Only applies to a tracked, active structure touching a collider on the terrain layer
         /// that belongs to no structure. It does nothing until terrainLayer has been set.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         internal void BeginEnvironmentCollision(Structure structure, Collision collision, string phase)
         {
             if (disposed || terrainLayer == null || collision == null || !TryTracked(structure, out var entry) || entry == null ||
@@ -469,7 +469,7 @@ namespace RumbleFlightTrainer
         /// captures the impact once on demand and stores the result on the scope. If the guarded
         /// capture fails, it returns null.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         long? DirectEnvironmentImpact(StructureKey key)
         {
             var scope = ActiveEnvironmentCollision; if (scope == null || scope.Key != key) return null;
@@ -512,7 +512,7 @@ namespace RumbleFlightTrainer
         /// Relative velocity as this body's minus the other body's, read from the native header.
         /// Non-finite results and read failures both give null, and failures are reported.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         Vec3? TryCollisionLinearVelocity(Collision collision)
         {
             try
@@ -529,7 +529,7 @@ namespace RumbleFlightTrainer
         /// to nothing, it returns true. If the receiver is unresolved but the other resolves to
         /// first, it returns false. Any other combination returns null.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         static bool? ReceiverIsFirst(Structure receiver, Structure other, Structure first, Structure second)
         {
             if (receiver == first && (other == second || other == null) || other == second && receiver == null) return true;
@@ -553,7 +553,7 @@ namespace RumbleFlightTrainer
             return TryTracked(structure, out var entry) && entry != null && !entry.CombatOnly && IsActive(entry) &&
                 entry.Until >= session.NextPhysicsTick - 1;
         }
-#if REPEATED_COPY // built from StructureTelemetry.2.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.CollisionImpacts.cs
         ImpactParticipant Participant(Structure structure, Collider collider, out bool limited)
         {
             var key = CombatCounterpartKey(structure);

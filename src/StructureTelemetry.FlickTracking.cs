@@ -471,7 +471,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// True while the innermost registration targets a structure. A masking registration with a
     /// null structure makes it false.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
     public bool PlayerHitRegistrationActive => activeHitRegistration?.Structure is not null;
 #endif
 
@@ -481,7 +481,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// null-target one is pushed, so the outer one does not receive this hit's score; if none is
     /// open, nothing is pushed and null is returned.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
     public PlayerHitRegistration? BeginPlayerHitRegistration(Il2CppRUMBLE.MoveSystem.Structure structure,
         Il2CppRUMBLE.Players.Player player)
     {
@@ -495,7 +495,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Restores the registration that was active before this one, so registrations must end in the
     /// reverse order of beginning.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
     public void EndPlayerHitRegistration(PlayerHitRegistration registration) =>
         activeHitRegistration = registration.Previous;
 #endif
@@ -517,7 +517,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// local player on the registered structure, and Promote returns an entry that is not
     /// destroyed. The score is stamped with the session segment and the hit timestamp.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
     public void MatchPlayerHitScore(Il2CppRUMBLE.MoveSystem.ICombatEvent combat)
     {
         if (activeHitRegistration is not { Structure: { } structure, Score: { } score } ||
@@ -548,7 +548,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// and forgotten, and its instance id leaves the cage and returned sets. A structure with no
     /// prior key only has those two sets cleared.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
     public void OnFetch(Il2CppRUMBLE.MoveSystem.Structure structure)
     {
         ClearFlickDisplay(structure);
@@ -572,7 +572,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// forgotten and its impact capture invalidated, while a destroyed one keeps both; either way,
     /// the key loses its nearby and sampled marks.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
     public void OnReturn(Il2CppRUMBLE.MoveSystem.Structure structure)
     {
         ClearFlickDisplay(structure);
@@ -598,7 +598,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Records a kill request together with any direct environment impact for the key. The entry
     /// itself is left in place.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
     public void OnKill(Il2CppRUMBLE.MoveSystem.Structure structure)
     {
         ClearFlickDisplay(structure);

@@ -257,7 +257,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             null, null, timestamp, measurement, null, null, breakEvidence, ironBootsApproach, contactEstimate, null, hitScore));
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitWarningContext.cs
     private void RecordStructureCollision(StructureCollisionEvent collision, int timestamp)
     {
         StructureSnapshot firstSnapshot = collision.FirstStructureSnapshot;
@@ -283,7 +283,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitWarningContext.cs
     private static CombatVelocity ReadCombatVelocity(Il2CppRUMBLE.Physics.VelocitySnapshot snapshot)
         => new(FlightRuntime.ToVec3(snapshot.Positional), FlightRuntime.ToVec3(snapshot.Angular));
 #endif
@@ -350,7 +350,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             if (contact.Last.Structure is { } key) hudTouchingKeys.Add(key);
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitWarningContext.cs
     private HudHitWarningContext? EnsureHudWarningContext()
     {
         // The flag is set before the read, so a null context is also cached until the next reset.
@@ -363,7 +363,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitWarningContext.cs
     private HudHitWarningContext? ReadHudHitWarningContext(Vector3 playerCenter, float pullForce)
     {
         try
@@ -496,7 +496,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return float.IsFinite(velocity.sqrMagnitude) ? velocity : context.VrVelocity;
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitWarningContext.cs
     private static bool PassesHudHitScore(Structure structure, HudHitWarningContext context, Vector3 impactVelocity, Vector3? playerVelocity = null)
     {
         float speed = impactVelocity.magnitude;
@@ -524,7 +524,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return true;
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.5.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitWarningContext.cs
     private HudHitApproach? ProjectPredictedHit(ReleasedPredictor predictor, Structure structure,
         Rigidbody structureBody, Collider collider, Bounds bounds, Vector3 position, Quaternion rotation,
         Vector3 centerOfMass, HudHitWarningContext context, out Vector3 impactVelocity)

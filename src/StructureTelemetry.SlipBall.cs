@@ -32,7 +32,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         /// </summary>
         public Dictionary<nint, (ModifierDrive Drive, double FixedTime, double StepElapsed)> HoldDrives { get; } = [];
 
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public Tracked(Structure structure, StructureKey key, string name, long until)
         {
             Structure = structure;
@@ -42,56 +42,56 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public Structure Structure { get; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public StructureKey Key { get; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public string Name { get; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public long Until { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public bool CombatOnly { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public bool LocalModifierObserved { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public HudModifierForce? ModifierForce { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public double? HeldObservedSeconds { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public ModifierDrive? HoldDrive { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public ModifierDrive? FlickDrive { get; set; }
 #endif
         public (FlickState State, Quaternion Orientation, double Time)? FlickController { get; set; }
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public double HoldDriveFixedTime { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public double FlickDriveFixedTime { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public double HoldDriveSeconds { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public double FlickDriveSeconds { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public (int Damage, int Combo, PlayerHitScore Score)? HitScore { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public bool Destroyed { get; set; }
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
         public long? DestructionTick { get; set; }
 #endif
         public UnityEvent? DestroyedEvent { get; set; }
@@ -100,7 +100,7 @@ internal sealed partial class StructureTelemetry : IDisposable
 
     private sealed partial record ActiveContact(Collider PlayerCollider, Collider OtherCollider, ContactObservation Last);
 
-#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.WireAndFloorReads.cs
     private sealed record BodyRequest(Rigidbody Body, Structure Structure, StructureKey Key, long Until);
 #endif
 

@@ -25,7 +25,7 @@ namespace RumbleFlightTrainer
 {
     internal sealed partial class StructureTelemetry : IDisposable
     {
-#if REPEATED_COPY // built from StructureTelemetry.9.cs
+#if REPEATED_COPY // built from StructureTelemetry.SlipBall.cs
         private sealed partial record ActiveContact;
 #endif
 

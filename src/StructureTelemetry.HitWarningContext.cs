@@ -24,7 +24,7 @@ namespace RumbleFlightTrainer;
 internal sealed partial class StructureTelemetry : IDisposable
 {
     private float hudPoseStepSeconds = 0.02f;
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private void RefreshCombatSource()
     {
         if (combatManager == null)
@@ -72,7 +72,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private void ReleaseCombatSource()
     {
         // Fields are cleared before RemoveListener, so a throw there still leaves the source empty
@@ -85,7 +85,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private void OnCombat(ICombatEvent combat)
     {
         if (disposed) return;
@@ -120,7 +120,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     public CombatHealthSample BeginCombatHealth(Player player, StructureSnapshot snapshot, string kind, int timestamp)
     {
         // The pattern test bypasses Unity's overloaded null check, so the explicit == null also
@@ -140,7 +140,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     public void EndCombatHealth(CombatHealthSample before, bool completed)
     {
         // The stack is restored before the other checks, so it unwinds even after disposal or a
@@ -154,7 +154,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private void RecordLocalCombat(string kind, Player player, StructureSnapshot snapshot, int timestamp,
         CombatMeasurement measurement = null, JumpOnStructureEvent jump = null)
     {
@@ -273,7 +273,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     private static CombatVelocity ReadCombatVelocity(Il2CppRUMBLE.Physics.VelocitySnapshot snapshot) =>
         new(FlightRuntime.ToVec3(snapshot.Positional), FlightRuntime.ToVec3(snapshot.Angular));
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private StructureKey? CombatCounterpartKey(Structure structure)
     {
         // Caged structures get no key. Returned ones reuse an existing key and never get a new
@@ -286,7 +286,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private bool TryTracked(Structure structure, out Tracked entry)
     {
         entry = null;
@@ -296,7 +296,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private bool IsSettled(StructureKey key, Rigidbody body, Vector3 velocity, Vector3 angularVelocity)
     {
         double now = session.ElapsedSeconds;
@@ -317,7 +317,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private void ResetHudHitWarnings(bool enabled, bool observeModifiers)
     {
         hudHitWarnings.Clear();
@@ -406,7 +406,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         }
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private void AddHudHitWarning(
         StructureKey key, Structure structure, Collider collider, HudHitWarningContext context)
     {
@@ -507,7 +507,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private static Vector3 PredictedVrVelocity(
         HudHitWarningContext context, System.Numerics.Vector3[] player,
         float seconds, float time)
@@ -551,7 +551,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return float.IsFinite(factor) && factor > context.ScoreThreshold;
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private bool IsFreeStructure(StructureKey key)
     {
         // A structure counts as free when untracked, never seen held, or last held more than 0.25
@@ -579,7 +579,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             context, out impactVelocity);
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.6.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitPrediction.cs
     private HudHitApproach TestPoses(
         Rigidbody structureBody, Collider collider, Bounds bounds,
         Vector3 position, Quaternion rotation, Vector3 centerOfMass,
@@ -646,7 +646,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.6.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitPrediction.cs
     public void TestPredictedHits(
         System.Collections.Generic.IReadOnlyList<HudHeldStructure> held, PathOutputs outputs, float seconds)
     {

@@ -35,7 +35,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return floor;
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
+#if REPEATED_COPY // built from StructureTelemetry.HeldStructures.cs
     public (PathFloor Floor, string Name, int Layer)? ReadFloorHit(Vector3 origin)
     {
         try
@@ -72,7 +72,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
+#if REPEATED_COPY // built from StructureTelemetry.HeldStructures.cs
     public static PathMaterial ReadMaterial(Collider collider)
     {
         try
@@ -94,7 +94,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// <summary>
     /// Any combine mode name not listed here, including Average, maps to Average.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
+#if REPEATED_COPY // built from StructureTelemetry.HeldStructures.cs
     static PathCombine ToCombine(string name) => name switch
     {
         "Minimum" => PathCombine.Minimum,
@@ -185,7 +185,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return wire;
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
+#if REPEATED_COPY // built from StructureTelemetry.HeldStructures.cs
     public HitWarningMotion? ReadPlayerMotion()
     {
         if (body == null) return null;
@@ -241,7 +241,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             float.IsFinite(angular.sqrMagnitude);
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
+#if REPEATED_COPY // built from StructureTelemetry.HeldStructures.cs
     public void ReadHeldStructures(double retainSeconds, List<HudHeldStructure> held)
     {
         // The caller's list is refilled on every call, never appended to.
@@ -318,7 +318,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
+#if REPEATED_COPY // built from StructureTelemetry.HeldStructures.cs
     HitWarningDrive ReadHudModifierDrive(StructureKey key, Rigidbody target, bool grounded)
     {
         if (!tracked.TryGetValue(key, out Tracked entry) ||
@@ -395,7 +395,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     private sealed record BodyRequest(Rigidbody Body,
         Il2CppRUMBLE.MoveSystem.Structure Structure, StructureKey Key, long Until);
 
-#if REPEATED_COPY // built from StructureTelemetry.9.cs
+#if REPEATED_COPY // built from StructureTelemetry.SlipBall.cs
     internal sealed partial record EnvironmentCollision(StructureKey Key, string Name,
         Collision Collision, Collider Surface, string Phase)
     {

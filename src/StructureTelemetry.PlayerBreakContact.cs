@@ -13,7 +13,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// penetrates a player hitbox shifted by the planned player displacement. Returns null when the
     /// structure is ineligible or no hit passes the filters.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.6.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitPrediction.cs
     public float? FindPredictedImpact(HudHeldStructure item, PathOutputs outputs, int index, float seconds)
     {
         if (item.Source == null || EnsureHudWarningContext() is not HudHitWarningContext context)
@@ -95,7 +95,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Speeds outside every range fall to the last tier, and zero or negative speed adds no speed
     /// tier.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.6.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitPrediction.cs
     private static int ReadHudImpactTier(Structure structure, float speed)
     {
         var tiers = structure.speedTiers;
@@ -125,7 +125,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// GentleSupport when some hitbox only saw gentle contact, or Miss. impactTime is 0 unless
     /// there is a hit.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.6.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitPrediction.cs
     private HudHitApproach ProjectHudHitApproach(Collider collider, Bounds bounds, Vector3 position,
         Quaternion rotation, Vector3 centerOfMass, Vector3 angularVelocity, HitWarningMotion motion,
         float horizon, out float impactTime)
@@ -209,7 +209,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// The returned collections are instance fields that are cleared at the start of the next call,
     /// so callers must not keep them across calls.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.6.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitPrediction.cs
     public (IReadOnlyDictionary<StructureKey, List<HudNearbyCollider>> Structures,
         IReadOnlyDictionary<StructureKey, HudStructureVelocity> Velocities,
         IReadOnlySet<StructureKey> HitWarnings) ReadNearbyHudStructures(
@@ -320,7 +320,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// The first call for a key in a frame records offset and relative velocity. Later calls only
     /// refine the normal speed.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.6.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitPrediction.cs
     private void AddHudVelocity(StructureKey key, Structure structure, Vector3 playerCenter, Vector3 playerVelocity,
         Collider collider, Collider? capsule)
     {
@@ -359,7 +359,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Alternates ClosestPoint between the two colliders, starting from the capsule bounds center.
     /// The pair is approximate, and overlapping colliders can give a zero gap.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.6.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitPrediction.cs
     private static (Vector3 Structure, Vector3 Capsule) ClosestHudSurfaces(Collider structure, Collider capsule)
     {
         var capsulePoint = structure.ClosestPoint(capsule.bounds.center);
@@ -372,7 +372,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Returns the signed speed along the normal. For example, velocity (0,-3,0) on normal (0,-2,0)
     /// gives 3. Returns null for near-zero or non-finite input.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.6.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitPrediction.cs
     private static float? ProjectHudSpeed(Vector3 velocity, Vector3 normal)
     {
         var length = normal.magnitude;
@@ -395,7 +395,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return ReadBreakContact(physics.FootCollider, structureCollider, ref entry, combat) ?? pill;
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.7.cs
+#if REPEATED_COPY // built from StructureTelemetry.BreakAndOutlines.cs
     private HudPlayerBreakContact? ReadHudBreakEstimate(StructureKey key, CombatMeasurement combat,
         Collider hitbox, Collider structure, HudPlayerCollider player)
     {
@@ -435,7 +435,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.7.cs
+#if REPEATED_COPY // built from StructureTelemetry.BreakAndOutlines.cs
     private Vector3 EstimateBreakNormal(Collider hitbox, Collider structure,
         Vector3 playerPoint, Vector3 gap)
     {
@@ -467,7 +467,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.7.cs
+#if REPEATED_COPY // built from StructureTelemetry.BreakAndOutlines.cs
     public HudNearbyCollider? ReadHudPlayerReference()
     {
         var collider = controller.PlayerPhysics.pillBodyCollider;
@@ -486,7 +486,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return HudPlayerCollider.Build(ReadShape(collider), frame);
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.7.cs
+#if REPEATED_COPY // built from StructureTelemetry.BreakAndOutlines.cs
     private int QueryHudColliders(Vector3 center)
     {
         try

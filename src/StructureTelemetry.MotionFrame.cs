@@ -19,7 +19,7 @@ namespace RumbleFlightTrainer;
 // a collider's attachedRigidbody is never used by itself to identify the receiver.
 internal sealed partial class StructureTelemetry : IDisposable
 {
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private readonly Dictionary<int, Rigidbody> receivingBodies = new();
 #endif
     private readonly Dictionary<int, BodyRequest> requestedBodies = new();
@@ -50,7 +50,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     private readonly HashSet<StructureKey> hudHitWarnings = new();
     private readonly HashSet<StructureKey> hudTouchingKeys = new();
     private readonly Dictionary<StructureKey, (double FirstSeconds, double LastSeconds)> restStates = new();
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private readonly List<(Vector3 Position, Quaternion Rotation, Vector3 Scale)> hudPoses = new();
 #endif
     private readonly Dictionary<StructureKey, List<HudNearbyCollider>> hudNearby = new();
@@ -323,7 +323,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Collider types are tried in a fixed order. Any other type gives an "unsupported" shape with
     /// every field null.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private ColliderShape ReadShape(Collider collider)
     {
         if (collider.TryCast<BoxCollider>() is { } box)
@@ -372,7 +372,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// world space and the hit is mapped back to local space. A miss returns null for that segment,
     /// and any exception returns an empty array.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private Vec3[][] CaptureMeshContours(Collider collider, Rigidbody? attached, MeshLocalBounds bounds)
     {
         try
@@ -403,7 +403,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// transform matrix. When the rigidbody and its transform agree, this equals the collider's
     /// plain localToWorld matrix.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private static Matrix4x4 ColliderPhysicsFrame(Collider collider, Rigidbody? attached)
     {
         Matrix4x4 visual = collider.transform.localToWorldMatrix;
@@ -425,7 +425,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Maps a collider-local segment into world space and raycasts only against this collider,
     /// limited to the segment length.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private static RaycastHit? CastCollider(
         Collider collider, Matrix4x4 colliderToWorld, Vector3 start, Vector3 end)
     {
@@ -445,7 +445,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Origin comes from transforming the zero point; the axes come from transforming unit vectors,
     /// so they keep any scale and shear.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private static AffineFrame Frame(Matrix4x4 matrix) => new(
         FlightRuntime.ToVec3(matrix.MultiplyPoint3x4(Vector3.zero)),
         FlightRuntime.ToVec3(matrix.MultiplyVector(Vector3.right)),
@@ -466,18 +466,18 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// <summary>
     /// Distances are compared squared against the squared tolerance, which avoids a square root.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private static bool Near(Vec3 a, Vec3 b) =>
         (new Vector3(a.X, a.Y, a.Z) - new Vector3(b.X, b.Y, b.Z)).sqrMagnitude <= FrameToleranceSquared;
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private static Pose ReadPose(Rigidbody rigidbody) => new(
         FlightRuntime.ToVec3(rigidbody.position),
         FlightRuntime.ToQuat(rigidbody.rotation));
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private static BodyKinematics ReadBody(Rigidbody rigidbody) => new(
         rigidbody.GetInstanceID(),
         ReadPose(rigidbody),
@@ -490,7 +490,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Rejects any non-finite component. It also rejects rotations whose squared length is at most
     /// 1e-6, such as the all-zero quaternion.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.ColliderShapes.cs
     private static bool Valid(BodyKinematics motion)
     {
         Quat q = motion.WorldPose.Rotation;

@@ -303,15 +303,15 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Gravity is zero for a grounded, gravity-free or kinematic body; otherwise it is the global
     /// Physics.gravity.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.6.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PlayerBreakContact.cs
     private static Vector3 ReadHudGravity(Rigidbody rigidbody, bool grounded) =>
         grounded || !rigidbody.useGravity || rigidbody.isKinematic ?
         Vector3.zero : Physics.gravity;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.6.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PlayerBreakContact.cs
     private static System.Numerics.Vector3 Numerics(Vector3 value) => new(value.x, value.y, value.z);
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.6.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PlayerBreakContact.cs
     private static Vector3 UnityVector(System.Numerics.Vector3 value) => new(value.X, value.Y, value.Z);
 #endif
     /// <summary>
@@ -675,7 +675,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Reads the body capsule first and returns it if it has a normal speed. Otherwise it returns
     /// the foot contact, falling back to the body result when the foot gives nothing.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.6.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PlayerBreakContact.cs
     private HudPlayerBreakContact ReadHudBreakEstimate(Tracked entry, CombatMeasurement combat)
     {
         var player = controller.PlayerPhysics;

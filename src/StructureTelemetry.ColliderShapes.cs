@@ -5,92 +5,92 @@ namespace RumbleFlightTrainer;
 internal sealed partial class StructureTelemetry : IDisposable
 {
     private readonly Dictionary<int, UnityEngine.Rigidbody> receivingBodies = [];
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<int, BodyRequest> requestedBodies = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<int, (StructureKey?, FixedMotionSample)> fixedBodies = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<(int InstanceId, StructureKey? Key), ColliderDescriptorObservation> descriptors = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private string fixedSimulationMode = string.Empty;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly List<FlightContactObserver> observers = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<int, StructureKey> keys = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly HashSet<int> returned = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<int, bool> cages = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<StructureKey, Tracked> tracked = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<StructureKey, StructureMotion> nearby = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly HashSet<StructureKey> sampledKeys = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly HashSet<StructureKey> touchingKeys = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<ContactKey, ActiveContact> contacts = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly HashSet<ContactKey> impulsesThisTick = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly List<StructureKey> expired = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly List<ContactKey> ended = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly HashSet<string> warnings = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly List<HudPlayerHitbox> hudHitboxes = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly HashSet<StructureKey> hudHitWarnings = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly HashSet<StructureKey> hudTouchingKeys = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<StructureKey, (double, double)> restStates = [];
 #endif
     private readonly List<(UnityEngine.Vector3, UnityEngine.Quaternion, UnityEngine.Vector3)> hudPoses = [];
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<StructureKey, List<HudNearbyCollider>> hudNearby = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<StructureKey, HudStructureVelocity> hudVelocities = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<(StructureKey, int), HudMeshShape> hudMeshes = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly HashSet<StructureKey> destroyedHudKeys = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<StructureKey, PathMaterial> structureMaterials = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<StructureKey, System.Numerics.Vector3[][]> heldWires = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<StructureKey, PathHull> heldHulls = [];
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private readonly Dictionary<StructureKey, List<(double, UnityEngine.Vector3, UnityEngine.Vector3)>> motionHistory = [];
 #endif
 
@@ -100,7 +100,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// two frames changes, and each frame is returned only when it differs from the stored one by
     /// more than the tolerance.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private ColliderFrameReference CaptureCollider(
         UnityEngine.Collider collider, UnityEngine.Rigidbody? attached,
         StructureKey? key, UnityEngine.Transform root, UnityEngine.Rigidbody? reference,
@@ -327,7 +327,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         FlightRuntime.ToVec3(matrix.MultiplyVector(UnityEngine.Vector3.up)),
         FlightRuntime.ToVec3(matrix.MultiplyVector(UnityEngine.Vector3.forward)));
 
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private static bool NearlyEqual(AffineFrame? baseline, AffineFrame frame) =>
         baseline is { } value && Near(value.Origin, frame.Origin) &&
         Near(value.XAxis, frame.XAxis) && Near(value.YAxis, frame.YAxis) &&
@@ -361,12 +361,12 @@ internal sealed partial class StructureTelemetry : IDisposable
             rotation.W * rotation.W > 1e-6f;
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     private static bool Finite(Vec3 value) =>
         float.IsFinite(value.X) && float.IsFinite(value.Y) && float.IsFinite(value.Z);
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     public StructureTelemetry(
         FlightObservationStream session, Il2CppRUMBLE.Players.PlayerController controller,
         UnityEngine.Rigidbody body, MelonLoader.MelonLogger.Instance logger,
@@ -401,7 +401,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     public StructureFrame Sample(
         long tick, PhysicsState playerState, double playerSampleSeconds)
     {
@@ -483,7 +483,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MotionFrame.cs
     public void ReportContact(int receiverId, UnityEngine.Collision collision, string phase)
     {
         if (disposed || contactFailed) return;

@@ -17,7 +17,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             entries.Add(new(collider.GetInstanceID(), placement));
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.7.cs
+#if REPEATED_COPY // built from StructureTelemetry.BreakAndOutlines.cs
     private HudContactPlacement ReadHudOutlinePlacement(StructureKey key, Collider collider, HudBodyFrame origin)
     {
         int colliderId = collider.GetInstanceID();
@@ -65,7 +65,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.7.cs
+#if REPEATED_COPY // built from StructureTelemetry.BreakAndOutlines.cs
     private IronBootsBreakEvidence? MeasureIronBootsBreak(Tracked entry, CombatMeasurement motion,
         out IronBootsApproach? jumpDiagram)
     {
@@ -109,7 +109,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.7.cs
+#if REPEATED_COPY // built from StructureTelemetry.BreakAndOutlines.cs
     private static HudStructureCollider ReadIronBootsBox(BoxCollider box)
     {
         Rigidbody? ownership = box.attachedRigidbody;
@@ -287,7 +287,7 @@ internal sealed partial class StructureTelemetry : IDisposable
 
     public bool ObserveHudModifierSteps { get; private set; }
 
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
+#if REPEATED_COPY // built from StructureTelemetry.HeldStructures.cs
     public HudModifierStep? BeginHudModifierStep(nint routine, string modifier,
         Il2CppRUMBLE.MoveSystem.IProcessor? processor,
         Il2CppRUMBLE.MoveSystem.StackConfiguration? configuration,
@@ -373,12 +373,12 @@ internal sealed partial class StructureTelemetry : IDisposable
         return rigidbody.worldCenterOfMass + (rigidbody.transform.position - rigidbody.position);
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
+#if REPEATED_COPY // built from StructureTelemetry.HeldStructures.cs
     public Vector3? ReadPlayerCenter()
         => body == null ? null : RenderedCenterOfMass(body);
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.8.cs
+#if REPEATED_COPY // built from StructureTelemetry.HeldStructures.cs
     private static void StoreDrive(Tracked entry, ModifierDrive drive, double fixedTime, nint routine)
     {
         bool hold = drive.Kind == ModifierKind.Hold;

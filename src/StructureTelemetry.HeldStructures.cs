@@ -50,7 +50,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 
     /// <summary>Stores one faithful velocity change and whether the same held structure continues next fixed step.</summary>
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
     public void EndHudModifierStep(HudModifierStep step, bool continues)
     {
         // A step whose entry has since been removed or destroyed is dropped without any record.
@@ -98,7 +98,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Adds the offset between the transform and the rigidbody position, so the point follows the
     /// drawn object rather than the physics pose.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
     private static Vector3 RenderedCenterOfMass(Rigidbody rigidbody) =>
         rigidbody.worldCenterOfMass + (rigidbody.transform.position - rigidbody.position);
 #endif
@@ -167,7 +167,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 
     /// <summary>Returns the nearest physical or world floor below without treating every asset trigger as ground.</summary>
-#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.WireAndFloorReads.cs
     public PathFloor? ReadFloorAt(Vector3 origin)
     {
         PathFloor? floor = ReadFloorHit(origin)?.Floor;
@@ -247,7 +247,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         _ => PathCombine.Average
     };
 
-#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.WireAndFloorReads.cs
     private PathMaterial ReadStructureMaterial(StructureKey key, Collider collider)
     {
         // Each structure's material is read and logged once, then served from the cache.
@@ -262,11 +262,11 @@ internal sealed partial class StructureTelemetry : IDisposable
 #endif
 
     /// <summary>Exposes the same scene surfaces Unity collides with, with their owner-specific materials.</summary>
-#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.WireAndFloorReads.cs
     public IPathWorld PathWorld => pathWorld ??= new MapPathWorld(this);
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.WireAndFloorReads.cs
     private System.Numerics.Vector3[][] ReadWire(Tracked entry, Rigidbody rigidbody)
     {
         // Cached results include null, so a structure whose outline failed or was empty is not
@@ -344,7 +344,7 @@ internal sealed partial class StructureTelemetry : IDisposable
             System.Numerics.Vector3.Zero, 0f, default, default, neutral);
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.WireAndFloorReads.cs
     private static Vector3 Abs(Vector3 value) => new(Mathf.Abs(value.x), Mathf.Abs(value.y), Mathf.Abs(value.z));
 #endif
 
@@ -352,7 +352,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Differentiates the current velocity against a recent sample. Samples are kept for 0.5 s; among those
     /// aged 150 to 300 ms, the one nearest 200 ms is the reference.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.8.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.WireAndFloorReads.cs
     private bool ReadAcceleration(StructureKey key, double now, Vector3 velocity, Vector3 spin,
         out Vector3 acceleration, out Vector3 angular)
     {

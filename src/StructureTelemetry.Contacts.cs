@@ -200,7 +200,7 @@ namespace RumbleFlightTrainer
         /// both in world space and in the structure transform's local space; the normal is negated
         /// when structureSide is true.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
         private static ContactGeometry[] ReadPlayerContactPoints(
             Collision collision,
             Transform structure,
@@ -379,7 +379,7 @@ namespace RumbleFlightTrainer
         /// Each new instance id gets the next generation number. Entries are never removed here, so
         /// an id keeps its key for the life of the keys dictionary.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
         private StructureKey KeyFor(Structure structure)
         {
             int id = structure.GetInstanceID();
@@ -398,7 +398,7 @@ namespace RumbleFlightTrainer
         /// if its own name contains "cage" in any case, or if a direct child has one of the four
         /// names; deeper descendants are not checked.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
         private bool IsCaged(Structure structure)
         {
             int id = structure.GetInstanceID();
@@ -582,7 +582,7 @@ namespace RumbleFlightTrainer
         /// <summary>
         /// Only the tracked entry is dropped; the structure's key and cage result stay cached.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
         private void Forget(StructureKey key)
         {
             if (!tracked.Remove(key, out Tracked entry))
@@ -661,7 +661,7 @@ namespace RumbleFlightTrainer
         /// carries out after the current update, and each step is guarded so one failure does not
         /// stop the rest.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.4.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PoolLifecycle.cs
         public void Dispose()
         {
             if (disposed)

@@ -183,7 +183,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// Returns null for a missing or inactive collider. Callers pass possibly-null physics
 	/// colliders straight in.
 	/// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.6.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.PlayerBreakContact.cs
 	private HudPlayerCollider? ReadHudPlayerCollider(Collider? collider) {
 		if (collider == null || !ColliderActive(collider)) return null;
 		HudColliderFrame frame = HudColliderFrame.From(Frame(
@@ -222,7 +222,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// Outlines are skipped for structures already marked destroyed. The list for a key is created
 	/// even when this collider yields no box or mesh to add.
 	/// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
 	private void AddHudOutline(StructureKey key, Collider collider, HudBodyFrame origin) {
 		if (destroyedHudKeys.Contains(key)) return;
 		if (!hudNearby.TryGetValue(key, out List<HudNearbyCollider>? nearby))
@@ -363,7 +363,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// returns early whenever the contact is not loaded, not the gate's current foot contact, or
 	/// not against a box.
 	/// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
 	private void SampleIronBoots(long tick, double observedAt, ContactObservation contact,
 			Tracked entry, Collider playerCollider, Collider structureCollider) {
 		try {
@@ -429,7 +429,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	}
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
 	private void SampleIronBootsVelocity(long tick) {
 		// Cleared first, so a missing body or a failed read leaves no sample from an earlier tick.
 		ironBootsPreSolve = null;
@@ -444,7 +444,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// Uses the stored pre-solve value only for the same tick and body. For example, a sample (100,
 	/// body, -2.5) gives -2.5 at tick 100, but at tick 101 the fallback or live velocity is used.
 	/// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
 	private float? ReadIronBootsVerticalVelocity(Rigidbody? vrBody, long? tick,
 			float? fallback = null) {
 		if (vrBody == null) return null;
@@ -458,7 +458,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// <summary>
 	/// Drops the current target and tells the session a new contact began at this frame.
 	/// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
 	private void StartIronBootsContact() {
 		ironBootsTarget = null;
 		session.StartIronBootsContact(Time.frameCount);
@@ -470,7 +470,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// contact holds, its show flag is refreshed and any end time cleared. The end time is stamped
 	/// once, at first loss, so the hold period counts from then.
 	/// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
 	public IronBootsDisplay? ReadIronBoots(Transform? trackingOrigin, double now, double holdSeconds) {
 		try {
 			IronBootsTarget? target = ironBootsTarget;
@@ -499,7 +499,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// then left alone. Otherwise the target is replaced by one with no contact pair, so it counts
 	/// as ended and is always shown.
 	/// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
 	public void RetainIronBootsBreak(GameplayObservation destruction) {
 		if (!ironBootsEnabled) return;
 		IronBootsTarget? target = ironBootsTarget;
@@ -522,7 +522,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 	/// both colliders active. The structure object must also be live, the player's current foot or
 	/// capsule collider must match, and a foot contact must still be found near the recorded feet.
 	/// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
 	private bool IsIronBootsContactActive(IronBootsTarget target) {
 		if (target.Pair is not ContactKey pair || !contacts.TryGetValue(pair, out ActiveContact? active)
 			|| active.Last.Structure != target.Approach.Structure
@@ -536,7 +536,7 @@ internal sealed partial class StructureTelemetry : IDisposable {
 				target.Approach.Feet) != null;
 	}
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.7.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.IronBoots.cs
 	public bool ObserveHudModifierSteps { get; private set; }
 #endif
 }

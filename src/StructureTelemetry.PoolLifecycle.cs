@@ -12,7 +12,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class StructureTelemetry : IDisposable
 {
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private void ObserveContact(int receiverId, Collision collision, string phase)
     {
         var pair = collision.m_Pair;
@@ -96,7 +96,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private string PlayerHitbox(int colliderId)
     {
         if (colliderId == footId) return "foot";
@@ -110,7 +110,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// contacts with it return null and are dropped. Otherwise Promote decides, and it refuses
     /// inactive, returned and caged structures.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private Tracked? FindContactEntry(Structure structure, long? tick)
     {
         if (TryTracked(structure, out var direct) && direct?.Destroyed == true)
@@ -145,7 +145,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         return reified;
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private void AddObserver(Rigidbody? receiver, HashSet<int> receivers)
     {
         // receivers.Add makes this a no-op for a body that already has an observer.
@@ -161,7 +161,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Returns true when structures in range may have been left unsampled: capacity was reached,
     /// capacity is zero, or the result buffer was full.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private bool SampleNearby(int capacity)
     {
         nearby.Clear();
@@ -200,7 +200,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private Tracked? Promote(Structure structure, bool combatOnly = false)
     {
         if (!structure.gameObject.activeInHierarchy || returned.Contains(structure.GetInstanceID()) ||
@@ -270,12 +270,12 @@ internal sealed partial class StructureTelemetry : IDisposable
         return cached;
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private static bool IsActive(Tracked entry) =>
         !entry.Destroyed && entry.Structure != null && entry.Structure.gameObject.activeInHierarchy;
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private StructureMotion? ReadMotion(Structure structure, StructureKey key, string name)
     {
         var rigidbody = structure.Rigidbody;
@@ -296,7 +296,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// ironBootsTarget is cleared before CloseContacts, so the EndContact calls it makes cannot
     /// stamp an end time on a target that is being discarded.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     public void ResetContacts()
     {
         // Contacts and impact evidence cannot carry across the coordinate boundary.
@@ -318,7 +318,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private void ExpireInvalidContacts()
     {
         // Keys are collected first because removing from the dictionary while enumerating it would
@@ -336,12 +336,12 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// <summary>
     /// The Unity null check also covers destroyed colliders.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private static bool ColliderActive(Collider collider) =>
         collider != null && collider.enabled && collider.gameObject.activeInHierarchy;
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private void CloseContacts(StructureKey? structure, string reason)
     {
         ended.Clear();
@@ -354,7 +354,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private void EndContact(ContactObservation last, string phase, string? reason)
     {
         ironBootsGate.End(last.Pair);
@@ -393,7 +393,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         });
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     public void Guard(string source, Action action)
     {
         try { action(); }
@@ -401,7 +401,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private void ReportFailure(string source, Exception error)
     {
         // Only the first failure from each source is logged.
@@ -410,7 +410,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.3.cs
+#if REPEATED_COPY // built from StructureTelemetry.Contacts.cs
     private void Record(string kind, string source, Tracked? entry = null,
         string? detail = null, long? collisionSequence = null)
         => session.CaptureGameplay(Time.frameCount, new GameplayObservation(
@@ -466,7 +466,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         activeHitRegistration = registration.Previous;
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.4.cs
+#if REPEATED_COPY // built from StructureTelemetry.FlickTracking.cs
     public void ReadPlayerHitScore(
         CombatManager manager, UnityEngine.Vector3 playerVelocity,
         UnityEngine.Vector3 structureVelocity, int tier, float score)
@@ -497,7 +497,7 @@ internal sealed partial class StructureTelemetry : IDisposable
         entry.HitScore = (session.Segment, hit.Timestamp, score);
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.4.cs
+#if REPEATED_COPY // built from StructureTelemetry.FlickTracking.cs
     private PlayerHitScore? ReadStoredHitScore(Tracked? entry, int? timestamp) =>
         entry?.HitScore is { Item1: var segment, Item2: var stored, Item3: var score } &&
         segment == session.Segment && stored == timestamp ? score : null;
@@ -551,7 +551,7 @@ internal sealed partial class StructureTelemetry : IDisposable
                     ? DirectEnvironmentImpact(value.Key) : null);
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private void OnDestroyed(Tracked entry)
     {
         // Only the first destroyed event counts. DestructionTick is the tick FindContactEntry
@@ -583,7 +583,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     public void OnModifier(IProcessor processor, StackConfiguration? configuration)
     {
         // Accepted if either the processor or the configuration's processor is the local player's.
@@ -594,7 +594,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private static Structure? ModifierStructure(StackConfiguration? configuration)
     {
         var target = configuration?.TargetProcessable;
@@ -603,7 +603,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.5.cs
+#if REPEATED_COPY // built from StructureTelemetry.CombatEvents.cs
     private bool IsLocalProcessor(IProcessor? processor)
     {
         var local = processor?.TryCast<PlayerStackProcessor>();

@@ -5,17 +5,17 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class StructureTelemetry : IDisposable
 {
-#if REPEATED_COPY // built from StructureTelemetry.12.cs
+#if REPEATED_COPY // built from StructureTelemetry.MapPathWorld.cs
     private readonly partial record struct HudModifierForce;
 #endif
 
     private sealed partial class MapPathWorld : IPathWorld
     {
-#if REPEATED_COPY // built from StructureTelemetry.12.cs
+#if REPEATED_COPY // built from StructureTelemetry.MapPathWorld.cs
         private readonly StructureTelemetry owner;
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.12.cs
+#if REPEATED_COPY // built from StructureTelemetry.MapPathWorld.cs
         public MapPathWorld(StructureTelemetry owner)
         {
             this.owner = owner;
@@ -24,12 +24,12 @@ internal sealed partial class StructureTelemetry : IDisposable
 
         public float BounceThreshold => Physics.bounceThreshold;
 
-#if REPEATED_COPY // built from StructureTelemetry.12.cs
+#if REPEATED_COPY // built from StructureTelemetry.MapPathWorld.cs
         public PathFloor? FloorBelow(System.Numerics.Vector3 origin) =>
             owner.ReadFloorAt(new Vector3(origin.X, origin.Y, origin.Z));
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.12.cs
+#if REPEATED_COPY // built from StructureTelemetry.MapPathWorld.cs
         public bool Blocked(System.Numerics.Vector3 center, System.Numerics.Quaternion rotation,
             System.Numerics.Vector3 halfExtents, PathShape shape)
         {
@@ -67,7 +67,7 @@ internal sealed partial class StructureTelemetry : IDisposable
 #endif
     }
 
-#if REPEATED_COPY // built from StructureTelemetry.12.cs
+#if REPEATED_COPY // built from StructureTelemetry.MapPathWorld.cs
     private enum HudHitApproach
     {
         Miss = 0,

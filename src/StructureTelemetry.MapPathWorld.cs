@@ -10,7 +10,7 @@ namespace RumbleFlightTrainer
 {
     internal sealed partial class StructureTelemetry : System.IDisposable
     {
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
         internal readonly partial record struct HudModifierStep;
 #endif
 
@@ -34,7 +34,7 @@ namespace RumbleFlightTrainer
             /// <summary>
             /// Returns Unity's global bounce threshold as it stands at the moment of each read.
             /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.11.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.BounceThresholdAndVelocity.cs
             public float BounceThreshold => Physics.bounceThreshold;
 #endif
 

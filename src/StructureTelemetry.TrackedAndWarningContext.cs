@@ -71,29 +71,29 @@ namespace RumbleFlightTrainer
             /// UnityEvent.RemoveListener only detaches the same delegate instance that was added,
             /// so the listener is kept here beside the event it was added to.
             /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.9.cs
+#if REPEATED_COPY // built from StructureTelemetry.SlipBall.cs
             public UnityEvent DestroyedEvent { get; set; }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.9.cs
+#if REPEATED_COPY // built from StructureTelemetry.SlipBall.cs
             public UnityAction DestroyedListener { get; set; }
 #endif
 
             /// <summary>
             /// Unlike HoldDrive, which holds a single drive, this keeps one hold entry per key.
             /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.9.cs
+#if REPEATED_COPY // built from StructureTelemetry.SlipBall.cs
             public Dictionary<nint, (ModifierDrive Hold, double HoldFixedTime, double HoldSeconds)> HoldDrives { get; } = new();
 #endif
         }
 
-#if REPEATED_COPY // built from StructureTelemetry.9.cs
+#if REPEATED_COPY // built from StructureTelemetry.SlipBall.cs
         internal sealed partial record EnvironmentCollision
         {
         }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.9.cs
+#if REPEATED_COPY // built from StructureTelemetry.SlipBall.cs
         private sealed record ActiveContact(Collider PlayerCollider, Collider OtherCollider, ContactObservation Last);
 #endif
 
@@ -101,7 +101,7 @@ namespace RumbleFlightTrainer
         /// Previous links each registration to another one, so registrations can form a chain.
         /// Score is the only member that can change after creation.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.10.cs
+#if REPEATED_COPY // built from StructureTelemetry.StateTypes.cs
         internal sealed record PlayerHitRegistration(
             StructureTelemetry Owner,
             Structure Structure,
@@ -114,7 +114,7 @@ namespace RumbleFlightTrainer
         /// <summary>
         /// Outer lets one sample refer to an enclosing sample of the same type.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.10.cs
+#if REPEATED_COPY // built from StructureTelemetry.StateTypes.cs
         internal sealed record CombatHealthSample(
             Player Player,
             StructureKey Structure,
@@ -134,7 +134,7 @@ namespace RumbleFlightTrainer
         /// </summary>
         private readonly partial record struct HudPlayerHitbox : IEquatable<HudPlayerHitbox>
         {
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
             public HudPlayerHitbox(
                 Collider Collider,
                 Bounds Bounds,
@@ -148,19 +148,19 @@ namespace RumbleFlightTrainer
             }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
             public Collider Collider { get; init; }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
             public Bounds Bounds { get; init; }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
             public Vector3 Position { get; init; }
 #endif
 
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
             public Quaternion Rotation { get; init; }
 #endif
 

@@ -41,7 +41,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Bundles the inputs of one hit-warning check. As a readonly struct it is copied when passed,
     /// so no callee can change the caller's values.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
     private readonly record struct HudHitWarningContext(
         CombatManager Manager,
         Player Player,
@@ -56,7 +56,7 @@ internal sealed partial class StructureTelemetry : IDisposable
 #endif
 
 
-#if REPEATED_COPY // built from StructureTelemetry.12.cs
+#if REPEATED_COPY // built from StructureTelemetry.MapPathWorld.cs
     private readonly record struct HudModifierForce(
         nint Routine,
         string Modifier,
@@ -87,7 +87,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// <summary>
     /// TorqueBefore falls back to Vector3.zero and Drive to null when the caller omits them.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
     internal readonly record struct HudModifierStep(
         StructureTelemetry Owner,
         StructureKey Key,

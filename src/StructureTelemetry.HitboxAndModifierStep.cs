@@ -32,16 +32,16 @@ internal sealed partial class StructureTelemetry : IDisposable
         /// Declaring the property explicitly, initialised from the same-named parameter, replaces
         /// the generated one, while deconstruction and equality still go through it.
         /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
         public Collider Collider { get; init; } = Collider;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
         public Bounds Bounds { get; init; } = Bounds;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
         public Vector3 Position { get; init; } = Position;
 #endif
-#if REPEATED_COPY // built from StructureTelemetry.11.cs
+#if REPEATED_COPY // built from StructureTelemetry.HitboxAndModifierStep.cs
         public Quaternion Rotation { get; init; } = Rotation;
 #endif
     }
@@ -50,7 +50,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Gathers every input of a single hit-warning evaluation into one readonly value, so it can be
     /// passed around as a unit without later changes leaking back.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.9.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.TrackedAndWarningContext.cs
     private readonly record struct HudHitWarningContext(
         CombatManager Manager,
         Player Player,
@@ -80,7 +80,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// A class record, so copies share one instance by reference while equality still compares
     /// Base, Scale and Outline.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.10.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MeshShapeAndBootsTarget.cs
     private sealed record HudMeshShape(ColliderShape Base, Vec3 Scale, ColliderShape Outline);
 #endif
 
@@ -100,7 +100,7 @@ internal sealed partial class StructureTelemetry : IDisposable
     /// Pair is nullable and ContactEndedAt defaults to null when omitted, so readers must handle
     /// both being absent.
     /// </summary>
-#if REPEATED_COPY // built from StructureTelemetry.10.2.cs
+#if REPEATED_COPY // built from StructureTelemetry.MeshShapeAndBootsTarget.cs
     private sealed record IronBootsTarget(
         Structure Structure,
         ContactKey? Pair,
