@@ -26,67 +26,67 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly AltitudeTapeStyle altitudeStyle;
     private readonly AltitudeDatum altitudeDatum = AltitudeDatum.WorldOrigin;
     private AltitudeTapePanel altitudeTape;
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Vector3? climbRateOffset;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly ClimbRateStyle climbRateStyle;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private TextMeshPro climbRateValue;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private TextMeshPro climbRateUnit;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private Vector2 climbRateUnitSize;
 #endif
     /// <summary>
     /// Last climb rate passed to DrawClimbRate, with null meaning no value; comparing against it
     /// skips formatting when the rate has not changed between frames.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private float? shownClimbRate;
 #endif
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private const float FullArrowImpulse = 40f;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float MinimumArrowImpulse = 0.4f;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float MinimumArrowSpeed = 0.1f;
 #endif
     /// <summary>
     /// Tuning constants for arrows, markers and wireframes drawn by other parts of this view; they
     /// do not affect the altitude, climb or break drawing below.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float VelocityArrowSeconds = 0.15f;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const int LiveBranchLimit = 2;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const int LossDashes = 6;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float InactiveWireframeBrightness = 0.9f;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly GameObject root;
 #endif
     private readonly List<Material> materials = new();
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Transform anchor;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Transform physicsRoot;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly bool showPhysicsHud;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Transform instrumentAnchor;
 #endif
 
@@ -98,10 +98,10 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly UnityEngine.Material[] dimStructureMaterials;
     private readonly Dictionary<StructureKey, int> structureColors = new();
     private readonly HashSet<StructureKey> displayedStructures = new();
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Arrow totalArrow, gravityArrow;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Arrow[] branches;
 #endif
     private readonly List<Arrow> velocityArrows = new();
@@ -116,42 +116,42 @@ internal sealed partial class FlightHudView : IDisposable
     /// multiple of 4 from 4 to 96, so at most 24 curves are ever created and shared by every edge
     /// with the same count.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.cs
+#if REPEATED_COPY // built from FlightHudView.ConstructorAndDraw.cs
     private readonly Dictionary<int, AnimationCurve> breakDashCurves = new();
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly bool perStructureImpulseAtContact;
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly bool showStructureVelocity;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Arrow playerVelocityArrow;
 #endif
     private readonly List<Arrow> normalSpeedArrows = new();
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly bool showNormalSpeed, showVelocityOnBreak, showNormalSpeedOnBreak;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly List<Marker> liveMarkers = new(), lossMarkers = new();
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly TextMeshPro status;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly HudPanelStyle physicsStyle;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly HudPanelStyle ironBootsStyle;
 #endif
     private readonly FlickDisplayStyle flickDisplayStyle;
     private readonly HudPanelStyle slipBallStyle;
     private readonly SlipBallOptions slipBallOptions;
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private Quaternion viewYaw;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private bool hasViewYaw;
 #endif
     private readonly PitchLadderStyle pitchLadderStyle;
@@ -172,84 +172,84 @@ internal sealed partial class FlightHudView : IDisposable
     private const float RollTickLength = 0.27f;
     private readonly Dictionary<Material, Material> flickTargetOutlines = new();
     // The readouts and scope are authored for an head-fixed plane at this distance.
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float HudPlaneMeters = 0.84f;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly bool showFlightPath;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly FlightPathStyle flightPathStyle;
 #endif
     private readonly VelocityReticleStyle velocityStyle;
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private Transform flightPathMarker;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private HudLine flightPathLine;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private bool flightPathShown;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly bool showHeld;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly HeldStructureStyle heldStyle;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly List<HudLine> heldMarkers = new(), heldPaths = new();
 #endif
     private readonly Dictionary<StructureKey, bool> heldShown = new();
     private readonly List<StructureKey> heldStale = new();
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Vector3[] pathOffsets = new Vector3[FlightPathPrediction.Steps + 2];
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Vector3[] scenePlayerOffsets = new Vector3[FlightPathPrediction.Steps + 2];
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Dictionary<StructureKey, Vector3[]> sceneStructureOffsets = new();
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private bool scenePlayerValid;
 #endif
     private readonly Vector3[] smoothOffsets = new Vector3[FlightPathPrediction.Steps + 2];
     private UnityEngine.Vector3[] pathPoints = new UnityEngine.Vector3[FlightPathPrediction.Steps + 2];
     private Vector3 smoothStart;
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private PathOutputs sceneOutputs = new(Array.Empty<FlightPathPoint>(), FlightPathPoint.Inactive, default, false, Vector3.Zero, false, 0f, false);
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private PathOutputs sceneWarningOutputs;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float WarningSeconds = 0.4f;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const int WarningSamples = 21;
 #endif
     private readonly List<ProjectionBody> sceneBodies = new();
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private float sceneSeconds;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private Vector3 sceneCenter;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float ImpactLookAheadSeconds = 0.5f;
 #endif
     private readonly List<float> sceneHorizons = new();
     private readonly List<SceneImpact?> sceneImpacts = new();
     private readonly List<HudHeldStructure?> sceneItems = new();
     private readonly Dictionary<StructureKey, float> sceneStructureHorizon = new();
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly List<PathStructure2> sceneRunBodies = new(), warningRunBodies = new();
 #endif
     private int sceneTick;
     private readonly List<(StructureKey Key, bool Mass)> sceneHeldKeys = new();
 
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const int CapsuleCapSteps = 16, CapsuleWireSteps = 10;
 #endif
     private readonly List<BoxWidget> boxes = new();
@@ -259,57 +259,57 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly Dictionary<int, HudPairGeometry> retainedPlayerColliders = new();
     private readonly HashSet<int> drawnStructureColliders = new();
 
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float HeadingRadius = 0.84f;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float HeadingHeight = 0.15f;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float MajorHeadingTickHeight = 0.026f;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float HeadingLabelGap = 0.006f;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const int HeadingTickInterval = 5;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const int HeadingNumberInterval = 15;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly bool showHeadingTape;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly HeadingTapeStyle headingStyle;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private float? headingBearing;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private HeadingPanel headingPanel;
 #endif
     private readonly bool showHorizon;
     private readonly HorizonStyle horizonStyle;
     private HorizonPanel horizonPanel;
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private IronBootsPanel ironBootsPanel;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private IronBootsApproach shownIronBoots;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private IronBootsDiagram shownDiagram;
 #endif
     private UnityEngine.Material ironBootsArcMaterial;
 
     private readonly List<WireGhost> ghosts = new();
     private readonly Dictionary<UnityEngine.Material, UnityEngine.Material> projectionMaterials = new();
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private UnityEngine.Material projectionOutline, projectionWarningOutline;
 #endif
     private Transform projectionRoot;
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float ContactCrossMeters = 0.07f;
 #endif
     private int projectionTick;
@@ -331,38 +331,38 @@ internal sealed partial class FlightHudView : IDisposable
     /// Tick lengths along +X for the altitude tape; major ticks are drawn a little over twice as
     /// long as minor ones.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float MinorTickWidth = 0.011f, MajorTickWidth = 0.024f;
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Vector3? speedTapeOffset;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly SpeedTapeStyle speedTapeStyle;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private SpeedTapePanel speedTape;
 #endif
 
     // The font the game uses for its own world-space text, found by material name
     // among the loaded TMP_FontAssets.
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const string LeaderboardFontName = "RUMBLE Text Material";
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private TMP_FontAsset hudFont;
 #endif
     private readonly Dictionary<float, UnityEngine.Material> hudTextMaterials = new();
     private UnityEngine.Material hudTextBackingMaterial;
 
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Vector3? xzLocationOffset;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly XzLocationStyle xzLocationStyle;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private TextMeshPro xzLocationLabel;
 #endif
     private (float? SmoothedX, float? SmoothedZ) shownXzLocation;
@@ -596,7 +596,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Only breaks with a player contact placement that holds a box or a mesh get an outline; the
     /// others are skipped without using a widget.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private void DrawBreakOutlines(
         HudBreak[] breaks, Quaternion bodyToView)
     {
@@ -623,7 +623,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// The rotation is refreshed every call, while the edges are rebuilt only when the contact
     /// instance (compared by reference) or the material changes.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private void DrawBreakOutline(
         BreakOutline widget, HudPlayerBreakContact contact,
         HudContactPlacement placement, UnityEngine.Material color,
@@ -714,7 +714,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// <summary>
     /// The offset is used only when the readout is first created; later calls do not move it.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private void DrawClimbRate(Vector3 offset, float? metresPerSecond)
     {
         if (climbRateValue is null)
@@ -734,7 +734,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private TextMeshPro CreateClimbRate(Vector3 offset)
     {
         var panel = Child(instrumentAnchor, "Climb/sink rate").transform;

@@ -114,7 +114,7 @@ internal sealed partial class FlightHudView : IDisposable
 
         private float outlineThickness;
 
-#if REPEATED_COPY // built from FlightHudView.7.2.cs
+#if REPEATED_COPY // built from FlightHudView.LineStylingAndSpeedTapePanel.cs
         public void SetOutline(Material material, float thickness)
         {
             outline.sharedMaterial = material;
@@ -126,7 +126,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.7.2.cs
+#if REPEATED_COPY // built from FlightHudView.LineStylingAndSpeedTapePanel.cs
         public void SetWidthCurve(AnimationCurve curve)
         {
             stroke.widthCurve = curve;
@@ -186,7 +186,7 @@ internal sealed partial class FlightHudView : IDisposable
 
     private sealed partial class WireGhost
     {
-#if REPEATED_COPY // built from FlightHudView.7.2.cs
+#if REPEATED_COPY // built from FlightHudView.LineStylingAndSpeedTapePanel.cs
         public readonly List<HudLine> Lines = [];
 #endif
 

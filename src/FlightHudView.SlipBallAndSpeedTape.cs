@@ -19,7 +19,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private static readonly Color StatusTextColor = Color.white;
 #endif
     private static readonly Color OutcomeTextColor = new(1.00f, 0.84f, 0.62f);
@@ -28,7 +28,7 @@ internal sealed partial class FlightHudView : IDisposable
     private static readonly Color IronBootsYellow = new(1.00f, 0.90f, 0.20f);
     private static readonly Color IronBootsOrange = new(1.00f, 0.55f, 0.10f);
     private static readonly Color IronBootsRed = new(1.00f, 0.20f, 0.20f);
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private static readonly System.Numerics.Vector3[][] CapsuleWire = BuildCapsuleWire();
 #endif
     /// <summary>
@@ -292,7 +292,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Moves the tape to `offset` on every call, but rebuilds ticks and labels only when the speed
     /// differs from `ShownSpeed`, including a change to or from null.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private void DrawSpeedTape(System.Numerics.Vector3 offset, double? speedMps)
     {
         var panel = speedTape ??= CreateSpeedTape();
@@ -455,7 +455,7 @@ internal sealed partial class FlightHudView : IDisposable
         return framed.Left;
     }
 
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private static Color32 ToColor(HudRgb rgb) => new(rgb.R, rgb.G, rgb.B, 255);
 #endif
 
@@ -463,7 +463,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// The compact width is three times the widest digit plus the point width, with the taller of
     /// the two heights. It is then widened, if needed, to fit the null-speed placeholder text.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private static Vector2 MeasureCompactSpeedValue(TextMeshPro label)
     {
         Vector2 digit = Vector2.zero;
@@ -479,7 +479,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// TMP preferred sizes are in the label's local units. Multiplying by its uniform scale gives
     /// the size in the parent's units.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private static Vector2 MeasureTapeText(TextMeshPro label, string value)
         => label.GetPreferredValues(value) * label.transform.localScale.x;
 #endif
@@ -494,7 +494,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// <summary>
     /// Skips the assignment when the text is unchanged.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private static void SetTapeText(TextMeshPro label, string value)
     {
         if (label.text != value)
@@ -563,7 +563,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 
     // Eight opaque copies of the glyph mesh, offset in a ring behind the text.
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private void AddTextBacking(TextMeshPro text, Material fontMaterial, float radiusMeters)
     {
         // Created once from the first label's font material: black face, zero width, and the
@@ -595,7 +595,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private static void ConfigureTextRenderer(MeshRenderer renderer, int order)
     {
         renderer.sortingOrder = order;
@@ -639,7 +639,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// The label is created on the first call, and `offset` is applied only then. Later calls only
     /// refresh the text.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private void DrawXzLocation(System.Numerics.Vector3 offset, (float? X, float? Z) location)
     {
         if (xzLocationLabel is null)
@@ -667,7 +667,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.12.cs
+#if REPEATED_COPY // built from FlightHudView.SlipTube.cs
     private sealed record SlipTube(GameObject Root, HudLine Ball, Material BallMaterial, HudLine Trend, HudLine TrendHead, Vector3 Center, Vector3 Axis);
 #endif
 }

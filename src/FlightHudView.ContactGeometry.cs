@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 namespace RumbleFlightTrainer;
 internal sealed partial class FlightHudView : IDisposable
 {
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private PathOutputs RunScene(
         IReadOnlyList<HudHeldStructure> held,
         List<PathStructure2> bodies,
@@ -54,7 +54,7 @@ internal sealed partial class FlightHudView : IDisposable
         return outputs;
     }
 #endif
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private void TestPredictedHits(
         IReadOnlyList<HudHeldStructure>? held,
         UnityEngine.Vector3? playerCenter,
@@ -72,7 +72,7 @@ internal sealed partial class FlightHudView : IDisposable
         predictedHits(held, warning, .4f);
     }
 #endif
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private void ComputeScene(
         IReadOnlyList<HudHeldStructure>? held,
         UnityEngine.Vector3? playerCenter,
@@ -143,7 +143,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// with seconds 1, length 0.5 and 24 points, target[i] is taken at fractional index i * 0.5, so
     /// the last point lands at 11.5. If either value is &lt;= 0, every point becomes the first one.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private static void ResamplePlayer(
         System.Numerics.Vector3[] source,
         System.Numerics.Vector3[] target,
@@ -161,7 +161,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
     }
 #endif
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private void LimitPaths(
         PathOutputs outputs,
         float seconds,
@@ -212,7 +212,7 @@ internal sealed partial class FlightHudView : IDisposable
         return (System.Numerics.Vector3.Lerp(points[low], points[high], blend),
             System.Numerics.Quaternion.Slerp(rotations[low], rotations[high], blend));
     }
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private static System.Numerics.Vector3 PlayerAt(PathOutputs outputs, float seconds, float time) {
         var points = outputs.Player;
         var at = seconds <= 0 ? 0 : Math.Clamp(time / seconds, 0, 1) * (points.Length - 1);
@@ -227,7 +227,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// end / seconds * i, so with end 0.25 and seconds 0.5 sample i reads index i * 0.5. It returns
     /// early when `end` already covers the run.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private static void ResamplePath(PathOutputs outputs, int index, float seconds, float end) {
         if (end >= seconds - .001f) return;
         var count = outputs.Structures[index].Length;
@@ -389,7 +389,7 @@ internal sealed partial class FlightHudView : IDisposable
         UnityEngine.Quaternion bodyToView
     ) =>
         bodyToView * UnityEngine.Quaternion.Inverse(ToUnity(placement.Origin.Yaw));
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private bool DrawContactMarkers(
         HudPairGeometry geometry,
         HudContactPlacement? placement,
@@ -430,7 +430,7 @@ internal sealed partial class FlightHudView : IDisposable
         return incomplete;
     }
 #endif
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private void DrawBox(
         int index,
         HudBoxPreview box,
@@ -480,7 +480,7 @@ internal sealed partial class FlightHudView : IDisposable
         widget.Root.gameObject.SetActive(true);
     }
 #endif
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private UnityEngine.Vector3 DrawPlayerCollider(
         int index,
         HudPlayerCollider player,
@@ -528,7 +528,7 @@ internal sealed partial class FlightHudView : IDisposable
         return center;
     }
 #endif
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private void DrawMesh(
         int index,
         HudMeshPreview mesh,
@@ -595,7 +595,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Picks the widest pair by squared distance, checking every pair. It needs at least one point.
     /// With one point it returns the same point twice, which the caller treats as no span.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private static (System.Numerics.Vector3 First, System.Numerics.Vector3 Second) PatchSpan(
         ContactGeometry[] points
     ) {
@@ -615,7 +615,7 @@ internal sealed partial class FlightHudView : IDisposable
         return selected;
     }
 #endif
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private float HeadingDepth => .84f + headingStyle.OffsetZ;
 #endif
 }

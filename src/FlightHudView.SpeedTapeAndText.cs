@@ -10,11 +10,11 @@ namespace RumbleFlightTrainer;
 internal sealed partial class FlightHudView : IDisposable
 {
     private static readonly Color StatusTextColor = Color.white;
-#if REPEATED_COPY // built from FlightHudView.7.cs
+#if REPEATED_COPY // built from FlightHudView.SlipBallAndSpeedTape.cs
     private static readonly Color OutcomeTextColor = new(1f, 0.84f, 0.62f);
 #endif
     private static readonly System.Numerics.Vector3[][] CapsuleWire = BuildCapsuleWire();
-#if REPEATED_COPY // built from FlightHudView.7.cs
+#if REPEATED_COPY // built from FlightHudView.SlipBallAndSpeedTape.cs
     private static readonly System.Numerics.Vector3[][] ContactCross =
     [
         [new(-0.07f, 0, 0), new(0.07f, 0, 0)],
@@ -74,7 +74,7 @@ internal sealed partial class FlightHudView : IDisposable
             panel.Labels[nextLabel].gameObject.SetActive(false);
     }
 
-#if REPEATED_COPY // built from FlightHudView.7.cs
+#if REPEATED_COPY // built from FlightHudView.SlipBallAndSpeedTape.cs
     private SpeedTapePanel CreateSpeedTape()
     {
         Transform root = Child(instrumentAnchor, "Speed tape").transform;
@@ -158,7 +158,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.7.cs
+#if REPEATED_COPY // built from FlightHudView.SlipBallAndSpeedTape.cs
     private void DrawSpeedReadout(SpeedReadout readout, string text)
     {
         if (readout.Value.text == text)
@@ -175,7 +175,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.7.cs
+#if REPEATED_COPY // built from FlightHudView.SlipBallAndSpeedTape.cs
     private float SizeSpeedReadout(SpeedReadout readout, Vector2 valueSize)
     {
         readout.ValueSize = valueSize;
@@ -221,7 +221,7 @@ internal sealed partial class FlightHudView : IDisposable
     private static Vector2 MeasureTapeText(TextMeshPro label, string value) =>
         label.GetPreferredValues(value) * label.transform.localScale.x;
 
-#if REPEATED_COPY // built from FlightHudView.7.cs
+#if REPEATED_COPY // built from FlightHudView.SlipBallAndSpeedTape.cs
     private static void PlaceReadoutLabel(TextMeshPro label, Vector2 size, float centreX)
     {
         // Dividing by the scale turns the metre size back into the label's own units.
@@ -236,7 +236,7 @@ internal sealed partial class FlightHudView : IDisposable
             label.text = value;
     }
 
-#if REPEATED_COPY // built from FlightHudView.7.cs
+#if REPEATED_COPY // built from FlightHudView.SlipBallAndSpeedTape.cs
     private TextMeshPro CreateHudLabel(Transform parent, string name, Vector2 size,
         TextAlignmentOptions alignment, float fontSize, float outlineWidth,
         float? smallestOutlineFontSize = null)
@@ -329,7 +329,7 @@ internal sealed partial class FlightHudView : IDisposable
         renderer.receiveShadows = false;
     }
 
-#if REPEATED_COPY // built from FlightHudView.7.cs
+#if REPEATED_COPY // built from FlightHudView.SlipBallAndSpeedTape.cs
     private Material CreateHudTextMaterial(Material fontMaterial,
         float outlineWidth)
     {
@@ -386,7 +386,7 @@ internal sealed partial class FlightHudView : IDisposable
         public Material? Color { get; set; }
     }
 
-#if REPEATED_COPY // built from FlightHudView.8.cs
+#if REPEATED_COPY // built from FlightHudView.HorizonHelpersAndRecords.cs
     private sealed record Arrow(Transform Root, HudLine Shaft, HudLine Head, HudLine Badge);
 #endif
 }

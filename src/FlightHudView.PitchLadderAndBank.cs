@@ -85,7 +85,7 @@ internal sealed partial class FlightHudView
         HideUnused(normalSpeedArrows, used);
     }
 
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private void DrawNormalSpeedArrow(
         StructureKey key,
         Vector3 centerOffset,

@@ -170,7 +170,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// The warning state chooses both a different outline material and a different thickness from
     /// `physicsStyle`.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.3.3.cs
+#if REPEATED_COPY // built from FlightHudView.ContactGeometry.cs
     private void SetStructureOutline(HudLine line, bool hitWarning) =>
         line.SetOutline(
             hitWarning ? hitWarningOutline : lineOutline,
@@ -183,7 +183,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// on `points[0]`. Example: points at x = 0, 1 and 3 give squared distances 1, 9 and 4, so the
     /// span is (0, 3). Because the test is a strict `&gt;`, the first pair found wins a tie.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private static (Vec3 Start, Vec3 End) PatchSpan(ContactGeometry[] points) {
         var start = FlightContactPatches.Vector(points[0].PointWorld);
         var span = (Start: start, End: start);
@@ -269,7 +269,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// the bearing. Otherwise `MarkX` maps the angular offset onto half the tape width, and the
     /// mark is placed at the given height on the tape plane.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private bool PlaceMark(Transform mark, float? bearing, int degrees, float height, float halfSpan) {
         if (bearing == null || Mathf.Abs(degrees - bearing.Value) > halfSpan) return false;
         var x = FighterHeading.MarkX(
@@ -286,7 +286,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// mode, and compass labels only when `ShowCompassLabels` is also set. Otherwise the arrays
     /// stay empty and the draw loops do nothing.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private HeadingPanel CreateHeadingPanel() {
         var panel = Child(root.transform, "Heading instruments").transform;
         var ticks = Array.Empty<HudLine>();
@@ -378,7 +378,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// interval of 45 measures 8 strings. The text is cleared afterwards so no measured value stays
     /// visible.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private static (float Bottom, float Top) MeasureRow(TextMeshPro label,
         int interval, Func<float, string> format, float outlineWidth,
         float smallestFont) {
@@ -467,7 +467,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// sample shares the previous structure, the previous plane normal is passed to `Build`;
     /// otherwise null is passed.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private void DrawIronBoots(Transform headset, Vector3 defaultHudPosition, Vec3 offset, IronBootsDisplay? frame) {
         if (frame is not { } shown) {
             if (ironBootsPanel is { Root.activeSelf: true })
@@ -604,7 +604,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// <summary>
     /// Maps 2D diagram points onto z = 0 and changes the point count only when it differs.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private static void SetDiagramPath(HudLine line, System.Numerics.Vector2[] points) {
         if (line.PositionCount != points.Length) line.PositionCount = points.Length;
         for (var point = 0; point < points.Length; point++)
@@ -622,7 +622,7 @@ internal sealed partial class FlightHudView : IDisposable {
         line.SetPosition(1, position + Vector3.right * 0.0004f);
     }
 
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private static Vector3 DiagramPoint(System.Numerics.Vector2 point) => new(point.X, point.Y, 0f);
 #endif
 
@@ -630,14 +630,14 @@ internal sealed partial class FlightHudView : IDisposable {
     /// Physics strokes scale their width by `LineWidthScale` and use the physics outline thickness.
     /// The heading tape calls the other overload to pass its own width and outline.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private HudLine Line(Transform parent, string name, Material material, float width,
         DrawOrder order, params Vector3[] points) =>
         Line(parent, name, material, width * physicsStyle.LineWidthScale,
             physicsStyle.LineOutlineThicknessMeters, order, points);
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private HudLine Line(Transform parent, string name, Material material, float width,
         float outlineThickness, DrawOrder order, params Vector3[] points) {
         var baseOrder = (int)order * 2;
@@ -655,7 +655,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// along the line, and the 5 cap vertices round each end unless `CapVertices` is later set to
     /// 0.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private static LineRenderer CreateLineRenderer(GameObject owner, Material material, float width, int sortingOrder) {
         var lineRenderer = owner.AddComponent<LineRenderer>();
         lineRenderer.useWorldSpace = false;

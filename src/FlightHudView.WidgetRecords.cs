@@ -13,11 +13,11 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
-#if REPEATED_COPY // built from FlightHudView.6.2.cs
+#if REPEATED_COPY // built from FlightHudView.ProjectionAndBoxRecords.cs
     private readonly partial record struct SceneImpact;
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.6.2.cs
+#if REPEATED_COPY // built from FlightHudView.ProjectionAndBoxRecords.cs
     private sealed record BoxWidget(Transform Root, HudLine[] Edges)
     {
         public HudBoxPreview? Shape { get; set; }

@@ -28,22 +28,22 @@ internal sealed partial class FlightHudView : IDisposable
     /// minimum.
     /// </summary>
     private const float FullArrowImpulse = 40.0f;
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float MinimumArrowImpulse = 0.4f;
 #endif
     /// <summary>
     /// Bounds both the arrow slots and the "+N more" count in the status line.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const int LiveBranchLimit = 2;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const int LossDashes = 6;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const int CapsuleCapSteps = 16;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private const float InactiveWireframeBrightness = 0.5f;
 #endif
     /// <summary>
@@ -56,13 +56,13 @@ internal sealed partial class FlightHudView : IDisposable
         (0, 2), (1, 3), (4, 6), (5, 7),
         (0, 4), (1, 5), (2, 6), (3, 7),
     ];
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly GameObject root;
 #endif
 #if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<Material> materials;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Transform anchor;
 #endif
     private readonly Material edging;
@@ -82,25 +82,25 @@ internal sealed partial class FlightHudView : IDisposable
 #if REPEATED_COPY // built from FlightHudView.cs
     private readonly HashSet<StructureKey> displayedStructures;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Arrow totalArrow;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly Arrow[] branches;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly List<Marker> liveMarkers;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly List<Marker> lossMarkers;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private readonly TextMeshPro status;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private Quaternion viewYaw = Quaternion.identity;
 #endif
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private bool hasViewYaw;
 #endif
 #if REPEATED_COPY // built from FlightHudView.cs
@@ -122,7 +122,7 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly HashSet<int> drawnStructureColliders = [];
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.cs
+#if REPEATED_COPY // built from FlightHudView.ConstructorAndDraw.cs
     public FlightHudView()
     {
         root = new GameObject("Flight Trainer HUD");
@@ -211,14 +211,14 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     public void Hide()
     {
         root.SetActive(false);
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.cs
+#if REPEATED_COPY // built from FlightHudView.ConstructorAndDraw.cs
     public void Draw(Transform headset, FlightHudFrame frame, HudNearbyCollider? playerReference, System.Numerics.Vector3 offset)
     {
         Vector3 gaze = headset.forward;
@@ -307,7 +307,7 @@ internal sealed partial class FlightHudView : IDisposable
         return structureMaterials[structureColors[key]];
     }
 
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
     private static Arrow CreateArrow(Transform parent, string name, Material material,
         float width, bool branch)
     {
@@ -320,7 +320,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
     private static void DrawPush(Arrow arrow, Vector3 impulse, Material? color = null)
     {
         float magnitude = impulse.magnitude;
@@ -369,7 +369,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
     private Marker GetMarker(List<Marker> pool, int index, bool lost)
     {
         if (index < pool.Count)
@@ -418,7 +418,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
     private static void DrawMarker(Marker marker, HudContactPatch patch, Vector3 position,
         Quaternion directionToHud, Material color, bool measured)
     {
@@ -454,7 +454,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Returns an empty string when there is nothing to report. The touching count appears only
     /// when more than one structure is touching.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.3.cs
+#if REPEATED_COPY // built from FlightHudView.FlickDisplayAndFlightPath.cs
     private static string Status(FlightHudFrame frame, string? outcome, bool missingLocation)
     {
         List<string> rows = [];
@@ -492,7 +492,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Cull 0 is Off, ZTest 8 is Always and ZWrite 0 is Off, so lines show through scene geometry
     /// from both sides. Every material is recorded for Dispose.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
     private Material ColorMaterial(Shader shader, Color color)
     {
         Material material = new(shader);
@@ -509,7 +509,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// <summary>
     /// Points are in the child's local space, so they move with the anchor.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private static LineRenderer Line(Transform parent, string name, Material material, float width,
         DrawOrder order, params Vector3[] points)
     {
@@ -532,7 +532,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.3.cs
+#if REPEATED_COPY // built from FlightHudView.FlickDisplayAndFlightPath.cs
     private static GameObject Child(Transform parent, string name)
     {
         GameObject child = new(name);
@@ -544,7 +544,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// <summary>
     /// Returns segments + 1 points, and the last one equals the first to close the circle.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
     private static Vector3[] Arc(float radius, int segments)
     {
         Vector3[] points = new Vector3[segments + 1];
@@ -561,7 +561,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// then ramps back to full at the next period. The first dash therefore ends near 0.092 of the
     /// loop.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
     private static AnimationCurve DashWidth(int dashCount = LossDashes)
     {
         Keyframe[] keys = new Keyframe[dashCount * 4 + 1];
@@ -590,7 +590,7 @@ internal sealed partial class FlightHudView : IDisposable
         return new Quaternion(value.X, value.Y, value.Z, value.W);
     }
 
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
     public void Dispose()
     {
         if (root != null)
@@ -609,16 +609,16 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.8.cs
+#if REPEATED_COPY // built from FlightHudView.HorizonHelpersAndRecords.cs
     private sealed record Arrow(LineRenderer Shaft, LineRenderer Head, LineRenderer? Badge);
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.8.cs
+#if REPEATED_COPY // built from FlightHudView.HorizonHelpersAndRecords.cs
     private sealed record Marker(GameObject Root, LineRenderer Rim, LineRenderer? Dot, LineRenderer Face,
         LineRenderer Span);
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.3.3.cs
+#if REPEATED_COPY // built from FlightHudView.ContactGeometry.cs
     private bool DrawContactGeometry(FlightHudFrame frame, Quaternion worldToView, Quaternion bodyToView,
         HudNearbyCollider? playerReference)
     {
@@ -754,14 +754,14 @@ internal sealed partial class FlightHudView : IDisposable
     /// Removes the yaw stored with the placement and applies the current body yaw, so lost contacts
     /// turn with the body rather than staying fixed in the world.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private static Quaternion LossRotation(HudContactPlacement placement, Quaternion bodyToView)
     {
         return bodyToView * Quaternion.Inverse(ToUnity(placement.Origin.Yaw));
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private bool DrawContactMarkers(HudPairGeometry geometry, HudContactPlacement? placement,
         Quaternion worldToHud, Material color, bool measured, bool lost, List<Marker> pool,
         ref int count)
@@ -804,7 +804,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private void DrawBox(int index, HudBoxPreview box, HudContactPlacement placement, Material color,
         Quaternion rotation)
     {
@@ -849,7 +849,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private void DrawPlayerCollider(int index, HudPlayerCollider player,
         HudContactPlacement placement, Quaternion rotation, Material color)
     {
@@ -905,7 +905,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private void DrawMesh(int index, HudMeshPreview mesh, HudContactPlacement placement, Material color,
         Quaternion rotation)
     {
@@ -989,7 +989,7 @@ internal sealed partial class FlightHudView : IDisposable
         return bestSpan;
     }
 
-#if REPEATED_COPY // built from FlightHudView.6.2.cs
+#if REPEATED_COPY // built from FlightHudView.ProjectionAndBoxRecords.cs
     private sealed record BoxWidget(Transform Root, LineRenderer[] Edges)
     {
         public HudBoxPreview? Shape { get; set; }
@@ -997,7 +997,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.10.cs
+#if REPEATED_COPY // built from FlightHudView.WidgetRecords.cs
     private sealed record PlayerWidget(Transform Root, LineRenderer Front, LineRenderer Side)
     {
         public float HalfSpan { get; set; }
@@ -1006,7 +1006,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.10.cs
+#if REPEATED_COPY // built from FlightHudView.WidgetRecords.cs
     private sealed record MeshWidget(Transform Root)
     {
         public List<LineRenderer> Lines { get; } = [];
@@ -1018,7 +1018,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// All HUD materials ignore depth and share queue 4000, so this order decides overlap.
     /// Wireframes are lowest, then arrows, lost markers, live markers, and text on top.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.8.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedReadoutAndDrawOrder.cs
     private enum DrawOrder
     {
         Wireframe,

@@ -8,7 +8,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private void DrawHeading(Transform headset, Vector3 forward)
     {
         // This is captured before the lazy creation below, so a new panel is filled in even when
@@ -79,7 +79,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// negative or above 360, so labels go through WrapDegrees. A null bearing uses 0 here, but
     /// PlaceMark then hides every mark.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private static int FirstMark(float? bearing, int interval, float halfSpan) =>
         Mathf.CeilToInt(((bearing ?? 0) - halfSpan) / interval) * interval;
 #endif
@@ -363,7 +363,7 @@ internal sealed partial class FlightHudView : IDisposable
         }
     }
 
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private IronBootsPanel CreateIronBootsPanel()
     {
         var panel = Child(anchor, "Iron Boots diagram");
@@ -508,7 +508,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Two points 0.0008 apart form a dot because the line width and round caps cover the short
     /// segment.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.5.cs
+#if REPEATED_COPY // built from FlightHudView.ColliderWidgetsAndHeading.cs
     private static void SetDiagramDot(HudLine line, System.Numerics.Vector2 point)
     {
         var center = DiagramPoint(point);
@@ -593,7 +593,7 @@ internal sealed partial class FlightHudView : IDisposable
         return renderer;
     }
 
-#if REPEATED_COPY // built from FlightHudView.6.cs
+#if REPEATED_COPY // built from FlightHudView.PitchLadderAndBank.cs
     private void DrawNormalSpeedArrows(
         FlightHudFrame frame,
         IReadOnlyDictionary<StructureKey, HudStructureVelocity>? velocities,
@@ -692,7 +692,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// height is clamped onto the axis segment, then the point moves out by the 0.225 radius. The
     /// half-height and radius match BuildCapsuleWire.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.2.cs
+#if REPEATED_COPY // built from FlightHudView.Projections.cs
     private static System.Numerics.Vector3 ContactPoint(
         System.Numerics.Vector3 capsuleCenter,
         System.Numerics.Vector3 structure)
@@ -718,7 +718,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.2.cs
+#if REPEATED_COPY // built from FlightHudView.Projections.cs
     private void Place(
         System.Numerics.Vector3[][] wire,
         System.Numerics.Vector3 position,
@@ -788,7 +788,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.2.cs
+#if REPEATED_COPY // built from FlightHudView.Projections.cs
     private void ApplyProjectionOutline(HudLine line, bool warning)
     {
         var radius = heldStyle.InPhysicsHud
@@ -843,7 +843,7 @@ internal sealed partial class FlightHudView : IDisposable
         return ToUnity(world);
     }
 
-#if REPEATED_COPY // built from FlightHudView.2.2.cs
+#if REPEATED_COPY // built from FlightHudView.Projections.cs
     private HudLine CreateProjectionLine(Material material)
     {
         var points = new[] { Vector3.zero, Vector3.up };
@@ -882,7 +882,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// There is one translucent copy per source material, cached and tracked in materials. Colour
     /// is kept and alpha is set to the projection opacity.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.2.cs
+#if REPEATED_COPY // built from FlightHudView.Projections.cs
     private Material ProjectionMaterial(Material source)
     {
         if (!projectionMaterials.TryGetValue(source, out var material))

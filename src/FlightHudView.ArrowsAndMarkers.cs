@@ -4,7 +4,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
-#if REPEATED_COPY // built from FlightHudView.2.cs
+#if REPEATED_COPY // built from FlightHudView.ConstructorAndDraw.cs
     private void DrawImpulses(FlightHudFrame frame, Quaternion worldToView, Vector3? capsuleCenter)
     {
         DrawPush(totalArrow, worldToView * ToUnity(frame.CombinedImpulseWorld));
@@ -46,11 +46,11 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private Material StructureMaterial(StructureKey key) => structureMaterials[structureColors[key]];
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.cs
+#if REPEATED_COPY // built from FlightHudView.ConstructorAndDraw.cs
     private Arrow CreateArrow(Transform parent, string name, Material material, float width, DrawOrder order, bool badge = false)
     {
         var group = Child(parent, name).transform;
@@ -93,7 +93,7 @@ internal sealed partial class FlightHudView : IDisposable
         HideUnused(breakVelocityArrows, breakUsed);
     }
 
-#if REPEATED_COPY // built from FlightHudView.2.cs
+#if REPEATED_COPY // built from FlightHudView.ConstructorAndDraw.cs
     private void DrawBreakVelocity(Material color, Vector3 position, Vector3 velocity, ref int used)
     {
         var speed = velocity.magnitude;
@@ -137,7 +137,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.cs
+#if REPEATED_COPY // built from FlightHudView.ConstructorAndDraw.cs
     private void DrawVelocityArrow(
         StructureKey key, Vector3 offset, Vector3 velocity, Quaternion rotation, ref int used)
     {
@@ -172,7 +172,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// <summary>
     /// Arrows past the used count are deactivated. Pools never shrink.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.3.cs
+#if REPEATED_COPY // built from FlightHudView.FlickDisplayAndFlightPath.cs
     private static void HideUnused(List<Arrow> arrows, int used)
     {
         for (var index = used; index < arrows.Count; index++)
@@ -180,7 +180,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.3.cs
+#if REPEATED_COPY // built from FlightHudView.FlickDisplayAndFlightPath.cs
     private static void DrawPush(Arrow arrow, Vector3 impulse, Material? color = null, bool narrowHead = false)
     {
         var magnitude = impulse.magnitude;
@@ -209,7 +209,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.3.cs
+#if REPEATED_COPY // built from FlightHudView.FlickDisplayAndFlightPath.cs
     private static void SetArrowDirection(
         Arrow arrow, Vector3 direction, float length, float headLength, float headWidth)
     {
@@ -273,14 +273,14 @@ internal sealed partial class FlightHudView : IDisposable
         marker.Root.SetActive(true);
     }
 
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private static void HideUnused(List<Marker> pool, int used)
     {
         for (var index = used; index < pool.Count; index++) pool[index].Root.SetActive(false);
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private string Status(FlightHudFrame frame, string? outcome, bool missingLocation)
     {
         var lines = new List<string>();
@@ -316,7 +316,7 @@ internal sealed partial class FlightHudView : IDisposable
         material.renderQueue = 4000;
         return material;
     }
-#if REPEATED_COPY // built from FlightHudView.3.cs
+#if REPEATED_COPY // built from FlightHudView.FlickDisplayAndFlightPath.cs
     private static GameObject Child(Transform parent, string name)
     {
         var value = new GameObject(name);
@@ -358,10 +358,10 @@ internal sealed partial class FlightHudView : IDisposable
         return new(keys);
     }
 
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private static Vector3 ToUnity(System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
 #endif
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private static Quaternion ToUnity(System.Numerics.Quaternion q) => new(q.X, q.Y, q.Z, q.W);
 #endif
 
@@ -381,7 +381,7 @@ internal sealed partial class FlightHudView : IDisposable
         materials.Clear();
     }
 
-#if REPEATED_COPY // built from FlightHudView.3.cs
+#if REPEATED_COPY // built from FlightHudView.FlickDisplayAndFlightPath.cs
     private void DrawFlightPath(Transform headset, HudMotionSample? motion, Vector3? playerCenter,
         HitWarningMotion? playerPath)
     {
@@ -461,19 +461,19 @@ internal sealed partial class FlightHudView : IDisposable
         line.Enabled = true;
     }
 
-#if REPEATED_COPY // built from FlightHudView.3.cs
+#if REPEATED_COPY // built from FlightHudView.FlickDisplayAndFlightPath.cs
     private void HideFlightPath()
     { HideReticle(); if (flightPathLine is not null) flightPathLine.Enabled = false; }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.3.cs
+#if REPEATED_COPY // built from FlightHudView.FlickDisplayAndFlightPath.cs
     private void HideReticle() { if (flightPathMarker != null && flightPathMarker.gameObject.activeSelf) flightPathMarker.gameObject.SetActive(false); }
 #endif
-#if REPEATED_COPY // built from FlightHudView.3.cs
+#if REPEATED_COPY // built from FlightHudView.FlickDisplayAndFlightPath.cs
     private static System.Numerics.Vector3 ToNumerics(Vector3 value) => new(value.x, value.y, value.z);
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private Transform CreateFlightPathMarker()
     {
         var marker = Child(root.transform, "Flight path marker").transform;
@@ -492,7 +492,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private void DrawHeldStructures(Transform headset, IReadOnlyList<HudHeldStructure>? held, Vector3? playerCenter)
     {
         var markerUsed = 0; var pathUsed = 0;
@@ -567,7 +567,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.4.cs
+#if REPEATED_COPY // built from FlightHudView.HeldPaths.cs
     private HudLine CreateHeldMarker()
     {
         // Inside the physics HUD, no apparent-distance scale or .84 division is applied, and size

@@ -409,7 +409,7 @@ namespace RumbleFlightTrainer
         /// neighbouring samples. With seconds 2, time 0.5 and 24 samples, the position is 0.25·23 =
         /// 5.75, blending samples 5 and 6 by 0.75; times outside the run clamp to its ends.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.3.3.cs
+#if REPEATED_COPY // built from FlightHudView.ContactGeometry.cs
         private static (System.Numerics.Vector3 Center, System.Numerics.Quaternion Rotation) StructureAt(PathOutputs outputs, int index,
             float seconds, float time)
         {
@@ -469,7 +469,7 @@ namespace RumbleFlightTrainer
         /// Returns whether any live pair lacked a usable placement or had a patch with no point,
         /// plus the view-space center of the reference player collider when one was given.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.3.3.cs
+#if REPEATED_COPY // built from FlightHudView.ContactGeometry.cs
         private (bool ReticleAtPlayer, Vector3? Capsule) DrawContactGeometry(FlightHudFrame frame, Quaternion worldToView,
             Quaternion bodyToView, HudNearbyCollider playerReference, IReadOnlySet<StructureKey> hitWarnings)
         {
@@ -652,7 +652,7 @@ namespace RumbleFlightTrainer
         /// Removes the placement's origin yaw before applying the body rotation; DrawContactMarkers
         /// multiplies the yaw back in, so loss markers end up rotated by bodyToView alone.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.3.3.cs
+#if REPEATED_COPY // built from FlightHudView.ContactGeometry.cs
         private static Quaternion LossRotation(HudContactPlacement placement, Quaternion bodyToView)
         {
             return bodyToView * Quaternion.Inverse(ToUnity(placement.Origin.Yaw));

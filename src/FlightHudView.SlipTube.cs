@@ -17,7 +17,7 @@ internal sealed partial class FlightHudView : IDisposable
     /// Members number from 0 for Wireframe to 10 for Text in declared order, so inserting or moving
     /// one renumbers those after it.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.8.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedReadoutAndDrawOrder.cs
     private enum DrawOrder
     {
         Wireframe,
@@ -34,7 +34,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.8.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedReadoutAndDrawOrder.cs
     private sealed record SpeedReadout(HudLine Border, TextMeshPro Value, TextMeshPro Unit,
         Vector2 CompactValueSize, Vector2 UnitSize)
     {
@@ -42,7 +42,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.7.2.cs
+#if REPEATED_COPY // built from FlightHudView.LineStylingAndSpeedTapePanel.cs
     private sealed record SpeedTapePanel(
         Transform Root,
         HudLine[] Ticks,

@@ -157,7 +157,7 @@ internal sealed partial class FlightHudView : IDisposable {
         }
     }
 
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     public void Hide() {
         root.SetActive(false);
     }
@@ -297,7 +297,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// 0.255 and clamps to 0.14. The diameter passed on is min(0.45 × length, 0.014), together with
     /// 0.55 of that diameter.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.13.cs
+#if REPEATED_COPY // built from FlightHudView.BreakOutlinesAndClimbRate.cs
     private void DrawPlayerVelocity(
         HudMotionSample? motion, Quaternion worldToView, Vector3? capsuleCenter) {
         var arrow = playerVelocityArrow;
@@ -432,7 +432,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// Throws if the key was not assigned this frame, so only keys that AssignStructureColors saw
     /// may be passed.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private Material StructureMaterial(StructureKey key) {
         return structureMaterials[structureColors[key]];
     }
@@ -465,7 +465,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// counter starts at zero and pooled arrows past it are hidden, so arrows from earlier frames
     /// never linger.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
     private void DrawStructureVelocities(
         FlightHudFrame frame,
         IReadOnlyDictionary<StructureKey, HudStructureVelocity> velocities,
@@ -597,7 +597,7 @@ internal sealed partial class FlightHudView : IDisposable {
     /// get width 0.0025 and others 0.002. The material is reset on every reuse, and the diameter
     /// follows the same min(0.45 × length, 0.014) rule, with 0.55 of it passed alongside.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
     private void DrawMotionArrow(
         List<Arrow> pool, ref int used, Material color,
         Vector3 position, Vector3 direction, float length, DrawOrder order) {

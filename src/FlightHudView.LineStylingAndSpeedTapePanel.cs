@@ -7,7 +7,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
-#if REPEATED_COPY // built from FlightHudView.10.cs
+#if REPEATED_COPY // built from FlightHudView.WidgetRecords.cs
     private sealed partial record MeshWidget(Transform Root)
     {
         public List<HudLine> Lines { get; } = new();
@@ -18,7 +18,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.10.cs
+#if REPEATED_COPY // built from FlightHudView.WidgetRecords.cs
     private sealed record HeadingPanel(
         Transform Root,
         TextMeshPro Index,
@@ -30,7 +30,7 @@ internal sealed partial class FlightHudView : IDisposable
         float HalfSpan);
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
     private sealed record IronBootsPanel(
         GameObject Root,
         HudLine Box,
@@ -51,20 +51,20 @@ internal sealed partial class FlightHudView : IDisposable
     // its outline; hiding the stroke hides the outline as well.
     private sealed partial class HudLine
     {
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         private readonly LineRenderer stroke;
 #endif
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         private readonly LineRenderer outline;
 #endif
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         private readonly float width;
 #endif
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         private float outlineThickness;
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         public HudLine(LineRenderer stroke, LineRenderer outline, float width, float outlineThickness)
         {
             this.stroke = stroke;
@@ -77,20 +77,20 @@ internal sealed partial class FlightHudView : IDisposable
         }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         public Transform Transform => stroke.transform;
 #endif
 
         /// <summary>
         /// This changes only the stroke; the outline's material is set only through SetOutline.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         public Material Material { set => stroke.sharedMaterial = value; }
 #endif
 
         // The outline follows the stroke, but only while it has a positive
         // thickness.
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         public bool Enabled
         {
             // Only the stroke's state is reported, since the outline can be off while the stroke
@@ -108,17 +108,17 @@ internal sealed partial class FlightHudView : IDisposable
         /// Both renderers always get the same count, so each index passed to SetPosition is valid
         /// for both.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         public int PositionCount { get => stroke.positionCount; set => stroke.positionCount = outline.positionCount = value; }
 #endif
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         public int CapVertices { set => stroke.numCapVertices = outline.numCapVertices = value; }
 #endif
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         public bool Loop { set => stroke.loop = outline.loop = value; }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         public void SetPosition(int index, Vector3 position)
         {
             stroke.SetPosition(index, position);
@@ -150,7 +150,7 @@ internal sealed partial class FlightHudView : IDisposable
 
     private sealed partial class WireGhost
     {
-#if REPEATED_COPY // built from FlightHudView.11.cs
+#if REPEATED_COPY // built from FlightHudView.HudLineAndPanels.cs
         public bool Warning;
 #endif
         public readonly List<HudLine> Lines = new();

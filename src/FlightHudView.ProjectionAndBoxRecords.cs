@@ -12,7 +12,7 @@ namespace RumbleFlightTrainer
 {
     internal sealed partial class FlightHudView : IDisposable
     {
-#if REPEATED_COPY // built from FlightHudView.8.cs
+#if REPEATED_COPY // built from FlightHudView.HorizonHelpersAndRecords.cs
         private sealed record Marker(GameObject Root, HudLine Rim, HudLine Dot, HudLine Face, HudLine Span);
 #endif
 
@@ -40,7 +40,7 @@ namespace RumbleFlightTrainer
             public bool HitWarning { get; set; }
         }
 
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
         private sealed record PlayerWidget(Transform Root, HudLine Front, HudLine Side)
         {
             public float HalfSpan { get; set; }
@@ -48,7 +48,7 @@ namespace RumbleFlightTrainer
         }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.10.cs
+#if REPEATED_COPY // built from FlightHudView.WidgetRecords.cs
         private sealed partial record MeshWidget
         {
             public MeshWidget(Transform Root)

@@ -140,7 +140,7 @@ internal sealed partial class FlightHudView : IDisposable
         public Vector2 ValueSize { get; set; }
     }
 
-#if REPEATED_COPY // built from FlightHudView.5.2.cs
+#if REPEATED_COPY // built from FlightHudView.SpeedTapeAndText.cs
     private sealed record BreakOutline(Transform Root)
     {
         public List<HudLine> Edges { get; } = new();

@@ -58,7 +58,7 @@ internal sealed partial class FlightHudView : IDisposable
 #if REPEATED_COPY // built from FlightHudView.cs
     private readonly List<BreakOutline> breakOutlines = [];
 #endif
-#if REPEATED_COPY // built from FlightHudView.2.cs
+#if REPEATED_COPY // built from FlightHudView.ConstructorAndDraw.cs
     private readonly Dictionary<int, AnimationCurve> breakDashCurves = [];
 #endif
     private readonly Arrow playerVelocityArrow;
@@ -75,7 +75,7 @@ internal sealed partial class FlightHudView : IDisposable
     private readonly HudPanelStyle ironBootsStyle;
     private Quaternion viewYaw = Quaternion.identity;
     private bool hasViewYaw;
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
     private const float FullArrowImpulse = 40f;
 #endif
     private const float MinimumArrowImpulse = 0.4f;
@@ -484,7 +484,7 @@ internal sealed partial class FlightHudView : IDisposable
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.2.cs
+#if REPEATED_COPY // built from FlightHudView.ConstructorAndDraw.cs
     public FlightHudView(
         bool showPerStructureImpulse,
         bool perStructureImpulseAtContact,
@@ -628,7 +628,7 @@ internal sealed partial class FlightHudView : IDisposable
         root.SetActive(false);
     }
 
-#if REPEATED_COPY // built from FlightHudView.2.cs
+#if REPEATED_COPY // built from FlightHudView.ConstructorAndDraw.cs
     public void Draw(
         Transform headset,
         FlightHudFrame frame,

@@ -6,7 +6,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
-#if REPEATED_COPY // built from FlightHudView.7.2.cs
+#if REPEATED_COPY // built from FlightHudView.LineStylingAndSpeedTapePanel.cs
     private sealed partial record SpeedTapePanel
     {
     }

@@ -217,7 +217,7 @@ internal sealed partial class FlightHudView
         );
     }
 
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private UnityEngine.Vector3 ProjectionPoint(Vector3 world, Vector3? hudOrigin)
     {
         // With a HUD origin, points are taken relative to it and scaled by PhysicsPlacementScale;
@@ -280,7 +280,7 @@ internal sealed partial class FlightHudView
         return material;
     }
 
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private Material ProjectionOutline()
     {
         if (projectionOutline is null)
@@ -297,7 +297,7 @@ internal sealed partial class FlightHudView
     }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private static Vector3[][] FallbackWire(ProjectionBody body)
     {
         Vector3 half = body.HalfExtents;
@@ -359,7 +359,7 @@ internal sealed partial class FlightHudView
     /// top cap's start, drawing the other side and closing the loop, so the array holds 2 × steps +
     /// 3 points.
     /// </summary>
-#if REPEATED_COPY // built from FlightHudView.4.2.cs
+#if REPEATED_COPY // built from FlightHudView.HeadingPanelAndIronBoots.cs
     private static Vector3[][] BuildCapsuleWire()
     {
         float cylinder = 0.61249995f;

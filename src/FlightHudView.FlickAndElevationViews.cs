@@ -16,7 +16,7 @@ namespace RumbleFlightTrainer;
 
 internal sealed partial class FlightHudView : IDisposable
 {
-#if REPEATED_COPY // built from FlightHudView.6.2.cs
+#if REPEATED_COPY // built from FlightHudView.ProjectionAndBoxRecords.cs
 	private readonly record struct SceneImpact(float Seconds, bool Player, Vector3 StructureOffset, Quaternion StructureRotation, Vector3 PlayerOffset);
 #endif
 
@@ -61,7 +61,7 @@ internal sealed partial class FlightHudView : IDisposable
 	/// The contact and lifetime fields default to zero or false, so only key, shape, wire and
 	/// rotation are needed. Equality compares the Wire array by reference, not by contents.
 	/// </summary>
-#if REPEATED_COPY // built from FlightHudView.6.2.cs
+#if REPEATED_COPY // built from FlightHudView.ProjectionAndBoxRecords.cs
 	private readonly record struct ProjectionBody(
 		StructureKey Key,
 		Vector3 Center,

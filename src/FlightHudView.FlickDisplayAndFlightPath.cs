@@ -89,7 +89,7 @@ namespace RumbleFlightTrainer {
         /// are dashed. Live markers use radius 0.010 and 24 segments. Every line starts with the
         /// first structure material, and DrawMarker replaces it each time it draws.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
         private Marker GetMarker(List<Marker> pool, int index, bool lost) {
             if (index < pool.Count) {
                 return pool[index];
@@ -126,7 +126,7 @@ namespace RumbleFlightTrainer {
         /// normal exists. Its arc lies in the local XY plane, so rotating local forward onto the
         /// normal, converted by directionToHud, turns the face to lie across that normal.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
         private static void DrawMarker(Marker marker, HudContactPatch patch, Vector3 position,
             Quaternion directionToHud, Material color, bool measured) {
             marker.Root.transform.localPosition = position;
@@ -144,7 +144,7 @@ namespace RumbleFlightTrainer {
         }
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
         private static void HideUnused(List<Marker> pool, int used) {
             for (int a = used; a < pool.Count; a++) {
                 pool[a].Root.SetActive(false);
@@ -211,7 +211,7 @@ namespace RumbleFlightTrainer {
         /// queue, so it renders after transparent objects. Materials made here go through Keep,
         /// which ties their lifetime to Dispose.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
         private Material ColorMaterial(Shader shader, Color color) {
             Material material = new Material(shader);
             Keep(material);
@@ -237,7 +237,7 @@ namespace RumbleFlightTrainer {
         /// which closes the circle on an open line. For example, 24 segments give 25 points spaced
         /// 15 degrees apart.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
         private static Vector3[] Arc(float radius, int segments) {
             Vector3[] points = new Vector3[segments + 1];
             for (int a = 0; a <= segments; a++) {
@@ -254,7 +254,7 @@ namespace RumbleFlightTrainer {
         /// start. The final key is at 1. For n = 6 that is 25 keys, and the first dash runs from 0
         /// to about 0.092, falls by about 0.098 and stays off until 0.16.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
         private static AnimationCurve DashWidth(int dashCount = 6) {
             Keyframe[] keys = new Keyframe[dashCount * 4 + 1];
             for (int a = 0; a <= dashCount; a++) {
@@ -273,12 +273,12 @@ namespace RumbleFlightTrainer {
         /// Converts the System.Numerics types used by the core library into Unity types, component
         /// by component.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
         private static Vector3 ToUnity(System.Numerics.Vector3 v) =>
             new Vector3(v.X, v.Y, v.Z);
 #endif
 
-#if REPEATED_COPY // built from FlightHudView.14.cs
+#if REPEATED_COPY // built from FlightHudView.ColorsAndHelpers.cs
         private static Quaternion ToUnity(System.Numerics.Quaternion q) =>
             new Quaternion(q.X, q.Y, q.Z, q.W);
 #endif
@@ -289,7 +289,7 @@ namespace RumbleFlightTrainer {
         /// they are destroyed one by one. Clearing the list afterwards makes MaterialsLost return
         /// false.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
         public void Dispose() {
             if (root != null) {
                 root.SetActive(false);
@@ -710,7 +710,7 @@ namespace RumbleFlightTrainer {
         /// headset.up replaces world up, because LookRotation with an up vector parallel to forward
         /// has no defined roll.
         /// </summary>
-#if REPEATED_COPY // built from FlightHudView.2.3.cs
+#if REPEATED_COPY // built from FlightHudView.ArrowsAndMarkers.cs
         private static bool TryPlaceReticle(Transform headset, Vector3 origin, Vector3 travel,
             float distance, out Vector3 position, out Quaternion rotation) {
             position = origin + travel * distance;
