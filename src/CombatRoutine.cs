@@ -23,18 +23,18 @@ namespace RumbleFlightTrainer;
 // A compiler-generated coroutine of the game, found by reflection, with a reader for its owning closure.
 internal sealed partial class CombatRoutine
 {
-#if REPEATED_COPY // built from CombatRoutine.2.cs
+#if REPEATED_COPY // built from CombatRoutine.ClosureSearch.cs
     private const BindingFlags AnyNested = BindingFlags.Public | BindingFlags.NonPublic;
 #endif
     private const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-#if REPEATED_COPY // built from CombatRoutine.2.cs
+#if REPEATED_COPY // built from CombatRoutine.ClosureSearch.cs
     private const string GeneratedPrefix = "ObjectCompilerGenerated";
 #endif
 
     /// <summary>
     /// Compiled in Wrap; passing an object that is not of Type throws a cast error.
     /// </summary>
-#if REPEATED_COPY // built from CombatRoutine.2.cs
+#if REPEATED_COPY // built from CombatRoutine.ClosureSearch.cs
     private readonly Func<object, object> owner;
 #endif
     private static Func<Type, nint> classPointer;
@@ -49,7 +49,7 @@ internal sealed partial class CombatRoutine
     /// </summary>
     private Func<object, Il2CppObjectBase> readEvent;
 
-#if REPEATED_COPY // built from CombatRoutine.2.cs
+#if REPEATED_COPY // built from CombatRoutine.ClosureSearch.cs
     private CombatRoutine(Type type, Func<object, object> owner)
     {
         Type = type;
@@ -57,11 +57,11 @@ internal sealed partial class CombatRoutine
     }
 #endif
 
-#if REPEATED_COPY // built from CombatRoutine.2.cs
+#if REPEATED_COPY // built from CombatRoutine.ClosureSearch.cs
     public Type Type { get; }
 #endif
 
-#if REPEATED_COPY // built from CombatRoutine.2.cs
+#if REPEATED_COPY // built from CombatRoutine.ClosureSearch.cs
     public object Owner(object routine) => owner(routine);
 #endif
 
@@ -228,7 +228,7 @@ internal sealed partial class CombatRoutine
 
     public Il2CppObjectBase ReadEvent(object routine) => readEvent?.Invoke(routine);
 
-#if REPEATED_COPY // built from CombatRoutine.2.cs
+#if REPEATED_COPY // built from CombatRoutine.ClosureSearch.cs
     public static CombatRoutine Find(string closureClass, string originalName, int generatedIndex, int generatedCount,
         out string description)
     {
@@ -270,7 +270,7 @@ internal sealed partial class CombatRoutine
         return int.TryParse(type.Name.AsSpan(start, end - start), out var suffix) ? suffix : -1;
     }
 
-#if REPEATED_COPY // built from CombatRoutine.2.cs
+#if REPEATED_COPY // built from CombatRoutine.ClosureSearch.cs
     private static CombatRoutine Wrap(Type type, string description, out string result)
     {
         var moveNext = type.GetMethod("MoveNext", BindingFlags.DeclaredOnly | AnyInstance, null, Type.EmptyTypes, null);

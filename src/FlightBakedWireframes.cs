@@ -15,7 +15,7 @@ namespace RumbleFlightTrainer
 {
     internal static partial class FlightBakedWireframes
     {
-#if REPEATED_COPY // built from FlightBakedWireframes.2.cs
+#if REPEATED_COPY // built from FlightBakedWireframes.Fields.cs
         public const int MaxEdges = 96;
 #endif
 
@@ -148,10 +148,10 @@ namespace RumbleFlightTrainer
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         };
-#if REPEATED_COPY // built from FlightBakedWireframes.2.cs
+#if REPEATED_COPY // built from FlightBakedWireframes.Fields.cs
         private static readonly Lazy<Dictionary<string, Wireframe>> Assets = new(Load);
 #endif
-#if REPEATED_COPY // built from FlightBakedWireframes.2.cs
+#if REPEATED_COPY // built from FlightBakedWireframes.Fields.cs
         private static readonly HashSet<string> ReportedMismatches = new(StringComparer.Ordinal);
 #endif
 

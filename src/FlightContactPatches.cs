@@ -18,7 +18,7 @@ internal readonly record struct HudBodyFrame(Vector3 Center, Quaternion Yaw)
 }
 
 /// <summary>A touched face, with its offset expressed in the body's yaw frame.</summary>
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
 internal sealed record HudContactPatch(
     ContactGeometry[] Points,
     Vector3? BodyDirection,
@@ -32,10 +32,10 @@ internal static partial class FlightContactPatches
     /// Cosine of 5 degrees; valid because UnitNormal yields unit or zero normals, and a zero normal
     /// matches nothing.
     /// </summary>
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private const float SameFaceNormalDot = 0.9962f; // 5 degrees
 #endif
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private const float SameFacePlaneDistance = 0.015f; // 15 mm
 #endif
     private const float MinimumOffsetSquared = 1E-06f;
@@ -59,7 +59,7 @@ internal static partial class FlightContactPatches
         return IsFinite(velocity) ? (secondInPair ? velocity : -velocity) : null;
     }
 
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     public static HudContactPatch[] Build(ContactGeometry[] geometry, HudBodyFrame? body)
     {
         if (geometry.Length == 0) return Array.Empty<HudContactPatch>();
@@ -81,7 +81,7 @@ internal static partial class FlightContactPatches
     }
 #endif
 
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private static HudContactPatch Mark(List<Point> face, HudBodyFrame? body)
     {
         Vector3? localContact = null, localNormal = null, worldPoint = null;
@@ -104,7 +104,7 @@ internal static partial class FlightContactPatches
 #endif
 
     /// <summary>Closest point over the face's full triangulation, evaluated in its supporting plane.</summary>
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private static Vector3 ClosestPoint(List<Point> face, Vector3 center)
     {
         var anchor = face[0].Position;
@@ -142,7 +142,7 @@ internal static partial class FlightContactPatches
     }
 #endif
 
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private static bool InsideTriangle(Vector3 point, Vector3 a, Vector3 b, Vector3 c, Vector3 normal)
     {
         var orientation = Vector3.Dot(Vector3.Cross(b - a, c - a), normal);
@@ -155,7 +155,7 @@ internal static partial class FlightContactPatches
     }
 #endif
 
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private static Vector3 OnSegment(Vector3 point, Vector3 a, Vector3 b)
     {
         var edge = b - a;
@@ -167,7 +167,7 @@ internal static partial class FlightContactPatches
     }
 #endif
 
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private static bool SameFace(Point a, Point b)
     {
         var between = a.Position - b.Position;
@@ -177,7 +177,7 @@ internal static partial class FlightContactPatches
     }
 #endif
 
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private static int Compare(Point a, Point b)
     {
         var order = CompareVector(a.Position, b.Position);
@@ -185,7 +185,7 @@ internal static partial class FlightContactPatches
     }
 #endif
 
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private static int CompareVector(Vector3 a, Vector3 b)
     {
         var order = a.X.CompareTo(b.X);
@@ -207,7 +207,7 @@ internal static partial class FlightContactPatches
         return Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.Atan2(forward.X, forward.Z));
     }
 
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private static Vector3 UnitNormal(Vec3 normal)
     {
         var vector = Vector(normal);
@@ -218,14 +218,14 @@ internal static partial class FlightContactPatches
     }
 #endif
 
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     public static bool IsFinite(Vector3 value) => float.IsFinite(value.X) && float.IsFinite(value.Y) && float.IsFinite(value.Z);
 #endif
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     public static Vector3 Vector(Vec3 value) => new(value.X, value.Y, value.Z);
 #endif
 
-#if REPEATED_COPY // built from FlightContactPatches.3.cs
+#if REPEATED_COPY // built from FlightContactPatches.FaceGrouping.cs
     private readonly record struct Point(ContactGeometry Geometry, Vector3 Position, Vector3 Normal);
 #endif
 }

@@ -19,50 +19,50 @@ namespace RumbleFlightTrainer;
 /// </summary>
 internal sealed partial class FlightRuntime
 {
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public const string Gym = "Gym";
 #endif
 
     /// <summary>
     /// Registration of the injected Il2Cpp type happens once per process, not once per session.
     /// </summary>
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private static bool observerRegistered;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private static FlightRuntime? current;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private readonly Scene scene;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private readonly string sceneExitReason;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private readonly Rigidbody body;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private readonly MelonLogger.Instance logger;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private readonly FlightGameHooks hooks;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private Action<TraceRecord>? trainer;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private Action<string>? stopTrainer;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private int? frameProcessed;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private int? originId;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private bool originObserved;
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private string? pendingStop;
 #endif
     private Rigidbody? supportVrBody;
@@ -116,29 +116,29 @@ internal sealed partial class FlightRuntime
         }
     }
 
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public PlayerController Controller { get; }
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public PlayerMovement Movement { get; }
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public int PhysicsBodyInstanceId => body.GetInstanceID();
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public FlightObservationStream Observations { get; }
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public StructureTelemetry? Telemetry { get; private set; }
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public Transform? Origin { get; private set; }
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public static StructureTelemetry? ActiveTelemetry => current?.Telemetry;
 #endif
 
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public static bool IsTrainerMap(string name) => name is Gym or "Park";
 #endif
 
@@ -188,7 +188,7 @@ internal sealed partial class FlightRuntime
             flickDisplay);
     }
 
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public void AttachTrainer(Action<TraceRecord> observe, Action<string> stop)
     {
         trainer = observe;
@@ -217,7 +217,7 @@ internal sealed partial class FlightRuntime
         hooks.Dispose();
     }
 
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     public bool BeginFrame()
     {
         if (!ReferenceEquals(current, this))
@@ -361,7 +361,7 @@ internal sealed partial class FlightRuntime
     /// The session stays valid only while the same scene is active and the local controller and its
     /// physics body are the same instances captured at open.
     /// </summary>
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private bool IsCurrent(Scene active) =>
         active == scene &&
         Controller != null &&
@@ -398,7 +398,7 @@ internal sealed partial class FlightRuntime
         Release();
     }
 
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     private void ReleaseTelemetry()
     {
         // Telemetry is detached before Dispose, so a failing Dispose still leaves it cleared and
@@ -410,10 +410,10 @@ internal sealed partial class FlightRuntime
     }
 #endif
 
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     internal static Vec3 ToVec3(Vector3 value) => new(value.x, value.y, value.z);
 #endif
-#if REPEATED_COPY // built from FlightRuntime.2.cs
+#if REPEATED_COPY // built from FlightRuntime.StateAndFrameChecks.cs
     internal static Quat ToQuat(Quaternion value) => new(value.x, value.y, value.z, value.w);
 #endif
 }
