@@ -1,7 +1,7 @@
 namespace RumbleFlightTrainer;
 
 /// <summary>
-/// Small helpers that FlightPhysics2 imports statically.
+/// Small helpers that PathStructure2AndMatrix3.cs imports statically.
 /// </summary>
 internal static class FlightUtil
 {

@@ -40,24 +40,24 @@ internal sealed record IronBootsContactStarted(TraceStamp Stamp) : TraceRecord(S
 
 internal sealed partial class FlightObservationStream
 {
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     private readonly Stopwatch clock = Stopwatch.StartNew();
 #endif
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     private readonly FlightBreakTimeline breakTimeline;
 #endif
     private readonly Queue<GameplayObservation> pendingBreaks = new();
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     private long sequence;
 #endif
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     private long tick;
 #endif
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     private PhysicsSample? previousStep;
 #endif
 
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     public FlightObservationStream(CaptureMetadata capture)
     {
         GameVersion = capture.GameVersion;
@@ -65,24 +65,24 @@ internal sealed partial class FlightObservationStream
     }
 #endif
 
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     public event Action<TraceRecord>? ObservationCaptured;
 #endif
 
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     public int Segment { get; private set; } = 1;
 #endif
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     public long NextPhysicsTick => tick + 1;
 #endif
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     public long? LastPhysicsTick => previousStep?.Tick;
 #endif
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     public string GameVersion { get; }
 #endif
 
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     public double ElapsedSeconds => clock.Elapsed.TotalSeconds;
 #endif
 
@@ -231,14 +231,14 @@ internal sealed partial class FlightObservationStream
             reason));
     }
 
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     private TraceStamp NextStamp(int frame)
     {
         return new TraceStamp(++sequence, ElapsedSeconds, Segment, frame);
     }
 #endif
 
-#if REPEATED_COPY // built from InputTypes.cs
+#if REPEATED_COPY // built from FlightObservationStream.cs
     private void Publish(TraceRecord record)
     {
         var analysis = breakTimeline.Observe(record);

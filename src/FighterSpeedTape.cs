@@ -14,7 +14,7 @@ internal static partial class FighterSpeedTape
 {
     public static readonly HudFloatSetting Length = new(0.416f, 0.100f, 0.600f);
     public const float MetresPerTick = 0.018f;
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     const int HalfWindowMps = 6;
 #endif
     /// <summary>
@@ -22,7 +22,7 @@ internal static partial class FighterSpeedTape
     /// </summary>
     public const int TickCount = (HalfWindowMps * 2) + 1;
     public const float HalfHeight = HalfWindowMps * MetresPerTick;
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     const int MajorIntervalMps = 5;
 #endif
     /// <summary>
@@ -31,20 +31,20 @@ internal static partial class FighterSpeedTape
     public const int MajorLabelCount = TickCount / MajorIntervalMps + 1;
     public const int CompactReadoutDigits = 3;
     public const int CompactReadoutLength = CompactReadoutDigits + 1;
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     const float IndexBoxLeft = 0.015f;
 #endif
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     const float ReadoutGap = 0.006f;
 #endif
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     const float ReadoutPaddingX = 0.008f;
 #endif
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     const float ReadoutPaddingY = 0.006f;
 #endif
 
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     public static Vector3 ConvertLegacyOffset(float x, float y, Vector3 mainHudOffset)
     {
         // Non-finite legacy values count as zero, so a corrupt axis cannot poison the resulting
@@ -61,10 +61,10 @@ internal static partial class FighterSpeedTape
     public static float MetresPerTickFor(float lengthMeters) => lengthMeters / (TickCount - 1);
     internal readonly record struct Tick(double SpeedMps, float Y, bool Major);
 
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     internal readonly record struct Readout(float Left, float Right, float HalfHeight, float ValueX, float UnitX);
 #endif
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     public static Readout FitReadout(Vector2 valueSize, Vector2 unitSize, float outlinedStrokeWidth)
     {
         // Half the outline stroke is added to the padding so the stroke stays outside the text.
@@ -79,7 +79,7 @@ internal static partial class FighterSpeedTape
     }
 #endif
 
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     public static Tick? GetTick(
         double speedMps,
         int slot,
@@ -110,7 +110,7 @@ internal static partial class FighterSpeedTape
     /// <summary>
     /// The 999.95 cut-off switches format before F1 would round up to the longer "1000.0".
     /// </summary>
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     public static string FormatIndex(double? speedMps)
         => speedMps is double value
             ? value.ToString(value < 999.95d ? "F1" : "0.0E+0", System.Globalization.CultureInfo.InvariantCulture)
@@ -120,7 +120,7 @@ internal static partial class FighterSpeedTape
     /// <summary>
     /// Tick labels switch to scientific notation at 1000.
     /// </summary>
-#if REPEATED_COPY // built from FlightInstrument.cs
+#if REPEATED_COPY // built from FighterSpeedTape.Layout.cs
     public static string FormatTick(double speedMps)
         => speedMps.ToString(speedMps < 1000d ? "F0" : "0.0E+0", System.Globalization.CultureInfo.InvariantCulture);
 #endif

@@ -72,7 +72,7 @@ namespace RumbleFlightTrainer
     internal static partial class FighterSpeedTape
     {
         // Default metres of tape corresponding to one tick slot.
-#if REPEATED_COPY // built from FighterHud.Speedometer.cs
+#if REPEATED_COPY // built from FighterSpeedTape.cs
         public const float MetresPerTick = 0.018f;
 #endif
 
@@ -81,24 +81,24 @@ namespace RumbleFlightTrainer
         private const int HalfWindowMps = 6;
 
         // Visible tick count; the centre slot is the current value.
-#if REPEATED_COPY // built from FighterHud.Speedometer.cs
+#if REPEATED_COPY // built from FighterSpeedTape.cs
         public const int TickCount = 13;
 #endif
 
-#if REPEATED_COPY // built from FighterHud.Speedometer.cs
+#if REPEATED_COPY // built from FighterSpeedTape.cs
         public const float HalfHeight = 0.108f;
 #endif
 
         private const int MajorIntervalMps = 5;
 
-#if REPEATED_COPY // built from FighterHud.Speedometer.cs
+#if REPEATED_COPY // built from FighterSpeedTape.cs
         public const int MajorLabelCount = 3;
 #endif
 
-#if REPEATED_COPY // built from FighterHud.Speedometer.cs
+#if REPEATED_COPY // built from FighterSpeedTape.cs
         public const int CompactReadoutDigits = 3;
 #endif
-#if REPEATED_COPY // built from FighterHud.Speedometer.cs
+#if REPEATED_COPY // built from FighterSpeedTape.cs
         public const int CompactReadoutLength = CompactReadoutDigits + 1;
 #endif
 
@@ -125,19 +125,19 @@ namespace RumbleFlightTrainer
         }
 
         // Configurable tape length.
-#if REPEATED_COPY // built from FighterHud.Speedometer.cs
+#if REPEATED_COPY // built from FighterSpeedTape.cs
         public static readonly HudFloatSetting Length = new(0.416f, 0.1f, 0.6f);
 #endif
 
         // Metres per tick slot for a tape length.
-#if REPEATED_COPY // built from FighterHud.Speedometer.cs
+#if REPEATED_COPY // built from FighterSpeedTape.cs
         public static float MetresPerTickFor(float lengthMeters) =>
             lengthMeters / 12f;
 #endif
 
         // One displayed tick: a tape value (integer metres per second) and
         // its height on the localized tape.
-#if REPEATED_COPY // built from FighterHud.Speedometer.cs
+#if REPEATED_COPY // built from FighterSpeedTape.cs
         internal readonly record struct Tick(double SpeedMps, float Y, bool Major);
 #endif
 
